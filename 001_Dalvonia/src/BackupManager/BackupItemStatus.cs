@@ -1,0 +1,8 @@
+namespace Dalvonia.BackupManager
+{
+    public enum BackupItemStatus
+    {
+        Processed,
+        NotProcessed,
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dalvonia.CommonTypes
+{
+    public enum eunmCPUMode
+    {
+        SmartMode,
+        TurboMode
+    }
+}

@@ -1,0 +1,901 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Dalvonia.CommonTypes;
+using LanreNor;
+using System.Windows.Forms;
+using LanreNor.EventParameters;
+using Dalvonia.Core.OverlayComObj;
+using System.Xml;
+using LogManager;
+
+namespace Dalvonia
+{
+    /// <summary>
+    /// Runs one background thread per data category and counts running scans in _counter. The
+    /// counter is not synchronised across threads.
+    /// </summary>
+    public class DataSelectionScanerManager
+    {
+        Scanner dataSelectionScaner;
+
+        Thread othread;
+        Thread othread1;
+        Thread othread2;
+        Thread othread3;
+        Thread othread4;
+        Thread othread5;
+        Thread othread6;
+        Thread othread7;
+        Thread othread8;
+        Thread othread9;
+        Thread othread10;
+        Thread othread11;
+
+        private int _counter = 0;
+
+        public event SharedEvents.ActionCompeleteDelegate _actionComplete;
+        public event SharedEvents.ActionErrorDelegate _actionError;
+        public event SharedEvents.ActionProgressDelegate _actionProgress;
+
+        private Settings _settingsObj = Settings.GetInstance();
+        public List<Scanner.GlobalRuleObj> _autoExcludeAndFiltersPaths = new List<Scanner.GlobalRuleObj>();
+        private Dictionary<string, long> _SizeFilter = new Dictionary<string, long>();
+        private DalvoniaDataManager _dalvoniaDataMan = new DalvoniaDataManager();
+
+        /// <summary>
+        /// Filters are loaded before the scanner exists, so the rule list is filled before any scan
+        /// can read it. Auto-exclusions are not loaded here; UpdateAutoExclude must be called
+        /// separately.
+        /// </summary>
+        public DataSelectionScanerManager(bool isSSColdStorage)
+        {
+            UpdateFilters();
+            dataSelectionScaner = new Scanner();
+            dataSelectionScaner.BLExts = this._settingsObj.GetForcedBlockLevelExts();
+            Scanner.IsSSColdStorage = isSSColdStorage;
+
+            if (CoreStaticMembers.oVersioningManager != null)
+            {
+                // The scanner shares the versioning manager's cached record dictionary rather than
+                // getting its own copy. ForceSetDB reassigns it if the manager was created later.
+                dataSelectionScaner.m_dicCachedDBRecords = CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords;
+            }
+
+            // Scanner events are forwarded to this class's own events. Errors are received but not
+            // passed on.
+            dataSelectionScaner._actionError += new SharedEvents.ActionErrorDelegate(dataSelectionScaner__actionError);
+            dataSelectionScaner._actionComplete += new SharedEvents.ActionCompeleteDelegate(dataSelectionScaner__actionComplete);
+            dataSelectionScaner._actionProgress += new SharedEvents.ActionProgressDelegate(dataSelectionScaner__actionProgress);
+        }
+
+        public bool IsAllScanersCompleted()
+        {
+            if (_counter == 0)
+                return true;
+
+            return false;
+        }
+
+        // stop all threads
+        public void Stop()
+        {
+            // The counter is reset before aborting, so IsAllScanersCompleted reports true at once.
+            // Thread.Abort raises ThreadAbortException inside the scan, and the worker's catch
+            // logs it, so an abort never reaches the decrement or completion path.
+            _counter = 0;
+            if (othread != null)
+                othread.Abort();
+            if (othread1 != null)
+                othread1.Abort();
+            if (othread2 != null)
+                othread2.Abort();
+            if (othread3 != null)
+                othread3.Abort();
+            if (othread4 != null)
+                othread4.Abort();
+            if (othread5 != null)
+                othread5.Abort();
+            if (othread6 != null)
+                othread6.Abort();
+            if (othread7 != null)
+                othread7.Abort();
+            if (othread8 != null)
+                othread8.Abort();
+            if (othread9 != null)
+                othread9.Abort();
+            if (othread10 != null)
+                othread10.Abort();
+            if (othread11 != null)
+                othread11.Abort();
+        }
+
+        // stop only for datatype param
+        public void Stop(DataSelectionType DataType)
+        {
+            // The counter is reset to zero even though only one type's thread is aborted. Any
+            // other scans still running are then no longer counted by IsAllScanersCompleted.
+            _counter = 0;
+            if (othread != null && DataType == DataSelectionType.Desktop)
+                othread.Abort();
+            if (othread1 != null && DataType == DataSelectionType.Photos)
+                othread1.Abort();
+            if (othread2 != null && DataType == DataSelectionType.Music)
+                othread2.Abort();
+            if (othread3 != null && DataType == DataSelectionType.Videos)
+                othread3.Abort();
+            if (othread4 != null && DataType == DataSelectionType.Financial)
+                othread4.Abort();
+            if (othread5 != null && DataType == DataSelectionType.Office)
+                othread5.Abort();
+            if (othread6 != null && DataType == DataSelectionType.OfflineBookReaders)
+                othread6.Abort();
+            if (othread7 != null && DataType == DataSelectionType.Bookmarks)
+                othread7.Abort();
+            if (othread8 != null && DataType == DataSelectionType.Document)
+                othread8.Abort();
+            if (othread9 != null && DataType == DataSelectionType.Email)
+                othread9.Abort();
+            if (othread10 != null && DataType == DataSelectionType.FilesFolders)
+                othread10.Abort();
+            if (othread11 != null && DataType == DataSelectionType.ColdStorage)
+                othread11.Abort();
+        }
+
+        public void ForceSetDB()
+        {
+            if (CoreStaticMembers.oVersioningManager != null)
+            {
+                dataSelectionScaner.m_dicCachedDBRecords = CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords;
+            }
+        }
+
+        // start all scanners
+        public void Start()
+        {
+            // The shared file list is reset before the ten category threads are launched. This
+            // overload does not start files/folders or cold-storage scans.
+            Scanner.InitFilesList();
+
+            // One dictionary instance is passed to all threads. The category scan methods ignore
+            // their parameter.
+            Dictionary<string, string> _obj = new Dictionary<string, string>();
+            #region Thread Starts
+            othread = new Thread(new ParameterizedThreadStart(this.DoScanDesktop));
+            othread.Start(_obj);
+            othread1 = new Thread(new ParameterizedThreadStart(this.DoScanPhotos));
+            othread1.Start(_obj);
+            othread2 = new Thread(new ParameterizedThreadStart(this.DoScanMusic));
+            othread2.Start(_obj);
+            othread3 = new Thread(new ParameterizedThreadStart(this.DoScanVideos));
+            othread3.Start(_obj);
+            othread4 = new Thread(new ParameterizedThreadStart(this.DoScanFinancial));
+            othread4.Start(_obj);
+            othread5 = new Thread(new ParameterizedThreadStart(this.DoScanOffice));
+            othread5.Start(_obj);
+            othread6 = new Thread(new ParameterizedThreadStart(this.DoScanBooks));
+            othread6.Start(_obj);
+            othread7 = new Thread(new ParameterizedThreadStart(this.DoScanBookmarks));
+            othread7.Start(_obj);
+            othread8 = new Thread(new ParameterizedThreadStart(this.DoScanDocuments));
+            othread8.Start(_obj);
+            othread9 = new Thread(new ParameterizedThreadStart(this.DoScanMail));
+            othread9.Start(_obj);
+            #endregion
+        }
+
+        // start scanner for datatype
+        public void Start(DataSelectionType DataType, List<string> FilesFoldersList = null)
+        {
+            // Only this overload counts running scans. Start() with no arguments never increments
+            // the counter, but each scan it launches still decrements it in SearchDataDirectory,
+            // so the counter can drop below zero.
+            _counter++;
+            Dictionary<string, object> _obj = new Dictionary<string, object>();
+
+            #region Thread Starts
+            switch (DataType)
+            {
+                case DataSelectionType.Desktop:
+                    othread = new Thread(new ParameterizedThreadStart(this.DoScanDesktop));
+                    othread.Start(_obj);
+                    break;
+                case DataSelectionType.Photos:
+                    othread1 = new Thread(new ParameterizedThreadStart(this.DoScanPhotos));
+                    othread1.Start(_obj);
+                    break;
+                case DataSelectionType.Music:
+                    othread2 = new Thread(new ParameterizedThreadStart(this.DoScanMusic));
+                    othread2.Start(_obj);
+                    break;
+                case DataSelectionType.Videos:
+                    othread3 = new Thread(new ParameterizedThreadStart(this.DoScanVideos));
+                    othread3.Start(_obj);
+                    break;
+                case DataSelectionType.Financial:
+                    othread4 = new Thread(new ParameterizedThreadStart(this.DoScanFinancial));
+                    othread4.Start(_obj);
+                    break;
+                case DataSelectionType.Office:
+                    othread5 = new Thread(new ParameterizedThreadStart(this.DoScanOffice));
+                    othread5.Start(_obj);
+                    break;
+                case DataSelectionType.OfflineBookReaders:
+                    othread6 = new Thread(new ParameterizedThreadStart(this.DoScanBooks));
+                    othread6.Start(_obj);
+                    break;
+                case DataSelectionType.Bookmarks:
+                    othread7 = new Thread(new ParameterizedThreadStart(this.DoScanBookmarks));
+                    othread7.Start(_obj);
+                    break;
+                case DataSelectionType.Document:
+                    othread8 = new Thread(new ParameterizedThreadStart(this.DoScanDocuments));
+                    othread8.Start(_obj);
+                    break;
+                case DataSelectionType.Email:
+                    othread9 = new Thread(new ParameterizedThreadStart(this.DoScanMail));
+                    othread9.Start(_obj);
+                    break;
+                case DataSelectionType.FilesFolders:
+                    othread10 = new Thread(new ParameterizedThreadStart(this.DoScanFilesFolders));
+                    // The list is stored under a key that DoScanFilesFolders looks up directly.
+                    // The key must exist even when the list is null, or the indexer throws.
+                    _obj.Add("FilesFoldersList", FilesFoldersList);
+                    othread10.Start(_obj);
+                    break;
+                case DataSelectionType.ColdStorage:
+                    othread11 = new Thread(new ParameterizedThreadStart(this.DoScanColdStorage));
+                    // Cold storage reuses the FilesFoldersList argument under its own key, which
+                    // DoScanColdStorage reads.
+                    _obj.Add("ColdStorageList", FilesFoldersList);
+                    othread11.Start(_obj);
+                    break;
+                default:
+                    break;
+            }
+            #endregion
+        }
+
+        #region Methods
+
+        private void DoScanDesktop(object _param)
+        {
+            try
+            {
+                long _size = 0;
+                long _realSize = 0;
+
+                List<DalvoniaDataManager.ZDataObj> _zDObj;
+
+                _zDObj = _dalvoniaDataMan.GetDataObject(DalvoniaDataManager.DalvoniaData.Desktop, null);
+                // Search Desktop
+                SearchDataDirectory(_zDObj, DataSelectionType.Desktop, ref _size, ref _realSize);
+            }
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogToFile("Exception while scanning items");
+                CoreStaticMembers.ologger.LogException("Message: ", ex);
+            }
+        }
+
+        private void DoScanPhotos(object _param)
+        {
+            try
+            {
+                long _size = 0;
+                long _realSize = 0;
+
+                List<DalvoniaDataManager.ZDataObj> _zDObj;
+
+                _zDObj = _dalvoniaDataMan.GetDataObject(DalvoniaDataManager.DalvoniaData.Photo, null);
+                // Search Photos
+                SearchDataDirectory(_zDObj, DataSelectionType.Photos, ref _size, ref _realSize);
+            }
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogToFile("Exception while scanning items");
+                CoreStaticMembers.ologger.LogException("Message: ", ex);
+            }
+        }
+
+        private void DoScanMusic(object _param)
+        {
+            try
+            {
+                long _size = 0;
+                long _realSize = 0;
+
+                List<DalvoniaDataManager.ZDataObj> _zDObj;
+
+                _zDObj = _dalvoniaDataMan.GetDataObject(DalvoniaDataManager.DalvoniaData.Music, null);
+                // Search Music
+                SearchDataDirectory(_zDObj, DataSelectionType.Music, ref _size, ref _realSize);
+            }
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogToFile("Exception while scanning items");
+                CoreStaticMembers.ologger.LogException("Message: ", ex);
+            }
+        }
+
+        private void DoScanVideos(object _param)
+        {
+            try
+            {
+                long _size = 0;
+                long _realSize = 0;
+
+                List<DalvoniaDataManager.ZDataObj> _zDObj;
+
+                _zDObj = _dalvoniaDataMan.GetDataObject(DalvoniaDataManager.DalvoniaData.Videos, null);
+                // Search Videos
+                SearchDataDirectory(_zDObj, DataSelectionType.Videos, ref _size, ref _realSize);
+            }
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogToFile("Exception while scanning items");
+                CoreStaticMembers.ologger.LogException("Message: ", ex);
+            }
+        }
+
+        private void DoScanFinancial(object _param)
+        {
+            try
+            {
+                long _size = 0;
+                long _realSize = 0;
+
+                List<DalvoniaDataManager.ZDataObj> _zDObj;
+
+                _zDObj = _dalvoniaDataMan.GetDataObject(DalvoniaDataManager.DalvoniaData.Financial, null);
+                // Search Financial Data
+                SearchDataDirectory(_zDObj, DataSelectionType.Financial, ref _size, ref _realSize);
+            }
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogToFile("Exception while scanning items");
+                CoreStaticMembers.ologger.LogException("Message: ", ex);
+            }
+        }
+
+        private void DoScanOffice(object _param)
+        {
+            try
+            {
+                long _size = 0;
+                long _realSize = 0;
+
+                List<DalvoniaDataManager.ZDataObj> _zDObj;
+
+                _zDObj = _dalvoniaDataMan.GetDataObject(DalvoniaDataManager.DalvoniaData.Office, null);
+                // Search Office Files
+                SearchDataDirectory(_zDObj, DataSelectionType.Office, ref _size, ref _realSize);
+            }
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogToFile("Exception while scanning items");
+                CoreStaticMembers.ologger.LogException("Message: ", ex);
+            }
+        }
+
+        private void DoScanBooks(object _param)
+        {
+            try
+            {
+                long _size = 0;
+                long _realSize = 0;
+
+                List<DalvoniaDataManager.ZDataObj> _zDObj;
+
+                _zDObj = _dalvoniaDataMan.GetDataObject(DalvoniaDataManager.DalvoniaData.OfflineBook, null);
+                // Search Books
+                SearchDataDirectory(_zDObj, DataSelectionType.OfflineBookReaders, ref _size, ref _realSize);
+            }
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogToFile("Exception while scanning items");
+                CoreStaticMembers.ologger.LogException("Message: ", ex);
+            }
+        }
+
+        private void DoScanBookmarks(object _param)
+        {
+            try
+            {
+                long _size = 0;
+                long _realSize = 0;
+
+                List<DalvoniaDataManager.ZDataObj> _zDObj;
+
+                _zDObj = _dalvoniaDataMan.GetDataObject(DalvoniaDataManager.DalvoniaData.Bookmark, null);
+                // Search Bookmarks
+                SearchDataDirectory(_zDObj, DataSelectionType.Bookmarks, ref _size, ref _realSize);
+            }
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogToFile("Exception while scanning items");
+                CoreStaticMembers.ologger.LogException("Message: ", ex);
+            }
+        }
+
+        private void DoScanDocuments(object _param)
+        {
+            try
+            {
+                long _size = 0;
+                long _realSize = 0;
+
+                List<DalvoniaDataManager.ZDataObj> _zDObj;
+
+                _zDObj = _dalvoniaDataMan.GetDataObject(DalvoniaDataManager.DalvoniaData.Document, null);
+                // Search Document
+                SearchDataDirectory(_zDObj, DataSelectionType.Document, ref _size, ref _realSize);
+            }
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogToFile("Exception while scanning items");
+                CoreStaticMembers.ologger.LogException("Message: ", ex);
+            }
+        }
+
+        private void DoScanMail(object _param)
+        {
+            try
+            {
+                long _size = 0;
+                long _realSize = 0;
+
+                List<DalvoniaDataManager.ZDataObj> _zDObj;
+
+                _zDObj = _dalvoniaDataMan.GetDataObject(DalvoniaDataManager.DalvoniaData.Mail, null);
+                // Search Mail
+                SearchDataDirectory(_zDObj, DataSelectionType.Email, ref _size, ref _realSize);
+            }
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogToFile("Exception while scanning items");
+                CoreStaticMembers.ologger.LogException("Message: ", ex);
+            }
+        }
+
+        private void DoScanFilesFolders(object _param)
+        {
+            try
+            {
+                List<string> _filesFoldersList = new List<string>();
+                long _size = 0;
+                long _realSize = 0;
+
+                List<DalvoniaDataManager.ZDataObj> _zDObj = new List<DalvoniaDataManager.ZDataObj>();
+                Dictionary<string, object> dic = (Dictionary<string, object>)_param;
+                DalvoniaDataManager.ZDataObj z = new DalvoniaDataManager.ZDataObj();
+                List<DalvoniaDataManager.ZDataObj.ZPath> paths = new List<DalvoniaDataManager.ZDataObj.ZPath>();
+
+                if (dic["FilesFoldersList"] != null)
+                {
+                    foreach (string s in (List<string>)dic["FilesFoldersList"])
+                    {
+                        DalvoniaDataManager.ZDataObj.ZPath p = new DalvoniaDataManager.ZDataObj.ZPath();
+
+                        p.stPath = s;
+                        
+                        FileAttributes atts = new FileAttributes();
+                        try
+                        {
+                           atts = File.GetAttributes(s);
+                        }
+                        catch { continue; }
+
+                        if ((atts & FileAttributes.Directory) == FileAttributes.Directory)
+                        {
+                            p.type = DalvoniaDataManager.ZDataObj.ZPath.PathType.DIRECTORY;
+                        }
+                        else
+                        {
+                            DirectoryInfo ds = new DirectoryInfo(s);
+                            p.type = DalvoniaDataManager.ZDataObj.ZPath.PathType.File;
+                        }
+
+                        // Every chosen directory is scanned recursively. For files this flag has
+                        // no effect, because SearchDataDirectory takes the file branch before it
+                        // reads bIncludeSub.
+                        p.bIncludeSub = true;
+                        paths.Add(p);
+                    }
+
+                    z.DataPaths = paths;
+                    _zDObj.Add(z);
+                    SearchDataDirectory(_zDObj, DataSelectionType.FilesFolders, ref _size, ref _realSize);
+                }
+                else
+                {
+                    // A null list completes at once with NoError, so callers still get a
+                    // completion event for this type and the counter stays balanced with the
+                    // increment in Start.
+                    _counter--;
+                    Dictionary<string, string> diparam = new Dictionary<string, string>();
+                    diparam["DataType"] = DataSelectionType.FilesFolders.ToString();
+                    _actionComplete(DalvoniaErrorCodes.NoError, diparam);
+                }
+            }
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogToFile("Exception while scanning items");
+                CoreStaticMembers.ologger.LogException("Message: ", ex);
+            }
+        }
+
+        private void DoScanColdStorage(object _param)
+        {
+            try
+            {
+                List<string> _filesFoldersList = new List<string>();
+                long _size = 0;
+                long _realSize = 0;
+
+                List<DalvoniaDataManager.ZDataObj> _zDObj = new List<DalvoniaDataManager.ZDataObj>();
+                Dictionary<string, object> dic = (Dictionary<string, object>)_param;
+                DalvoniaDataManager.ZDataObj z = new DalvoniaDataManager.ZDataObj();
+                List<DalvoniaDataManager.ZDataObj.ZPath> paths = new List<DalvoniaDataManager.ZDataObj.ZPath>();
+
+                if (dic["ColdStorageList"] != null)
+                {
+                    foreach (string s in (List<string>)dic["ColdStorageList"])
+                    {
+                        DalvoniaDataManager.ZDataObj.ZPath p = new DalvoniaDataManager.ZDataObj.ZPath();
+
+                        p.stPath = s;
+
+                        FileAttributes atts = new FileAttributes();
+                        try
+                        {
+                            atts = File.GetAttributes(s);
+                        }
+                        catch { continue; }
+                        
+                        if ((atts & FileAttributes.Directory) == FileAttributes.Directory)
+                        {
+                            p.type = DalvoniaDataManager.ZDataObj.ZPath.PathType.DIRECTORY;
+                        }
+                        else
+                        {
+                            DirectoryInfo ds = new DirectoryInfo(s);
+                            p.type = DalvoniaDataManager.ZDataObj.ZPath.PathType.File;
+                        }
+                        
+                        p.bIncludeSub = true;
+                        paths.Add(p);
+                    }
+
+                    z.DataPaths = paths;
+                    _zDObj.Add(z);
+                    SearchDataDirectory(_zDObj, DataSelectionType.ColdStorage, ref _size, ref _realSize);
+                }
+                else
+                {
+                    // Same early completion as for files and folders: a null cold-storage list
+                    // still decrements the counter and reports NoError for ColdStorage.
+                    _counter--;
+                    Dictionary<string, string> diparam = new Dictionary<string, string>();
+                    diparam["DataType"] = DataSelectionType.ColdStorage.ToString();
+                    _actionComplete(DalvoniaErrorCodes.NoError, diparam);
+                }
+            }
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogToFile("Exception while scanning items");
+                CoreStaticMembers.ologger.LogException("Message: ", ex);
+            }
+        }
+
+        private void dataSelectionScaner__actionProgress(DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
+        {
+            // The incoming error code is dropped and progress is always re-raised as NoError. This
+            // throws if no one has subscribed to _actionProgress.
+            this._actionProgress(DalvoniaErrorCodes.NoError, param);
+        }
+
+        private void dataSelectionScaner__actionComplete(DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
+        {
+            // Completion is always reported as NoError, whatever code the scanner passed.
+            this._actionComplete(DalvoniaErrorCodes.NoError, param);
+        }
+
+        private void dataSelectionScaner__actionError(DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
+        {
+        }
+
+        private void SearchDataDirectory(List<DalvoniaDataManager.ZDataObj> zDataobjs, DataSelectionType DataType, ref long size, ref long realSize)
+        {
+            try
+            {
+                // Throwing here is caught below, which only logs the error, so a null list
+                // produces no completion event for this type.
+                if (zDataobjs == null)
+                    throw new Exception("zDataObjs is null");
+
+                foreach (DalvoniaDataManager.ZDataObj obj in zDataobjs)
+                {
+                    if (obj == null)
+                    {
+                        CoreStaticMembers.ologger.LogError("A data object was null for type: " + DataType.ToString());
+                        continue;
+                    }
+                    Scanner.ScanOptions scanOption = new Scanner.ScanOptions();
+                    // The mask type decides whether stMask is passed as the include filter (first
+                    // argument) or the exclude filter (second argument).
+                    if (obj.Mask.type == DalvoniaDataManager.ZDataObj.ZMask.MaskType.INCLUDE)
+                        scanOption.CreateFileFilters(obj.Mask.stMask, null);
+                    else
+                        scanOption.CreateFileFilters(null, obj.Mask.stMask);
+
+                    scanOption.m_bSkipHidden = !_settingsObj._Configurations.AllowHiddenFiles;
+                    scanOption.m_bAllowNonLocalDrives = _settingsObj._OnlineSettings.AllowNonLocalDrivesBackup;
+                    // Auto-exclusions and user filters apply to every category scan. They are read
+                    // when the scan starts, so rules added afterwards only affect later scans.
+                    scanOption.AddGlobalRules(this._autoExcludeAndFiltersPaths);
+                    // Error and first-chance counters are per data object and are shared across
+                    // all its paths through the ref arguments.
+                    int _errorsCounter = 0;
+
+                    int _firstChances = 0;
+
+                    foreach (DalvoniaDataManager.ZDataObj.ZPath path in obj.DataPaths)
+                    {
+                        if (path.type == DalvoniaDataManager.ZDataObj.ZPath.PathType.File)
+                        {
+                            dataSelectionScaner.CheckFileInclusion(DataType, path.stPath, ref size, ref realSize, ref _errorsCounter, ref _firstChances, scanOption);
+                        }
+                        else
+                        {
+                            DirectoryInfo _directory = new DirectoryInfo(path.stPath);
+                            // The one ScanOptions object is shared by all paths of a data object.
+                            // This flag is therefore overwritten for each directory before its
+                            // search starts.
+                            scanOption.m_bIncludeSub = path.bIncludeSub;
+                            dataSelectionScaner.SearchDirectory(DataType, _directory, ref size, ref realSize, ref _errorsCounter, ref _firstChances, scanOption, 0, false);
+                        }
+                    }
+                }
+                // The counter is decremented only after every path has been searched. If any
+                // exception is thrown above, the catch below skips this decrement and the
+                // completion event, so IsAllScanersCompleted stays false for that run.
+                _counter--;
+
+                Dictionary<string, string> param = new Dictionary<string, string>();
+                param["DataType"] = DataType.ToString();
+                this._actionComplete(DalvoniaErrorCodes.NoError, param);
+            }
+            catch (Exception _ewx)
+            {
+                Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Exception while scanning data: " + DataType.ToString());
+                Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Message: ", _ewx);
+            }
+        }
+
+        public void UpdateAutoExclude()
+        {
+            #region Skipped
+            if (_settingsObj._Configurations.EnableAutoExclude)
+            {
+                XmlDocument xmlDoc = new XmlDocument();
+                // Clearing the resolver stops external DTDs and entities in the XML from being
+                // fetched.
+                xmlDoc.XmlResolver = null;
+                // A missing auto-exclude file makes Load throw; unlike the extra file below, it is
+                // not checked with Exists first.
+                xmlDoc.Load(_settingsObj._DalvoniaPaths.AutoExcludeXMLPath);
+
+
+                XmlNodeList itemList = xmlDoc.SelectNodes("Data/Item");
+                foreach (XmlNode item in itemList)
+                {
+                    Scanner.GlobalRuleObj _tmp = new Scanner.GlobalRuleObj();
+                    // Each Item needs "path" and "type" attributes. "includeSub" is required only
+                    // when type is "1". A missing required attribute throws and stops the rest of
+                    // the load.
+                    String _path = item.Attributes["path"].Value.ToString();
+                    if (string.IsNullOrEmpty(_path))
+                        continue;
+                    _tmp.Path = _path;
+                    if (item.Attributes["type"].Value.ToString() == "1")
+                        _tmp.IncludeSubDir = Convert.ToInt32(item.Attributes["includeSub"].Value.ToString()) == 1 ? true : false;
+                    else
+                        _tmp.IncludeSubDir = false;
+                    // Type "0" means a file rule. Any other number is treated as a directory rule.
+                    _tmp.RuleType = Convert.ToInt32(item.Attributes["type"].Value.ToString()) == 0 ? Scanner.ExcludeRule.FILE : Scanner.ExcludeRule.DIRECTORY;
+
+                    try
+                    {
+                        // A mask that fails to parse is ignored, and the rule is still added
+                        // without it.
+                        if (item.Attributes["mask"] != null  && !string.IsNullOrEmpty(item.Attributes["mask"].Value.ToString()))
+                            _tmp.UpdateMask(item.Attributes["mask"].Value.ToString(), false);
+                    }
+                    catch
+                    {
+                    }
+
+                    // Rules are appended and never cleared, so calling this again adds duplicate
+                    // entries.
+                    this._autoExcludeAndFiltersPaths.Add(_tmp);
+                }
+
+                // The extra exclusion file is optional and is loaded into the same document
+                // object, replacing the first file's contents.
+                if (System.IO.File.Exists(_settingsObj._DalvoniaPaths.AutoExcludeXMLPathEx))
+                {
+                    xmlDoc.Load(_settingsObj._DalvoniaPaths.AutoExcludeXMLPathEx);
+
+
+                    XmlNodeList itemList2 = xmlDoc.SelectNodes("Data/Item");
+                    foreach (XmlNode item in itemList2)
+                    {
+                        Scanner.GlobalRuleObj _tmp = new Scanner.GlobalRuleObj();
+                        String _path = item.Attributes["path"].Value.ToString();
+                        if (string.IsNullOrEmpty(_path))
+                            continue;
+                        _tmp.Path = _path;
+                        if (item.Attributes["type"].Value.ToString() == "1")
+                            _tmp.IncludeSubDir = Convert.ToInt32(item.Attributes["includeSub"].Value.ToString()) == 1 ? true : false;
+                        else
+                            _tmp.IncludeSubDir = false;
+                        _tmp.RuleType = Convert.ToInt32(item.Attributes["type"].Value.ToString()) == 0 ? Scanner.ExcludeRule.FILE : Scanner.ExcludeRule.DIRECTORY;
+
+                        try
+                        {
+                            if (item.Attributes["mask"] != null
+                                && !string.IsNullOrEmpty(item.Attributes["mask"].Value.ToString()))
+                                _tmp.UpdateMask(item.Attributes["mask"].Value.ToString(), false);
+                        }
+                        catch
+                        {
+                        }
+
+                        this._autoExcludeAndFiltersPaths.Add(_tmp);
+                    }
+                }
+
+                #region BackupFolder of HBR
+                // The hybrid backup folder is excluded with all its subfolders, so the backup
+                // target is not itself backed up.
+                if (this._settingsObj._Configurations.EnbaleHybridBackup)
+                {
+                    if (!string.IsNullOrEmpty(this._settingsObj._Configurations.HybridBackupFolder))//the folder might be empty if selected drive is empty
+                    {
+                        Scanner.GlobalRuleObj _tmp = new Scanner.GlobalRuleObj();
+                        string _path = this._settingsObj._Configurations.HybridBackupFolder;
+
+                        _tmp.Path = _path;
+                        _tmp.IncludeSubDir = true;
+                        _tmp.RuleType = Scanner.ExcludeRule.DIRECTORY;
+                        this._autoExcludeAndFiltersPaths.Add(_tmp);
+                    }
+                }
+                #endregion
+
+                #region CacheFolder from online settings
+                if (!string.IsNullOrEmpty(this._settingsObj._Configurations.CacheFolder))
+                {
+                    Scanner.GlobalRuleObj _tmp = new Scanner.GlobalRuleObj();
+                    string _path = this._settingsObj._Configurations.CacheFolder;
+                    _path = _path.Remove(_path.LastIndexOf(@"\"));
+                    _tmp.Path = _path;
+                    // Strips the last backslash segment, so the exclusion covers the cache
+                    // folder's parent, e.g. "D:\Data\Cache" becomes "D:\Data". With no backslash,
+                    // LastIndexOf returns -1 and Remove throws, so the cache exclusion is only
+                    // valid for a rooted path.
+                    _tmp.IncludeSubDir = true;
+                    _tmp.RuleType = Scanner.ExcludeRule.DIRECTORY;
+                    this._autoExcludeAndFiltersPaths.Add(_tmp);
+                }
+                #endregion
+            }
+            #endregion
+        }
+
+        public void UpdateFilters()
+        {
+            // filters comes from online settings
+
+            // this method will be called again whenever filters have being updated
+            //for example when the users configure filters from the filtering tab
+
+            #region Users Filters
+            if (System.IO.File.Exists(_settingsObj._DalvoniaPaths.FiltersPath))
+            {
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.XmlResolver = null;
+                xmlDoc.Load(_settingsObj._DalvoniaPaths.FiltersPath);
+
+
+                XmlNodeList itemList = xmlDoc.SelectNodes("Filters/Filter");
+                // Each Filter needs a "Path" attribute. The other attributes are optional, and an
+                // error while reading them leaves the defaults in place for the ones not yet read.
+                foreach (XmlNode item in itemList)
+                {
+                    Scanner.GlobalRuleObj _tmp = new Scanner.GlobalRuleObj();
+                    string _mask = string.Empty;
+                    string _maskType = string.Empty;
+                    bool _isRegEx = false;
+                    string _size = string.Empty;
+                    DateTime _date = DateTime.MinValue;
+
+                    string _path = item.Attributes["Path"].Value.ToString();
+                    try
+                    {
+                        if (item.Attributes["Mask"] != null)
+                            _mask = item.Attributes["Mask"].Value.ToString();
+
+                        if (item.Attributes["MaskType"] != null)
+                            _maskType = item.Attributes["MaskType"].Value.ToString();
+
+                        if (item.Attributes["isRegEx"] != null)
+                            _isRegEx = item.Attributes["isRegEx"].Value.ToString() != "0";
+
+                        // A Size of "0" means no size rule.
+                        if (item.Attributes["Size"] != null && item.Attributes["Size"].Value != "0")
+                            _size = item.Attributes["Size"].Value.ToString();
+                        
+                        if (item.Attributes["Date"] != null && item.Attributes["Date"].Value != "0")
+                            _date = DateTime.FromFileTime(long.Parse(item.Attributes["Date"].Value.ToString()));
+                    }
+                    catch { }
+
+                    if (string.IsNullOrEmpty(_path))
+                        continue;
+
+                        _tmp.Path = _path;
+                        _tmp.IncludeSubDir = true;
+                        // User filters are all stored as recursive directory rules, with the mask,
+                        // size and date refining what they match.
+                        _tmp.RuleType = Scanner.ExcludeRule.DIRECTORY;//filter scenario
+
+                        if (!string.IsNullOrEmpty(_mask))
+                            _tmp.UpdateMask(_mask, _isRegEx);
+
+                        if (!string.IsNullOrEmpty(_maskType))
+                            _tmp.maskType = _maskType == "0" ? Scanner.MaskType.IncludeOnly : Scanner.MaskType.ExcludeOnly;
+
+                        if (!string.IsNullOrEmpty(_size))
+                            _tmp.SizeRule = long.Parse(_size);
+
+                        if (_date > DateTime.MinValue)
+                            _tmp.TimeRule = _date;
+
+                        // Like UpdateAutoExclude, this appends without clearing, so reloading
+                        // filters on an existing list duplicates rules.
+                        this._autoExcludeAndFiltersPaths.Add(_tmp);
+                }
+            }
+            #endregion
+        }
+
+        /// <summary>
+        /// Converts a size given in a unit to bytes, using 1024 per step: 5 MB gives 5 × 1024 ×
+        /// 1024 = 5,242,880. An unknown unit returns the value as bytes.
+        /// </summary>
+        private long GetSizeinBytes(long size, string sizeType)
+        {
+            switch (sizeType)
+            {
+                case "Byte":
+                    return size;
+                case "KB":
+                    return size * 1024;
+                case "MB":
+                    return size * 1024 * 1024;
+                case "GB":
+                    // The multiplication runs in long, so only sizes above about 8.5 billion GB
+                    // would overflow.
+                    return size * 1024 * 1024 * 1024;
+                default:
+                    return size;
+            }
+        }
+
+
+        #endregion
+    }
+}

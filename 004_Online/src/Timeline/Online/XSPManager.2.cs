@@ -1,0 +1,745 @@
+using System;
+using System.Text;
+using System.IO;
+using System.Net;
+using System.Web.Services;
+using Dalvonia;
+using System.Threading;
+using LanreNor;
+
+namespace Timeline.Online
+{
+	public partial class XSPManager : XspHandler
+	{
+		private void SendChunkes(string serverName, string userName, string password, string machineName, string GUID, int chunkSize, int bufferSize, OnlineHandlerBase.GSFile gsFile, int tries, string sMachineID, string sUserID)
+		{
+			bool flag = Convert.ToBoolean(gsFile.nFileFlags & 2u);//Client compression
+			bool flag2 = Convert.ToBoolean(gsFile.nFileFlags & 4u);//Server decompression
+			if(!gsFile.isDalvoniaDataArchive)
+			{
+				// Files compressed by the client but not expanded by the server take the
+				// on-the-fly compression path. Data archives never take it.
+				if (flag && !flag2)
+				{
+					UploadCompressdOntheFlyChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, sMachineID, sUserID);
+					return;
+				}
+			}
+			// Thumbnails are read from fileSource; all other files from sBackupFileSource.
+			gsFile.sBackupFileSource = gsFile.IsThumbnail ? gsFile.fileSource : gsFile.sBackupFileSource;
+			this._logger.LogToFile("     XspManager UploadChunks ", (GenieLog.LogActionStatus)0, (GenieLog.LogActionType)1);
+			this._logger.LogToFile("     XspManager UploadChunks URI: " + serverName, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+			this._logger.LogToFile("     XspManager UploadChunks fileName : " + gsFile.sBackupFileSource, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+			try
+			{
+				ComStreamWrapper comStreamWrapper;
+				System.Runtime.InteropServices.ComTypes.IStream streamPtr = null;
+				SharedWin32.SHCreateStreamOnFile(gsFile.sBackupFileSource, 32u, ref streamPtr);
+				comStreamWrapper = new ComStreamWrapper(streamPtr);
+				try
+				{
+					bool flag3 = false;
+					// The chunk count rounds up. For example, 10,000,000 bytes at 4,194,304 per
+					// chunk gives 2.38, so 3 chunks.
+					long num = (long)Math.Ceiling((double)((long)comStreamWrapper.Length / (double)chunkSize));
+					long num2 = gsFile.offset;
+					// A resume starts at the chunk that contains gsFile.offset. For example,
+					// offset 5,000,000 gives chunk 1 and num6 = 4,194,304. num6 is the start of
+					// the current chunk and the base for progress.
+					long num3 = gsFile.offset / (long)chunkSize;
+					long num4 = 0L;
+					bool flag4 = false;
+					int num5 = chunkSize;
+					long length = (long)comStreamWrapper.Length;
+					long num6 = gsFile.offset / (long)chunkSize * (long)chunkSize;
+					long num7 = 0L;
+					Uri requestUri = new Uri(serverName);
+					this._logger.LogToFile("     XspManager UploadChunks Number of Chunks: " + num, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+					this._logger.LogToFile("Chunk Size: " + chunkSize);
+					string fileName = Path.GetFileName(gsFile.fileSource);
+					// Runs once for each remaining chunk. The second condition lets a zero-length
+					// file pass through the loop once, where the first branch below marks it as
+					// the last chunk with an empty body.
+					for (int num8 = (int)num3; num8 < (int)num || ((long)comStreamWrapper.Length == 0L && !flag4); num8++)
+					{
+						this._logger.LogToFile("     XspManager UploadChunks First line in the loop ----------------------------------------------------------------------", (GenieLog.LogActionStatus)0, (GenieLog.LogActionType)1);
+						this._logger.LogToFile("     XspManager UploadChunks Chunk Number (0,1,2...): " + num8.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+						// A new timestamp is taken for every chunk, and the passWord header below
+						// is built from it.
+						string timeStamp = GetTimeStamp();
+						HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(requestUri);
+						httpWebRequest.Method = "POST";
+						httpWebRequest.ContentType = "text/xml; charset=utf-8";
+						httpWebRequest.KeepAlive = true;
+						httpWebRequest.Accept = "*/*";
+						httpWebRequest.UserAgent = "User-Agent: Mozilla/4.0 (compatible; MSIE 8.0; Windows NT 6.1; Trident/4.0; SLCC2; .NET CLR 2.0.50727; .NET CLR 3.5.30729; .NET CLR 3.0.30729; Media Center PC 6.0; InfoPath.2; Alexa Toolbar)";
+						byte[] array;
+						// A file shorter than one chunk goes as a single chunk marked last.
+						if (num5 > length)
+						{
+							array = new byte[length];
+							num5 = (int)length;
+							flag4 = true;
+						}
+						else if (gsFile.offset + (long)num5 >= (long)comStreamWrapper.Length)
+						{
+							flag4 = true;
+							num5 = (int)((long)comStreamWrapper.Length - gsFile.offset);
+							array = new byte[num5];
+							this._logger.LogToFile("     XspManager UploadChunks / Sending LAST chunk", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+						}
+						// The buffer is always sized to num5, whichever branch above set it.
+						array = new byte[num5];
+						// chunkOffset is always a chunk boundary, so a resume or retry resends the
+						// whole chunk that was in flight.
+						num2 = (long)num8 * (long)chunkSize;
+						comStreamWrapper.Seek(num2, SeekOrigin.Begin);
+						comStreamWrapper.Read(array, 0, num5);
+						byte[] bytes = new byte[gsFile.fileDestination.Length];
+						// The destination path is sent as base64 of its UTF-8 bytes so that
+						// non-ASCII characters fit in an HTTP header.
+						bytes = Encoding.UTF8.GetBytes(gsFile.fileDestination);
+						string text = Convert.ToBase64String(bytes);
+						this._logger.LogToFile("     XspManager UploadChunks fileCompressedSize: " + gsFile.fileCompressedSize.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+						this._logger.LogToFile("     XspManager UploadChunks fileUnCompressedSize: " + gsFile.fileUnCompressedSize.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+						try
+						{
+							httpWebRequest.Timeout = 3600000;
+							httpWebRequest.KeepAlive = true;
+							// With write buffering off, ContentLength has to be set before
+							// GetRequestStream, and the header block sets it last.
+							httpWebRequest.AllowWriteStreamBuffering = false;
+							httpWebRequest.Headers.Add("Email", userName);
+							// The value depends on this chunk's timeStamp as well as on the
+							// credentials.
+							httpWebRequest.Headers.Add("passWord", base.SH1(userName, password, timeStamp));
+							httpWebRequest.Headers.Add("machineName", machineName);
+							httpWebRequest.Headers.Add("MachineGUID", GUID);
+							httpWebRequest.Headers.Add("SmallThumbHash", gsFile.smallThumbHash.ToString());
+							httpWebRequest.Headers.Add("LargeThumbHash", gsFile.largeThumbHash.ToString());
+							httpWebRequest.Headers.Add("Exif", gsFile.exifDataAsXML);
+							httpWebRequest.Headers.Add("fileCost", gsFile.fileCost.ToString());
+							httpWebRequest.Headers.Add("fileGUID", fileName.ToString());
+							bool CESEnabled = Settings.GetInstance()._DalvoniaCESConfig.CESEnabled;
+							if (gsFile.isDalvoniaDataArchive)
+							{
+								httpWebRequest.Headers.Add("Action", "PutData");
+								// MachineKey is sent only when it holds a value; empty and "0" are
+								// left out.
+								if (!string.IsNullOrEmpty(gsFile.machineKey) && gsFile.machineKey != "0")
+								{
+									httpWebRequest.Headers.Add("MachineKey", gsFile.machineKey);
+								}
+							}
+							else if (CESEnabled)
+							{
+								httpWebRequest.Headers.Add("Action", "PutCSEFile");
+								httpWebRequest.Headers.Add("CSEGUID", gsFile.sCSEGGUID);
+								httpWebRequest.Headers.Add("CSEEncPWD", gsFile.sCSEEncPWD);
+							}
+							else
+							{
+								httpWebRequest.Headers.Add("Action", "PutChunkedFile");
+							}
+							httpWebRequest.Headers.Add("TimeStamp", timeStamp);
+							httpWebRequest.Headers.Add("fileSize", ((long)comStreamWrapper.Length).ToString());
+							httpWebRequest.Headers.Add("fileName", text);
+							httpWebRequest.Headers.Add("fileCompressedSize", gsFile.fileCompressedSize.ToString());
+							httpWebRequest.Headers.Add("fileUnCompressedSize", gsFile.fileUnCompressedSize.ToString());
+							httpWebRequest.Headers.Add("isSystemFile", gsFile.isSystemFile.ToString());
+							httpWebRequest.Headers.Add("chunkOffset", num2.ToString());
+							httpWebRequest.Headers.Add("isLast", flag4.ToString());
+							httpWebRequest.Headers.Add("FileFlags", gsFile.nFileFlags.ToString());
+							httpWebRequest.Headers.Add("FileHash", gsFile.fileHash.ToString());
+							httpWebRequest.Headers.Add("IsThumbnail", gsFile.IsThumbnail.ToString());
+							httpWebRequest.Headers.Add("isAbort", "False");
+							httpWebRequest.Headers.Add("SOAPAction", "DorteDor/PutChunkedFile");
+							httpWebRequest.Headers.Add("ChunkSize", chunkSize.ToString());
+							httpWebRequest.Headers.Add("FileAttributes", gsFile.nFilesAttributes.ToString());
+							httpWebRequest.Headers.Add("UserID", sUserID);
+							httpWebRequest.Headers.Add("MachineID", sMachineID);
+							this._logger.LogToFile("     XspManager UploadChunks   ------------ FileModificationDate " + gsFile.lModificationDate.ToString(), (GenieLog.LogActionStatus)0, (GenieLog.LogActionType)1);
+							httpWebRequest.Headers.Add("ModificationDate", gsFile.lModificationDate.ToString());
+							httpWebRequest.ContentLength = (long)array.Length;
+						}
+						catch (Exception ex)
+						{
+							if (comStreamWrapper != null)
+							{
+								comStreamWrapper.Close();
+							}
+							this._logger.LogToFile("     XspManager UploadChunks Filling headers Exception  " + ex.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+							this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
+							return;
+						}
+						this._logger.LogToFile("     XspManager UploadChunks DONE Filling Headers", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+						string text2 = string.Empty;
+						string text3 = string.Empty;
+						string text4 = string.Empty;
+						string text5 = string.Empty;
+						// The memory stream wraps the same array it reads into, so each Read moves
+						// the next slice of the chunk to the front of array, and every Write sends
+						// from index 0. The bytes it overwrites have already been written to the
+						// request by then.
+						Stream stream = new MemoryStream(array);
+						try
+						{
+							int num9 = 0;
+							int num10 = 0;
+							// The slice is bufferSize bytes, cut down to the chunk length when
+							// bufferSize is larger.
+							int num11 = bufferSize;
+							if (num11 < array.Length)
+							{
+								num9 = stream.Read(array, 0, num11);
+							}
+							else
+							{
+								num9 = stream.Read(array, 0, array.Length);
+								num11 = array.Length;
+							}
+							long length2 = stream.Length;
+							DateTime dateTime = new DateTime(0L);
+							this._logger.LogToFile("     XspManager UploadChunks request.GetRequestStream() START", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+							Stream requestStream = httpWebRequest.GetRequestStream();
+							this._logger.LogToFile("     XspManager UploadChunks request.GetRequestStream() END", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+							int num12 = 0;
+							while (length2 != 0L)
+							{
+								// _abortSignal covers both abort and pause. When _bPause is set
+								// the upload stops without a failure callback; a plain abort
+								// reports 4028.
+								if (XSPManager._abortSignal)
+								{
+									this._logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+									comStreamWrapper.Close();
+									stream.Close();
+									if (httpWebRequest != null)
+									{
+										httpWebRequest.Abort();
+									}
+									if (!XSPManager._bPause)
+									{
+										this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
+									}
+									this._logger.LogToFile("     XspManager UploadChunks ", (GenieLog.LogActionStatus)1, (GenieLog.LogActionType)1);
+									return;
+								}
+								try
+								{
+									requestStream.Write(array, 0, num9);
+								}
+								catch (IOException ex2)
+								{
+									comStreamWrapper.Close();
+									if (httpWebRequest != null)
+									{
+										httpWebRequest.Abort();
+									}
+									// Retries are allowed while tries ≤ _maxNumberToTry. Each one
+									// waits 5 seconds and restarts at the start of the current
+									// chunk. Every retry is a nested call, so the stack grows by
+									// one frame per try.
+									if (tries <= XSPManager._maxNumberToTry)
+									{
+										this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+										Thread.Sleep(5000);
+										if (comStreamWrapper != null)
+										{
+											comStreamWrapper.Close();
+										}
+										if (httpWebRequest != null)
+										{
+											httpWebRequest.Abort();
+										}
+										gsFile.offset = (long)num8 * (long)chunkSize;
+										this.SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID);
+									}
+									else
+									{
+										this.af((DalvoniaErrorCodes)4025, ex2.Message.ToString());
+									}
+									return;
+								}
+								// num10 counts the bytes of this chunk already written, and num7
+								// adds the chunk start to give the position within the file.
+								if (num10 < num5)
+								{
+									num10 += num9;
+								}
+								length2 -= (long)num9;
+								try
+								{
+									num9 = stream.Read(array, 0, num11);
+								}
+								catch (Exception ex3)
+								{
+									this._logger.LogToFile("     XspManager UploadChunks Exception while reading from memory stream ****** :" + ex3.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+								}
+								num7 = num6 + (long)num10;
+								num12 += num9;
+								// Progress is reported at most every 250 ms, plus once when the
+								// chunk is fully written. num12 holds the bytes sent since the
+								// last report. dateTime starts at zero ticks, so the first write
+								// always reports.
+								if (DateTime.Now - dateTime > new TimeSpan(0, 0, 0, 0, 250) || length2 == 0L)
+								{
+									// BeginInvoke raises progress without waiting for the handler.
+									this.t.BeginInvoke(gsFile.fileSource, num7, length, 1, (long)num12, null, null);
+									dateTime = DateTime.Now;
+									num12 = 0;
+								}
+								this.ak();
+								if (XSPManager._abortSignal)
+								{
+									this._logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+									comStreamWrapper.Close();
+									stream.Close();
+									if (httpWebRequest != null)
+									{
+										httpWebRequest.Abort();
+									}
+									if (!XSPManager._bPause)
+									{
+										this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
+									}
+									this._logger.LogToFile("     XspManager UploadChunks ", (GenieLog.LogActionStatus)1, (GenieLog.LogActionType)1);
+									return;
+								}
+								// Reaching the file length here means every byte was written, and
+								// a later abort then counts as success.
+								if (num7 == length)
+								{
+									flag3 = true;
+								}
+							}
+							if (XSPManager._abortSignal)
+							{
+								this._logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+								comStreamWrapper.Close();
+								stream.Close();
+								if (httpWebRequest != null)
+								{
+									httpWebRequest.Abort();
+								}
+								if (!XSPManager._bPause)
+								{
+									this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
+								}
+								this._logger.LogToFile("     XspManager UploadChunks ", (GenieLog.LogActionStatus)1, (GenieLog.LogActionType)1);
+								return;
+							}
+							else
+							{
+								// The body stream is closed before waiting for the response.
+								stream.Close();
+								this._logger.LogToFile("     XspManager UploadChunks GetResponse BEGIN " + num8, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+								HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+								try
+								{
+									this._logger.LogToFile("     XspManager UploadChunks GetResponse END " + num8, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+									WebHeaderCollection headers = httpWebResponse.Headers;
+									Stream responseStream = httpWebResponse.GetResponseStream();
+									try
+									{
+										StreamReader streamReader = new StreamReader(responseStream, Encoding.UTF8);
+										try
+										{
+											string[] array2 = streamReader.ReadToEnd().Split(new string[]
+											{
+												"\r\n\r\n"
+											}, StringSplitOptions.None);
+											streamReader.Close();
+											try
+											{
+												// UserFlags is optional. A missing value is only
+												// logged, and a parse failure is ignored; neither
+												// affects the chunk result.
+												if (headers["UserFlags"] != null)
+												{
+													this._logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + headers["UserFlags"].ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+													this.aj.BeginInvoke(int.Parse(headers["UserFlags"].ToString()), null, null);
+												}
+												else
+												{
+													this._logger.LogToFile("     XspManager UploadChunks ErrorCode Flags is null from server", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+												}
+											}
+											catch
+											{
+											}
+											// Machine info is read only from the last chunk's
+											// response, and a failure there is only logged.
+											if (flag4)
+											{
+												try
+												{
+													this.ParseMachineInfo(headers);
+												}
+												catch (Exception ex4)
+												{
+													this._logger.LogToFile("     XspManager UploadChunks failed to read used space from headers: " + ex4.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+												}
+											}
+											// Only errorCode decides the outcome below; "0" means
+											// the chunk was accepted.
+											if (headers["errorCode"] != null)
+											{
+												this._logger.LogToFile("     XspManager UploadChunks ErrorCode From Server: " + headers["errorCode"].ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+												text2 = headers["errorCode"];
+												text3 = headers["errorMessage"];
+												if (headers["correctOffset"] != null)
+												{
+													text4 = headers["correctOffset"];
+												}
+												if (headers["TimeDifference"] != null)
+												{
+													text5 = headers["TimeDifference"];
+												}
+											}
+											else
+											{
+												this._logger.LogToFile("     XspManager UploadChunks / Missing ErrorCode from Server", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+												comStreamWrapper.Close();
+												this.af((DalvoniaErrorCodes)2017, "Missing ErrorCode From XSP Server.");
+											}
+										}
+										finally
+										{
+											if (streamReader != null)
+											{
+												((IDisposable)streamReader).Dispose();
+											}
+										}
+										responseStream.Close();
+									}
+									finally
+									{
+										if (responseStream != null)
+										{
+											((IDisposable)responseStream).Dispose();
+										}
+									}
+									httpWebResponse.Close();
+								}
+								finally
+								{
+									if (httpWebResponse != null)
+									{
+										((IDisposable)httpWebResponse).Dispose();
+									}
+								}
+							}
+						}
+						catch (WebException ex5)
+						{
+							comStreamWrapper.Close();
+							if (httpWebRequest != null)
+							{
+								httpWebRequest.Abort();
+							}
+							this._logger.LogToFile("     XspManager UploadChunks WebException: " + ex5.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+							if (tries <= XSPManager._maxNumberToTry)
+							{
+								this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+								Thread.Sleep(5000);
+								if (comStreamWrapper != null)
+								{
+									comStreamWrapper.Close();
+								}
+								if (httpWebRequest != null)
+								{
+									httpWebRequest.Abort();
+								}
+								gsFile.offset = (long)num8 * (long)chunkSize;
+								this.SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID);
+							}
+							else
+							{
+								this.af((DalvoniaErrorCodes)4025, ex5.Message.ToString());
+							}
+							return;
+						}
+						catch (IOException ex6)
+						{
+							comStreamWrapper.Close();
+							this._logger.LogToFile("     XspManager UploadChunks IOException " + ex6.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+							this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
+							return;
+						}
+						catch (Exception ex7)
+						{
+							this._logger.LogToFile("     XspManager UploadChunks :" + ex7.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+							comStreamWrapper.Close();
+							// This branch matches the exact message text; any other message maps
+							// to 2017.
+							if (ex7.Message == "Unable to connect to the remote server")
+							{
+								this.af((DalvoniaErrorCodes)4025, ex7.Message.ToString());
+							}
+							else
+							{
+								this.af((DalvoniaErrorCodes)2017, ex7.Message.ToString());
+							}
+							return;
+						}
+						finally
+						{
+							// Runs on every exit from the chunk, including the returns above.
+							// GC.Collect frees the chunk buffer before the next one is allocated.
+							if (stream != null)
+							{
+								stream.Close();
+								stream = null;
+							}
+							if (array != null)
+							{
+								array = null;
+							}
+							GC.Collect();
+						}
+						// num4 is what remains after this chunk. Both branches give length − (num8
+						// + 1) × chunkSize, e.g. 10,000,000 − 2 × 4,194,304 = 1,611,392 after
+						// chunk 1.
+						if (num8 == 0)
+						{
+							num4 = (long)comStreamWrapper.Length - (long)chunkSize;
+						}
+						else
+						{
+							num4 = (long)comStreamWrapper.Length - (long)(num8 + 1) * (long)chunkSize;
+						}
+						if (!(text2 == "0"))
+						{
+							DalvoniaErrorCodes dalvoniaErrorCodes = (DalvoniaErrorCodes)Convert.ToInt32(text2);
+							switch (dalvoniaErrorCodes)
+							{
+							case DalvoniaErrorCodes.InAuthCredentials://server 2001
+								comStreamWrapper.Close();
+								this._logger.LogToFile("     XspManager UploadChunks AuthenticationError (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this.af(DalvoniaErrorCodes.InAuthCredentials, text3);
+								return;
+							// Applies the server's TimeDifference, then restarts from the current
+							// chunk with tries reset to 0, so clock fixes do not use up network
+							// retries.
+							case DalvoniaErrorCodes.InvalidTimeStamp://server 4027
+								this._logger.LogToFile("     XspManager UploadChunks InvalidTimeStamp (Server Side): " + text5, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								base.FixTimeStamp(text5, this._TempFolder);
+								comStreamWrapper.Close();
+								gsFile.offset = (long)num8 * (long)chunkSize;
+								this.SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, 0, sMachineID, sUserID);
+								return;
+							case DalvoniaErrorCodes.IOError: //server 4003
+								comStreamWrapper.Close();
+								this._logger.LogToFile("     XspManager UploadChunks IO Error (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
+								return;
+							case DalvoniaErrorCodes.AccessDenied: //server 4022
+								comStreamWrapper.Close();
+								this._logger.LogToFile("     XspManager UploadChunks Access Denied (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4022);
+								return;
+							case DalvoniaErrorCodes.AccountSoapExceptionCase://server 2017
+								comStreamWrapper.Close();
+								this._logger.LogToFile("     XspManager UploadChunks Internal Exception (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this.af(DalvoniaErrorCodes.AccountSoapExceptionCase, text3);
+								return;
+							case DalvoniaErrorCodes.AccountSoapExceptionError://server 2012
+								// Cases that return without closing the file stream rely on the
+								// outer finally to dispose it.
+								this._logger.LogToFile("     XspManager UploadChunks MachineSuspended (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this.af(DalvoniaErrorCodes.AccountSoapExceptionError, text3);
+								return;
+							case DalvoniaErrorCodes.AccountSoapExceptionCase3://server 2003
+								this._logger.LogToFile("     XspManager UploadChunks AccountSuspended (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this.af(DalvoniaErrorCodes.AccountSoapExceptionCase3, text3);
+								return;
+							case DalvoniaErrorCodes.AccountSuspended: //server 2005
+								this._logger.LogToFile("     XspManager UploadChunks UserSuspended (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this.af(DalvoniaErrorCodes.AccountSuspended, text3);
+								return;
+							case DalvoniaErrorCodes.AccountExpired://server 2002
+								this._logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this.af(DalvoniaErrorCodes.AccountExpired, text3);
+								return;
+							case DalvoniaErrorCodes.AccountSoapExceptionCase2: //server 2011
+								comStreamWrapper.Close();
+								this._logger.LogToFile("     XspManager UploadChunks MachineQuotaExceeded (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this.af(DalvoniaErrorCodes.AccountSoapExceptionCase2, text3);
+								return;
+							case DalvoniaErrorCodes.AccountSoapExceptionCase4://server 2015
+								comStreamWrapper.Close();
+								this._logger.LogToFile("     XspManager UploadChunks DeletedMachine (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this.af(DalvoniaErrorCodes.AccountSoapExceptionCase4, text3);
+								return;
+							case DalvoniaErrorCodes.UserQuotaException://server 2010
+								comStreamWrapper.Close();
+								this._logger.LogToFile("     XspManager UploadChunks UserQuotaExceeded (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this.af((DalvoniaErrorCodes)Convert.ToInt32(text2), text3);
+								return;
+							case DalvoniaErrorCodes.AccountSoapExceptionCase5://server 2004
+								comStreamWrapper.Close();
+								this._logger.LogToFile("     XspManager UploadChunks AccountQuotaExceeded (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this.af((DalvoniaErrorCodes)Convert.ToInt32(text2), text3);
+								return;
+							// The server already holds this content, so the file counts as
+							// uploaded.
+							case DalvoniaErrorCodes.DedupExist://server 2020
+								comStreamWrapper.Close();
+								this._logger.LogToFile("     XspManager UploadChunks DedupExist (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this.u(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
+								return;
+							case DalvoniaErrorCodes.AccountSoapExceptionCase7://server 2022
+								comStreamWrapper.Close();
+								this._logger.LogToFile("     XspManager UploadChunks UploadIDNotExists (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)2022);
+								return;
+							}
+							comStreamWrapper.Close();
+							this._logger.LogToFile("     XspManager UploadChunks InternalException-Default case (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+							this.af((DalvoniaErrorCodes)Convert.ToInt32(text2), text3);
+							return;
+						}
+						else
+						{
+							// After an accepted chunk, the next one shrinks to the remainder and
+							// is flagged last once no more than one chunk is left, e.g. 1,611,392
+							// bytes for chunk 2. For files longer than one chunk, isLast normally
+							// becomes true here rather than in the branches at the top of the
+							// loop.
+							num6 += (long)num5;
+							if (num4 <= (long)chunkSize)
+							{
+								num5 = (int)num4;
+								flag4 = true;
+							}
+							// An abort seen after an accepted chunk still reports success when the
+							// whole file was written.
+							if (XSPManager._abortSignal)
+							{
+								comStreamWrapper.Close();
+								if (flag3)
+								{
+									this.u(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
+								}
+								else if (!XSPManager._bPause)
+								{
+									this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
+								}
+								return;
+							}
+						}
+					}
+					// Every chunk was accepted.
+					comStreamWrapper.Close();
+					this._logger.LogToFile("     XspManager UploadChunks", (GenieLog.LogActionStatus)1, (GenieLog.LogActionType)1);
+					this.u(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
+				}
+				finally
+				{
+					if (comStreamWrapper != null)
+					{
+						((IDisposable)comStreamWrapper).Dispose();
+					}
+				}
+			}
+			catch (WebException ex8)
+			{
+				this._logger.LogToFile("     XspManager UploadChunks WebException " + ex8.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+				if (tries <= XSPManager._maxNumberToTry)
+				{
+					this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+					Thread.Sleep(5000);
+					this.SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID);
+				}
+				else
+				{
+					this.af((DalvoniaErrorCodes)4025, ex8.Message);
+				}
+			}
+			catch (IOException ex9)
+			{
+				// Errors while opening or reading the local file end with 4003 and no retry.
+				this._logger.LogToFile("     XspManager UploadChunks IO Error " + ex9.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+				this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
+			}
+			catch (Exception ex10)
+			{
+				this._logger.LogToFile("     XspManager UploadChunks : " + ex10.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+				this.af((DalvoniaErrorCodes)2017, ex10.Message);
+			}
+		}
+
+		/// <summary>
+		/// Copies input to the end of output in blocks of up to 32 KB. It starts from the
+		/// beginning, or from the current position when bDeontSeek is true. Output is flushed but
+		/// not rewound.
+		/// </summary>
+		private void vCopyStream(System.IO.MemoryStream input, ref System.IO.MemoryStream output, bool bDeontSeek = false)
+		{
+			if (!bDeontSeek) input.Seek(0, System.IO.SeekOrigin.Begin);
+
+			// The block is sized after the optional seek. For example, 100 bytes left gives a
+			// 100-byte buffer; with nothing left the buffer is empty and the loop ends at once.
+			byte[] bytes = new byte[(input.Length - input.Position) >= 32768 ? 32768 : (input.Length - input.Position)];
+			int count;
+
+			while ((count = input.Read(bytes, 0, bytes.Length)) > 0)
+			{
+				output.Write(bytes, 0, count);
+			}
+			output.Flush();
+		}
+
+		/// <summary>
+		/// Puts the first part of the input, up to about chunkSize bytes, in the returned stream,
+		/// and the rest in oRemainingStream. oRemainingStream is rewound for reading; the returned
+		/// stream is left at its end.
+		/// </summary>
+		private MemoryStream oSplitCompressedStream(MemoryStream oInputStream, out MemoryStream oRemainingStream, int chunkSize)
+		{
+			oRemainingStream = new MemoryStream();
+			MemoryStream oOutputStream = new MemoryStream();
+			
+		    oInputStream.Flush();
+            
+            // The data length is taken from Position, not Length, so the caller must leave the
+            // input positioned just after its data; anything beyond that is ignored.
+            long actualLength = oInputStream.Position;
+        
+            oInputStream.Seek(0, System.IO.SeekOrigin.Begin);
+
+			byte[] bytes = new byte[32768];
+
+			int count_in_bytes = 0;
+			int local_src_offset = 0;
+			int local_dst_offset = 0;
+
+			while (count_in_bytes < chunkSize)
+			{
+				// No read runs past actualLength.
+				int itemp = oInputStream.Read(bytes, local_src_offset, bytes.Length + count_in_bytes > actualLength ? (int)(actualLength - count_in_bytes) : bytes.Length);
+				count_in_bytes += itemp;
+				if (itemp == 0)
+				{
+					oOutputStream.Flush();
+					break;
+				}
+				oOutputStream.Write(bytes, local_dst_offset, itemp);
+			}
+			
+			byte[] bytes2 = new byte[32768];
+			int count_in_bytes2;
+			while ((count_in_bytes2 = oInputStream.Read(bytes2, 0, bytes.Length + count_in_bytes > actualLength ? (int)(actualLength - count_in_bytes) : bytes.Length)) > 0)
+			{
+				oRemainingStream.Write(bytes2, 0, count_in_bytes2);
+				count_in_bytes += count_in_bytes2;				
+			}
+		    
+            oRemainingStream.Seek(0, System.IO.SeekOrigin.Begin);
+		    oRemainingStream.Flush();
+		    oOutputStream.Flush();
+		    return oOutputStream;
+		}
+	}
+}

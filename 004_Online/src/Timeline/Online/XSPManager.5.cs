@@ -1,0 +1,597 @@
+using System;
+using System.Text;
+using System.Net;
+using System.Threading;
+using System.Xml;
+using System.IO;
+using LanreNor;
+using DorteDor.Settings;
+using OnlineHandlerBase;
+using JalteTra;
+
+
+
+namespace Timeline.Online
+{
+    /// <summary>
+    /// Dalvonia XSP Server Handler
+    /// </summary>
+    public partial class XSPManager : XspHandler
+    {
+        private void GetSmallFilesThread(string serverName, string userName, string password, string machineName, string GUID, GSFile[] gsFiles, int tries, string sUserID, string sMachineID)
+        {
+            _logger.LogToFile("     XspManager Download Full Files", LogActionStatus.LOG_INFO, LogActionType.LOG_OTHER);
+            _logger.LogToFile("     XspManager Download Full Files URI: " + serverName, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+            _logger.LogToFile("     XspManager Download Full Files # of Files: " + gsFiles.Length.ToString(), LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+            HttpWebRequest httpWebRequest = null;
+            try
+            {
+                string timeStamp = GetTimeStamp();
+                string[] fileSource = new string[gsFiles.Length];
+                string[] fileDestination = new string[gsFiles.Length];
+                int k = 0, j = 0;
+                String serverFolder = null;
+                string fs = string.Empty;
+
+                foreach (GSFile filesPath in gsFiles)
+                {
+                    if (serverFolder == null)
+                        serverFolder = filesPath.fileDestination;
+
+                    fileSource[k] = filesPath.fileSource;
+                    fileDestination[j] = filesPath.fileDestination;
+                    fs += "<File><Source>" + XmlConvert.EncodeLocalName(LinuxToWindows(filesPath.fileSource.ToString())) + "</Source><Destination>" + XmlConvert.EncodeLocalName(LinuxToWindows(filesPath.fileDestination.ToString())) + "</Destination><FileHash>" + XmlConvert.EncodeLocalName(filesPath.fileHash.ToString()) + "</FileHash><fileCompressedSize>" + XmlConvert.EncodeLocalName(filesPath.fileCompressedSize.ToString()) + "</fileCompressedSize><fileUnCompressedSize>" + XmlConvert.EncodeLocalName(filesPath.fileUnCompressedSize.ToString()) + "</fileUnCompressedSize></File>";
+                    k++;
+                    j++;
+                }
+
+                StringBuilder strXML = new StringBuilder();
+                strXML.Append("<?xml version='1.0' encoding='utf-8'?>");
+                strXML.Append("<Files>" + fs + "</Files>");
+
+                _logger.LogToFile("     XspManager Download Full Files XML # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # #", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                _logger.LogToFile("     XspManager Download Full Files XML Cliend to Server: " + strXML.ToString(), LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                _logger.LogToFile("     XspManager Download Full Files XML # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # #", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+
+                byte[] bts = Encoding.UTF8.GetBytes(strXML.ToString());
+                httpWebRequest = (HttpWebRequest)WebRequest.Create(serverName);
+                httpWebRequest.Accept = "*/*";
+                httpWebRequest.Timeout = 3600000;
+                httpWebRequest.Headers.Add("userName", userName);
+                httpWebRequest.Headers.Add("passWord", SH1(userName, password, timeStamp));
+                httpWebRequest.Headers.Add("machineName", machineName);
+                httpWebRequest.Headers.Add("GUID", GUID);
+                httpWebRequest.Headers.Add("BuildNumber", _BuildNumber.ToString());
+                httpWebRequest.Headers.Add("timeStamp", timeStamp);
+                httpWebRequest.Headers.Add("UserID", sUserID);
+                httpWebRequest.Headers.Add("MachineID", sMachineID);
+                httpWebRequest.Headers.Add("Action", "DownloadMultipleFile");
+                httpWebRequest.Method = "POST";
+                httpWebRequest.ContentLength = bts.Length;
+                httpWebRequest.Headers.Add("SOAPAction", "DorteDor/GetFiles");
+                httpWebRequest.ContentType = "text/xml";
+                httpWebRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 5.1; .NET CLR 2.0.50727; .NET CLR 3.0.04506.648; .NET CLR 3.5.21022)";
+                httpWebRequest.Headers.Add("Accept-Language", "en-us");
+
+                try
+                {
+                    Stream stream = httpWebRequest.GetRequestStream();
+                    stream.Write(bts, 0, bts.Length);
+
+                    _logger.LogToFile("     XspManager DownloadFullFiles Start waitting Response", LogActionStatus.LOG_INFO, LogActionType.LOG_FILE);
+                    using (HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse())
+                    {
+                        _logger.LogToFile("     XspManager DownloadFullFiles End waitting Response", LogActionStatus.LOG_INFO, LogActionType.LOG_FILE);
+
+                        WebHeaderCollection headers = response.Headers;
+
+                        string strctl = headers["Content-Length"];
+
+                        int ictl = Convert.ToInt32(strctl);
+
+                        Int32 BytesRead = 0;
+                        Int32 totalRead = 0;
+                        Int32 startIndex = 0;
+
+                        Int32 intBuffer = 1024 * 4;
+
+                        byte[] bufferFinal = new byte[Convert.ToInt32(strctl)];
+
+                        if ((Convert.ToInt32(strctl)) < intBuffer)
+                            intBuffer = Convert.ToInt32(strctl);
+
+                        using (Stream responseStream = response.GetResponseStream())
+                        {
+                            //Read the Entire Response
+                            while (ictl != 0)
+                            {
+
+                                try
+                                {
+                                    BytesRead = responseStream.Read(bufferFinal, startIndex, intBuffer);
+                                }
+                                catch (IOException e)
+                                {
+                                    responseStream.Close();
+
+                                    if (httpWebRequest != null)
+                                        httpWebRequest.Abort();
+
+                                    _logger.LogToFile("     XspManager Download Full Files IOException: " + e.Message, LogActionStatus.LOG_ERROR, LogActionType.LOG_GENERIC);
+                                    if (tries <= _maxNumberToTry)
+                                    {
+                                        _logger.LogToFile("     XspManager Download Chunks WebException Number of Tries: " + tries.ToString(), LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
+                                        Thread.Sleep(5000);
+                                        GetSmallFilesThread(serverName, userName, password, machineName, GUID, gsFiles, tries + 1, sUserID, sMachineID);
+                                    }
+                                    else
+                                    {
+                                        af(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, e.Message);
+                                    }
+
+                                    return;
+                                }
+                                totalRead += BytesRead;
+                                startIndex += BytesRead;
+                                ictl -= BytesRead;
+
+                                if (ictl < intBuffer)
+                                    intBuffer = ictl;
+
+                                long bfn = totalRead;
+
+                                v(serverFolder, bfn, Convert.ToInt32(strctl), fileSource.Length, BytesRead);
+
+                                ak();
+
+                                //Abort
+                                if (_abortSignal == true)
+                                {
+                                    responseStream.Close();
+                                    _logger.LogToFile("     XspManager DownloadFullFiles User Abort", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                                    ae(serverFolder);
+                                    return;
+                                }
+
+                            }
+
+                            //Full response is complete
+                            if (responseStream != null)
+                                responseStream.Close();
+                        }
+
+
+                        int isZero = 0;
+                        if (headers["errorCode"] == null)
+                        {
+                            af(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, "Missing ErrorCode From XSP Server.");
+
+                            return;
+                        }
+
+                        isZero = Convert.ToInt32(headers["errorCode"].ToString());
+
+                        string errorMessage = headers["errorMessage"].ToString();
+
+                        string errorCode = isZero.ToString();
+
+                        string strTimestampMisMatch = string.Empty;
+
+                        if (headers["TimeDifference"] != null)
+                        {
+                            strTimestampMisMatch = headers["TimeDifference"].ToString();
+                        }
+                        if (headers["MachineStatus"] != null)
+                        {
+                            ai(default(MachineStatusInfo));
+                        }
+
+                        switch ((DalvoniaErrorCodes)Convert.ToInt32(errorCode))
+                        {
+                            case DalvoniaErrorCodes.CLIENT_ON_PROGRESS_OPERATION_SUCCESS:
+                                try
+                                {
+
+                                    int counter = 0;
+                                    int loc = 0;
+                                    while (loc < Convert.ToInt32(strctl) - 1)
+                                    {
+                                        if (bufferFinal[loc] == 10)
+                                        {
+                                            _logger.LogToFile("     XspManager DownloadFullFiles Found the FIRST (\n)", LogActionStatus.LOG_INFO, LogActionType.LOG_FILE);
+                                            if (bufferFinal[loc + 1] == 10)
+                                            {
+                                                _logger.LogToFile("     XspManager DownloadFullFiles Found the SECOND (\n)", LogActionStatus.LOG_INFO, LogActionType.LOG_FILE);
+                                                counter = loc + 2;
+                                                break;
+                                            }
+                                            else
+                                            {
+                                                loc += 2;
+                                            }
+                                        }
+                                        else
+                                        {
+                                            loc++;
+                                        }
+                                    }
+                                    if (counter == 0)//Last two lines after XML are missing i.e. \n\n if counter is 0 (Zero).
+                                    {
+                                        _logger.LogToFile("     XspManager DownloadFullFiles (\n\n) is Missing " + Encoding.UTF8.GetString(bufferFinal), LogActionStatus.LOG_INFO, LogActionType.LOG_FILE);
+                                        af(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, string.Empty);
+                                        return;
+                                    }
+                                    MemoryStream xmlstream = new MemoryStream();
+                                    xmlstream.Write(bufferFinal, 0, counter - 2);
+                                    string val = Encoding.UTF8.GetString(xmlstream.ToArray());
+
+                                    _logger.LogToFile("     XspManager Download Full Files XML # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # #", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                                    _logger.LogToFile("     XspManager Download Full Files XML Server to Client: " + val, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                                    _logger.LogToFile("     XspManager Download Full Files XML # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # #", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+
+
+                                    XmlDocument x = new XmlDocument();
+                                    x.XmlResolver = null;
+                                    x.LoadXml(val);
+
+                                    GSFile[] serverResponse = DeserializeGSFiles(val);
+
+                                    long totalSize = 0;
+                                    foreach (GSFile subOfFiles in serverResponse)
+                                    {
+                                        totalSize += subOfFiles.fileSize;
+                                    }
+
+                                    int sizeOfArray = serverResponse.Length;
+
+                                    string[] _FilesPath;   // name of the files
+                                    int[] _CompressedSize;      // Compressed  size of the files
+                                    bool[] _IsSuccess;
+                                    DalvoniaErrorCodes[] _ErrorCode; // Error value for the file
+
+
+                                    _FilesPath = new string[sizeOfArray];
+                                    _CompressedSize = new int[sizeOfArray];
+                                    _IsSuccess = new bool[sizeOfArray];
+                                    _ErrorCode = new DalvoniaErrorCodes[sizeOfArray];
+
+                                    MemoryStream msAllFilesStream = new MemoryStream();
+                                    msAllFilesStream.Write(bufferFinal, counter, (Int32)totalSize);
+                                    msAllFilesStream.Position = 0;
+
+                                    object[] zperfileContent = new object[serverResponse.Length];
+
+                                    for (int fileIndex = 0; fileIndex < serverResponse.Length; fileIndex++)
+                                    {
+                                        if (serverResponse[fileIndex].errorCode == 0)
+                                        {
+                                            byte[] zperiFile = new byte[(int)serverResponse[fileIndex].fileSize];
+                                            msAllFilesStream.Read(zperiFile, 0, (int)serverResponse[fileIndex].fileSize);
+                                            zperfileContent[fileIndex] = zperiFile;
+                                        }
+                                        else
+                                        {
+                                            byte[] zperiFile = new byte[0];
+                                            zperfileContent[fileIndex] = zperiFile;
+                                        }
+                                    }
+
+                                    int readerCounter = 0;
+
+                                    _logger.LogToFile("     XspManager DownloadFullFiles START Writing on HD", LogActionStatus.LOG_INFO, LogActionType.LOG_OTHER);
+
+                                    /*-- Start of writing on disk --*/
+                                    for (int i = 0; i < zperfileContent.Length; i++)
+                                    {
+                                        if (Convert.ToInt32(serverResponse[i].errorCode) == 0)
+                                        {
+                                            string fileDirectory = Path.GetDirectoryName(LinuxToWindows(fileDestination[i].ToString()));
+                                            if (!Directory.Exists(fileDirectory))
+                                            {
+                                                Directory.CreateDirectory(fileDirectory);
+                                            }
+
+                                            byte[] pFile = (byte[])zperfileContent[readerCounter];
+
+                                            using (FileStream writter = new FileStream(LinuxToWindows(fileDestination[i].ToString()), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
+                                            {
+                                                writter.Write(bufferFinal
+                                                            , (int)serverResponse[i].offset + counter
+                                                            , pFile.Length);
+                                                writter.Close();
+                                            }
+
+                                            readerCounter++;
+
+                                            _IsSuccess[i] = true;
+                                            ak();
+                                        }
+                                        else
+                                        {
+                                            _logger.LogToFile("     XspManager DownloadFullFiles isSuccess FALSE: " + LinuxToWindows(fileDestination[i].ToString()), LogActionStatus.LOG_INFO, LogActionType.LOG_OTHER);
+                                            readerCounter++;
+                                            _IsSuccess[i] = false;
+                                            File.Delete(LinuxToWindows(fileDestination[i].ToString()));
+                                        }
+
+                                        _FilesPath[i] = LinuxToWindows(serverResponse[i].fileDestination.ToString());
+                                        _CompressedSize[i] = (int)serverResponse[i].fileSize;
+                                        _ErrorCode[i] = (DalvoniaErrorCodes)Convert.ToInt32(serverResponse[i].errorCode);
+
+                                    }
+                                    /*-- End of writing on disk --*/
+
+                                    _logger.LogToFile("     XspManager DownloadFullFiles END Writing on HD", LogActionStatus.LOG_INFO, LogActionType.LOG_OTHER);
+
+                                    y(_FilesPath, _IsSuccess, _ErrorCode, _CompressedSize);
+
+                                    return;
+                                }
+                                catch (IOException e)
+                                {
+
+                                    _logger.LogToFile("     XspManager Download Full Files : " + e.Message, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
+                                    af(DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR, string.Empty);
+                                    return;
+                                }
+                                catch (Exception e)
+                                {
+                                    _logger.LogToFile("     XspManager Download Full Files : " + e.Message, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
+                                    af(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, string.Empty);
+                                    return;
+                                }
+                            case DalvoniaErrorCodes.SERVER_INVALID_TIMESTAMP:
+                                _logger.LogToFile("     XspManager Download Full Files InvalidTimeStamp (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
+                                FixTimeStamp(strTimestampMisMatch, _TempFolder);
+                                GetSmallFilesThread(serverName, userName, password, machineName, GUID, gsFiles, 0, sUserID, sMachineID);
+                                break;
+                            case DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION:
+                                _logger.LogToFile("     XspManager Download Full Files Internal Exception (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
+                                af((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
+                                break;
+                            case DalvoniaErrorCodes.SERVER_MACHINE_SUSPENDED:
+                                _logger.LogToFile("     XspManager Download Full Files Machine Suspended (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
+                                af((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
+                                break;
+                            case DalvoniaErrorCodes.SERVER_ACCOUNT_SUSPENDED:
+                                _logger.LogToFile("     XspManager Download Full Files AccountSuspended (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
+                                af((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
+                                break;
+                            case DalvoniaErrorCodes.SERVER_USER_SUSPENDED:
+                                _logger.LogToFile("     XspManager Download Full Files UserSuspended (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
+                                af((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
+                                break;
+                            case DalvoniaErrorCodes.SERVER_ACCOUNT_EXPIRED:
+                                _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
+                                af((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
+                                break;
+                            default:
+                                _logger.LogToFile("     XspManager Download Full Files Default Case (Server Side) : " + errorCode.ToString(), LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
+                                af((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
+                                response.Close();
+                                return;
+                        }
+
+
+                    }
+                }
+                catch (IOException e)
+                {
+                    if (tries <= _maxNumberToTry)
+                    {
+                        _logger.LogToFile("     XspManager Download Chunks WebException Number of Tries: " + tries.ToString(), LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
+                        Thread.Sleep(5000);
+                        GetSmallFilesThread(serverName, userName, password, machineName, GUID, gsFiles, tries + 1, sUserID, sMachineID);
+                    }
+                    else
+                    {
+                        af(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, e.Message);
+                    }
+
+                    return;
+                }
+
+            }
+            catch (WebException e)
+            {
+                if (httpWebRequest != null)
+                    httpWebRequest.Abort();
+                _logger.LogToFile("     XspManager Download Full Files WebException: " + e.Message, LogActionStatus.LOG_ERROR, LogActionType.LOG_GENERIC);
+
+                if (tries <= _maxNumberToTry)
+                {
+                    _logger.LogToFile("     XspManager Download Chunks WebException Number of Tries: " + tries.ToString(), LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
+                    Thread.Sleep(5000);
+                    GetSmallFilesThread(serverName, userName, password, machineName, GUID, gsFiles, tries + 1, sUserID, sMachineID);
+                }
+                else
+                {
+                    af(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, e.Message);
+                }
+
+            }
+            catch (IOException e)
+            {
+                _logger.LogToFile("     XspManager Download Full Files IO Error", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
+                af(DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR, e.Message);
+            }
+            catch (Exception e)
+            {
+                _logger.LogToFile("     XspManager Download Full Files : " + e.Message, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
+                af(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, e.Message);
+            }
+
+        }
+
+        public void DeleteFiles(string userName, string password, string serverName, string machineName, string GUID, string[] fileName, string[] fileHash, long[] fileCost, long[] fileCompressedSize, long[] fileUnCompressedSize, int tries)
+        {
+            
+            _logger.LogToFile("     XspManager Delete", LogActionStatus.LOG_INFO, LogActionType.LOG_OTHER);
+            _logger.LogToFile("     XspManager Delete URI: " + serverName, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_FILE);
+            try
+            {
+                string timeStamp = GetTimeStamp();
+                string strTimestampMisMatch = string.Empty;
+
+                _logger.LogToFile("     XspManager Delete Convert Pahts from Linux to Windows Format Start ", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_FILE);
+                XmlDocument xmlFilesName = new XmlDocument();
+                XmlNode rootFilesName = xmlFilesName.CreateElement("Files");
+
+                xmlFilesName.AppendChild(rootFilesName);
+
+                for (int i = 0; i < fileName.Length; i++)
+                {
+                    XmlNode nodeSrc = xmlFilesName.CreateElement("File");
+                    nodeSrc.InnerText = LinuxToWindows(fileName[i]);
+                    rootFilesName.AppendChild(nodeSrc);
+
+                }
+                _logger.LogToFile("     XspManager Delete Convert Pahts from Linux to Windows Format End ", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_FILE);
+
+
+
+                HttpWebRequest httpWebRequest = null;
+                httpWebRequest = (HttpWebRequest)WebRequest.Create(serverName);
+                httpWebRequest.Accept = "*/*";
+                httpWebRequest.Timeout = 3600000;
+                httpWebRequest.Headers.Add("BuildNumber", _BuildNumber.ToString());
+                httpWebRequest.Headers.Add("timeStamp", timeStamp);
+                httpWebRequest.Headers.Add("Action", "Delete");
+                httpWebRequest.Headers.Add("Email", userName);
+                httpWebRequest.Headers.Add("Password", SH1(userName, password, timeStamp));
+                httpWebRequest.Headers.Add("machineName", machineName);
+                httpWebRequest.Headers.Add("MachineGUID", GUID);
+
+                byte[] bts = Encoding.UTF8.GetBytes(xmlFilesName.OuterXml.ToString());
+
+
+                httpWebRequest.Method = "POST";
+                httpWebRequest.ContentLength = bts.Length;
+                httpWebRequest.ContentType = "text/xml";
+                httpWebRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 5.1; .NET CLR 2.0.50727; .NET CLR 3.0.04506.648; .NET CLR 3.5.21022)";
+                httpWebRequest.Headers.Add("Accept-Language", "en-us");
+                Stream stream = httpWebRequest.GetRequestStream();
+                stream.Write(bts, 0, bts.Length);
+                _logger.LogToFile("     XspManager Delete Start waitting Response", LogActionStatus.LOG_INFO, LogActionType.LOG_FILE);
+                using (HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse())
+                {
+                    _logger.LogToFile("     XspManager Delete End waitting Response", LogActionStatus.LOG_INFO, LogActionType.LOG_FILE);
+                    WebHeaderCollection headers = response.Headers;
+                    int errorCode = Convert.ToInt32(headers["errorCode"].ToString());
+                    string errorMessage = headers["errorMessage"].ToString();
+                    string errorC = errorCode.ToString();
+                    string strctl = headers["Content-Length"];
+
+                    Int32 ictl = Convert.ToInt32(strctl);
+
+                    using (Stream responseStream = response.GetResponseStream())
+                    {
+                        if (responseStream != null)
+                        {
+                        
+                            using (StreamReader readStream = new StreamReader(responseStream, Encoding.UTF8))
+                            {
+                                readStream.ReadToEnd();
+                                readStream.Close();
+
+                                try
+                                {
+                                    if (headers["MachineStatus"] != null)
+                                    {
+                                        ai(default(MachineStatusInfo));
+                                    }
+                                    _logger.LogToFile("     XspManager Delete ErrorCode: " + errorC, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_FILE);
+                                    switch ((DalvoniaErrorCodes)Convert.ToInt32(errorC))
+                                    {
+                                        case DalvoniaErrorCodes.CLIENT_ON_PROGRESS_OPERATION_SUCCESS:
+                                            {
+                                                aa(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_OPERATION_SUCCESS, errorMessage, fileName);
+                                                break;
+                                            }
+                                        case DalvoniaErrorCodes.CLIENT_AUTHENTICATION_ERROR:
+                                            {
+                                                _logger.LogToFile("     XspManager Delete Authentication Error (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                                                af(DalvoniaErrorCodes.CLIENT_AUTHENTICATION_ERROR, errorMessage);
+                                                break;
+                                            }
+                                        case DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR:
+                                            {
+                                                _logger.LogToFile("     XspManager Delete IO Error (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                                                af(DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR, errorMessage);
+                                                break;
+                                            }
+                                        case DalvoniaErrorCodes.SERVER_INVALID_TIMESTAMP:
+                                            {   //Time Difference
+                                                _logger.LogToFile("     XspManager Delete InvalidTimeStamp (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                                                _logger.LogToFile("     XspManager Delete InvalidTimeStamp (Server Side) TimeDifference: " + headers["TimeDifference"].ToString(), LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                                                if (headers["TimeDifference"] != null)
+                                                {
+                                                    strTimestampMisMatch = headers["TimeDifference"].ToString();
+                                                }
+                                                FixTimeStamp(strTimestampMisMatch, _TempFolder);
+                                                DeleteFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, 0);
+                                                break;
+                                            }
+                                        case DalvoniaErrorCodes.SERVER_SETTINGS_ERROR:
+                                            {
+                                                _logger.LogToFile("     XspManager Delete Settings Error (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                                                af(DalvoniaErrorCodes.SERVER_SETTINGS_ERROR, errorMessage);
+                                                break;
+                                            }
+                                        case DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION:
+                                            {
+                                                _logger.LogToFile("     XspManager Delete Internal Exception (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                                                af(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, errorMessage);
+                                                break;
+                                            }
+                                        default:
+                                            {
+                                                _logger.LogToFile("     XspManager Delete (Server Side) : " + errorC, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                                                af((DalvoniaErrorCodes)Convert.ToInt32(errorC), errorMessage);
+                                                break;
+                                            }
+                                    }
+
+                                }
+                                catch (WebException)
+                                {
+                                    _logger.LogToFile("     XspManager Delete Web Exception", LogActionStatus.LOG_INFO, LogActionType.LOG_FILE);
+                                    if (tries <= _maxNumberToTry)
+                                    {
+                                        _logger.LogToFile("     XspManager Delete WebException Number of Tries: " + tries.ToString(), LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
+                                        Thread.Sleep(5000);
+                                        DeleteFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, 0);
+
+
+                                    }
+                                    else
+                                    {
+                                        af(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, errorMessage);
+                                    }
+                                }
+                            }
+                        }
+                        responseStream.Close();
+                    }
+                    response.Close();
+                }
+            }
+            catch (IOException e)
+            {
+                _logger.LogToFile("     XspManager Delete: " + e.Message, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                af(DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR, e.Message);
+            }
+            catch (WebException e)
+            {
+                _logger.LogToFile("     XspManager Delete Web Exception", LogActionStatus.LOG_INFO, LogActionType.LOG_FILE);
+                _logger.LogToFile("     XspManager Delete WebException ", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
+                af(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, e.Message);
+            }
+            catch (Exception e)
+            {
+                _logger.LogToFile("     XspManager Delete: " + e.Message, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                af(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, e.Message);
+            }
+        }
+    }
+}

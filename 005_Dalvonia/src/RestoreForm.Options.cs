@@ -1,0 +1,9 @@
+using System.Windows.Forms;
+
+namespace Dalvonia
+{
+    public partial class RestoreForm : Form
+    {
+        
+    }
+}
