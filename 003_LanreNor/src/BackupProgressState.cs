@@ -12,6 +12,14 @@ namespace LanreNor
         WaitingForNextScheduleToRun,
         PreparingBackup,
         Scanning,
-        Hybrid
+        Hybrid,
+        ComputingHash,
+        Scanning_After_Backup,
+
+        PreparingData = Preparing,
+        Prepar_Data = Preparing,
+        HYBRID_PROCESSING = Hybrid,
+        PROCESSING = Uploading,
+        eInProgress = Uploading
     }
 }

@@ -9,6 +9,10 @@ namespace LanreNor
         CREATED,
         DELETED,
         MODIFIED,
-        RENAMED
+        RENAMED,
+
+        Created = CREATED,
+        Modified = MODIFIED,
+        Renamed = RENAMED
     }
 }

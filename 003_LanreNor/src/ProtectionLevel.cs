@@ -7,6 +7,10 @@ namespace LanreNor
     {
         NotProtected,
         SemiProtected,
-        Protected
+        Protected,
+
+        Unknown = NotProtected,
+        Medium = SemiProtected,
+        Low = Protected
     }
 }

@@ -4,5 +4,8 @@ namespace Dalvonia.BackupManager
     {
         Processed,
         NotProcessed,
+        LocalAndRemote,
+        Unavailable,
+        LocallyDeletedRemoteAvailable
     }
 }

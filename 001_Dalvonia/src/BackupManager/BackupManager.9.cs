@@ -39,8 +39,6 @@ namespace Dalvonia.BackupManager
 
         public delegate void BackupManagerSendUIStatus(BackupStatus oBackupStatus);
 
-        public delegate void CheckCacheDelegate();
-
         public delegate void DeletedFilesFromWebRecieved(List<string> lstWebDeletedfiles);
 
         public delegate void HybridReindexProgressDelegate(int Precentage, long totalCount, long totalSize);

@@ -789,11 +789,4 @@ namespace Dalvonia.BackupManager
         public BackupItemStatus enumFileStatus;
     }
 
-    public enum BackupItemStatus
-    {
-        NotProcessed,
-        LocalAndRemote,
-        Unavailable,
-        LocallyDeletedRemoteAvailable
-    }
 }

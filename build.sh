@@ -1,0 +1,32 @@
+#!/usr/bin/env bash
+# Installs what is missing, builds every program and runs all tests.
+# Prints "N passed, N failed" last; exits non-zero when the build or a test fails.
+set -u
+cd "$(dirname "$0")"
+
+need=""
+for p in mono:mono-complete xvfb-run:xvfb xauth:xauth xdelta3:xdelta3 rdiff:rdiff gcc:gcc; do
+    command -v "${p%%:*}" >/dev/null 2>&1 || need="$need ${p#*:}"
+done
+if [ -n "$need" ]; then
+    apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null || exit 1
+fi
+
+dotnet build Dalvonia.sln -nologo -v q || exit 1
+
+export MONO_IOMAP=all
+runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+out=$(mktemp)
+xvfb-run -a mono "$runner" tests/bin/Dalvonia.Tests.dll -noshadow 2>&1 | tee "$out"
+rc=${PIPESTATUS[0]}
+line=$(grep -E "Total: [0-9]+" "$out" | tail -1)
+total=$(echo "$line" | sed -E 's/.*Total: ([0-9]+).*/\1/')
+failed=$(echo "$line" | sed -E 's/.*Failed: ([0-9]+).*/\1/')
+errors=$(echo "$line" | sed -E 's/.*Errors: ([0-9]+).*/\1/')
+rm -f "$out"
+if [ -z "$line" ]; then
+    echo "0 passed, 1 failed"
+    exit 1
+fi
+echo "$((total - failed)) passed, $((failed + errors)) failed"
+[ "$rc" -eq 0 ] && [ "$failed" -eq 0 ] && [ "$errors" -eq 0 ]
