@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using Dalvonia.CommonTypes;
-using Dalvonia.Properties;
 using LanreNor;
 
 namespace Dalvonia

@@ -1,13 +1,10 @@
 using System;
 using System.Text;
 using LanreNor;
-using LanreNor.OnlineModule;
 using System.Xml;
 using GenieLog;
 using Dalvonia.CommonTypes;
-using Settings;
 using System.Security.Cryptography;
-using LanreNor.BackupManager;
 
 namespace Dalvonia
 {

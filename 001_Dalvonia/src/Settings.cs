@@ -294,6 +294,19 @@ namespace Dalvonia
 
         #endregion
 
+        #region Folders under the names other parts read them by
+
+        public string PolicyXMLFilePath { get { return _DalvoniaPaths.PolicyXMLPath; } }
+        public string DataXMLFilePath { get { return _DalvoniaPaths.DataXMLPath; } }
+        public string AutoExcludeXMLFilePath { get { return _DalvoniaPaths.AutoExcludeXMLPath; } }
+        public string BackupCacheFolderPath { get { return _DalvoniaPaths.BackupCacheDirectory; } }
+        public string DeDupTempFolderPath { get { return _DalvoniaPaths.DeDupTempFolderPath; } }
+        public string ThumbnailsCacheFolder { get { return _DalvoniaPaths.ThumbsCacheFolderPath; } }
+        public string TempFolderPath { get { return Path.Combine(_DalvoniaPaths.DataFolderPath, "Temp"); } }
+        public string OnlinePurgeFolderPath { get { return Path.Combine(_DalvoniaPaths.DataFolderPath, "OnlinePurge"); } }
+
+        #endregion
+
         #region Static helpers
 
         public static void SaveXml(XmlDocument xDoc, string sPath)
