@@ -20,7 +20,24 @@ namespace BririRo
         private bool bAbort;
         private bool bOperationPaused;
 
+        /// <summary>
+        /// What each action name does, given the settings document and the OnlineApi/Action element.
+        /// </summary>
+        private readonly System.Collections.Generic.Dictionary<string, Action<XmlDocument, XmlElement>> _dicActions = new System.Collections.Generic.Dictionary<string, Action<XmlDocument, XmlElement>>();
+
         #endregion
+
+        public DalvoniaOnlineManager()
+        {
+            _dicActions["MetaFunction"] = vProcessMetaFunction;
+            vRegisterOnlineActions();
+            vRegisterBackupActions();
+            vRegisterRestoreActions();
+        }
+
+        partial void vRegisterOnlineActions();
+        partial void vRegisterBackupActions();
+        partial void vRegisterRestoreActions();
 
         #region Actions
 
@@ -52,14 +69,14 @@ namespace BririRo
                 XmlElement xActionElement = xAction == null ? null : xAction.SelectSingleNode("OnlineApi/Action") as XmlElement;
                 string sName = xActionElement == null ? "" : xActionElement.GetAttribute("Name");
                 ResumeSignal.WaitOne();
-                switch (sName)
+                Action<XmlDocument, XmlElement> oAction;
+                if (_dicActions.TryGetValue(sName, out oAction))
                 {
-                    case "MetaFunction":
-                        vProcessMetaFunction(xSettings, xActionElement);
-                        break;
-                    default:
-                        vRaiseError(DalvoniaErrorCodes.InvalidActionHeader, "Unknown online action: " + sName);
-                        break;
+                    oAction(xSettings, xActionElement);
+                }
+                else
+                {
+                    vRaiseError(DalvoniaErrorCodes.InvalidActionHeader, "Unknown online action: " + sName);
                 }
             }
             catch (Exception ex)
