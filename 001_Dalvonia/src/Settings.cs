@@ -347,5 +347,128 @@ namespace Dalvonia
         public static extern int SHGetFolderPath(IntPtr hwndOwner, int nFolder, IntPtr hToken, uint dwFlags, StringBuilder pszPath);
 
         #endregion
+
+        #region Backup agent
+
+        /// <summary>
+        /// Minutes between backup passes (Configurations/BackupIntervalMinutes; 60 when unset).
+        /// </summary>
+        public int nBackupIntervalMinutes
+        {
+            get
+            {
+                int nMinutes = GetInt("Configurations:BackupIntervalMinutes");
+                return nMinutes > 0 ? nMinutes : 60;
+            }
+        }
+
+        /// <summary>
+        /// Whether changes in the selected folders are followed as they happen (Configurations/EnableWatcher).
+        /// </summary>
+        public bool EnableWatcher()
+        {
+            return GetBool("Configurations:EnableWatcher");
+        }
+
+        /// <summary>
+        /// Extensions (".pst") backed up as block-level deltas (Configurations/ForcedBlockLevelExts, ";"-separated).
+        /// </summary>
+        public List<string> GetForcedBlockLevelExts()
+        {
+            return lstGetExtensions("Configurations:ForcedBlockLevelExts");
+        }
+
+        /// <summary>
+        /// Extensions always read through a snapshot (Configurations/ForcedVSSExts, ";"-separated).
+        /// </summary>
+        public List<string> GetForcedVSSExts()
+        {
+            return lstGetExtensions("Configurations:ForcedVSSExts");
+        }
+
+        private List<string> lstGetExtensions(string sKey)
+        {
+            return new List<string>((GetValue(sKey) ?? "").ToLower().Split(new char[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        /// <summary>
+        /// Thumbnails are made for files up to Configurations/ThumbnailMaxFileSizeMB (50 when unset).
+        /// </summary>
+        public static bool NeedGenerateThumb(long lFileSize)
+        {
+            int nMaxMB = GetInstance().GetInt("Configurations:ThumbnailMaxFileSizeMB");
+            return lFileSize > 0 && lFileSize <= (nMaxMB > 0 ? nMaxMB : 50) * 1024L * 1024L;
+        }
+
+        /// <summary>
+        /// A file is sent to cold storage only while cold storage is on for this machine.
+        /// </summary>
+        public static bool ValidateColdStorageitem(bool bIsColdStorageFile)
+        {
+            Settings oSettings = GetInstance();
+            return bIsColdStorageFile && (oSettings._Configurations.EnableColdStorage || oSettings._Configurations.StorageType > 1);
+        }
+
+        /// <summary>
+        /// Reads the settings file again.
+        /// </summary>
+        public int nLoadGlobalSettings(string sLogName)
+        {
+            LoadState();
+            return 0;
+        }
+
+        /// <summary>
+        /// archiveConfig from ArchiveConfig.xml in the data folder (LastArchiveUploadDate, a file time).
+        /// </summary>
+        public void LoadArchiveConfig()
+        {
+            archiveConfig.lastArchiveUploadDate = dtiReadDate("ArchiveConfig.xml", "LastArchiveUploadDate");
+        }
+
+        public void SaveArchiveConfig()
+        {
+            vWriteDate("ArchiveConfig.xml", "LastArchiveUploadDate", archiveConfig.lastArchiveUploadDate);
+        }
+
+        /// <summary>
+        /// hybridConfig from HybridConfig.xml in the data folder (LastPurgeDate, a file time).
+        /// </summary>
+        public void LoadHybridConfig()
+        {
+            hybridConfig.lastPurgeDate = dtiReadDate("HybridConfig.xml", "LastPurgeDate");
+        }
+
+        public void SaveHybridConfig()
+        {
+            vWriteDate("HybridConfig.xml", "LastPurgeDate", hybridConfig.lastPurgeDate);
+        }
+
+        private DateTime dtiReadDate(string sFileName, string sName)
+        {
+            try
+            {
+                XmlDocument xDoc = new XmlDocument();
+                xDoc.Load(Path.Combine(_DalvoniaPaths.DataFolderPath, sFileName));
+                return DateTime.FromFileTime(long.Parse(xDoc.DocumentElement.SelectSingleNode(sName).InnerText));
+            }
+            catch (Exception)
+            {
+                return DateTime.MinValue;
+            }
+        }
+
+        private void vWriteDate(string sFileName, string sName, DateTime dtiValue)
+        {
+            XmlDocument xDoc = new XmlDocument();
+            XmlElement xRoot = xDoc.CreateElement(Path.GetFileNameWithoutExtension(sFileName));
+            xDoc.AppendChild(xRoot);
+            XmlElement xValue = xDoc.CreateElement(sName);
+            xValue.InnerText = dtiValue.ToFileTime().ToString();
+            xRoot.AppendChild(xValue);
+            SaveXml(xDoc, Path.Combine(_DalvoniaPaths.DataFolderPath, sFileName));
+        }
+
+        #endregion
     }
 }

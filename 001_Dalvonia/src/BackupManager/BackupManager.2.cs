@@ -4,30 +4,15 @@ using System.IO;
 using System.Linq;
 using System.Runtime;
 using System.Threading;
-using DalvoniaIBackupCompressor;
 using System.ComponentModel;
 using System.Security.Cryptography.X509Certificates;
 
 using Dalvonia.Versioning;
-using encspots;
-using XdeltaToken;
-using Dalvonia.SmartFile;
 using Dalvonia.xDeltaManager;
 using Dalvonia.DataXMlHandler;
-using Dalvonia.BackupScheduler;
-using Dalvonia.Common.Crypto;
 using Scanner;
-using Microsoft.Win32.TaskScheduler;
-using Dalvonia.EventWriter;
-using OnlineAPI;
-using LocalOperations;
 using Dalvonia.CommonTypes;
-using VSSComponents;
 using LanreNor;
-using IOnlineManagerLib.Transporters;
-using ZipLibManager;
-using IPluginIOCompression;
-using Dalvonia.CryptoWrapper;
 namespace Dalvonia.BackupManager
 {
     internal partial class BackupManager

@@ -1,14 +1,7 @@
 using GenieLog;
-using HashGeneratorLib;
-using IconOverlyLib;
 using Ionic.Zip;
 using Microsoft.Win32;
-using OnlineManager;
-using OnlineManager.OnlineHandlers;
 using Scanner;
-using Settings;
-using SharedLib;
-using Shell;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -22,12 +15,8 @@ using Dalvonia.CommonTypes;
 using Dalvonia.ContinueBackupManager;
 using Dalvonia.DataXMlHandler;
 using Dalvonia.DeltaManagers;
-using Dalvonia.ErrorHandler;
-using Dalvonia.FileUtilities;
 using Dalvonia.HybridBackup;
-using Dalvonia.UIManager;
 using Dalvonia.VersioningManager;
-using DalvoniaConstants;
 using LanreNor;
 using DalvoniaWatcher;
 namespace Dalvonia.BackupManager

@@ -4,7 +4,6 @@ using System.Text;
 using System.IO;
 using LanreNor;
 using System.Threading;
-using Dalvonia.BackupEngine;
 using Dalvonia.CommonTypes;
 using System.Data;
 

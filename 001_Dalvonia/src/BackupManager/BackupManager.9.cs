@@ -3,26 +3,16 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
-using LanreNor.Scanner;
 using System.IO;
 using GenieLog;
 using LanreNor;
 using Dalvonia.CommonTypes;
 using Dalvonia.HybridBackup;
-using Win32;
 using System.Security.Principal;
 using System.Security.AccessControl;
-using GenieTimeSchedulerProj;
 using System.Security.Cryptography;
-using Dalvonia.WebCallCEWrapper;
-using ReadWriteCsv;
-using LanreNor.BackupScanner;
-using SharedLib.BackupCache;
-using SharedLib.Cache;
 using System.Collections.Concurrent;
-using Microsoft.Win32.TaskScheduler;
 
-using Dalvonia.BlockBackup;
 
 
 namespace Dalvonia.BackupManager

@@ -16,5 +16,20 @@ namespace Dalvonia.CommonTypes
         public static Settings oSettings = Settings.GetInstance();
 
         public static Logger ologger = new Logger(logFile, 400, logDirectory, sLogFolderName);
+
+        #region Backup agent
+
+        /// <summary>
+        /// The backed-up files and their versions; created by the agent's Main.
+        /// </summary>
+        public static Dalvonia.VersioningManager.DBVersioningManager oVersioningManager;
+
+        public static IconOverlayHandler oIconOverlayhandler = new IconOverlayHandler();
+
+        public static DalvoniaMetadataHandler.ShellNotifyHandler oShellNotifyHandler;
+
+        public static CSHandler oCSHandler = new CSHandler();
+
+        #endregion
     }
 }
