@@ -347,5 +347,44 @@ namespace Dalvonia
         public static extern int SHGetFolderPath(IntPtr hwndOwner, int nFolder, IntPtr hToken, uint dwFlags, StringBuilder pszPath);
 
         #endregion
+
+        #region Online layer
+
+        /// <summary>
+        /// Whether a file marked for cold storage goes there: only while cold storage is enabled.
+        /// </summary>
+        public static bool ValidateColdStorageitem(bool bIsColdStorageItem)
+        {
+            return bIsColdStorageItem && GetInstance()._Configurations.EnableColdStorage;
+        }
+
+        /// <summary>
+        /// The assembly and class of the online storage plugin the online manager creates.
+        /// </summary>
+        public string PluginName { get { return GetValue("Online:PluginName") ?? "Dalvonia"; } }
+
+        public string ClassName { get { return GetValue("Online:ClassName") ?? "Timeline.Online.XSPManager"; } }
+
+        /// <summary>
+        /// What the plugin's SetSettings takes: the service and account, as an OnlineApi/Settings document.
+        /// </summary>
+        public string PluginSettings
+        {
+            get
+            {
+                XmlDocument xDoc = new XmlDocument();
+                XmlElement xSettings = xDoc.CreateElement("Settings");
+                xDoc.AppendChild(xDoc.CreateElement("OnlineApi")).AppendChild(xSettings);
+                string[] arrValues = { "ServerURL", _OnlineSettings.ServerURL, "AccountEmail", _OnlineSettings.AccountEmail, "AccountPassword", _OnlineSettings.AccountPassword,
+                    "MachineGUID", _OnlineSettings.MachineGUID, "MachineName", _OnlineSettings.MachineName };
+                for (int i = 0; i < arrValues.Length; i += 2)
+                {
+                    xSettings.AppendChild(xDoc.CreateElement(arrValues[i])).InnerText = arrValues[i + 1] ?? "";
+                }
+                return xDoc.OuterXml;
+            }
+        }
+
+        #endregion
     }
 }

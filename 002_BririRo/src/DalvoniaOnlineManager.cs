@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
-using ICSharpCode.SharpZipLib.Zip;
 using LanreNor;
 using System.Xml;
 using Dalvonia;
@@ -773,10 +772,10 @@ namespace BririRo
                                                 // the atomic add.
                                                 Interlocked.Add(ref actualDownloaded, (long)bytesRead);
 
-                                                if (h != null)
+                                                if (DownloadFromLinkProgressEvent != null)
                                                 {
                                                     //if the event registered by other object then raise the event typed by it
-                                                    lock (h)
+                                                    lock (DownloadFromLinkProgressEvent)
                                                     {
                                                         DateTime dtNow = DateTime.Now;
 
@@ -788,7 +787,7 @@ namespace BririRo
                                                             // fileStream.Length is reported as bytes done, which
                                                             // after an append resume includes the bytes from
                                                             // earlier attempts.
-                                                            h.BeginInvoke(sDestination, fileStream.Length, (long)fileSize, 1, 0, lFileID, null, null);
+                                                            DownloadFromLinkProgressEvent.BeginInvoke(sDestination, fileStream.Length, (long)fileSize, 1, 0, lFileID, null, null);
                                                             dtLastProgressEventFired = dtNow;
                                                         }
                                                     }
@@ -956,7 +955,7 @@ namespace BririRo
                     Monitor.Enter(o = oLockObject);
                     try
                     {
-                        k(sDestination, Suceess, erroCode, lFleId);
+                        DownloadFromLinkCompleteEvent?.Invoke(sDestination, Suceess, erroCode, lFleId);
                     }
                     finally
                     {

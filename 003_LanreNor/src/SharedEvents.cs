@@ -20,6 +20,17 @@ namespace LanreNor
         public delegate void ActionProgressDelegate(DalvoniaErrorCodes errorCode, Dictionary<string, string> dicResult);
 
         /// <summary>
+        /// Progress of a download from a link: bytes written so far of the total, for the file of
+        /// that id.
+        /// </summary>
+        public delegate void DownloadFromLinkProgressDelegate(string sDestination, long lDownloaded, long lTotal, int nFilesCount, int nReserved, ulong lFileID);
+
+        /// <summary>
+        /// End of a download from a link, with its outcome.
+        /// </summary>
+        public delegate void DownloadFromLinkCompleteDelegate(string sDestination, bool bSuccess, DalvoniaErrorCodes errorCode, ulong lFileID);
+
+        /// <summary>
         /// Raised with the server's reply (OnlineApi/Response) to an action.
         /// </summary>
         public event MetaFunctionsCompleteDelegate MetaFunctionCompleteEvent;

@@ -169,7 +169,7 @@ namespace Timeline.Online
 								comStreamWrapper.Close();
 							}
 							this._logger.LogToFile("     XspManager UploadChunks Filling headers Exception  " + ex.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-							this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
+							this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
 							return;
 						}
 						this._logger.LogToFile("     XspManager UploadChunks DONE Filling Headers", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
@@ -220,7 +220,7 @@ namespace Timeline.Online
 									}
 									if (!XSPManager._bPause)
 									{
-										this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
+										this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
 									}
 									this._logger.LogToFile("     XspManager UploadChunks ", (GenieLog.LogActionStatus)1, (GenieLog.LogActionType)1);
 									return;
@@ -257,7 +257,7 @@ namespace Timeline.Online
 									}
 									else
 									{
-										this.af((DalvoniaErrorCodes)4025, ex2.Message.ToString());
+										this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)4025, ex2.Message.ToString());
 									}
 									return;
 								}
@@ -285,11 +285,11 @@ namespace Timeline.Online
 								if (DateTime.Now - dateTime > new TimeSpan(0, 0, 0, 0, 250) || length2 == 0L)
 								{
 									// BeginInvoke raises progress without waiting for the handler.
-									this.t.BeginInvoke(gsFile.fileSource, num7, length, 1, (long)num12, null, null);
+									this.UploadProgressInner?.BeginInvoke(gsFile.fileSource, num7, length, 1, (long)num12, null, null);
 									dateTime = DateTime.Now;
 									num12 = 0;
 								}
-								this.ak();
+								this.ThrottleInner?.Invoke();
 								if (XSPManager._abortSignal)
 								{
 									this._logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
@@ -301,7 +301,7 @@ namespace Timeline.Online
 									}
 									if (!XSPManager._bPause)
 									{
-										this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
+										this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
 									}
 									this._logger.LogToFile("     XspManager UploadChunks ", (GenieLog.LogActionStatus)1, (GenieLog.LogActionType)1);
 									return;
@@ -324,7 +324,7 @@ namespace Timeline.Online
 								}
 								if (!XSPManager._bPause)
 								{
-									this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
+									this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
 								}
 								this._logger.LogToFile("     XspManager UploadChunks ", (GenieLog.LogActionStatus)1, (GenieLog.LogActionType)1);
 								return;
@@ -358,7 +358,7 @@ namespace Timeline.Online
 												if (headers["UserFlags"] != null)
 												{
 													this._logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + headers["UserFlags"].ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-													this.aj.BeginInvoke(int.Parse(headers["UserFlags"].ToString()), null, null);
+													this.UserFlagsEventInner?.BeginInvoke(int.Parse(headers["UserFlags"].ToString()), null, null);
 												}
 												else
 												{
@@ -401,7 +401,7 @@ namespace Timeline.Online
 											{
 												this._logger.LogToFile("     XspManager UploadChunks / Missing ErrorCode from Server", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
 												comStreamWrapper.Close();
-												this.af((DalvoniaErrorCodes)2017, "Missing ErrorCode From XSP Server.");
+												this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)2017, "Missing ErrorCode From XSP Server.");
 											}
 										}
 										finally
@@ -456,7 +456,7 @@ namespace Timeline.Online
 							}
 							else
 							{
-								this.af((DalvoniaErrorCodes)4025, ex5.Message.ToString());
+								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)4025, ex5.Message.ToString());
 							}
 							return;
 						}
@@ -464,7 +464,7 @@ namespace Timeline.Online
 						{
 							comStreamWrapper.Close();
 							this._logger.LogToFile("     XspManager UploadChunks IOException " + ex6.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-							this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
+							this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
 							return;
 						}
 						catch (Exception ex7)
@@ -475,11 +475,11 @@ namespace Timeline.Online
 							// to 2017.
 							if (ex7.Message == "Unable to connect to the remote server")
 							{
-								this.af((DalvoniaErrorCodes)4025, ex7.Message.ToString());
+								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)4025, ex7.Message.ToString());
 							}
 							else
 							{
-								this.af((DalvoniaErrorCodes)2017, ex7.Message.ToString());
+								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)2017, ex7.Message.ToString());
 							}
 							return;
 						}
@@ -517,7 +517,7 @@ namespace Timeline.Online
 							case DalvoniaErrorCodes.InAuthCredentials://server 2001
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks AuthenticationError (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.af(DalvoniaErrorCodes.InAuthCredentials, text3);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InAuthCredentials, text3);
 								return;
 							// Applies the server's TimeDifference, then restarts from the current
 							// chunk with tries reset to 0, so clock fixes do not use up network
@@ -532,72 +532,72 @@ namespace Timeline.Online
 							case DalvoniaErrorCodes.IOError: //server 4003
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks IO Error (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
+								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
 								return;
 							case DalvoniaErrorCodes.AccessDenied: //server 4022
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks Access Denied (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4022);
+								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4022);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase://server 2017
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks Internal Exception (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.af(DalvoniaErrorCodes.AccountSoapExceptionCase, text3);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase, text3);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionError://server 2012
 								// Cases that return without closing the file stream rely on the
 								// outer finally to dispose it.
 								this._logger.LogToFile("     XspManager UploadChunks MachineSuspended (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.af(DalvoniaErrorCodes.AccountSoapExceptionError, text3);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionError, text3);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase3://server 2003
 								this._logger.LogToFile("     XspManager UploadChunks AccountSuspended (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.af(DalvoniaErrorCodes.AccountSoapExceptionCase3, text3);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase3, text3);
 								return;
-							case DalvoniaErrorCodes.AccountSuspended: //server 2005
+							case DalvoniaErrorCodes.UserSuspended: //server 2005
 								this._logger.LogToFile("     XspManager UploadChunks UserSuspended (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.af(DalvoniaErrorCodes.AccountSuspended, text3);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.UserSuspended, text3);
 								return;
 							case DalvoniaErrorCodes.AccountExpired://server 2002
 								this._logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.af(DalvoniaErrorCodes.AccountExpired, text3);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountExpired, text3);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase2: //server 2011
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks MachineQuotaExceeded (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.af(DalvoniaErrorCodes.AccountSoapExceptionCase2, text3);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase2, text3);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase4://server 2015
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks DeletedMachine (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.af(DalvoniaErrorCodes.AccountSoapExceptionCase4, text3);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase4, text3);
 								return;
 							case DalvoniaErrorCodes.UserQuotaException://server 2010
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks UserQuotaExceeded (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.af((DalvoniaErrorCodes)Convert.ToInt32(text2), text3);
+								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(text2), text3);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase5://server 2004
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks AccountQuotaExceeded (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.af((DalvoniaErrorCodes)Convert.ToInt32(text2), text3);
+								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(text2), text3);
 								return;
 							// The server already holds this content, so the file counts as
 							// uploaded.
 							case DalvoniaErrorCodes.DedupExist://server 2020
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks DedupExist (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.u(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
+								this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase7://server 2022
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks UploadIDNotExists (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)2022);
+								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)2022);
 								return;
 							}
 							comStreamWrapper.Close();
 							this._logger.LogToFile("     XspManager UploadChunks InternalException-Default case (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-							this.af((DalvoniaErrorCodes)Convert.ToInt32(text2), text3);
+							this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(text2), text3);
 							return;
 						}
 						else
@@ -620,11 +620,11 @@ namespace Timeline.Online
 								comStreamWrapper.Close();
 								if (flag3)
 								{
-									this.u(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
+									this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
 								}
 								else if (!XSPManager._bPause)
 								{
-									this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
+									this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
 								}
 								return;
 							}
@@ -633,7 +633,7 @@ namespace Timeline.Online
 					// Every chunk was accepted.
 					comStreamWrapper.Close();
 					this._logger.LogToFile("     XspManager UploadChunks", (GenieLog.LogActionStatus)1, (GenieLog.LogActionType)1);
-					this.u(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
+					this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
 				}
 				finally
 				{
@@ -654,19 +654,19 @@ namespace Timeline.Online
 				}
 				else
 				{
-					this.af((DalvoniaErrorCodes)4025, ex8.Message);
+					this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)4025, ex8.Message);
 				}
 			}
 			catch (IOException ex9)
 			{
 				// Errors while opening or reading the local file end with 4003 and no retry.
 				this._logger.LogToFile("     XspManager UploadChunks IO Error " + ex9.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
-				this.u(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
+				this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
 			}
 			catch (Exception ex10)
 			{
 				this._logger.LogToFile("     XspManager UploadChunks : " + ex10.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
-				this.af((DalvoniaErrorCodes)2017, ex10.Message);
+				this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)2017, ex10.Message);
 			}
 		}
 

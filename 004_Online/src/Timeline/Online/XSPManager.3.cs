@@ -5,9 +5,9 @@ using System.Xml;
 using System.Text;
 
 using System.Web;
+using Dalvonia;
 using LanreNor;
 using GenieLog;
-using TimeLine.SettingsNameSpace.Package_Settings;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using Ionic.Zip;
@@ -38,7 +38,7 @@ namespace Timeline.Online
                     {
                         //this is the last chunck and final response
                         fsSource.Close();
-                        u(gsfFile.fileSource, true, DalvoniaErrorCodes.Success);
+                        UploadCompleteInner?.Invoke(gsfFile.fileSource, true, DalvoniaErrorCodes.Success);
                         OntheflyZipStream.vDeleteStateFilesOnComplete(gsfFile.fileSource);
                         return false;
                     }
@@ -49,69 +49,69 @@ namespace Timeline.Online
                     }
                 case DalvoniaErrorCodes.SocketIOError:
                     _logger.LogToFile("     XspManager UploadChunks IO Error (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    u(gsfFile.fileSource, false, DalvoniaErrorCodes.SocketIOError);
+                    UploadCompleteInner?.Invoke(gsfFile.fileSource, false, DalvoniaErrorCodes.SocketIOError);
                     return false;
                 // Account- and machine-level errors go to af rather than the per-file callback u,
                 // since they affect every file, not just this one.
                 case DalvoniaErrorCodes.AuthenticationError:
                     _logger.LogToFile("     XspManager UploadChunks AuthenticationError (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    af(DalvoniaErrorCodes.AuthenticationError, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AuthenticationError, sErrorMessage);
                     return false;
                 case DalvoniaErrorCodes.XSPValidationFailed:
                     _logger.LogToFile("     XspManager UploadChunks Access Denied (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    u(gsfFile.fileSource, false, DalvoniaErrorCodes.XSPValidationFailed);
+                    UploadCompleteInner?.Invoke(gsfFile.fileSource, false, DalvoniaErrorCodes.XSPValidationFailed);
                     return false;
                     
                 case DalvoniaErrorCodes.InternalError:
                     _logger.LogToFile("     XspManager UploadChunks Internal Exception (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    af(DalvoniaErrorCodes.InternalError, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalError, sErrorMessage);
                     return false;
                 case DalvoniaErrorCodes.XSPMachineSuspended:
                     _logger.LogToFile("     XspManager UploadChunks MachineSuspended (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    af(DalvoniaErrorCodes.XSPMachineSuspended, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPMachineSuspended, sErrorMessage);
                     return false;
                 case DalvoniaErrorCodes.XSPAccountSuspended:
                     _logger.LogToFile("     XspManager UploadChunks AccountSuspended (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    af(DalvoniaErrorCodes.XSPAccountSuspended, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPAccountSuspended, sErrorMessage);
                     return false;
                 case DalvoniaErrorCodes.XSPUserSuspended:
                     _logger.LogToFile("     XspManager UploadChunks UserSuspended (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    af(DalvoniaErrorCodes.XSPUserSuspended, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPUserSuspended, sErrorMessage);
                     return false;
                 case DalvoniaErrorCodes.XSPAccountExpired:
                     _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    af(DalvoniaErrorCodes.XSPAccountExpired, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPAccountExpired, sErrorMessage);
                     return false;
                 case DalvoniaErrorCodes.XSPMachineQuotaExceeded:
                     _logger.LogToFile("     XspManager UploadChunks MachineQuotaExceeded (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    af(DalvoniaErrorCodes.XSPMachineQuotaExceeded, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPMachineQuotaExceeded, sErrorMessage);
                     return false;
                 case DalvoniaErrorCodes.XSPMachineDeleted:
                     _logger.LogToFile("     XspManager UploadChunks DeletedMachine (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    af(DalvoniaErrorCodes.XSPMachineDeleted, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPMachineDeleted, sErrorMessage);
                     return false;
                 case DalvoniaErrorCodes.XSPUsersQuotaExceeded:
                     _logger.LogToFile("     XspManager UploadChunks UserQuotaExceeded (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    af(enumErrorCode, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(enumErrorCode, sErrorMessage);
                     return false;
                 case DalvoniaErrorCodes.XSPAccountQuotaExceeded:
                     _logger.LogToFile("     XspManager UploadChunks AccountQuotaExceeded (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    af(enumErrorCode, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(enumErrorCode, sErrorMessage);
                     return false;
                 // A deduplicated file counts as a successful upload, so it is reported as Success
                 // and its state files are removed like a completed upload.
                 case DalvoniaErrorCodes.XSPDedupExist:
                     _logger.LogToFile("     XspManager UploadChunks DedupExist (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    u(gsfFile.fileSource, true, DalvoniaErrorCodes.Success);
+                    UploadCompleteInner?.Invoke(gsfFile.fileSource, true, DalvoniaErrorCodes.Success);
                     OntheflyZipStream.vDeleteStateFilesOnComplete(gsfFile.fileSource);
                     return false;
                 case DalvoniaErrorCodes.FileAborted:
-                    u(gsfFile.fileSource, false, DalvoniaErrorCodes.FileAborted);
+                    UploadCompleteInner?.Invoke(gsfFile.fileSource, false, DalvoniaErrorCodes.FileAborted);
                     _logger.LogToFile("     XspManager UploadChunks FileAborted ... ", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
                     return false;
                 case DalvoniaErrorCodes.UploadIDNotExists:
                     _logger.LogToFile("     XspManager UploadChunks UploadIDNotExists (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    u(gsfFile.fileSource, false, DalvoniaErrorCodes.UploadIDNotExists);
+                    UploadCompleteInner?.Invoke(gsfFile.fileSource, false, DalvoniaErrorCodes.UploadIDNotExists);
                     return false;
                 // A missing transaction and a pause end the wait without any callback; the pause
                 // case is only logged.
@@ -122,7 +122,7 @@ namespace Timeline.Online
                     return false;
                 default:
                     _logger.LogToFile("     XspManager UploadChunks InternalException-Default case (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    af(enumErrorCode, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(enumErrorCode, sErrorMessage);
                     return false;
 
             }
@@ -301,9 +301,9 @@ namespace Timeline.Online
                             iShownPercentage = iShownPercentage + sentBytes;
                             if (sentBytes > 0)
                             {
-                                t(sCurrentFileName, totalSentNow, lLengthSent, gsFiles.Length, sentBytes);
+                                UploadProgressInner?.Invoke(sCurrentFileName, totalSentNow, lLengthSent, gsFiles.Length, sentBytes);
                             }
-                            ak();  //Throttle
+                            ThrottleInner?.Invoke();  //Throttle
                             // Abort is checked only after a block is written and the throttle
                             // returns. Returning here invokes no callback and reads no response.
                             if (_abortSignal)
@@ -379,7 +379,7 @@ namespace Timeline.Online
                         if (responseHeaders["UserFlags"] != null)
                         {
                             _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + responseHeaders["UserFlags"].ToString(), LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            aj.BeginInvoke(int.Parse(responseHeaders["UserFlags"].ToString()), null, null);
+                            UserFlagsEventInner?.BeginInvoke(int.Parse(responseHeaders["UserFlags"].ToString()), null, null);
                         }
                         else
                         {
@@ -415,7 +415,7 @@ namespace Timeline.Online
                     else
                     {
                         _logger.LogToFile("     XspManager Upload Full Files Missing ErrorCode From XSP Server.", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_OTHER);
-                        af(DalvoniaErrorCodes.InternalError, "Missing ErrorCode From XSP Server.");
+                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalError, "Missing ErrorCode From XSP Server.");
                     }
 
                     if (System.Convert.ToInt32(sErrorCode) == (int)DalvoniaErrorCodes.Success)
@@ -441,50 +441,50 @@ namespace Timeline.Online
                         }
                         // MaxActualSizes is never filled in this method, so every entry stays
                         // zero.
-                        z(sourceFiles, isSent, errorCodes, MaxActualSizes);
+                        UploadMultiFilesCompleteInner?.Invoke(sourceFiles, isSent, errorCodes, MaxActualSizes);
                         return;
                     }
                     switch (System.Convert.ToInt32(sErrorCode))
                     {
                         case (int)DalvoniaErrorCodes.InternalError:
                             _logger.LogToFile("     XspManager Upload Full Files Internal Exeption (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            af(DalvoniaErrorCodes.InternalError, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalError, sErrorMessage);
                             return;
                         case (int)DalvoniaErrorCodes.AuthenticationError:
                             _logger.LogToFile("     XspManager Upload Full Files AuthenticationError (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            af(DalvoniaErrorCodes.AuthenticationError, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AuthenticationError, sErrorMessage);
                             return;
                         case (int)DalvoniaErrorCodes.XSPMachineQuotaExceeded:
                             _logger.LogToFile("     XspManager Upload Full Files MachineQuotaExceeded (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            af(DalvoniaErrorCodes.XSPMachineQuotaExceeded, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPMachineQuotaExceeded, sErrorMessage);
                             return;
                         case (int)DalvoniaErrorCodes.XSPMachineSuspended:
                             _logger.LogToFile("     XspManager Upload Full Files MachineSuspended (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            af(DalvoniaErrorCodes.XSPMachineSuspended, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPMachineSuspended, sErrorMessage);
                             return;
                         case (int)DalvoniaErrorCodes.XSPAccountSuspended:
                             _logger.LogToFile("     XspManager Upload Full Files AccountSuspended (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            af(DalvoniaErrorCodes.XSPAccountSuspended, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPAccountSuspended, sErrorMessage);
                             return;
                         case (int)DalvoniaErrorCodes.XSPUserSuspended:
                             _logger.LogToFile("     XspManager Upload Full Files UserSuspended (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            af(DalvoniaErrorCodes.XSPUserSuspended, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPUserSuspended, sErrorMessage);
                             return;
                         case (int)DalvoniaErrorCodes.XSPAccountExpired:
                             _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            af(DalvoniaErrorCodes.XSPAccountExpired, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPAccountExpired, sErrorMessage);
                             return;
                         case (int)DalvoniaErrorCodes.XSPUsersQuotaExceeded:
                             _logger.LogToFile("     XspManager Upload Full Files UserQuotaExceeded (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            af(DalvoniaErrorCodes.XSPUsersQuotaExceeded, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPUsersQuotaExceeded, sErrorMessage);
                             return;
                         case (int)DalvoniaErrorCodes.XSPAccountQuotaExceeded:
                             _logger.LogToFile("     XspManager Upload Full Files AccountQuotaExceeded (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            af(DalvoniaErrorCodes.XSPAccountQuotaExceeded, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPAccountQuotaExceeded, sErrorMessage);
                             return;
                         case (int)DalvoniaErrorCodes.XSPMachineDeleted:
                             _logger.LogToFile("     XspManager Upload Full Files DeletedMachine (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            af(DalvoniaErrorCodes.XSPMachineDeleted, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPMachineDeleted, sErrorMessage);
                             return;
                         // The clock offset is corrected and the whole batch is sent again with the
                         // retry count reset to 0. A server that keeps rejecting the timestamp
@@ -497,7 +497,7 @@ namespace Timeline.Online
                             return;
                         default:
                             _logger.LogToFile("     XspManager Upload Full Files Default Case (Server Side): " + sErrorCode.ToString(), LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            af((DalvoniaErrorCodes)System.Convert.ToInt32(sErrorCode), sErrorMessage);
+                            ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)System.Convert.ToInt32(sErrorCode), sErrorMessage);
                             return;
                     }
 
@@ -510,7 +510,7 @@ namespace Timeline.Online
                         uploadrequest.Abort();
                     }
                     _logger.LogToFile("     XspManager Upload Full Files:" + ex.Message, LogActionStatus.STATUS_WARNING, LogActionType.ACTION_ERROR);
-                    af(DalvoniaErrorCodes.SocketIOError, ex.Message.ToString());
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SocketIOError, ex.Message.ToString());
                     return;
                 }
                 catch (WebException ex)
@@ -530,7 +530,7 @@ namespace Timeline.Online
                     }
                     else
                     {
-                        af(DalvoniaErrorCodes.SocketOtherError, ex.Message.ToString());
+                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SocketOtherError, ex.Message.ToString());
                     }
                     return;
                 }
@@ -539,14 +539,14 @@ namespace Timeline.Online
                     uploadrequest.Abort();
 
                     _logger.LogToFile("     XspManager Upload Full Files:" + ex.Message, LogActionStatus.STATUS_WARNING, LogActionType.ACTION_ERROR);
-                    af(DalvoniaErrorCodes.InternalError, ex.Message.ToString());
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalError, ex.Message.ToString());
                     return;
                 }
             }
             catch (IOException ex)
             {
                 _logger.LogToFile("     XspManager Upload Full Files:" + ex.Message, LogActionStatus.STATUS_WARNING, LogActionType.ACTION_ERROR);
-                af(DalvoniaErrorCodes.SocketIOError, ex.Message.ToString());
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SocketIOError, ex.Message.ToString());
                 return;
             }
             catch (WebException ex)
@@ -561,14 +561,14 @@ namespace Timeline.Online
                 }
                 else
                 {
-                    af(DalvoniaErrorCodes.SocketOtherError, ex.Message.ToString());
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SocketOtherError, ex.Message.ToString());
                 }
                 return;
             }
             catch (Exception ex)
             {
                 _logger.LogToFile("     XspManager Upload Full Files:" + ex.Message, LogActionStatus.STATUS_WARNING, LogActionType.ACTION_ERROR);
-                af(DalvoniaErrorCodes.InternalError, ex.Message.ToString());
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalError, ex.Message.ToString());
                 return;
             }
             finally

@@ -1,5 +1,4 @@
 using GenieLog;
-using LogManager;
 using OnlineHandlerBase;
 using System;
 using System.Collections.Generic;
@@ -102,7 +101,7 @@ namespace Timeline.Online
                                     }
                                     else
                                     {
-                                        af(DalvoniaErrorCodes.XSP_InternalException, "Missing ErrorCode From XSP Server.");
+                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_InternalException, "Missing ErrorCode From XSP Server.");
                                         return;
                                     }
                                     _logger.LogToFile("     XspManager DownloadChunks ErrorCode From Server: " + (DalvoniaErrorCodes)Convert.ToInt32(responseHeader["errorCode"].ToString()), LogActionStatus.Success, LogActionType.Order);
@@ -110,7 +109,7 @@ namespace Timeline.Online
 
                                     if (responseHeader["MachineStatus"] != null)  // we have new Machine Status Info
                                     {
-                                        ai(default(MachineStatusInfo));
+                                        MachineStatusInfoInner?.Invoke(default(MachineStatusInfo));
                                     }
 
                                     if (Convert.ToInt32(responseHeader["errorCode"].ToString()) == (int)DalvoniaErrorCodes.OK)   // error == 0
@@ -160,7 +159,7 @@ namespace Timeline.Online
                                                     request.Abort();
                                                 }
                                                 _logger.LogToFile("     XspManager Download Chunks IOException: " + e.Message, LogActionStatus.Failure, LogActionType.Exception);
-                                                af(DalvoniaErrorCodes.XSP_CommunicationException, e.Message);
+                                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_CommunicationException, e.Message);
                                                 return;
                                             }
 
@@ -178,12 +177,12 @@ namespace Timeline.Online
                                             sizeReadSinceLast += read;
                                             if (DateTime.Now - _lastTime > new TimeSpan(0, 0, 0, 0, 250) || tempChunkSize == 0)
                                             {
-                                                v(file.Value.ToString(), currentOffset, fileSize, 1, sizeReadSinceLast);
+                                                DownloadProgressInner?.Invoke(file.Value.ToString(), currentOffset, fileSize, 1, sizeReadSinceLast);
                                                 _lastTime = DateTime.Now;
                                                 sizeReadSinceLast = 0;
                                             }
 
-                                            ak();
+                                            ThrottleInner?.Invoke();
 
                                             if (_abortSignal)
                                             {
@@ -193,7 +192,7 @@ namespace Timeline.Online
                                                     request.Abort();
                                                 }
                                                 _logger.LogToFile("     XspManager Download Chunks User Abort", LogActionStatus.Success, LogActionType.Order);
-                                                ae(file.Value);
+                                                DownloadAbortedInner?.Invoke(file.Value);
                                                 return;
                                             }
                                         }
@@ -222,48 +221,48 @@ namespace Timeline.Online
                                                 {
                                                     File.Delete(file.Value);
                                                     _logger.LogToFile("     XspManager Download Chunks IoError (Server Side)", LogActionStatus.Success, LogActionType.NormalOperation);
-                                                    IAsyncResult ar1 = w.BeginInvoke(file.Value.ToString(), false, DalvoniaErrorCodes.XSP_IoError,0, null, null);
+                                                    IAsyncResult ar1 = ProgressDownloadSingleCompleteInner?.BeginInvoke(file.Value.ToString(), false, DalvoniaErrorCodes.XSP_IoError,0, null, null);
                                                     return;
                                                 }
                                             case DalvoniaErrorCodes.XSP_InternalException:
                                                 {
                                                     File.Delete(file.Value);
                                                     _logger.LogToFile("     XspManager Download Chunks Internal Exception (Server Side)", LogActionStatus.Success, LogActionType.NormalOperation);
-                                                    af(DalvoniaErrorCodes.XSP_InternalException, responseHeader["errorMessage"].ToString());
+                                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_InternalException, responseHeader["errorMessage"].ToString());
                                                     return;
                                                 }
                                             case DalvoniaErrorCodes.XSP_MachineSuspended:
                                                 {
                                                     File.Delete(file.Value);
                                                     _logger.LogToFile("     XspManager Download Chunks MachineSuspended (Server Side)", LogActionStatus.Success, LogActionType.NormalOperation);
-                                                    af(DalvoniaErrorCodes.XSP_MachineSuspended, responseHeader["errorMessage"].ToString());
+                                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_MachineSuspended, responseHeader["errorMessage"].ToString());
                                                     return;
                                                 }
                                             case DalvoniaErrorCodes.XSP_AccountSuspended:
                                                 {
                                                     File.Delete(file.Value);
                                                     _logger.LogToFile("     XspManager Download Chunks AccountSuspended (Server Side)", LogActionStatus.Success, LogActionType.NormalOperation);
-                                                    af(DalvoniaErrorCodes.XSP_AccountSuspended, responseHeader["errorMessage"].ToString());
+                                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_AccountSuspended, responseHeader["errorMessage"].ToString());
                                                     return;
                                                 }
                                             case DalvoniaErrorCodes.XSP_UserSuspended:
                                                 {
                                                     File.Delete(file.Value);
                                                     _logger.LogToFile("     XspManager Download Chunks UserSuspended (Server Side)", LogActionStatus.Success, LogActionType.NormalOperation);
-                                                    af(DalvoniaErrorCodes.XSP_UserSuspended, responseHeader["errorMessage"].ToString());
+                                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_UserSuspended, responseHeader["errorMessage"].ToString());
                                                     return;
                                                 }
                                             case DalvoniaErrorCodes.XSP_AccountExpired:
                                                 {
                                                     _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.Success, LogActionType.NormalOperation);
-                                                    af(DalvoniaErrorCodes.XSP_AccountExpired, responseHeader["errorMessage"].ToString());
+                                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_AccountExpired, responseHeader["errorMessage"].ToString());
                                                     return;
                                                 }
                                             default:
                                                 {
                                                     File.Delete(file.Value);
                                                     _logger.LogToFile("     XspManager Download Chunks Default Case (Server Side): " + responseHeader["errorCode"].ToString(), LogActionStatus.Success, LogActionType.NormalOperation);
-                                                    af((DalvoniaErrorCodes)Convert.ToInt32(responseHeader["errorCode"].ToString()), responseHeader["errorMessage"].ToString());
+                                                    ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(responseHeader["errorCode"].ToString()), responseHeader["errorMessage"].ToString());
                                                     return;
                                                 }
                                         }
@@ -283,7 +282,7 @@ namespace Timeline.Online
                             catch (System.IO.IOException ex)
                             {
                                 _logger.LogToFile("     XspManager Download Chunks :: " + ex.Message, LogActionStatus.Success, LogActionType.Exception);
-                                af(DalvoniaErrorCodes.XSP_IoError, ex.Message);
+                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_IoError, ex.Message);
                                 return;
                             }
                             catch (System.Net.WebException webex)
@@ -301,14 +300,14 @@ namespace Timeline.Online
                                 }
                                 else
                                 {
-                                    af(DalvoniaErrorCodes.XSP_CommunicationException, webex.Message);
+                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_CommunicationException, webex.Message);
                                 }
                                 return;
                             }
                             catch (System.Exception ex)
                             {
                                 _logger.LogToFile("     XspManager Download Chunks :: " + ex.Message, LogActionStatus.Success, LogActionType.Exception);
-                                af(DalvoniaErrorCodes.XSP_InternalException, ex.Message);
+                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_InternalException, ex.Message);
                                 return;
                             }
 
@@ -317,14 +316,14 @@ namespace Timeline.Online
                             if (_abortSignal)
                             {
                                 fs.Close();
-                                ae(file.Value);
+                                DownloadAbortedInner?.Invoke(file.Value);
                                 return;
                             }
 
 
                         }
                         fs.Close();
-                        w(file.Value.ToString(), true, DalvoniaErrorCodes.OK, fileSize);
+                        ProgressDownloadSingleCompleteInner?.Invoke(file.Value.ToString(), true, DalvoniaErrorCodes.OK, fileSize);
                         return;
                     }
                 }
@@ -339,20 +338,20 @@ namespace Timeline.Online
                     }
                     else
                     {
-                        af(DalvoniaErrorCodes.XSP_CommunicationException, webex.Message);
+                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_CommunicationException, webex.Message);
                     }
                     return;
                 }
                 catch (System.IO.IOException ex)
                 {
                     _logger.LogToFile("     XspManager Download Chunks IoError: " + ex.Message, LogActionStatus.Failure, LogActionType.Exception);
-                    af(DalvoniaErrorCodes.XSP_IoError, ex.Message);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_IoError, ex.Message);
                     return;
                 }
                 catch (System.Exception ex)
                 {
                     _logger.LogToFile("     XspManager Download Chunks Exception: " + ex.Message, LogActionStatus.Failure, LogActionType.Exception);
-                    af(DalvoniaErrorCodes.XSP_InternalException, ex.Message);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_InternalException, ex.Message);
                     return;
                 }
             }

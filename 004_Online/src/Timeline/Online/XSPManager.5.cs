@@ -5,9 +5,8 @@ using System.Threading;
 using System.Xml;
 using System.IO;
 using LanreNor;
-using DorteDor.Settings;
+using GenieLog;
 using OnlineHandlerBase;
-using JalteTra;
 
 
 
@@ -126,7 +125,7 @@ namespace Timeline.Online
                                     }
                                     else
                                     {
-                                        af(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, e.Message);
+                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, e.Message);
                                     }
 
                                     return;
@@ -140,16 +139,16 @@ namespace Timeline.Online
 
                                 long bfn = totalRead;
 
-                                v(serverFolder, bfn, Convert.ToInt32(strctl), fileSource.Length, BytesRead);
+                                DownloadProgressInner?.Invoke(serverFolder, bfn, Convert.ToInt32(strctl), fileSource.Length, BytesRead);
 
-                                ak();
+                                ThrottleInner?.Invoke();
 
                                 //Abort
                                 if (_abortSignal == true)
                                 {
                                     responseStream.Close();
                                     _logger.LogToFile("     XspManager DownloadFullFiles User Abort", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                                    ae(serverFolder);
+                                    DownloadAbortedInner?.Invoke(serverFolder);
                                     return;
                                 }
 
@@ -164,7 +163,7 @@ namespace Timeline.Online
                         int isZero = 0;
                         if (headers["errorCode"] == null)
                         {
-                            af(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, "Missing ErrorCode From XSP Server.");
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, "Missing ErrorCode From XSP Server.");
 
                             return;
                         }
@@ -183,7 +182,7 @@ namespace Timeline.Online
                         }
                         if (headers["MachineStatus"] != null)
                         {
-                            ai(default(MachineStatusInfo));
+                            MachineStatusInfoInner?.Invoke(default(MachineStatusInfo));
                         }
 
                         switch ((DalvoniaErrorCodes)Convert.ToInt32(errorCode))
@@ -218,7 +217,7 @@ namespace Timeline.Online
                                     if (counter == 0)//Last two lines after XML are missing i.e. \n\n if counter is 0 (Zero).
                                     {
                                         _logger.LogToFile("     XspManager DownloadFullFiles (\n\n) is Missing " + Encoding.UTF8.GetString(bufferFinal), LogActionStatus.LOG_INFO, LogActionType.LOG_FILE);
-                                        af(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, string.Empty);
+                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, string.Empty);
                                         return;
                                     }
                                     MemoryStream xmlstream = new MemoryStream();
@@ -304,7 +303,7 @@ namespace Timeline.Online
                                             readerCounter++;
 
                                             _IsSuccess[i] = true;
-                                            ak();
+                                            ThrottleInner?.Invoke();
                                         }
                                         else
                                         {
@@ -323,7 +322,7 @@ namespace Timeline.Online
 
                                     _logger.LogToFile("     XspManager DownloadFullFiles END Writing on HD", LogActionStatus.LOG_INFO, LogActionType.LOG_OTHER);
 
-                                    y(_FilesPath, _IsSuccess, _ErrorCode, _CompressedSize);
+                                    MultiFilesCompleteInner?.Invoke(_FilesPath, _IsSuccess, _ErrorCode, _CompressedSize);
 
                                     return;
                                 }
@@ -331,13 +330,13 @@ namespace Timeline.Online
                                 {
 
                                     _logger.LogToFile("     XspManager Download Full Files : " + e.Message, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
-                                    af(DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR, string.Empty);
+                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR, string.Empty);
                                     return;
                                 }
                                 catch (Exception e)
                                 {
                                     _logger.LogToFile("     XspManager Download Full Files : " + e.Message, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
-                                    af(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, string.Empty);
+                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, string.Empty);
                                     return;
                                 }
                             case DalvoniaErrorCodes.SERVER_INVALID_TIMESTAMP:
@@ -347,27 +346,27 @@ namespace Timeline.Online
                                 break;
                             case DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION:
                                 _logger.LogToFile("     XspManager Download Full Files Internal Exception (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
-                                af((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
+                                ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
                                 break;
                             case DalvoniaErrorCodes.SERVER_MACHINE_SUSPENDED:
                                 _logger.LogToFile("     XspManager Download Full Files Machine Suspended (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
-                                af((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
+                                ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
                                 break;
                             case DalvoniaErrorCodes.SERVER_ACCOUNT_SUSPENDED:
                                 _logger.LogToFile("     XspManager Download Full Files AccountSuspended (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
-                                af((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
+                                ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
                                 break;
                             case DalvoniaErrorCodes.SERVER_USER_SUSPENDED:
                                 _logger.LogToFile("     XspManager Download Full Files UserSuspended (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
-                                af((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
+                                ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
                                 break;
                             case DalvoniaErrorCodes.SERVER_ACCOUNT_EXPIRED:
                                 _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
-                                af((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
+                                ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
                                 break;
                             default:
                                 _logger.LogToFile("     XspManager Download Full Files Default Case (Server Side) : " + errorCode.ToString(), LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
-                                af((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
+                                ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
                                 response.Close();
                                 return;
                         }
@@ -385,7 +384,7 @@ namespace Timeline.Online
                     }
                     else
                     {
-                        af(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, e.Message);
+                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, e.Message);
                     }
 
                     return;
@@ -406,19 +405,19 @@ namespace Timeline.Online
                 }
                 else
                 {
-                    af(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, e.Message);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, e.Message);
                 }
 
             }
             catch (IOException e)
             {
                 _logger.LogToFile("     XspManager Download Full Files IO Error", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
-                af(DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR, e.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR, e.Message);
             }
             catch (Exception e)
             {
                 _logger.LogToFile("     XspManager Download Full Files : " + e.Message, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
-                af(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, e.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, e.Message);
             }
 
         }
@@ -498,26 +497,26 @@ namespace Timeline.Online
                                 {
                                     if (headers["MachineStatus"] != null)
                                     {
-                                        ai(default(MachineStatusInfo));
+                                        MachineStatusInfoInner?.Invoke(default(MachineStatusInfo));
                                     }
                                     _logger.LogToFile("     XspManager Delete ErrorCode: " + errorC, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_FILE);
                                     switch ((DalvoniaErrorCodes)Convert.ToInt32(errorC))
                                     {
                                         case DalvoniaErrorCodes.CLIENT_ON_PROGRESS_OPERATION_SUCCESS:
                                             {
-                                                aa(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_OPERATION_SUCCESS, errorMessage, fileName);
+                                                DeleteMultiFilesCompleteInner?.Invoke(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_OPERATION_SUCCESS, errorMessage, fileName);
                                                 break;
                                             }
                                         case DalvoniaErrorCodes.CLIENT_AUTHENTICATION_ERROR:
                                             {
                                                 _logger.LogToFile("     XspManager Delete Authentication Error (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                                                af(DalvoniaErrorCodes.CLIENT_AUTHENTICATION_ERROR, errorMessage);
+                                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_AUTHENTICATION_ERROR, errorMessage);
                                                 break;
                                             }
                                         case DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR:
                                             {
                                                 _logger.LogToFile("     XspManager Delete IO Error (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                                                af(DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR, errorMessage);
+                                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR, errorMessage);
                                                 break;
                                             }
                                         case DalvoniaErrorCodes.SERVER_INVALID_TIMESTAMP:
@@ -535,19 +534,19 @@ namespace Timeline.Online
                                         case DalvoniaErrorCodes.SERVER_SETTINGS_ERROR:
                                             {
                                                 _logger.LogToFile("     XspManager Delete Settings Error (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                                                af(DalvoniaErrorCodes.SERVER_SETTINGS_ERROR, errorMessage);
+                                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SERVER_SETTINGS_ERROR, errorMessage);
                                                 break;
                                             }
                                         case DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION:
                                             {
                                                 _logger.LogToFile("     XspManager Delete Internal Exception (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                                                af(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, errorMessage);
+                                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, errorMessage);
                                                 break;
                                             }
                                         default:
                                             {
                                                 _logger.LogToFile("     XspManager Delete (Server Side) : " + errorC, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                                                af((DalvoniaErrorCodes)Convert.ToInt32(errorC), errorMessage);
+                                                ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(errorC), errorMessage);
                                                 break;
                                             }
                                     }
@@ -566,7 +565,7 @@ namespace Timeline.Online
                                     }
                                     else
                                     {
-                                        af(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, errorMessage);
+                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, errorMessage);
                                     }
                                 }
                             }
@@ -579,18 +578,18 @@ namespace Timeline.Online
             catch (IOException e)
             {
                 _logger.LogToFile("     XspManager Delete: " + e.Message, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                af(DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR, e.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR, e.Message);
             }
             catch (WebException e)
             {
                 _logger.LogToFile("     XspManager Delete Web Exception", LogActionStatus.LOG_INFO, LogActionType.LOG_FILE);
                 _logger.LogToFile("     XspManager Delete WebException ", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
-                af(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, e.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, e.Message);
             }
             catch (Exception e)
             {
                 _logger.LogToFile("     XspManager Delete: " + e.Message, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                af(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, e.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, e.Message);
             }
         }
     }

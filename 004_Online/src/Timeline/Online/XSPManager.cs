@@ -1,13 +1,8 @@
 using System;
 using System.Threading;
-using SharedLib;
-using VaultHandler;
-using PLATFORM;
 using OnlineHandlerBase;
 using Dalvonia;
-using Dalvonia.Exceptions;
 using GenieLog;
-using ChunkCache;
 using System.Xml.Serialization;
 
 namespace Timeline.Online

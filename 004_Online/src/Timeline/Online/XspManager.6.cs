@@ -141,7 +141,7 @@ namespace Timeline.Online
                                     // never read.
                                     if (headers["MachineStatus"] != null)
                                     {
-                                        ai(new MachineStatusInfo());
+                                        MachineStatusInfoInner?.Invoke(new MachineStatusInfo());
                                     }
 
                                     _logger.LogToFile("     XspManager Remove ErrorCode: " + errorCodeString, LogActionStatus.out_svr_unhandled, LogActionType.MSG);
@@ -149,12 +149,12 @@ namespace Timeline.Online
                                     switch ((DalvoniaErrorCodes)Convert.ToInt32(errorCodeString))
                                     {
                                         case DalvoniaErrorCodes.ZZ_ERROR_CODE_OK:
-                                            ab(DalvoniaErrorCodes.ZZ_ERROR_CODE_OK, moreInfo, fileName);
+                                            RemoveMultiFilesCompleteInner?.Invoke(DalvoniaErrorCodes.ZZ_ERROR_CODE_OK, moreInfo, fileName);
                                             break;
 
                                         case DalvoniaErrorCodes.IOError:
                                             _logger.LogToFile("     XspManager Remove IO Error (Server Side)", LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                                            af(DalvoniaErrorCodes.IOError, moreInfo);
+                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IOError, moreInfo);
                                             break;
 
                                         case DalvoniaErrorCodes.InvalidTimeStamp:
@@ -179,17 +179,17 @@ namespace Timeline.Online
 
                                         case DalvoniaErrorCodes.settingsError:
                                             _logger.LogToFile("     XspManager Remove Settings Error (Server Side)", LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                                            af(DalvoniaErrorCodes.settingsError, moreInfo);
+                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.settingsError, moreInfo);
                                             break;
 
                                         case DalvoniaErrorCodes.Exception:
                                             _logger.LogToFile("     XspManager Remove Internal Exception (Server Side)", LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                                            af(DalvoniaErrorCodes.Exception, moreInfo);
+                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.Exception, moreInfo);
                                             break;
 
                                         case DalvoniaErrorCodes.authenticationError:
                                             _logger.LogToFile("     XspManager Remove Authentication Error (Server Side)", LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                                            af(DalvoniaErrorCodes.authenticationError, moreInfo);
+                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.authenticationError, moreInfo);
                                             break;
 
                                         default:
@@ -197,7 +197,7 @@ namespace Timeline.Online
                                             // Codes outside the named cases are cast and passed on
                                             // as they are. C# allows casting an int that matches
                                             // no enum member.
-                                            af((DalvoniaErrorCodes)Convert.ToInt32(errorCodeString), moreInfo);
+                                            ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(errorCodeString), moreInfo);
                                             break;
                                     }
                                 }
@@ -218,7 +218,7 @@ namespace Timeline.Online
                                     }
                                     else
                                     {
-                                        af(DalvoniaErrorCodes.restWSError, moreInfo);
+                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.restWSError, moreInfo);
                                     }
                                 }
                             }
@@ -233,19 +233,19 @@ namespace Timeline.Online
             catch (IOException ex)
             {
                 _logger.LogToFile("     XspManager Remove: " + ex.Message, LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                af(DalvoniaErrorCodes.IOError, ex.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IOError, ex.Message);
             }
             catch (WebException ex)
             {
                 _logger.LogToFile("     XspManager Remove Web Exception", LogActionStatus.out_unset, LogActionType.MSG);
 
                 _logger.LogToFile("     XspManager Remove WebException " , LogActionStatus.out_svr_unhandled, LogActionType.webErr);
-                af(DalvoniaErrorCodes.restWSError, ex.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.restWSError, ex.Message);
             }
             catch (Exception ex)
             {
                 _logger.LogToFile("     XspManager Remove: " + ex.Message, LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                af(DalvoniaErrorCodes.Exception, ex.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.Exception, ex.Message);
             }
         }
 
@@ -361,7 +361,7 @@ namespace Timeline.Online
                                     // Only the presence of MachineStatus matters, not its value.
                                     if (headers["MachineStatus"] != null)
                                     {
-                                        ai(new MachineStatusInfo());
+                                        MachineStatusInfoInner?.Invoke(new MachineStatusInfo());
                                     }
 
                                     _logger.LogToFile("     XspManager Rename ErrorCode: " + errorCodeString, LogActionStatus.out_svr_unhandled, LogActionType.MSG);
@@ -371,12 +371,12 @@ namespace Timeline.Online
                                         case DalvoniaErrorCodes.ZZ_ERROR_CODE_OK:
                                             // Success reports the original source paths, not the
                                             // new ones.
-                                            ac(DalvoniaErrorCodes.ZZ_ERROR_CODE_OK, moreInfo, FileNames); ;
+                                            RenameMultiFilesCompleteInner?.Invoke(DalvoniaErrorCodes.ZZ_ERROR_CODE_OK, moreInfo, FileNames); ;
                                             break;
 
                                         case DalvoniaErrorCodes.IOError:
                                             _logger.LogToFile("     XspManager Rename IO Error (Server Side)", LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                                            af(DalvoniaErrorCodes.IOError, moreInfo);
+                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IOError, moreInfo);
                                             break;
 
                                         case DalvoniaErrorCodes.InvalidTimeStamp:
@@ -400,23 +400,23 @@ namespace Timeline.Online
 
                                         case DalvoniaErrorCodes.settingsError:
                                             _logger.LogToFile("     XspManager Rename Settings Error (Server Side)", LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                                            af(DalvoniaErrorCodes.settingsError, moreInfo);
+                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.settingsError, moreInfo);
                                             break;
 
                                         case DalvoniaErrorCodes.Exception:
                                             _logger.LogToFile("     XspManager Rename Internal Exception (Server Side)", LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                                            af(DalvoniaErrorCodes.Exception, moreInfo);
+                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.Exception, moreInfo);
                                             break;
 
                                         case DalvoniaErrorCodes.authenticationError:
                                             _logger.LogToFile("     XspManager Rename Authentication Error (Server Side)", LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                                            af(DalvoniaErrorCodes.authenticationError, moreInfo);
+                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.authenticationError, moreInfo);
                                             break;
 
                                         default:
                                             _logger.LogToFile("     XspManager Rename (Server Side) : " + errorCodeString, LogActionStatus.out_svr_unhandled, LogActionType.ERR);
                                             // Unlisted codes are cast and forwarded unchanged.
-                                            af((DalvoniaErrorCodes)Convert.ToInt32(errorCodeString), moreInfo);
+                                            ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(errorCodeString), moreInfo);
                                             break;
                                     }
                                 }
@@ -436,7 +436,7 @@ namespace Timeline.Online
                                     }
                                     else
                                     {
-                                        af(DalvoniaErrorCodes.restWSError, moreInfo);
+                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.restWSError, moreInfo);
                                     }
                                 }
                             }
@@ -451,18 +451,18 @@ namespace Timeline.Online
             catch (IOException ex)
             {
                 _logger.LogToFile("     XspManager Rename: " + ex.Message, LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                af(DalvoniaErrorCodes.IOError, ex.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IOError, ex.Message);
             }
             catch (WebException ex)
             {
                 _logger.LogToFile("     XspManager Rename Web Exception", LogActionStatus.out_unset, LogActionType.MSG);
 
-                af(DalvoniaErrorCodes.restWSError, ex.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.restWSError, ex.Message);
             }
             catch (Exception ex)
             {
                 _logger.LogToFile("     XspManager Rename: " + ex.Message, LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                af(DalvoniaErrorCodes.Exception, ex.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.Exception, ex.Message);
             }
         }
 
