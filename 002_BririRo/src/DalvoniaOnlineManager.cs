@@ -887,6 +887,11 @@ namespace BririRo
                             {
                                 request.Abort();
                             }
+                            if (ex3.Response != null && (int)((HttpWebResponse)ex3.Response).StatusCode < 500)
+                            {
+                                vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.NotFound, false, 0, bSmallFile);
+                                break;
+                            }
                             Thread.Sleep(GetWaitTime(nRetryCount));
                             nRetryCount++;
                             bRetry = true;

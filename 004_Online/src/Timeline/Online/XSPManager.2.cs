@@ -81,10 +81,10 @@ namespace Timeline.Online
 							num5 = (int)length;
 							flag4 = true;
 						}
-						else if (gsFile.offset + (long)num5 >= (long)comStreamWrapper.Length)
+						else if ((long)num8 * (long)chunkSize + (long)num5 >= (long)comStreamWrapper.Length)
 						{
 							flag4 = true;
-							num5 = (int)((long)comStreamWrapper.Length - gsFile.offset);
+							num5 = (int)((long)comStreamWrapper.Length - (long)num8 * (long)chunkSize);
 							array = new byte[num5];
 							this._logger.LogToFile("     XspManager UploadChunks / Sending LAST chunk", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
 						}
@@ -520,14 +520,14 @@ namespace Timeline.Online
 								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InAuthCredentials, text3);
 								return;
 							// Applies the server's TimeDifference, then restarts from the current
-							// chunk with tries reset to 0, so clock fixes do not use up network
-							// retries.
+							// chunk, counting the try like a network retry.
 							case DalvoniaErrorCodes.InvalidTimeStamp://server 4027
 								this._logger.LogToFile("     XspManager UploadChunks InvalidTimeStamp (Server Side): " + text5, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
 								base.FixTimeStamp(text5, this._TempFolder);
 								comStreamWrapper.Close();
 								gsFile.offset = (long)num8 * (long)chunkSize;
-								this.SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, 0, sMachineID, sUserID);
+								if (tries <= XSPManager._maxNumberToTry) this.SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID);
+								else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
 								return;
 							case DalvoniaErrorCodes.IOError: //server 4003
 								comStreamWrapper.Close();

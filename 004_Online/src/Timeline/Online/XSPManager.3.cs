@@ -165,7 +165,7 @@ namespace Timeline.Online
                 OnlineHandlerBase.GSFile[] newGSFiles = new OnlineHandlerBase.GSFile[gsFiles.Length];
 
                 int j = 0;
-                int offset = 0;
+                long offset = 0;
                 foreach (OnlineHandlerBase.GSFile gsfileSourceInput in gsFiles)
                 {
                     if (flgInitialize == true)
@@ -189,8 +189,7 @@ namespace Timeline.Online
                     newGSFiles[j++] = gsfileSource;
                     // Offsets are running byte positions of each file in the payload after the XML
                     // header. For files of 100, 250 and 40 bytes they come out as 0, 100 and 350.
-                    // The cast to int overflows once the combined size passes int.MaxValue.
-                    offset += (int)fsSource.Length;
+                    offset += fsSource.Length;
                     // j has already been incremented, so j - 1 is the slot just filled in
                     // newGSFiles; sourceFiles and newGSFiles stay index-aligned with gsFiles.
                     sourceFiles[j - 1] = gsfileSourceInput.fileSource;
@@ -486,14 +485,14 @@ namespace Timeline.Online
                             _logger.LogToFile("     XspManager Upload Full Files DeletedMachine (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
                             ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPMachineDeleted, sErrorMessage);
                             return;
-                        // The clock offset is corrected and the whole batch is sent again with the
-                        // retry count reset to 0. A server that keeps rejecting the timestamp
-                        // therefore causes unbounded recursion.
+                        // The clock offset is corrected and the whole batch is sent again, counting
+                        // the try like a network retry.
                         case (int)DalvoniaErrorCodes.InvalidTimeStamp:
                             _logger.LogToFile("     XspManager Upload Full Files InvalidTimeStamp (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
                             FixTimeStamp(timeDiff, _TempFolder);
-                            SendFullFilesThread(serverName, userName, password, machineName, GUID,
-                            maxFilestoUpload, bufferSize, gsFiles, 0, sMachineID, sUserID);
+                            if (tries <= _maxNumberToTry) SendFullFilesThread(serverName, userName, password, machineName, GUID,
+                            maxFilestoUpload, bufferSize, gsFiles, tries + 1, sMachineID, sUserID);
+                            else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
                             return;
                         default:
                             _logger.LogToFile("     XspManager Upload Full Files Default Case (Server Side): " + sErrorCode.ToString(), LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
@@ -602,8 +601,7 @@ namespace Timeline.Online
             string sUserID, string sMachineID)
         {
             _abortSignal = false;
-            // chunkSize is replaced with int.MaxValue, so the parameter passed in has no effect.
-            GetNormalFilesThread(serverPageName, userName, password, machineName, GUID, files, int.MaxValue, fileSize,
+            GetNormalFilesThread(serverPageName, userName, password, machineName, GUID, files, chunkSize, fileSize,
                                   offset, bufferSize, fileHash, fileCompressedSize, fileUnCompressedSize,
                                   0, sUserID, sMachineID);
         }

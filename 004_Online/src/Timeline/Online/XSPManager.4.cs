@@ -22,7 +22,8 @@ namespace Timeline.Online
             _logger.LogToFile("     XspManager DownloadChunks URI: " + serverPageName, LogActionStatus.Success, LogActionType.Order);
             ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
             long fileSize = 0;
-            long chunkOffSet = (offset / chunkSize) * chunkSize;
+            long chunkOffSet = offset;
+            int nRequestedChunkSize = chunkSize;
             long currentOffset = 0;
             string timestamp;
 
@@ -150,6 +151,7 @@ namespace Timeline.Online
                                             try
                                             {
                                                 read = responseStream.Read(block, readBytes, bufferIterator);
+                                                if (read == 0) throw new System.IO.IOException("The response ended before the whole chunk came");
                                             }
                                             catch (System.IO.IOException e)
                                             {
@@ -214,7 +216,8 @@ namespace Timeline.Online
                                                     _logger.LogToFile("     XspManager Download Chunks InvalidTimeStamp (Server Side)", LogActionStatus.Success, LogActionType.NormalOperation);
 
                                                     FixTimeStamp(sTimeDifference, _TempFolder);
-                                                    GetNormalFilesThread(serverPageName, userName, password, machineName, GUID, files, chunkSize, fileSizeFromManager, position, bufferSize, fileHash, fileCompressedSize, fileUnCompressedSize, 0, sUserID, sMachineID);
+                                                    if (tries <= _maxNumberToTry) GetNormalFilesThread(serverPageName, userName, password, machineName, GUID, files, chunkSize, fileSizeFromManager, position, bufferSize, fileHash, fileCompressedSize, fileUnCompressedSize, tries + 1, sUserID, sMachineID);
+                                                    else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
                                                     return;
                                                 }
                                             case DalvoniaErrorCodes.XSP_IoError:
@@ -322,9 +325,11 @@ namespace Timeline.Online
 
 
                         }
+                        fs.SetLength(fileSize);
                         fs.Close();
                         ProgressDownloadSingleCompleteInner?.Invoke(file.Value.ToString(), true, DalvoniaErrorCodes.OK, fileSize);
-                        return;
+                        chunkOffSet = offset = 0;
+                        chunkSize = nRequestedChunkSize;
                     }
                 }
                 catch (System.Net.WebException webex)

@@ -292,7 +292,7 @@ namespace Timeline.Online
 
                                             byte[] pFile = (byte[])zperfileContent[readerCounter];
 
-                                            using (FileStream writter = new FileStream(LinuxToWindows(fileDestination[i].ToString()), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
+                                            using (FileStream writter = new FileStream(LinuxToWindows(fileDestination[i].ToString()), FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                                             {
                                                 writter.Write(bufferFinal
                                                             , (int)serverResponse[i].offset + counter
@@ -342,7 +342,8 @@ namespace Timeline.Online
                             case DalvoniaErrorCodes.SERVER_INVALID_TIMESTAMP:
                                 _logger.LogToFile("     XspManager Download Full Files InvalidTimeStamp (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
                                 FixTimeStamp(strTimestampMisMatch, _TempFolder);
-                                GetSmallFilesThread(serverName, userName, password, machineName, GUID, gsFiles, 0, sUserID, sMachineID);
+                                if (tries <= _maxNumberToTry) GetSmallFilesThread(serverName, userName, password, machineName, GUID, gsFiles, tries + 1, sUserID, sMachineID);
+                                else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
                                 break;
                             case DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION:
                                 _logger.LogToFile("     XspManager Download Full Files Internal Exception (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
@@ -522,13 +523,14 @@ namespace Timeline.Online
                                         case DalvoniaErrorCodes.SERVER_INVALID_TIMESTAMP:
                                             {   //Time Difference
                                                 _logger.LogToFile("     XspManager Delete InvalidTimeStamp (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                                                _logger.LogToFile("     XspManager Delete InvalidTimeStamp (Server Side) TimeDifference: " + headers["TimeDifference"].ToString(), LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                                                _logger.LogToFile("     XspManager Delete InvalidTimeStamp (Server Side) TimeDifference: " + headers["TimeDifference"], LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
                                                 if (headers["TimeDifference"] != null)
                                                 {
                                                     strTimestampMisMatch = headers["TimeDifference"].ToString();
                                                 }
                                                 FixTimeStamp(strTimestampMisMatch, _TempFolder);
-                                                DeleteFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, 0);
+                                                if (tries <= _maxNumberToTry) DeleteFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, tries + 1);
+                                                else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
                                                 break;
                                             }
                                         case DalvoniaErrorCodes.SERVER_SETTINGS_ERROR:
@@ -559,7 +561,7 @@ namespace Timeline.Online
                                     {
                                         _logger.LogToFile("     XspManager Delete WebException Number of Tries: " + tries.ToString(), LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
                                         Thread.Sleep(5000);
-                                        DeleteFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, 0);
+                                        DeleteFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, tries + 1);
 
 
                                     }

@@ -169,11 +169,11 @@ namespace Timeline.Online
                                             }
 
                                             FixTimeStamp(timeDifference, _TempFolder);
-                                            // This branch re-sends without checking tries and
-                                            // restarts the count at 0. The nested call reports its
-                                            // own outcome, and it runs while this response is
-                                            // still open.
-                                            RemoveFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, 0);
+                                            // This branch re-sends, counting the try. The nested
+                                            // call reports its own outcome, and it runs while this
+                                            // response is still open.
+                                            if (tries <= _maxNumberToTry) RemoveFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, tries + 1);
+                                            else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
 
                                             break;
 
@@ -391,10 +391,10 @@ namespace Timeline.Online
                                             }
 
                                             FixTimeStamp(timeDifference, _TempFolder);
-                                            // This re-sends without checking tries and restarts
-                                            // the count at 0. The nested call reports its own
-                                            // outcome while this response stays open.
-                                            RenameFiles(userName, password, serverName, machineName, GUID, Paths, 0);
+                                            // This re-sends, counting the try. The nested call
+                                            // reports its own outcome while this response stays open.
+                                            if (tries <= _maxNumberToTry) RenameFiles(userName, password, serverName, machineName, GUID, Paths, tries + 1);
+                                            else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
 
                                             break;
 
