@@ -134,7 +134,7 @@ namespace Dalvonia
             // unreported.
             lock (_backedupFiles)
             {
-                bool canSend = false;
+                bool canSend = true;
 
                 // if last send is pending, add again still report limit reach
                 if (_tempBackedupList.Count > 0)
@@ -143,14 +143,14 @@ namespace Dalvonia
                 if (!canSend)
                     return;
 
-                // Takes exactly QueueCount entries in queue order, the oldest first.
-                ReportFileInfo[] sendList = new ReportFileInfo[QueueCount];
-                _backedupFiles.CopyTo(sendList, 0);
+                // Takes at most QueueCount entries in queue order, the oldest first; the rest stay
+                // queued for the next batch. The counter is not reset, so GetBackedupCount keeps
+                // counting across batches.
+                ReportFileInfo[] sendList = new ReportFileInfo[Math.Min(QueueCount, _backedupFiles.Count)];
+                for (int i = 0; i < sendList.Length; i++)
+                    sendList[i] = _backedupFiles.Dequeue();
                 _tempBackedupList.Clear();
                 _tempBackedupList.AddRange(sendList);
-                // Called without resetting the counter, so GetBackedupCount keeps counting across
-                // batches.
-                ClearSuccessFiles();
             }
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
-using Dalvonia.API;
 using Dalvonia.CommonTypes;
 using LanreNor;
 
@@ -83,6 +82,7 @@ namespace Dalvonia
 
         void GetPolicyObj_OnlineHandlerErrorEvent(DalvoniaErrorCodes enumErrorCode, string sXMLResponse)
         {
+            _actionError(enumErrorCode, new Dictionary<string, string> { { "Message", sXMLResponse } });
         }
 
         /// <summary>
@@ -96,15 +96,19 @@ namespace Dalvonia
             {
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.LoadXml(sXMLResponse);
-                // Both the error code and the Policy node must be present; if either is missing,
-                // an exception is thrown and swallowed below, and no callback is raised.
+                // A reply without an error code, or a success without a Policy node, is reported
+                // as an internal error below.
                 int nErrCode = Convert.ToInt32(xDoc.SelectSingleNode("OnlineApi/Response/ErrorCode").InnerText);
+                DalvoniaErrorCodes err = (DalvoniaErrorCodes)nErrCode;
+                if (err != DalvoniaErrorCodes.E_NO_ERROR)
+                {
+                    _actionError(err, new Dictionary<string, string> { { "Message", sXMLResponse } });
+                    return;
+                }
                 string sPolicy = xDoc.SelectSingleNode("OnlineApi/Response/Message/Policy").OuterXml;
 
-                DalvoniaErrorCodes err = (DalvoniaErrorCodes)nErrCode;
-
-                // Only a success code raises _actionComplete, with the Policy element's outer XML
-                // under the key "PolicyXML"; any other code ends silently.
+                // A success code raises _actionComplete, with the Policy element's outer XML
+                // under the key "PolicyXML".
                 if (err == DalvoniaErrorCodes.E_NO_ERROR)
                 {
                     Dictionary<string, string> dicPolicy = new Dictionary<string, string>();
@@ -114,8 +118,10 @@ namespace Dalvonia
                 }
 
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            {
+                _actionError(DalvoniaErrorCodes.InternalException, new Dictionary<string, string> { { "Message", ex.Message } });
+            }
         }
 
     }

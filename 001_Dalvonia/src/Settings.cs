@@ -294,6 +294,28 @@ namespace Dalvonia
 
         #endregion
 
+        #region Secure files
+
+        /// <summary>
+        /// The key the machine's secure files are read with.
+        /// </summary>
+        public string _MK = "";
+
+        /// <summary>
+        /// Reads a file kept by the activation (machine info, temporary credentials) into sText;
+        /// leaves it empty when the file is missing. Here these files are plain XML: the
+        /// activation that would protect them with sKey is not part of these programs.
+        /// </summary>
+        public static void LoadSecureFile(string sPath, string sKey, ref string sText)
+        {
+            if (File.Exists(sPath))
+            {
+                sText = File.ReadAllText(sPath);
+            }
+        }
+
+        #endregion
+
         #region Folders under the names other parts read them by
 
         public string PolicyXMLFilePath { get { return _DalvoniaPaths.PolicyXMLPath; } }

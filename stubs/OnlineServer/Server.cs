@@ -76,12 +76,14 @@ namespace OnlineServer
             vRegisterMetaHandlers();
             vRegisterRestoreHandlers();
             vRegisterBackupHandlers();
+            vRegisterPolicyHandlers();
         }
 
         partial void vRegisterXspHandlers();
         partial void vRegisterMetaHandlers();
         partial void vRegisterRestoreHandlers();
         partial void vRegisterBackupHandlers();
+        partial void vRegisterPolicyHandlers();
 
         public void AddAction(string sName, ActionHandler oHandler)
         {
