@@ -179,7 +179,7 @@ namespace Dalvonia.BackupManager
                                 oFilesPopulator.MrePopulaterStart.Set();
                                 bScanningStarted = false;
                                 bPopulationFinished = true;
-                                fa();
+                                MainScannerCompletedEvent();
                             }
                         }
                         break;

@@ -35,7 +35,7 @@ namespace Dalvonia.BackupManager
                 ScanOptions currentScanoption = new ScanOptions();
                 currentScanoption.CreateExcludedPathsList();
                 currentScanoption.AddGlobalRules(this._autoExcludeAndFiltersPaths);
-                currentScanoption.m_bAllowNonLocalDrives = Settings.Settings.GetInstance()._OnlineSettings.AllowNonLocalDrivesBackup;
+                currentScanoption.m_bAllowNonLocalDrives = Settings.GetInstance()._OnlineSettings.AllowNonLocalDrivesBackup;
 
                 SearchDir threadSearch = new SearchDir(path, m_backupList);
                 threadSearch.oScanOption = currentScanoption;
@@ -59,7 +59,7 @@ namespace Dalvonia.BackupManager
 				oWatcher = new DalvoniaWatcher.DalvoniaWatcher();
 			}
 
-			if (Settings.Settings.GetInstance().EnableWatcher())
+			if (Settings.GetInstance().EnableWatcher())
 			{
 				oWatcher.eventFileChanged += new DalvoniaWatcher.DalvoniaWatcherEvents.FileChangeEventDelegate(oWatcher_eventFileChanged);
 				oWatcher.eventFolderChanged += new DalvoniaWatcherEvents.FolderChangeEventDelegate(oWatcher_eventFolderChanged);
@@ -315,7 +315,7 @@ namespace Dalvonia.BackupManager
 		/// </summary>
 		public void AbortVSS()
 		{
-			string strValue = (string)Settings.Settings.GetInstance().GetValue("mutexs:GUID_VSS_ABORT_MUTEX", Settings.SettingsType.CONSTANT);
+			string strValue = (string)Settings.GetInstance().GetValue("mutexs:GUID_VSS_ABORT_MUTEX", Settings.SettingsType.CONSTANT);
 
 			if (!string.IsNullOrEmpty(strValue))
 			{
@@ -729,7 +729,7 @@ namespace Dalvonia.BackupManager
 						// example, 1000 minus a 1500-byte file gives -500, which is clamped to 0.
 						// If FileInfo.Length throws for a missing file, the count is not
 						// decremented.
-						if (!string.IsNullOrEmpty(Settings.Settings.GetInstance()._OnlineSettings.EncryptionPassword))
+						if (!string.IsNullOrEmpty(Settings.GetInstance()._OnlineSettings.EncryptionPassword))
 						{
 							Interlocked.Add(ref this.lBackupCacheSize, new FileInfo(sFilePath).Length * -1);
 						}
@@ -827,7 +827,7 @@ namespace Dalvonia.BackupManager
 		}
 
 		/// <summary>
-		/// Errors are logged and reported through ew. The completed flag is set whether the run
+		/// Errors are logged and reported through BackupManagerErrorOcurredEvent. The completed flag is set whether the run
 		/// failed or not.
 		/// </summary>
 		private void OnBackupManager_Completed(object sender, RunWorkerCompletedEventArgs e)
@@ -836,7 +836,7 @@ namespace Dalvonia.BackupManager
 			{
 				// If there is no inner exception, a placeholder exception is logged instead.
 				CoreStaticMembers.ologger.LogException("Error running backup: " + e.Error.Message + "\n" + e.Error.StackTrace, e.Error.InnerException ?? new Exception("No Exception found"));
-				ew(LanreNor.DalvoniaErrorCodes.BACKUP_MANAGER_ERROR, e.Error.Message);
+				BackupManagerErrorOcurredEvent(LanreNor.DalvoniaErrorCodes.BACKUP_MANAGER_ERROR, e.Error.Message);
 			}
 
 			bBackupManagerCompleted = true;

@@ -128,7 +128,7 @@ namespace Dalvonia.BackupManager
             
             bAddtoQueGUIXML(lstWebDeletedFiles);
             AddToQueueXML(lstWebDeletedFiles);
-            ez(lstWebDeletedFiles);
+            WebDeletedfilesRecievedEvent(lstWebDeletedFiles);
            
             CoreStaticMembers.ologger.LogToFile("OnlineHandler_WebDeletedFilesCompleteEvent .... END REMOVE FILES ", LogActionStatus.Success, LogActionType.OnlineManager);
         }
@@ -587,9 +587,9 @@ namespace Dalvonia.BackupManager
 
         void oCheckDeDupOnlineHandler_UserFlagsUpdateEvent(int nFlags)
         {
-            if (ey != null)
+            if (BackupManagerBackupManagerUserFlagsUpdatedEvent != null)
             {
-                ey(nFlags);
+                BackupManagerBackupManagerUserFlagsUpdatedEvent(nFlags);
             }
         }
 
@@ -694,7 +694,7 @@ namespace Dalvonia.BackupManager
              oBackupInfo.enumProgressState = BackupProgressState.HYBRID_PROCESSING;
              oBackupInfo.dFileProgressPercentage = dPercentage;
              oBackupInfo.nFilesCount = 1;
-             eu(oBackupInfo);
+             BackupManagerProgressEvent(oBackupInfo);
         }
 
         private void _ICompressorBackupPlugin_ReportedProgressEvent(string sFileName, double dPercentage, double dWholePercentage)
@@ -705,7 +705,7 @@ namespace Dalvonia.BackupManager
             oBackupInfo.enumProgressState = BackupProgressState.PROCESSING;
             oBackupInfo.dFileProgressPercentage = dPercentage;
             oBackupInfo.nFilesCount = 1;
-            eu(oBackupInfo);
+            BackupManagerProgressEvent(oBackupInfo);
         }
 
         #endregion

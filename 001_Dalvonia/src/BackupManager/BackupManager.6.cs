@@ -130,7 +130,7 @@ namespace Dalvonia.BackupManager
 
         void _ICompressorBackupPlugin_BakupPluginErrorOcurredEvent(DalvoniaErrorCodes enumErrorCode, string sErrorMessage)
         {
-            ew(enumErrorCode, sErrorMessage);
+            BackupManagerErrorOcurredEvent(enumErrorCode, sErrorMessage);
         }
 
         void _IHashGeneratorPlugin_ReportedSpeedEvent(double dSpeed)
@@ -146,7 +146,7 @@ namespace Dalvonia.BackupManager
             oBackupProgressInfo.dFileProgressPercentage = dPercentage;
             oBackupProgressInfo.nFilesCount = 1;
 
-            eu(oBackupProgressInfo);
+            BackupManagerProgressEvent(oBackupProgressInfo);
         }
 
         /// <summary>
@@ -793,7 +793,7 @@ namespace Dalvonia.BackupManager
                                     // marker file and moves on to the next entry.
                                     if (bCacheLimitReached)
                                     {
-                                        CheckCacheDelegate checkDlgt = et;
+                                        CheckCacheDelegate checkDlgt = CheckCache;
                                         if (checkDlgt != null) checkDlgt();
                                         throw new Exception("Backup Hang detected. Cache limit reached with no files to upload");
                                     }
@@ -845,7 +845,7 @@ namespace Dalvonia.BackupManager
         private void __IHashGeneratorPlugin_BakupPluginErrorOcurredEvent(DalvoniaErrorCodes enumErrorCode,
                                                                          string sErrorMessage)
         {
-            ew(enumErrorCode, sErrorMessage);
+            BackupManagerErrorOcurredEvent(enumErrorCode, sErrorMessage);
         }
 
         private void oUploadOnlineHandler_OnlineHandlerActionComplete(string sXMLResponse)

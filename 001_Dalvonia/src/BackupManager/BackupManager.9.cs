@@ -148,12 +148,12 @@ namespace Dalvonia.BackupManager
 
                     String strBackupDrive = Directory.GetDirectoryRoot(mainSetting._Configurations.HybridBackupFolder);
 
-                    if(Win32.Win32.PathIsUNC(mainSetting._Configurations.HybridBackupFolder))
+                    if(Win32.PathIsUNC(mainSetting._Configurations.HybridBackupFolder))
                     {
                         CoreStaticMembers.ologger.LogToFile("Hybrid path is UNC");
                         try
                         {
-                            ulHybridDriveSpace = Win32.Win32.GetFreeSpaceFromPath(mainSetting._Configurations.HybridBackupFolder);
+                            ulHybridDriveSpace = Win32.GetFreeSpaceFromPath(mainSetting._Configurations.HybridBackupFolder);
                         }
                         catch (Exception e)
                         {
@@ -325,11 +325,11 @@ namespace Dalvonia.BackupManager
                                     //check drive space only
                                     ulong ulHybridDriveCurrentFreeSpace = 0;
 
-                                    if (Win32.Win32.PathIsUNC(mainSetting._Configurations.HybridBackupFolder))
+                                    if (Win32.PathIsUNC(mainSetting._Configurations.HybridBackupFolder))
                                     {
                                         try
                                         {
-                                            ulHybridDriveCurrentFreeSpace = Win32.Win32.GetFreeSpaceFromPath(mainSetting._Configurations.HybridBackupFolder);
+                                            ulHybridDriveCurrentFreeSpace = Win32.GetFreeSpaceFromPath(mainSetting._Configurations.HybridBackupFolder);
                                         }
                                         catch (Exception e)
                                         {
