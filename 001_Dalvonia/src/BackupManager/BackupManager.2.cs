@@ -34,18 +34,26 @@ namespace Dalvonia.BackupManager
             // The populator event is reset here. Later code sets it once scanning is skipped or a
             // watcher change arrives.
             oFilesPopulator.MrePopulaterStart.Reset();
+            // The plugins' events are wired on the first Start only; a later Start (after a hard
+            // Stop) would otherwise handle each plugin event twice.
+            if (!bPluginEventsWired)
+            {
             _ICompressorBackupPlugin.BakupPluginErrorOcurredEvent += new BakupPluginErrorOcurred(_ICompressorBackupPlugin_BakupPluginErrorOcurredEvent);
             _ICompressorBackupPlugin.FileProcessingCompletedEvent += new FileProcessingCompleted(_ICompressorBackupPlugin_FileProcessingCompletedEvent);
             _ICompressorBackupPlugin.ReportedProgressEvent += new ReportProgress(_ICompressorBackupPlugin_ReportedProgressEvent);
             _ICompressorBackupPlugin.ReportedSpeedEvent += new ReportSpeed(_ICompressorBackupPlugin_ReportedSpeedEvent);
-            _ICompressorBackupPlugin.bSetSettings(this.xdoc_CompressorPluginSettings);
-            _ICompressorBackupPlugin.DicStreamingRulesExtensionsTypes = oCurrentIncludeHandler.DicStreamRulesExtensions;
-
             //Hash Interface events handling
             _IHashGeneratorPlugin.BakupPluginErrorOcurredEvent += new BakupPluginErrorOcurred(_ICompressorBackupPlugin_BakupPluginErrorOcurredEvent);
             _IHashGeneratorPlugin.FileProcessingCompletedEvent += new FileProcessingCompleted(_IHashGeneratorPlugin_FileProcessingCompletedEvent);
             _IHashGeneratorPlugin.ReportedProgressEvent += new ReportProgress(_IHashGeneratorPlugin_ReportedProgressEvent);
             _IHashGeneratorPlugin.ReportedSpeedEvent += new ReportSpeed(_IHashGeneratorPlugin_ReportedSpeedEvent);
+            bPluginEventsWired = true;
+            }
+            // A hard Stop pauses the plugins.
+            _ICompressorBackupPlugin.vResume();
+            _IHashGeneratorPlugin.vResume();
+            _ICompressorBackupPlugin.bSetSettings(this.xdoc_CompressorPluginSettings);
+            _ICompressorBackupPlugin.DicStreamingRulesExtensionsTypes = oCurrentIncludeHandler.DicStreamRulesExtensions;
             _IHashGeneratorPlugin.bSetSettings(this.xdoc_HashGeneratorPluginSettings);
             _IHashGeneratorPlugin.DicStreamingRulesExtensionsTypes = oCurrentIncludeHandler.DicStreamRulesExtensions;
 
@@ -80,6 +88,9 @@ namespace Dalvonia.BackupManager
             if (this.m_backupList == null)
             {
                 this.m_backupList = new BackupList();
+                // A hard Stop dropped the list; the populator fills the new one.
+                oFilesPopulator = new FilesPopulator(oCurrentIncludeHandler, m_backupList);
+                oFilesPopulator.PopulatorCompletedEvent += new FilesPopulator.PopulatorCompleted(oFilesPopulator_PopulatorCompletedEvent);
             }
 
             try
@@ -186,6 +197,11 @@ namespace Dalvonia.BackupManager
                     }
             }
 
+            // Cleared before the worker starts, which returns at once while a hard Stop's abort stands.
+            bBackupManagerAbortedStatus = false;
+            bBackupManagerSoftAbortedStatus = false;
+            bBackupManagerAborted = false;
+            bShouldStartOMForUpload = bShouldStartOMForCheckDeDup = true;
             try
             {
                 // If the background worker cannot start, the method returns before the watcher and
@@ -254,8 +270,8 @@ namespace Dalvonia.BackupManager
             CheckUploadArchiveTimer.Enabled = true;
             nConsumedFilesCount = 0;
             nUploadedCountPerBackupRun = 0;
-            // Raises the count of oDeDupTempLimitSemaphore by nMaxEntriesSize - 1. This throws if
-            // that would pass the semaphore's maximum count.
+            // A new oDeDupTempLimitSemaphore (a hard Stop closes it) with a count of nMaxEntriesSize - 1.
+            oDeDupTempLimitSemaphore = new Semaphore(0, nMaxEntriesSize);
             oDeDupTempLimitSemaphore.Release(nMaxEntriesSize - 1);
 
             //Next Backup Interval
@@ -272,9 +288,6 @@ namespace Dalvonia.BackupManager
                 }
             }
             DicSkippedFiles.Clear();
-            bBackupManagerAbortedStatus = false;
-            bBackupManagerSoftAbortedStatus = false;
-            bBackupManagerAborted = false;
             nLastCheckTime = DateTime.Now;
             // The counters are zeroed before the recount so that they reflect only the files now
             // in the cache folder.

@@ -345,7 +345,7 @@ namespace Dalvonia.BackupManager
 		/// <summary>
 		/// Two modes. A soft abort works like Pause but also sets the soft-aborted flag, and it
 		/// keeps the backup list and timers. A hard stop saves the list to disk, stops the timers
-		/// and workers, ends versioning and then drops the list.
+		/// and workers, closes the versioning database and then drops the list; Start begins anew.
 		/// </summary>
 		public void Stop(bool bSoftAbort = false, bool bStopFromCSE = false)
 		{
@@ -608,7 +608,6 @@ namespace Dalvonia.BackupManager
 				if (CoreStaticMembers.oVersioningManager != null)
 				{
 					CoreStaticMembers.oVersioningManager.vTerminateDBVersioningManager();
-                    CoreStaticMembers.oVersioningManager = null;
 				}
 				if (this.oFilesPopulator != null)
 				{
@@ -616,7 +615,7 @@ namespace Dalvonia.BackupManager
 				}
 
 				// After Close, any later Wait or Release on this semaphore throws
-				// ObjectDisposedException.
+				// ObjectDisposedException; Start makes a new one.
 				this.oDeDupTempLimitSemaphore.Close();
 				CoreStaticMembers.ologger.LogToFile("BackupManager :::  Stop.... BEGIN Abort XDelta Objects ", LogActionStatus.SUCCESS, LogActionType.NONE);
 				if (this._BlManager != null)

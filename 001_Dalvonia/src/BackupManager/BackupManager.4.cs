@@ -153,8 +153,8 @@ namespace Dalvonia.BackupManager
                         bIsFileSkipped = false;
                         try
                         {
-                            // While paused, the list position does not move: the item at
-                            // nFetchedIndex is re-read instead of advancing with FetchNext.
+                            // While paused, the list position does not move: the item at the
+                            // list's cursor is re-read instead of advancing with FetchNext.
                             if (!bBackupManagerPaused)
                             {
                                 bqiFetchedItem = m_backupList.FetchNext();
@@ -162,7 +162,7 @@ namespace Dalvonia.BackupManager
                             }
                             else
                             {
-                                bqiFetchedItem = m_backupList.GetAt(nFetchedIndex);
+                                bqiFetchedItem = m_backupList.GetAt(m_backupList.nCurrentIndex);
                                 fsiFile = (bqiFetchedItem == null ? null : bqiFetchedItem.fsiFile);
                             }
                             if (bqiFetchedItem != null)

@@ -65,7 +65,7 @@ namespace Dalvonia.BackupManager
 
                     }
                     #endregion
-                    nUploadedCountPerBackupRun = nUploadedCountPerBackupRun + filesName.Length;
+                    nUploadedCountPerBackupRun++;
                     // Guards the division below; with nothing populated, dTotalProgress keeps its
                     // previous value.
                     if (oFilesPopulator.nPopulatedCount > 0)

@@ -48,6 +48,7 @@ namespace Dalvonia.BackupManager
         private volatile bool bShouldStartOMForCheckDeDup = true;
         private volatile bool bShouldStartOMForPurge = true;
         private volatile bool bShouldStartOMForRename = true;
+        private bool bPluginEventsWired;
 
         // Populator members
         public volatile bool bScanningStarted = true;

@@ -28,11 +28,16 @@ namespace Dalvonia.BackupManager
         /// </summary>
         Dictionary<int, string> m_dicIndexToItemPath;
         /// <summary>
-        /// Lowercased path to item. A null value means the path was loaded from disk but its item
+        /// Path to item. A null value means the path was loaded from disk but its item
         /// has not been built yet; the fetch methods build it on first access.
         /// </summary>
         Dictionary<string, BackupItem> m_dicItemPathToInfo;
         int m_nCurrentIndex = 0;
+
+        /// <summary>
+        /// The index key of the entry FetchNext looks at next.
+        /// </summary>
+        public int nCurrentIndex { get { return m_nCurrentIndex; } }
         private const string pendingDBname = "pending.db";
 
         ulong m_BackupSize = 0;
@@ -133,8 +138,6 @@ namespace Dalvonia.BackupManager
                 // save to the backup list
                 try
                 {
-                    path = path.ToLower();
-
                     // Uses the indexer instead of Add, so a repeated index or path overwrites the
                     // earlier one instead of throwing.
                     m_dicIndexToItemPath[index] = path;
@@ -245,7 +248,7 @@ namespace Dalvonia.BackupManager
         }
 
         /// <summary>
-        /// Paths are compared in lowercase, and every index that holds the old path is given the
+        /// Paths are compared as written, and every index that holds the old path is given the
         /// new one while keeping its place in the queue. The item is rebuilt as NotProcessed only
         /// if the old path was already a key.
         /// </summary>
@@ -267,17 +270,17 @@ namespace Dalvonia.BackupManager
 
                     for (int i = 0; i < arrKeys.Length; ++i)
                     {
-                        if (m_dicIndexToItemPath[arrKeys[i]] == sOldFilePath.ToLower())
+                        if (m_dicIndexToItemPath[arrKeys[i]] == sOldFilePath)
                         {
                             m_dicIndexToItemPath.Remove(arrKeys[i]);
-                            m_dicIndexToItemPath.Add(arrKeys[i], sNewFilePath.ToLower());
+                            m_dicIndexToItemPath.Add(arrKeys[i], sNewFilePath);
                         }
                     }
 
-                    if (m_dicItemPathToInfo.ContainsKey(sOldFilePath.ToLower()))
+                    if (m_dicItemPathToInfo.ContainsKey(sOldFilePath))
                     {
-                        m_dicItemPathToInfo.Remove(sOldFilePath.ToLower());
-                        m_dicItemPathToInfo.Add(sNewFilePath.ToLower(), new BackupItem(new FileInfo(PathHelper.GetWindowsPhysicalPath(sNewFilePath)), BackupItemStatus.NotProcessed));
+                        m_dicItemPathToInfo.Remove(sOldFilePath);
+                        m_dicItemPathToInfo.Add(sNewFilePath, new BackupItem(new FileInfo(PathHelper.GetWindowsPhysicalPath(sNewFilePath)), BackupItemStatus.NotProcessed));
                     }
 
                     RemoveItemFromDB(sOldFilePath);
@@ -374,7 +377,7 @@ namespace Dalvonia.BackupManager
             eventWaitForBulkProcessing.WaitOne();
             lock (this)
             {
-                string sKey = fsi.FullName.ToLower();
+                string sKey = fsi.FullName;
                 try
                 {
                     if (!m_dicItemPathToInfo.ContainsKey(sKey))
@@ -524,19 +527,19 @@ namespace Dalvonia.BackupManager
 
                     //sort
                     Array.Sort(arrKeys);
-                    string sFilePath = fsi.FullName.ToLower();
+                    string sFilePath = fsi.FullName;
 
                     for (int i = 0; i < arrKeys.Length; ++i)
                     {
                         // Removes every index that maps to this path, in case the same path was
                         // queued more than once.
-                        if (string.Compare(m_dicIndexToItemPath[arrKeys[i]], sFilePath, true) == 0)
+                        if (string.Compare(m_dicIndexToItemPath[arrKeys[i]], sFilePath, false) == 0)
                         {
                             m_dicIndexToItemPath.Remove(arrKeys[i]);
                         }
                     }
 
-                    m_dicItemPathToInfo.Remove((fsi.FullName.ToLower()));
+                    m_dicItemPathToInfo.Remove((fsi.FullName));
 
                 }
                 catch (Exception ex)
@@ -707,9 +710,8 @@ namespace Dalvonia.BackupManager
             {
                 try
                 {
-                    // The check is against the count, but n is used as a dictionary key. After
-                    // removals leave gaps, a missing key throws and null is returned.
-                    if (n < 0 || n >= m_dicItemPathToInfo.Count)
+                    // n is an index key (as nCurrentIndex); a gap left by a removal gives null.
+                    if (!m_dicIndexToItemPath.ContainsKey(n))
                     {
                         return null;
                     }
@@ -741,11 +743,11 @@ namespace Dalvonia.BackupManager
                 {
                     // A path that is not in the list throws KeyNotFoundException, which is caught,
                     // so the method returns null.
-                    if (m_dicItemPathToInfo[sFilePath.ToLower()] == null)
+                    if (m_dicItemPathToInfo[sFilePath] == null)
                     {
-                        m_dicItemPathToInfo[sFilePath.ToLower()] = new BackupItem(new FileInfo(PathHelper.GetWindowsPhysicalPath((sFilePath))), BackupItemStatus.NotProcessed);
+                        m_dicItemPathToInfo[sFilePath] = new BackupItem(new FileInfo(PathHelper.GetWindowsPhysicalPath((sFilePath))), BackupItemStatus.NotProcessed);
                     }
-                    return m_dicItemPathToInfo[sFilePath.ToLower()];
+                    return m_dicItemPathToInfo[sFilePath];
                 }
                 catch (Exception ex)
                 {
