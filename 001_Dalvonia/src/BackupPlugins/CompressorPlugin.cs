@@ -10,9 +10,11 @@ using LanreNor;
 namespace Dalvonia.BackupManager
 {
     /// <summary>
-    /// The compressor plugin: stores a file in the backup cache as a zip of one entry (the file's
-    /// name; Zip64, default level), AES-encrypted (WinZipAes256) with the encryption password
-    /// when the settings say so. Settings: Root/Settings/DestinationFolderPath, IsEncrypted
+    /// The compressor plugin: stores a file in the backup cache. When the settings say encrypted,
+    /// as a zip of one entry (the file's name; Zip64, default level) encrypted with WinZipAes256
+    /// and the encryption password, which the upload sends as it is (flags 2 and 4); otherwise
+    /// as a copy, which the upload zips on the fly (XSPManager, flag 2 without 4). Either way the
+    /// service keeps a zip. Settings: Root/Settings/DestinationFolderPath, IsEncrypted
     /// ("True"/"False"), EncryptionPassWord.
     /// The stored file is the destination (within DestinationFolderPath when not rooted) with the
     /// file's extension, or the custom extension of a CompressorFileInfo, added unless it ends so.
@@ -146,7 +148,8 @@ namespace Dalvonia.BackupManager
         }
 
         /// <summary>
-        /// Zips (or copies) sReadPath into sOutput; false when aborted.
+        /// Zips with encryption (or, bCopyOnly or not encrypted, copies) sReadPath into sOutput;
+        /// false when aborted.
         /// </summary>
         private bool bWriteFile(string sOriginalPath, string sReadPath, string sOutput, bool bCopyOnly)
         {
@@ -157,16 +160,13 @@ namespace Dalvonia.BackupManager
             using (FileStream fsOut = new FileStream(sOutput, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite, CopyBufferSize))
             {
                 Ionic.Zip.ZipOutputStream oZip = null;
-                if (!bCopyOnly)
+                if (!bCopyOnly && _bIsEncrypted)
                 {
                     oZip = new Ionic.Zip.ZipOutputStream(fsOut);
                     oZip.EnableZip64 = Ionic.Zip.Zip64Option.Always;
                     oZip.CompressionLevel = Ionic.Zlib.CompressionLevel.Default;
-                    if (_bIsEncrypted)
-                    {
-                        oZip.Encryption = Ionic.Zip.EncryptionAlgorithm.WinZipAes256;
-                        oZip.Password = _sPassword;
-                    }
+                    oZip.Encryption = Ionic.Zip.EncryptionAlgorithm.WinZipAes256;
+                    oZip.Password = _sPassword;
                     oZip.PutNextEntry(Path.GetFileName(sOriginalPath));
                 }
                 Stream oTarget = oZip ?? (Stream)fsOut;
