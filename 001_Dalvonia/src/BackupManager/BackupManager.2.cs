@@ -197,11 +197,13 @@ namespace Dalvonia.BackupManager
                     }
             }
 
-            // Cleared before the worker starts, which returns at once while a hard Stop's abort stands.
+            // Cleared before the worker starts, which returns at once while a hard Stop's abort
+            // stands; the first file then starts the dedup check (and its timer) again.
             bBackupManagerAbortedStatus = false;
             bBackupManagerSoftAbortedStatus = false;
             bBackupManagerAborted = false;
             bShouldStartOMForUpload = bShouldStartOMForCheckDeDup = true;
+            nFirstTime = 0;
             try
             {
                 // If the background worker cannot start, the method returns before the watcher and
