@@ -5,7 +5,6 @@ using System.Xml;
 using System.IO;
 using System.Threading;
 
-using Dalvonia.BackupFilters;
 using LanreNor;
 using GenieLog;
 
@@ -658,7 +657,7 @@ namespace Dalvonia
                                 bCheckForStorage = true;
                             }
                         }
-                        stb.Append("<File><![CDATA[" + (bCheckForStorage? 0.ToString() : HashGenerator.sComputeHashForString(filepath)) + "]]></File>");
+                        stb.Append("<File><![CDATA[" + (bCheckForStorage? 0UL : HashGenerator.sComputeHashForString(filepath)) + "]]></File>");
                     }
                 }
                 stb.Append("</Files>");
