@@ -78,6 +78,12 @@ namespace Dalvonia
         private bool _bLastResultSuccess = true;
 
         public bool ForceResetCSJobs=false;
+
+        /// <summary>
+        /// Restore-list keys met in this listing. A key already in the worker but not met here is
+        /// left from an earlier, failed attempt: it is counted again.
+        /// </summary>
+        private HashSet<ulong> _ListedIDs = new HashSet<ulong>();
         #endregion
 
         #region public 
@@ -148,13 +154,16 @@ namespace Dalvonia
         public void GetFilesList(MachineInfo Info, Dictionary<string, bool> files, RestoreWorkers worker)
         {
             // An empty selection or a missing worker or machine is reported through the error
-            // path, not thrown.
+            // event, not thrown.
             if (files == null || files.Count == 0 || worker == null || Info==null)
             {
                 oBririRo_ErrorOccurred(DalvoniaErrorCodes.EC_INVALID_ARGUMENT, "Invalid argument specified to download");
+                if (eventDownloadListFilesError != null)
+                    eventDownloadListFilesError(DalvoniaErrorCodes.EC_INVALID_ARGUMENT);
                 return;
             }
             _Files.Clear();
+            _ListedIDs.Clear();
             _info = Info;
 
             _Index = 0;
@@ -412,8 +421,8 @@ namespace Dalvonia
                     if (item.FileSizeFlat == 0)
                         item.FileSizeCompressed = 0;
 
-                    // The restore-list key is the hash of the normalized path. A path already in
-                    // the list is skipped, so each file is counted only once.
+                    // The restore-list key is the hash of the normalized path. A path already met in
+                    // this listing is skipped, so each file is counted only once.
                     ulong fItemID = HashGenerator.uComputeHashForString(item.FilePath);
 
                     #region Version 4 Specific
@@ -427,7 +436,7 @@ namespace Dalvonia
 
 							if (item.IsBlockSource)
 							{
-                                if (!string.IsNullOrEmpty(_RestoreWorker.GetItemInRestoreListByID(fItemID).FilePath))
+                                if (!_ListedIDs.Add(fItemID) && !string.IsNullOrEmpty(_RestoreWorker.GetItemInRestoreListByID(fItemID).FilePath))
                                     continue;
                                 
                                 _RestoreWorker.AddOrUpdateItemInRestoreList(fItemID, item, true);
@@ -438,7 +447,7 @@ namespace Dalvonia
                                 // fItemID. This keeps it apart from its block source in the
                                 // restore list.
                                 ulong fBlockItemID = HashGenerator.uComputeHashForString(fItemID.ToString());
-								if (!string.IsNullOrEmpty(_RestoreWorker.GetItemInRestoreListByID(fBlockItemID).FilePath))
+								if (!_ListedIDs.Add(fBlockItemID) && !string.IsNullOrEmpty(_RestoreWorker.GetItemInRestoreListByID(fBlockItemID).FilePath))
                                     continue;
 								
 								_RestoreWorker.AddOrUpdateItemInRestoreList(fBlockItemID, item, true);
@@ -476,7 +485,7 @@ namespace Dalvonia
                     {
                         // Cold storage restores do not skip paths already in the list. They add or
                         // update the entry again.
-                        if (!_RestoreWorker.bIsColdStorageRestore && !string.IsNullOrEmpty(_RestoreWorker.GetItemInRestoreListByID(fItemID).FilePath))
+                        if (!_RestoreWorker.bIsColdStorageRestore && !_ListedIDs.Add(fItemID) && !string.IsNullOrEmpty(_RestoreWorker.GetItemInRestoreListByID(fItemID).FilePath))
                             continue;
 
                         // add item to restore list
@@ -591,6 +600,10 @@ namespace Dalvonia
                         jobID = _RestoreWorker.sColdStorageJobID;
 
                     stb.Append("<JobID><![CDATA[" + jobID + "]]></JobID>");
+
+                    // Asks the service to drop the account's earlier cold-storage jobs.
+                    if (ForceResetCSJobs)
+                        stb.Append("<ForceReset><![CDATA[1]]></ForceReset>");
                 }
                 
                 stb.Append("<Files IsHash=\"1\">");
