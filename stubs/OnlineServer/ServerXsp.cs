@@ -160,6 +160,10 @@ namespace OnlineServer
             Account oAccount = oXspAccount(oRequest, out sGUID);
             string sPath = Encoding.UTF8.GetString(Convert.FromBase64String(oRequest.Header("fileName") ?? ""));
             long lChunkOffset = lHeader(oRequest, "chunkOffset");
+            if (oRequest.arrBody.Length != oRequest.oContext.Request.ContentLength64)
+            {
+                throw new ServerException(4003, "The chunk of " + sPath + " came incomplete");
+            }
             StoredFile oFile = new StoredFile
             {
                 sPath = sPath,
