@@ -1,16 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Threading;
+using System.Xml;
 using Dalvonia.CommonTypes;
 using LanreNor;
 
 namespace Dalvonia
 {
     /// <summary>
-    /// Downloads a batch of stored files by their links (plain GET) into the download cache. Each
-    /// file ends in eventDownloadComplete; a lost connection ends the batch in eventDownloadError.
+    /// Downloads a batch of stored files by their links into the download cache, through the
+    /// online manager's DownloadFromLink action. Each file ends in eventDownloadComplete; a batch
+    /// the manager cannot carry out ends in eventDownloadError.
     /// </summary>
     public class DownloadHandler : RestoreOnlineHandler
     {
@@ -22,11 +22,12 @@ namespace Dalvonia
         public event DownloadProgressDelegate eventDownloadProgress;
         public event DownloadErrorDelegate eventDownloadError;
 
-        private const int BufferSize = 65536;
-
         private volatile bool _bAbort;
-        private HttpWebRequest _oRequest;
         private List<RestoreWorkers.DownloadFileInfo> _lstFiles = new List<RestoreWorkers.DownloadFileInfo>();
+        private readonly Dictionary<ulong, RestoreWorkers.DownloadFileInfo> _dicFiles = new Dictionary<ulong, RestoreWorkers.DownloadFileInfo>();
+        private DateTime _dtStart;
+        private long _nDoneBefore;
+        private long _nDoneCurrent;
 
         public void DoDownload(MachineInfo oMachineInfo, List<RestoreWorkers.DownloadFileInfo> lstFiles)
         {
@@ -35,130 +36,101 @@ namespace Dalvonia
         }
 
         /// <summary>
-        /// Stops the batch: the file in transfer is cut off and the rest are not started.
+        /// Stops the batch: the manager is told to abort, and no more events are raised.
         /// </summary>
         public void vDownloadAbort(bool bRetry)
         {
             _bAbort = true;
-            HttpWebRequest oRequest = _oRequest;
-            if (oRequest != null)
-            {
-                try
-                {
-                    oRequest.Abort();
-                }
-                catch (Exception)
-                {
-                }
-            }
+            vAbrot();
         }
 
         public override void vSendOnlineHandlerRequest(MachineInfo oMachineInfo)
         {
-            int nCount = 0;
-            foreach (RestoreWorkers.DownloadFileInfo oFile in new List<RestoreWorkers.DownloadFileInfo>(_lstFiles))
+            XmlDocument xAction = xmlDocBuildActionHeader("DownloadFromLink", 1, "");
+            XmlElement xActionElement = (XmlElement)xAction.SelectSingleNode("OnlineApi/Action");
+            _dicFiles.Clear();
+            foreach (RestoreWorkers.DownloadFileInfo oFile in _lstFiles)
             {
-                if (_bAbort)
-                {
-                    return;
-                }
-                nCount++;
-                DalvoniaErrorCodes enumCode;
-                RestoreErrors enumError;
-                try
-                {
-                    vDownloadFile(oFile, nCount, out enumCode, out enumError);
-                }
-                catch (WebException ex)
-                {
-                    if (_bAbort)
-                    {
-                        return;
-                    }
-                    HttpWebResponse oResponse = ex.Response as HttpWebResponse;
-                    if (oResponse == null)
-                    {
-                        CoreStaticMembers.ologger.LogToFile("Download connection lost: " + ex.Message);
-                        if (eventDownloadError != null) eventDownloadError(DalvoniaErrorCodes.ConnectionError);
-                        return;
-                    }
-                    CoreStaticMembers.ologger.LogToFile("Download failed " + oFile.sURL + ": " + ex.Message);
-                    enumCode = oResponse.StatusCode == HttpStatusCode.NotFound ? DalvoniaErrorCodes.NotFound : DalvoniaErrorCodes.WebException;
-                    enumError = RestoreErrors.FailedDownload;
-                }
-                catch (IOException ex)
-                {
-                    if (_bAbort)
-                    {
-                        return;
-                    }
-                    CoreStaticMembers.ologger.LogException("Download to " + oFile.sDownloadDestination, ex);
-                    enumCode = DalvoniaErrorCodes.IoError;
-                    enumError = RestoreErrors.FailedDownload;
-                }
-                if (_bAbort)
-                {
-                    return;
-                }
-                if (eventDownloadComplete != null) eventDownloadComplete(enumCode, oFile.fileID, enumError, true);
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(oFile.sDownloadDestination)));
+                XmlElement xFile = xAction.CreateElement("File");
+                xFile.SetAttribute("URL", oFile.sURL);
+                xFile.SetAttribute("Destination", oFile.sDownloadDestination);
+                xFile.SetAttribute("FileID", unchecked((long)oFile.fileID).ToString());
+                xFile.SetAttribute("Size", oFile.size.ToString());
+                xActionElement.AppendChild(xFile);
+                _dicFiles[oFile.fileID] = oFile;
+            }
+            if (_dicFiles.Count == 0)
+            {
+                return;
+            }
+            DalvoniaErrorCodes enumError = DalvoniaErrorCodes.Success;
+            SharedEvents.ErrorDelegate oError = (c, s) => enumError = c;
+            oBririRo.DownloadFromLinkProgressEvent += vProgress;
+            oBririRo.DownloadFromLinkCompleteEvent += vComplete;
+            oBririRo.ErrorOccurred += oError;
+            _dtStart = DateTime.Now;
+            _nDoneBefore = 0;
+            try
+            {
+                oBririRo.vPrepareActions(new XmlDocument[] { xDocCreateSettingsXMLforOMCall(oHandlerSettings), xAction }, true);
+            }
+            finally
+            {
+                oBririRo.DownloadFromLinkProgressEvent -= vProgress;
+                oBririRo.DownloadFromLinkCompleteEvent -= vComplete;
+                oBririRo.ErrorOccurred -= oError;
+            }
+            if (enumError != DalvoniaErrorCodes.Success && !_bAbort && eventDownloadError != null)
+            {
+                eventDownloadError(enumError);
             }
         }
 
-        /// <summary>
-        /// GETs one file; a partial file in the cache is resumed with a Range request.
-        /// </summary>
-        private void vDownloadFile(RestoreWorkers.DownloadFileInfo oFile, int nCount, out DalvoniaErrorCodes enumCode, out RestoreErrors enumError)
+        private void vProgress(string sDestination, long lDownloaded, long lTotal, int nFilesCount, int nReserved, ulong lFileID)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(oFile.sDownloadDestination)));
-            long nHave = File.Exists(oFile.sDownloadDestination) ? new FileInfo(oFile.sDownloadDestination).Length : 0;
-            if (oFile.size > 0 && (ulong)nHave >= oFile.size)
+            if (_bAbort)
             {
-                nHave = 0;
-            }
-            HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(oFile.sURL);
-            oRequest.Method = "GET";
-            if (nHave > 0)
-            {
-                oRequest.AddRange(nHave);
-            }
-            _oRequest = oRequest;
-            DateTime dtStart = DateTime.Now;
-            long nTransferred = 0;
-            using (HttpWebResponse oResponse = (HttpWebResponse)oRequest.GetResponse())
-            using (Stream oIn = oResponse.GetResponseStream())
-            using (FileStream oOut = new FileStream(oFile.sDownloadDestination, oResponse.StatusCode == HttpStatusCode.PartialContent ? FileMode.Append : FileMode.Create, FileAccess.Write))
-            {
-                if (oResponse.StatusCode == HttpStatusCode.PartialContent)
-                {
-                    nTransferred = nHave;
-                }
-                byte[] arrBuffer = new byte[BufferSize];
-                int nRead;
-                while ((nRead = oIn.Read(arrBuffer, 0, arrBuffer.Length)) > 0)
-                {
-                    if (_bAbort)
-                    {
-                        break;
-                    }
-                    oOut.Write(arrBuffer, 0, nRead);
-                    nTransferred += nRead;
-                    double dSeconds = Math.Max((DateTime.Now - dtStart).TotalSeconds, 0.001);
-                    long nSpeed = (long)(nTransferred / dSeconds);
-                    vRaiseReportSpeed(nSpeed);
-                    if (eventDownloadProgress != null) eventDownloadProgress(Path.GetFileName(oFile.sDownloadDestination), nTransferred, (long)oFile.size, nCount, nSpeed, oFile.fileID);
-                }
-            }
-            _oRequest = null;
-            long nLength = new FileInfo(oFile.sDownloadDestination).Length;
-            if (oFile.size > 0 && (ulong)nLength != oFile.size)
-            {
-                CoreStaticMembers.ologger.LogToFile(string.Format("Downloaded size {0} of {1} is not the stored {2}", nLength, oFile.sURL, oFile.size));
-                enumCode = DalvoniaErrorCodes.E_DALVONIA_DOWNLOAD_VERIFICATION_FAILED;
-                enumError = RestoreErrors.RESTORE_FAILED_VERIFICATION;
                 return;
             }
-            enumCode = DalvoniaErrorCodes.Success;
-            enumError = RestoreErrors.Success;
+            _nDoneCurrent = lDownloaded;
+            long nSpeed = (long)((_nDoneBefore + lDownloaded) / Math.Max((DateTime.Now - _dtStart).TotalSeconds, 0.001));
+            vRaiseReportSpeed(nSpeed);
+            if (eventDownloadProgress != null) eventDownloadProgress(Path.GetFileName(sDestination), lDownloaded, lTotal, nFilesCount, nSpeed, lFileID);
+        }
+
+        /// <summary>
+        /// One file done: a successful download must have the stored size.
+        /// </summary>
+        private void vComplete(string sDestination, bool bSuccess, DalvoniaErrorCodes enumCode, ulong lFileID)
+        {
+            if (_bAbort)
+            {
+                return;
+            }
+            _nDoneBefore += _nDoneCurrent;
+            _nDoneCurrent = 0;
+            RestoreErrors enumError = bSuccess ? RestoreErrors.Success : RestoreErrors.FailedDownload;
+            if (bSuccess)
+            {
+                RestoreWorkers.DownloadFileInfo oFile;
+                long nLength = File.Exists(sDestination) ? new FileInfo(sDestination).Length : -1;
+                if (_dicFiles.TryGetValue(lFileID, out oFile) && oFile.size > 0 && nLength != (long)oFile.size)
+                {
+                    CoreStaticMembers.ologger.LogToFile(string.Format("Downloaded size {0} of {1} is not the stored {2}", nLength, sDestination, oFile.size));
+                    enumCode = DalvoniaErrorCodes.E_DALVONIA_DOWNLOAD_VERIFICATION_FAILED;
+                    enumError = RestoreErrors.RESTORE_FAILED_VERIFICATION;
+                }
+                else
+                {
+                    enumCode = DalvoniaErrorCodes.Success;
+                }
+            }
+            else if (enumCode == DalvoniaErrorCodes.Success)
+            {
+                enumCode = DalvoniaErrorCodes.OperationFailed;
+            }
+            if (eventDownloadComplete != null) eventDownloadComplete(enumCode, lFileID, enumError, true);
         }
     }
 }
