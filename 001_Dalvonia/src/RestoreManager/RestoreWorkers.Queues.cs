@@ -265,25 +265,28 @@ namespace Dalvonia
                 {
                     if (item.IsCompressed)
                     {
-                        using (ZipFile oZip = ZipFile.Read(sSource))
+                        // The backup writes its zips as a stream (one entry, sizes after the
+                        // data), so they are read the same way.
+                        using (FileStream fsZip = new FileStream(sSource, FileMode.Open, FileAccess.Read, FileShare.Read, CopyBufferSize))
+                        using (ZipInputStream oZip = new ZipInputStream(fsZip))
                         {
-                            if (oZip.Count == 0)
+                            if (item.IsEncrypted)
                             {
-                                return RestoreErrors.FileCorrupted;
+                                oZip.Password = sEncryptionPassword();
                             }
-                            ZipEntry oEntry = null;
-                            foreach (ZipEntry e in oZip)
+                            if (oZip.GetNextEntry() == null)
                             {
-                                oEntry = e;
-                                break;
+                                throw new ZipException("No entry in " + sSource);
                             }
-                            if (item.IsEncrypted || oEntry.UsesEncryption)
+                            byte[] arrBuffer = new byte[CopyBufferSize];
+                            int nRead;
+                            while ((nRead = oZip.Read(arrBuffer, 0, arrBuffer.Length)) > 0)
                             {
-                                oEntry.ExtractWithPassword(oOut, sEncryptionPassword());
-                            }
-                            else
-                            {
-                                oEntry.Extract(oOut);
+                                if (_bAbort)
+                                {
+                                    break;
+                                }
+                                oOut.Write(arrBuffer, 0, nRead);
                             }
                         }
                     }

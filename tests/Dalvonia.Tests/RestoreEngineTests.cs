@@ -1,0 +1,231 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading;
+using Dalvonia.CommonTypes;
+using LanreNor;
+using OnlineServer;
+using QuavaNix.BrowserManage;
+using Timeline.Online;
+using Xunit;
+using GSFile = global::OnlineHandlerBase.GSFile;
+
+namespace Dalvonia.Tests
+{
+    /// <summary>
+    /// The restore engine (ListFilesForDownload, RestoreWorkers, DownloadHandler, BrowserManage)
+    /// against the service stand-in in this process, with files uploaded through the online layer.
+    /// </summary>
+    public class RestoreEngineTests : TestBase, IDisposable
+    {
+        private const string sEmail = "rita@example.com";
+        private const string sPassword = "pw-rita";
+        private const string sGUID = "rita-pc-guid";
+        private const string sEncryption = "Rita's key";
+        private static int nNextPort = 8820;
+
+        private readonly string sFolder = sNewTempFolder();
+        private readonly Server oServer;
+        private readonly string sOldServerURL = Settings.GetInstance()._OnlineSettings.ServerURL;
+        private readonly string sOldEncryption = Settings.GetInstance()._OnlineSettings.EncryptionPassword;
+        private readonly Dictionary<string, byte[]> dicUploaded = new Dictionary<string, byte[]>();
+
+        public RestoreEngineTests()
+        {
+            string sData = Path.Combine(sFolder, "server");
+            Directory.CreateDirectory(sData);
+            File.WriteAllText(Path.Combine(sData, "accounts.txt"), sEmail + " " + sPassword + "\n");
+            oServer = new Server(8820 + (nNextPort++ - 8820) % 20, sData);
+            oServer.Start();
+            Settings.GetInstance().LoadOnlineSettings(sEmail, sPassword, sGUID, "rita-pc");
+            Settings.GetInstance()._OnlineSettings.ServerURL = oServer.sUrl;
+            Settings.GetInstance()._OnlineSettings.EncryptionPassword = sEncryption;
+        }
+
+        public void Dispose()
+        {
+            oServer.Stop();
+            Settings.GetInstance()._OnlineSettings.ServerURL = sOldServerURL;
+            Settings.GetInstance()._OnlineSettings.EncryptionPassword = sOldEncryption;
+            Directory.Delete(sFolder, true);
+            string sJob = Settings.GetInstance()._DalvoniaPaths.CSRestoreJobPath;
+            if (Directory.Exists(sJob))
+            {
+                Directory.Delete(sJob, true);
+            }
+        }
+
+        #region Helpers
+
+        /// <summary>
+        /// Uploads random bytes as sOnlinePath through XSPManager, with the flags given
+        /// (2 compressed, 4 encrypted) and a modification date (FILETIME).
+        /// </summary>
+        private void vUpload(string sOnlinePath, int nSize, uint nFlags, DateTime dtModified)
+        {
+            byte[] arrBytes = new byte[nSize];
+            new Random(sOnlinePath.Length * 31 + nSize).NextBytes(arrBytes);
+            string sLocal = Path.Combine(sFolder, "local", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.GetDirectoryName(sLocal));
+            File.WriteAllBytes(sLocal, arrBytes);
+            string sHash;
+            using (MD5 oMd5 = MD5.Create())
+            {
+                sHash = BitConverter.ToString(oMd5.ComputeHash(arrBytes)).Replace("-", "");
+            }
+            string sBackupSource = sLocal;
+            if ((nFlags & 4) != 0)
+            {
+                // Encrypted files reach the uploader zipped by the backup compressor (AES-256 with
+                // the encryption password, one entry named by the file name).
+                sBackupSource = sLocal + ".zip";
+                using (FileStream fsOut = File.Create(sBackupSource))
+                using (Ionic.Zip.ZipOutputStream oZip = new Ionic.Zip.ZipOutputStream(fsOut))
+                {
+                    oZip.EnableZip64 = Ionic.Zip.Zip64Option.Always;
+                    oZip.Encryption = Ionic.Zip.EncryptionAlgorithm.WinZipAes256;
+                    oZip.Password = sEncryption;
+                    oZip.PutNextEntry(Path.GetFileName(sOnlinePath));
+                    oZip.Write(arrBytes, 0, arrBytes.Length);
+                }
+            }
+            GSFile oFile = new GSFile { fileSource = sLocal, sBackupFileSource = sBackupSource, fileDestination = sOnlinePath, fileHash = sHash, fileSize = new FileInfo(sBackupSource).Length, fileUnCompressedSize = nSize, nFileFlags = nFlags, lModificationDate = dtModified.ToFileTime(), nFilesAttributes = 32 };
+            XSPManager oXsp = new XSPManager(CoreStaticMembers.ologger, Path.Combine(sFolder, "temp"));
+            bool bDone = false;
+            oXsp.UploadCompleteInner += (file, ok, code) => bDone = ok;
+            oXsp.UploadSingleFile(oServer.sUrl, sEmail, sPassword, "rita-pc", sGUID, 4096, 1024, oFile, "1", "1");
+            Assert.True(bDone, "upload of " + sOnlinePath);
+            dicUploaded[sOnlinePath] = arrBytes;
+        }
+
+        private static MachineInfo oMachine()
+        {
+            return new MachineInfo { AccountEmail = sEmail, AccountPassWord = sPassword, MachineGUID = sGUID };
+        }
+
+        private RestoreWorkers oNewWorker(string sAlternate, RestoreOptions.ReplaceOptions enumReplace)
+        {
+            RestoreWorkers oWorker = new RestoreWorkers();
+            oWorker.Options.RL = RestoreOptions.RestoreLocation.Alternate;
+            oWorker.Options.sAlternativeLocation = sAlternate;
+            oWorker.Options.sCurrentViewParentPath = "/home/rita";
+            oWorker.Options.RO = enumReplace;
+            oWorker.Options.sDownloadCacheFolder = PathHelper.AddBS(Path.Combine(sFolder, "cache"));
+            Directory.CreateDirectory(oWorker.Options.sDownloadCacheFolder);
+            oWorker.SetMachineInfo(oMachine());
+            return oWorker;
+        }
+
+        /// <summary>
+        /// ListFilesForDownload fills the worker with what lies under the paths; returns the
+        /// error it ended with (Success when it completed).
+        /// </summary>
+        private DalvoniaErrorCodes enumPopulate(RestoreWorkers oWorker, Dictionary<string, bool> dicPaths, ListFilesForDownload oList = null)
+        {
+            oList = oList ?? new ListFilesForDownload();
+            oList.SetSettings(Settings.GetInstance());
+            DalvoniaErrorCodes? enumResult = null;
+            oList.eventDownloadListFilesComplete += (code, worker) => enumResult = code;
+            oList.eventDownloadListFilesError += code => enumResult = code;
+            oList.eventDownloadListFilesProgress += n => { };
+            oList.GetFilesList(oMachine(), dicPaths, oWorker);
+            Assert.True(enumResult.HasValue, "ListFilesForDownload ended without an event");
+            return enumResult.Value;
+        }
+
+        /// <summary>
+        /// Restores the worker's list as the wizard's feeder does: verify, download the rest with
+        /// DownloadHandler, copy each download; returns each file's copy result.
+        /// </summary>
+        private Dictionary<string, RestoreErrors> dicRestore(RestoreWorkers oWorker)
+        {
+            Dictionary<string, RestoreErrors> dicResults = new Dictionary<string, RestoreErrors>();
+            CountdownEvent oDone = new CountdownEvent(oWorker.GetRestoreListSize());
+            oWorker.eventWorkerCopyComplete += (id, ok, err) =>
+            {
+                lock (dicResults) dicResults[oWorker.GetItemInRestoreListByID(id).FilePath] = err;
+                oDone.Signal();
+            };
+            List<RestoreWorkers.DownloadFileInfo> lstDownloads = new List<RestoreWorkers.DownloadFileInfo>();
+            foreach (ulong nKey in oWorker.GetRestoreListKeys())
+            {
+                RestoreFileInfoItem item = oWorker.GetItemInRestoreListByID(nKey);
+                RestoreWorkers.DownloadVerificationError enumVerify = oWorker.VerifyFileDownload(ref item);
+                if (enumVerify != RestoreWorkers.DownloadVerificationError.NO_ERROR)
+                {
+                    oWorker.AddOrUpdateItemInRestoreList(nKey, item, true);
+                    dicResults[item.FilePath] = RestoreErrors.RESTORE_EXIST;
+                    oDone.Signal();
+                    continue;
+                }
+                item.TempCacheLocation = oWorker.Options.sDownloadCacheFolder + nKey;
+                oWorker.AddOrUpdateItemInRestoreList(nKey, item, true);
+                lstDownloads.Add(new RestoreWorkers.DownloadFileInfo { sURL = item.DownloadURL, fileID = nKey, size = item.FileSizeCompressed, sDownloadDestination = item.TempCacheLocation });
+            }
+            DownloadHandler oDownload = new DownloadHandler();
+            oDownload.SetSettings(Settings.GetInstance());
+            oDownload.eventDownloadComplete += (code, id, err, bNeedCopy) =>
+            {
+                Assert.Equal(DalvoniaErrorCodes.Success, code);
+                oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oWorker.GetItemInRestoreListByID(id) });
+            };
+            oDownload.DoDownload(oMachine(), lstDownloads);
+            Assert.True(oDone.Wait(20000), "the copies did not all end");
+            for (int i = 0; i < 100 && oWorker.IsProcessingFiles(); i++)
+            {
+                Thread.Sleep(50);
+            }
+            return dicResults;
+        }
+
+        private void vAssertRestored(string sAlternate, string sOnlinePath, string sRelative)
+        {
+            Assert.Equal(dicUploaded[sOnlinePath], File.ReadAllBytes(Path.Combine(sAlternate, sRelative)));
+        }
+
+        #endregion
+
+        [Fact]
+        public void UploadedFilesAreListedAndRestoredToAnotherFolder()
+        {
+            DateTime dtModified = new DateTime(2026, 3, 1, 10, 0, 0);
+            vUpload("/home/rita/docs/plain.txt", 3000, 0, dtModified);
+            vUpload("/home/rita/docs/sub/zipped.bin", 70000, 0x2, dtModified);
+            vUpload("/home/rita/docs/secret.bin", 5000, 0x6, dtModified);
+            vUpload("/home/rita/music/song.mp3", 100, 0, dtModified);
+
+            GetFilesAndFolders.UserInfo oUser = new GetFilesAndFolders.UserInfo { UserName = sEmail, Password = sPassword };
+            BrowserManage oBrowser = new BrowserManage();
+            List<MachineItem> lstMachines = null;
+            ArrayList lstEntries = null;
+            oBrowser.eventListMachineComplete += m => lstMachines = m;
+            oBrowser.eventListFilesComplete += (files, path, cold) => lstEntries = files;
+            oBrowser.GetMachinesList(oUser);
+            Assert.Equal(new[] { sGUID }, lstMachines.Select(m => m.MachineGUID));
+            Assert.Equal("rita-pc", lstMachines[0].MachineName);
+            oUser.GUID = sGUID;
+            oBrowser.GetFilesToView(oUser, "/home/rita", false);
+            Assert.Equal(new[] { "/home/rita/docs", "/home/rita/music" }, lstEntries.Cast<Files>().Select(f => f.FilePath));
+            Assert.False(lstEntries.Cast<Files>().Any(f => f.IsFile));
+
+            string sAlternate = Path.Combine(sFolder, "restored");
+            RestoreWorkers oWorker = oNewWorker(sAlternate, RestoreOptions.ReplaceOptions.NEW_ONLY);
+            Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oWorker, new Dictionary<string, bool> { { "/home/rita/docs", true } }));
+            Assert.Equal(3, oWorker.GetRestoreListSize());
+            Assert.Equal(78000UL, oWorker.nTotalCopySize);
+
+            Dictionary<string, RestoreErrors> dicResults = dicRestore(oWorker);
+            Assert.All(dicResults.Values, e => Assert.Equal(RestoreErrors.Success, e));
+            vAssertRestored(sAlternate, "/home/rita/docs/plain.txt", "docs/plain.txt");
+            vAssertRestored(sAlternate, "/home/rita/docs/sub/zipped.bin", "docs/sub/zipped.bin");
+            vAssertRestored(sAlternate, "/home/rita/docs/secret.bin", "docs/secret.bin");
+            Assert.False(File.Exists(Path.Combine(sAlternate, "music/song.mp3")));
+            Assert.Equal(dtModified, File.GetLastWriteTime(Path.Combine(sAlternate, "docs/plain.txt")));
+            Assert.Empty(Directory.GetFiles(oWorker.Options.sDownloadCacheFolder));
+            oWorker.ClearWorker();
+        }
+    }
+}
