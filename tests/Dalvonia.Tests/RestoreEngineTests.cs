@@ -227,5 +227,145 @@ namespace Dalvonia.Tests
             Assert.Empty(Directory.GetFiles(oWorker.Options.sDownloadCacheFolder));
             oWorker.ClearWorker();
         }
+
+        [Fact]
+        public void DateRangeAndReplaceOptionDecideWhatIsWritten()
+        {
+            vUpload("/home/rita/docs/january.txt", 1000, 0, new DateTime(2026, 1, 10));
+            vUpload("/home/rita/docs/march.txt", 2000, 0x2, new DateTime(2026, 3, 10));
+            string sAlternate = Path.Combine(sFolder, "restored");
+            string sMarch = Path.Combine(sAlternate, "docs", "march.txt");
+            Dictionary<string, bool> dicDocs = new Dictionary<string, bool> { { "/home/rita/docs", true } };
+
+            // Only files modified within the range are listed.
+            RestoreWorkers oWorker = oNewWorker(sAlternate, RestoreOptions.ReplaceOptions.REPLACE_ALL);
+            oWorker.EnableDateRange = true;
+            oWorker.DateRangeStart = new DateTime(2026, 3, 1);
+            oWorker.DateRangeEnd = new DateTime(2026, 4, 1);
+            Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oWorker, dicDocs));
+            Assert.Equal(new[] { "/home/rita/docs/march.txt" }, oWorker.GetRestoreListKeys().Select(k => oWorker.GetItemInRestoreListByID(k).FilePath));
+            Assert.Equal(2000UL, oWorker.nTotalCopySize);
+
+            // A file at the destination: kept or replaced as the option says.
+            byte[] arrLocal = { 1, 2, 3 };
+            Action<RestoreOptions.ReplaceOptions, DateTime, bool> vCase = (enumReplace, dtLocal, bReplaced) =>
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(sMarch));
+                File.WriteAllBytes(sMarch, arrLocal);
+                File.SetLastWriteTime(sMarch, dtLocal);
+                RestoreWorkers oCase = oNewWorker(sAlternate, enumReplace);
+                Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oCase, dicDocs));
+                Dictionary<string, RestoreErrors> dicResults = dicRestore(oCase);
+                Assert.Equal(bReplaced ? RestoreErrors.Success : RestoreErrors.RESTORE_EXIST, dicResults["/home/rita/docs/march.txt"]);
+                Assert.Equal(bReplaced ? dicUploaded["/home/rita/docs/march.txt"] : arrLocal, File.ReadAllBytes(sMarch));
+                oCase.ClearWorker();
+            };
+            vCase(RestoreOptions.ReplaceOptions.DONT_REPLACE, new DateTime(2026, 2, 1), false);
+            vCase(RestoreOptions.ReplaceOptions.NEW_ONLY, new DateTime(2026, 5, 1), false);
+            vCase(RestoreOptions.ReplaceOptions.NEW_ONLY, new DateTime(2026, 2, 1), true);
+            vCase(RestoreOptions.ReplaceOptions.REPLACE_ALL, new DateTime(2026, 5, 1), true);
+            Assert.Equal(new DateTime(2026, 3, 10), File.GetLastWriteTime(sMarch));
+        }
+
+        [Fact]
+        public void WrongEncryptionPasswordEndsTheFileAsCorrupted()
+        {
+            vUpload("/home/rita/docs/secret.bin", 4000, 0x6, new DateTime(2026, 3, 1));
+            string sAlternate = Path.Combine(sFolder, "restored");
+            RestoreWorkers oWorker = oNewWorker(sAlternate, RestoreOptions.ReplaceOptions.REPLACE_ALL);
+            oWorker.IsCustomEncrypted = true;
+            oWorker.EncryptionPassword = "not Rita's key";
+            Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oWorker, new Dictionary<string, bool> { { "/home/rita/docs/secret.bin", false } }));
+            bool? bSuccess = null;
+            oWorker.eventWorkerCopyComplete += (id, ok, err) => bSuccess = ok;
+
+            Dictionary<string, RestoreErrors> dicResults = dicRestore(oWorker);
+            Assert.Equal(RestoreErrors.FileCorrupted, dicResults["/home/rita/docs/secret.bin"]);
+            Assert.False(bSuccess);
+            Assert.False(Directory.Exists(Path.Combine(sAlternate, "docs")) && Directory.GetFiles(Path.Combine(sAlternate, "docs")).Length > 0);
+            oWorker.ClearWorker();
+        }
+
+        [Fact]
+        public void ListingEndsInItsEventsOnBadInputAndRetries()
+        {
+            vUpload("/home/rita/docs/a.txt", 1000, 0, new DateTime(2026, 3, 1));
+            vUpload("/home/rita/docs/b.txt", 500, 0, new DateTime(2026, 3, 1));
+            string sAlternate = Path.Combine(sFolder, "restored");
+            RestoreWorkers oWorker = oNewWorker(sAlternate, RestoreOptions.ReplaceOptions.REPLACE_ALL);
+            Dictionary<string, bool> dicDocs = new Dictionary<string, bool> { { "/home/rita/docs", true } };
+
+            // Nothing selected: the error event, not a wait without end.
+            Assert.Equal(DalvoniaErrorCodes.EC_INVALID_ARGUMENT, enumPopulate(oWorker, new Dictionary<string, bool>()));
+
+            // Another attempt on the same worker (totals reset as PopulateFiles does) counts
+            // every file again.
+            Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oWorker, dicDocs));
+            oWorker.nTotalCopySize = 0;
+            oWorker.nTotalDownloadSize = 0;
+            Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oWorker, dicDocs));
+            Assert.Equal(1500UL, oWorker.nTotalCopySize);
+            Assert.Equal(2, oWorker.GetRestoreListSize());
+
+        }
+
+        [Fact]
+        public void ColdStorageJobIsKeptOnDiskAndResumes()
+        {
+            vUpload("/home/rita/archive/old.bin", 6000, 0x40000, new DateTime(2025, 6, 1));
+            GetFilesAndFolders.UserInfo oUser = new GetFilesAndFolders.UserInfo { UserName = sEmail, Password = sPassword, GUID = sGUID };
+            BrowserManage oBrowser = new BrowserManage();
+            ArrayList lstEntries = null;
+            oBrowser.eventListFilesComplete += (files, path, cold) => lstEntries = files;
+            oBrowser.GetFilesToView(oUser, "", false);
+            Files oCold = lstEntries.Cast<Files>().Single();
+            Assert.True(oCold.IsColdStorage && !oCold.IsFile);
+            oBrowser.GetFilesToView(oUser, oCold.FilePath, true);
+            string sColdFolder = lstEntries.Cast<Files>().Single().FilePath;
+            Dictionary<string, bool> dicCold = new Dictionary<string, bool> { { sColdFolder, true } };
+
+            string sAlternate = Path.Combine(sFolder, "restored");
+            RestoreWorkers oFirst = oNewWorker(sAlternate, RestoreOptions.ReplaceOptions.REPLACE_ALL);
+            oFirst.bIsColdStorageRestore = true;
+            Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oFirst, dicCold));
+            Assert.Equal("1", oFirst.sColdStorageJobID);
+
+            // A second job while the first is open: refused, unless asked to drop the earlier one.
+            RestoreWorkers oSecond = oNewWorker(sAlternate, RestoreOptions.ReplaceOptions.REPLACE_ALL);
+            oSecond.bIsColdStorageRestore = true;
+            Assert.True(oSecond.InitCSRestoreJob(true));
+            Assert.True(oSecond.InitCSRestoreDBForWriting());
+            Assert.Equal(DalvoniaErrorCodes.HasRestoreJobsBefore, enumPopulate(oSecond, dicCold));
+            Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oSecond, dicCold, new ListFilesForDownload { ForceResetCSJobs = true }));
+            Assert.Equal("2", oSecond.sColdStorageJobID);
+            oSecond.CreateCSRestoreJobXml();
+            oSecond.ClearWorker();
+
+            // The job comes back from CSRestore.db and RestoreInfo.xml, and is restored when the
+            // service has the files ready.
+            RestoreWorkers oResumed = new RestoreWorkers();
+            Assert.True(oResumed.LoadCSReastoreInfoFromXml());
+            Assert.True(oResumed.InitCSRestoreJob(false));
+            Assert.True(oResumed.ReadFileInfoFromDB() && oResumed.ReadDeltaItemsFromDB() && oResumed.ReadChunksItemsFromDB() && oResumed.ReadFinishedItemsFromDB() && oResumed.ReadLastReadyItems());
+            Assert.Equal("2", oResumed.sColdStorageJobID);
+            Assert.Equal(sEmail, oResumed.GetMachineInfo().AccountEmail);
+            Assert.Equal(1, oResumed.GetRestoreListSize());
+            Assert.Equal(6000UL, oResumed.nTotalCopySize);
+
+            ColdStorageListCompleteHandler oReady = new ColdStorageListCompleteHandler();
+            oReady.SetSettings(Settings.GetInstance());
+            oReady.SetWorker(oResumed);
+            oReady.vSendOnlineHandlerRequest(oResumed.GetMachineInfo());
+            Assert.Equal(DalvoniaErrorCodes.Success, oReady.GetLastError());
+            Assert.Equal(oResumed.GetRestoreListKeys(), oReady.GetSuccessKeys());
+            Assert.All(dicRestore(oResumed).Values, e => Assert.Equal(RestoreErrors.Success, e));
+            vAssertRestored(sAlternate, "/home/rita/archive/old.bin", "archive/old.bin");
+
+            oReady.SetLastReceivedIDs(oReady.GetLastCSIDs());
+            oReady.vSendOnlineHandlerRequest(oResumed.GetMachineInfo());
+            Assert.Empty(oReady.GetSuccessKeys());
+            Assert.False(oReady.IsThereMore());
+            oResumed.ClearWorker();
+        }
     }
 }
