@@ -150,7 +150,8 @@ namespace BririRo
         }
 
         /// <summary>
-        /// The XSP client for one action: the plugin, its errors passed on as ErrorOccurred.
+        /// The XSP client for one action: the plugin set to the action's settings document, its
+        /// errors passed on as ErrorOccurred.
         /// </summary>
         protected XSPManager oCreateXspManager(XmlDocument xSettings)
         {
@@ -159,6 +160,7 @@ namespace BririRo
             {
                 throw new InvalidOperationException("No online plugin " + oSettings.ClassName);
             }
+            oXsp.SetSettings(xSettings.OuterXml);
             oXsp.ErrorOccurred += onlineObject_ErrorOccurred;
             return oXsp;
         }

@@ -402,6 +402,7 @@ namespace Timeline.Online
 												this._logger.LogToFile("     XspManager UploadChunks / Missing ErrorCode from Server", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
 												comStreamWrapper.Close();
 												this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)2017, "Missing ErrorCode From XSP Server.");
+												return;
 											}
 										}
 										finally

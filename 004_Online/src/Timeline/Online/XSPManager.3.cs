@@ -404,9 +404,7 @@ namespace Timeline.Online
                         _logger.LogToFile("     XspManager UploadChunks failed to read used space from headers: " + ex.Message, LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
                     }
 
-                    // A missing errorCode header is reported through af, but execution goes on.
-                    // Convert.ToInt32(null) returns 0, so the checks below then compare against
-                    // zero.
+                    // A missing errorCode header is reported through af and ends the upload.
                     if (sErrorCode != null)
                     {
                         _logger.LogToFile("     XspManager Upload Full Files ReturedErrorCode: " + sErrorCode.ToString(), LogActionStatus.STATUS_WARNING, LogActionType.ACTION_OTHER);
@@ -415,6 +413,7 @@ namespace Timeline.Online
                     {
                         _logger.LogToFile("     XspManager Upload Full Files Missing ErrorCode From XSP Server.", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_OTHER);
                         ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalError, "Missing ErrorCode From XSP Server.");
+                        return;
                     }
 
                     if (System.Convert.ToInt32(sErrorCode) == (int)DalvoniaErrorCodes.Success)

@@ -108,6 +108,7 @@ namespace Timeline.Online
                                 try
                                 {
                                     BytesRead = responseStream.Read(bufferFinal, startIndex, intBuffer);
+                                    if (BytesRead == 0) throw new IOException("The response ended before its length");
                                 }
                                 catch (IOException e)
                                 {
