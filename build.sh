@@ -13,6 +13,12 @@ if [ -n "$need" ]; then
 fi
 
 dotnet build Dalvonia.sln -nologo -v q || exit 1
+# Stand-ins beside the programs: the C library for their Windows DLL calls, and copies of the Mono
+# runtime named after Dalvonia.exe and QuavaNix.exe so that each runs under its own process name.
+for dir in bin tests/bin; do
+    gcc -shared -fPIC -O2 -o "$dir/libwin32stub.so" stubs/win32/win32stub.c || exit 1
+    for name in Dalvonia QuavaNix; do cp -f "$(readlink -f "$(command -v mono)")" "$dir/$name" || exit 1; done
+done
 
 export MONO_IOMAP=all
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)

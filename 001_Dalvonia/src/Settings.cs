@@ -334,5 +334,27 @@ namespace Dalvonia
         public static extern int SHGetFolderPath(IntPtr hwndOwner, int nFolder, IntPtr hToken, uint dwFlags, StringBuilder pszPath);
 
         #endregion
+
+        #region Service
+
+        /// <summary>
+        /// Reads the settings file again, its Features section with it; false when there is none.
+        /// </summary>
+        public bool LoadFeaturesXML()
+        {
+            LoadState();
+            return File.Exists(sSettingsFilePath);
+        }
+
+        /// <summary>
+        /// Server mode (Features:ServerMode): the service keeps the agent running under the
+        /// installer's account.
+        /// </summary>
+        public bool IsServerMode()
+        {
+            return GetBool("Features:ServerMode");
+        }
+
+        #endregion
     }
 }

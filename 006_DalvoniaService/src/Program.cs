@@ -1,15 +1,15 @@
-using System;
+using System.ServiceProcess;
 
 namespace DalvoniaService
 {
     /// <summary>
-    /// Start of DalvoniaService.exe.
+    /// Start of DalvoniaService.exe; run it with mono-service (a Windows service on Windows).
     /// </summary>
     static class Program
     {
         static void Main()
         {
-            Console.WriteLine("Run this program with mono-service.");
+            ServiceBase.Run(new DalvoniaService());
         }
     }
 }
