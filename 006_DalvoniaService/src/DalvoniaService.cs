@@ -727,7 +727,14 @@ namespace DalvoniaService
                         LogToFile("Service already started", LogActionStatus.Normal, LogActionType.Information);
                         return;
                     }
-                    this.RequestAdditionalTime(300000);
+                    try
+                    {
+                        this.RequestAdditionalTime(300000);
+                    }
+                    catch (NotImplementedException)
+                    {
+                        // Mono's ServiceBase lacks it; the start goes on without more time
+                    }
 
                     _checkInstallerTimer = new System.Timers.Timer(_userCheckTime);
                     _checkInstallerTimer.Elapsed += CheckUserEleapsed;
@@ -1123,7 +1130,7 @@ namespace DalvoniaService
             System.Console.WriteLine("Message Received in Main Thread : {0}", sPathWParams);
 
             string[] aExePath = sPathWParams.Split('|');
-            if (aExePath.Length < 1)
+            if (aExePath.Length < 3)
             {
                 LogToFile(string.Format("String <{0}> doesn't contain \"|\" separated tokens ", sPathWParams), LogActionStatus.Complete, LogActionType.Block);
                 return;
@@ -1362,7 +1369,7 @@ namespace DalvoniaService
 
                 Int32 dwRetVal = WTSEnumerateSessions(server, 0, 1, ref ppSessionInfo, ref dwCount);
                 Int32 dataSize = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
-                Int32 currentSession = (Int32)ppSessionInfo;
+                IntPtr currentSession = ppSessionInfo;
                 UInt32 bytes = 0;
                 if (dwRetVal != 0)
                 {
@@ -1407,9 +1414,6 @@ namespace DalvoniaService
                         string.Compare(parsedDomainName, domain, true) == 0))
                             {
                                 LogToFile("Installer session still active (user/domain match)", LogActionStatus.Normal, LogActionType.Information);
-                                WTSFreeMemory(ppSessionInfo);
-                                WTSFreeMemory(ppUserName);
-                                WTSFreeMemory(ppDomainName);
                                 sessionId = si.SessionID;
                                 count++;
                             }
@@ -1420,9 +1424,6 @@ namespace DalvoniaService
                             if (SID.CompareTo(sCurrentUserSID) == 0)
                             {
                                 LogToFile("Installer session still active (SID match)", LogActionStatus.Normal, LogActionType.Information);
-                                WTSFreeMemory(ppSessionInfo);
-                                WTSFreeMemory(ppUserName);
-                                WTSFreeMemory(ppDomainName);
                                 sessionId = si.SessionID;
                                 count++;
 
@@ -1478,7 +1479,7 @@ namespace DalvoniaService
 
                 Int32 dwRetVal = WTSEnumerateSessions(server, 0, 1, ref ppSessionInfo, ref dwCount);
                 Int32 dataSize = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
-                Int32 currentSession = (Int32)ppSessionInfo;
+                IntPtr currentSession = ppSessionInfo;
                 UInt32 bytes = 0;
                 if (dwRetVal != 0)
                 {

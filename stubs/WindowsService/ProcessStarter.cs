@@ -71,7 +71,7 @@ namespace UserProcess
         private int Start(string sWhere)
         {
             string sExe = m_sFullExeName;
-            if (!File.Exists(sExe) && File.Exists(sExe + ".exe"))
+            if (!sExe.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && File.Exists(sExe + ".exe"))
             {
                 sExe += ".exe";
             }
