@@ -408,5 +408,27 @@ namespace Dalvonia
         }
 
         #endregion
+
+        #region Service
+
+        /// <summary>
+        /// Reads the settings file again, its Features section with it; false when there is none.
+        /// </summary>
+        public bool LoadFeaturesXML()
+        {
+            LoadState();
+            return File.Exists(sSettingsFilePath);
+        }
+
+        /// <summary>
+        /// Server mode (Features:ServerMode): the service keeps the agent running under the
+        /// installer's account.
+        /// </summary>
+        public bool IsServerMode()
+        {
+            return GetBool("Features:ServerMode");
+        }
+
+        #endregion
     }
 }
