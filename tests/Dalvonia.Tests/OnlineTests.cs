@@ -259,6 +259,7 @@ namespace Dalvonia.Tests
             }
             Assert.True(bUploadInChunks(oUploadFile(sLocalFile("a2", 120, 9), "/home/ann/a"), 4096));
             string sBlobOfB = oServer.oStore.BlobPath(oAccount, sGUID, oStored("/home/ann/b"));
+            string sLinkOfB = oServer.sBlobUrl(oAccount, sGUID, oStored("/home/ann/b"));
             List<string> lstDone = new List<string>();
             oXsp.DeleteMultiFilesCompleteInner += (code, message, files) => lstDone.Add("deleted " + string.Join(",", files));
             oXsp.RemoveMultiFilesCompleteInner += (code, message, files) => lstDone.Add("removed " + string.Join(",", files));
@@ -273,6 +274,12 @@ namespace Dalvonia.Tests
             Assert.Equal(new[] { false, true }, lstVersionsOfA.Select(f => f.bDeleted));
             Assert.Empty(oServer.oStore.GetVersions(oAccount, sGUID, "/home/ann/b"));
             Assert.False(File.Exists(sBlobOfB));
+            DalvoniaOnlineManager oManager = new DalvoniaOnlineManager();
+            string sCompleted = null;
+            oManager.DownloadFromLinkCompleteEvent += (file, ok, code, id) => sCompleted = ok + " " + code;
+            oManager.vPrepareActions(new[] { xSettingsDoc(), xDoc("<OnlineApi><Action Name=\"DownloadFromLink\"><File URL=\"" + sLinkOfB + "\" Destination=\""
+                + Path.Combine(sFolder, "b") + "\" FileID=\"3\" Size=\"100\"/></Action></OnlineApi>") }, true);
+            Assert.Equal("False " + DalvoniaErrorCodes.NotFound, sCompleted);
             Assert.Empty(oServer.oStore.GetVersions(oAccount, sGUID, "/home/ann/c"));
             Assert.Single(oServer.oStore.GetVersions(oAccount, sGUID, "/home/ann/docs/c"));
             Assert.Empty(lstErrors);
