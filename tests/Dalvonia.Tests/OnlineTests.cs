@@ -282,6 +282,12 @@ namespace Dalvonia.Tests
             Assert.Equal("False " + DalvoniaErrorCodes.NotFound, sCompleted);
             Assert.Empty(oServer.oStore.GetVersions(oAccount, sGUID, "/home/ann/c"));
             Assert.Single(oServer.oStore.GetVersions(oAccount, sGUID, "/home/ann/docs/c"));
+
+            // The SOAP purge of 004 (Delete.DeleteFile) marks the same way.
+            string sTimeStamp = oXsp.GetTimeStamp();
+            object[] arrResult = new Delete(oServer.sUrl).DeleteFile(sEmail, oXsp.SH1(sEmail, sPassword, sTimeStamp), "ann-pc", sGUID, sTimeStamp, new[] { "/home/ann/docs/c" }, 1, new[] { "" }, new long[1], new long[1], new long[1], "", "");
+            Assert.Equal(0, Convert.ToInt32(arrResult[0]));
+            Assert.True(oStored("/home/ann/docs/c").bDeleted);
             Assert.Empty(lstErrors);
         }
 
