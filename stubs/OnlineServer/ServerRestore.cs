@@ -18,6 +18,8 @@ namespace OnlineServer
         private const uint FlagEncrypted = 0x4;
         private const uint FlagDeleted = 0x8;
         private const uint FlagColdStorage = 0x40000;
+        private const uint FlagBlockLevel = 0x40;
+        private const uint FlagBlockSource = 0x400;
         private const string ColdStorageRoot = "Cold Storage";
         private const int HasRestoreJobsBefore = 2042;
         private const int ColdListPage = 100;
@@ -232,7 +234,20 @@ namespace OnlineServer
                     lstFiles.Add(oFile);
                 }
             }
-            lstFiles.Sort((a, b) => string.CompareOrdinal(a.sPath, b.sPath));
+            if (string.IsNullOrEmpty(sVersion))
+            {
+                // A block-level version is a delta: its block source goes with it.
+                List<StoredFile> lstVersions = oStore.GetAllVersions(oAccount, sGUID);
+                foreach (StoredFile oBlock in lstFiles.FindAll(f => (f.nFlags & (FlagBlockLevel | FlagBlockSource)) == FlagBlockLevel))
+                {
+                    StoredFile oSource = lstVersions.FindLast(f => f.sPath == oBlock.sPath && f.nVersion < oBlock.nVersion && (f.nFlags & FlagBlockSource) != 0);
+                    if (oSource != null)
+                    {
+                        lstFiles.Add(oSource);
+                    }
+                }
+            }
+            lstFiles.Sort((a, b) => a.sPath == b.sPath ? a.nVersion.CompareTo(b.nVersion) : string.CompareOrdinal(a.sPath, b.sPath));
             List<StoredFile> lstPage = lstFiles.GetRange(Math.Min(lstFiles.Count, nIndex * nLimit), Math.Max(0, Math.Min(nLimit, lstFiles.Count - nIndex * nLimit)));
             bool bMore = (nIndex + 1) * (long)nLimit < lstFiles.Count;
 

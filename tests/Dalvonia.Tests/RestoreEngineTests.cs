@@ -68,6 +68,12 @@ namespace Dalvonia.Tests
         {
             byte[] arrBytes = new byte[nSize];
             new Random(sOnlinePath.Length * 31 + nSize).NextBytes(arrBytes);
+            vUploadBytes(sOnlinePath, arrBytes, nFlags, dtModified);
+        }
+
+        private void vUploadBytes(string sOnlinePath, byte[] arrBytes, uint nFlags, DateTime dtModified)
+        {
+            int nSize = arrBytes.Length;
             string sLocal = Path.Combine(sFolder, "local", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.GetDirectoryName(sLocal));
             File.WriteAllBytes(sLocal, arrBytes);
@@ -143,10 +149,32 @@ namespace Dalvonia.Tests
         private Dictionary<string, RestoreErrors> dicRestore(RestoreWorkers oWorker)
         {
             Dictionary<string, RestoreErrors> dicResults = new Dictionary<string, RestoreErrors>();
-            CountdownEvent oDone = new CountdownEvent(oWorker.GetRestoreListSize());
+            CountdownEvent oDone = new CountdownEvent(oWorker.GetRestoreListSize() - oWorker.GetDeltaListSize());
             oWorker.eventWorkerCopyComplete += (id, ok, err) =>
             {
-                lock (dicResults) dicResults[oWorker.GetItemInRestoreListByID(id).FilePath] = err;
+                RestoreFileInfoItem oItem = oWorker.GetItemInRestoreListByID(id);
+                if (oItem.IsBlockFile || oItem.IsBlockSource)
+                {
+                    // A block file and its source: the second copy starts the rebuild.
+                    lock (dicResults)
+                    {
+                        RestoreWorkers.DeltaItem oDelta = oWorker.GetItemFromDeltaListByID(HashGenerator.uComputeHashForString(oItem.FilePath));
+                        Assert.True(ok);
+                        if (!oDelta.IsAnyItemFinished)
+                        {
+                            oDelta.IsAnyItemFinished = true;
+                            return;
+                        }
+                        oWorker.AddItemToDeltaQueue(oDelta);
+                    }
+                    return;
+                }
+                lock (dicResults) dicResults[oItem.FilePath] = err;
+                oDone.Signal();
+            };
+            oWorker.eventWorkerXDeltaComplete += (id, ok, err) =>
+            {
+                lock (dicResults) dicResults[oWorker.GetItemFromDeltaListByID(id).BlockSourceItem.FilePath] = err;
                 oDone.Signal();
             };
             List<RestoreWorkers.DownloadFileInfo> lstDownloads = new List<RestoreWorkers.DownloadFileInfo>();
@@ -162,6 +190,21 @@ namespace Dalvonia.Tests
                     continue;
                 }
                 item.TempCacheLocation = oWorker.Options.sDownloadCacheFolder + nKey;
+                if (item.IsBlockFile || item.IsBlockSource)
+                {
+                    item.TempDeltaRepository = Path.Combine(oWorker.Options.sDownloadCacheFolder, "DeltaCache", nKey.ToString());
+                    ulong nDeltaID = HashGenerator.uComputeHashForString(item.FilePath);
+                    RestoreWorkers.DeltaItem oDelta = oWorker.GetItemFromDeltaListByID(nDeltaID);
+                    if (item.IsBlockSource)
+                    {
+                        oDelta.BlockSourceItem.TempDeltaRepository = item.TempDeltaRepository;
+                    }
+                    else
+                    {
+                        oDelta.BLockItem.TempDeltaRepository = item.TempDeltaRepository;
+                    }
+                    oWorker.AddOrUpdateItemInDeltaList(nDeltaID, oDelta, true);
+                }
                 oWorker.AddOrUpdateItemInRestoreList(nKey, item, true);
                 lstDownloads.Add(new RestoreWorkers.DownloadFileInfo { sURL = item.DownloadURL, fileID = nKey, size = item.FileSizeCompressed, sDownloadDestination = item.TempCacheLocation });
             }
@@ -366,6 +409,40 @@ namespace Dalvonia.Tests
             Assert.Empty(oReady.GetSuccessKeys());
             Assert.False(oReady.IsThereMore());
             oResumed.ClearWorker();
+        }
+
+        [Fact]
+        public void BlockLevelFileIsRebuiltFromItsSourceAndDelta()
+        {
+            byte[] arrBase = new byte[30000];
+            new Random(7).NextBytes(arrBase);
+            byte[] arrNew = (byte[])arrBase.Clone();
+            for (int i = 10000; i < 10500; i++)
+            {
+                arrNew[i] = (byte)(i % 251);
+            }
+            string sBase = Path.Combine(sFolder, "base.db");
+            string sNew = Path.Combine(sFolder, "new.db");
+            string sDelta = Path.Combine(sFolder, "delta.xd3");
+            File.WriteAllBytes(sBase, arrBase);
+            File.WriteAllBytes(sNew, arrNew);
+            System.Diagnostics.Process oXdelta = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdelta3", "-e -s \"" + sBase + "\" \"" + sNew + "\" \"" + sDelta + "\"") { UseShellExecute = false });
+            oXdelta.WaitForExit();
+            Assert.Equal(0, oXdelta.ExitCode);
+
+            vUploadBytes("/home/rita/docs/mail.db", arrBase, 0x400, new DateTime(2026, 3, 1));
+            vUploadBytes("/home/rita/docs/mail.db", File.ReadAllBytes(sDelta), 0x40, new DateTime(2026, 3, 2));
+
+            string sAlternate = Path.Combine(sFolder, "restored");
+            RestoreWorkers oWorker = oNewWorker(sAlternate, RestoreOptions.ReplaceOptions.REPLACE_ALL);
+            Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oWorker, new Dictionary<string, bool> { { "/home/rita/docs", true } }));
+            Assert.Equal(2, oWorker.GetRestoreListSize());
+            Assert.Equal(1, oWorker.GetDeltaListSize());
+
+            Assert.Equal(RestoreErrors.Success, dicRestore(oWorker)["/home/rita/docs/mail.db"]);
+            Assert.Equal(arrNew, File.ReadAllBytes(Path.Combine(sAlternate, "docs", "mail.db")));
+            Assert.Equal(new DateTime(2026, 3, 2), File.GetLastWriteTime(Path.Combine(sAlternate, "docs", "mail.db")));
+            oWorker.ClearWorker();
         }
     }
 }
