@@ -269,6 +269,35 @@ namespace Dalvonia.Tests
             Assert.Equal(dtModified, File.GetLastWriteTime(Path.Combine(sAlternate, "docs/plain.txt")));
             Assert.Empty(Directory.GetFiles(oWorker.Options.sDownloadCacheFolder));
             oWorker.ClearWorker();
+
+            DalvoniaErrorCodes? enumReported = null;
+            StatusReportOnlineHandler oStatus = new StatusReportOnlineHandler(Settings.GetInstance());
+            oStatus.eventStatusReportComplete += code => enumReported = code;
+            oStatus.SetStatus(new StatusReport { Type = StatusReport.ReportType.STATUS_RESTORE_SUCC, ReportDateUTC = DateTime.UtcNow, JobRunCount = 3, JobRunSize = 78000 });
+            oStatus.vSendOnlineHandlerRequest(oMachine());
+            Assert.Equal(DalvoniaErrorCodes.Success, enumReported);
+        }
+
+        [Fact]
+        public void ChosenVersionOfAFileIsRestored()
+        {
+            vUpload("/home/rita/docs/draft.txt", 800, 0, new DateTime(2026, 3, 1));
+            byte[] arrFirst = dicUploaded["/home/rita/docs/draft.txt"];
+            vUpload("/home/rita/docs/draft.txt", 900, 0x2, new DateTime(2026, 3, 5));
+            GetFilesAndFolders.UserInfo oUser = new GetFilesAndFolders.UserInfo { UserName = sEmail, Password = sPassword, GUID = sGUID };
+            DalvoniaErrorCodes enumCode;
+            List<QuavaNix.Restore.ViewInfo> lstVersions = new BrowserManage().GetFileVersions(oUser, "/home/rita/docs/draft.txt", false, out enumCode);
+            Assert.Equal(new[] { 2, 1 }, lstVersions.Select(v => v.OriginalVnum));
+            Assert.Equal(new ulong[] { 900, 800 }, lstVersions.Select(v => v.FileSize));
+
+            string sAlternate = Path.Combine(sFolder, "restored");
+            RestoreWorkers oWorker = oNewWorker(sAlternate, RestoreOptions.ReplaceOptions.REPLACE_ALL);
+            oWorker.IsVersionRestore = true;
+            oWorker.FileVersion = lstVersions[1].OriginalVnum;
+            Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oWorker, new Dictionary<string, bool> { { "/home/rita/docs/draft.txt", false } }));
+            Assert.Equal(RestoreErrors.Success, dicRestore(oWorker)["/home/rita/docs/draft.txt"]);
+            Assert.Equal(arrFirst, File.ReadAllBytes(Path.Combine(sAlternate, "docs", "draft.txt")));
+            oWorker.ClearWorker();
         }
 
         [Fact]

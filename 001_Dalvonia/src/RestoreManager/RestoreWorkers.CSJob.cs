@@ -42,9 +42,9 @@ namespace Dalvonia
 
         /// <summary>
         /// Opens the job's database; bCreateNew starts a new job (an old one is dropped), otherwise
-        /// the existing database must be there.
+        /// (as when an interrupted job resumes) the existing database must be there.
         /// </summary>
-        public bool InitCSRestoreJob(bool bCreateNew = true)
+        public bool InitCSRestoreJob(bool bCreateNew = false)
         {
             lock (_lockDB)
             {
