@@ -773,9 +773,16 @@ namespace DalvoniaService
             Process[] processes = Process.GetProcesses();
             foreach (Process process in processes)
             {
-                if (process.ProcessName == toBeSearched)
+                try
                 {
-                    return process;
+                    if (process.ProcessName == toBeSearched)
+                    {
+                        return process;
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                    // it exited since the list was taken: Mono reads the name only now
                 }
             }
             return null;
