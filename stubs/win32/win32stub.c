@@ -110,12 +110,13 @@ int32_t WTSEnumerateSessions(void *hServer, int32_t nReserved, int32_t nVersion,
     int nCount = ReadSessions(arrSessions, 64);
     /* One block: the array, then the station names ("Session<id>"). */
     WTS_SESSION_INFOA *pInfo = malloc(nCount * (sizeof(WTS_SESSION_INFOA) + 24) + 1);
-    char *pNames = (char *)(pInfo + nCount);
+    char *pNames;
     int i;
     if (!pInfo)
     {
         return 0;
     }
+    pNames = (char *)(pInfo + nCount);
     for (i = 0; i < nCount; i++)
     {
         pInfo[i].SessionId = arrSessions[i].nId;
