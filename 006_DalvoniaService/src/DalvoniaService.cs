@@ -877,7 +877,7 @@ namespace DalvoniaService
             {
                 LogToFile("Launching: " + strApplicationName + " -DelayServer", LogActionStatus.Normal, LogActionType.Information);
                 m_process = null;
-                m_process = new UserProcess.ProcessStarter(strApplicationName, strApplicationName, Args);
+                m_process = new UserProcess.ProcessStarter(strApplicationName, strApplicationName, "-DelayServer");
                 m_process.SetLogger(oLogger);
             }
             else

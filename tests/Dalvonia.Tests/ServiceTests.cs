@@ -222,7 +222,7 @@ namespace Dalvonia.Tests
             File.WriteAllText(Path.Combine(_sDir, "sessions.txt"), "0 Disconnected\n5 Active " + Environment.UserName + "\n");
             _oService.ChangeSession(SessionChangeReason.SessionLogon, 5);
             WaitFor(() => CallArguments().Length == 3 && AgentRuns());
-            Assert.Equal(new[] { "", "-ShutdownSrv", "-DelayServer" }, CallArguments());
+            Assert.Equal(new[] { "-DelayServer", "-ShutdownSrv", "-DelayServer" }, CallArguments());
             Assert.Contains("-DelayServer in session 5", NewLog());
             _oService.Stop();
             Assert.False(AgentRuns());
@@ -236,7 +236,7 @@ namespace Dalvonia.Tests
             File.WriteAllText(Path.Combine(_sDir, "sessions.txt"), "");
             _oService.ChangeSession(SessionChangeReason.SessionLogoff, 3);
             WaitFor(() => CallArguments().Length == 2);
-            Assert.Equal(new[] { "-DelayServer", "" }, CallArguments());
+            Assert.Equal(new[] { "-DelayServer", "-DelayServer" }, CallArguments());
             Assert.Contains("with the installer's token", NewLog());
             _oService.Stop();
             Assert.False(AgentRuns());
