@@ -25,10 +25,10 @@ namespace Dalvonia.Tests
         private const string sEmail = "ann@example.com";
         private const string sPassword = "secret";
         private const string sGUID = "machine-1";
-        private static int nNextPort = 8800;
+        private static int nNextPort = Environment.TickCount & 0xffff;
 
         private readonly string sFolder = sNewTempFolder();
-        private readonly Server oServer;
+        private Server oServer;
         private readonly Account oAccount;
         private readonly XSPManager oXsp;
         private readonly string sOldServerURL = Settings.GetInstance()._OnlineSettings.ServerURL;
@@ -39,8 +39,19 @@ namespace Dalvonia.Tests
             string sData = Path.Combine(sFolder, "server");
             Directory.CreateDirectory(sData);
             File.WriteAllText(Path.Combine(sData, "accounts.txt"), sEmail + " " + sPassword + "\n");
-            oServer = new Server(8800 + (nNextPort++ - 8800) % 20, sData);
-            oServer.Start();
+            // Ports 8800-8819 in turn; one still held by an earlier run is skipped.
+            for (int nTry = 0; oServer == null; nTry++)
+            {
+                try
+                {
+                    oServer = new Server(8800 + nNextPort++ % 20, sData);
+                    oServer.Start();
+                }
+                catch (Exception) when (nTry < 19)
+                {
+                    oServer = null;
+                }
+            }
             oAccount = oServer.oStore.Authenticate(sEmail, sPassword);
             Settings.GetInstance().LoadOnlineSettings(sEmail, sPassword, sGUID, "ann-pc");
             Settings.GetInstance()._OnlineSettings.ServerURL = oServer.sUrl;
