@@ -296,7 +296,7 @@ namespace Dalvonia.Tests
 
             // The SOAP purge of 004 (Delete.DeleteFile) marks the same way.
             string sTimeStamp = oXsp.GetTimeStamp();
-            object[] arrResult = new Delete(oServer.sUrl).DeleteFile(sEmail, oXsp.SH1(sEmail, sPassword, sTimeStamp), "ann-pc", sGUID, sTimeStamp, new[] { "/home/ann/docs/c" }, 1, new[] { "" }, new long[1], new long[1], new long[1], "", "");
+            object[] arrResult = new global::Delete(oServer.sUrl).DeleteFile(sEmail, oXsp.SH1(sEmail, sPassword, sTimeStamp), "ann-pc", sGUID, sTimeStamp, new[] { "/home/ann/docs/c" }, 1, new[] { "" }, new long[1], new long[1], new long[1], "", "");
             Assert.Equal(0, Convert.ToInt32(arrResult[0]));
             Assert.True(oStored("/home/ann/docs/c").bDeleted);
             Assert.Empty(lstErrors);

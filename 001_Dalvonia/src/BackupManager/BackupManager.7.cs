@@ -65,7 +65,7 @@ namespace Dalvonia.BackupManager
 
                     }
                     #endregion
-                    nUploadedCountPerBackupRun = nUploadedCountPerBackupRun + filesName.Length;
+                    nUploadedCountPerBackupRun++;
                     // Guards the division below; with nothing populated, dTotalProgress keeps its
                     // previous value.
                     if (oFilesPopulator.nPopulatedCount > 0)
@@ -192,11 +192,11 @@ namespace Dalvonia.BackupManager
         /// <summary>
         /// Progress is weighted 80% by size and 20% by count. Example: half the bytes and a tenth
         /// of the files gives 40 + 2 = 42. The ratios use the _totalReindexSize and
-        /// _totalReIndexCount fields; totalFiles and totalSize are only passed on to fb.
+        /// _totalReIndexCount fields; totalFiles and totalSize are only passed on to HybridReindexProgressEvent.
         /// </summary>
         private void ReindexProgress(long CountSoFar, long SizeSoFar,long totalFiles, long totalSize, bool force = false)
         {
-            if (fb != null)
+            if (HybridReindexProgressEvent != null)
             {
 
                 double percentageSizeRatio = _totalReindexSize > 0 ? (((double)SizeSoFar / _totalReindexSize) * 100.0) : 0;
@@ -216,7 +216,7 @@ namespace Dalvonia.BackupManager
                 //To limit progress sent "SEND IT ONLY EVERY HALF A SECOND" it will anyway copy the rest after
                 if(lastReIndexProgressSent + new TimeSpan(0,0,0,0,500) < DateTime.Now || lastReIndexProgressSent == DateTime.MinValue)
                 {
-                    fb.BeginInvoke(percentage, totalFiles, totalSize, null, null);
+                    HybridReindexProgressEvent.BeginInvoke(percentage, totalFiles, totalSize, null, null);
                     lastReIndexProgressSent = DateTime.Now;
                 }
             }
@@ -717,13 +717,13 @@ namespace Dalvonia.BackupManager
         }
 
         /// <summary>
-        /// Exceptions thrown by the ew handler are logged here and never reach the upload handler.
+        /// Exceptions thrown by the BackupManagerErrorOcurredEvent handler are logged here and never reach the upload handler.
         /// </summary>
         void oUploadOnlineHandler_OnlineHandlerError(DalvoniaErrorCodes errorCode, string sErrorMessage)
         {
             try
             {
-                ew.Invoke(errorCode, sErrorMessage);
+                BackupManagerErrorOcurredEvent.Invoke(errorCode, sErrorMessage);
             }
             catch (Exception ex)
             {
@@ -735,7 +735,7 @@ namespace Dalvonia.BackupManager
         {
             try
             {
-                eu.Invoke(oProgressInfo);
+                BackupManagerProgressEvent.Invoke(oProgressInfo);
             }
             catch (Exception ex)
             {
@@ -776,7 +776,7 @@ namespace Dalvonia.BackupManager
         {
             try
             {
-                ew.Invoke(errorCode, sErrorMessage);
+                BackupManagerErrorOcurredEvent.Invoke(errorCode, sErrorMessage);
             }
             catch (Exception ex)
             {
@@ -901,9 +901,9 @@ namespace Dalvonia.BackupManager
         {
             BackupProgressInfo oProgressInfo = new BackupProgressInfo();
             oProgressInfo.enumProgressState = enumState;
-            // Unlike the handler wrappers above, an exception from eu is not caught here and
+            // Unlike the handler wrappers above, an exception from BackupManagerProgressEvent is not caught here and
             // reaches the caller.
-            eu.Invoke(oProgressInfo);
+            BackupManagerProgressEvent.Invoke(oProgressInfo);
         }
 
         /// <summary>

@@ -4,7 +4,6 @@ using System.Text;
 using System.IO;
 using LanreNor;
 using System.Threading;
-using Dalvonia.BackupEngine;
 using Dalvonia.CommonTypes;
 using System.Data;
 
@@ -29,7 +28,7 @@ namespace Dalvonia.BackupManager
 
                 //DisAllowed Connection Type
                 Stop(true, false);
-                ew(DalvoniaErrorCodes.DALVONIA_FILE_DOES_NOT_EXIST_4031, "InvalidConnectionType");
+                BackupManagerErrorOcurredEvent(DalvoniaErrorCodes.DALVONIA_FILE_DOES_NOT_EXIST_4031, "InvalidConnectionType");
                 return true;
             }
             else
@@ -79,7 +78,7 @@ namespace Dalvonia.BackupManager
             progressInfo.nFilesCount = 1;
             progressInfo.bIsXDeltaProgress = true;
 
-            eu(progressInfo);
+            BackupManagerProgressEvent(progressInfo);
         }
 
         /// <summary>
@@ -96,7 +95,7 @@ namespace Dalvonia.BackupManager
             progressInfo.dFileProgressPercentage = -99;
             progressInfo.bIsVssProgress = true;
 
-            eu(progressInfo);
+            BackupManagerProgressEvent(progressInfo);
         }
 
         /// <summary>
@@ -327,7 +326,7 @@ namespace Dalvonia.BackupManager
                             _VSSManager = VSSManager.VSSSnapshotManager.GetInstance();
                             _VSSManager.SetLog(CoreStaticMembers.ologger);
                         }
-                        _VSSManager.GetVssVolumePath(source, ref vssPath);
+                        _VSSManager.GetVssVolumePath(source, out vssPath);
                     }
 
                     // If no snapshot path is returned, the copy falls back to reading the live

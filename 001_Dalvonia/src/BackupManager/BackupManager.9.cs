@@ -3,26 +3,16 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
-using LanreNor.Scanner;
 using System.IO;
 using GenieLog;
 using LanreNor;
 using Dalvonia.CommonTypes;
 using Dalvonia.HybridBackup;
-using Win32;
 using System.Security.Principal;
 using System.Security.AccessControl;
-using GenieTimeSchedulerProj;
 using System.Security.Cryptography;
-using Dalvonia.WebCallCEWrapper;
-using ReadWriteCsv;
-using LanreNor.BackupScanner;
-using SharedLib.BackupCache;
-using SharedLib.Cache;
 using System.Collections.Concurrent;
-using Microsoft.Win32.TaskScheduler;
 
-using Dalvonia.BlockBackup;
 
 
 namespace Dalvonia.BackupManager
@@ -158,12 +148,12 @@ namespace Dalvonia.BackupManager
 
                     String strBackupDrive = Directory.GetDirectoryRoot(mainSetting._Configurations.HybridBackupFolder);
 
-                    if(Win32.Win32.PathIsUNC(mainSetting._Configurations.HybridBackupFolder))
+                    if(Win32.PathIsUNC(mainSetting._Configurations.HybridBackupFolder))
                     {
                         CoreStaticMembers.ologger.LogToFile("Hybrid path is UNC");
                         try
                         {
-                            ulHybridDriveSpace = Win32.Win32.GetFreeSpaceFromPath(mainSetting._Configurations.HybridBackupFolder);
+                            ulHybridDriveSpace = Win32.GetFreeSpaceFromPath(mainSetting._Configurations.HybridBackupFolder);
                         }
                         catch (Exception e)
                         {
@@ -335,11 +325,11 @@ namespace Dalvonia.BackupManager
                                     //check drive space only
                                     ulong ulHybridDriveCurrentFreeSpace = 0;
 
-                                    if (Win32.Win32.PathIsUNC(mainSetting._Configurations.HybridBackupFolder))
+                                    if (Win32.PathIsUNC(mainSetting._Configurations.HybridBackupFolder))
                                     {
                                         try
                                         {
-                                            ulHybridDriveCurrentFreeSpace = Win32.Win32.GetFreeSpaceFromPath(mainSetting._Configurations.HybridBackupFolder);
+                                            ulHybridDriveCurrentFreeSpace = Win32.GetFreeSpaceFromPath(mainSetting._Configurations.HybridBackupFolder);
                                         }
                                         catch (Exception e)
                                         {
