@@ -4,17 +4,13 @@ using System.IO;
 using System.Threading;
 using Dalvonia.CommonTypes;
 using LanreNor;
-using System.Windows.Forms;
-using LanreNor.EventParameters;
-using Dalvonia.Core.OverlayComObj;
 using System.Xml;
-using LogManager;
 
 namespace Dalvonia
 {
     /// <summary>
-    /// Runs one background thread per data category and counts running scans in _counter. The
-    /// counter is not synchronised across threads.
+    /// Runs one background thread per data category and counts running scans in _counter, which
+    /// the threads change with Interlocked.
     /// </summary>
     public class DataSelectionScanerManager
     {
@@ -41,6 +37,9 @@ namespace Dalvonia
 
         private Settings _settingsObj = Settings.GetInstance();
         public List<Scanner.GlobalRuleObj> _autoExcludeAndFiltersPaths = new List<Scanner.GlobalRuleObj>();
+        // The rules each reload put into _autoExcludeAndFiltersPaths, taken out again by the next reload.
+        private List<Scanner.GlobalRuleObj> _lstAutoExcludeRules = new List<Scanner.GlobalRuleObj>();
+        private List<Scanner.GlobalRuleObj> _lstFilterRules = new List<Scanner.GlobalRuleObj>();
         private Dictionary<string, long> _SizeFilter = new Dictionary<string, long>();
         private DalvoniaDataManager _dalvoniaDataMan = new DalvoniaDataManager();
 
@@ -84,7 +83,7 @@ namespace Dalvonia
             // The counter is reset before aborting, so IsAllScanersCompleted reports true at once.
             // Thread.Abort raises ThreadAbortException inside the scan, and the worker's catch
             // logs it, so an abort never reaches the decrement or completion path.
-            _counter = 0;
+            Interlocked.Exchange(ref _counter, 0);
             if (othread != null)
                 othread.Abort();
             if (othread1 != null)
@@ -116,7 +115,7 @@ namespace Dalvonia
         {
             // The counter is reset to zero even though only one type's thread is aborted. Any
             // other scans still running are then no longer counted by IsAllScanersCompleted.
-            _counter = 0;
+            Interlocked.Exchange(ref _counter, 0);
             if (othread != null && DataType == DataSelectionType.Desktop)
                 othread.Abort();
             if (othread1 != null && DataType == DataSelectionType.Photos)
@@ -129,13 +128,13 @@ namespace Dalvonia
                 othread4.Abort();
             if (othread5 != null && DataType == DataSelectionType.Office)
                 othread5.Abort();
-            if (othread6 != null && DataType == DataSelectionType.OfflineBookReaders)
+            if (othread6 != null && DataType == DataSelectionType.Books)
                 othread6.Abort();
             if (othread7 != null && DataType == DataSelectionType.Bookmarks)
                 othread7.Abort();
-            if (othread8 != null && DataType == DataSelectionType.Document)
+            if (othread8 != null && DataType == DataSelectionType.Documents)
                 othread8.Abort();
-            if (othread9 != null && DataType == DataSelectionType.Email)
+            if (othread9 != null && DataType == DataSelectionType.Mail)
                 othread9.Abort();
             if (othread10 != null && DataType == DataSelectionType.FilesFolders)
                 othread10.Abort();
@@ -154,9 +153,10 @@ namespace Dalvonia
         // start all scanners
         public void Start()
         {
-            // The shared file list is reset before the ten category threads are launched. This
-            // overload does not start files/folders or cold-storage scans.
+            // The shared file list is reset before the ten category threads are launched, and the
+            // ten are counted. This overload does not start files/folders or cold-storage scans.
             Scanner.InitFilesList();
+            Interlocked.Add(ref _counter, 10);
 
             // One dictionary instance is passed to all threads. The category scan methods ignore
             // their parameter.
@@ -188,10 +188,7 @@ namespace Dalvonia
         // start scanner for datatype
         public void Start(DataSelectionType DataType, List<string> FilesFoldersList = null)
         {
-            // Only this overload counts running scans. Start() with no arguments never increments
-            // the counter, but each scan it launches still decrements it in SearchDataDirectory,
-            // so the counter can drop below zero.
-            _counter++;
+            Interlocked.Increment(ref _counter);
             Dictionary<string, object> _obj = new Dictionary<string, object>();
 
             #region Thread Starts
@@ -221,7 +218,7 @@ namespace Dalvonia
                     othread5 = new Thread(new ParameterizedThreadStart(this.DoScanOffice));
                     othread5.Start(_obj);
                     break;
-                case DataSelectionType.OfflineBookReaders:
+                case DataSelectionType.Books:
                     othread6 = new Thread(new ParameterizedThreadStart(this.DoScanBooks));
                     othread6.Start(_obj);
                     break;
@@ -229,11 +226,11 @@ namespace Dalvonia
                     othread7 = new Thread(new ParameterizedThreadStart(this.DoScanBookmarks));
                     othread7.Start(_obj);
                     break;
-                case DataSelectionType.Document:
+                case DataSelectionType.Documents:
                     othread8 = new Thread(new ParameterizedThreadStart(this.DoScanDocuments));
                     othread8.Start(_obj);
                     break;
-                case DataSelectionType.Email:
+                case DataSelectionType.Mail:
                     othread9 = new Thread(new ParameterizedThreadStart(this.DoScanMail));
                     othread9.Start(_obj);
                     break;
@@ -390,7 +387,7 @@ namespace Dalvonia
 
                 _zDObj = _dalvoniaDataMan.GetDataObject(DalvoniaDataManager.DalvoniaData.OfflineBook, null);
                 // Search Books
-                SearchDataDirectory(_zDObj, DataSelectionType.OfflineBookReaders, ref _size, ref _realSize);
+                SearchDataDirectory(_zDObj, DataSelectionType.Books, ref _size, ref _realSize);
             }
             catch (Exception ex)
             {
@@ -430,7 +427,7 @@ namespace Dalvonia
 
                 _zDObj = _dalvoniaDataMan.GetDataObject(DalvoniaDataManager.DalvoniaData.Document, null);
                 // Search Document
-                SearchDataDirectory(_zDObj, DataSelectionType.Document, ref _size, ref _realSize);
+                SearchDataDirectory(_zDObj, DataSelectionType.Documents, ref _size, ref _realSize);
             }
             catch (Exception ex)
             {
@@ -450,7 +447,7 @@ namespace Dalvonia
 
                 _zDObj = _dalvoniaDataMan.GetDataObject(DalvoniaDataManager.DalvoniaData.Mail, null);
                 // Search Mail
-                SearchDataDirectory(_zDObj, DataSelectionType.Email, ref _size, ref _realSize);
+                SearchDataDirectory(_zDObj, DataSelectionType.Mail, ref _size, ref _realSize);
             }
             catch (Exception ex)
             {
@@ -513,7 +510,7 @@ namespace Dalvonia
                     // A null list completes at once with NoError, so callers still get a
                     // completion event for this type and the counter stays balanced with the
                     // increment in Start.
-                    _counter--;
+                    Interlocked.Decrement(ref _counter);
                     Dictionary<string, string> diparam = new Dictionary<string, string>();
                     diparam["DataType"] = DataSelectionType.FilesFolders.ToString();
                     _actionComplete(DalvoniaErrorCodes.NoError, diparam);
@@ -576,7 +573,7 @@ namespace Dalvonia
                 {
                     // Same early completion as for files and folders: a null cold-storage list
                     // still decrements the counter and reports NoError for ColdStorage.
-                    _counter--;
+                    Interlocked.Decrement(ref _counter);
                     Dictionary<string, string> diparam = new Dictionary<string, string>();
                     diparam["DataType"] = DataSelectionType.ColdStorage.ToString();
                     _actionComplete(DalvoniaErrorCodes.NoError, diparam);
@@ -661,7 +658,7 @@ namespace Dalvonia
                 // The counter is decremented only after every path has been searched. If any
                 // exception is thrown above, the catch below skips this decrement and the
                 // completion event, so IsAllScanersCompleted stays false for that run.
-                _counter--;
+                Interlocked.Decrement(ref _counter);
 
                 Dictionary<string, string> param = new Dictionary<string, string>();
                 param["DataType"] = DataType.ToString();
@@ -676,6 +673,8 @@ namespace Dalvonia
 
         public void UpdateAutoExclude()
         {
+            this._autoExcludeAndFiltersPaths.RemoveAll(_lstAutoExcludeRules.Contains);
+            _lstAutoExcludeRules.Clear();
             #region Skipped
             if (_settingsObj._Configurations.EnableAutoExclude)
             {
@@ -717,9 +716,8 @@ namespace Dalvonia
                     {
                     }
 
-                    // Rules are appended and never cleared, so calling this again adds duplicate
-                    // entries.
                     this._autoExcludeAndFiltersPaths.Add(_tmp);
+                    _lstAutoExcludeRules.Add(_tmp);
                 }
 
                 // The extra exclusion file is optional and is loaded into the same document
@@ -754,6 +752,7 @@ namespace Dalvonia
                         }
 
                         this._autoExcludeAndFiltersPaths.Add(_tmp);
+                        _lstAutoExcludeRules.Add(_tmp);
                     }
                 }
 
@@ -771,6 +770,7 @@ namespace Dalvonia
                         _tmp.IncludeSubDir = true;
                         _tmp.RuleType = Scanner.ExcludeRule.DIRECTORY;
                         this._autoExcludeAndFiltersPaths.Add(_tmp);
+                        _lstAutoExcludeRules.Add(_tmp);
                     }
                 }
                 #endregion
@@ -780,15 +780,15 @@ namespace Dalvonia
                 {
                     Scanner.GlobalRuleObj _tmp = new Scanner.GlobalRuleObj();
                     string _path = this._settingsObj._Configurations.CacheFolder;
-                    _path = _path.Remove(_path.LastIndexOf(@"\"));
+                    _path = Path.GetDirectoryName(_path);
                     _tmp.Path = _path;
-                    // Strips the last backslash segment, so the exclusion covers the cache
-                    // folder's parent, e.g. "D:\Data\Cache" becomes "D:\Data". With no backslash,
-                    // LastIndexOf returns -1 and Remove throws, so the cache exclusion is only
-                    // valid for a rooted path.
+                    // Strips the last path segment, so the exclusion covers the cache folder's
+                    // parent, e.g. "D:\Data\Cache" becomes "D:\Data" (a trailing separator is the
+                    // segment stripped, so "D:\Data\Cache\" excludes the cache folder itself).
                     _tmp.IncludeSubDir = true;
                     _tmp.RuleType = Scanner.ExcludeRule.DIRECTORY;
                     this._autoExcludeAndFiltersPaths.Add(_tmp);
+                    _lstAutoExcludeRules.Add(_tmp);
                 }
                 #endregion
             }
@@ -803,6 +803,8 @@ namespace Dalvonia
             //for example when the users configure filters from the filtering tab
 
             #region Users Filters
+            this._autoExcludeAndFiltersPaths.RemoveAll(_lstFilterRules.Contains);
+            _lstFilterRules.Clear();
             if (System.IO.File.Exists(_settingsObj._DalvoniaPaths.FiltersPath))
             {
                 XmlDocument xmlDoc = new XmlDocument();
@@ -864,9 +866,8 @@ namespace Dalvonia
                         if (_date > DateTime.MinValue)
                             _tmp.TimeRule = _date;
 
-                        // Like UpdateAutoExclude, this appends without clearing, so reloading
-                        // filters on an existing list duplicates rules.
                         this._autoExcludeAndFiltersPaths.Add(_tmp);
+                        _lstFilterRules.Add(_tmp);
                 }
             }
             #endregion

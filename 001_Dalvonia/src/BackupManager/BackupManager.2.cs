@@ -10,7 +10,7 @@ using System.Security.Cryptography.X509Certificates;
 using Dalvonia.Versioning;
 using Dalvonia.xDeltaManager;
 using Dalvonia.DataXMlHandler;
-using Scanner;
+using static Dalvonia.Scanner;
 using Dalvonia.CommonTypes;
 using LanreNor;
 namespace Dalvonia.BackupManager

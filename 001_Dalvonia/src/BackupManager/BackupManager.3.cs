@@ -1,7 +1,7 @@
 using GenieLog;
 using Ionic.Zip;
 using Microsoft.Win32;
-using Scanner;
+using static Dalvonia.Scanner;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -10,7 +10,7 @@ using Dalvonia.DataXMlHandler;
 using LanreNor;
 using System.Timers;
 using Dalvonia.CommonTypes;
-using Scanner;
+using static Dalvonia.Scanner;
 using System.IO;
 using DalvoniaWatcher;
 using VSSManager;

@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading;
 using Dalvonia.CommonTypes;
 using Dalvonia.DataXMlHandler;
-using Scanner;
+using static Dalvonia.Scanner;
 
 namespace Dalvonia.BackupManager
 {
