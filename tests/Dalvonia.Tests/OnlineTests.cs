@@ -136,8 +136,11 @@ namespace Dalvonia.Tests
         [Fact]
         public void FileUploadedInChunksComesBackThroughEveryDownloadPath()
         {
-            string sLocal = sLocalFile("report.bin", 10000, 1);
-            Assert.True(bUploadInChunks(oUploadFile(sLocal, @"C:\Users\ann\report.bin"), 4096));
+            // A name and EXIF data that no HTTP header takes as they are.
+            string sLocal = sLocalFile("報告.bin", 10000, 1);
+            GSFile oUpload = oUploadFile(sLocal, @"C:\Users\ann\report.bin");
+            oUpload.exifDataAsXML = "<Exif>\r\n<Make>Dalvonia</Make>\r\n</Exif>";
+            Assert.True(bUploadInChunks(oUpload, 4096));
 
             StoredFile oFile = oStored(@"C:\Users\ann\report.bin");
             Assert.Equal(sHash(sLocal), oFile.sHash);

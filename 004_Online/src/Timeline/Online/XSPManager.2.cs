@@ -117,9 +117,9 @@ namespace Timeline.Online
 							httpWebRequest.Headers.Add("MachineGUID", GUID);
 							httpWebRequest.Headers.Add("SmallThumbHash", gsFile.smallThumbHash.ToString());
 							httpWebRequest.Headers.Add("LargeThumbHash", gsFile.largeThumbHash.ToString());
-							httpWebRequest.Headers.Add("Exif", gsFile.exifDataAsXML);
+							httpWebRequest.Headers.Add("Exif64", sEncodeBase64(gsFile.exifDataAsXML));
 							httpWebRequest.Headers.Add("fileCost", gsFile.fileCost.ToString());
-							httpWebRequest.Headers.Add("fileGUID", fileName.ToString());
+							httpWebRequest.Headers.Add("fileGUID", sEncodeBase64(fileName));
 							bool CESEnabled = Settings.GetInstance()._DalvoniaCESConfig.CESEnabled;
 							if (gsFile.isDalvoniaDataArchive)
 							{
