@@ -61,7 +61,11 @@ namespace Dalvonia.Tests
 
         public void Dispose()
         {
+            // The client's idle connections to the stand-in end here, not while the test domain unloads.
+            System.Net.ServicePoint oServicePoint = System.Net.ServicePointManager.FindServicePoint(new Uri(oServer.sUrl));
+            oServicePoint.CloseConnectionGroup("");
             oServer.Stop();
+            Thread.Sleep(200);
             Settings.GetInstance()._OnlineSettings.ServerURL = sOldServerURL;
             Directory.Delete(sFolder, true);
         }
