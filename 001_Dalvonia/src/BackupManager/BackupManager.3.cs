@@ -691,8 +691,9 @@ namespace Dalvonia.BackupManager
 					try
 					{
 						// The name is the dedup temp folder, then the path hash, the extension and
-						// "._GSXML". For example, "C:\a\b.doc" gives "<hash>.doc._GSXML".
-						System.IO.File.Delete(this.oSettings._DalvoniaPaths.DeDupTempFolderPath + HashGenerator.sComputeHashForString(sFilePath) + Path.GetExtension(sFilePath) + "._GSXML");
+						// "._GSxml" (as the dedup check names it; names differ by case here). For
+						// example, "C:\a\b.doc" gives "<hash>.doc._GSxml".
+						System.IO.File.Delete(this.oSettings._DalvoniaPaths.DeDupTempFolderPath + HashGenerator.sComputeHashForString(sFilePath) + Path.GetExtension(sFilePath) + "._GSxml");
 					}
 					catch (Exception)
 					{
@@ -788,9 +789,9 @@ namespace Dalvonia.BackupManager
 				{
 					try
 					{
-						// The cache copy uses the hash, the extension and ".GSXML". The dedup temp
-						// copy below has no suffix.
-						System.IO.File.Delete(oSettings._DalvoniaPaths.BackupCacheDirectory + HashGenerator.sComputeHashForString(strPath) + Path.GetExtension(strPath) + ".GSXML");
+						// The cache copy's metadata uses the hash, the extension and ".gsxml". The
+						// dedup temp copy below has no suffix.
+						System.IO.File.Delete(oSettings._DalvoniaPaths.BackupCacheDirectory + HashGenerator.sComputeHashForString(strPath) + Path.GetExtension(strPath) + ".gsxml");
 					}
 					catch (Exception)
 					{
