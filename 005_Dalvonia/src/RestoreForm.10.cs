@@ -3,15 +3,11 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Timers;
 using System.Windows.Forms;
-using LogManager;
 using Transitions;
 using DalvoniaListViewLib;
-using Dalvonia.DetailedProgress;
 using QuavaNix;
 using QuavaNix.BrowserManage;
 using LanreNor;
-using Dalvonia.Service.Common;
-
 namespace Dalvonia
 {
     public partial class RestoreForm : System.Windows.Forms.Form

@@ -5,9 +5,7 @@ using System.Threading;
 //
 using GenieLog;
 using QuavaNix.BrowserManage;
-using ExceptionReporter;
 //
-using CommonUIFunctions;
 using DalvoniaListViewLib;
 using Dalvonia.CommonTypes;
 using Transitions;

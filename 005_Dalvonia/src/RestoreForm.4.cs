@@ -4,26 +4,13 @@ using System.Drawing;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
-using ExceptionReporting.SharedLibrary;
-using Dalvonia.GenericHelperLIB;
-using GetFilesAndFolders;
-using DalvoniaCompleteCyclePurposeFacade;
-using DalvoniaCompleteCyclePurposeFacade.DalvoniaActions;
 using DalvoniaListViewLib;
-using DevNetGlobalCache;
 using Dalvonia;
 using Dalvonia.CommonTypes;
 using QuavaNix;
-using QuavaNix.Properties;
 using LanreNor;
-using LanreNor.Settings;
-using LanreNor.UserNotifications;
-using Environment = Dalvonia.CommonTypes.Environment;
 using QuavaNix.BrowserManage;
 using GenieLog;
-using ColdStorageUpload;
-using EmailSharedLib.JSON;
-
 namespace Dalvonia
 {
     public partial class RestoreForm : Form

@@ -1,5 +1,4 @@
 namespace Dalvonia {
-    using ExceptionReporter.WinForms;
     using System;
     using System.Collections.Generic;
     using System.IO;
@@ -11,7 +10,7 @@ namespace Dalvonia {
     using Transitions;
     using Dalvonia.CommonTypes;
     using QuavaNix;
-    using QuavaNix;
+    using LanreNor;
 
     public partial class RestoreForm : Form {
 

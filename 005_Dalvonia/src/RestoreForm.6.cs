@@ -4,26 +4,12 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Timers;
 using System.Windows.Forms;
-using DalvoniaStructBase.Cold;
 using LanreNor;
-using ExceptionReporter;
-using Globals = Dalvonia.Globals;
 using Dalvonia.CommonTypes;
-using Dalvonia.Forms;
 using System.Runtime.InteropServices;
 using GMessageBox;
-using DalvoniaStructBase.Complements;
-using DalvoniaStructBase.Online;
-using DalvoniaStructBase.BackupNotification;
 using System.IO;
-using DalvoniaStructBase.Container;
 using System.IO.Pipes;
-using DalvoniaStructBase.BackupActivity;
-using LanreNor.AppRelated;
-using LanreNor.GenConfig;
-using DevNetGlobalCache;
-
-
 namespace Dalvonia
 {
 	/// <summary>

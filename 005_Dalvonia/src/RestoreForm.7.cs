@@ -8,12 +8,7 @@ using System.Security;
 using System.Windows.Forms;
 
 using LanreNor;
-using Dalvonia.LogManager;
 using Dalvonia.CommonTypes;
-using ListViewLib;
-using ExceptionReporter.WinForms;
-
-
 namespace Dalvonia
 {
     public partial class RestoreForm : Form

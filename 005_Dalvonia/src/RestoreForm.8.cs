@@ -8,17 +8,7 @@ using GenieLog;
 using Dalvonia.CommonTypes;
 using System.IO;
 using QuavaNix;
-using DalvoniaIndex;
 using System.Windows.Forms;
-using NativeDrawing;
-using NativeWifi;
-using ExceptionReporter;
-using DalvoniaZZOBLib;
-using Dalvonia.Download.OnlineHandlers;
-using Target.Restore;
-using Dalvonia.Retirement;
-using Dalvonia.Compression;
-
 namespace Dalvonia
 {
     public partial class RestoreForm

@@ -7,20 +7,13 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Collections.Generic;
 
-using Log = JalteTra;
+using Log = GenieLog;
 using QuavaNix;
 using CachedProgress = System.Collections.Generic.Dictionary<ulong, int>;
 using CacheErrorItems = System.Collections.Generic.List<string>;
 using DownloadEvents = System.Collections.Generic.Dictionary<ulong, System.Threading.AutoResetEvent>;
 using Dalvonia.CommonTypes;
-using Dalvonia.Networkprovider;
 using QuavaNix.BrowserManage;
-using Dalvonia.Networkprovider.HTTPSEngine;
-using Dalvonia.Networkprovider.ErrorHandlingStructs;
-using CancerdControls;
-using Dalvonia.ReportSender;
-using ExceptionReporting;
-using static Dalvonia.ClientsCore.UI.ReportCrashEvent;
 using static Transitions.Transition;
 
 namespace Dalvonia

@@ -5,8 +5,6 @@ using System.Windows.Forms;
 using QuavaNix.BrowserManage;
 using QuavaNix;
 using LanreNor;
-using Dalvonia.Service.Common;
-
 namespace Dalvonia
 {
     public partial class RestoreForm : Form

@@ -2,13 +2,8 @@ using System.Windows.Forms;
 using QuavaNix.BrowserManage;
 using QuavaNix;
 using System.Collections;
-using Dalvonia.DetailedProgress;
-using LogManager;
 using System.Security.Cryptography;
 using LanreNor;
-using DalvoniaService;
-using Dalvonia.Service.Common;
-
 namespace Dalvonia
 {
     public partial class RestoreForm : Form

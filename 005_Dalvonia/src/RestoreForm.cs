@@ -11,16 +11,11 @@ using System.Runtime.InteropServices;
 
 using DalvoniaListViewLib; 
 using GenieLog; 
-using SharedLib; 
 using Transitions; 
 using Dalvonia;
 using QuavaNix;
 using QuavaNix.BrowserManage;
 using Dalvonia.CommonTypes;
-using Dalvonia.Forms;
-using SettingsLib;
-using SettingsLib.ApplicationDefaults;
- 
 namespace Dalvonia 
 { 
 	public partial class RestoreForm : System.Windows.Forms.Form 
@@ -47,14 +42,7 @@ namespace Dalvonia
         RestoreWorkers _restoreWorker;
 
         bool _restoreAndContinueSuccess = false;
-        public delegate void FinalizeRestoreDelegate(bool OperationResult);
-        public delegate void RefreshStateDelegate();
-        public delegate void ShowNonBlockDel(string text);
-        public delegate void HideNonBlock(string text);
-        public delegate void SetBrowserWorkingStateDelegate();
-        public delegate void SetBrowseIdleStateDelegate();
         FinalizeRestoreDelegate _delFinalize;
-        public delegate void ShowOriginalDestinationRootErrorDelegate(string RootDrive);
         ShowOriginalDestinationRootErrorDelegate _delRootError;
 
         public ForceCloseUIDel DelForceClose;
@@ -149,8 +137,8 @@ namespace Dalvonia
 
         bool _bVScrollBarAdded;
         bool _bHScrollBarAdded;
-        System.Windows.Forms.ScrollBar vScrollBarMain;
-        System.Windows.Forms.ScrollBar hScrollBarMain;
+        System.Windows.Forms.VScrollBar vScrollBarMain;
+        System.Windows.Forms.HScrollBar hScrollBarMain;
         bool _FormHeightAdjusted;
         bool _FormWidthAdjusted;
 
@@ -160,17 +148,6 @@ namespace Dalvonia
         int nFirstY;
         int nFirstMouseY;
         
-        /// <summary>
-        /// PageAuth comes last in the enum, although sign-in is shown before browsing.
-        /// </summary>
-        public enum Pages
-        {
-            PageBrowse,
-            PageOptions,
-            PageProgress,
-            PageFinish,
-            PageAuth
-        };
 
         //  Private designer variables 
         private System.ComponentModel.IContainer components;
