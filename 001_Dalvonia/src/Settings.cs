@@ -430,5 +430,17 @@ namespace Dalvonia
         }
 
         #endregion
+
+        #region Restore program
+
+        /// <summary>
+        /// The branding file with the product's web links (Branding:OptionsFile, beside the settings file).
+        /// </summary>
+        public string GetBrandOptionsPath()
+        {
+            return Path.Combine(Path.GetDirectoryName(sSettingsFilePath), GetValue("Branding:OptionsFile") ?? "");
+        }
+
+        #endregion
     }
 }

@@ -52,6 +52,22 @@ namespace Dalvonia
                     _ExitErr = value;
                 }
             }
+
+            /// <summary>
+            /// The population results by the names RestoreForm uses.
+            /// </summary>
+            public static class ERROR
+            {
+                public const PopulationError SUCCESS = PopulationError.ErrSuccess;
+            }
+        }
+
+        /// <summary>
+        /// The failures RestoreForm tells apart in FailReason.
+        /// </summary>
+        public static class FailureReason
+        {
+            public const DalvoniaErrorCodes CUSTOMER_JOB_ALREADY_EXIST = DalvoniaErrorCodes.HasRestoreJobsBefore;
         }
         public enum PopulationError
         {
