@@ -418,9 +418,11 @@ namespace Dalvonia
             }
 
             _ReturnCode.ExitError = PopulationError.ErrAborted;
+            // The integrity path runs here on the population thread itself, which must not abort
+            // itself before the window is closed.
             if (_threadPopulate != null)
             {
-                if (_threadPopulate.IsAlive)
+                if (_threadPopulate.IsAlive && _threadPopulate != Thread.CurrentThread)
                 {
                     _RestoreWorker.ClearWorker();
                     _threadPopulate.Abort();

@@ -251,9 +251,9 @@ namespace Dalvonia
             this.txtPath = _sCurrentParentPath;
             makeNavButtons();
 
-            // The page is switched only when the browse page is already current, so a listing that
-            // arrives later does not pull the user away from another page.
-            if (_CurrentPage == Pages.PageBrowse)
+            // The first listing after sign-in leaves the sign-in page; a listing that arrives later
+            // does not pull the user away from another page.
+            if (_CurrentPage == Pages.PageAuth)
             {
                 GotoPage(Pages.PageBrowse);
 

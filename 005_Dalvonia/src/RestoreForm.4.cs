@@ -522,12 +522,12 @@ namespace Dalvonia
         {
             string navTo = _navDic[(LinkLabel)sender];
             txtPath = navTo;
-            // Clicking the current folder's breadcrumb reloads it and keeps its cold-storage flag.
-            // Navigating anywhere else is treated as not cold storage.
-            if (string.Compare(navTo, _sCurrentParentPath, true) == 0)
+            // Clicking the current folder's breadcrumb (crumb paths end in '/') reloads it. Any
+            // crumb but the root keeps the cold-storage flag, as btnUP_Click does.
+            if (string.Compare(navTo.TrimEnd('/'), _sCurrentParentPath.TrimEnd('/'), true) == 0)
                 FetchViewFiles(_sCurrentParentPath, _bIsColdStorageCurrentPath, false);
             else
-                FetchViewFiles(navTo, false, false);
+                FetchViewFiles(navTo, !string.IsNullOrEmpty(navTo) && _bIsColdStorageCurrentPath, false);
         }
 
         private void panelNavServer_Click(object sender, EventArgs e)
@@ -695,13 +695,11 @@ namespace Dalvonia
                             startStatus = new StatusReport() { Type = StatusReport.ReportType.STATUS_RESTORE_START, ReportDateUTC = DateTime.UtcNow };
 
                         MachineInfo mInfo = _restoreWorker.GetMachineInfo();
-                        // A `continue` here jumps straight back to the while condition and skips
-                        // the 5-second sleep at the bottom. Until machine info becomes available,
-                        // this loop spins without pausing.
-                        if (mInfo == null) continue;
+                        // Until machine info becomes available, the loop waits 5 seconds and retries.
+                        if (mInfo == null) goto SleepStart;
                         // All three credentials are needed to load online settings. If any is
-                        // empty, the loop retries immediately, with no sleep.
-                        if (string.IsNullOrEmpty(mInfo.AccountEmail) || string.IsNullOrEmpty(mInfo.AccountPassWord) || string.IsNullOrEmpty(mInfo.MachineGUID)) continue;
+                        // empty, the loop waits and retries.
+                        if (string.IsNullOrEmpty(mInfo.AccountEmail) || string.IsNullOrEmpty(mInfo.AccountPassWord) || string.IsNullOrEmpty(mInfo.MachineGUID)) goto SleepStart;
 
                         Settings HostSettings = Settings.GetInstance();
                         HostSettings.LoadOnlineSettings(mInfo.AccountEmail, mInfo.AccountPassWord, mInfo.MachineGUID, "", "", "");
@@ -719,6 +717,7 @@ namespace Dalvonia
                     CoreStaticMembers.ologger.LogException("Exception sending restore start report", ex);
                 }
 
+                SleepStart:
                 if (!_startReportSent && !_bFormClosing)
                     Thread.Sleep(5000);
             }
@@ -738,10 +737,9 @@ namespace Dalvonia
                             stopStatus = new StatusReport() { Type = StatusReport.ReportType.STATUS_RESTORE_SUCC, ReportDateUTC = DateTime.UtcNow, JobRunCount = _stopReportCount, JobRunSize = _stopReportSize };
 
                         MachineInfo mInfo = _restoreWorker.GetMachineInfo();
-                        // As in the start phase, a `continue` here skips the sleep and retries
-                        // immediately.
-                        if (mInfo == null) continue;
-                        if (string.IsNullOrEmpty(mInfo.AccountEmail) || string.IsNullOrEmpty(mInfo.AccountPassWord) || string.IsNullOrEmpty(mInfo.MachineGUID)) continue;
+                        // As in the start phase, the loop waits and retries.
+                        if (mInfo == null) goto SleepStop;
+                        if (string.IsNullOrEmpty(mInfo.AccountEmail) || string.IsNullOrEmpty(mInfo.AccountPassWord) || string.IsNullOrEmpty(mInfo.MachineGUID)) goto SleepStop;
 
                         Settings HostSettings = Settings.GetInstance();
                         HostSettings.LoadOnlineSettings(mInfo.AccountEmail, mInfo.AccountPassWord, mInfo.MachineGUID, "", "", "");
@@ -757,6 +755,7 @@ namespace Dalvonia
                     CoreStaticMembers.ologger.LogException("Exception sending restore stop report", ex);
                 }
 
+                SleepStop:
                 if (!_stopReportSent && !_bFormClosing)
                     Thread.Sleep(5000);
             }

@@ -495,7 +495,8 @@ namespace Dalvonia {
                     if(info.ProgressSizeBytes > info.TotalFileSizeBytes)
                         return;
 
-                    if(_currentFilesProgress.ContainsKey(mainFileID)) {
+                    // A chunk of a ranged file is tracked under its own id (see below).
+                    if(_currentFilesProgress.ContainsKey(mainFileID) || _currentFilesProgress.ContainsKey(info.fileId)) {
                         string fileName = info.fileName;
                         try {
                             lock(_restoreNames) {
@@ -536,11 +537,7 @@ namespace Dalvonia {
                                     if(tempCopyBytes < 0)
                                         break;
                                     _currentCopyBytes += (ulong)tempCopyBytes;
-                                    // Unlike COPY, only a tenth of the reported delta progress is
-                                    // remembered. The next delta report for the same file
-                                    // therefore counts more than its own growth: 0.9 of what has
-                                    // been seen so far is counted again.
-                                    pBytes.LastCopyProgress = (ulong)(info.ProgressSizeBytes * 0.1);
+                                    pBytes.LastCopyProgress = info.ProgressSizeBytes;
 
                                     if(info.bComplete) {
                                         try {

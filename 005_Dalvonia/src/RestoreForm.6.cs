@@ -528,12 +528,12 @@ namespace Dalvonia
                             }
                             else
                             {
-                                // OfflineRestoreInterupted is passed through unchanged. Otherwise
-                                // the error is NoError when the code is NoError, and
-                                // DownloadFailure for any other code.
-                                if (error != RestoreErrors.OfflineRestoreInterupted)
+                                // The error given is passed through unchanged. Without one the
+                                // error is NoError when the code is NoError, and DownloadFailure
+                                // for any other code; only a success or an existing file counts.
+                                if (error == RestoreErrors.NoError)
                                     error = (code == DalvoniaErrorCodes.NoError) ? RestoreErrors.NoError : RestoreErrors.DownloadFailure;
-                                CopyComplete(realFileID, code == DalvoniaErrorCodes.NoError, error);
+                                CopyComplete(realFileID, code == DalvoniaErrorCodes.NoError && (error == RestoreErrors.NoError || error == RestoreErrors.RESTORE_EXIST), error);
                             }
 
                             #region "Update Progress"

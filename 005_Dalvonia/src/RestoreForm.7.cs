@@ -274,7 +274,7 @@ namespace Dalvonia
 
                             AddCSFileToAbortList(fileID);
 
-                            continue;
+                            goto FlushBatch;
                         }
 
                         ck.TempCacheLocation = infoDown.sDownloadDestination;
@@ -291,7 +291,7 @@ namespace Dalvonia
 
                             AddCSFileToAbortList(fileID);
 
-                            continue;
+                            goto FlushBatch;
                         }
 
                         item.TempCacheLocation = infoDown.sDownloadDestination;
@@ -351,7 +351,8 @@ namespace Dalvonia
                     DownloadList.Add(infoDown);
 
                     // A batch is sent when it reaches MAX_FILES_PER_DOWNLOAD or when the last key
-                    // is reached.
+                    // is reached, a last key skipped for want of a URL too.
+                    FlushBatch:
                     if (DownloadList.Count == RestoreWorkers.MAX_FILES_PER_DOWNLOAD || key == LastValidFileID)
                     {
                         if (DownloadList.Count > 0)
@@ -591,7 +592,7 @@ namespace Dalvonia
 
                     }
                     DownloadComplete(bfailed ? DalvoniaErrorCodes.E_DALVONIA_DOWNLOAD_VERIFICATION_FAILED : DalvoniaErrorCodes.E_DALVONIA_SUCCESS, key,
-                                            bfailed ? RestoreErrors.RESTORE_FAILED_VERIFICATION : RestoreErrors.RESTORE_EXIST);
+                                            bfailed ? RestoreErrors.RESTORE_FAILED_VERIFICATION : RestoreErrors.RESTORE_EXIST, false);
                     
                     if ( bfailed && item.IsRangedFile  )
                         AddCSFileToAbortList(key);
@@ -746,6 +747,7 @@ namespace Dalvonia
                                             _currentDownloadBatchFinishedIDs.Clear();
                                         }
                                         DownloadList.Clear();
+                                        HybridList.Clear();
                                         if (_downloadHandler != null)
                                             _downloadHandler.vDownloadAbort(true);
 

@@ -167,7 +167,7 @@ namespace Dalvonia
                 return;
             }
 
-            PathHelper.AddBS(sLogPath);
+            sLogPath = PathHelper.AddBS(sLogPath);
             sLogPath += "RestoreLog.htm";
 
             // An old report is removed first; if it cannot be deleted no new report is written or

@@ -400,11 +400,12 @@ namespace Dalvonia
                     }
 
                     // bReady is false only when the user cancelled the destination check. The
-                    // saved job is then left in place and the normal UI is shown.
+                    // saved job is then left in place and the normal UI is shown, no longer resuming.
                     if (!bReady)
                     {
                         CoreStaticMembers.ologger.LogToFile("Failed to initialize old CS job, will revert to default mode");
                         bInitializeUIDefault = true;
+                        ContinueOldCSRestore = false;
                     }
                     else
                     {

@@ -670,14 +670,15 @@ namespace Dalvonia
             }
             catch (Exception){ }
 
-            // Public is read through the native call rather than Environment.GetFolderPath.
+            // Public is read through the native call rather than Environment.GetFolderPath: the
+            // parent of the public documents (CSIDL_COMMON_DOCUMENTS).
             try
             {
                 StringBuilder sbPath = new StringBuilder(259);
-                int nCsidl = 14;
+                int nCsidl = 0x2e;
                 Settings.SHGetFolderPath(IntPtr.Zero, nCsidl, IntPtr.Zero, 0, sbPath);
 
-                string sPath = sbPath.ToString();
+                string sPath = Path.GetDirectoryName(sbPath.ToString());
 
                 Paths.Add(RestoreOptions.MachinePaths.Public, sPath);
             }

@@ -639,7 +639,7 @@ namespace QuavaNix
 
         private void DoExcuteAction(bool bNewInstance = true)
         {
-            if (_commandLine["PCA"] == null && _commandLine["Shutdown"] == null && _commandLine["ShutdownSrv"] == null && !Dalvonia.PIN.ClientAccess.Instance().AllowAccess(true))
+            if ((_commandLine == null || _commandLine["PCA"] == null && _commandLine["Shutdown"] == null && _commandLine["ShutdownSrv"] == null) && !Dalvonia.PIN.ClientAccess.Instance().AllowAccess(true))
             {
                 this.ExitApp(false);
                 return;
