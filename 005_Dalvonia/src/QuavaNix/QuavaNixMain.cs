@@ -53,6 +53,10 @@ namespace QuavaNix
 
             Application.EnableVisualStyles();
             _oTray = new RestoreTray(args);
+            // The tray's window hides itself in OnLoad, which X11 ignores: it is kept off screen.
+            _oTray.StartPosition = FormStartPosition.Manual;
+            _oTray.Location = new System.Drawing.Point(-32000, -32000);
+            _oTray.ShowInTaskbar = false;
             StartListening();
             Application.Run(_oTray);
             StopListening();
