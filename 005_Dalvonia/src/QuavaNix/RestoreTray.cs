@@ -699,7 +699,9 @@ namespace QuavaNix
             this._trayIcon.Dispose();
             try
             {
-                Application.Exit();
+                // Closing because of Application.Exit must not call it again (Mono recurses).
+                if (e.CloseReason != CloseReason.ApplicationExitCall)
+                    Application.Exit();
             }
             catch (Exception)
             {
