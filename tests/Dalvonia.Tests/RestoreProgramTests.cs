@@ -35,12 +35,26 @@ namespace Dalvonia.Tests
             oServer = new Server(8860, sData);
             oServer.Start();
             Settings.GetInstance()._OnlineSettings.ServerURL = oServer.sUrl;
+            // Saved credentials would make the wizard sign in by itself: they are put aside.
+            if (File.Exists(sMachineInfoPath))
+            {
+                File.Move(sMachineInfoPath, Path.Combine(sFolder, "MachineInfo.saved"));
+            }
+        }
+
+        private static string sMachineInfoPath
+        {
+            get { return Settings.GetInstance()._DalvoniaPaths.MachineInfoPath; }
         }
 
         public void Dispose()
         {
             oServer.Stop();
             Settings.GetInstance()._OnlineSettings.ServerURL = sOldServerURL;
+            if (File.Exists(Path.Combine(sFolder, "MachineInfo.saved")))
+            {
+                File.Move(Path.Combine(sFolder, "MachineInfo.saved"), sMachineInfoPath);
+            }
             Directory.Delete(sFolder, true);
         }
 
