@@ -346,6 +346,7 @@ namespace Dalvonia
             this.pnlNavContainer.Location = new System.Drawing.Point(20, 98);
             this.pnlNavContainer.Size = new System.Drawing.Size(810, 24);
             this.pnlNavContainer.Name = "pnlNavContainer";
+            this.pnlNavContainer.Visible = false;
             this.panelBrowse.Controls.Add(this.pnlNavContainer);
             // 
             // panelNavServer
@@ -741,6 +742,7 @@ namespace Dalvonia
             this.panelProgressContainer.Location = new System.Drawing.Point(20, 80);
             this.panelProgressContainer.Size = new System.Drawing.Size(810, 60);
             this.panelProgressContainer.Name = "panelProgressContainer";
+            this.panelProgressContainer.Visible = false;
             this.panelRestoreProgress.Controls.Add(this.panelProgressContainer);
             // 
             // lblRestoreProgress
