@@ -1,14 +1,7 @@
 using GenieLog;
-using HashGeneratorLib;
-using IconOverlyLib;
 using Ionic.Zip;
 using Microsoft.Win32;
-using OnlineManager;
-using OnlineManager.OnlineHandlers;
-using Scanner;
-using Settings;
-using SharedLib;
-using Shell;
+using static Dalvonia.Scanner;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -22,12 +15,8 @@ using Dalvonia.CommonTypes;
 using Dalvonia.ContinueBackupManager;
 using Dalvonia.DataXMlHandler;
 using Dalvonia.DeltaManagers;
-using Dalvonia.ErrorHandler;
-using Dalvonia.FileUtilities;
 using Dalvonia.HybridBackup;
-using Dalvonia.UIManager;
 using Dalvonia.VersioningManager;
-using DalvoniaConstants;
 using LanreNor;
 using DalvoniaWatcher;
 namespace Dalvonia.BackupManager
@@ -46,7 +35,7 @@ namespace Dalvonia.BackupManager
                 ScanOptions currentScanoption = new ScanOptions();
                 currentScanoption.CreateExcludedPathsList();
                 currentScanoption.AddGlobalRules(this._autoExcludeAndFiltersPaths);
-                currentScanoption.m_bAllowNonLocalDrives = Settings.Settings.GetInstance()._OnlineSettings.AllowNonLocalDrivesBackup;
+                currentScanoption.m_bAllowNonLocalDrives = Settings.GetInstance()._OnlineSettings.AllowNonLocalDrivesBackup;
 
                 SearchDir threadSearch = new SearchDir(path, m_backupList);
                 threadSearch.oScanOption = currentScanoption;
@@ -70,7 +59,7 @@ namespace Dalvonia.BackupManager
 				oWatcher = new DalvoniaWatcher.DalvoniaWatcher();
 			}
 
-			if (Settings.Settings.GetInstance().EnableWatcher())
+			if (Settings.GetInstance().EnableWatcher())
 			{
 				oWatcher.eventFileChanged += new DalvoniaWatcher.DalvoniaWatcherEvents.FileChangeEventDelegate(oWatcher_eventFileChanged);
 				oWatcher.eventFolderChanged += new DalvoniaWatcherEvents.FolderChangeEventDelegate(oWatcher_eventFolderChanged);
@@ -326,7 +315,7 @@ namespace Dalvonia.BackupManager
 		/// </summary>
 		public void AbortVSS()
 		{
-			string strValue = (string)Settings.Settings.GetInstance().GetValue("mutexs:GUID_VSS_ABORT_MUTEX", Settings.SettingsType.CONSTANT);
+			string strValue = (string)Settings.GetInstance().GetValue("mutexs:GUID_VSS_ABORT_MUTEX", Settings.SettingsType.CONSTANT);
 
 			if (!string.IsNullOrEmpty(strValue))
 			{
@@ -356,7 +345,7 @@ namespace Dalvonia.BackupManager
 		/// <summary>
 		/// Two modes. A soft abort works like Pause but also sets the soft-aborted flag, and it
 		/// keeps the backup list and timers. A hard stop saves the list to disk, stops the timers
-		/// and workers, ends versioning and then drops the list.
+		/// and workers, closes the versioning database and then drops the list; Start begins anew.
 		/// </summary>
 		public void Stop(bool bSoftAbort = false, bool bStopFromCSE = false)
 		{
@@ -619,7 +608,6 @@ namespace Dalvonia.BackupManager
 				if (CoreStaticMembers.oVersioningManager != null)
 				{
 					CoreStaticMembers.oVersioningManager.vTerminateDBVersioningManager();
-                    CoreStaticMembers.oVersioningManager = null;
 				}
 				if (this.oFilesPopulator != null)
 				{
@@ -627,7 +615,7 @@ namespace Dalvonia.BackupManager
 				}
 
 				// After Close, any later Wait or Release on this semaphore throws
-				// ObjectDisposedException.
+				// ObjectDisposedException; Start makes a new one.
 				this.oDeDupTempLimitSemaphore.Close();
 				CoreStaticMembers.ologger.LogToFile("BackupManager :::  Stop.... BEGIN Abort XDelta Objects ", LogActionStatus.SUCCESS, LogActionType.NONE);
 				if (this._BlManager != null)
@@ -740,7 +728,7 @@ namespace Dalvonia.BackupManager
 						// example, 1000 minus a 1500-byte file gives -500, which is clamped to 0.
 						// If FileInfo.Length throws for a missing file, the count is not
 						// decremented.
-						if (!string.IsNullOrEmpty(Settings.Settings.GetInstance()._OnlineSettings.EncryptionPassword))
+						if (!string.IsNullOrEmpty(Settings.GetInstance()._OnlineSettings.EncryptionPassword))
 						{
 							Interlocked.Add(ref this.lBackupCacheSize, new FileInfo(sFilePath).Length * -1);
 						}
@@ -838,7 +826,7 @@ namespace Dalvonia.BackupManager
 		}
 
 		/// <summary>
-		/// Errors are logged and reported through ew. The completed flag is set whether the run
+		/// Errors are logged and reported through BackupManagerErrorOcurredEvent. The completed flag is set whether the run
 		/// failed or not.
 		/// </summary>
 		private void OnBackupManager_Completed(object sender, RunWorkerCompletedEventArgs e)
@@ -847,7 +835,7 @@ namespace Dalvonia.BackupManager
 			{
 				// If there is no inner exception, a placeholder exception is logged instead.
 				CoreStaticMembers.ologger.LogException("Error running backup: " + e.Error.Message + "\n" + e.Error.StackTrace, e.Error.InnerException ?? new Exception("No Exception found"));
-				ew(LanreNor.DalvoniaErrorCodes.BACKUP_MANAGER_ERROR, e.Error.Message);
+				BackupManagerErrorOcurredEvent(LanreNor.DalvoniaErrorCodes.BACKUP_MANAGER_ERROR, e.Error.Message);
 			}
 
 			bBackupManagerCompleted = true;

@@ -7,11 +7,7 @@ using GenieLog;
 using LanreNor;
 using Ionic.Zip;
 using Dalvonia.CommonTypes;
-using Dalvonia.OnlineHandler;
-using Dalvonia.SharedLib;
 using Dalvonia.Versioning;
-using Dalvonia.Settings;
-using Dalvonia._7z_Format;
 using System.Windows;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
@@ -132,7 +128,7 @@ namespace Dalvonia.BackupManager
             
             bAddtoQueGUIXML(lstWebDeletedFiles);
             AddToQueueXML(lstWebDeletedFiles);
-            ez(lstWebDeletedFiles);
+            WebDeletedfilesRecievedEvent(lstWebDeletedFiles);
            
             CoreStaticMembers.ologger.LogToFile("OnlineHandler_WebDeletedFilesCompleteEvent .... END REMOVE FILES ", LogActionStatus.Success, LogActionType.OnlineManager);
         }
@@ -591,9 +587,9 @@ namespace Dalvonia.BackupManager
 
         void oCheckDeDupOnlineHandler_UserFlagsUpdateEvent(int nFlags)
         {
-            if (ey != null)
+            if (BackupManagerBackupManagerUserFlagsUpdatedEvent != null)
             {
-                ey(nFlags);
+                BackupManagerBackupManagerUserFlagsUpdatedEvent(nFlags);
             }
         }
 
@@ -698,7 +694,7 @@ namespace Dalvonia.BackupManager
              oBackupInfo.enumProgressState = BackupProgressState.HYBRID_PROCESSING;
              oBackupInfo.dFileProgressPercentage = dPercentage;
              oBackupInfo.nFilesCount = 1;
-             eu(oBackupInfo);
+             BackupManagerProgressEvent(oBackupInfo);
         }
 
         private void _ICompressorBackupPlugin_ReportedProgressEvent(string sFileName, double dPercentage, double dWholePercentage)
@@ -709,7 +705,7 @@ namespace Dalvonia.BackupManager
             oBackupInfo.enumProgressState = BackupProgressState.PROCESSING;
             oBackupInfo.dFileProgressPercentage = dPercentage;
             oBackupInfo.nFilesCount = 1;
-            eu(oBackupInfo);
+            BackupManagerProgressEvent(oBackupInfo);
         }
 
         #endregion
