@@ -773,9 +773,16 @@ namespace DalvoniaService
             Process[] processes = Process.GetProcesses();
             foreach (Process process in processes)
             {
-                if (process.ProcessName == toBeSearched)
+                try
                 {
-                    return process;
+                    if (process.ProcessName == toBeSearched)
+                    {
+                        return process;
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                    // it exited since the list was taken: Mono reads the name only now
                 }
             }
             return null;
@@ -870,7 +877,7 @@ namespace DalvoniaService
             {
                 LogToFile("Launching: " + strApplicationName + " -DelayServer", LogActionStatus.Normal, LogActionType.Information);
                 m_process = null;
-                m_process = new UserProcess.ProcessStarter(strApplicationName, strApplicationName, Args);
+                m_process = new UserProcess.ProcessStarter(strApplicationName, strApplicationName, "-DelayServer");
                 m_process.SetLogger(oLogger);
             }
             else

@@ -25,10 +25,10 @@ namespace Dalvonia.Tests
         private const string sEmail = "ann@example.com";
         private const string sPassword = "secret";
         private const string sGUID = "machine-1";
-        private static int nNextPort = 8800;
+        private static int nNextPort = Environment.TickCount & 0xffff;
 
         private readonly string sFolder = sNewTempFolder();
-        private readonly Server oServer;
+        private Server oServer;
         private readonly Account oAccount;
         private readonly XSPManager oXsp;
         private readonly string sOldServerURL = Settings.GetInstance()._OnlineSettings.ServerURL;
@@ -39,8 +39,19 @@ namespace Dalvonia.Tests
             string sData = Path.Combine(sFolder, "server");
             Directory.CreateDirectory(sData);
             File.WriteAllText(Path.Combine(sData, "accounts.txt"), sEmail + " " + sPassword + "\n");
-            oServer = new Server(8800 + (nNextPort++ - 8800) % 20, sData);
-            oServer.Start();
+            // Ports 8800-8819 in turn; one still held by an earlier run is skipped.
+            for (int nTry = 0; oServer == null; nTry++)
+            {
+                try
+                {
+                    oServer = new Server(8800 + nNextPort++ % 20, sData);
+                    oServer.Start();
+                }
+                catch (Exception) when (nTry < 19)
+                {
+                    oServer = null;
+                }
+            }
             oAccount = oServer.oStore.Authenticate(sEmail, sPassword);
             Settings.GetInstance().LoadOnlineSettings(sEmail, sPassword, sGUID, "ann-pc");
             Settings.GetInstance()._OnlineSettings.ServerURL = oServer.sUrl;
@@ -50,7 +61,11 @@ namespace Dalvonia.Tests
 
         public void Dispose()
         {
+            // The client's idle connections to the stand-in end here, not while the test domain unloads.
+            System.Net.ServicePoint oServicePoint = System.Net.ServicePointManager.FindServicePoint(new Uri(oServer.sUrl));
+            oServicePoint.CloseConnectionGroup("");
             oServer.Stop();
+            Thread.Sleep(200);
             Settings.GetInstance()._OnlineSettings.ServerURL = sOldServerURL;
             Directory.Delete(sFolder, true);
         }
@@ -125,8 +140,11 @@ namespace Dalvonia.Tests
         [Fact]
         public void FileUploadedInChunksComesBackThroughEveryDownloadPath()
         {
-            string sLocal = sLocalFile("report.bin", 10000, 1);
-            Assert.True(bUploadInChunks(oUploadFile(sLocal, @"C:\Users\ann\report.bin"), 4096));
+            // A name and EXIF data that no HTTP header takes as they are.
+            string sLocal = sLocalFile("報告.bin", 10000, 1);
+            GSFile oUpload = oUploadFile(sLocal, @"C:\Users\ann\report.bin");
+            oUpload.exifDataAsXML = "<Exif>\r\n<Make>Dalvonia</Make>\r\n</Exif>";
+            Assert.True(bUploadInChunks(oUpload, 4096));
 
             StoredFile oFile = oStored(@"C:\Users\ann\report.bin");
             Assert.Equal(sHash(sLocal), oFile.sHash);
@@ -285,7 +303,7 @@ namespace Dalvonia.Tests
 
             // The SOAP purge of 004 (Delete.DeleteFile) marks the same way.
             string sTimeStamp = oXsp.GetTimeStamp();
-            object[] arrResult = new Delete(oServer.sUrl).DeleteFile(sEmail, oXsp.SH1(sEmail, sPassword, sTimeStamp), "ann-pc", sGUID, sTimeStamp, new[] { "/home/ann/docs/c" }, 1, new[] { "" }, new long[1], new long[1], new long[1], "", "");
+            object[] arrResult = new global::Delete(oServer.sUrl).DeleteFile(sEmail, oXsp.SH1(sEmail, sPassword, sTimeStamp), "ann-pc", sGUID, sTimeStamp, new[] { "/home/ann/docs/c" }, 1, new[] { "" }, new long[1], new long[1], new long[1], "", "");
             Assert.Equal(0, Convert.ToInt32(arrResult[0]));
             Assert.True(oStored("/home/ann/docs/c").bDeleted);
             Assert.Empty(lstErrors);

@@ -153,8 +153,8 @@ namespace Dalvonia.BackupManager
                         bIsFileSkipped = false;
                         try
                         {
-                            // While paused, the list position does not move: the item at
-                            // nFetchedIndex is re-read instead of advancing with FetchNext.
+                            // While paused, the list position does not move: the item at the
+                            // list's cursor is re-read instead of advancing with FetchNext.
                             if (!bBackupManagerPaused)
                             {
                                 bqiFetchedItem = m_backupList.FetchNext();
@@ -162,7 +162,7 @@ namespace Dalvonia.BackupManager
                             }
                             else
                             {
-                                bqiFetchedItem = m_backupList.GetAt(nFetchedIndex);
+                                bqiFetchedItem = m_backupList.GetAt(m_backupList.nCurrentIndex);
                                 fsiFile = (bqiFetchedItem == null ? null : bqiFetchedItem.fsiFile);
                             }
                             if (bqiFetchedItem != null)
@@ -246,7 +246,7 @@ namespace Dalvonia.BackupManager
                                             // ValidateColdStorageitem is given the chance to
                                             // override the per-file result, so the final value
                                             // does not depend on path matching alone.
-                                            bIsColdStorageFile = LanreNor.Settings.ValidateColdStorageitem(bIsColdStorageFile);
+                                            bIsColdStorageFile = Settings.ValidateColdStorageitem(bIsColdStorageFile);
                                         }
                                     }
                                     CommonTypes.CoreStaticMembers.ologger.LogToFile("Is Cold Storage file: " + bIsColdStorageFile);
@@ -309,7 +309,7 @@ namespace Dalvonia.BackupManager
                                                 lock (VssInstanceLock)
                                                 {
                                                     if (_VSSManager != null)
-                                                        _VSSManager.GetVssVolumePath(fsiFile.FullName, ref sVssPath);
+                                                        _VSSManager.GetVssVolumePath(fsiFile.FullName, out sVssPath);
                                                 }
                                             }
                                             catch (Exception eVssEx)
@@ -564,12 +564,12 @@ namespace Dalvonia.BackupManager
                                                             fInfo.bIsBlockLevel = true;
                                                             fInfo.bIsBlockSource = true;
                                                             _ICompressorBackupPlugin.vProcessFile(fInfo,
-                                                                                                sOutputFilePath_: sOutputFilePath,
-                                                                                               DelectionOfOrigFile: true,
-                                                                                               IsSkipped: out bIsFileSkipped,
-                                                                                               coldStorageValidator: _ColdStorageVal
+                                                                                                sDestinationPath: sOutputFilePath,
+                                                                                               bGenerateMetaData: true,
+                                                                                               bAborted: out bIsFileSkipped,
+                                                                                               CSVal: _ColdStorageVal
                                                                                                ,
-                                                                                               bIscxDelta: false);
+                                                                                               bCopyOnly: false);
                                                         }
                                                         if (bIsFileSkipped)
                                                         {
@@ -772,7 +772,7 @@ namespace Dalvonia.BackupManager
                                                         // With CES enabled, the overload that takes a path
                                                         // and a source path is used and is given the
                                                         // original path as both values.
-                                                        bool bCes = LanreNor.Settings.GetInstance()._DalvoniaCESConfig.CESEnabled;
+                                                        bool bCes = Settings.GetInstance()._DalvoniaCESConfig.CESEnabled;
                                                         if (!bCes)
                                                         {
                                                             sCompressedFilePath = _ICompressorBackupPlugin.vProcessFile(fsiFile, sOutputTempFilePath
@@ -794,11 +794,11 @@ namespace Dalvonia.BackupManager
                                                             fInfo.bIsBlockLevel = true;
                                                             fInfo.bIsBlockSource = true;
                                                             _ICompressorBackupPlugin.vProcessFile(fInfo,
-                                                                                                sOutputFilePath_: sOutputFilePath,
-                                                                                               DelectionOfOrigFile: true,
-                                                                                               IsSkipped: out bIsFileSkipped,
-                                                                                               coldStorageValidator: _ColdStorageVal,
-                                                                                               bIscxDelta: false);
+                                                                                                sDestinationPath: sOutputFilePath,
+                                                                                               bGenerateMetaData: true,
+                                                                                               bAborted: out bIsFileSkipped,
+                                                                                               CSVal: _ColdStorageVal,
+                                                                                               bCopyOnly: false);
                                                         }
                                                         if (bIsFileSkipped)
                                                         {
@@ -999,7 +999,7 @@ namespace Dalvonia.BackupManager
             catch (Exception ex)
             {
                 CommonTypes.CoreStaticMembers.ologger.LogToFile("BackpManager --- DoBackup Exception :: " + ex.Message, GenieLog.LogActionStatus.Successful, GenieLog.LogActionType.ACTIONTYPE_UPLOADING);
-                BackupErrorEvent(DalvoniaErrorCodes.CLIENTERROR_BACKUPFAILED, ex.Message);
+                BackupManagerErrorOcurredEvent(DalvoniaErrorCodes.CLIENTERROR_BACKUPFAILED, ex.Message);
             }
             CommonTypes.CoreStaticMembers.ologger.LogToFile("BackpManager --- DoBackup END :: ", GenieLog.LogActionStatus.Successful, GenieLog.LogActionType.ACTIONTYPE_MISC);
             AbortSpeedCalculation();

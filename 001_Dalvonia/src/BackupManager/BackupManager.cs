@@ -10,14 +10,12 @@ using Dalvonia.DataXMlHandler;
 using LanreNor;
 using System.Timers;
 using Dalvonia.CommonTypes;
-using DalvoniaTools;
-using Scanner;
+using static Dalvonia.Scanner;
 using System.IO;
 using DalvoniaWatcher;
 using VSSManager;
 using Dalvonia.Versioning;
 using System.Diagnostics;
-using OnlineManager;
 using Dalvonia.xDeltaManager;
 using Ionic.Zip;
 using Ionic.Zlib;
@@ -50,6 +48,7 @@ namespace Dalvonia.BackupManager
         private volatile bool bShouldStartOMForCheckDeDup = true;
         private volatile bool bShouldStartOMForPurge = true;
         private volatile bool bShouldStartOMForRename = true;
+        private bool bPluginEventsWired;
 
         // Populator members
         public volatile bool bScanningStarted = true;
