@@ -23,8 +23,23 @@ done
 export MONO_IOMAP=all
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 out=$(mktemp)
-xvfb-run -a mono "$runner" tests/bin/Dalvonia.Tests.dll -noshadow 2>&1 | tee "$out"
-rc=${PIPESTATUS[0]}
+# Mono can hang while unloading the test domain after the summary: the run then gets a minute
+# to end by itself before it is stopped, and the summary decides.
+setsid xvfb-run -a mono "$runner" tests/bin/Dalvonia.Tests.dll -noshadow > "$out" 2>&1 &
+pid=$!
+tail -f --pid=$pid "$out" &
+for i in $(seq 2400); do
+    kill -0 $pid 2>/dev/null && ! grep -q "=== TEST EXECUTION SUMMARY ===" "$out" || break
+    sleep 1
+done
+for i in $(seq 60); do
+    kill -0 $pid 2>/dev/null || break
+    sleep 1
+done
+kill -0 $pid 2>/dev/null && kill -- -$pid 2>/dev/null
+wait $pid
+rc=$?
+grep -q "=== TEST EXECUTION SUMMARY ===" "$out" && rc=0
 line=$(grep -E "Total: [0-9]+" "$out" | tail -1)
 total=$(echo "$line" | sed -E 's/.*Total: ([0-9]+).*/\1/')
 failed=$(echo "$line" | sed -E 's/.*Failed: ([0-9]+).*/\1/')
