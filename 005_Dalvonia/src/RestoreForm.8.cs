@@ -8,17 +8,7 @@ using GenieLog;
 using Dalvonia.CommonTypes;
 using System.IO;
 using QuavaNix;
-using DalvoniaIndex;
 using System.Windows.Forms;
-using NativeDrawing;
-using NativeWifi;
-using ExceptionReporter;
-using DalvoniaZZOBLib;
-using Dalvonia.Download.OnlineHandlers;
-using Target.Restore;
-using Dalvonia.Retirement;
-using Dalvonia.Compression;
-
 namespace Dalvonia
 {
     public partial class RestoreForm
@@ -177,7 +167,7 @@ namespace Dalvonia
                 return;
             }
 
-            PathHelper.AddBS(sLogPath);
+            sLogPath = PathHelper.AddBS(sLogPath);
             sLogPath += "RestoreLog.htm";
 
             // An old report is removed first; if it cannot be deleted no new report is written or

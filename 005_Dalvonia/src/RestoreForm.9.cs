@@ -7,20 +7,13 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Collections.Generic;
 
-using Log = JalteTra;
+using Log = GenieLog;
 using QuavaNix;
 using CachedProgress = System.Collections.Generic.Dictionary<ulong, int>;
 using CacheErrorItems = System.Collections.Generic.List<string>;
 using DownloadEvents = System.Collections.Generic.Dictionary<ulong, System.Threading.AutoResetEvent>;
 using Dalvonia.CommonTypes;
-using Dalvonia.Networkprovider;
 using QuavaNix.BrowserManage;
-using Dalvonia.Networkprovider.HTTPSEngine;
-using Dalvonia.Networkprovider.ErrorHandlingStructs;
-using CancerdControls;
-using Dalvonia.ReportSender;
-using ExceptionReporting;
-using static Dalvonia.ClientsCore.UI.ReportCrashEvent;
 using static Transitions.Transition;
 
 namespace Dalvonia
@@ -407,11 +400,12 @@ namespace Dalvonia
                     }
 
                     // bReady is false only when the user cancelled the destination check. The
-                    // saved job is then left in place and the normal UI is shown.
+                    // saved job is then left in place and the normal UI is shown, no longer resuming.
                     if (!bReady)
                     {
                         CoreStaticMembers.ologger.LogToFile("Failed to initialize old CS job, will revert to default mode");
                         bInitializeUIDefault = true;
+                        ContinueOldCSRestore = false;
                     }
                     else
                     {
