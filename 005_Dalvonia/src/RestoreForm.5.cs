@@ -10,7 +10,6 @@ namespace Dalvonia {
     using Transitions;
     using Dalvonia.CommonTypes;
     using QuavaNix;
-    using LanreNor;
 
     public partial class RestoreForm : Form {
 

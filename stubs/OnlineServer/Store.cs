@@ -2,7 +2,6 @@
 // data folder ("email password" a line); each machine of an account has a folder
 // <data>/<email>/<machine GUID>/.
 using System;
-using System.Collections.Generic;
 using System.IO;
 
 namespace OnlineServer

@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.ServiceProcess;
 using System.Threading;
-using Dalvonia;
 using Xunit;
 
 namespace Dalvonia.Tests

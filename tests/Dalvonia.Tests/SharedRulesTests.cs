@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Dalvonia;
 using LanreNor;
 using Xunit;
 

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Dalvonia;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

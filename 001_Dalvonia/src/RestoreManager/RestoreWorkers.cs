@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
 using GenieLog;
-using Ionic.Zip;
 using LanreNor;
 
 namespace Dalvonia

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Dalvonia;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
 

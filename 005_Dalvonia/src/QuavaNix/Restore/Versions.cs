@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using Dalvonia;
 using Dalvonia.CommonTypes;
 using LanreNor;
-using QuavaNix.BrowserManage;
 
 namespace QuavaNix.Restore
 {
