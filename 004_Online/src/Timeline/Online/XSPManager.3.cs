@@ -51,8 +51,8 @@ namespace Timeline.Online
                     _logger.LogToFile("     XspManager UploadChunks IO Error (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
                     UploadCompleteInner?.Invoke(gsfFile.fileSource, false, DalvoniaErrorCodes.SocketIOError);
                     return false;
-                // Account- and machine-level errors go to af rather than the per-file callback u,
-                // since they affect every file, not just this one.
+                // Account- and machine-level errors go to ErrorOccurredInner rather than the per-file
+                // callback UploadCompleteInner, since they affect every file, not just this one.
                 case DalvoniaErrorCodes.AuthenticationError:
                     _logger.LogToFile("     XspManager UploadChunks AuthenticationError (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
                     ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AuthenticationError, sErrorMessage);
@@ -404,7 +404,7 @@ namespace Timeline.Online
                         _logger.LogToFile("     XspManager UploadChunks failed to read used space from headers: " + ex.Message, LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
                     }
 
-                    // A missing errorCode header is reported through af and ends the upload.
+                    // A missing errorCode header is reported through ErrorOccurredInner and ends the upload.
                     if (sErrorCode != null)
                     {
                         _logger.LogToFile("     XspManager Upload Full Files ReturedErrorCode: " + sErrorCode.ToString(), LogActionStatus.STATUS_WARNING, LogActionType.ACTION_OTHER);

@@ -32,12 +32,12 @@ namespace Timeline.Online
         {
 
             // Only fileName goes into the request; the other arrays are passed unchanged to
-            // retries. Success is reported through ab with the caller's paths, and every failure
-            // through af.
+            // retries. Success is reported through RemoveMultiFilesCompleteInner with the caller's
+            // paths, and every failure through ErrorOccurredInner.
             _logger.LogToFile("     XspManager Remove", LogActionStatus.out_unset, LogActionType.ERR);
             _logger.LogToFile("     XspManager Remove URI: " + serverName, LogActionStatus.out_svr_unhandled, LogActionType.MSG);
 
-            // A failure anywhere below ends in af from one of these catches, including a null
+            // A failure anywhere below ends in ErrorOccurredInner from one of these catches, including a null
             // fileName or a missing errorCode header. The catch for Exception has to stay last.
             try
             {
@@ -116,7 +116,7 @@ namespace Timeline.Online
                     WebHeaderCollection headers = response.Headers;
                     // The server's verdict comes from headers, not the body. A missing errorCode
                     // or errorMessage header throws NullReferenceException, and a non-numeric code
-                    // throws FormatException. Both end in af with Exception.
+                    // throws FormatException. Both end in ErrorOccurredInner with Exception.
                     int errorCode = Convert.ToInt32(headers["errorCode"].ToString());
                     string moreInfo = headers["errorMessage"].ToString();
                     string errorCodeString = errorCode.ToString();
@@ -257,7 +257,7 @@ namespace Timeline.Online
         {
 
             // Posts source and target pairs as Path and NewPath attributes. Success goes through
-            // ac with the source paths, and failures through af.
+            // RenameMultiFilesCompleteInner with the source paths, and failures through ErrorOccurredInner.
             _logger.LogToFile("     XspManager Rename", LogActionStatus.out_unset, LogActionType.ERR);
             _logger.LogToFile("     XspManager Rename URI: " + serverName, LogActionStatus.out_svr_unhandled, LogActionType.MSG);
 
@@ -337,7 +337,7 @@ namespace Timeline.Online
 
                     WebHeaderCollection headers = httpResponse.Headers;
                     // A missing errorCode or errorMessage header, or a non-numeric code, throws
-                    // here and ends in af with Exception.
+                    // here and ends in ErrorOccurredInner with Exception.
                     int errorCode = Convert.ToInt32(headers["errorCode"].ToString());
                     string moreInfo = headers["errorMessage"].ToString();
                     string errorCodeString = errorCode.ToString();
