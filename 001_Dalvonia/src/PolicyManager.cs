@@ -100,21 +100,20 @@ namespace Dalvonia
                 // as an internal error below.
                 int nErrCode = Convert.ToInt32(xDoc.SelectSingleNode("OnlineApi/Response/ErrorCode").InnerText);
                 DalvoniaErrorCodes err = (DalvoniaErrorCodes)nErrCode;
-                if (err != DalvoniaErrorCodes.E_NO_ERROR)
-                {
-                    _actionError(err, new Dictionary<string, string> { { "Message", sXMLResponse } });
-                    return;
-                }
-                string sPolicy = xDoc.SelectSingleNode("OnlineApi/Response/Message/Policy").OuterXml;
 
                 // A success code raises _actionComplete, with the Policy element's outer XML
-                // under the key "PolicyXML".
+                // under the key "PolicyXML"; any other code raises _actionError with the reply.
                 if (err == DalvoniaErrorCodes.E_NO_ERROR)
                 {
+                    string sPolicy = xDoc.SelectSingleNode("OnlineApi/Response/Message/Policy").OuterXml;
                     Dictionary<string, string> dicPolicy = new Dictionary<string, string>();
                     dicPolicy.Add("PolicyXML", sPolicy);
                     _actionComplete(DalvoniaErrorCodes.E_NO_ERROR, dicPolicy);
 
+                }
+                else
+                {
+                    _actionError(err, new Dictionary<string, string> { { "Message", sXMLResponse } });
                 }
 
             }
