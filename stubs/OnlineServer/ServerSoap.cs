@@ -76,15 +76,7 @@ namespace OnlineServer
             StringBuilder sbReply = new StringBuilder("<Files>");
             foreach (XmlElement xFile in xFiles.SelectNodes("Files/File"))
             {
-                StoredFile oFile = new StoredFile
-                {
-                    sPath = xFile.GetAttribute("fileDestination"),
-                    sHash = xFile.GetAttribute("fileHash"),
-                    lSize = lAttribute(xFile, "fileUnCompressedSize") > 0 ? lAttribute(xFile, "fileUnCompressedSize") : lAttribute(xFile, "fileSize"),
-                    nFlags = (uint)lAttribute(xFile, "nFileFlags"),
-                    lModificationDate = lAttribute(xFile, "lModificationDate"),
-                    nAttributes = (int)lAttribute(xFile, "nFilesAttributes")
-                };
+                StoredFile oFile = oStoredFile(xFile);
                 bool bStored = bAddIfStored(oAccount, sGUID, oFile);
                 sbReply.AppendFormat(CultureInfo.InvariantCulture, "<File fileSource=\"{0}\" fileDestination=\"{1}\" errorCode=\"{2}\" FileID=\"{3}\"/>",
                     SecurityElementEscape(xFile.GetAttribute("fileSource")), SecurityElementEscape(oFile.sPath), bStored ? 2020 : 2021, bStored ? oFile.nVersion.ToString(CultureInfo.InvariantCulture) : "");

@@ -130,6 +130,22 @@ namespace OnlineServer
             return lValue;
         }
 
+        /// <summary>
+        /// The file a Files/File element of an upload or a de-duplication check describes.
+        /// </summary>
+        private static StoredFile oStoredFile(XmlElement xFile)
+        {
+            return new StoredFile
+            {
+                sPath = xFile.GetAttribute("fileDestination"),
+                sHash = xFile.GetAttribute("fileHash"),
+                lSize = lAttribute(xFile, "fileUnCompressedSize") > 0 ? lAttribute(xFile, "fileUnCompressedSize") : lAttribute(xFile, "fileSize"),
+                nFlags = (uint)lAttribute(xFile, "nFileFlags"),
+                lModificationDate = lAttribute(xFile, "lModificationDate"),
+                nAttributes = (int)lAttribute(xFile, "nFilesAttributes")
+            };
+        }
+
         #endregion
 
         #region Uploads
@@ -213,15 +229,7 @@ namespace OnlineServer
             StringBuilder sbReply = new StringBuilder("<Files>");
             foreach (XmlElement xFile in xDoc.SelectNodes("Files/File"))
             {
-                StoredFile oFile = new StoredFile
-                {
-                    sPath = xFile.GetAttribute("fileDestination"),
-                    sHash = xFile.GetAttribute("fileHash"),
-                    lSize = lAttribute(xFile, "fileUnCompressedSize") > 0 ? lAttribute(xFile, "fileUnCompressedSize") : lAttribute(xFile, "fileSize"),
-                    nFlags = (uint)lAttribute(xFile, "nFileFlags"),
-                    lModificationDate = lAttribute(xFile, "lModificationDate"),
-                    nAttributes = (int)lAttribute(xFile, "nFilesAttributes")
-                };
+                StoredFile oFile = oStoredFile(xFile);
                 int nCode = 0;
                 if (bAddIfStored(oAccount, sGUID, oFile))
                 {
