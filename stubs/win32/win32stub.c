@@ -284,15 +284,15 @@ WCHAR **CommandLineToArgvW(const WCHAR *sCmdLine, int *pNumArgs)
     return arrArgv;
 }
 
-/* The folders asked for: CSIDL_MYVIDEO (14) ~/Videos, CSIDL_COMMON_DOCUMENTS (46) ~/Public/Documents. */
+/* The folder asked for: CSIDL_COMMON_DOCUMENTS (46) ~/Public/Documents. */
 int32_t SHGetFolderPath(void *hwndOwner, int nFolder, void *hToken, uint32_t nFlags, char *sPath)
 {
     const char *sHome = getenv("HOME");
-    if ((nFolder != 14 && nFolder != 46) || !sHome)
+    if (nFolder != 46 || !sHome)
     {
         return (int32_t)0x80004005; /* E_FAIL */
     }
-    snprintf(sPath, 260, nFolder == 14 ? "%s/Videos" : "%s/Public/Documents", sHome);
+    snprintf(sPath, 260, "%s/Public/Documents", sHome);
     return 0;
 }
 
