@@ -404,7 +404,8 @@ namespace Timeline.Online
                         _logger.LogToFile("     XspManager UploadChunks failed to read used space from headers: " + ex.Message, LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
                     }
 
-                    // A missing errorCode header is reported through ErrorOccurredInner and ends the upload.
+                    // A missing errorCode header is reported through ErrorOccurredInner and ends the
+                    // upload.
                     if (sErrorCode != null)
                     {
                         _logger.LogToFile("     XspManager Upload Full Files ReturedErrorCode: " + sErrorCode.ToString(), LogActionStatus.STATUS_WARNING, LogActionType.ACTION_OTHER);

@@ -37,8 +37,9 @@ namespace Timeline.Online
             _logger.LogToFile("     XspManager Remove", LogActionStatus.out_unset, LogActionType.ERR);
             _logger.LogToFile("     XspManager Remove URI: " + serverName, LogActionStatus.out_svr_unhandled, LogActionType.MSG);
 
-            // A failure anywhere below ends in ErrorOccurredInner from one of these catches, including a null
-            // fileName or a missing errorCode header. The catch for Exception has to stay last.
+            // A failure anywhere below ends in ErrorOccurredInner from one of these catches,
+            // including a null fileName or a missing errorCode header. The catch for Exception has
+            // to stay last.
             try
             {
                 //create timestamp
@@ -257,7 +258,8 @@ namespace Timeline.Online
         {
 
             // Posts source and target pairs as Path and NewPath attributes. Success goes through
-            // RenameMultiFilesCompleteInner with the source paths, and failures through ErrorOccurredInner.
+            // RenameMultiFilesCompleteInner with the source paths, and failures through
+            // ErrorOccurredInner.
             _logger.LogToFile("     XspManager Rename", LogActionStatus.out_unset, LogActionType.ERR);
             _logger.LogToFile("     XspManager Rename URI: " + serverName, LogActionStatus.out_svr_unhandled, LogActionType.MSG);
 
