@@ -343,7 +343,6 @@ namespace Dalvonia {
                     }
 
                     workingForm.StartPopulating(bIsForceCancel);
-                    workingForm.Failed = false;
                 }
 
                 Thread.Sleep(500);
