@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using Dalvonia.CommonTypes;
 
@@ -30,7 +31,18 @@ namespace Dalvonia
             {
                 int nDelaySeconds;
                 int.TryParse(oSettings.GetValue("Configurations:DelayStartSeconds"), out nDelaySeconds);
-                Thread.Sleep(Math.Max(0, nDelaySeconds) * 1000);
+                // A shutdown asked for while waiting ends the agent before it starts.
+                string sRequest = BackupAgent.sShutdownRequestPath();
+                for (int i = 0; i < nDelaySeconds * 10 && !File.Exists(sRequest); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                if (File.Exists(sRequest))
+                {
+                    File.Delete(sRequest);
+                    CoreStaticMembers.ologger.LogToFile("Dalvonia stopped before its start");
+                    return 0;
+                }
             }
 
             BackupAgent oAgent = new BackupAgent();
