@@ -410,7 +410,7 @@ namespace Dalvonia.BackupManager
                                                         if (bIsFileSkipped)
                                                         {
                                                             //delete remaining delta residues, because of interruptions
-                                                            _BlManager.RemoveDeltaResidues(fsiFile.FullName, false);
+                                                            _rsManager.RemoveDeltaResidues(fsiFile.FullName, false);
                                                             System.IO.File.Delete(sDeltafilePath);
                                                         }
                                                     }
@@ -458,7 +458,7 @@ namespace Dalvonia.BackupManager
                                                         if (bIsFileSkipped)
                                                         {
                                                             //delete remaining delta residues, because of interruptions
-                                                            _BlManager.RemoveDeltaResidues(fsiFile.FullName, false);
+                                                            _rsManager.RemoveDeltaResidues(fsiFile.FullName, false);
                                                             System.IO.File.Delete(sOutputFilePath);
                                                         }
                                                     }
@@ -680,7 +680,7 @@ namespace Dalvonia.BackupManager
                                                         if (bIsFileSkipped)
                                                         {
                                                             //delete remaining delta residues, because of interruptions
-                                                            _BlManager.RemoveDeltaResidues(fsiFile.FullName, false);
+                                                            _rsManager.RemoveDeltaResidues(fsiFile.FullName, false);
                                                             System.IO.File.Delete(sDeltafilePath);
                                                         }
                                                     }
@@ -720,7 +720,7 @@ namespace Dalvonia.BackupManager
                                                         if (bIsFileSkipped)
                                                         {
                                                             //delete remaining delta residues, because of interruptions
-                                                            _BlManager.RemoveDeltaResidues(fsiFile.FullName, false);
+                                                            _rsManager.RemoveDeltaResidues(fsiFile.FullName, false);
                                                             System.IO.File.Delete(sOutputFilePath);
                                                         }
                                                     }

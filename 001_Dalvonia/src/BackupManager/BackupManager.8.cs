@@ -537,11 +537,11 @@ namespace Dalvonia.BackupManager
                     retries = 0;
 
                     // Example: if 10,000 bytes were expected and 12,000 were read, the copy is
-                    // deleted and the method still reports success, because bAborted is not set
-                    // here.
+                    // deleted and the method reports failure.
                     if (fInfo.Length != (long)nTotalBytesWritten)
                     {
                         bCopyValidated = false;
+                        bAborted = true;
                         CoreStaticMembers.ologger.LogError("Failed copying hybrid file, the destination file differs in size");
                         do
                         {

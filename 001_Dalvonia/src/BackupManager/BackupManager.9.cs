@@ -304,8 +304,8 @@ namespace Dalvonia.BackupManager
                                     // minimum purge size has been freed and files remain. Example:
                                     // a 10 GB limit with 8 GB stored leaves 2 GB, which is less
                                     // than a 3 GB file. This branch compares against the drive
-                                    // space read before the loop.
-                                    if (ulCurrentHybridSize >= ulHybridSizeLimitBytes || ulHybridSizeLimitBytes - ulCurrentHybridSize < currentFileSize || ulHybridDriveSpace <= currentFileSize || (purgedSize < hybridMinimumPurgeSize && ulCurrentHybridSize != 0))
+                                    // space read before the loop plus what has been freed since.
+                                    if (ulCurrentHybridSize >= ulHybridSizeLimitBytes || ulHybridSizeLimitBytes - ulCurrentHybridSize < currentFileSize || ulHybridDriveSpace + purgedSize <= currentFileSize || (purgedSize < hybridMinimumPurgeSize && ulCurrentHybridSize != 0))
                                     {
                                         //no space in hybrid, continue to delete files
                                         continue;
@@ -396,7 +396,7 @@ namespace Dalvonia.BackupManager
 
         /// <summary>
         /// Maps a source path into the hybrid folder. The colon is removed, doubled backslashes are
-        /// collapsed, and leading backslashes are trimmed. The trim matters because Path.Combine
+        /// collapsed, and leading backslashes and slashes are trimmed. The trim matters because Path.Combine
         /// returns a rooted second argument unchanged. Examples: C:\Docs\a.txt becomes
         /// &lt;HybridBackupFolder&gt;\C\Docs\a.txt, and \\server\share\f becomes
         /// &lt;HybridBackupFolder&gt;\server\share\f.
@@ -405,7 +405,7 @@ namespace Dalvonia.BackupManager
         {
             String sIndexedFilePath = filePath.Replace(@":", "");
             sIndexedFilePath = sIndexedFilePath.Replace(@"\\", @"\");
-            sIndexedFilePath = sIndexedFilePath.TrimStart('\\');
+            sIndexedFilePath = sIndexedFilePath.TrimStart('\\', '/');
             String sPathInHybrid = Path.Combine(Settings.GetInstance()._Configurations.HybridBackupFolder, sIndexedFilePath);
 
 

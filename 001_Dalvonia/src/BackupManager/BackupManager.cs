@@ -56,7 +56,7 @@ namespace Dalvonia.BackupManager
 
         private BackupList m_backupList;
         private System.ComponentModel.BackgroundWorker BackgroundBackup;
-        public Dictionary<string, SearchDir> m_searchDirectories;
+        public Dictionary<string, SearchDir> m_searchDirectories = new Dictionary<string, SearchDir>();
         private object VssInstanceLock = new object();
         
         private int nConsumedFilesCount = 0;
@@ -258,6 +258,8 @@ namespace Dalvonia.BackupManager
             oFilesPopulator = new FilesPopulator(currentIncludeHandler, BackupList);
             oFilesPopulator.PopulatorCompletedEvent += new FilesPopulator.PopulatorCompleted(oFilesPopulator_PopulatorCompletedEvent);
             m_backupList = BackupList;
+            foreach (string sPath in currentIncludeHandler.lstIncludedPaths)
+                m_searchDirectories[sPath] = new SearchDir(sPath, BackupList);
             oRecoveryObject = new PreviousJobRecovery();
 
 

@@ -99,8 +99,7 @@ namespace Dalvonia.BackupManager
         public FileFlags(int flags)
         {
             // Bits are copied one by one into the bool fields, so the raw value and the bools
-            // agree only for flags read here. Deleted and HybridEnabled are never decoded, so
-            // IsDeleted and IsHybrid read false even when those bits are set in the input.
+            // agree only for flags read here.
             this.flags = flags;
             // This goes through the IsCompressed setter, which rewrites the same bit in flags. The
             // net value is unchanged, since the bit is set or cleared to match itself.
@@ -119,7 +118,8 @@ namespace Dalvonia.BackupManager
             isRsync = Convert.ToBoolean(flags & (int)FlagsNumbers.RSyncDelta);
             isWebDeleted = Convert.ToBoolean(flags & (int)FlagsNumbers.WebDeleted);
             isColdStorage = Convert.ToBoolean(flags & (int)FlagsNumbers.ColdStorage);
-            
+            isDeleted = Convert.ToBoolean(flags & (int)FlagsNumbers.Deleted);
+            isHybrid = Convert.ToBoolean(flags & (int)FlagsNumbers.HybridEnabled);
 
 
 
