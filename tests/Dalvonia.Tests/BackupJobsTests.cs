@@ -1,0 +1,282 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Dalvonia.CommonTypes;
+using LanreNor;
+using OnlineServer;
+using QuavaNix.BrowserManage;
+using Timeline.Online;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    /// <summary>
+    /// The backup agent's jobs of issue 7 (block-level deltas, hybrid copies, deletions and
+    /// renames, thumbnails, pause and status) through BackupAgent and BackupManager, against the
+    /// service stand-in in this process; what went up is read back with the restore engine.
+    /// </summary>
+    public class BackupJobsTests : TestBase, IDisposable
+    {
+        private const string sEmail = "bea@example.com";
+        private const string sPassword = "pw-bea";
+        private const string sGUID = "bea-pc-guid";
+        private static int nNextPort = 8880;
+
+        private readonly string sFolder = sNewTempFolder();
+        private readonly string sSource;
+        private readonly string sOldSettingsPath = Settings.sSettingsFilePath;
+        private readonly Server oServer;
+        private readonly Account oAccount;
+        private BackupAgent oAgent;
+
+        public BackupJobsTests()
+        {
+            string sData = Path.Combine(sFolder, "server");
+            Directory.CreateDirectory(sData);
+            File.WriteAllText(Path.Combine(sData, "accounts.txt"), sEmail + " " + sPassword + "\n");
+            oServer = new Server(8880 + (nNextPort++ - 8880) % 20, sData);
+            oServer.Start();
+            oAccount = oServer.oStore.Authenticate(sEmail, sPassword);
+            sSource = Path.Combine(sFolder, "home", "bea", "docs");
+            Directory.CreateDirectory(sSource);
+        }
+
+        public void Dispose()
+        {
+            if (oAgent != null)
+            {
+                oAgent.vStop();
+            }
+            if (CoreStaticMembers.oVersioningManager != null)
+            {
+                CoreStaticMembers.oVersioningManager.vTerminateDBVersioningManager();
+                CoreStaticMembers.oVersioningManager = null;
+            }
+            oServer.Stop();
+            Settings.sSettingsFilePath = sOldSettingsPath;
+            CoreStaticMembers.oSettings = Settings.CreateNewInstance();
+            Directory.Delete(sFolder, true);
+        }
+
+        #region Helpers
+
+        /// <summary>
+        /// Settings of the agent under test: its data folder in the temp folder, the stand-in's
+        /// URL, and the Configurations keys given; the account and the data selection (sSource).
+        /// </summary>
+        private void vSettings(string sConfigurations)
+        {
+            string sData = Path.Combine(sFolder, "data");
+            Directory.CreateDirectory(sData);
+            string sSettings = Path.Combine(sFolder, "Dalvonia.settings.xml");
+            File.WriteAllText(sSettings, "<Settings><AppConfig><DataFolder>" + sData + "</DataFolder><MaxCacheCount>10000</MaxCacheCount><ArchiveUploadCheckMins>60</ArchiveUploadCheckMins><ArchiveSpanInDays>7</ArchiveSpanInDays></AppConfig>"
+                + "<Online><ServerURL>" + oServer.sUrl + "</ServerURL></Online><Branding><ProductName>Dalvonia</ProductName></Branding>"
+                + "<Configurations><EnableStream>1</EnableStream><AllowHiddenFiles>1</AllowHiddenFiles><BackupIntervalMinutes>600</BackupIntervalMinutes>" + sConfigurations + "</Configurations>"
+                + "<Hybrid><MinFileSizeCheck>0</MinFileSizeCheck><MinSizeCheckSecs>0</MinSizeCheckSecs><MinimumHoursBetweenPurges>0</MinimumHoursBetweenPurges><MinimumSizeToPurgeGB>0</MinimumSizeToPurgeGB></Hybrid></Settings>");
+            Settings.sSettingsFilePath = sSettings;
+            CoreStaticMembers.oSettings = Settings.CreateNewInstance();
+            File.WriteAllText(Path.Combine(sData, "MachineInfo.xml"), "<MachineInfo><AccountEmail>" + sEmail + "</AccountEmail><AccountPassWord>" + sPassword
+                + "</AccountPassWord><MachineGUID>" + sGUID + "</MachineGUID><MachineName>bea-pc</MachineName></MachineInfo>");
+            File.WriteAllText(Path.Combine(sData, "Data.xml"), "<Data><Item type=\"1\" path=\"" + sSource + "\"/></Data>");
+        }
+
+        private void vStartAgent()
+        {
+            oAgent = new BackupAgent();
+            // Without the test's synchronization context: xunit would wait for the manager's
+            // BackgroundWorker, which runs until the agent stops.
+            SynchronizationContext oContext = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try
+            {
+                Assert.True(oAgent.bStart());
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(oContext);
+            }
+        }
+
+        /// <summary>
+        /// Waits (up to 30 s) until bDone holds.
+        /// </summary>
+        private static void vWaitFor(Func<bool> bDone, string sWhat)
+        {
+            for (int i = 0; i < 300 && !bDone(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(bDone(), sWhat);
+        }
+
+        private List<StoredFile> lstVersions(string sPath)
+        {
+            return oServer.oStore.GetVersions(oAccount, sGUID, sPath);
+        }
+
+        private static string sMd5(byte[] arrBytes)
+        {
+            using (System.Security.Cryptography.MD5 oMd5 = System.Security.Cryptography.MD5.Create())
+            {
+                return BitConverter.ToString(oMd5.ComputeHash(arrBytes));
+            }
+        }
+
+        private static MachineInfo oMachine()
+        {
+            return new MachineInfo { AccountEmail = sEmail, AccountPassWord = sPassword, MachineGUID = sGUID };
+        }
+
+        /// <summary>
+        /// The restore engine lists what the stand-in holds under sSource and restores it to
+        /// sAlternate (the files under "docs"), as the wizard's feeder does: a file with a hybrid
+        /// copy is copied from the copy (when bHybrid), the others downloaded; a block-level file
+        /// is rebuilt from its source and delta. Returns each file's result.
+        /// </summary>
+        private Dictionary<string, RestoreErrors> dicRestore(string sAlternate, bool bHybrid, List<string> lstFromHybrid = null)
+        {
+            RestoreWorkers oWorker = new RestoreWorkers();
+            oWorker.Options.RL = RestoreOptions.RestoreLocation.Alternate;
+            oWorker.Options.sAlternativeLocation = sAlternate;
+            oWorker.Options.sCurrentViewParentPath = VerifyRestoreRequirements.sServicePath(Path.GetDirectoryName(sSource));
+            oWorker.Options.RO = RestoreOptions.ReplaceOptions.REPLACE_ALL;
+            oWorker.Options.sDownloadCacheFolder = PathHelper.AddBS(Path.Combine(sFolder, "restorecache"));
+            Directory.CreateDirectory(oWorker.Options.sDownloadCacheFolder);
+            oWorker.SetMachineInfo(oMachine());
+            ListFilesForDownload oList = new ListFilesForDownload();
+            oList.SetSettings(Settings.GetInstance());
+            DalvoniaErrorCodes? enumListed = null;
+            oList.eventDownloadListFilesComplete += (code, worker) => enumListed = code;
+            oList.eventDownloadListFilesError += code => enumListed = code;
+            oList.eventDownloadListFilesProgress += n => { };
+            oList.GetFilesList(oMachine(), new Dictionary<string, bool> { { VerifyRestoreRequirements.sServicePath(sSource), true } }, oWorker);
+            Assert.Equal(DalvoniaErrorCodes.Success, enumListed);
+
+            Dictionary<string, RestoreErrors> dicResults = new Dictionary<string, RestoreErrors>();
+            CountdownEvent oDone = new CountdownEvent(oWorker.GetRestoreListSize() - oWorker.GetDeltaListSize());
+            oWorker.eventWorkerCopyComplete += (id, ok, err) =>
+            {
+                RestoreFileInfoItem oItem = oWorker.GetItemInRestoreListByID(id);
+                if (oItem.IsBlockFile || oItem.IsBlockSource)
+                {
+                    lock (dicResults)
+                    {
+                        RestoreWorkers.DeltaItem oDelta = oWorker.GetItemFromDeltaListByID(HashGenerator.uComputeHashForString(oItem.FilePath));
+                        if (!oDelta.IsAnyItemFinished)
+                        {
+                            oDelta.IsAnyItemFinished = true;
+                            return;
+                        }
+                        oWorker.AddItemToDeltaQueue(oDelta);
+                    }
+                    return;
+                }
+                lock (dicResults) dicResults[oItem.FilePath] = err;
+                oDone.Signal();
+            };
+            oWorker.eventWorkerXDeltaComplete += (id, ok, err) =>
+            {
+                lock (dicResults) dicResults[oWorker.GetItemFromDeltaListByID(id).BlockSourceItem.FilePath] = err;
+                oDone.Signal();
+            };
+            List<RestoreWorkers.DownloadFileInfo> lstDownloads = new List<RestoreWorkers.DownloadFileInfo>();
+            List<RestoreFileInfoItem> lstHybrid = new List<RestoreFileInfoItem>();
+            foreach (ulong nKey in oWorker.GetRestoreListKeys())
+            {
+                RestoreFileInfoItem item = oWorker.GetItemInRestoreListByID(nKey);
+                Assert.Equal(RestoreWorkers.DownloadVerificationError.NO_ERROR, oWorker.VerifyFileDownload(ref item));
+                item.TempCacheLocation = oWorker.Options.sDownloadCacheFolder + nKey;
+                string sHybrid = oWorker.GetHybridPath(item);
+                if (bHybrid && File.Exists(sHybrid) && Math.Abs((File.GetLastWriteTime(sHybrid) - item.ModDate).TotalSeconds) <= 60)
+                {
+                    item.TempCacheLocation = sHybrid;
+                    item.DeleteAfterCopy = false;
+                    lstHybrid.Add(item);
+                }
+                if (item.IsBlockFile || item.IsBlockSource)
+                {
+                    item.TempDeltaRepository = Path.Combine(oWorker.Options.sDownloadCacheFolder, "DeltaCache", nKey.ToString());
+                    ulong nDeltaID = HashGenerator.uComputeHashForString(item.FilePath);
+                    RestoreWorkers.DeltaItem oDelta = oWorker.GetItemFromDeltaListByID(nDeltaID);
+                    if (item.IsBlockSource)
+                    {
+                        oDelta.BlockSourceItem.TempDeltaRepository = item.TempDeltaRepository;
+                    }
+                    else
+                    {
+                        oDelta.BLockItem.TempDeltaRepository = item.TempDeltaRepository;
+                    }
+                    oWorker.AddOrUpdateItemInDeltaList(nDeltaID, oDelta, true);
+                }
+                oWorker.AddOrUpdateItemInRestoreList(nKey, item, true);
+                if (!lstHybrid.Contains(item))
+                {
+                    lstDownloads.Add(new RestoreWorkers.DownloadFileInfo { sURL = item.DownloadURL, fileID = nKey, size = item.FileSizeCompressed, sDownloadDestination = item.TempCacheLocation });
+                }
+            }
+            foreach (RestoreFileInfoItem item in lstHybrid)
+            {
+                if (lstFromHybrid != null)
+                {
+                    lstFromHybrid.Add(item.FilePath);
+                }
+                oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = item });
+            }
+            DownloadHandler oDownload = new DownloadHandler();
+            oDownload.SetSettings(Settings.GetInstance());
+            oDownload.eventDownloadComplete += (code, id, err, bNeedCopy) =>
+            {
+                Assert.Equal(DalvoniaErrorCodes.Success, code);
+                oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oWorker.GetItemInRestoreListByID(id) });
+            };
+            if (lstDownloads.Count > 0)
+            {
+                oDownload.DoDownload(oMachine(), lstDownloads);
+            }
+            Assert.True(oDone.Wait(20000), "the copies did not all end");
+            for (int i = 0; i < 100 && oWorker.IsProcessingFiles(); i++)
+            {
+                Thread.Sleep(50);
+            }
+            oWorker.ClearWorker();
+            return dicResults;
+        }
+
+        #endregion
+
+        #region Block level
+
+        [Fact]
+        public void ALargeFileChangedBetweenPassesGoesUpAsADelta()
+        {
+            vSettings("<ForcedBlockLevelExts>.db</ForcedBlockLevelExts>");
+            string sFile = Path.Combine(sSource, "mail.db");
+            byte[] arrFirst = new byte[6 * 1024 * 1024];
+            new Random(3).NextBytes(arrFirst);
+            File.WriteAllBytes(sFile, arrFirst);
+            vStartAgent();
+            vWaitFor(() => lstVersions(sFile).Count == 1, "the first pass sent the file");
+
+            byte[] arrSecond = (byte[])arrFirst.Clone();
+            for (int i = 100000; i < 120000; i++)
+            {
+                arrSecond[i] = (byte)(i % 253);
+            }
+            File.WriteAllBytes(sFile, arrSecond);
+            File.SetLastWriteTimeUtc(sFile, DateTime.UtcNow.AddMinutes(1));
+            oAgent.vRunPass();
+            vWaitFor(() => lstVersions(sFile).Count == 2, "the second pass sent the delta");
+            List<StoredFile> lstAll = lstVersions(sFile);
+            Assert.Equal(new uint[] { 0x440, 0x40 }, lstAll.Select(f => f.nFlags & 0x440).ToArray());
+            Assert.True(lstAll[1].lCompressedSize < arrSecond.Length / 10, "a delta, not the file");
+
+            string sAlternate = Path.Combine(sFolder, "restored");
+            Assert.Equal(RestoreErrors.Success, dicRestore(sAlternate, false)[VerifyRestoreRequirements.sServicePath(sFile)]);
+            Assert.Equal(sMd5(arrSecond), sMd5(File.ReadAllBytes(Path.Combine(sAlternate, "docs", "mail.db"))));
+        }
+
+        #endregion
+    }
+}
