@@ -278,5 +278,31 @@ namespace Dalvonia.Tests
         }
 
         #endregion
+
+        #region Hybrid
+
+        [Fact]
+        public void AHybridCopyIsKeptInTheHybridFolderAndRestoredFromThere()
+        {
+            string sHybrid = Path.Combine(sFolder, "hybrid");
+            vSettings("<EnbaleHybridBackup>1</EnbaleHybridBackup><HybridBackupFolder>" + sHybrid + "</HybridBackupFolder>");
+            string sFile = Path.Combine(sSource, "notes.txt");
+            File.WriteAllText(sFile, "kept here and there");
+            vStartAgent();
+            vWaitFor(() => lstVersions(sFile).Count == 1, "the file went up");
+            string sCopy = Path.Combine(sHybrid, sFile.TrimStart('/')) + ".zip";
+            vWaitFor(() => File.Exists(sCopy), "the hybrid copy was made");
+            // The copy is a zip of the file, never the file itself.
+            Assert.Equal("kept here and there", File.ReadAllText(sFile));
+            oServer.oStore.SaveAllVersions(oAccount, sGUID, new List<StoredFile>(oServer.oStore.GetAllVersions(oAccount, sGUID).Select(f => { File.Delete(oServer.oStore.BlobPath(oAccount, sGUID, f)); return f; })));
+
+            string sAlternate = Path.Combine(sFolder, "restored");
+            List<string> lstFromHybrid = new List<string>();
+            Assert.Equal(RestoreErrors.Success, dicRestore(sAlternate, true, lstFromHybrid)[VerifyRestoreRequirements.sServicePath(sFile)]);
+            Assert.Equal(new[] { VerifyRestoreRequirements.sServicePath(sFile) }, lstFromHybrid);
+            Assert.Equal("kept here and there", File.ReadAllText(Path.Combine(sAlternate, "docs", "notes.txt")));
+        }
+
+        #endregion
     }
 }

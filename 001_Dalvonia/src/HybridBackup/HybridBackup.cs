@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
+using Dalvonia.CommonTypes;
 
 namespace Dalvonia.HybridBackup
 {
@@ -26,6 +27,8 @@ namespace Dalvonia.HybridBackup
 
     /// <summary>
     /// The index of the local (hybrid) copies, in SQLite: id, path, size, flags and when each was copied.
+    /// Writes go in a transaction that ForceCommitTransactions commits. The backup thread and Stop
+    /// call it at once, so each call holds the manager's lock.
     /// </summary>
     public class HybridDBManager
     {
@@ -41,6 +44,7 @@ namespace Dalvonia.HybridBackup
         private readonly string _sDBPath;
         private SQLiteConnection _oConnection;
         private SQLiteTransaction _oTransaction;
+        private readonly object _oLock = new object();
 
         public HybridDBManager(string sDBPath)
         {
@@ -54,82 +58,115 @@ namespace Dalvonia.HybridBackup
 
         public void ConnectDB()
         {
-            if (_oConnection != null)
+            lock (_oLock)
             {
-                return;
-            }
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_sDBPath));
-            _oConnection = new SQLiteConnection("Data Source=" + _sDBPath);
-            _oConnection.Open();
-            using (SQLiteCommand oCommand = new SQLiteCommand(CreateSQL, _oConnection))
-            {
-                oCommand.ExecuteNonQuery();
+                if (_oConnection != null)
+                {
+                    return;
+                }
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_sDBPath));
+                _oConnection = new SQLiteConnection("Data Source=" + _sDBPath);
+                _oConnection.Open();
+                using (SQLiteCommand oCommand = new SQLiteCommand(CreateSQL, _oConnection))
+                {
+                    oCommand.ExecuteNonQuery();
+                }
             }
         }
 
         public void CheckInitWriters()
         {
-            if (_oTransaction == null && _oConnection != null)
+            lock (_oLock)
             {
-                _oTransaction = _oConnection.BeginTransaction();
+                if (_oTransaction == null && _oConnection != null)
+                {
+                    _oTransaction = _oConnection.BeginTransaction();
+                }
             }
         }
 
         public void ForceCommitTransactions(bool bReopen)
         {
-            if (_oTransaction != null)
+            lock (_oLock)
             {
-                _oTransaction.Commit();
-                _oTransaction.Dispose();
-                _oTransaction = null;
-            }
-            if (bReopen)
-            {
-                CheckInitWriters();
+                if (_oTransaction != null)
+                {
+                    _oTransaction.Commit();
+                    _oTransaction.Dispose();
+                    _oTransaction = null;
+                }
+                if (bReopen)
+                {
+                    CheckInitWriters();
+                }
             }
         }
 
+        /// <summary>
+        /// Commits and closes. When the commit fails (from a finalizer at exit the connection may be
+        /// finalized already, or its file gone) the transaction is dropped and the connection closed.
+        /// </summary>
         public void DisconnectDB()
         {
-            ForceCommitTransactions(false);
-            if (_oConnection != null)
+            lock (_oLock)
             {
-                _oConnection.Close();
-                _oConnection.Dispose();
-                _oConnection = null;
+                try
+                {
+                    ForceCommitTransactions(false);
+                }
+                catch (Exception ex)
+                {
+                    CoreStaticMembers.ologger.LogException("HybridDBManager: commit on disconnect failed", ex);
+                    _oTransaction = null;
+                }
+                if (_oConnection != null)
+                {
+                    _oConnection.Close();
+                    _oConnection.Dispose();
+                    _oConnection = null;
+                }
             }
         }
 
         public void InsertFile(ulong uHash, string sPath, ulong uSize, int nFlags)
         {
-            ConnectDB();
-            using (SQLiteCommand oCommand = new SQLiteCommand("INSERT OR REPLACE INTO HybridFiles (PathHash, Path, Size, Flags, Added) VALUES (@PathHash, @Path, @Size, @Flags, @Added)", _oConnection, _oTransaction))
+            lock (_oLock)
             {
-                oCommand.Parameters.AddWithValue("@PathHash", uHash.ToString());
-                oCommand.Parameters.AddWithValue("@Path", sPath);
-                oCommand.Parameters.AddWithValue("@Size", (long)uSize);
-                oCommand.Parameters.AddWithValue("@Flags", nFlags);
-                oCommand.Parameters.AddWithValue("@Added", DateTime.UtcNow.Ticks);
-                oCommand.ExecuteNonQuery();
+                ConnectDB();
+                using (SQLiteCommand oCommand = new SQLiteCommand("INSERT OR REPLACE INTO HybridFiles (PathHash, Path, Size, Flags, Added) VALUES (@PathHash, @Path, @Size, @Flags, @Added)", _oConnection, _oTransaction))
+                {
+                    oCommand.Parameters.AddWithValue("@PathHash", uHash.ToString());
+                    oCommand.Parameters.AddWithValue("@Path", sPath);
+                    oCommand.Parameters.AddWithValue("@Size", (long)uSize);
+                    oCommand.Parameters.AddWithValue("@Flags", nFlags);
+                    oCommand.Parameters.AddWithValue("@Added", DateTime.UtcNow.Ticks);
+                    oCommand.ExecuteNonQuery();
+                }
             }
         }
 
         public void DeleteFile(long lFileID)
         {
-            ConnectDB();
-            using (SQLiteCommand oCommand = new SQLiteCommand("DELETE FROM HybridFiles WHERE FileID = @FileID", _oConnection, _oTransaction))
+            lock (_oLock)
             {
-                oCommand.Parameters.AddWithValue("@FileID", lFileID);
-                oCommand.ExecuteNonQuery();
+                ConnectDB();
+                using (SQLiteCommand oCommand = new SQLiteCommand("DELETE FROM HybridFiles WHERE FileID = @FileID", _oConnection, _oTransaction))
+                {
+                    oCommand.Parameters.AddWithValue("@FileID", lFileID);
+                    oCommand.ExecuteNonQuery();
+                }
             }
         }
 
         public void GetTotalSize(out ulong uTotalSize)
         {
-            ConnectDB();
-            using (SQLiteCommand oCommand = new SQLiteCommand("SELECT IFNULL(SUM(Size), 0) FROM HybridFiles", _oConnection, _oTransaction))
+            lock (_oLock)
             {
-                uTotalSize = (ulong)Convert.ToInt64(oCommand.ExecuteScalar());
+                ConnectDB();
+                using (SQLiteCommand oCommand = new SQLiteCommand("SELECT IFNULL(SUM(Size), 0) FROM HybridFiles", _oConnection, _oTransaction))
+                {
+                    uTotalSize = (ulong)Convert.ToInt64(oCommand.ExecuteScalar());
+                }
             }
         }
 
@@ -140,20 +177,23 @@ namespace Dalvonia.HybridBackup
         {
             dicFiles = new SortedDictionary<DateTime, HybridFileInfo>();
             uTotalSize = 0;
-            ConnectDB();
-            using (SQLiteCommand oCommand = new SQLiteCommand("SELECT FileID, Path, Size, Flags, Added FROM HybridFiles ORDER BY Added", _oConnection, _oTransaction))
-            using (SQLiteDataReader oReader = oCommand.ExecuteReader())
+            lock (_oLock)
             {
-                while (oReader.Read())
+                ConnectDB();
+                using (SQLiteCommand oCommand = new SQLiteCommand("SELECT FileID, Path, Size, Flags, Added FROM HybridFiles ORDER BY Added", _oConnection, _oTransaction))
+                using (SQLiteDataReader oReader = oCommand.ExecuteReader())
                 {
-                    HybridFileInfo oInfo = new HybridFileInfo { FileID = oReader.GetInt64(0), Path = oReader.GetString(1), FileSize = (ulong)oReader.GetInt64(2), Flags = oReader.GetInt32(3) };
-                    DateTime dtiAdded = new DateTime(oReader.GetInt64(4), DateTimeKind.Utc);
-                    while (dicFiles.ContainsKey(dtiAdded))
+                    while (oReader.Read())
                     {
-                        dtiAdded = dtiAdded.AddTicks(1);
+                        HybridFileInfo oInfo = new HybridFileInfo { FileID = oReader.GetInt64(0), Path = oReader.GetString(1), FileSize = (ulong)oReader.GetInt64(2), Flags = oReader.GetInt32(3) };
+                        DateTime dtiAdded = new DateTime(oReader.GetInt64(4), DateTimeKind.Utc);
+                        while (dicFiles.ContainsKey(dtiAdded))
+                        {
+                            dtiAdded = dtiAdded.AddTicks(1);
+                        }
+                        dicFiles[dtiAdded] = oInfo;
+                        uTotalSize += oInfo.FileSize;
                     }
-                    dicFiles[dtiAdded] = oInfo;
-                    uTotalSize += oInfo.FileSize;
                 }
             }
             return true;

@@ -225,6 +225,8 @@ namespace Dalvonia
         public string GetHybridPath(RestoreFileInfoItem item)
         {
             string sRelative = VerifyRestoreRequirements.sServicePath(item.FilePath).TrimStart('/').Replace('/', Path.DirectorySeparatorChar);
+            // The backup names its copy so (BackupManager.GetHybridPath): ".zxd" for a block file, ".zip" when compressed.
+            sRelative += (item.IsBlockFile ? ".zxd" : "") + (item.IsCompressed ? ".zip" : "");
             return Path.Combine(Settings.GetInstance()._Configurations.HybridBackupFolder ?? "", sRelative);
         }
 
