@@ -279,6 +279,49 @@ namespace Dalvonia.Tests
 
         #endregion
 
+        #region Deletions and renames
+
+        [Fact]
+        public void AfterAScanDeletedFilesArePurgedAndMovedFilesMovedOnTheService()
+        {
+            vSettings("");
+            string sGone = Path.Combine(sSource, "gone.txt");
+            string sOld = Path.Combine(sSource, "moved.txt");
+            string sNew = Path.Combine(sSource, "sub", "moved.txt");
+            File.WriteAllText(sGone, "to be deleted");
+            File.WriteAllText(sOld, "to be moved");
+            vStartAgent();
+            vWaitFor(() => lstVersions(sGone).Count == 1 && lstVersions(sOld).Count == 1, "both files went up");
+
+            File.Delete(sGone);
+            Directory.CreateDirectory(Path.GetDirectoryName(sNew));
+            File.Move(sOld, sNew);
+            oAgent.vRunPass();
+            vWaitFor(() => lstVersions(sGone).Last().bDeleted, "the deleted file was purged");
+            vWaitFor(() => lstVersions(sNew).Count == 1 && lstVersions(sOld).Count == 0, "the moved file was moved");
+        }
+
+        [Fact]
+        public void TheWatcherSendsRenamesAndDeletionsBetweenPasses()
+        {
+            vSettings("<EnableWatcher>1</EnableWatcher>");
+            string sGone = Path.Combine(sSource, "gone.txt");
+            string sOld = Path.Combine(sSource, "old.txt");
+            string sNew = Path.Combine(sSource, "new.txt");
+            File.WriteAllText(sGone, "to be deleted");
+            File.WriteAllText(sOld, "to be renamed");
+            vStartAgent();
+            vWaitFor(() => lstVersions(sGone).Count == 1 && lstVersions(sOld).Count == 1, "both files went up");
+
+            File.Delete(sGone);
+            // A rename as a file manager makes it (rename(2)); Mono's File.Move links and unlinks.
+            System.Diagnostics.Process.Start("mv", sOld + " " + sNew).WaitForExit();
+            vWaitFor(() => lstVersions(sGone).Last().bDeleted, "the deleted file was purged");
+            vWaitFor(() => lstVersions(sNew).Count == 1 && lstVersions(sOld).Count == 0, "the renamed file was renamed");
+        }
+
+        #endregion
+
         #region Hybrid
 
         [Fact]
