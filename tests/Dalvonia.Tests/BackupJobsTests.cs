@@ -322,6 +322,39 @@ namespace Dalvonia.Tests
 
         #endregion
 
+        #region Thumbnails
+
+        [Fact]
+        public void APicturesThumbnailsGoUpWithIt()
+        {
+            vSettings("");
+            File.WriteAllText(Path.Combine(sFolder, "data", "Data.xml"), "<Data><Item type=\"1\" path=\"" + sSource + "\"/><Extensions type=\"Photoes\" thumbnail=\"1\">.jpg</Extensions></Data>");
+            string sPicture = Path.Combine(sSource, "beach.jpg");
+            using (System.Drawing.Bitmap oPicture = new System.Drawing.Bitmap(640, 480))
+            {
+                using (System.Drawing.Graphics oGraphics = System.Drawing.Graphics.FromImage(oPicture))
+                {
+                    oGraphics.Clear(System.Drawing.Color.SkyBlue);
+                    oGraphics.FillRectangle(System.Drawing.Brushes.SandyBrown, 0, 300, 640, 180);
+                }
+                oPicture.Save(sPicture, System.Drawing.Imaging.ImageFormat.Jpeg);
+            }
+            vStartAgent();
+            vWaitFor(() => lstVersions(sPicture).Count(f => (f.nFlags & 0x300) == 0) == 1, "the picture went up");
+            List<StoredFile> lstThumbs = null;
+            vWaitFor(() => (lstThumbs = lstVersions(sPicture).Where(f => (f.nFlags & 0x300) != 0).ToList()).Count == 2, "both thumbnails went up with it");
+            Assert.Equal(new uint[] { 0x100, 0x200 }, lstThumbs.Select(f => f.nFlags & 0x300).OrderBy(n => n).ToArray());
+            foreach (StoredFile oThumb in lstThumbs)
+            {
+                using (System.Drawing.Image oImage = System.Drawing.Image.FromFile(oServer.oStore.BlobPath(oAccount, sGUID, oThumb)))
+                {
+                    Assert.True(oImage.Width <= 640 && oImage.Height <= 480);
+                }
+            }
+        }
+
+        #endregion
+
         #region Hybrid
 
         [Fact]
