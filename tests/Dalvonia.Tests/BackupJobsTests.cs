@@ -355,6 +355,46 @@ namespace Dalvonia.Tests
 
         #endregion
 
+        #region Pause and status
+
+        [Fact]
+        public void PauseHoldsUploadsUntilResumeAndTheStatusAndProgressAreReported()
+        {
+            vSettings("");
+            string sFirst = Path.Combine(sSource, "first.txt");
+            string sSecond = Path.Combine(sSource, "second.txt");
+            File.WriteAllText(sFirst, "before the pause");
+            vStartAgent();
+            List<BackupStatus> lstStatus = new List<BackupStatus>();
+            List<string> lstProgress = new List<string>();
+            oAgent.oBackupManager.BackupManagerSendUIStatusEvent += oStatus => { lock (lstStatus) lstStatus.Add(oStatus); };
+            oAgent.oBackupManager.BackupManagerProgressEvent += oInfo => { lock (lstProgress) lstProgress.Add(oInfo.enumProgressState + " " + oInfo.sFullFileName); };
+            vWaitFor(() => lstVersions(sFirst).Count == 1, "the first file went up");
+
+            oAgent.oBackupManager.Pause();
+            File.WriteAllText(sSecond, "during the pause");
+            // The pass's scan waits at the pause like the rest of the manager.
+            Thread oPass = new Thread(oAgent.vRunPass);
+            oPass.Start();
+            Thread.Sleep(4000);
+            Assert.Empty(lstVersions(sSecond));
+
+            oAgent.oBackupManager.Resume(false);
+            Assert.True(oPass.Join(10000));
+            vWaitFor(() => lstVersions(sSecond).Count == 1, "the second file went up after the resume");
+            lock (lstStatus)
+            {
+                Assert.NotEmpty(lstStatus);
+                Assert.Contains(lstStatus, s => s.dtiNextBackupRun > DateTime.Now);
+            }
+            lock (lstProgress)
+            {
+                Assert.Contains(lstProgress, p => p.EndsWith(sSecond));
+            }
+        }
+
+        #endregion
+
         #region Hybrid
 
         [Fact]
