@@ -248,11 +248,17 @@ namespace Dalvonia.Tests
 
         #region Block level
 
-        [Fact]
-        public void ALargeFileChangedBetweenPassesGoesUpAsADelta()
+        /// <summary>
+        /// xdelta3 against the kept base copy, or (RsyncBlockLevelExts) rdiff against the kept
+        /// signature: either way the second version is a delta the restore engine rebuilds.
+        /// </summary>
+        [Theory]
+        [InlineData(".db", false)]
+        [InlineData(".pst", true)]
+        public void ALargeFileChangedBetweenPassesGoesUpAsADelta(string sExtension, bool bRsync)
         {
-            vSettings("<ForcedBlockLevelExts>.db</ForcedBlockLevelExts>");
-            string sFile = Path.Combine(sSource, "mail.db");
+            vSettings("<ForcedBlockLevelExts>.db;.pst</ForcedBlockLevelExts><RsyncBlockLevelExts>.pst</RsyncBlockLevelExts>");
+            string sFile = Path.Combine(sSource, "mail" + sExtension);
             byte[] arrFirst = new byte[6 * 1024 * 1024];
             new Random(3).NextBytes(arrFirst);
             File.WriteAllBytes(sFile, arrFirst);
@@ -269,12 +275,13 @@ namespace Dalvonia.Tests
             oAgent.vRunPass();
             vWaitFor(() => lstVersions(sFile).Count == 2, "the second pass sent the delta");
             List<StoredFile> lstAll = lstVersions(sFile);
-            Assert.Equal(new uint[] { 0x440, 0x40 }, lstAll.Select(f => f.nFlags & 0x440).ToArray());
+            uint nRsync = bRsync ? 0x800000u : 0;
+            Assert.Equal(new uint[] { 0x440 | nRsync, 0x40 | nRsync }, lstAll.Select(f => f.nFlags & 0x800440).ToArray());
             Assert.True(lstAll[1].lCompressedSize < arrSecond.Length / 10, "a delta, not the file");
 
             string sAlternate = Path.Combine(sFolder, "restored");
             Assert.Equal(RestoreErrors.Success, dicRestore(sAlternate, false)[VerifyRestoreRequirements.sServicePath(sFile)]);
-            Assert.Equal(sMd5(arrSecond), sMd5(File.ReadAllBytes(Path.Combine(sAlternate, "docs", "mail.db"))));
+            Assert.Equal(sMd5(arrSecond), sMd5(File.ReadAllBytes(Path.Combine(sAlternate, "docs", "mail" + sExtension))));
         }
 
         #endregion
