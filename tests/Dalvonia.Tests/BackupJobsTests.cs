@@ -327,6 +327,30 @@ namespace Dalvonia.Tests
             vWaitFor(() => lstVersions(sNew).Count == 1 && lstVersions(sOld).Count == 0, "the renamed file was renamed");
         }
 
+        [Fact]
+        public void ARemovedFileLeavesTheListTheRecordsAndTheService()
+        {
+            vSettings("<EnableWatcher>1</EnableWatcher>");
+            string sKept = Path.Combine(sSource, "kept.txt");
+            string sRemoved = Path.Combine(sSource, "removed.txt");
+            File.WriteAllText(sKept, "stays");
+            File.WriteAllText(sRemoved, "goes");
+            vStartAgent();
+            vWaitFor(() => lstVersions(sKept).Count == 1 && lstVersions(sRemoved).Count == 1, "both files went up");
+
+            List<string> lstRemoved = new List<string> { sRemoved };
+            oAgent.oBackupManager.vAbrotFile(lstRemoved, true);
+            oAgent.oBackupManager.vStartOnlineManagerRemoveThread(lstRemoved);
+            vWaitFor(() => lstVersions(sRemoved).Count == 0, "the file was removed from the service");
+            Assert.False(CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.ContainsKey(HashGenerator.sComputeHashForString(sRemoved)));
+            Assert.True(CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.ContainsKey(HashGenerator.sComputeHashForString(sKept)));
+            // Excluded from the watcher: a change to it is no longer backed up.
+            File.AppendAllText(sRemoved, " again");
+            Thread.Sleep(6000);
+            Assert.Empty(lstVersions(sRemoved));
+            Assert.Single(lstVersions(sKept));
+        }
+
         #endregion
 
         #region Thumbnails
