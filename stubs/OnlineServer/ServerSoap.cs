@@ -67,7 +67,8 @@ namespace OnlineServer
         /// <summary>
         /// Each file of the list (XspHandler.ManualSerialization) whose hash the account stores
         /// becomes a new version on those bytes (2020, FileID = its version); the others are
-        /// 2021, to be uploaded.
+        /// 2021, to be uploaded. Files deleted on the web (flag 0x20 on the newest version) are
+        /// told once, as DeletedFromWeb entries, and then count as deleted.
         /// </summary>
         private object[] arrDeDuplicationCheck(Account oAccount, string sGUID, string sFilesXml)
         {
@@ -88,6 +89,16 @@ namespace OnlineServer
                 bool bStored = bAddIfStored(oAccount, sGUID, oFile);
                 sbReply.AppendFormat(CultureInfo.InvariantCulture, "<File fileSource=\"{0}\" fileDestination=\"{1}\" errorCode=\"{2}\" FileID=\"{3}\"/>",
                     SecurityElementEscape(xFile.GetAttribute("fileSource")), SecurityElementEscape(oFile.sPath), bStored ? 2020 : 2021, bStored ? oFile.nVersion.ToString(CultureInfo.InvariantCulture) : "");
+            }
+            lock (oStore.oLock)
+            {
+                List<StoredFile> lstAll = oStore.GetAllVersions(oAccount, sGUID);
+                foreach (StoredFile oWebDeleted in lstAll.FindAll(f => (f.nFlags & 0x20) != 0 && !f.bDeleted))
+                {
+                    sbReply.AppendFormat("<DeletedFromWeb path=\"{0}\"/>", SecurityElementEscape(oWebDeleted.sPath));
+                    oWebDeleted.bDeleted = true;
+                }
+                oStore.SaveAllVersions(oAccount, sGUID, lstAll);
             }
             return new object[] { 0, sbReply.Append("</Files>").ToString() };
         }

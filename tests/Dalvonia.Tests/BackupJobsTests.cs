@@ -351,6 +351,39 @@ namespace Dalvonia.Tests
             Assert.Single(lstVersions(sKept));
         }
 
+        [Fact]
+        public void FilesDeletedOnTheWebAreQueuedAsExcluded()
+        {
+            vSettings("");
+            string sWebDeleted = Path.Combine(sSource, "web.txt");
+            File.WriteAllText(sWebDeleted, "deleted on the web");
+            vStartAgent();
+            List<List<string>> lstReceived = new List<List<string>>();
+            oAgent.oBackupManager.WebDeletedfilesRecievedEvent += lst => { lock (lstReceived) lstReceived.Add(lst); };
+            vWaitFor(() => lstVersions(sWebDeleted).Count == 1, "the file went up");
+            // The web site deletes it: the newest version gets flag 0x20.
+            lock (oServer.oStore.oLock)
+            {
+                List<StoredFile> lstAll = oServer.oStore.GetAllVersions(oAccount, sGUID);
+                lstAll.Single(f => f.sPath == sWebDeleted).nFlags |= 0x20;
+                oServer.oStore.SaveAllVersions(oAccount, sGUID, lstAll);
+            }
+
+            // The next de-duplication check (any file) brings the news.
+            File.WriteAllText(Path.Combine(sSource, "other.txt"), "another file");
+            oAgent.vRunPass();
+            vWaitFor(() => { lock (lstReceived) return lstReceived.Count == 1; }, "the web deletion was received");
+            Assert.Equal(new[] { sWebDeleted }, lstReceived[0]);
+            foreach (string sQueue in new[] { "Queue.xml", "QueueGUI.xml" })
+            {
+                System.Xml.XmlDocument xQueue = new System.Xml.XmlDocument();
+                xQueue.Load(Path.Combine(Settings.GetInstance()._DalvoniaPaths.JobFolder, sQueue));
+                System.Xml.XmlElement xItem = (System.Xml.XmlElement)xQueue.SelectSingleNode("Data/Item");
+                Assert.Equal(sWebDeleted, xItem.GetAttribute("path"));
+                Assert.Equal("1", xItem.GetAttribute("exclude"));
+            }
+        }
+
         #endregion
 
         #region Thumbnails

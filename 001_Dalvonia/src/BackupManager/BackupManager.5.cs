@@ -396,6 +396,8 @@ namespace Dalvonia.BackupManager
         private string sConvertFilePathFromRelative(string sFilePath)
         {
             string sText = sFilePath;
+            // On Linux the service keeps the local path itself ('/'-rooted, no drive).
+            if (Path.DirectorySeparatorChar == '/' && sText.StartsWith("/")) return sText;
             sText = sText.Replace('/', Path.DirectorySeparatorChar);
             int num1 = -1;
 

@@ -185,6 +185,15 @@ namespace Dalvonia
             {
                 XmlDocument xResponse = new XmlDocument();
                 xResponse.LoadXml(sMetaActionResult);
+                List<string> lstDeletedFromWeb = new List<string>();
+                foreach (XmlElement xFile in xResponse.SelectNodes("OnlineApi/Response/Message/DeletedFromWeb/File"))
+                {
+                    lstDeletedFromWeb.Add(xFile.GetAttribute("Path"));
+                }
+                if (lstDeletedFromWeb.Count > 0)
+                {
+                    vRaiseWebDeletedFilesComplete(lstDeletedFromWeb);
+                }
                 lock (_lstResponses)
                 {
                     _lstResponses.Add(xResponse);

@@ -181,6 +181,15 @@ namespace Timeline.Online
                     arrIDz[i] = xFile.GetAttribute("FileID");
                 }
                 vRaiseFilesDeDuplicationCheck(arrNames, arrCodes, arrGUIDz, arrIDz);
+                List<string> lstDeletedFromWeb = new List<string>();
+                foreach (XmlElement xDeleted in xDoc.SelectNodes("Files/DeletedFromWeb"))
+                {
+                    lstDeletedFromWeb.Add(xDeleted.GetAttribute("path"));
+                }
+                if (lstDeletedFromWeb.Count > 0)
+                {
+                    vRaiseDeletedFilesFromWeb(lstDeletedFromWeb);
+                }
                 return;
             }
         }
