@@ -459,6 +459,32 @@ namespace Dalvonia.Tests
 
         #endregion
 
+        #region Settings archive
+
+        [Fact]
+        public void TheSettingsArchiveGoesUpAndItsDateIsKept()
+        {
+            vSettings("");
+            File.WriteAllText(Path.Combine(sSource, "a.txt"), "a");
+            vStartAgent();
+            vWaitFor(() => lstVersions(Path.Combine(sSource, "a.txt")).Count == 1, "the file went up");
+            DateTime dtiBefore = DateTime.Now;
+
+            new Dalvonia.ContinueBackupManager.BackupDataArchiveManager().ArchiveBackupData();
+            string sArchive = Path.Combine(Settings.GetInstance()._DalvoniaPaths.DataFolderPath, "BackupDataArchive.zip");
+            StoredFile oStored = lstVersions(sArchive).Single();
+            using (Ionic.Zip.ZipFile oZip = Ionic.Zip.ZipFile.Read(sArchive))
+            {
+                Assert.Contains(oZip.Entries, e => e.FileName == "Data.xml");
+                Assert.Contains(oZip.Entries, e => e.FileName == "MachineInfo.xml");
+            }
+            Assert.Equal(new FileInfo(sArchive).Length, oStored.lSize);
+            Settings.GetInstance().LoadArchiveConfig();
+            Assert.True(Settings.GetInstance().archiveConfig.lastArchiveUploadDate >= dtiBefore.AddSeconds(-1));
+        }
+
+        #endregion
+
         #region Hybrid
 
         [Fact]
