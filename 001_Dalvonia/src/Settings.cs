@@ -409,6 +409,28 @@ namespace Dalvonia
 
         #endregion
 
+        #region Service
+
+        /// <summary>
+        /// Reads the settings file again, its Features section with it; false when there is none.
+        /// </summary>
+        public bool LoadFeaturesXML()
+        {
+            LoadState();
+            return File.Exists(sSettingsFilePath);
+        }
+
+        /// <summary>
+        /// Server mode (Features:ServerMode): the service keeps the agent running under the
+        /// installer's account.
+        /// </summary>
+        public bool IsServerMode()
+        {
+            return GetBool("Features:ServerMode");
+        }
+
+        #endregion
+
         #region Backup agent
 
         /// <summary>
@@ -519,28 +541,6 @@ namespace Dalvonia
             xValue.InnerText = dtiValue.ToFileTime().ToString();
             xRoot.AppendChild(xValue);
             SaveXml(xDoc, Path.Combine(_DalvoniaPaths.DataFolderPath, sFileName));
-        }
-
-        #endregion
-
-        #region Service
-
-        /// <summary>
-        /// Reads the settings file again, its Features section with it; false when there is none.
-        /// </summary>
-        public bool LoadFeaturesXML()
-        {
-            LoadState();
-            return File.Exists(sSettingsFilePath);
-        }
-
-        /// <summary>
-        /// Server mode (Features:ServerMode): the service keeps the agent running under the
-        /// installer's account.
-        /// </summary>
-        public bool IsServerMode()
-        {
-            return GetBool("Features:ServerMode");
         }
 
         #endregion

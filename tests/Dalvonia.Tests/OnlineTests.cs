@@ -61,7 +61,11 @@ namespace Dalvonia.Tests
 
         public void Dispose()
         {
+            // The client's idle connections to the stand-in end here, not while the test domain unloads.
+            System.Net.ServicePoint oServicePoint = System.Net.ServicePointManager.FindServicePoint(new Uri(oServer.sUrl));
+            oServicePoint.CloseConnectionGroup("");
             oServer.Stop();
+            Thread.Sleep(200);
             Settings.GetInstance()._OnlineSettings.ServerURL = sOldServerURL;
             Directory.Delete(sFolder, true);
         }
@@ -136,8 +140,11 @@ namespace Dalvonia.Tests
         [Fact]
         public void FileUploadedInChunksComesBackThroughEveryDownloadPath()
         {
-            string sLocal = sLocalFile("report.bin", 10000, 1);
-            Assert.True(bUploadInChunks(oUploadFile(sLocal, @"C:\Users\ann\report.bin"), 4096));
+            // A name and EXIF data that no HTTP header takes as they are.
+            string sLocal = sLocalFile("報告.bin", 10000, 1);
+            GSFile oUpload = oUploadFile(sLocal, @"C:\Users\ann\report.bin");
+            oUpload.exifDataAsXML = "<Exif>\r\n<Make>Dalvonia</Make>\r\n</Exif>";
+            Assert.True(bUploadInChunks(oUpload, 4096));
 
             StoredFile oFile = oStored(@"C:\Users\ann\report.bin");
             Assert.Equal(sHash(sLocal), oFile.sHash);
