@@ -45,14 +45,21 @@ namespace OnlineServer
         public string GetMachineName(Account oAccount, string sMachineGUID)
         {
             string sFile = Path.Combine(sMachineFolder(oAccount, sMachineGUID), "name.txt");
-            return File.Exists(sFile) ? File.ReadAllText(sFile) : sMachineGUID;
+            lock (oLock)
+            {
+                return File.Exists(sFile) ? File.ReadAllText(sFile) : sMachineGUID;
+            }
         }
 
         public void SetMachineName(Account oAccount, string sMachineGUID, string sName)
         {
             if (!string.IsNullOrEmpty(sName))
             {
-                File.WriteAllText(Path.Combine(sMachineFolder(oAccount, sMachineGUID), "name.txt"), sName);
+                // Requests run at once (a de-duplication check beside an upload).
+                lock (oLock)
+                {
+                    File.WriteAllText(Path.Combine(sMachineFolder(oAccount, sMachineGUID), "name.txt"), sName);
+                }
             }
         }
 
