@@ -459,6 +459,38 @@ namespace Dalvonia.Tests
 
         #endregion
 
+        #region Scan and flags
+
+        [Fact]
+        public void AReconnectedDriveHasItsSelectedFoldersSearchedAgain()
+        {
+            vSettings("");
+            string sFirst = Path.Combine(sSource, "first.txt");
+            string sLater = Path.Combine(sSource, "later.txt");
+            File.WriteAllText(sFirst, "there before");
+            vStartAgent();
+            vWaitFor(() => lstVersions(sFirst).Count == 1, "the first file went up");
+            File.WriteAllText(sLater, "came with the drive");
+
+            // The watcher's drive-connected event, for the drive (root) of the selected folder.
+            typeof(Dalvonia.BackupManager.BackupManager).GetMethod("oWatcher_eventDriveConected", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(oAgent.oBackupManager, new object[] { new FolderChangeEvent(new DirectoryInfo(Path.GetPathRoot(sSource)), EventChangeType.CREATED) });
+            oAgent.oBackupManager.eventRunBackupNow.Set();
+            vWaitFor(() => lstVersions(sLater).Count == 1, "the file found by the new search went up");
+        }
+
+        [Fact]
+        public void FlagsReadFromANumberKeepTheDeletedAndHybridBits()
+        {
+            Dalvonia.BackupManager.FileFlags oFlags = new Dalvonia.BackupManager.FileFlags((int)(Dalvonia.BackupManager.FileFlags.FlagsNumbers.Deleted | Dalvonia.BackupManager.FileFlags.FlagsNumbers.HybridEnabled | Dalvonia.BackupManager.FileFlags.FlagsNumbers.Compressed));
+            Assert.True(oFlags.IsDeleted);
+            Assert.True(oFlags.IsHybrid);
+            Assert.True(oFlags.IsCompressed);
+            Assert.False(new Dalvonia.BackupManager.FileFlags((int)Dalvonia.BackupManager.FileFlags.FlagsNumbers.Compressed).IsDeleted);
+        }
+
+        #endregion
+
         #region Settings archive
 
         [Fact]
@@ -498,8 +530,15 @@ namespace Dalvonia.Tests
             vWaitFor(() => lstVersions(sFile).Count == 1, "the file went up");
             string sCopy = Path.Combine(sHybrid, sFile.TrimStart('/')) + ".zip";
             vWaitFor(() => File.Exists(sCopy), "the hybrid copy was made");
-            // The copy is a zip of the file, never the file itself.
+            // A rooted Linux path maps under the hybrid folder, never onto the file itself.
+            Assert.Equal(Path.Combine(sHybrid, sFile.TrimStart('/')), oAgent.oBackupManager.GetHybridPath(sFile, 0));
             Assert.Equal("kept here and there", File.ReadAllText(sFile));
+            Dalvonia.HybridBackup.HybridDBManager oIndex = new Dalvonia.HybridBackup.HybridDBManager(Settings.GetInstance()._DalvoniaPaths.HybridDBPath);
+            SortedDictionary<DateTime, Dalvonia.HybridBackup.HybridDBManager.HybridFileInfo> dicCopies = null;
+            ulong uTotal;
+            vWaitFor(() => oIndex.ReadFileInfo(out dicCopies, out uTotal) && dicCopies.Count == 1, "the copy was recorded");
+            oIndex.DisconnectDB();
+            Assert.Equal(sFile, dicCopies.Values.Single().Path);
             oServer.oStore.SaveAllVersions(oAccount, sGUID, new List<StoredFile>(oServer.oStore.GetAllVersions(oAccount, sGUID).Select(f => { File.Delete(oServer.oStore.BlobPath(oAccount, sGUID, f)); return f; })));
 
             string sAlternate = Path.Combine(sFolder, "restored");

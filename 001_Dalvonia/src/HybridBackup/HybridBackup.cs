@@ -121,8 +121,14 @@ namespace Dalvonia.HybridBackup
                 }
                 if (_oConnection != null)
                 {
-                    _oConnection.Close();
-                    _oConnection.Dispose();
+                    try
+                    {
+                        _oConnection.Close();
+                        _oConnection.Dispose();
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
                     _oConnection = null;
                 }
             }
