@@ -52,6 +52,22 @@ namespace Dalvonia
                     _ExitErr = value;
                 }
             }
+
+            /// <summary>
+            /// The population results by the names RestoreForm uses.
+            /// </summary>
+            public static class ERROR
+            {
+                public const PopulationError SUCCESS = PopulationError.ErrSuccess;
+            }
+        }
+
+        /// <summary>
+        /// The failures RestoreForm tells apart in FailReason.
+        /// </summary>
+        public static class FailureReason
+        {
+            public const DalvoniaErrorCodes CUSTOMER_JOB_ALREADY_EXIST = DalvoniaErrorCodes.HasRestoreJobsBefore;
         }
         public enum PopulationError
         {
@@ -402,9 +418,11 @@ namespace Dalvonia
             }
 
             _ReturnCode.ExitError = PopulationError.ErrAborted;
+            // The integrity path runs here on the population thread itself, which must not abort
+            // itself before the window is closed.
             if (_threadPopulate != null)
             {
-                if (_threadPopulate.IsAlive)
+                if (_threadPopulate.IsAlive && _threadPopulate != Thread.CurrentThread)
                 {
                     _RestoreWorker.ClearWorker();
                     _threadPopulate.Abort();

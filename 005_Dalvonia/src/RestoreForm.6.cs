@@ -4,26 +4,12 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Timers;
 using System.Windows.Forms;
-using DalvoniaStructBase.Cold;
 using LanreNor;
-using ExceptionReporter;
-using Globals = Dalvonia.Globals;
 using Dalvonia.CommonTypes;
-using Dalvonia.Forms;
 using System.Runtime.InteropServices;
 using GMessageBox;
-using DalvoniaStructBase.Complements;
-using DalvoniaStructBase.Online;
-using DalvoniaStructBase.BackupNotification;
 using System.IO;
-using DalvoniaStructBase.Container;
 using System.IO.Pipes;
-using DalvoniaStructBase.BackupActivity;
-using LanreNor.AppRelated;
-using LanreNor.GenConfig;
-using DevNetGlobalCache;
-
-
 namespace Dalvonia
 {
 	/// <summary>
@@ -542,12 +528,12 @@ namespace Dalvonia
                             }
                             else
                             {
-                                // OfflineRestoreInterupted is passed through unchanged. Otherwise
-                                // the error is NoError when the code is NoError, and
-                                // DownloadFailure for any other code.
-                                if (error != RestoreErrors.OfflineRestoreInterupted)
+                                // The error given is passed through unchanged. Without one the
+                                // error is NoError when the code is NoError, and DownloadFailure
+                                // for any other code; only a success or an existing file counts.
+                                if (error == RestoreErrors.NoError)
                                     error = (code == DalvoniaErrorCodes.NoError) ? RestoreErrors.NoError : RestoreErrors.DownloadFailure;
-                                CopyComplete(realFileID, code == DalvoniaErrorCodes.NoError, error);
+                                CopyComplete(realFileID, code == DalvoniaErrorCodes.NoError && (error == RestoreErrors.NoError || error == RestoreErrors.RESTORE_EXIST), error);
                             }
 
                             #region "Update Progress"
