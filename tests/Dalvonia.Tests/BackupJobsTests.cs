@@ -116,6 +116,17 @@ namespace Dalvonia.Tests
             return oServer.oStore.GetVersions(oAccount, sGUID, sPath);
         }
 
+        /// <summary>
+        /// Whether the agent's versioning records hold the file.
+        /// </summary>
+        private static bool bRecorded(string sPath)
+        {
+            lock (CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords)
+            {
+                return CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.ContainsKey(HashGenerator.sComputeHashForString(sPath));
+            }
+        }
+
         private static string sMd5(byte[] arrBytes)
         {
             using (System.Security.Cryptography.MD5 oMd5 = System.Security.Cryptography.MD5.Create())
@@ -264,6 +275,8 @@ namespace Dalvonia.Tests
             File.WriteAllBytes(sFile, arrFirst);
             vStartAgent();
             vWaitFor(() => lstVersions(sFile).Count == 1, "the first pass sent the file");
+            // The agent has taken the upload in (list and records) before the file changes.
+            vWaitFor(() => bRecorded(sFile), "the first version was recorded");
 
             byte[] arrSecond = (byte[])arrFirst.Clone();
             for (int i = 100000; i < 120000; i++)
@@ -299,6 +312,7 @@ namespace Dalvonia.Tests
             File.WriteAllText(sOld, "to be moved");
             vStartAgent();
             vWaitFor(() => lstVersions(sGone).Count == 1 && lstVersions(sOld).Count == 1, "both files went up");
+            vWaitFor(() => bRecorded(sGone) && bRecorded(sOld), "both versions were recorded");
 
             File.Delete(sGone);
             Directory.CreateDirectory(Path.GetDirectoryName(sNew));
@@ -319,6 +333,7 @@ namespace Dalvonia.Tests
             File.WriteAllText(sOld, "to be renamed");
             vStartAgent();
             vWaitFor(() => lstVersions(sGone).Count == 1 && lstVersions(sOld).Count == 1, "both files went up");
+            vWaitFor(() => bRecorded(sGone) && bRecorded(sOld), "both versions were recorded");
 
             File.Delete(sGone);
             // A rename as a file manager makes it (rename(2)); Mono's File.Move links and unlinks.
@@ -342,8 +357,8 @@ namespace Dalvonia.Tests
             oAgent.oBackupManager.vAbrotFile(lstRemoved, true);
             oAgent.oBackupManager.vStartOnlineManagerRemoveThread(lstRemoved);
             vWaitFor(() => lstVersions(sRemoved).Count == 0, "the file was removed from the service");
-            Assert.False(CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.ContainsKey(HashGenerator.sComputeHashForString(sRemoved)));
-            Assert.True(CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.ContainsKey(HashGenerator.sComputeHashForString(sKept)));
+            Assert.False(bRecorded(sRemoved));
+            Assert.True(bRecorded(sKept));
             // Excluded from the watcher: a change to it is no longer backed up.
             File.AppendAllText(sRemoved, " again");
             Thread.Sleep(6000);
