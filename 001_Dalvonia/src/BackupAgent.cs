@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Xml;
@@ -80,6 +81,7 @@ namespace Dalvonia
             _oBackupManager.BackupManagerCompleteEvent += oBackupManager_CompleteEvent;
             _oBackupManager.BackupManagerErrorOcurredEvent += oBackupManager_ErrorOcurredEvent;
             _oBackupManager.BackupManagerProgressEvent += oBackupManager_ProgressEvent;
+            _oBackupManager.WebDeletedfilesRecievedEvent += oBackupManager_WebDeletedfilesRecievedEvent;
             _oBackupManager.Start(ScanType.Continue);
             _oBackupManager.eventRunBackupNow.Set();
 
@@ -214,6 +216,11 @@ namespace Dalvonia
         void oBackupManager_ErrorOcurredEvent(DalvoniaErrorCodes enumErroCode, string sErrorMessage)
         {
             CoreStaticMembers.ologger.LogError("Backup error " + enumErroCode + ": " + sErrorMessage);
+        }
+
+        void oBackupManager_WebDeletedfilesRecievedEvent(List<string> lstWebDeletedfiles)
+        {
+            CoreStaticMembers.ologger.LogToFile("Deleted on the web, now excluded: " + string.Join(", ", lstWebDeletedfiles));
         }
 
         void oBackupManager_ProgressEvent(BackupProgressInfo oProgreesInfo)

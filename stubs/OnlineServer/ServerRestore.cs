@@ -184,7 +184,7 @@ namespace OnlineServer
         {
             ulong uID = ulong.Parse(sText(xSettings, "File") ?? "0", CultureInfo.InvariantCulture);
             StringBuilder sb = new StringBuilder("<Versions>");
-            foreach (StoredFile oFile in oStore.GetAllVersions(oAccount, sGUIDOf(xSettings)))
+            foreach (StoredFile oFile in oStore.GetFileVersions(oAccount, sGUIDOf(xSettings)))
             {
                 if (uPathHash(sPathKey(oFile.sPath)) == uID)
                 {
@@ -220,7 +220,7 @@ namespace OnlineServer
             {
                 lstIDs.Add(ulong.Parse(xFile.InnerText.Trim(), CultureInfo.InvariantCulture));
             }
-            List<StoredFile> lstSource = string.IsNullOrEmpty(sVersion) ? oStore.GetLatestFiles(oAccount, sGUID) : oStore.GetAllVersions(oAccount, sGUID);
+            List<StoredFile> lstSource = string.IsNullOrEmpty(sVersion) ? oStore.GetLatestFiles(oAccount, sGUID) : oStore.GetFileVersions(oAccount, sGUID);
             List<StoredFile> lstFiles = new List<StoredFile>();
             foreach (StoredFile oFile in lstSource)
             {
@@ -237,7 +237,7 @@ namespace OnlineServer
             if (string.IsNullOrEmpty(sVersion))
             {
                 // A block-level version is a delta: its block source goes with it.
-                List<StoredFile> lstVersions = oStore.GetAllVersions(oAccount, sGUID);
+                List<StoredFile> lstVersions = oStore.GetFileVersions(oAccount, sGUID);
                 foreach (StoredFile oBlock in lstFiles.FindAll(f => (f.nFlags & (FlagBlockLevel | FlagBlockSource)) == FlagBlockLevel))
                 {
                     StoredFile oSource = lstVersions.FindLast(f => f.sPath == oBlock.sPath && f.nVersion < oBlock.nVersion && (f.nFlags & FlagBlockSource) != 0);
@@ -372,7 +372,7 @@ namespace OnlineServer
                     }
                 }
                 vSaveColdJob(oAccount, sGUID, lstLeft.Count == 0 ? null : xJob);
-                List<StoredFile> lstVersions = oStore.GetAllVersions(oAccount, sGUID);
+                List<StoredFile> lstVersions = oStore.GetFileVersions(oAccount, sGUID);
                 StringBuilder sb = new StringBuilder("<Files IsThereMore=\"" + (lstLeft.Count > ColdListPage ? "true" : "false") + "\" FailedCount=\"0\">");
                 for (int i = 0; i < lstLeft.Count && i < ColdListPage; i++)
                 {

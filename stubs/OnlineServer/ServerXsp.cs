@@ -270,7 +270,7 @@ namespace OnlineServer
         /// </summary>
         private StoredFile oFindVersion(Account oAccount, string sGUID, string sPath, string sHash)
         {
-            List<StoredFile> lstVersions = oStore.GetVersions(oAccount, sGUID, sPath);
+            List<StoredFile> lstVersions = oStore.GetVersions(oAccount, sGUID, sPath).FindAll(f => !Store.bIsThumbnail(f));
             StoredFile oFile = lstVersions.FindLast(f => !string.IsNullOrEmpty(sHash) && f.sHash == sHash) ?? lstVersions.FindLast(f => !f.bDeleted);
             if (oFile == null)
             {
@@ -440,7 +440,7 @@ namespace OnlineServer
                 List<StoredFile> lstFiles = oStore.GetAllVersions(oAccount, sGUID);
                 foreach (string sPath in lstPaths)
                 {
-                    StoredFile oNewest = lstFiles.FindLast(f => f.sPath == sPath);
+                    StoredFile oNewest = lstFiles.FindLast(f => f.sPath == sPath && !Store.bIsThumbnail(f));
                     if (oNewest != null)
                     {
                         oNewest.bDeleted = true;

@@ -103,12 +103,29 @@ namespace OnlineServer
         }
 
         /// <summary>
+        /// A picture's thumbnail (flag 0x100 small, 0x200 large) is kept beside its file, not as a
+        /// version of it.
+        /// </summary>
+        public static bool bIsThumbnail(StoredFile oFile)
+        {
+            return (oFile.nFlags & 0x300) != 0;
+        }
+
+        /// <summary>
+        /// Every stored version of every file of a machine, oldest first, thumbnails left out.
+        /// </summary>
+        public List<StoredFile> GetFileVersions(Account oAccount, string sMachineGUID)
+        {
+            return GetAllVersions(oAccount, sMachineGUID).FindAll(f => !bIsThumbnail(f));
+        }
+
+        /// <summary>
         /// The newest version of each path, deleted ones included.
         /// </summary>
         public List<StoredFile> GetLatestFiles(Account oAccount, string sMachineGUID)
         {
             Dictionary<string, StoredFile> dicLatest = new Dictionary<string, StoredFile>();
-            foreach (StoredFile oFile in GetAllVersions(oAccount, sMachineGUID))
+            foreach (StoredFile oFile in GetFileVersions(oAccount, sMachineGUID))
             {
                 dicLatest[oFile.sPath] = oFile;
             }
@@ -158,7 +175,7 @@ namespace OnlineServer
             lock (_lock)
             {
                 List<StoredFile> lstFiles = GetAllVersions(oAccount, sMachineGUID);
-                oFile.nVersion = 1 + lstFiles.FindAll(f => f.sPath == oFile.sPath).Count;
+                oFile.nVersion = 1 + lstFiles.FindAll(f => f.sPath == oFile.sPath && bIsThumbnail(f) == bIsThumbnail(oFile)).Count;
                 oFile.sBlob = "blobs/" + Guid.NewGuid().ToString("N");
                 string sBlobPath = BlobPath(oAccount, sMachineGUID, oFile);
                 Directory.CreateDirectory(Path.GetDirectoryName(sBlobPath));

@@ -61,7 +61,7 @@ namespace OnlineServer
             lock (_lock)
             {
                 List<StoredFile> lstFiles = GetAllVersions(oAccount, sMachineGUID);
-                oFile.nVersion = 1 + lstFiles.FindAll(f => f.sPath == oFile.sPath).Count;
+                oFile.nVersion = 1 + lstFiles.FindAll(f => f.sPath == oFile.sPath && bIsThumbnail(f) == bIsThumbnail(oFile)).Count;
                 oFile.sBlob = sOwnerGUID == sMachineGUID ? oExisting.sBlob : "../" + sOwnerGUID + "/" + oExisting.sBlob;
                 oFile.lCompressedSize = oExisting.lCompressedSize;
                 lstFiles.Add(oFile);
