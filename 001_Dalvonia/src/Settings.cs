@@ -204,7 +204,7 @@ namespace Dalvonia
             _DalvoniaPaths.OnlineTempPath = Path.Combine(sData, "OnlineTemp");
             _DalvoniaPaths.RAWImagesCach = PathHelper.AddBS(Path.Combine(sData, "RAWImages"));
             _DalvoniaPaths.DataXMLPath = Path.Combine(sData, "Data.xml");
-            _DalvoniaPaths.AutoExcludeXMLPath = Path.Combine(sData, "AutoExclude.xml");
+            _DalvoniaPaths.AutoExcludeXMLPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoExclude.xml");
             _DalvoniaPaths.AutoExcludeXMLPathEx = Path.Combine(sData, "AutoExcludeEx.xml");
             _DalvoniaPaths.FiltersPath = Path.Combine(sData, "Filters.xml");
             _DalvoniaPaths.PolicyXMLPath = Path.Combine(sData, "Policy.xml");
