@@ -139,9 +139,6 @@ namespace Dalvonia.BackupManager
                 // The first item is fetched, but the inner loop calls FetchNext or GetAt before it
                 // is used, so this value is overwritten before any processing.
                 FileSystemInfo fsiFile = (bqiFetchedItem == null ? null : bqiFetchedItem.fsiFile);
-                // nFetchedIndex counts items taken for processing. GetAt uses it while paused so
-                // that the same position is re-read rather than advancing the list.
-                int nFetchedIndex = 0;
                 bool bIsFileSkipped = false;
                 bool bIsItemSkipped = false;
                 // The outer loop repeats whole passes over the list. The inner loop handles one
@@ -204,9 +201,6 @@ namespace Dalvonia.BackupManager
 
                                     bProcessingStarted = true;
                                     bBackupManagerCompleted = false;
-                                    // The index only moves forward for files that are actually
-                                    // processed. Directories and rejected files do not advance it.
-                                    nFetchedIndex++;
                                     #region Generating Thumbnail
                                     //****************************Generating Thumbs*************************************
                                     DataXMlHandler.FilesExtensions fsIncludeHandler = Dalvonia.DataXMlHandler.FilesExtensions.oSearchForExtensionOnFilesLists(fsiFile.Extension.ToLower(), oCurrentIncludeHandler.DicStreamRulesExtensions);
@@ -960,11 +954,10 @@ namespace Dalvonia.BackupManager
 
                             if (bBackupManagerPaused)
                             {
-                                // A file skipped while paused gives back its index so the same
-                                // position is tried again.
+                                // A file skipped while paused goes round the inner loop again,
+                                // which re-reads the item at the list's cursor.
                                 if (bIsFileSkipped)
                                 {
-                                    nFetchedIndex--;
                                     continue;
                                 }
                             }
