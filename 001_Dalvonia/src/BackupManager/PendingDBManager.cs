@@ -34,13 +34,12 @@ namespace Dalvonia.BackupManager
             _bTerminated = true;
         }
 
+        /// <summary>
+        /// ConnectDB makes the table when it opens the file.
+        /// </summary>
         public void CreateDB()
         {
             ConnectDB();
-            using (SQLiteCommand oCommand = new SQLiteCommand("CREATE TABLE IF NOT EXISTS PendingFiles (Id INTEGER PRIMARY KEY AUTOINCREMENT, Path TEXT NOT NULL UNIQUE)", _oConnection))
-            {
-                oCommand.ExecuteNonQuery();
-            }
         }
 
         public void ConnectDB()
