@@ -234,10 +234,6 @@ namespace Dalvonia.BackupManager
                 oFlags.IsBlockSource = ExtraFileInfo.bIsBlockSource;
                 long lStoredSize = new FileInfo(sStored).Length;
 
-                XmlDocument xDoc = new XmlDocument();
-                xDoc.AppendChild(xDoc.CreateXmlDeclaration("1.0", "utf-8", null));
-                XmlElement xGSXml = xDoc.CreateElement("GSXml");
-                xDoc.AppendChild(xDoc.CreateElement("OnlineApi")).AppendChild(xGSXml);
                 string[] arrValues =
                 {
                     "SourcePath", sStored,
@@ -256,11 +252,7 @@ namespace Dalvonia.BackupManager
                     "LargeThumbHash", LargeThumbnailHash ?? "",
                     "CallbackPath", sOriginalPath
                 };
-                for (int i = 0; i < arrValues.Length; i += 2)
-                {
-                    xGSXml.AppendChild(xDoc.CreateElement(arrValues[i])).InnerText = arrValues[i + 1];
-                }
-                Settings.SaveXml(xDoc, sMetaDataFilePath);
+                HashGeneratorPlugin.vSaveGSXml(sMetaDataFilePath, arrValues);
                 return true;
             }
             catch (Exception ex)

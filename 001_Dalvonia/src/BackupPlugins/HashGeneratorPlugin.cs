@@ -161,10 +161,6 @@ namespace Dalvonia.BackupManager
                     oFlags.IsBlockSource = ExtraFileInfo.bIsBlockSource;
                 }
 
-                XmlDocument xDoc = new XmlDocument();
-                xDoc.AppendChild(xDoc.CreateXmlDeclaration("1.0", "utf-8", null));
-                XmlElement xGSXml = xDoc.CreateElement("GSXml");
-                xDoc.AppendChild(xDoc.CreateElement("OnlineApi")).AppendChild(xGSXml);
                 string[] arrValues =
                 {
                     "SourcePath", oFile.FullName,
@@ -183,11 +179,7 @@ namespace Dalvonia.BackupManager
                     "LargeThumbHash", LargeThumbnailHash ?? "",
                     "CallbackPath", sOriginalPath
                 };
-                for (int i = 0; i < arrValues.Length; i += 2)
-                {
-                    xGSXml.AppendChild(xDoc.CreateElement(arrValues[i])).InnerText = arrValues[i + 1];
-                }
-                Settings.SaveXml(xDoc, sMetaDataFilePath);
+                vSaveGSXml(sMetaDataFilePath, arrValues);
                 SmallThumbnailHash = LargeThumbnailHash = null;
                 return true;
             }
@@ -196,6 +188,23 @@ namespace Dalvonia.BackupManager
                 CoreStaticMembers.ologger.LogException("HashGeneratorPlugin metadata " + sMetaDataFilePath, ex);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Saves a metadata file: OnlineApi/GSXml with an element for each name and value pair of
+        /// arrValues (the compressor's metadata is written by it too).
+        /// </summary>
+        internal static void vSaveGSXml(string sMetaDataFilePath, string[] arrValues)
+        {
+            XmlDocument xDoc = new XmlDocument();
+            xDoc.AppendChild(xDoc.CreateXmlDeclaration("1.0", "utf-8", null));
+            XmlElement xGSXml = xDoc.CreateElement("GSXml");
+            xDoc.AppendChild(xDoc.CreateElement("OnlineApi")).AppendChild(xGSXml);
+            for (int i = 0; i < arrValues.Length; i += 2)
+            {
+                xGSXml.AppendChild(xDoc.CreateElement(arrValues[i])).InnerText = arrValues[i + 1];
+            }
+            Settings.SaveXml(xDoc, sMetaDataFilePath);
         }
 
         #endregion
