@@ -24,11 +24,9 @@
 //
 // Failures of any of them: ErrorOccurred(code, message).
 using System.Collections.Generic;
-using System.Globalization;
 using System.Security;
 using System.Text;
 using System.Xml;
-using LanreNor;
 using Timeline.Online;
 
 namespace BririRo

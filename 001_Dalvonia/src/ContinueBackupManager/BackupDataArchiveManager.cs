@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Xml;
 using Dalvonia.CommonTypes;
 using Ionic.Zip;
-using LanreNor;
 
 namespace Dalvonia.ContinueBackupManager
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Xml;
 using Dalvonia.CommonTypes;
-using LanreNor;
 
 namespace Dalvonia
 {

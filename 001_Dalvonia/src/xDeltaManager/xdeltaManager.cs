@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using Dalvonia.CommonTypes;
 using Dalvonia.DeltaManagers;
 
 namespace Dalvonia.xDeltaManager
