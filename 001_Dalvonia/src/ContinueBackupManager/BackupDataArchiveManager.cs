@@ -82,10 +82,7 @@ namespace Dalvonia.ContinueBackupManager
                 "Flags", ((int)Dalvonia.BackupManager.FileFlags.FlagsNumbers.Compressed).ToString(), "ModificationDate", oArchive.LastWriteTimeUtc.ToFileTimeUtc().ToString(),
                 "Attributes", ((int)oArchive.Attributes).ToString()
             };
-            for (int i = 0; i < arrValues.Length; i += 2)
-            {
-                xFile.SetAttribute(arrValues[i], arrValues[i + 1]);
-            }
+            Upload.vSetAttributes(xFile, arrValues);
             bool bUploaded = false;
             BririRo.DalvoniaOnlineManager oOnlineManager = new BririRo.DalvoniaOnlineManager();
             oOnlineManager.MetaFunctionCompleteEvent += sResult =>

@@ -98,10 +98,7 @@ namespace Dalvonia
                     "UnCompressedSize", Upload.sMeta(xMetadata, "UncompressedSize"), "Flags", Upload.sMeta(xMetadata, "Flags"),
                     "ModificationDate", Upload.sMeta(xMetadata, "FileModificationDate"), "Attributes", Upload.sMeta(xMetadata, "FileAttributes")
                 };
-                for (int i = 0; i < arrValues.Length; i += 2)
-                {
-                    xFile.SetAttribute(arrValues[i], arrValues[i + 1]);
-                }
+                Upload.vSetAttributes(xFile, arrValues);
                 xActionElement.AppendChild(xFile);
             }
             if (dicMarkers.Count == 0)

@@ -154,10 +154,7 @@ namespace Dalvonia
                     "Flags", sMeta(xMetadata, "Flags"), "ModificationDate", sMeta(xMetadata, "FileModificationDate"), "Attributes", sMeta(xMetadata, "FileAttributes"),
                     "SmallThumbHash", sMeta(xMetadata, "SmallThumbHash"), "LargeThumbHash", sMeta(xMetadata, "LargeThumbHash")
                 };
-                for (int i = 0; i < arrValues.Length; i += 2)
-                {
-                    xFile.SetAttribute(arrValues[i], arrValues[i + 1]);
-                }
+                vSetAttributes(xFile, arrValues);
                 xAction.DocumentElement.FirstChild.AppendChild(xFile);
                 _lLastDone = 0;
                 enumResult = enumSendAndWait(xAction, "Upload");
@@ -350,6 +347,17 @@ namespace Dalvonia
         {
             XmlNode xNode = xMetadata.SelectSingleNode("OnlineApi/GSXml/" + sName);
             return xNode == null ? "" : xNode.InnerText;
+        }
+
+        /// <summary>
+        /// Sets on xElement an attribute for each name and value pair of arrValues.
+        /// </summary>
+        internal static void vSetAttributes(XmlElement xElement, string[] arrValues)
+        {
+            for (int i = 0; i < arrValues.Length; i += 2)
+            {
+                xElement.SetAttribute(arrValues[i], arrValues[i + 1]);
+            }
         }
 
         internal static long lMeta(XmlDocument xMetadata, string sName)
