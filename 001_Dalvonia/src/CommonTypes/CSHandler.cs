@@ -44,7 +44,7 @@ namespace Dalvonia.CommonTypes
             oFile.OnlineFile.FileHash = sRead(xDoc, "FileHash");
             oFile.OnlineFile.FileModifcationDate = long.Parse(sRead(xDoc, "FileModificationDate"));
             oFile.OnlineFile.FileSize = long.Parse(sRead(xDoc, "FileSize"));
-            oFile.OnlineFile.FileFlags = uint.Parse(sRead(xDoc, "FileFlags"));
+            oFile.OnlineFile.FileFlags = uint.Parse(sRead(xDoc, "Flags"));
             return oFile;
         }
 
