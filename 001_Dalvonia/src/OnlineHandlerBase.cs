@@ -197,15 +197,6 @@ namespace Dalvonia
             }
         }
 
-        protected void vRaiseUserFlagsUpdated(int nUserFlags)
-        {
-            OnlineHandlerUserFlagsUpdated oHandler = OnlineHandlerUserFlagsUpdatedEvent;
-            if (oHandler != null)
-            {
-                oHandler(nUserFlags);
-            }
-        }
-
         protected void vRaiseDeDuplicationFailed(string[] filesName, DalvoniaErrorCodes[] errorCode, string[] sArrFilesGUIDz, string[] sArrFilesIDzFromServer, bool bIsRecovery)
         {
             DeDuplicationCheckFailedDelegate oHandler = DeDuplicationFailedEvent;
