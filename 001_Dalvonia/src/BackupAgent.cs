@@ -113,9 +113,15 @@ namespace Dalvonia
         /// </summary>
         public void vStop()
         {
+            _eventStop.Set();
+            // A pass whose scan waits while the manager is paused holds the lock: its scan is let go first.
+            if (_oBackupManager != null)
+            {
+                _oBackupManager.oFilesPopulator.Cancel();
+                _oBackupManager.oFilesPopulator.MrePauseEvent.Set();
+            }
             lock (_oPassLock)
             {
-                _eventStop.Set();
                 if (_oPassTimer != null)
                 {
                     _oPassTimer.Enabled = false;

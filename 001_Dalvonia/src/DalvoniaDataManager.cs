@@ -69,7 +69,8 @@ namespace Dalvonia
         public List<ZDataObj> GetDataObject(DalvoniaData enumData, object oReserved)
         {
             string sHome = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            string sDocuments = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            // Mono gives the home folder as MyDocuments; the documents folder is Documents in it.
+            string sDocuments = Path.Combine(sHome, "Documents");
             switch (enumData)
             {
                 case DalvoniaData.Desktop:

@@ -197,9 +197,9 @@ namespace Dalvonia
                 {
                     _restoreWorker.EnableDateRange = true;
                     // An unticked bound falls back to DateTime.MinValue or DateTime.MaxValue,
-                    // leaving that side of the range open.
-                    _restoreWorker.DateRangeStart = ckbRangeFrom.Checked ? dateTimePickFrom.Value : DateTime.MinValue;
-                    _restoreWorker.DateRangeEnd = ckbRangeTo.Checked ? dateTimePickTo.Value : DateTime.MaxValue;
+                    // leaving that side of the range open. From is the start of its day, To the end of its day.
+                    _restoreWorker.DateRangeStart = ckbRangeFrom.Checked ? dateTimePickFrom.Value.Date : DateTime.MinValue;
+                    _restoreWorker.DateRangeEnd = ckbRangeTo.Checked ? dateTimePickTo.Value.Date.AddDays(1).AddTicks(-1) : DateTime.MaxValue;
                 }
             }
             else //when restoring a file version

@@ -649,6 +649,7 @@ namespace DalvoniaService
                             sLogonFailMarker = Path.Combine(sLogonFailMarker, "Dalvonia");
                             sLogonFailMarker = Path.Combine(sLogonFailMarker, "logonfail");
                         }
+                        Directory.CreateDirectory(Path.GetDirectoryName(sLogonFailMarker));
                         File.Create(sLogonFailMarker);
 
 

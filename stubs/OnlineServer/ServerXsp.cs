@@ -482,7 +482,7 @@ namespace OnlineServer
         }
 
         /// <summary>
-        /// Rename: every version of Path takes NewPath.
+        /// Rename: every version of Path, and of the files under Path when it is a folder, takes NewPath.
         /// </summary>
         private void vRenameFiles(Request oRequest)
         {
@@ -497,7 +497,8 @@ namespace OnlineServer
                 {
                     string sOld = xFile.GetAttribute("Path");
                     string sNew = xFile.GetAttribute("NewPath");
-                    lstFiles.FindAll(f => f.sPath == sOld).ForEach(f => f.sPath = sNew);
+                    lstFiles.FindAll(f => f.sPath == sOld || f.sPath.StartsWith(sOld + "/") || f.sPath.StartsWith(sOld + "\\"))
+                        .ForEach(f => f.sPath = sNew + f.sPath.Substring(sOld.Length));
                 }
                 oStore.SaveAllVersions(oAccount, sGUID, lstFiles);
             }

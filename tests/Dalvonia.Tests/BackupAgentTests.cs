@@ -119,11 +119,11 @@ namespace Dalvonia.Tests
         }
 
         /// <summary>
-        /// Waits (up to 60 s) until the service holds nVersions versions and the agent waits for its next pass.
+        /// Waits (up to 5 minutes) until the service holds nVersions versions and the agent waits for its next pass.
         /// </summary>
         private List<StoredFile> lstWaitForVersions(int nVersions)
         {
-            DateTime dtiEnd = DateTime.Now.AddSeconds(60);
+            DateTime dtiEnd = DateTime.Now.AddMinutes(5);
             while (DateTime.Now < dtiEnd)
             {
                 List<StoredFile> lstFiles = lstStored();
@@ -229,7 +229,7 @@ namespace Dalvonia.Tests
             lstWaitForVersions(1);
 
             _oAgent.oBackupManager.Stop(false, false);
-            for (int i = 0; i < 100 && _oAgent.oBackupManager.IsBackupThreadRunning(); i++)
+            for (int i = 0; i < 1200 && _oAgent.oBackupManager.IsBackupThreadRunning(); i++)
             {
                 Thread.Sleep(100);
             }

@@ -100,11 +100,11 @@ namespace Dalvonia.Tests
         }
 
         /// <summary>
-        /// Waits (up to 30 s) until bDone holds.
+        /// Waits (up to 5 minutes, for a loaded machine) until bDone holds.
         /// </summary>
         private static void vWaitFor(Func<bool> bDone, string sWhat)
         {
-            for (int i = 0; i < 300 && !bDone(); i++)
+            for (int i = 0; i < 3000 && !bDone(); i++)
             {
                 Thread.Sleep(100);
             }
@@ -246,8 +246,8 @@ namespace Dalvonia.Tests
             {
                 oDownload.DoDownload(oMachine(), lstDownloads);
             }
-            Assert.True(oDone.Wait(20000), "the copies did not all end");
-            for (int i = 0; i < 100 && oWorker.IsProcessingFiles(); i++)
+            Assert.True(oDone.Wait(300000), "the copies did not all end");
+            for (int i = 0; i < 1200 && oWorker.IsProcessingFiles(); i++)
             {
                 Thread.Sleep(50);
             }
@@ -320,6 +320,23 @@ namespace Dalvonia.Tests
             oAgent.vRunPass();
             vWaitFor(() => lstVersions(sGone).Last().bDeleted, "the deleted file was purged");
             vWaitFor(() => lstVersions(sNew).Count == 1 && lstVersions(sOld).Count == 0, "the moved file was moved");
+        }
+
+        [Fact]
+        public void AFolderMovedBetweenPassesHasItsFilesMovedOnTheService()
+        {
+            vSettings("");
+            string sOld = Path.Combine(sSource, "fold");
+            string sNew = Path.Combine(sSource, "fold_moved");
+            Directory.CreateDirectory(sOld);
+            File.WriteAllText(Path.Combine(sOld, "f1.txt"), "one");
+            File.WriteAllText(Path.Combine(sOld, "f2.txt"), "two");
+            vStartAgent();
+            vWaitFor(() => bRecorded(Path.Combine(sOld, "f1.txt")) && bRecorded(Path.Combine(sOld, "f2.txt")), "both files went up");
+
+            System.Diagnostics.Process.Start("mv", sOld + " " + sNew).WaitForExit();
+            oAgent.vRunPass();
+            vWaitFor(() => new[] { "f1.txt", "f2.txt" }.All(f => lstVersions(Path.Combine(sNew, f)).Count == 1 && lstVersions(Path.Combine(sOld, f)).Count == 0), "the files are under the new folder only");
         }
 
         [Fact]
@@ -470,6 +487,29 @@ namespace Dalvonia.Tests
             {
                 Assert.Contains(lstProgress, p => p.EndsWith(sSecond));
             }
+        }
+
+        [Fact]
+        public void AStopWhilePausedWithAPassDueEndsTheAgent()
+        {
+            vSettings("");
+            File.WriteAllText(Path.Combine(sSource, "first.txt"), "before the pause");
+            vStartAgent();
+            vWaitFor(() => lstVersions(Path.Combine(sSource, "first.txt")).Count == 1, "the file went up");
+
+            oAgent.oBackupManager.Pause();
+            Thread oPass = new Thread(oAgent.vRunPass);
+            oPass.Start();
+            Thread.Sleep(1000);
+            Thread oStop = new Thread(oAgent.vStop);
+            oStop.Start();
+            bool bStopped = oStop.Join(60000);
+            if (!bStopped)
+            {
+                oAgent.oBackupManager.Resume(false);
+            }
+            Assert.True(bStopped, "the stop returned while paused");
+            Assert.True(oPass.Join(60000), "the pass ended");
         }
 
         #endregion

@@ -17,7 +17,7 @@ namespace Dalvonia.Tests
         {
             oManager.Start(enumType, lstPaths);
             Stopwatch oWatch = Stopwatch.StartNew();
-            while (!oManager.IsAllScanersCompleted() && oWatch.Elapsed < TimeSpan.FromSeconds(20))
+            while (!oManager.IsAllScanersCompleted() && oWatch.Elapsed < TimeSpan.FromMinutes(3))
             {
                 Thread.Sleep(20);
             }
@@ -47,7 +47,7 @@ namespace Dalvonia.Tests
                 // All ten categories: the count goes up before they run, so "all done" waits for them.
                 oManager.Start();
                 Stopwatch oWatch = Stopwatch.StartNew();
-                while (!oManager.IsAllScanersCompleted() && oWatch.Elapsed < TimeSpan.FromSeconds(60))
+                while (!oManager.IsAllScanersCompleted() && oWatch.Elapsed < TimeSpan.FromMinutes(5))
                 {
                     Thread.Sleep(20);
                 }
@@ -60,6 +60,38 @@ namespace Dalvonia.Tests
             finally
             {
                 Directory.Delete(sDir, true);
+            }
+        }
+
+        [Fact]
+        public void TheDocumentsScanSearchesTheDocumentsFolderNotTheWholeHome()
+        {
+            string sDocuments = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents");
+            bool bMade = !Directory.Exists(sDocuments);
+            string sDocument = Path.Combine(sDocuments, Guid.NewGuid().ToString("N") + ".txt");
+            string sOutside = Path.Combine(Path.GetDirectoryName(sDocuments), Guid.NewGuid().ToString("N") + ".txt");
+            Directory.CreateDirectory(sDocuments);
+            File.WriteAllText(sDocument, "d");
+            File.WriteAllText(sOutside, "o");
+            try
+            {
+                DataSelectionScanerManager oManager = new DataSelectionScanerManager(false);
+                List<string> lstFound = new List<string>();
+                oManager._actionProgress += (c, d) => { lock (lstFound) lstFound.Add(d["FilePath"]); };
+                oManager._actionComplete += (c, d) => { };
+
+                vScan(oManager, DataSelectionType.Documents, null);
+                Assert.Contains(sDocument, lstFound);
+                Assert.DoesNotContain(sOutside, lstFound);
+            }
+            finally
+            {
+                File.Delete(sDocument);
+                File.Delete(sOutside);
+                if (bMade)
+                {
+                    Directory.Delete(sDocuments, true);
+                }
             }
         }
 

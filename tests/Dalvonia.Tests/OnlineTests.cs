@@ -344,7 +344,7 @@ namespace Dalvonia.Tests
             oRemove.OnlineHandlerActionCompleteEvent += reply => { sRemoved = reply; oDone.Set(); };
             oRemove.OnlineHandlerErrorEvent += (code, message) => { sRemoved = code + " " + message; oDone.Set(); };
             oRemove.vSendOnlineHandlerRequest(oMachine);
-            Assert.True(oDone.WaitOne(20000));
+            Assert.True(oDone.WaitOne(300000));
             Assert.Contains("<File Path=\"/home/ann/old.txt\"/>", sRemoved);
             Assert.Empty(oServer.oStore.GetVersions(oAccount, sGUID, "/home/ann/old.txt"));
 

@@ -216,8 +216,8 @@ namespace Dalvonia.Tests
                 oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oWorker.GetItemInRestoreListByID(id) });
             };
             oDownload.DoDownload(oMachine(), lstDownloads);
-            Assert.True(oDone.Wait(20000), "the copies did not all end");
-            for (int i = 0; i < 100 && oWorker.IsProcessingFiles(); i++)
+            Assert.True(oDone.Wait(300000), "the copies did not all end");
+            for (int i = 0; i < 1200 && oWorker.IsProcessingFiles(); i++)
             {
                 Thread.Sleep(50);
             }

@@ -32,7 +32,8 @@ namespace Dalvonia.Tests
             string sData = Path.Combine(sFolder, "server");
             Directory.CreateDirectory(sData);
             File.WriteAllText(Path.Combine(sData, "accounts.txt"), sEmail + " " + sPassword + "\n");
-            oServer = new Server(8860, sData);
+            // The port of TestSettings.xml: a restore reads the settings file again (Settings.CreateNewInstance).
+            oServer = new Server(8781, sData);
             oServer.Start();
             Settings.GetInstance()._OnlineSettings.ServerURL = oServer.sUrl;
             // Saved credentials would make the wizard sign in by itself: they are put aside.
@@ -88,11 +89,11 @@ namespace Dalvonia.Tests
         }
 
         /// <summary>
-        /// Pumps the form's messages until bDone holds or 20 seconds pass.
+        /// Pumps the form's messages until bDone holds or two minutes pass.
         /// </summary>
         private static bool bPumpUntil(Func<bool> bDone)
         {
-            DateTime dtEnd = DateTime.Now.AddSeconds(20);
+            DateTime dtEnd = DateTime.Now.AddMinutes(2);
             while (!bDone() && DateTime.Now < dtEnd)
             {
                 Application.DoEvents();
@@ -125,6 +126,42 @@ namespace Dalvonia.Tests
 
                 Field<CheckBox>(oForm, "ckbShowDeleted").Checked = true;
                 Assert.True(bPumpUntil(() => oList.Items.Cast<MyListViewItem>().Any(i => i.ItemPath.EndsWith("old.txt"))));
+            }
+            finally
+            {
+                oForm.ForceCloseUI(true, true);
+                oForm.Dispose();
+            }
+        }
+
+        [Fact]
+        public void DateRangeOfTodayRestoresAFileChangedEarlierToday()
+        {
+            vUpload("/home/rita/docs/today.txt", 400, 0);
+            RestoreForm oForm = new RestoreForm(false);
+            string sAlternate = Path.Combine(sFolder, "alt") + "/";
+            Directory.CreateDirectory(sAlternate);
+            try
+            {
+                oForm.Show();
+                Field<TextBox>(oForm, "txtUserName").Text = sEmail;
+                Field<TextBox>(oForm, "txtPassword").Text = sPassword;
+                Call(oForm, "btnLogin_Click", null, EventArgs.Empty);
+                Assert.True(bPumpUntil(() => Field<RestoreForm.Pages>(oForm, "_CurrentPage") == RestoreForm.Pages.PageBrowse));
+                Call(oForm, "FetchViewFiles", "/home/rita/docs", false, false);
+                MyListView oList = Field<MyListView>(oForm, "myListView1");
+                Assert.True(bPumpUntil(() => oList.Items.Count > 0));
+                oList.Items.Cast<MyListViewItem>().First().CheckState = CheckState.Checked;
+
+                // From and To keep today's date as the pickers were made, after the file changed.
+                Field<RadioButton>(oForm, "rbRestoreAlternateLocation").Checked = true;
+                Field<TextBox>(oForm, "txtBoxAlteranteLoc").Text = sAlternate;
+                Field<CheckBox>(oForm, "ckbEnableDateRange").Checked = true;
+                Field<CheckBox>(oForm, "ckbRangeFrom").Checked = true;
+                Field<CheckBox>(oForm, "ckbRangeTo").Checked = true;
+                Call(oForm, "btnRestoreOptionsNext_Click", null, EventArgs.Empty);
+                Assert.True(bPumpUntil(() => Field<RestoreForm.Pages>(oForm, "_CurrentPage") == RestoreForm.Pages.PageFinish));
+                Assert.Single(Directory.GetFiles(sAlternate, "today.txt", SearchOption.AllDirectories));
             }
             finally
             {

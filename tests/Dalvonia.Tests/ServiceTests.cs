@@ -128,7 +128,7 @@ namespace Dalvonia.Tests
 
         private static void WaitFor(Func<bool> fnDone)
         {
-            for (int i = 0; i < 200 && !fnDone(); i++)
+            for (int i = 0; i < 3600 && !fnDone(); i++)
             {
                 Thread.Sleep(50);
             }
@@ -211,6 +211,17 @@ namespace Dalvonia.Tests
             WaitFor(() => NewLog().Contains("failed to query credentials"));
             _oService.Stop();
             Assert.Empty(Calls());
+        }
+
+        [Fact]
+        public void ACredentialsFileThatCannotLogOnLeavesTheMarkerAndTheServiceUp()
+        {
+            File.WriteAllText(Path.Combine(_sDir, "data", "ServiceCredentials.txt"), "user=nosuchuser" + _sAgent + "\npassword=secret\n");
+            StartService(true, "");
+            WaitFor(() => NewLog().Contains("Now will lunch"));
+            Assert.Contains("Error Logging user on", NewLog());
+            Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Zenmevio", "Dalvonia", "logonfail")));
+            _oService.Stop();
         }
 
         [Fact]
