@@ -91,7 +91,9 @@ namespace OnlineServer
 
         /// <summary>
         /// ListMachines: the machines of the account (a wrong password is answered 2001 by the
-        /// MetaFunction, so this is also the sign-in check).
+        /// MetaFunction, so this is also the sign-in check). A machine whose folder has encpass.txt
+        /// (its encryption password, put there by the operator) is sent with EncPass, the password's
+        /// hash that the restore's password dialog checks.
         /// </summary>
         private string sListMachines(XmlElement xSettings, Account oAccount)
         {
@@ -100,7 +102,9 @@ namespace OnlineServer
             {
                 bool bEncrypted = oStore.GetLatestFiles(oAccount, sGUID).Exists(f => (f.nFlags & FlagEncrypted) != 0);
                 string sName = oStore.GetMachineName(oAccount, sGUID);
-                sb.Append("<Machine" + sAttr("GUID", sGUID) + sAttr("Name", sName) + sAttr("ComputerName", sName) + sAttr("Flags", 0) + sAttr("IsEncrypted", bEncrypted ? 1 : 0) + "/>");
+                string sEncPassFile = Path.Combine(oStore.sMachineFolder(oAccount, sGUID), "encpass.txt");
+                string sEncPass = File.Exists(sEncPassFile) ? sAttr("EncPass", uPathHash(File.ReadAllText(sEncPassFile).TrimEnd('\r', '\n'))) : "";
+                sb.Append("<Machine" + sAttr("GUID", sGUID) + sAttr("Name", sName) + sAttr("ComputerName", sName) + sAttr("Flags", 0) + sAttr("IsEncrypted", bEncrypted ? 1 : 0) + sEncPass + "/>");
             }
             return sb.Append("</Machines>").ToString();
         }

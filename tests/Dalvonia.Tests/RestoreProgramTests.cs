@@ -32,7 +32,8 @@ namespace Dalvonia.Tests
             string sData = Path.Combine(sFolder, "server");
             Directory.CreateDirectory(sData);
             File.WriteAllText(Path.Combine(sData, "accounts.txt"), sEmail + " " + sPassword + "\n");
-            oServer = new Server(8860, sData);
+            // On the port of the settings file: the restore reads its settings anew from there.
+            oServer = new Server(new Uri(sOldServerURL).Port, sData);
             oServer.Start();
             Settings.GetInstance()._OnlineSettings.ServerURL = oServer.sUrl;
             // Saved credentials would make the wizard sign in by itself: they are put aside.
@@ -58,7 +59,11 @@ namespace Dalvonia.Tests
             Directory.Delete(sFolder, true);
         }
 
-        private void vUpload(string sOnlinePath, int nSize, uint nFlags)
+        /// <summary>
+        /// Uploads random bytes as sOnlinePath; with sEncryption (flags 6) zipped with AES-256 as
+        /// the backup compressor sends them. Returns the bytes.
+        /// </summary>
+        private byte[] vUpload(string sOnlinePath, int nSize, uint nFlags, string sEncryption = null)
         {
             byte[] arrBytes = new byte[nSize];
             new Random(nSize).NextBytes(arrBytes);
@@ -69,12 +74,27 @@ namespace Dalvonia.Tests
             {
                 sHash = BitConverter.ToString(oMd5.ComputeHash(arrBytes)).Replace("-", "");
             }
-            GSFile oFile = new GSFile { fileSource = sLocal, sBackupFileSource = sLocal, fileDestination = sOnlinePath, fileHash = sHash, fileSize = nSize, fileUnCompressedSize = nSize, nFileFlags = nFlags, lModificationDate = DateTime.Now.ToFileTime(), nFilesAttributes = 32 };
+            string sBackupSource = sLocal;
+            if (sEncryption != null)
+            {
+                sBackupSource = sLocal + ".zip";
+                using (FileStream fsOut = File.Create(sBackupSource))
+                using (Ionic.Zip.ZipOutputStream oZip = new Ionic.Zip.ZipOutputStream(fsOut))
+                {
+                    oZip.EnableZip64 = Ionic.Zip.Zip64Option.Always;
+                    oZip.Encryption = Ionic.Zip.EncryptionAlgorithm.WinZipAes256;
+                    oZip.Password = sEncryption;
+                    oZip.PutNextEntry(Path.GetFileName(sOnlinePath));
+                    oZip.Write(arrBytes, 0, arrBytes.Length);
+                }
+            }
+            GSFile oFile = new GSFile { fileSource = sLocal, sBackupFileSource = sBackupSource, fileDestination = sOnlinePath, fileHash = sHash, fileSize = new FileInfo(sBackupSource).Length, fileUnCompressedSize = nSize, nFileFlags = nFlags, lModificationDate = DateTime.Now.ToFileTime(), nFilesAttributes = 32 };
             XSPManager oXsp = new XSPManager(CoreStaticMembers.ologger, Path.Combine(sFolder, "temp"));
             bool bDone = false;
             oXsp.UploadCompleteInner += (file, ok, code) => bDone = ok;
             oXsp.UploadSingleFile(oServer.sUrl, sEmail, sPassword, "rita-pc", sGUID, 4096, 1024, oFile, "1", "1");
             Assert.True(bDone, "upload of " + sOnlinePath);
+            return arrBytes;
         }
 
         private static T Field<T>(object oForm, string sName)
@@ -125,6 +145,62 @@ namespace Dalvonia.Tests
 
                 Field<CheckBox>(oForm, "ckbShowDeleted").Checked = true;
                 Assert.True(bPumpUntil(() => oList.Items.Cast<MyListViewItem>().Any(i => i.ItemPath.EndsWith("old.txt"))));
+            }
+            finally
+            {
+                oForm.ForceCloseUI(true, true);
+                oForm.Dispose();
+            }
+        }
+
+        [Fact]
+        public void EncryptedMachineAsksItsPasswordRefusesAWrongOneAndRestoresWithTheRightOne()
+        {
+            byte[] arrSecret = vUpload("/home/rita/docs/secret.bin", 5000, 0x6, "Rita's key");
+            File.WriteAllText(Path.Combine(sFolder, "server", sEmail, sGUID, "encpass.txt"), "Rita's key\n");
+            string sRestored = Path.Combine(sFolder, "restored");
+            Directory.CreateDirectory(sRestored);
+            RestoreForm oForm = new RestoreForm(false);
+            try
+            {
+                oForm.Show();
+                Field<TextBox>(oForm, "txtUserName").Text = sEmail;
+                Field<TextBox>(oForm, "txtPassword").Text = sPassword;
+                Call(oForm, "btnLogin_Click", null, EventArgs.Empty);
+                MyListView oList = Field<MyListView>(oForm, "myListView1");
+                Assert.True(bPumpUntil(() => Field<RestoreForm.Pages>(oForm, "_CurrentPage") == RestoreForm.Pages.PageBrowse && oList.Items.Count > 0));
+                ((MyListViewItem)oList.Items[0]).CheckState = CheckState.Checked;
+
+                // The password dialog (modal) is answered from a timer: first a wrong password,
+                // which leaves it open with its message, then the right one.
+                string sAfterWrong = null;
+                Timer oAnswer = new Timer { Interval = 200 };
+                oAnswer.Tick += (o, e) =>
+                {
+                    Form oDialog = Application.OpenForms.OfType<PasswordCheck>().FirstOrDefault();
+                    if (oDialog == null || !oDialog.Visible)
+                    {
+                        return;
+                    }
+                    oDialog.Controls.OfType<TextBox>().Single().Text = sAfterWrong == null ? "not Rita's key" : "Rita's key";
+                    oDialog.AcceptButton.PerformClick();
+                    if (sAfterWrong == null)
+                    {
+                        sAfterWrong = oDialog.Controls.OfType<Label>().Single().Text;
+                    }
+                };
+                oAnswer.Start();
+                Call(oForm, "btnRestoreViewNext_Click", null, EventArgs.Empty);
+                oAnswer.Stop();
+                Assert.Equal(GHelper.GetResourceString("IDS_ERR_WRONG_ENCRYPTION_PASSWORD", true), sAfterWrong);
+                Assert.Equal(RestoreForm.Pages.PageOption, Field<RestoreForm.Pages>(oForm, "_CurrentPage"));
+
+                Field<RadioButton>(oForm, "rbRestoreAlternateLocation").Checked = true;
+                Field<TextBox>(oForm, "txtBoxAlteranteLoc").Text = sRestored;
+                Call(oForm, "btnRestoreOptionsNext_Click", null, EventArgs.Empty);
+                string sFile = Path.Combine(sRestored, "home", "rita", "docs", "secret.bin");
+                Assert.True(bPumpUntil(() => Field<RestoreForm.Pages>(oForm, "_CurrentPage") == RestoreForm.Pages.PageFinish));
+                Assert.Equal(arrSecret, File.ReadAllBytes(sFile));
             }
             finally
             {
