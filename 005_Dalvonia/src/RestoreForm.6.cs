@@ -387,14 +387,6 @@ namespace Dalvonia
                         }
                     }
 
-                    // The batch countdown is signaled for every completion, failed ones included.
-                    // RetryTimerElapsed reads its remaining count.
-                    if (_downloadBatchEvent != null)
-                    {
-                        CoreStaticMembers.ologger.LogToFile("@@@@@@@@ SIGNALING COMPLETE EVENT COUNTDOWN");
-                        _downloadBatchEvent.Signal();
-                    }
-
                     bool bIsChunk = false;
                     ulong realFileID = _restoreWorker.GetFileIdFromOffset(fileID);
                     // A return value of 0 means fileID is not a chunk offset. Otherwise it is
@@ -579,6 +571,17 @@ namespace Dalvonia
             }
             catch (Exception)
             { }
+            finally
+            {
+                // The batch countdown is signaled for every completion, failed ones included, once
+                // the file is queued or finished: at zero the feeder ends this download thread.
+                // RetryTimerElapsed reads its remaining count.
+                if (_downloadBatchEvent != null)
+                {
+                    CoreStaticMembers.ologger.LogToFile("@@@@@@@@ SIGNALING COMPLETE EVENT COUNTDOWN");
+                    _downloadBatchEvent.Signal();
+                }
+            }
         }
 
         /// <summary>
