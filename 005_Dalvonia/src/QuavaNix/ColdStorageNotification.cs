@@ -10,7 +10,7 @@ namespace QuavaNix
     {
         public ColdStorageNotification()
         {
-            DialogLayout.Build(this, GHelper.GetResourceString("RETORE_VIEW_CHECKED_WARNING", true), DialogLayout.Button("IDS_OK", DialogResult.OK));
+            DialogLayout.Build(this, GHelper.GetResourceString("IDS_CS_RESTORE_ALONE", true), DialogLayout.Button("IDS_OK", DialogResult.OK));
         }
     }
 }
