@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -6,6 +7,7 @@ using System.Security.Cryptography;
 using System.Windows.Forms;
 using Dalvonia.CommonTypes;
 using DalvoniaListViewLib;
+using LanreNor;
 using OnlineServer;
 using Timeline.Online;
 using Xunit;
@@ -201,6 +203,64 @@ namespace Dalvonia.Tests
                 string sFile = Path.Combine(sRestored, "home", "rita", "docs", "secret.bin");
                 Assert.True(bPumpUntil(() => Field<RestoreForm.Pages>(oForm, "_CurrentPage") == RestoreForm.Pages.PageFinish));
                 Assert.Equal(arrSecret, File.ReadAllBytes(sFile));
+            }
+            finally
+            {
+                oForm.ForceCloseUI(true, true);
+                oForm.Dispose();
+            }
+        }
+
+        [Fact]
+        public void ColdStorageJobEndedAfterItsFilesWereListedResumesAndRestoresEachFileOnce()
+        {
+            Dictionary<string, byte[]> dicFiles = new Dictionary<string, byte[]>
+            {
+                { "a.bin", vUpload("/home/rita/cold/a.bin", 400000, 0x40000) },
+                { "b.bin", vUpload("/home/rita/cold/b.bin", 3000, 0x40000) },
+                { "c.bin", vUpload("/home/rita/cold/sub/c.bin", 5000, 0x40000) }
+            };
+            // The job as a run leaves it when it is ended after the service listed its files ready:
+            // lists and options on disk, the files in its ready list, none confirmed.
+            string sRestored = Path.Combine(sFolder, "restored");
+            Directory.CreateDirectory(sRestored);
+            Settings.GetInstance().LoadOnlineSettings(sEmail, sPassword, sGUID);
+            RestoreWorkers oJob = new RestoreWorkers { bIsColdStorageRestore = true };
+            oJob.Options.RL = RestoreOptions.RestoreLocation.Alternate;
+            oJob.Options.sAlternativeLocation = sRestored;
+            oJob.Options.RO = RestoreOptions.ReplaceOptions.REPLACE_ALL;
+            oJob.Options.sDownloadCacheFolder = PathHelper.AddBS(Path.Combine(sFolder, "cache"));
+            Directory.CreateDirectory(oJob.Options.sDownloadCacheFolder);
+            oJob.SetMachineInfo(new MachineInfo { AccountEmail = sEmail, AccountPassWord = sPassword, MachineGUID = sGUID });
+            Assert.True(oJob.InitCSRestoreJob(true) && oJob.InitCSRestoreDBForWriting());
+            ListFilesForDownload oList = new ListFilesForDownload();
+            oList.SetSettings(Settings.GetInstance());
+            DalvoniaErrorCodes? enumListed = null;
+            oList.eventDownloadListFilesComplete += (code, worker) => enumListed = code;
+            oList.eventDownloadListFilesProgress += n => { };
+            oList.GetFilesList(oJob.GetMachineInfo(), new Dictionary<string, bool> { { "Cold Storage", true } }, oJob);
+            Assert.Equal(DalvoniaErrorCodes.Success, enumListed);
+            ColdStorageListCompleteHandler oReady = new ColdStorageListCompleteHandler();
+            oReady.SetSettings(Settings.GetInstance());
+            oReady.SetWorker(oJob);
+            oReady.vSendOnlineHandlerRequest(oJob.GetMachineInfo());
+            Assert.Equal(3, oReady.GetSuccessKeys().Count);
+            oReady.GetSuccessKeys().ForEach(oJob.InsertCSReadyItemInDB);
+            oJob.CreateCSRestoreJobXml();
+            oJob.ClearWorker();
+
+            // Resumed (QuavaNix.exe -CR): every file restored, none failed, the job done on the service.
+            RestoreForm oForm = new RestoreForm(true);
+            try
+            {
+                oForm.Show();
+                Assert.True(bPumpUntil(() => Field<RestoreForm.Pages>(oForm, "_CurrentPage") == RestoreForm.Pages.PageFinish));
+                Assert.Equal(0UL, Field<ulong>(oForm, "_totalFailedCount"));
+                foreach (KeyValuePair<string, byte[]> kv in dicFiles)
+                {
+                    Assert.Equal(kv.Value, File.ReadAllBytes(Directory.GetFiles(sRestored, kv.Key, SearchOption.AllDirectories).Single()));
+                }
+                Assert.False(File.Exists(Path.Combine(sFolder, "server", sEmail, sGUID, "csjob.xml")));
             }
             finally
             {
