@@ -308,7 +308,7 @@ namespace OnlineServer
             {
                 XmlDocument xJob = xLoadColdJob(oAccount, sGUID);
                 bool bNew = string.IsNullOrEmpty(sJobID) || sJobID.Trim() == "-1";
-                if (bNew && xJob != null && !bForceReset)
+                if (bNew && xJob != null && xJob.DocumentElement.SelectSingleNode("File") != null && !bForceReset)
                 {
                     throw new ServerException(HasRestoreJobsBefore, "A cold storage restore job is open");
                 }
@@ -350,7 +350,8 @@ namespace OnlineServer
         /// <summary>
         /// ColdStorageList: drops the entries the client confirmed (Received/ID) and lists the next
         /// ready ones with their links (the stand-in brings a file back at once). A stored version
-        /// that is gone is listed as failed. The job ends when every entry was confirmed.
+        /// that is gone is listed as failed. The job ends when every entry was confirmed; it is kept
+        /// empty, so that a client resuming it is listed nothing more.
         /// </summary>
         private string sColdStorageList(XmlElement xSettings, Account oAccount)
         {
@@ -375,7 +376,7 @@ namespace OnlineServer
                         lstLeft.Add(xFile);
                     }
                 }
-                vSaveColdJob(oAccount, sGUID, lstLeft.Count == 0 ? null : xJob);
+                vSaveColdJob(oAccount, sGUID, xJob);
                 List<StoredFile> lstVersions = oStore.GetFileVersions(oAccount, sGUID);
                 StringBuilder sb = new StringBuilder("<Files IsThereMore=\"" + (lstLeft.Count > ColdListPage ? "true" : "false") + "\" FailedCount=\"0\">");
                 for (int i = 0; i < lstLeft.Count && i < ColdListPage; i++)

@@ -260,7 +260,7 @@ namespace Dalvonia.Tests
                 {
                     Assert.Equal(kv.Value, File.ReadAllBytes(Directory.GetFiles(sRestored, kv.Key, SearchOption.AllDirectories).Single()));
                 }
-                Assert.False(File.Exists(Path.Combine(sFolder, "server", sEmail, sGUID, "csjob.xml")));
+                Assert.DoesNotContain("<File", File.ReadAllText(Path.Combine(sFolder, "server", sEmail, sGUID, "csjob.xml")));
             }
             finally
             {
