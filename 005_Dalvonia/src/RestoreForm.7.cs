@@ -76,9 +76,9 @@ namespace Dalvonia
             // IDs are left unchanged.
             if (DalvoniaErrorCodes.E_DALVONIA_SUCCESS == code)
             {
-                // A resumed job is listed again the files it had received before it was ended
-                // (their ids were never confirmed): they are fed from its ready list or are done,
-                // so only their ids go on, to be confirmed by the next listing.
+                // The files a resumed job had received before it was ended are listed again, as
+                // their ids were never confirmed: they are fed from its ready list or are done, so
+                // only their ids go on, to be confirmed by the next listing.
                 successKeys.AddRange(keys.FindAll(k => !_restoreWorker.PendingCSReadyIDs.Contains(k) && !_restoreWorker.IsItemRestoreFinished(k)));
                 failedKeys.AddRange(failedkeys);
 
