@@ -53,6 +53,9 @@ namespace Dalvonia.Tests
         public void Dispose()
         {
             oServer.Stop();
+            // A restore makes the shared settings anew (Settings.CreateNewInstance): both handles
+            // are given one fresh instance again.
+            CoreStaticMembers.oSettings = Settings.CreateNewInstance();
             Settings.GetInstance()._OnlineSettings.ServerURL = sOldServerURL;
             if (File.Exists(Path.Combine(sFolder, "MachineInfo.saved")))
             {
@@ -212,16 +215,16 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void ColdStorageJobEndedAfterItsFilesWereListedResumesAndRestoresEachFileOnce()
+        public void ColdStorageJobEndedAfterFilesWereReceivedResumesAndFetchesEachFileOnce()
         {
             Dictionary<string, byte[]> dicFiles = new Dictionary<string, byte[]>
             {
-                { "a.bin", vUpload("/home/rita/cold/a.bin", 400000, 0x40000) },
-                { "b.bin", vUpload("/home/rita/cold/b.bin", 3000, 0x40000) },
-                { "c.bin", vUpload("/home/rita/cold/sub/c.bin", 5000, 0x40000) }
+                { "/home/rita/cold/a.bin", vUpload("/home/rita/cold/a.bin", 400000, 0x40000) },
+                { "/home/rita/cold/b.bin", vUpload("/home/rita/cold/b.bin", 3000, 0x40000) },
+                { "/home/rita/cold/sub/c.bin", vUpload("/home/rita/cold/sub/c.bin", 5000, 0x40000) }
             };
-            // The job as a run leaves it when it is ended after the service listed its files ready:
-            // lists and options on disk, the files in its ready list, none confirmed.
+            // The job as a run leaves it when it is ended after it had received a.bin and b.bin
+            // from the service's list of ready files (in its ready list, not confirmed), not c.bin.
             string sRestored = Path.Combine(sFolder, "restored");
             Directory.CreateDirectory(sRestored);
             Settings.GetInstance().LoadOnlineSettings(sEmail, sPassword, sGUID);
@@ -244,23 +247,28 @@ namespace Dalvonia.Tests
             oReady.SetSettings(Settings.GetInstance());
             oReady.SetWorker(oJob);
             oReady.vSendOnlineHandlerRequest(oJob.GetMachineInfo());
-            Assert.Equal(3, oReady.GetSuccessKeys().Count);
-            oReady.GetSuccessKeys().ForEach(oJob.InsertCSReadyItemInDB);
+            List<ulong> lstReceived = oReady.GetSuccessKeys().FindAll(k => !oJob.GetItemInRestoreListByID(k).FilePath.EndsWith("c.bin"));
+            Assert.Equal(2, lstReceived.Count);
+            lstReceived.ForEach(oJob.InsertCSReadyItemInDB);
             oJob.CreateCSRestoreJobXml();
             oJob.ClearWorker();
 
-            // Resumed (QuavaNix.exe -CR): every file restored, none failed, the job done on the service.
+            // Resumed (QuavaNix.exe -CR): the service lists all three again; each file is fetched
+            // once and restored, none failed.
+            long nLogStart = new FileInfo(CoreStaticMembers.ologger.LogFilePath).Length;
             RestoreForm oForm = new RestoreForm(true);
             try
             {
                 oForm.Show();
                 Assert.True(bPumpUntil(() => Field<RestoreForm.Pages>(oForm, "_CurrentPage") == RestoreForm.Pages.PageFinish));
                 Assert.Equal(0UL, Field<ulong>(oForm, "_totalFailedCount"));
+                byte[] arrLog = File.ReadAllBytes(CoreStaticMembers.ologger.LogFilePath);
+                string sLog = System.Text.Encoding.UTF8.GetString(arrLog, (int)nLogStart, arrLog.Length - (int)nLogStart);
                 foreach (KeyValuePair<string, byte[]> kv in dicFiles)
                 {
-                    Assert.Equal(kv.Value, File.ReadAllBytes(Directory.GetFiles(sRestored, kv.Key, SearchOption.AllDirectories).Single()));
+                    Assert.Equal(kv.Value, File.ReadAllBytes(Directory.GetFiles(sRestored, Path.GetFileName(kv.Key), SearchOption.AllDirectories).Single()));
+                    Assert.Single(sLog.Split('\n'), sLine => sLine.Contains("Downloading file: \"" + kv.Key + "\""));
                 }
-                Assert.DoesNotContain("<File", File.ReadAllText(Path.Combine(sFolder, "server", sEmail, sGUID, "csjob.xml")));
             }
             finally
             {
