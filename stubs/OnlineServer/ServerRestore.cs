@@ -91,7 +91,9 @@ namespace OnlineServer
 
         /// <summary>
         /// ListMachines: the machines of the account (a wrong password is answered 2001 by the
-        /// MetaFunction, so this is also the sign-in check).
+        /// MetaFunction, so this is also the sign-in check). A machine whose folder has encpass.txt
+        /// (its encryption password, put there by the operator) is sent with EncPass, the password's
+        /// hash that the restore's password dialog checks.
         /// </summary>
         private string sListMachines(XmlElement xSettings, Account oAccount)
         {
@@ -100,7 +102,9 @@ namespace OnlineServer
             {
                 bool bEncrypted = oStore.GetLatestFiles(oAccount, sGUID).Exists(f => (f.nFlags & FlagEncrypted) != 0);
                 string sName = oStore.GetMachineName(oAccount, sGUID);
-                sb.Append("<Machine" + sAttr("GUID", sGUID) + sAttr("Name", sName) + sAttr("ComputerName", sName) + sAttr("Flags", 0) + sAttr("IsEncrypted", bEncrypted ? 1 : 0) + "/>");
+                string sEncPassFile = Path.Combine(oStore.sMachineFolder(oAccount, sGUID), "encpass.txt");
+                string sEncPass = File.Exists(sEncPassFile) ? sAttr("EncPass", uPathHash(File.ReadAllText(sEncPassFile).TrimEnd('\r', '\n'))) : "";
+                sb.Append("<Machine" + sAttr("GUID", sGUID) + sAttr("Name", sName) + sAttr("ComputerName", sName) + sAttr("Flags", 0) + sAttr("IsEncrypted", bEncrypted ? 1 : 0) + sEncPass + "/>");
             }
             return sb.Append("</Machines>").ToString();
         }
@@ -304,7 +308,7 @@ namespace OnlineServer
             {
                 XmlDocument xJob = xLoadColdJob(oAccount, sGUID);
                 bool bNew = string.IsNullOrEmpty(sJobID) || sJobID.Trim() == "-1";
-                if (bNew && xJob != null && !bForceReset)
+                if (bNew && xJob != null && xJob.DocumentElement.SelectSingleNode("File") != null && !bForceReset)
                 {
                     throw new ServerException(HasRestoreJobsBefore, "A cold storage restore job is open");
                 }
@@ -346,7 +350,8 @@ namespace OnlineServer
         /// <summary>
         /// ColdStorageList: drops the entries the client confirmed (Received/ID) and lists the next
         /// ready ones with their links (the stand-in brings a file back at once). A stored version
-        /// that is gone is listed as failed. The job ends when every entry was confirmed.
+        /// that is gone is listed as failed. The job ends when every entry was confirmed; it is kept
+        /// empty, so that a client resuming it is listed nothing more.
         /// </summary>
         private string sColdStorageList(XmlElement xSettings, Account oAccount)
         {
@@ -371,7 +376,7 @@ namespace OnlineServer
                         lstLeft.Add(xFile);
                     }
                 }
-                vSaveColdJob(oAccount, sGUID, lstLeft.Count == 0 ? null : xJob);
+                vSaveColdJob(oAccount, sGUID, xJob);
                 List<StoredFile> lstVersions = oStore.GetFileVersions(oAccount, sGUID);
                 StringBuilder sb = new StringBuilder("<Files IsThereMore=\"" + (lstLeft.Count > ColdListPage ? "true" : "false") + "\" FailedCount=\"0\">");
                 for (int i = 0; i < lstLeft.Count && i < ColdListPage; i++)
