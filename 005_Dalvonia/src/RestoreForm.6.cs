@@ -639,7 +639,8 @@ namespace Dalvonia
         {
             if (hybridlist != null)
             {
-                foreach (KeyValuePair<ulong, RestoreFileInfoItem> kvp in hybridlist)
+                // A copy: the last completion lets the feeder clear the list while this loop runs.
+                foreach (KeyValuePair<ulong, RestoreFileInfoItem> kvp in new List<KeyValuePair<ulong, RestoreFileInfoItem>>(hybridlist))
                 {
                     DownloadComplete(DalvoniaErrorCodes.NoError, kvp.Key, RestoreErrors.NoError, true);
                 }

@@ -635,6 +635,13 @@ namespace Dalvonia.BackupManager
                                                   hybridPath = deltaFilePath;
                                               }
                                           }
+                                          // An xdelta3 delta likewise: its copy (".zxd") is the delta, which
+                                          // the restore applies to the base's copy.
+                                          else if (!isMSOffice)
+                                          {
+                                              hybridPath = xdeltaManager.sGetDeltaFilePath(FileName);
+                                              copy = File.Exists(hybridPath);
+                                          }
                                       }
                                       // A hybrid record is inserted only after a successful copy.
                                       if (copy && CopyHybridFileEx(hybridPath, hybridFilePath, FileName, modDate, isCompressed, isEncrypt, password))

@@ -25,7 +25,7 @@ namespace Dalvonia.xDeltaManager
             return Path.Combine(BlockLevelManager.sBlockLevelFolder(), HashGenerator.sComputeHashForString(sFilePath) + Path.GetExtension(sFilePath));
         }
 
-        private static string sGetDeltaFilePath(string sFilePath)
+        public static string sGetDeltaFilePath(string sFilePath)
         {
             return Path.Combine(BlockLevelManager.sBlockLevelFolder(), HashGenerator.sComputeHashForString(sFilePath) + ".xd");
         }
