@@ -132,5 +132,42 @@ namespace Dalvonia.Tests
                 oForm.Dispose();
             }
         }
+
+        /// <summary>
+        /// While a restore runs the tray animates its icon, on the UI thread only (Mono paints the
+        /// icon there): it stands still while that thread handles no messages.
+        /// </summary>
+        [Fact]
+        public void TheTrayAnimatesItsIconOnTheUIThreadWhileARestoreRuns()
+        {
+            QuavaNix.RestoreTray oTray = new QuavaNix.RestoreTray(new string[0]);
+            Func<string, object> oTrayField = sName => typeof(QuavaNix.RestoreTray).GetField(sName, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(oTray);
+            try
+            {
+                // As QuavaNixMain runs it: off screen. Loading, the tray opens the wizard, whose
+                // restore runs while it shows the progress page.
+                oTray.StartPosition = FormStartPosition.Manual;
+                oTray.Location = new System.Drawing.Point(-32000, -32000);
+                oTray.ShowInTaskbar = false;
+                oTray.Show();
+                RestoreForm oForm = (RestoreForm)oTrayField("_mainUi");
+                typeof(RestoreForm).GetField("_CurrentPage", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(oForm, RestoreForm.Pages.PageProgress);
+                NotifyIcon oIcon = (NotifyIcon)oTrayField("_trayIcon");
+                Assert.True(bPumpUntil(() => (object)oIcon.Icon != oTrayField("_NormalIcon")));
+
+                System.Drawing.Icon oShown = oIcon.Icon;
+                System.Threading.Thread.Sleep(1000);
+                Assert.Same(oShown, oIcon.Icon);
+                Assert.True(bPumpUntil(() => oIcon.Icon != oShown));
+            }
+            finally
+            {
+                typeof(QuavaNix.RestoreTray).GetMethod("RestoreTray_FormClosing", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(oTray, new object[] { null, new FormClosingEventArgs(CloseReason.ApplicationExitCall, false) });
+                (typeof(QuavaNix.RestoreTray).GetField("_AnimationTimer", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null) as System.Timers.Timer)?.Stop();
+                ((RestoreForm)oTrayField("_mainUi")).ForceCloseUI(true, true);
+                ((RestoreForm)oTrayField("_mainUi")).Dispose();
+                oTray.Dispose();
+            }
+        }
     }
 }

@@ -159,13 +159,20 @@ namespace QuavaNix
                     return;
                 }
 
-                if (IsRestoreRunning())
+                // The tray icon is set on the UI thread, where Mono paints it.
+                if (this.IsHandleCreated)
                 {
-                    this.StartAnimation();
-                }
-                else
-                {
-                    this.SetNormalState();
+                    this.BeginInvoke(new MethodInvoker(delegate
+                    {
+                        if (IsRestoreRunning())
+                        {
+                            this.StartAnimation();
+                        }
+                        else
+                        {
+                            this.SetNormalState();
+                        }
+                    }));
                 }
                 Thread.Sleep(500);
             }
@@ -276,6 +283,7 @@ namespace QuavaNix
                 if (RestoreTray._AnimationTimer == null)
                 {
                     RestoreTray._AnimationTimer = new System.Timers.Timer(100.0);
+                    RestoreTray._AnimationTimer.SynchronizingObject = this;
                     RestoreTray._AnimationTimer.Elapsed += this.AnimationTimer;
                     RestoreTray._AnimationTimer.Enabled = true;
                 }
