@@ -710,7 +710,10 @@ namespace Dalvonia
                             {
                                 if (_downloadHandler != null)
                                     _downloadHandler.vDownloadAbort(true);
-                                _downloadThread.Abort();
+                                // The batch's last completion signals before it queues its copy:
+                                // that thread is let end before it is aborted.
+                                if (!_downloadThread.Join(10000))
+                                    _downloadThread.Abort();
                                 _downloadThread.Join();
                             }
                             _downloadHandler = null;
