@@ -200,11 +200,11 @@ namespace Dalvonia.Tests
                 Assert.Equal(RestoreWorkers.DownloadVerificationError.NO_ERROR, oWorker.VerifyFileDownload(ref item));
                 item.TempCacheLocation = oWorker.Options.sDownloadCacheFolder + nKey;
                 string sHybrid = oWorker.GetHybridPath(item);
-                if (bHybrid && File.Exists(sHybrid) && Math.Abs((File.GetLastWriteTime(sHybrid) - item.ModDate).TotalSeconds) <= 60)
+                bool bFromHybrid = bHybrid && File.Exists(sHybrid) && Math.Abs((File.GetLastWriteTime(sHybrid) - item.ModDate).TotalSeconds) <= 60;
+                if (bFromHybrid)
                 {
                     item.TempCacheLocation = sHybrid;
                     item.DeleteAfterCopy = false;
-                    lstHybrid.Add(item);
                 }
                 if (item.IsBlockFile || item.IsBlockSource)
                 {
@@ -222,7 +222,11 @@ namespace Dalvonia.Tests
                     oWorker.AddOrUpdateItemInDeltaList(nDeltaID, oDelta, true);
                 }
                 oWorker.AddOrUpdateItemInRestoreList(nKey, item, true);
-                if (!lstHybrid.Contains(item))
+                if (bFromHybrid)
+                {
+                    lstHybrid.Add(item);
+                }
+                else
                 {
                     lstDownloads.Add(new RestoreWorkers.DownloadFileInfo { sURL = item.DownloadURL, fileID = nKey, size = item.FileSizeCompressed, sDownloadDestination = item.TempCacheLocation });
                 }
@@ -261,14 +265,18 @@ namespace Dalvonia.Tests
 
         /// <summary>
         /// xdelta3 against the kept base copy, or (RsyncBlockLevelExts) rdiff against the kept
-        /// signature: either way the second version is a delta the restore engine rebuilds.
+        /// signature: either way the second version is a delta the restore engine rebuilds, from
+        /// the hybrid copies of both versions when they are kept.
         /// </summary>
         [Theory]
-        [InlineData(".db", false)]
-        [InlineData(".pst", true)]
-        public void ALargeFileChangedBetweenPassesGoesUpAsADelta(string sExtension, bool bRsync)
+        [InlineData(".db", false, false)]
+        [InlineData(".pst", true, false)]
+        [InlineData(".db", false, true)]
+        public void ALargeFileChangedBetweenPassesGoesUpAsADelta(string sExtension, bool bRsync, bool bHybrid)
         {
-            vSettings("<ForcedBlockLevelExts>.db;.pst</ForcedBlockLevelExts><RsyncBlockLevelExts>.pst</RsyncBlockLevelExts>");
+            string sHybrid = Path.Combine(sFolder, "hybrid");
+            vSettings("<ForcedBlockLevelExts>.db;.pst</ForcedBlockLevelExts><RsyncBlockLevelExts>.pst</RsyncBlockLevelExts>"
+                + (bHybrid ? "<EnbaleHybridBackup>1</EnbaleHybridBackup><HybridBackupFolder>" + sHybrid + "</HybridBackupFolder>" : ""));
             string sFile = Path.Combine(sSource, "mail" + sExtension);
             byte[] arrFirst = new byte[6 * 1024 * 1024];
             new Random(3).NextBytes(arrFirst);
@@ -277,6 +285,10 @@ namespace Dalvonia.Tests
             vWaitFor(() => lstVersions(sFile).Count == 1, "the first pass sent the file");
             // The agent has taken the upload in (list and records) before the file changes.
             vWaitFor(() => bRecorded(sFile), "the first version was recorded");
+            // A hybrid copy is dated as its file once made (the file is no longer read then).
+            string sCopy = Path.Combine(sHybrid, sFile.TrimStart('/'));
+            Func<string, bool> bCopyDone = sPath => Math.Abs((File.GetLastWriteTime(sPath) - File.GetLastWriteTime(sFile)).TotalSeconds) < 1;
+            vWaitFor(() => !bHybrid || bCopyDone(sCopy + ".zip"), "the first version's hybrid copy was made");
 
             byte[] arrSecond = (byte[])arrFirst.Clone();
             for (int i = 100000; i < 120000; i++)
@@ -292,8 +304,12 @@ namespace Dalvonia.Tests
             Assert.Equal(new uint[] { 0x440 | nRsync, 0x40 | nRsync }, lstAll.Select(f => f.nFlags & 0x800440).ToArray());
             Assert.True(lstAll[1].lCompressedSize < arrSecond.Length / 10, "a delta, not the file");
 
+            vWaitFor(() => !bHybrid || bCopyDone(sCopy + ".zxd.zip"), "the delta's hybrid copy was made");
+
             string sAlternate = Path.Combine(sFolder, "restored");
-            Assert.Equal(RestoreErrors.Success, dicRestore(sAlternate, false)[VerifyRestoreRequirements.sServicePath(sFile)]);
+            List<string> lstFromHybrid = new List<string>();
+            Assert.Equal(RestoreErrors.Success, dicRestore(sAlternate, bHybrid, lstFromHybrid)[VerifyRestoreRequirements.sServicePath(sFile)]);
+            Assert.Equal(bHybrid ? 2 : 0, lstFromHybrid.Count);
             Assert.Equal(sMd5(arrSecond), sMd5(File.ReadAllBytes(Path.Combine(sAlternate, "docs", "mail" + sExtension))));
         }
 
