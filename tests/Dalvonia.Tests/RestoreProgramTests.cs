@@ -34,8 +34,8 @@ namespace Dalvonia.Tests
             string sData = Path.Combine(sFolder, "server");
             Directory.CreateDirectory(sData);
             File.WriteAllText(Path.Combine(sData, "accounts.txt"), sEmail + " " + sPassword + "\n");
-            // On the port of the settings file: the restore reads its settings anew from there.
-            oServer = new Server(new Uri(sOldServerURL).Port, sData);
+            // On the port of TestSettings.xml: the restore reads its settings anew from there.
+            oServer = new Server(8781, sData);
             oServer.Start();
             Settings.GetInstance()._OnlineSettings.ServerURL = oServer.sUrl;
             // Saved credentials would make the wizard sign in by itself: they are put aside.
