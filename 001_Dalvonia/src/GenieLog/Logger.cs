@@ -125,7 +125,15 @@ namespace GenieLog
                     {
                         Directory.CreateDirectory(sDir);
                     }
-                    File.AppendAllText(_oSettings.sLogFilePath, sLine + Environment.NewLine);
+                    // Written in a finally block, where a Thread.Abort waits (the restore aborts its
+                    // download threads): an abort can't leave the file open, refusing every later line.
+                    try
+                    {
+                    }
+                    finally
+                    {
+                        File.AppendAllText(_oSettings.sLogFilePath, sLine + Environment.NewLine);
+                    }
                 }
                 catch (IOException)
                 {
