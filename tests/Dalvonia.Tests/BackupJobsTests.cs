@@ -156,105 +156,10 @@ namespace Dalvonia.Tests
             oWorker.Options.sDownloadCacheFolder = PathHelper.AddBS(Path.Combine(sFolder, "restorecache"));
             Directory.CreateDirectory(oWorker.Options.sDownloadCacheFolder);
             oWorker.SetMachineInfo(oMachine());
-            ListFilesForDownload oList = new ListFilesForDownload();
-            oList.SetSettings(Settings.GetInstance());
-            DalvoniaErrorCodes? enumListed = null;
-            oList.eventDownloadListFilesComplete += (code, worker) => enumListed = code;
-            oList.eventDownloadListFilesError += code => enumListed = code;
-            oList.eventDownloadListFilesProgress += n => { };
-            oList.GetFilesList(oMachine(), new Dictionary<string, bool> { { VerifyRestoreRequirements.sServicePath(sSource), true } }, oWorker);
-            Assert.Equal(DalvoniaErrorCodes.Success, enumListed);
+            Assert.Equal(DalvoniaErrorCodes.Success, enumListForRestore(oWorker, oMachine(), new Dictionary<string, bool> { { VerifyRestoreRequirements.sServicePath(sSource), true } }));
 
-            Dictionary<string, RestoreErrors> dicResults = new Dictionary<string, RestoreErrors>();
-            CountdownEvent oDone = new CountdownEvent(oWorker.GetRestoreListSize() - oWorker.GetDeltaListSize());
-            oWorker.eventWorkerCopyComplete += (id, ok, err) =>
-            {
-                RestoreFileInfoItem oItem = oWorker.GetItemInRestoreListByID(id);
-                if (oItem.IsBlockFile || oItem.IsBlockSource)
-                {
-                    lock (dicResults)
-                    {
-                        RestoreWorkers.DeltaItem oDelta = oWorker.GetItemFromDeltaListByID(HashGenerator.uComputeHashForString(oItem.FilePath));
-                        if (!oDelta.IsAnyItemFinished)
-                        {
-                            oDelta.IsAnyItemFinished = true;
-                            return;
-                        }
-                        oWorker.AddItemToDeltaQueue(oDelta);
-                    }
-                    return;
-                }
-                lock (dicResults) dicResults[oItem.FilePath] = err;
-                oDone.Signal();
-            };
-            oWorker.eventWorkerXDeltaComplete += (id, ok, err) =>
-            {
-                lock (dicResults) dicResults[oWorker.GetItemFromDeltaListByID(id).BlockSourceItem.FilePath] = err;
-                oDone.Signal();
-            };
-            List<RestoreWorkers.DownloadFileInfo> lstDownloads = new List<RestoreWorkers.DownloadFileInfo>();
-            List<RestoreFileInfoItem> lstHybrid = new List<RestoreFileInfoItem>();
-            foreach (ulong nKey in oWorker.GetRestoreListKeys())
-            {
-                RestoreFileInfoItem item = oWorker.GetItemInRestoreListByID(nKey);
-                Assert.Equal(RestoreWorkers.DownloadVerificationError.NO_ERROR, oWorker.VerifyFileDownload(ref item));
-                item.TempCacheLocation = oWorker.Options.sDownloadCacheFolder + nKey;
-                string sHybrid = oWorker.GetHybridPath(item);
-                bool bFromHybrid = bHybrid && File.Exists(sHybrid) && Math.Abs((File.GetLastWriteTime(sHybrid) - item.ModDate).TotalSeconds) <= 60;
-                if (bFromHybrid)
-                {
-                    item.TempCacheLocation = sHybrid;
-                    item.DeleteAfterCopy = false;
-                }
-                if (item.IsBlockFile || item.IsBlockSource)
-                {
-                    item.TempDeltaRepository = Path.Combine(oWorker.Options.sDownloadCacheFolder, "DeltaCache", nKey.ToString());
-                    ulong nDeltaID = HashGenerator.uComputeHashForString(item.FilePath);
-                    RestoreWorkers.DeltaItem oDelta = oWorker.GetItemFromDeltaListByID(nDeltaID);
-                    if (item.IsBlockSource)
-                    {
-                        oDelta.BlockSourceItem.TempDeltaRepository = item.TempDeltaRepository;
-                    }
-                    else
-                    {
-                        oDelta.BLockItem.TempDeltaRepository = item.TempDeltaRepository;
-                    }
-                    oWorker.AddOrUpdateItemInDeltaList(nDeltaID, oDelta, true);
-                }
-                oWorker.AddOrUpdateItemInRestoreList(nKey, item, true);
-                if (bFromHybrid)
-                {
-                    lstHybrid.Add(item);
-                }
-                else
-                {
-                    lstDownloads.Add(new RestoreWorkers.DownloadFileInfo { sURL = item.DownloadURL, fileID = nKey, size = item.FileSizeCompressed, sDownloadDestination = item.TempCacheLocation });
-                }
-            }
-            foreach (RestoreFileInfoItem item in lstHybrid)
-            {
-                if (lstFromHybrid != null)
-                {
-                    lstFromHybrid.Add(item.FilePath);
-                }
-                oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = item });
-            }
-            DownloadHandler oDownload = new DownloadHandler();
-            oDownload.SetSettings(Settings.GetInstance());
-            oDownload.eventDownloadComplete += (code, id, err, bNeedCopy) =>
-            {
-                Assert.Equal(DalvoniaErrorCodes.Success, code);
-                oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oWorker.GetItemInRestoreListByID(id) });
-            };
-            if (lstDownloads.Count > 0)
-            {
-                oDownload.DoDownload(oMachine(), lstDownloads);
-            }
-            Assert.True(oDone.Wait(300000), "the copies did not all end");
-            for (int i = 0; i < 1200 && oWorker.IsProcessingFiles(); i++)
-            {
-                Thread.Sleep(50);
-            }
+            Dictionary<string, RestoreErrors> dicResults = dicRestoreAsTheFeeder(oWorker, oMachine(), bHybrid, lstFromHybrid);
+            Assert.DoesNotContain(RestoreErrors.RESTORE_EXIST, dicResults.Values);
             oWorker.ClearWorker();
             return dicResults;
         }

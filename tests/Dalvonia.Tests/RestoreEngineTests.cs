@@ -3,15 +3,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Threading;
 using Dalvonia.CommonTypes;
 using LanreNor;
 using OnlineServer;
 using QuavaNix.BrowserManage;
-using Timeline.Online;
 using Xunit;
-using GSFile = global::OnlineHandlerBase.GSFile;
 
 namespace Dalvonia.Tests
 {
@@ -73,37 +69,7 @@ namespace Dalvonia.Tests
 
         private void vUploadBytes(string sOnlinePath, byte[] arrBytes, uint nFlags, DateTime dtModified)
         {
-            int nSize = arrBytes.Length;
-            string sLocal = Path.Combine(sFolder, "local", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.GetDirectoryName(sLocal));
-            File.WriteAllBytes(sLocal, arrBytes);
-            string sHash;
-            using (MD5 oMd5 = MD5.Create())
-            {
-                sHash = BitConverter.ToString(oMd5.ComputeHash(arrBytes)).Replace("-", "");
-            }
-            string sBackupSource = sLocal;
-            if ((nFlags & 4) != 0)
-            {
-                // Encrypted files reach the uploader zipped by the backup compressor (AES-256 with
-                // the encryption password, one entry named by the file name).
-                sBackupSource = sLocal + ".zip";
-                using (FileStream fsOut = File.Create(sBackupSource))
-                using (Ionic.Zip.ZipOutputStream oZip = new Ionic.Zip.ZipOutputStream(fsOut))
-                {
-                    oZip.EnableZip64 = Ionic.Zip.Zip64Option.Always;
-                    oZip.Encryption = Ionic.Zip.EncryptionAlgorithm.WinZipAes256;
-                    oZip.Password = sEncryption;
-                    oZip.PutNextEntry(Path.GetFileName(sOnlinePath));
-                    oZip.Write(arrBytes, 0, arrBytes.Length);
-                }
-            }
-            GSFile oFile = new GSFile { fileSource = sLocal, sBackupFileSource = sBackupSource, fileDestination = sOnlinePath, fileHash = sHash, fileSize = new FileInfo(sBackupSource).Length, fileUnCompressedSize = nSize, nFileFlags = nFlags, lModificationDate = dtModified.ToFileTime(), nFilesAttributes = 32 };
-            XSPManager oXsp = new XSPManager(CoreStaticMembers.ologger, Path.Combine(sFolder, "temp"));
-            bool bDone = false;
-            oXsp.UploadCompleteInner += (file, ok, code) => bDone = ok;
-            oXsp.UploadSingleFile(oServer.sUrl, sEmail, sPassword, "rita-pc", sGUID, 4096, 1024, oFile, "1", "1");
-            Assert.True(bDone, "upload of " + sOnlinePath);
+            vUploadThroughXsp(oServer.sUrl, sEmail, sPassword, sGUID, sFolder, sOnlinePath, arrBytes, nFlags, dtModified, (nFlags & 4) != 0 ? sEncryption : null);
             dicUploaded[sOnlinePath] = arrBytes;
         }
 
@@ -125,103 +91,14 @@ namespace Dalvonia.Tests
             return oWorker;
         }
 
-        /// <summary>
-        /// ListFilesForDownload fills the worker with what lies under the paths; returns the
-        /// error it ended with (Success when it completed).
-        /// </summary>
-        private DalvoniaErrorCodes enumPopulate(RestoreWorkers oWorker, Dictionary<string, bool> dicPaths, ListFilesForDownload oList = null)
+        private static DalvoniaErrorCodes enumPopulate(RestoreWorkers oWorker, Dictionary<string, bool> dicPaths, ListFilesForDownload oList = null)
         {
-            oList = oList ?? new ListFilesForDownload();
-            oList.SetSettings(Settings.GetInstance());
-            DalvoniaErrorCodes? enumResult = null;
-            oList.eventDownloadListFilesComplete += (code, worker) => enumResult = code;
-            oList.eventDownloadListFilesError += code => enumResult = code;
-            oList.eventDownloadListFilesProgress += n => { };
-            oList.GetFilesList(oMachine(), dicPaths, oWorker);
-            Assert.True(enumResult.HasValue, "ListFilesForDownload ended without an event");
-            return enumResult.Value;
+            return enumListForRestore(oWorker, oMachine(), dicPaths, oList);
         }
 
-        /// <summary>
-        /// Restores the worker's list as the wizard's feeder does: verify, download the rest with
-        /// DownloadHandler, copy each download; returns each file's copy result.
-        /// </summary>
-        private Dictionary<string, RestoreErrors> dicRestore(RestoreWorkers oWorker)
+        private static Dictionary<string, RestoreErrors> dicRestore(RestoreWorkers oWorker)
         {
-            Dictionary<string, RestoreErrors> dicResults = new Dictionary<string, RestoreErrors>();
-            CountdownEvent oDone = new CountdownEvent(oWorker.GetRestoreListSize() - oWorker.GetDeltaListSize());
-            oWorker.eventWorkerCopyComplete += (id, ok, err) =>
-            {
-                RestoreFileInfoItem oItem = oWorker.GetItemInRestoreListByID(id);
-                if (oItem.IsBlockFile || oItem.IsBlockSource)
-                {
-                    // A block file and its source: the second copy starts the rebuild.
-                    lock (dicResults)
-                    {
-                        RestoreWorkers.DeltaItem oDelta = oWorker.GetItemFromDeltaListByID(HashGenerator.uComputeHashForString(oItem.FilePath));
-                        Assert.True(ok);
-                        if (!oDelta.IsAnyItemFinished)
-                        {
-                            oDelta.IsAnyItemFinished = true;
-                            return;
-                        }
-                        oWorker.AddItemToDeltaQueue(oDelta);
-                    }
-                    return;
-                }
-                lock (dicResults) dicResults[oItem.FilePath] = err;
-                oDone.Signal();
-            };
-            oWorker.eventWorkerXDeltaComplete += (id, ok, err) =>
-            {
-                lock (dicResults) dicResults[oWorker.GetItemFromDeltaListByID(id).BlockSourceItem.FilePath] = err;
-                oDone.Signal();
-            };
-            List<RestoreWorkers.DownloadFileInfo> lstDownloads = new List<RestoreWorkers.DownloadFileInfo>();
-            foreach (ulong nKey in oWorker.GetRestoreListKeys())
-            {
-                RestoreFileInfoItem item = oWorker.GetItemInRestoreListByID(nKey);
-                RestoreWorkers.DownloadVerificationError enumVerify = oWorker.VerifyFileDownload(ref item);
-                if (enumVerify != RestoreWorkers.DownloadVerificationError.NO_ERROR)
-                {
-                    oWorker.AddOrUpdateItemInRestoreList(nKey, item, true);
-                    dicResults[item.FilePath] = RestoreErrors.RESTORE_EXIST;
-                    oDone.Signal();
-                    continue;
-                }
-                item.TempCacheLocation = oWorker.Options.sDownloadCacheFolder + nKey;
-                if (item.IsBlockFile || item.IsBlockSource)
-                {
-                    item.TempDeltaRepository = Path.Combine(oWorker.Options.sDownloadCacheFolder, "DeltaCache", nKey.ToString());
-                    ulong nDeltaID = HashGenerator.uComputeHashForString(item.FilePath);
-                    RestoreWorkers.DeltaItem oDelta = oWorker.GetItemFromDeltaListByID(nDeltaID);
-                    if (item.IsBlockSource)
-                    {
-                        oDelta.BlockSourceItem.TempDeltaRepository = item.TempDeltaRepository;
-                    }
-                    else
-                    {
-                        oDelta.BLockItem.TempDeltaRepository = item.TempDeltaRepository;
-                    }
-                    oWorker.AddOrUpdateItemInDeltaList(nDeltaID, oDelta, true);
-                }
-                oWorker.AddOrUpdateItemInRestoreList(nKey, item, true);
-                lstDownloads.Add(new RestoreWorkers.DownloadFileInfo { sURL = item.DownloadURL, fileID = nKey, size = item.FileSizeCompressed, sDownloadDestination = item.TempCacheLocation });
-            }
-            DownloadHandler oDownload = new DownloadHandler();
-            oDownload.SetSettings(Settings.GetInstance());
-            oDownload.eventDownloadComplete += (code, id, err, bNeedCopy) =>
-            {
-                Assert.Equal(DalvoniaErrorCodes.Success, code);
-                oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oWorker.GetItemInRestoreListByID(id) });
-            };
-            oDownload.DoDownload(oMachine(), lstDownloads);
-            Assert.True(oDone.Wait(300000), "the copies did not all end");
-            for (int i = 0; i < 1200 && oWorker.IsProcessingFiles(); i++)
-            {
-                Thread.Sleep(50);
-            }
-            return dicResults;
+            return dicRestoreAsTheFeeder(oWorker, oMachine());
         }
 
         private void vAssertRestored(string sAlternate, string sOnlinePath, string sRelative)

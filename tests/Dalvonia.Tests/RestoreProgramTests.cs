@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 using Dalvonia.CommonTypes;
 using DalvoniaListViewLib;
 using LanreNor;
 using OnlineServer;
-using Timeline.Online;
 using Xunit;
-using GSFile = global::OnlineHandlerBase.GSFile;
 
 namespace Dalvonia.Tests
 {
@@ -72,34 +69,19 @@ namespace Dalvonia.Tests
         {
             byte[] arrBytes = new byte[nSize];
             new Random(nSize).NextBytes(arrBytes);
-            string sLocal = Path.Combine(sFolder, Guid.NewGuid().ToString("N"));
-            File.WriteAllBytes(sLocal, arrBytes);
-            string sHash;
-            using (MD5 oMd5 = MD5.Create())
-            {
-                sHash = BitConverter.ToString(oMd5.ComputeHash(arrBytes)).Replace("-", "");
-            }
-            string sBackupSource = sLocal;
-            if (sEncryption != null)
-            {
-                sBackupSource = sLocal + ".zip";
-                using (FileStream fsOut = File.Create(sBackupSource))
-                using (Ionic.Zip.ZipOutputStream oZip = new Ionic.Zip.ZipOutputStream(fsOut))
-                {
-                    oZip.EnableZip64 = Ionic.Zip.Zip64Option.Always;
-                    oZip.Encryption = Ionic.Zip.EncryptionAlgorithm.WinZipAes256;
-                    oZip.Password = sEncryption;
-                    oZip.PutNextEntry(Path.GetFileName(sOnlinePath));
-                    oZip.Write(arrBytes, 0, arrBytes.Length);
-                }
-            }
-            GSFile oFile = new GSFile { fileSource = sLocal, sBackupFileSource = sBackupSource, fileDestination = sOnlinePath, fileHash = sHash, fileSize = new FileInfo(sBackupSource).Length, fileUnCompressedSize = nSize, nFileFlags = nFlags, lModificationDate = DateTime.Now.ToFileTime(), nFilesAttributes = 32 };
-            XSPManager oXsp = new XSPManager(CoreStaticMembers.ologger, Path.Combine(sFolder, "temp"));
-            bool bDone = false;
-            oXsp.UploadCompleteInner += (file, ok, code) => bDone = ok;
-            oXsp.UploadSingleFile(oServer.sUrl, sEmail, sPassword, "rita-pc", sGUID, 4096, 1024, oFile, "1", "1");
-            Assert.True(bDone, "upload of " + sOnlinePath);
+            vUploadThroughXsp(oServer.sUrl, sEmail, sPassword, sGUID, sFolder, sOnlinePath, arrBytes, nFlags, DateTime.Now, sEncryption);
             return arrBytes;
+        }
+
+        /// <summary>
+        /// Shows the wizard and signs in on its sign-in page with the test's account.
+        /// </summary>
+        private static void vShowAndSignIn(RestoreForm oForm)
+        {
+            oForm.Show();
+            Field<TextBox>(oForm, "txtUserName").Text = sEmail;
+            Field<TextBox>(oForm, "txtPassword").Text = sPassword;
+            Call(oForm, "btnLogin_Click", null, EventArgs.Empty);
         }
 
         private static T Field<T>(object oForm, string sName)
@@ -134,10 +116,7 @@ namespace Dalvonia.Tests
             RestoreForm oForm = new RestoreForm(false);
             try
             {
-                oForm.Show();
-                Field<TextBox>(oForm, "txtUserName").Text = sEmail;
-                Field<TextBox>(oForm, "txtPassword").Text = sPassword;
-                Call(oForm, "btnLogin_Click", null, EventArgs.Empty);
+                vShowAndSignIn(oForm);
 
                 // Sign-in leaves the sign-in page for the machine's top folder.
                 MyListView oList = Field<MyListView>(oForm, "myListView1");
@@ -168,10 +147,7 @@ namespace Dalvonia.Tests
             RestoreForm oForm = new RestoreForm(false);
             try
             {
-                oForm.Show();
-                Field<TextBox>(oForm, "txtUserName").Text = sEmail;
-                Field<TextBox>(oForm, "txtPassword").Text = sPassword;
-                Call(oForm, "btnLogin_Click", null, EventArgs.Empty);
+                vShowAndSignIn(oForm);
                 MyListView oList = Field<MyListView>(oForm, "myListView1");
                 Assert.True(bPumpUntil(() => Field<RestoreForm.Pages>(oForm, "_CurrentPage") == RestoreForm.Pages.PageBrowse && oList.Items.Count > 0));
                 ((MyListViewItem)oList.Items[0]).CheckState = CheckState.Checked;
@@ -236,13 +212,7 @@ namespace Dalvonia.Tests
             Directory.CreateDirectory(oJob.Options.sDownloadCacheFolder);
             oJob.SetMachineInfo(new MachineInfo { AccountEmail = sEmail, AccountPassWord = sPassword, MachineGUID = sGUID });
             Assert.True(oJob.InitCSRestoreJob(true) && oJob.InitCSRestoreDBForWriting());
-            ListFilesForDownload oList = new ListFilesForDownload();
-            oList.SetSettings(Settings.GetInstance());
-            DalvoniaErrorCodes? enumListed = null;
-            oList.eventDownloadListFilesComplete += (code, worker) => enumListed = code;
-            oList.eventDownloadListFilesProgress += n => { };
-            oList.GetFilesList(oJob.GetMachineInfo(), new Dictionary<string, bool> { { "Cold Storage", true } }, oJob);
-            Assert.Equal(DalvoniaErrorCodes.Success, enumListed);
+            Assert.Equal(DalvoniaErrorCodes.Success, enumListForRestore(oJob, oJob.GetMachineInfo(), new Dictionary<string, bool> { { "Cold Storage", true } }));
             ColdStorageListCompleteHandler oReady = new ColdStorageListCompleteHandler();
             oReady.SetSettings(Settings.GetInstance());
             oReady.SetWorker(oJob);
@@ -286,10 +256,7 @@ namespace Dalvonia.Tests
             Directory.CreateDirectory(sAlternate);
             try
             {
-                oForm.Show();
-                Field<TextBox>(oForm, "txtUserName").Text = sEmail;
-                Field<TextBox>(oForm, "txtPassword").Text = sPassword;
-                Call(oForm, "btnLogin_Click", null, EventArgs.Empty);
+                vShowAndSignIn(oForm);
                 Assert.True(bPumpUntil(() => Field<RestoreForm.Pages>(oForm, "_CurrentPage") == RestoreForm.Pages.PageBrowse));
                 Call(oForm, "FetchViewFiles", "/home/rita/docs", false, false);
                 MyListView oList = Field<MyListView>(oForm, "myListView1");
