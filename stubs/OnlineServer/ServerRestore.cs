@@ -15,7 +15,7 @@ namespace OnlineServer
 {
     public partial class Server
     {
-        private const uint FlagEncrypted = 0x4;
+        internal const uint FlagEncrypted = 0x4;
         private const uint FlagDeleted = 0x8;
         private const uint FlagColdStorage = 0x40000;
         private const uint FlagBlockLevel = 0x40;

@@ -157,7 +157,7 @@ namespace OnlineServer
         public bool bAddIfStored(Account oAccount, string sMachineGUID, StoredFile oFile)
         {
             string sOwnerGUID;
-            StoredFile oExisting = oStore.FindByHash(oAccount, oFile.sHash, out sOwnerGUID);
+            StoredFile oExisting = oStore.FindByHash(oAccount, oFile.sHash, (oFile.nFlags & FlagEncrypted) != 0, sMachineGUID, out sOwnerGUID);
             if (oExisting == null)
             {
                 return false;
@@ -441,9 +441,19 @@ namespace OnlineServer
                 foreach (string sPath in lstPaths)
                 {
                     StoredFile oNewest = lstFiles.FindLast(f => f.sPath == sPath && !Store.bIsThumbnail(f));
+                    ulong uFolderID;
                     if (oNewest != null)
                     {
                         oNewest.bDeleted = true;
+                    }
+                    else if (ulong.TryParse(sPath, out uFolderID))
+                    {
+                        // A watched folder deleted on the machine comes as the id of its path:
+                        // the newest version of every file under it is marked.
+                        foreach (StoredFile oUnder in lstFiles.FindAll(f => !Store.bIsThumbnail(f) && bMatches(sPathKey(f.sPath), uFolderID)))
+                        {
+                            lstFiles.FindLast(f => f.sPath == oUnder.sPath && !Store.bIsThumbnail(f)).bDeleted = true;
+                        }
                     }
                 }
                 oStore.SaveAllVersions(oAccount, sGUID, lstFiles);

@@ -30,19 +30,20 @@ namespace OnlineServer
         }
 
         /// <summary>
-        /// A stored version of the account (any machine) with these bytes' hash, or null; sGUID is
-        /// the machine that holds it.
+        /// A stored version of the account with these bytes' hash, stored the same way, or null;
+        /// sGUID is the machine that holds it. Plain bytes are shared with plain ones of any
+        /// machine; encrypted ones (the password is the machine's) only within sMachineGUID.
         /// </summary>
-        public StoredFile FindByHash(Account oAccount, string sHash, out string sGUID)
+        public StoredFile FindByHash(Account oAccount, string sHash, bool bEncrypted, string sMachineGUID, out string sGUID)
         {
             sGUID = null;
             if (string.IsNullOrEmpty(sHash))
             {
                 return null;
             }
-            foreach (string sMachine in GetMachines(oAccount))
+            foreach (string sMachine in bEncrypted ? new List<string> { sMachineGUID } : GetMachines(oAccount))
             {
-                StoredFile oFile = GetAllVersions(oAccount, sMachine).Find(f => f.sHash == sHash && File.Exists(BlobPath(oAccount, sMachine, f)));
+                StoredFile oFile = GetAllVersions(oAccount, sMachine).Find(f => f.sHash == sHash && ((f.nFlags & Server.FlagEncrypted) != 0) == bEncrypted && File.Exists(BlobPath(oAccount, sMachine, f)));
                 if (oFile != null)
                 {
                     sGUID = sMachine;

@@ -267,16 +267,28 @@ namespace Dalvonia.Tests
             string sGone = Path.Combine(sSource, "gone.txt");
             string sOld = Path.Combine(sSource, "old.txt");
             string sNew = Path.Combine(sSource, "new.txt");
+            // A folder moved out of the selection, and a sibling whose name starts with its name.
+            string sMovedOut = Path.Combine(sSource, "gone", "g1.txt");
+            string sSibling = Path.Combine(sSource, "gone2", "h1.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(sMovedOut));
+            Directory.CreateDirectory(Path.GetDirectoryName(sSibling));
             File.WriteAllText(sGone, "to be deleted");
             File.WriteAllText(sOld, "to be renamed");
+            File.WriteAllText(sMovedOut, "moved out");
+            File.WriteAllText(sSibling, "stays");
             vStartAgent();
-            vWaitFor(() => lstVersions(sGone).Count == 1 && lstVersions(sOld).Count == 1, "both files went up");
-            vWaitFor(() => bRecorded(sGone) && bRecorded(sOld), "both versions were recorded");
+            vWaitFor(() => new[] { sGone, sOld, sMovedOut, sSibling }.All(f => lstVersions(f).Count == 1 && bRecorded(f)), "the files went up and were recorded");
 
+            // Mono's watcher tells a move out of the tree when the next change comes: the deletion.
+            System.Diagnostics.Process.Start("mv", Path.GetDirectoryName(sMovedOut) + " " + Path.Combine(sFolder, "elsewhere")).WaitForExit();
+            Thread.Sleep(1000);
             File.Delete(sGone);
+            vWaitFor(() => lstVersions(sGone).Last().bDeleted, "the deleted file was purged");
+            vWaitFor(() => !bRecorded(sMovedOut) && lstVersions(sMovedOut).Last().bDeleted, "the moved out folder's file was purged");
+            Assert.True(bRecorded(sSibling));
+            Assert.False(lstVersions(sSibling).Last().bDeleted);
             // A rename as a file manager makes it (rename(2)); Mono's File.Move links and unlinks.
             System.Diagnostics.Process.Start("mv", sOld + " " + sNew).WaitForExit();
-            vWaitFor(() => lstVersions(sGone).Last().bDeleted, "the deleted file was purged");
             vWaitFor(() => lstVersions(sNew).Count == 1 && lstVersions(sOld).Count == 0, "the renamed file was renamed");
         }
 

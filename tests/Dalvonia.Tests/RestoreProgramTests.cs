@@ -242,6 +242,11 @@ namespace Dalvonia.Tests
             }
             finally
             {
+                // The feeder ends with one more listing on a thread of its own, which may arm the
+                // 15-minute check; both post to the form, so they end and the check is stopped first.
+                Func<string, bool> bAlive = sThread => Field<System.Threading.Thread>(oForm, sThread) != null && Field<System.Threading.Thread>(oForm, sThread).IsAlive;
+                bPumpUntil(() => !bAlive("_downloadFeederThread") && !bAlive("_csListCheckThread"));
+                Call(oForm, "StopColdStorageListTimer");
                 oForm.ForceCloseUI(true, true);
                 oForm.Dispose();
             }

@@ -518,8 +518,8 @@ namespace Dalvonia.BackupManager
                         foreach (KeyValuePair<UInt64, VersioningInfo> kp in Dalvonia.CommonTypes.CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords)
                         {
                             // Case-insensitive prefix match. Every cached record whose full path
-                            // starts with the deleted path is collected as a child of it.
-                            if (string.Compare(oFileDeleteEventParam.Path.FullName.ToLower(), 0, kp.Value.m_sItemFullPath.ToLower(), 0, oFileDeleteEventParam.Path.FullName.Length, true) == 0)
+                            // starts with the deleted path followed by a separator is collected as a child of it.
+                            if (string.Compare((oFileDeleteEventParam.Path.FullName + Path.DirectorySeparatorChar).ToLower(), 0, kp.Value.m_sItemFullPath.ToLower(), 0, oFileDeleteEventParam.Path.FullName.Length + 1, true) == 0)
                             {
                                 // First chars are equal ... Let's add this openedFile
                                 lstOpenedFilePaths.Add(kp.Value.m_sItemFullPath);
