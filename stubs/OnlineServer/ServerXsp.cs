@@ -440,19 +440,20 @@ namespace OnlineServer
                 List<StoredFile> lstFiles = oStore.GetAllVersions(oAccount, sGUID);
                 foreach (string sPath in lstPaths)
                 {
-                    StoredFile oNewest = lstFiles.FindLast(f => f.sPath == sPath && !Store.bIsThumbnail(f));
+                    IEnumerable<string> lstMarked = new[] { sPath };
                     ulong uFolderID;
-                    if (oNewest != null)
-                    {
-                        oNewest.bDeleted = true;
-                    }
-                    else if (ulong.TryParse(sPath, out uFolderID))
+                    if (!lstFiles.Exists(f => f.sPath == sPath && !Store.bIsThumbnail(f)) && ulong.TryParse(sPath, out uFolderID))
                     {
                         // A watched folder deleted on the machine comes as the id of its path:
-                        // the newest version of every file under it is marked.
-                        foreach (StoredFile oUnder in lstFiles.FindAll(f => !Store.bIsThumbnail(f) && bMatches(sPathKey(f.sPath), uFolderID)))
+                        // every file under it is marked.
+                        lstMarked = new HashSet<string>(lstFiles.FindAll(f => bMatches(sPathKey(f.sPath), uFolderID)).ConvertAll(f => f.sPath));
+                    }
+                    foreach (string sMarked in lstMarked)
+                    {
+                        StoredFile oNewest = lstFiles.FindLast(f => f.sPath == sMarked && !Store.bIsThumbnail(f));
+                        if (oNewest != null)
                         {
-                            lstFiles.FindLast(f => f.sPath == oUnder.sPath && !Store.bIsThumbnail(f)).bDeleted = true;
+                            oNewest.bDeleted = true;
                         }
                     }
                 }

@@ -244,7 +244,7 @@ namespace Dalvonia.Tests
             {
                 // The feeder ends with one more listing on a thread of its own, which may arm the
                 // 15-minute check; both post to the form, so they end and the check is stopped first.
-                Func<string, bool> bAlive = sThread => Field<System.Threading.Thread>(oForm, sThread) != null && Field<System.Threading.Thread>(oForm, sThread).IsAlive;
+                Func<string, bool> bAlive = sThread => Field<System.Threading.Thread>(oForm, sThread)?.IsAlive == true;
                 bPumpUntil(() => !bAlive("_downloadFeederThread") && !bAlive("_csListCheckThread"));
                 Call(oForm, "StopColdStorageListTimer");
                 oForm.ForceCloseUI(true, true);
