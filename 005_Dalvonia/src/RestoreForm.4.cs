@@ -344,8 +344,8 @@ namespace Dalvonia
                 return;
 
             SetBrowserWorkingState();
-            // Sorting runs on a worker thread. SetSorting and Compare marshal back to the UI
-            // thread with Invoke, while myListView1.Sort() is called directly from the worker.
+            // Sorting runs on a worker thread. SetSorting, Compare and myListView1.Sort() run on
+            // the UI thread through Invoke.
             Thread t = new Thread(new ParameterizedThreadStart(sort));
             t.Start(e);
         }
@@ -391,15 +391,18 @@ namespace Dalvonia
                     }
                 }
 
-                myListView1.Sort();
+                this.Invoke(new MethodInvoker(myListView1.Sort));
                 ListViewItemComparer s = new ListViewItemComparer(e.Column, myListView1.Sorting);
                 Compare(s);
                 SetSorting(SortOrder.None);
 
                 SetBrowserIdleState();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                CoreStaticMembers.ologger.LogException("Exception sorting the file list", ex);
+                if (!_bFormClosing && !IsDisposed)
+                    SetBrowserIdleState();
             }
         }
 
@@ -486,10 +489,9 @@ namespace Dalvonia
                     }
                 }
 
-                // In restore-and-continue mode, the migration dialog decides whether to proceed.
-                // Its answer replaces canProceed, even when the cold-storage check above has
-                // already set it to false.
-                if (_backupContinueOpts != null && _backupContinueOpts.IsRestoreAndContinue)
+                // In restore-and-continue mode, the migration dialog decides whether to proceed,
+                // unless the cold-storage check above has already stopped it.
+                if (canProceed && _backupContinueOpts != null && _backupContinueOpts.IsRestoreAndContinue)
                 {
                     MigrationInfo mgInfo = new MigrationInfo(_CurrentMachine.ComputerName);
                     mgInfo.StartPosition = FormStartPosition.CenterParent;

@@ -253,11 +253,12 @@ namespace Dalvonia
                                 while (!bIsItemDestinationAccessible && bUserRetrySelection != false);
 
 
-                                // An unreachable destination fails the pair with FileFailure and
-                                // skips the rebuild.
+                                // An unreachable destination fails the pair with FileFailure,
+                                // skips the rebuild and signals here.
                                 if (!bIsItemDestinationAccessible)
                                 {
                                     bSuccess = false;
+                                    bNeedUpdate = true;
                                     RestoreWorkers.FinishedItems fi = new RestoreWorkers.FinishedItems
                                     {
                                         IsSuccess = false,
@@ -343,7 +344,7 @@ namespace Dalvonia
                 {
                     type = ProgressInfo.ProgressType.Copy,
                     fileId = fileID,
-                    fileName = Path.GetFileName(restoreItem.RestoreLocation),
+                    fileName = Path.GetFileName(!String.IsNullOrEmpty(restoreItem.RestoreLocation) ? restoreItem.RestoreLocation : restoreItem.FilePath),
                     ProgressSizeBytes = restoreItem.FileSizeFlat,
                     TotalFileSizeBytes = restoreItem.FileSizeFlat,
                     bComplete = true,
@@ -569,8 +570,10 @@ namespace Dalvonia
                 }
 
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogException("Exception handling a download completion", ex);
+            }
             finally
             {
                 // The batch countdown is signaled for every completion, failed ones included, once

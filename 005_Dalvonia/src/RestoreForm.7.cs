@@ -180,7 +180,7 @@ namespace Dalvonia
 
                 lock (FailedCountLock)
                 {
-                    _totalFailedCount++;
+                    _totalFailedCount += nUnknownFailsCount;
                 }
 
                 ulong nDec;
@@ -774,6 +774,12 @@ namespace Dalvonia
                                             {
                                                 if (_currentDownloadBatchFinishedIDs.Contains(iCheck.fileID))
                                                     DownloadList.Remove(iCheck);
+                                            }
+                                            // Local copies already handed on are not copied again.
+                                            foreach (ulong nHybridID in new List<ulong>(HybridList.Keys))
+                                            {
+                                                if (_currentDownloadBatchFinishedIDs.Contains(nHybridID))
+                                                    HybridList.Remove(nHybridID);
                                             }
                                             _currentDownloadBatchFinishedIDs.Clear();
                                         }

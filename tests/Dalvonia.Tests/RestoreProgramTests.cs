@@ -191,6 +191,79 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void RestoreAndContinueKeepsTheBrowsePageWhenColdStorageIsTickedWithOtherItems()
+        {
+            vUpload("/home/rita/docs/report.txt", 300, 0);
+            vUpload("/home/rita/cold/a.bin", 300, 0x40000);
+            RestoreForm oForm = new RestoreForm(false, new RestoreForm.RestorePreset { IsRestoreAndContinue = true });
+            try
+            {
+                vShowAndSignIn(oForm);
+                MyListView oList = Field<MyListView>(oForm, "myListView1");
+                Assert.True(bPumpUntil(() => Field<RestoreForm.Pages>(oForm, "_CurrentPage") == RestoreForm.Pages.PageBrowse && oList.Items.Count == 2));
+                oList.Items.Cast<MyListViewItem>().ToList().ForEach(i => i.CheckState = CheckState.Checked);
+
+                // The Cold Storage notice is closed, and the migration dialog answered Yes.
+                Timer oAnswer = new Timer { Interval = 200 };
+                oAnswer.Tick += (o, e) =>
+                {
+                    Form oDialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && (f is QuavaNix.ColdStorageNotification || f is MigrationInfo));
+                    if (oDialog != null)
+                    {
+                        oDialog.DialogResult = oDialog is MigrationInfo ? DialogResult.Yes : DialogResult.OK;
+                    }
+                };
+                oAnswer.Start();
+                Call(oForm, "btnRestoreViewNext_Click", null, EventArgs.Empty);
+                oAnswer.Stop();
+                Assert.Equal(RestoreForm.Pages.PageBrowse, Field<RestoreForm.Pages>(oForm, "_CurrentPage"));
+            }
+            finally
+            {
+                oForm.ForceCloseUI(true, true);
+                oForm.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// The second half of a cold-storage block pair is copied, but its destination can't be
+        /// made and the user cancels: the pair fails and counts as finished.
+        /// </summary>
+        [Fact]
+        public void ColdStorageBlockPairWithAnUnreachableDestinationFinishesWhenTheUserCancels()
+        {
+            string sNotAFolder = Path.Combine(sFolder, "plain.txt");
+            File.WriteAllText(sNotAFolder, "");
+            RestoreForm oForm = new RestoreForm(false);
+            try
+            {
+                oForm.Show();
+                RestoreWorkers oJob = new RestoreWorkers { bIsColdStorageRestore = true };
+                RestoreFileInfoItem oSource = new RestoreFileInfoItem(false) { FilePath = "/home/rita/mail.db", Flags = BackupManager.FileFlags.FlagsNumbers.BlockSource, RestoreLocation = Path.Combine(sNotAFolder, "mail.db") };
+                RestoreFileInfoItem oDelta = new RestoreFileInfoItem(false) { FilePath = oSource.FilePath, Flags = BackupManager.FileFlags.FlagsNumbers.BlockLevel };
+                ulong nSourceID = HashGenerator.uComputeHashForString(oSource.FilePath);
+                oJob.AddOrUpdateItemInRestoreList(nSourceID, oSource, false);
+                oJob.AddOrUpdateItemInRestoreList(7, oDelta, false);
+                oJob.AddOrUpdateItemInDeltaList(nSourceID, new RestoreWorkers.DeltaItem { BlockSourceItem = oSource, BLockItem = oDelta, HasBlockItem = true, IsAnyItemFinished = true, bIsLinkedItemRestoredSuccessfully = true }, false);
+                typeof(RestoreForm).GetField("_restoreWorker", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(oForm, oJob);
+                GCountdownEvent oFinish = new GCountdownEvent(1);
+                typeof(RestoreForm).GetField("_restoreFinishEvent", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(oForm, oFinish);
+
+                Timer oCancel = new Timer { Interval = 200 };
+                oCancel.Tick += (o, e) => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => f.DialogResult = DialogResult.Cancel);
+                oCancel.Start();
+                Call(oForm, "CopyComplete", 7UL, true, RestoreErrors.NoError);
+                oCancel.Stop();
+                Assert.Equal(0, oFinish.GetRemainCount());
+            }
+            finally
+            {
+                oForm.ForceCloseUI(true, true);
+                oForm.Dispose();
+            }
+        }
+
+        [Fact]
         public void ColdStorageJobEndedAfterFilesWereReceivedResumesAndFetchesEachFileOnce()
         {
             Dictionary<string, byte[]> dicFiles = new Dictionary<string, byte[]>
