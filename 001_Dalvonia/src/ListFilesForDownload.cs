@@ -169,17 +169,23 @@ namespace Dalvonia
             _Index = 0;
             _nTotalFilesProcessed = 0;
             _LastSentProgressDate = DateTime.MinValue;
+            // A failure or an abort of an earlier listing on this instance does not carry over.
+            _bLastResultSuccess = true;
+            _abortEvent.Reset();
             _RestoreWorker = worker;
 
             _ListfilesRequest = new Dictionary<string, bool>();
 
             // Results arrive on these callbacks. The loops below only wait for
-            // _batchCompleteEvent.
+            // _batchCompleteEvent. Each is subscribed once, however often the instance lists.
+            oBririRo.MetaFunctionCompleteEvent -= oBririRo_MetaFunctionCompleteEvent;
             oBririRo.MetaFunctionCompleteEvent += oBririRo_MetaFunctionCompleteEvent;
+            oBririRo.ErrorOccurred -= oBririRo_ErrorOccurred;
             oBririRo.ErrorOccurred += oBririRo_ErrorOccurred;
 
             // Lets the completion callback request the next page asynchronously with the same
             // machine info.
+            _delSendReq -= vSendOnlineHandlerRequest;
             _delSendReq += vSendOnlineHandlerRequest;
             
             Dictionary<string, bool> dirs = new Dictionary<string, bool>();

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Dalvonia.CommonTypes;
 using LanreNor;
 using OnlineServer;
@@ -243,18 +244,33 @@ namespace Dalvonia.Tests
             string sAlternate = Path.Combine(sFolder, "restored");
             RestoreWorkers oWorker = oNewWorker(sAlternate, RestoreOptions.ReplaceOptions.REPLACE_ALL);
             Dictionary<string, bool> dicDocs = new Dictionary<string, bool> { { "/home/rita/docs", true } };
+            Dictionary<string, bool> dicFile = new Dictionary<string, bool> { { "/home/rita/docs/a.txt", false } };
+
+            // One lister throughout, with pages of one file.
+            ListFilesForDownload oList = new ListFilesForDownload();
+            typeof(ListFilesForDownload).GetField("_Limit", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(oList, 1L);
 
             // Nothing selected: the error event, not a wait without end.
-            Assert.Equal(DalvoniaErrorCodes.EC_INVALID_ARGUMENT, enumPopulate(oWorker, new Dictionary<string, bool>()));
+            Assert.Equal(DalvoniaErrorCodes.EC_INVALID_ARGUMENT, enumPopulate(oWorker, new Dictionary<string, bool>(), oList));
+
+            // Neither that failure nor an abort carries over to the next listing.
+            Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oWorker, dicFile, oList));
+            oList.AbortPopulation();
 
             // Another attempt on the same worker (totals reset as PopulateFiles does) counts
             // every file again.
-            Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oWorker, dicDocs));
+            Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oWorker, dicDocs, oList));
             oWorker.nTotalCopySize = 0;
             oWorker.nTotalDownloadSize = 0;
-            Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oWorker, dicDocs));
+            Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oWorker, dicDocs, oList));
             Assert.Equal(1500UL, oWorker.nTotalCopySize);
             Assert.Equal(2, oWorker.GetRestoreListSize());
+
+            // Each reply is handled once: a progress for the file and one for its page.
+            int nProgress = 0;
+            oList.eventDownloadListFilesProgress += n => nProgress++;
+            Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oWorker, dicFile, oList));
+            Assert.Equal(2, nProgress);
 
         }
 
