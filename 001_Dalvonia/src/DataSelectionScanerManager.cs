@@ -605,10 +605,11 @@ namespace Dalvonia
 
         private void SearchDataDirectory(List<DalvoniaDataManager.ZDataObj> zDataobjs, DataSelectionType DataType, ref long size, ref long realSize)
         {
+            bool bCounted = false;
             try
             {
-                // Throwing here is caught below, which only logs the error, so a null list
-                // produces no completion event for this type.
+                // Throwing here is caught below, which ends the count and raises the error event
+                // for this type.
                 if (zDataobjs == null)
                     throw new Exception("zDataObjs is null");
 
@@ -656,9 +657,10 @@ namespace Dalvonia
                     }
                 }
                 // The counter is decremented only after every path has been searched. If any
-                // exception is thrown above, the catch below skips this decrement and the
-                // completion event, so IsAllScanersCompleted stays false for that run.
+                // exception is thrown above, the catch below decrements it instead and raises the
+                // error event in place of the completion event.
                 Interlocked.Decrement(ref _counter);
+                bCounted = true;
 
                 Dictionary<string, string> param = new Dictionary<string, string>();
                 param["DataType"] = DataType.ToString();
@@ -668,6 +670,14 @@ namespace Dalvonia
             {
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Exception while scanning data: " + DataType.ToString());
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Message: ", _ewx);
+                // An abort comes from Stop, which has already reset the counter.
+                if (!bCounted && !(_ewx is ThreadAbortException))
+                {
+                    Interlocked.Decrement(ref _counter);
+                    Dictionary<string, string> param = new Dictionary<string, string>();
+                    param["DataType"] = DataType.ToString();
+                    this._actionError(DalvoniaErrorCodes.InternalException, param);
+                }
             }
         }
 
