@@ -206,13 +206,13 @@ namespace Dalvonia
         /// </summary>
         public int GetBackedupCount(bool clearCount = false)
         {
-            // Returns the running total since the last clear; pass true to read the total and then
-            // reset it to zero.
+            // Returns the running total since the last clear; pass true to read the total and reset
+            // it to zero in one step.
             int retCount = 0;
 
             retCount = _backedupFilesCount;
             if (clearCount)
-                Interlocked.Exchange(ref _backedupFilesCount, 0);
+                retCount = Interlocked.Exchange(ref _backedupFilesCount, 0);
 
             return retCount;
         }
