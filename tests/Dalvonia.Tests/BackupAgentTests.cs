@@ -258,13 +258,30 @@ namespace Dalvonia.Tests
                 Assert.Equal(arrPaths[1], oList.GetEntry(arrPaths[1]).fsiFile.FullName);
                 Assert.Equal(arrPaths[0], oList.GetEntry(arrPaths[0]).fsiFile.FullName);
 
-                // Index keys 2, 3, 4 are left; after two fetches the cursor is on key 3, past the count.
+                // Index keys 2, 3, 4 are left; the fetch from the gap returns key 2 once, and after
+                // two fetches the cursor is on key 4, past the count.
                 oList.RemoveEntry(new FileInfo(arrPaths[0]));
                 oList.RemoveEntry(new FileInfo(arrPaths[1]));
-                oList.FetchNext();
-                oList.FetchNext();
-                Assert.Equal(3, oList.nCurrentIndex);
-                Assert.Equal(arrPaths[3], oList.GetAt(oList.nCurrentIndex).fsiFile.FullName);
+                Assert.Equal(arrPaths[2], oList.FetchNext().fsiFile.FullName);
+                Assert.Equal(arrPaths[3], oList.FetchNext().fsiFile.FullName);
+                Assert.Equal(4, oList.nCurrentIndex);
+                Assert.Equal(arrPaths[4], oList.GetAt(oList.nCurrentIndex).fsiFile.FullName);
+
+                // A copy taken while another thread holds the list (adding an entry) waits for it.
+                string[] arrCopy = null;
+                Thread oCopy = new Thread(() => arrCopy = oList.lstGetCopyOfList());
+                lock (oList)
+                {
+                    oCopy.Start();
+                    Thread.Sleep(300);
+                    oList.AddEntry(new FileInfo(arrPaths[0]));
+                }
+                oCopy.Join();
+                Assert.Contains(arrPaths[0], arrCopy);
+
+                // A bulk removal that fails on a path lets later additions in.
+                Assert.ThrowsAny<ArgumentException>(() => oList.vBulkRemove(new List<string> { arrPaths[2], "" }));
+                Assert.True(oList.eventWaitForBulkProcessing.WaitOne(0));
             }
             finally
             {

@@ -176,11 +176,18 @@ namespace Dalvonia.BackupManager
                         _dbManager = null;
 
                         int numTries = 0;
-                        // Stops after 10 attempts. A File.Delete failure throws out of the thread,
-                        // since nothing here catches it.
+                        // Stops after 10 attempts. A File.Delete failure is logged, as an exception
+                        // thrown out of this thread would end the process.
                         while (File.Exists(_pendingDBPath) && numTries++ < 10)
                         {
-                            File.Delete(_pendingDBPath);
+                            try
+                            {
+                                File.Delete(_pendingDBPath);
+                            }
+                            catch (Exception ex)
+                            {
+                                CoreStaticMembers.ologger.LogException("failed deleting pending DB", ex);
+                            }
                         }
 
                         _dbManager = new PendingDBManager(_pendingDBPath);
@@ -504,11 +511,17 @@ namespace Dalvonia.BackupManager
         {
             CoreStaticMembers.ologger.LogToFile("BackupList :::  vBulkRemove.... BEGIN REMOVE FILES ", LogActionStatus.StatusNote, LogActionType.Backup);
             eventWaitForBulkProcessing.Reset();
-            foreach (string sfilePath in lstFilesPaths)
+            try
             {
-                vRemoveFromList(new FileInfo(sfilePath));
+                foreach (string sfilePath in lstFilesPaths)
+                {
+                    vRemoveFromList(new FileInfo(sfilePath));
+                }
             }
-            eventWaitForBulkProcessing.Set();
+            finally
+            {
+                eventWaitForBulkProcessing.Set();
+            }
             CoreStaticMembers.ologger.LogToFile("BackupList :::  vBulkRemove .... END REMOVE FILES ", LogActionStatus.StatusNote, LogActionType.Backup);
         }
 
@@ -684,8 +697,9 @@ namespace Dalvonia.BackupManager
                     {
                         if (m_nCurrentIndex < lstKeys[i])
                         {
-                            m_nCurrentIndex = lstKeys[i];
-                            string s = m_dicIndexToItemPath[m_nCurrentIndex];
+                            // As above, the cursor moves past the key it returns.
+                            m_nCurrentIndex = lstKeys[i] + 1;
+                            string s = m_dicIndexToItemPath[lstKeys[i]];
                             if (m_dicItemPathToInfo[s] == null)
                             {
                                 m_dicItemPathToInfo[s] = new BackupItem(new FileInfo(PathHelper.GetWindowsPhysicalPath(s)), BackupItemStatus.NotProcessed);
@@ -760,14 +774,12 @@ namespace Dalvonia.BackupManager
         public string[] lstGetCopyOfList()
         {
             string[] lstToReturn;
-            // The array is sized before the lock is taken. This locks the dictionary object and
-            // not this instance, so it does not exclude the other methods, which lock the
-            // instance.
-            lstToReturn = new string[m_dicItemPathToInfo.Keys.Count];
 
             int i;
-            lock (m_dicItemPathToInfo)
+            // The instance lock, which the methods that add, remove or load entries take.
+            lock (this)
             {
+                lstToReturn = new string[m_dicItemPathToInfo.Keys.Count];
                 i = 0;
                 foreach (KeyValuePair<string, BackupItem> p in m_dicItemPathToInfo)
                 {
