@@ -293,6 +293,17 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void ARestartedWatcherHoldsEachHandlerOnce()
+        {
+            vSettings("<EnableWatcher>1</EnableWatcher>");
+            vStartAgent();
+            oAgent.oBackupManager.RestartWatcher();
+            object oWatcher = typeof(Dalvonia.BackupManager.BackupManager).GetField("oWatcher", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(oAgent.oBackupManager);
+            Delegate oHandlers = (Delegate)typeof(DalvoniaWatcher.DalvoniaWatcher).GetField("eventFileDeleted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(oWatcher);
+            Assert.Single(oHandlers.GetInvocationList());
+        }
+
+        [Fact]
         public void ARemovedFileLeavesTheListTheRecordsAndTheService()
         {
             vSettings("<EnableWatcher>1</EnableWatcher>");
@@ -420,6 +431,26 @@ namespace Dalvonia.Tests
             {
                 Assert.Contains(lstProgress, p => p.EndsWith(sSecond));
             }
+        }
+
+        [Fact]
+        public void ASoftStopWithCESPutsTheCachedFilesBackInTheList()
+        {
+            vSettings("");
+            vStartAgent();
+            vWaitFor(() => oAgent.oBackupManager.bBackupManagerWaiting, "the agent waits for its next pass");
+            string sFile = Path.Combine(sSource, "cached.txt");
+            File.WriteAllText(sFile, "in the cache");
+            Dalvonia.BackupManager.BackupList oList = (Dalvonia.BackupManager.BackupList)typeof(Dalvonia.BackupManager.BackupManager).GetField("m_backupList", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(oAgent.oBackupManager);
+            oList.AddEntry(new FileInfo(sFile));
+            oList.GetEntry(sFile).enumFileStatus = Dalvonia.BackupManager.BackupItemStatus.Processed;
+            string sMetadata = Path.Combine(CoreStaticMembers.oSettings.BackupCacheFolderPath, "cached.txt.gsxml");
+            File.WriteAllText(sMetadata, "<OnlineApi><GSXml><CallbackPath>" + sFile + "</CallbackPath></GSXml></OnlineApi>");
+
+            CoreStaticMembers.oSettings._DalvoniaCESConfig.CESEnabled = true;
+            oAgent.oBackupManager.Stop(true);
+            Assert.False(File.Exists(sMetadata));
+            Assert.Equal(Dalvonia.BackupManager.BackupItemStatus.NotProcessed, oList.GetEntry(sFile).enumFileStatus);
         }
 
         [Fact]

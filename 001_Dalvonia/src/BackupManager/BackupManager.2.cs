@@ -212,6 +212,7 @@ namespace Dalvonia.BackupManager
             }
             catch (Exception e)
             {
+                Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Backup worker did not start", e);
                 return;
             }
 

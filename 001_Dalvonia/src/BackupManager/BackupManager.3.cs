@@ -61,6 +61,11 @@ namespace Dalvonia.BackupManager
 
 			if (Settings.GetInstance().EnableWatcher())
 			{
+				// Removed first, so a watcher that is reused holds each handler once.
+				oWatcher.eventFileChanged -= new DalvoniaWatcher.DalvoniaWatcherEvents.FileChangeEventDelegate(oWatcher_eventFileChanged);
+				oWatcher.eventFolderChanged -= new DalvoniaWatcherEvents.FolderChangeEventDelegate(oWatcher_eventFolderChanged);
+				oWatcher.eventFileDeleted -= new DalvoniaWatcherEvents.FileDeletedEventDelegate(oWatcher_eventFileDeleted);
+				oWatcher.eventDriveConected -= new DalvoniaWatcherEvents.DriveConnectedEventDelegate(oWatcher_eventDriveConected);
 				oWatcher.eventFileChanged += new DalvoniaWatcher.DalvoniaWatcherEvents.FileChangeEventDelegate(oWatcher_eventFileChanged);
 				oWatcher.eventFolderChanged += new DalvoniaWatcherEvents.FolderChangeEventDelegate(oWatcher_eventFolderChanged);
 				oWatcher.eventFileDeleted += new DalvoniaWatcherEvents.FileDeletedEventDelegate(oWatcher_eventFileDeleted);
@@ -483,15 +488,6 @@ namespace Dalvonia.BackupManager
                         {
 							try
                             {
-								try
-								{
-									System.IO.File.Delete(strFilepath);
-								}
-								catch
-								{
-
-								}
-
 								if (Path.GetExtension(strFilepath) == ".gsxml")
 								{
 									string strOriginalFilePath = string.Empty;
@@ -507,6 +503,18 @@ namespace Dalvonia.BackupManager
 							catch (Exception)
 							{
 								CoreStaticMembers.ologger.LogToFile("BackupManager :::  Stop.... Exception while deleting file from backupcache : File Name " + strFilepath, LogActionStatus.SUCCESS, LogActionType.NONE);
+							}
+							finally
+							{
+								// Deleted after its descriptor has been read.
+								try
+								{
+									System.IO.File.Delete(strFilepath);
+								}
+								catch
+								{
+
+								}
 							}
 						}
 					}

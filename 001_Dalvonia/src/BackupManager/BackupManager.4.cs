@@ -125,9 +125,9 @@ namespace Dalvonia.BackupManager
                     _VSSManager = VSSManager.VSSSnapshotManager.GetInstance();
                     _VSSManager.SetLog(CommonTypes.CoreStaticMembers.ologger);
                 }
-                // The handler is attached on every call while the manager is kept, and is only
-                // detached on the end-of-run path below, so a manager carried over from an earlier
-                // call can hold the same handler more than once.
+                // The shared snapshot manager is kept across calls, so the handler is removed
+                // before it is attached and holds it once; it is removed again on exit.
+                _VSSManager.CreatingVssSnapshtEvent -= new VSSManager.VSSSnapshotManager.CreatingVSSSnapshot(_VSSManager_CreatingVssSnapshtEvent);
                 _VSSManager.CreatingVssSnapshtEvent += new VSSManager.VSSSnapshotManager.CreatingVSSSnapshot(_VSSManager_CreatingVssSnapshtEvent);
             }
             bHandleNetworkConnection(false);
@@ -996,14 +996,15 @@ namespace Dalvonia.BackupManager
             }
             CommonTypes.CoreStaticMembers.ologger.LogToFile("BackpManager --- DoBackup END :: ", GenieLog.LogActionStatus.Successful, GenieLog.LogActionType.ACTIONTYPE_MISC);
             AbortSpeedCalculation();
-            // On exit the snapshot is released, but the manager object and its event handler are
-            // kept for the next call.
+            // On exit the snapshot is released and the handler removed; the manager object is
+            // kept for the next call, which attaches the handler again.
             AbortVSS();
             lock (VssInstanceLock)
             {
                 if (_VSSManager != null)
                 {
                     _VSSManager.DisposeSnapshot();
+                    _VSSManager.CreatingVssSnapshtEvent -= new VSSManager.VSSSnapshotManager.CreatingVSSSnapshot(_VSSManager_CreatingVssSnapshtEvent);
                 }
             }
         }//end of DoBackup()
