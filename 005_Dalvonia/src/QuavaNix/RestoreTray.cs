@@ -401,6 +401,13 @@ namespace QuavaNix
 
         private void InitMenuEntries(Object sender, CancelEventArgs e)
         {
+            // The entries of the last opening are disposed, the bold font with the first one.
+            for (int i = this._trayMenu.Items.Count - 1; i >= 0; i--)
+            {
+                if (i == 0)
+                    this._trayMenu.Items[i].Font.Dispose();
+                this._trayMenu.Items[i].Dispose();
+            }
             this._trayMenu.Items.Clear();
 
             ToolStripItem ti = this._trayMenu.Items.Add(GHelper.GetResourceString("IDS_OPEN"), null, this.OnOpenRestoreUI);
@@ -647,7 +654,9 @@ namespace QuavaNix
 
         private void DoExcuteAction(bool bNewInstance = true)
         {
-            if ((_commandLine == null || _commandLine["PCA"] == null && _commandLine["Shutdown"] == null && _commandLine["ShutdownSrv"] == null) && !Dalvonia.PIN.ClientAccess.Instance().AllowAccess(true))
+            // PCA (access checked by the starter) counts only on the program's own command line,
+            // not on one handed over by another start.
+            if ((_commandLine == null || (_commandLine["PCA"] == null || !bNewInstance) && _commandLine["Shutdown"] == null && _commandLine["ShutdownSrv"] == null) && !Dalvonia.PIN.ClientAccess.Instance().AllowAccess(true))
             {
                 this.ExitApp(false);
                 return;
