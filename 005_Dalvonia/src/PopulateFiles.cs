@@ -235,7 +235,7 @@ namespace Dalvonia
 
             _threadPopulate = new Thread(() => { StartPopulation(_RestoreWorker, bCacncelPreviousCSJobs); });
             _threadPopulate.Start();
-            while (!_threadPopulate.IsAlive)
+            while (_threadPopulate.ThreadState == ThreadState.Unstarted)
             {
                 Thread.Sleep(500);
             }
@@ -429,6 +429,14 @@ namespace Dalvonia
                 }
             }
 
+            // Off the form's thread, which waits for the population without handling messages, the
+            // window is closed as PopulationComplete closes it.
+            if (InvokeRequired)
+            {
+                bIsDone = true;
+                BeginInvoke(new CloseWindowDelegate(CloseWindow));
+                return;
+            }
             Close();
         }
 
@@ -466,8 +474,9 @@ namespace Dalvonia
         private void AbortColdStorageJob()
         {
             // This can be reached from the worker thread through ErrorHandler, so it moves itself
-            // onto the UI thread before showing a dialog.
-            if (this.InvokeRequired)
+            // onto the UI thread before showing a dialog; the population thread shows it itself, as
+            // the form's thread waits for that thread without handling messages.
+            if (this.InvokeRequired && _threadPopulate != Thread.CurrentThread)
             {
                 this.Invoke(new AbortCSJobDelegate(this.AbortColdStorageJob));
                 return;

@@ -286,6 +286,103 @@ namespace Dalvonia.Tests
         }
 
         /// <summary>
+        /// A resumed cold-storage job whose database is gone fails its integrity check: once the
+        /// user agrees to abort, the population ends while the thread that made its window waits
+        /// for it without handling messages, as the wizard's populating thread does.
+        /// </summary>
+        [Fact]
+        public void AResumedJobWithoutItsDatabaseEndsItsPopulationOnceTheAbortIsAgreed()
+        {
+            string sJobPath = Settings.GetInstance()._DalvoniaPaths.CSRestoreJobPath;
+            if (Directory.Exists(sJobPath))
+            {
+                Directory.Delete(sJobPath, true);
+            }
+            PopulateFiles oPopulate = new PopulateFiles(new RestoreWorkers { bIsColdStorageRestore = true, sColdStorageJobID = "7" }, true);
+            bool bAnswering = true;
+            // The prompt is shown on the population thread: it is answered Yes from another.
+            System.Threading.Thread oAnswer = new System.Threading.Thread(() =>
+            {
+                while (bAnswering)
+                {
+                    try
+                    {
+                        Form oBox = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible);
+                        oBox?.BeginInvoke(new MethodInvoker(() => oBox.DialogResult = DialogResult.Yes));
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
+                    System.Threading.Thread.Sleep(200);
+                }
+            }) { IsBackground = true };
+            try
+            {
+                oAnswer.Start();
+                oPopulate.Show();
+                oPopulate.Hide();
+                oPopulate.StartPopulating();
+                DateTime dtEnd = DateTime.Now.AddSeconds(30);
+                while (oPopulate.IsRunning() && DateTime.Now < dtEnd)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+                Assert.False(oPopulate.IsRunning());
+                Assert.True(oPopulate.IsFailIntegrity());
+                Assert.Equal(PopulateFiles.PopulationError.ErrAborted, oPopulate.GetExitCode().ExitError);
+            }
+            finally
+            {
+                bAnswering = false;
+                bPumpUntil(() => !oPopulate.IsRunning());
+                oPopulate.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// With a PIN set, a command line handed over to the running tray by another start opens
+        /// the wizard only after the PIN is typed, even when it carries -PCA.
+        /// </summary>
+        [Fact]
+        public void AHandedOverCommandLineWithPCAOpensTheWizardOnlyAfterThePIN()
+        {
+            System.Xml.XmlDocument oXml = (System.Xml.XmlDocument)typeof(Settings).GetField("_xmlSettings", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Settings.GetInstance());
+            System.Xml.XmlNode oPIN = oXml.SelectSingleNode("Settings/AppConfig").AppendChild(oXml.CreateElement("ClientPIN"));
+            oPIN.InnerText = "4321";
+            QuavaNix.RestoreTray oTray = new QuavaNix.RestoreTray(new[] { "-PCA" });
+            Func<RestoreForm> oMainUi = () => (RestoreForm)typeof(QuavaNix.RestoreTray).GetField("_mainUi", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(oTray);
+            bool bAsked = false;
+            Timer oAnswer = new Timer { Interval = 200 };
+            oAnswer.Tick += (o, e) =>
+            {
+                Form oDialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Controls.OfType<TextBox>().Any(t => t.UseSystemPasswordChar));
+                if (oDialog != null && oDialog.Visible)
+                {
+                    bAsked = true;
+                    oDialog.Controls.OfType<TextBox>().Single().Text = "4321";
+                    oDialog.AcceptButton.PerformClick();
+                }
+            };
+            try
+            {
+                oAnswer.Start();
+                oTray.ExecuteAction("QuavaNix -PCA -Show");
+                oAnswer.Stop();
+                Assert.True(bAsked);
+                Assert.NotNull(oMainUi());
+            }
+            finally
+            {
+                oPIN.ParentNode.RemoveChild(oPIN);
+                typeof(Dalvonia.PIN.ClientAccess).GetField("_bGranted", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Dalvonia.PIN.ClientAccess.Instance(), false);
+                typeof(QuavaNix.RestoreTray).GetMethod("RestoreTray_FormClosing", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(oTray, new object[] { null, new FormClosingEventArgs(CloseReason.ApplicationExitCall, false) });
+                oMainUi()?.ForceCloseUI(true, true);
+                oMainUi()?.Dispose();
+                oTray.Dispose();
+            }
+        }
+
+        /// <summary>
         /// While a restore runs the tray animates its icon, on the UI thread only (Mono paints the
         /// icon there): it stands still while that thread handles no messages.
         /// </summary>
