@@ -173,7 +173,7 @@ namespace Dalvonia
             string Email = string.Empty;
             if (!string.IsNullOrEmpty(MInfo.AccountEmail))
             {
-                Email=EncodeTo64(MInfo.AccountEmail);
+                Email=Uri.EscapeDataString(EncodeTo64(MInfo.AccountEmail));
             }
 
             string retLink = string.Empty;

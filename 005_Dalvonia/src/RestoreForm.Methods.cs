@@ -15,9 +15,10 @@ namespace Dalvonia
             // left of that point.
             if (x < 20)
             {
+                _breadCrumbThread = null;
                 _breadCrumbSpeed = 5;
                 // Each hover starts a worker thread. The thread stops once mouse-leave or a bound
-                // sets _breadCrumbSpeed to 0.
+                // sets _breadCrumbSpeed to 0, or once a later hover has started another.
                 new Thread(() =>
                 {
                     MoveBreadCrumb(x, width);
@@ -38,6 +39,7 @@ namespace Dalvonia
             // 820.
             if (x > 820 - width)
             {
+                _breadCrumbThread = null;
                 _breadCrumbSpeed = -5;
                 new Thread(() =>
                 {
@@ -57,7 +59,8 @@ namespace Dalvonia
         /// </summary>
         private void MoveBreadCrumb(int xLocation, int pnlWidth)
         {
-            while (_breadCrumbSpeed != 0)
+            _breadCrumbThread = Thread.CurrentThread;
+            while (_breadCrumbSpeed != 0 && _breadCrumbThread == Thread.CurrentThread)
             {
                 if (xLocation + _breadCrumbSpeed > 20)
                 {

@@ -143,6 +143,7 @@ namespace Dalvonia
         bool _FormWidthAdjusted;
 
         int _breadCrumbSpeed;
+        Thread _breadCrumbThread;
         bool _beginTrace;
         int nLastY;
         int nFirstY;
@@ -426,7 +427,7 @@ namespace Dalvonia
             // "Storage\C\Users" becomes "C\Users".
             if (RemotePath.StartsWith("NETWORK"))
             {
-                RemotePath = RemotePath.Replace("NETWORK", "");
+                RemotePath = RemotePath.Remove(0, "NETWORK".Length);
 
                 if (!string.IsNullOrEmpty(RemotePath))
                 {
