@@ -191,15 +191,15 @@ namespace BririRo
                     vSendPipeMessage(resultXml, true);
                     if (ologger != null) ologger.LogToFile("Sending RemoteSync Complete Response to the Service ::::   " + resultXml, GenieLog.LogActionStatus.op, GenieLog.LogActionType.comment);
                     arrKeys = null;
-                    // The pending counter is decremented only on success; after an exception it is
-                    // left unchanged.
+                    // After an exception the catch below sends the reply (not taken) and decrements.
                     Interlocked.Decrement(ref iActionPending);
 
                 }
                 catch (Exception ex)
                 {
                     if (ologger != null) ologger.LogToFile("REMOTE SYNC ECXEPION " + ex.Message, GenieLog.LogActionStatus.op, GenieLog.LogActionType.comment);
-                    
+                    vSendPipeMessage(String.Format(XmlTemplates.RemoteSyncComplete, sGUID, nID, false, strToStartFrom.Split('|')[0], strToStartFrom.Split('|')[1]), true);
+                    Interlocked.Decrement(ref iActionPending);
                 }
                 finally
                 {
@@ -209,12 +209,10 @@ namespace BririRo
                     DicRemoteSyncRequests.Clear();
 
                     GC.Collect();
+                    bIsRemoteSyncRunnig = false;
                 }
 
             }
-            // Also runs when the action was skipped because one was already running, which clears
-            // that running flag.
-            bIsRemoteSyncRunnig = false;
 
         }
 

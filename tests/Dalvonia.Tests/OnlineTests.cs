@@ -365,6 +365,34 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void RemoteSyncAnswersEachActionItRunsAndRunsOneAtATime()
+        {
+            DalvoniaOnlineManager oManager = new DalvoniaOnlineManager();
+            List<string> lstReplies = new List<string>();
+            oManager.MetaFunctionCompleteEvent += reply => lstReplies.Add(((XmlElement)xDoc(reply).SelectSingleNode("OnlineApi/Response/Message/RemoteSyncComplete")).GetAttribute("Success"));
+            XmlDocument[] arrAction = { xSettingsDoc(), xDoc("<OnlineApi><Action Name=\"RemoteSync\" ID=\"7\"><FromStart>1</FromStart><UpdateRun>0</UpdateRun><Requests><Request Path=\"/home/ann/a\"/></Requests></Action></OnlineApi>") };
+
+            // A plugin that can't be made, then no service address, then the service: each later action runs.
+            XmlDocument xSettings = (XmlDocument)typeof(Settings).GetField("_xmlSettings", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Settings.GetInstance());
+            XmlNode xClass = xSettings.SelectSingleNode("Settings/Online").AppendChild(xSettings.CreateElement("ClassName"));
+            xClass.InnerText = "Timeline.Online.None";
+            oManager.vPrepareActions(arrAction, true);
+            xClass.ParentNode.RemoveChild(xClass);
+            Settings.GetInstance()._OnlineSettings.ServerURL = "";
+            oManager.vPrepareActions(arrAction, true);
+            Settings.GetInstance()._OnlineSettings.ServerURL = oServer.sUrl;
+            oManager.ForceSettings();
+            oManager.vPrepareActions(arrAction, true);
+            Assert.Equal(new[] { "False", "True" }, lstReplies);
+
+            // While one runs, later actions are left.
+            typeof(DalvoniaOnlineManager).GetField("bIsRemoteSyncRunnig", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(oManager, true);
+            oManager.vPrepareActions(arrAction, true);
+            oManager.vPrepareActions(arrAction, true);
+            Assert.Equal(2, lstReplies.Count);
+        }
+
+        [Fact]
         public void DeDuplicationCheckRecordsFilesTheAccountHolds()
         {
             string sLocal = sLocalFile("photo.jpg", 3000, 10);
