@@ -577,6 +577,8 @@ namespace BririRo
                     {
                         try
                         {
+                            // Each attempt is the last one unless it fails and sets bRetry again.
+                            bRetry = false;
                             // Check AbortSignal
                             if (bDownloadAbort) 
                             {
@@ -591,6 +593,10 @@ namespace BririRo
                             request.Timeout = 3600000; //1hr
 
                             request.Method = "GET";
+                            // Without range support a retry fetches the whole file again, over the
+                            // partial one.
+                            if (!bRangeHeaderResumesSupported)
+                                currentOffset = 0;
                             if (ologger != null) ologger.LogToFile("Current offset: " + currentOffset);
                             if (currentOffset > 0)
                             {
@@ -623,9 +629,7 @@ namespace BririRo
                                 // A server answer without "Accept-Ranges: bytes" disables resume
                                 // for the rest of this download, even if a size was known.
                                 bool isRangeResumeSupported = (String.Compare(response.Headers["Accept-Ranges"], "bytes", true) == 0)  ? true : false;
-                                // This call and the one at "Begin reading response" do not check
-                                // ologger for null, unlike the others.
-                                ologger.LogToFile("Stream Accepts Ranges: " + isRangeResumeSupported);
+                                if (ologger != null) ologger.LogToFile("Stream Accepts Ranges: " + isRangeResumeSupported);
                                 bRangeHeaderResumesSupported = (!bRangeHeaderResumesSupported) ? false : isRangeResumeSupported;
 
 
@@ -642,8 +646,8 @@ namespace BririRo
                                     if (stream != null)
                                     {
                                         // Append keeps the bytes from earlier attempts; Create
-                                        // truncates on the first attempt so an existing file is
-                                        // overwritten.
+                                        // truncates on the first attempt (and on a retry without
+                                        // range support) so an existing file is overwritten.
                                         FileStream fileStream = new FileStream(sDestination, currentOffset > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
                                         try
                                         {
@@ -664,16 +668,15 @@ namespace BririRo
                                                 fileStream.Position = (long)currentOffset;
                                             }
 
-                                            ologger.LogToFile("Begin reading response");
+                                            if (ologger != null) ologger.LogToFile("Begin reading response");
 
                                             // The loop continues past a zero-byte read while the
-                                            // destination exists, ranges are supported and fewer
-                                            // than fileSize bytes are stored; the first such read
-                                            // is tolerated, a second one in a row triggers a retry
-                                            // from currentOffset.
-                                            while (((bytesRead = stream.Read(buffer, 0, buffer.Length)) > 0) || ((File.Exists(sDestination)) && ((currentOffset < fileSize) && (bRangeHeaderResumesSupported == true))))
+                                            // destination exists and fewer than fileSize bytes are
+                                            // stored; the first such read is tolerated, a second
+                                            // one in a row triggers a retry from currentOffset.
+                                            while (((bytesRead = stream.Read(buffer, 0, buffer.Length)) > 0) || ((File.Exists(sDestination)) && (currentOffset < fileSize)))
                                             {
-                                                //This goes the case if no bytes are read but the file can be resumed with a range HTTP header request.
+                                                //This goes the case if no bytes are read but fewer than fileSize bytes are stored; the retry resumes with a range HTTP header request where it can.
                                                 //The flag will be rest after the first byte was read for the first time.
                                                 if (isFirstRead && bytesRead == 0) 
                                                 {
@@ -902,6 +905,7 @@ namespace BririRo
                     // Any other exception ends the download and is reported under the
                     // EncryptionError code.
                     vSendErrorMessage(DalvoniaErrorCodes.EncryptionError, ex.Message);
+                    vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.EncryptionError, false, 0, bSmallFile);
                     break;
                 }
                 catch

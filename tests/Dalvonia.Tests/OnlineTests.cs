@@ -175,6 +175,20 @@ namespace Dalvonia.Tests
             Assert.Contains("<DownloadFromLinkComplete Count=\"1\"/>", sReply);
             Assert.Equal(File.ReadAllBytes(sLocal), File.ReadAllBytes(sLink));
             Assert.Empty(lstErrors);
+
+            // With no logger, and a file whose link is missing: that file ends failed, the next one comes.
+            FieldInfo oLogger = typeof(SharedEvents).GetField("ologger", BindingFlags.NonPublic | BindingFlags.Static);
+            List<string> lstCompleted = new List<string>();
+            ManualResetEvent oDone = new ManualResetEvent(false);
+            oManager.DownloadFromLinkCompleteEvent += (file, ok, code, id) => lstCompleted.Add(id + " " + ok);
+            oManager.MetaFunctionCompleteEvent += reply => oDone.Set();
+            oLogger.SetValue(null, null);
+            oManager.vPrepareActions(new[] { xSettingsDoc(), xDoc("<OnlineApi><Action Name=\"DownloadFromLink\"><File URL=\"\" Destination=\"" + sLink + "2\" FileID=\"13\" Size=\"10000\"/>"
+                + "<File URL=\"" + oServer.sBlobUrl(oAccount, sGUID, oFile) + "\" Destination=\"" + sLink + "\" FileID=\"12\" Size=\"10000\"/></Action></OnlineApi>") });
+            bool bDone = oDone.WaitOne(60000);
+            oLogger.SetValue(null, CoreStaticMembers.ologger);
+            Assert.True(bDone);
+            Assert.Equal(new[] { "13 False", "12 True" }, lstCompleted);
         }
 
         [Fact]
@@ -362,6 +376,45 @@ namespace Dalvonia.Tests
             oStatistics.OnlineHandlerActionCompleteEvent += reply => sStatistics = reply;
             oStatistics.vSendOnlineHandlerRequest(oMachine);
             Assert.Equal("2001", xDoc(sStatistics).SelectSingleNode("OnlineApi/Response/ErrorCode").InnerText);
+        }
+
+        [Fact]
+        public void ALinkWithoutRangesCutOffMidwayIsFetchedWholeAgain()
+        {
+            // A server without Range that ends the first download after a third of the file.
+            byte[] arrFile = new byte[3 << 20];
+            new Random(3).NextBytes(arrFile);
+            System.Net.Sockets.TcpListener oListener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            oListener.Start();
+            bool bStopped = false;
+            new Thread(() =>
+            {
+                for (int n = 1; !bStopped; n++)
+                {
+                    try
+                    {
+                        using (System.Net.Sockets.TcpClient oClient = oListener.AcceptTcpClient())
+                        using (Stream oStream = oClient.GetStream())
+                        {
+                            oStream.Read(new byte[4096], 0, 4096);
+                            byte[] arrHead = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + arrFile.Length + "\r\nConnection: close\r\n\r\n");
+                            oStream.Write(arrHead, 0, arrHead.Length);
+                            oStream.Write(arrFile, 0, n == 2 ? arrFile.Length / 3 : arrFile.Length);
+                        }
+                    }
+                    catch (Exception) { }
+                }
+            }) { IsBackground = true }.Start();
+            DalvoniaOnlineManager oManager = new DalvoniaOnlineManager();
+            string sCompleted = null;
+            oManager.DownloadFromLinkCompleteEvent += (file, ok, code, id) => sCompleted = ok + " " + code;
+            string sLink = Path.Combine(sFolder, "link.bin");
+            oManager.vPrepareActions(new[] { xSettingsDoc(), xDoc("<OnlineApi><Action Name=\"DownloadFromLink\"><File URL=\"http://127.0.0.1:" + ((System.Net.IPEndPoint)oListener.LocalEndpoint).Port
+                + "/f\" Destination=\"" + sLink + "\" FileID=\"5\" Size=\"" + arrFile.Length + "\"/></Action></OnlineApi>") }, true);
+            bStopped = true;
+            oListener.Stop();
+            Assert.Equal("True " + DalvoniaErrorCodes.success, sCompleted);
+            Assert.Equal(arrFile, File.ReadAllBytes(sLink));
         }
 
         [Fact]
