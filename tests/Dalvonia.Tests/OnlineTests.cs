@@ -175,6 +175,20 @@ namespace Dalvonia.Tests
             Assert.Contains("<DownloadFromLinkComplete Count=\"1\"/>", sReply);
             Assert.Equal(File.ReadAllBytes(sLocal), File.ReadAllBytes(sLink));
             Assert.Empty(lstErrors);
+
+            // With no logger, and a file whose link is missing: that file ends failed, the next one comes.
+            FieldInfo oLogger = typeof(SharedEvents).GetField("ologger", BindingFlags.NonPublic | BindingFlags.Static);
+            List<string> lstCompleted = new List<string>();
+            ManualResetEvent oDone = new ManualResetEvent(false);
+            oManager.DownloadFromLinkCompleteEvent += (file, ok, code, id) => lstCompleted.Add(id + " " + ok);
+            oManager.MetaFunctionCompleteEvent += reply => oDone.Set();
+            oLogger.SetValue(null, null);
+            oManager.vPrepareActions(new[] { xSettingsDoc(), xDoc("<OnlineApi><Action Name=\"DownloadFromLink\"><File URL=\"\" Destination=\"" + sLink + "2\" FileID=\"13\" Size=\"10000\"/>"
+                + "<File URL=\"" + oServer.sBlobUrl(oAccount, sGUID, oFile) + "\" Destination=\"" + sLink + "\" FileID=\"12\" Size=\"10000\"/></Action></OnlineApi>") });
+            bool bDone = oDone.WaitOne(60000);
+            oLogger.SetValue(null, CoreStaticMembers.ologger);
+            Assert.True(bDone);
+            Assert.Equal(new[] { "13 False", "12 True" }, lstCompleted);
         }
 
         [Fact]
@@ -362,6 +376,73 @@ namespace Dalvonia.Tests
             oStatistics.OnlineHandlerActionCompleteEvent += reply => sStatistics = reply;
             oStatistics.vSendOnlineHandlerRequest(oMachine);
             Assert.Equal("2001", xDoc(sStatistics).SelectSingleNode("OnlineApi/Response/ErrorCode").InnerText);
+        }
+
+        [Fact]
+        public void ALinkWithoutRangesCutOffMidwayIsFetchedWholeAgain()
+        {
+            // A server without Range that ends the first download after a third of the file.
+            byte[] arrFile = new byte[3 << 20];
+            new Random(3).NextBytes(arrFile);
+            System.Net.Sockets.TcpListener oListener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            oListener.Start();
+            bool bStopped = false;
+            new Thread(() =>
+            {
+                for (int n = 1; !bStopped; n++)
+                {
+                    try
+                    {
+                        using (System.Net.Sockets.TcpClient oClient = oListener.AcceptTcpClient())
+                        using (Stream oStream = oClient.GetStream())
+                        {
+                            oStream.Read(new byte[4096], 0, 4096);
+                            byte[] arrHead = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + arrFile.Length + "\r\nConnection: close\r\n\r\n");
+                            oStream.Write(arrHead, 0, arrHead.Length);
+                            oStream.Write(arrFile, 0, n == 2 ? arrFile.Length / 3 : arrFile.Length);
+                        }
+                    }
+                    catch (Exception) { }
+                }
+            }) { IsBackground = true }.Start();
+            DalvoniaOnlineManager oManager = new DalvoniaOnlineManager();
+            string sCompleted = null;
+            oManager.DownloadFromLinkCompleteEvent += (file, ok, code, id) => sCompleted = ok + " " + code;
+            string sLink = Path.Combine(sFolder, "link.bin");
+            oManager.vPrepareActions(new[] { xSettingsDoc(), xDoc("<OnlineApi><Action Name=\"DownloadFromLink\"><File URL=\"http://127.0.0.1:" + ((System.Net.IPEndPoint)oListener.LocalEndpoint).Port
+                + "/f\" Destination=\"" + sLink + "\" FileID=\"5\" Size=\"" + arrFile.Length + "\"/></Action></OnlineApi>") }, true);
+            bStopped = true;
+            oListener.Stop();
+            Assert.Equal("True " + DalvoniaErrorCodes.success, sCompleted);
+            Assert.Equal(arrFile, File.ReadAllBytes(sLink));
+        }
+
+        [Fact]
+        public void RemoteSyncAnswersEachActionItRunsAndRunsOneAtATime()
+        {
+            DalvoniaOnlineManager oManager = new DalvoniaOnlineManager();
+            List<string> lstReplies = new List<string>();
+            oManager.MetaFunctionCompleteEvent += reply => lstReplies.Add(((XmlElement)xDoc(reply).SelectSingleNode("OnlineApi/Response/Message/RemoteSyncComplete")).GetAttribute("Success"));
+            XmlDocument[] arrAction = { xSettingsDoc(), xDoc("<OnlineApi><Action Name=\"RemoteSync\" ID=\"7\"><FromStart>1</FromStart><UpdateRun>0</UpdateRun><Requests><Request Path=\"/home/ann/a\"/></Requests></Action></OnlineApi>") };
+
+            // A plugin that can't be made, then no service address, then the service: each later action runs.
+            XmlDocument xSettings = (XmlDocument)typeof(Settings).GetField("_xmlSettings", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Settings.GetInstance());
+            XmlNode xClass = xSettings.SelectSingleNode("Settings/Online").AppendChild(xSettings.CreateElement("ClassName"));
+            xClass.InnerText = "Timeline.Online.None";
+            oManager.vPrepareActions(arrAction, true);
+            xClass.ParentNode.RemoveChild(xClass);
+            Settings.GetInstance()._OnlineSettings.ServerURL = "";
+            oManager.vPrepareActions(arrAction, true);
+            Settings.GetInstance()._OnlineSettings.ServerURL = oServer.sUrl;
+            oManager.ForceSettings();
+            oManager.vPrepareActions(arrAction, true);
+            Assert.Equal(new[] { "False", "True" }, lstReplies);
+
+            // While one runs, later actions are left.
+            typeof(DalvoniaOnlineManager).GetField("bIsRemoteSyncRunnig", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(oManager, true);
+            oManager.vPrepareActions(arrAction, true);
+            oManager.vPrepareActions(arrAction, true);
+            Assert.Equal(2, lstReplies.Count);
         }
 
         [Fact]
