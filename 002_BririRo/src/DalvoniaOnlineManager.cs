@@ -198,7 +198,9 @@ namespace BririRo
                 catch (Exception ex)
                 {
                     if (ologger != null) ologger.LogToFile("REMOTE SYNC ECXEPION " + ex.Message, GenieLog.LogActionStatus.op, GenieLog.LogActionType.comment);
-                    vSendPipeMessage(String.Format(XmlTemplates.RemoteSyncComplete, sGUID, nID, false, strToStartFrom.Split('|')[0], strToStartFrom.Split('|')[1]), true);
+                    // strToStartFrom is still empty when the exception came before it was read.
+                    string[] arrFromStart = (strToStartFrom + "|").Split('|');
+                    vSendPipeMessage(String.Format(XmlTemplates.RemoteSyncComplete, sGUID, nID, false, arrFromStart[0], arrFromStart[1]), true);
                     Interlocked.Decrement(ref iActionPending);
                 }
                 finally
