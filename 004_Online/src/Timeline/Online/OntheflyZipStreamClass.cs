@@ -66,8 +66,9 @@ namespace Timeline.Online
             // be compressed.
             oZipStream.Close();
 
-            // Append mode adds to an existing file of the same name rather than replacing it.
-            using (FileStream fs = new FileStream("D:\\Test_BeforeSplit" + sFileName + ".zip",FileMode.Append, FileAccess.Write))
+            // Create mode replaces an existing file of the same name, so the file holds this one
+            // archive.
+            using (FileStream fs = new FileStream("D:\\Test_BeforeSplit" + sFileName + ".zip",FileMode.Create, FileAccess.Write))
             {
                 oCompressedOutputStream.Seek(0, SeekOrigin.Begin);
                 byte[] dataByteArray = new byte[oCompressedOutputStream.Length];
