@@ -74,8 +74,10 @@ namespace Timeline.Online
 
                 try
                 {
-                    Stream stream = httpWebRequest.GetRequestStream();
-                    stream.Write(bts, 0, bts.Length);
+                    using (Stream stream = httpWebRequest.GetRequestStream())
+                    {
+                        stream.Write(bts, 0, bts.Length);
+                    }
 
                     _logger.LogToFile("     XspManager DownloadFullFiles Start waitting Response", LogActionStatus.LOG_INFO, LogActionType.LOG_FILE);
                     using (HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse())
@@ -471,8 +473,10 @@ namespace Timeline.Online
                 httpWebRequest.ContentType = "text/xml";
                 httpWebRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 5.1; .NET CLR 2.0.50727; .NET CLR 3.0.04506.648; .NET CLR 3.5.21022)";
                 httpWebRequest.Headers.Add("Accept-Language", "en-us");
-                Stream stream = httpWebRequest.GetRequestStream();
-                stream.Write(bts, 0, bts.Length);
+                using (Stream stream = httpWebRequest.GetRequestStream())
+                {
+                    stream.Write(bts, 0, bts.Length);
+                }
                 _logger.LogToFile("     XspManager Delete Start waitting Response", LogActionStatus.LOG_INFO, LogActionType.LOG_FILE);
                 using (HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse())
                 {
