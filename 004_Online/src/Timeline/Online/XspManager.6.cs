@@ -101,8 +101,10 @@ namespace Timeline.Online
 
                 // ContentLength must be set before this call, and exactly that many bytes must be
                 // written.
-                Stream requestStream = request.GetRequestStream();
-                requestStream.Write(postBytes, 0, postBytes.Length);
+                using (Stream requestStream = request.GetRequestStream())
+                {
+                    requestStream.Write(postBytes, 0, postBytes.Length);
+                }
                 
 
                 _logger.LogToFile("     XspManager Remove Start waitting Response", LogActionStatus.out_unset, LogActionType.MSG);
@@ -326,8 +328,10 @@ namespace Timeline.Online
                 request.UserAgent = "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 5.1; .NET CLR 2.0.50727; .NET CLR 3.0.04506.648; .NET CLR 3.5.21022)";
                 request.Headers.Add("Accept-Language", "en-us");
 
-                Stream requestStream = request.GetRequestStream();
-                requestStream.Write(postBytes, 0, postBytes.Length);
+                using (Stream requestStream = request.GetRequestStream())
+                {
+                    requestStream.Write(postBytes, 0, postBytes.Length);
+                }
 
                 _logger.LogToFile("     XspManager Rename Start waitting Response", LogActionStatus.out_unset, LogActionType.MSG);
 
