@@ -157,6 +157,7 @@ namespace Dalvonia.Tests
             Assert.Equal(File.ReadAllBytes(sLocal), File.ReadAllBytes(sNormal));
 
             string sSmall = Path.Combine(sFolder, "restore", "small.bin");
+            File.WriteAllBytes(sSmall, new byte[20000]);
             bool[] arrOk = null;
             oXsp.MultiFilesCompleteInner += (files, ok, codes, sizes) => arrOk = ok;
             oXsp.GetSmallFiles(oServer.sUrl, sEmail, sPassword, "ann-pc", sGUID, new[] { new GSFile { fileSource = @"C:\Users\ann\report.bin", fileDestination = sSmall, fileHash = oFile.sHash } }, "1", "1");
@@ -329,6 +330,25 @@ namespace Dalvonia.Tests
             {
                 oDifference.SetValue(null, 0.0);
             }
+        }
+
+        [Fact]
+        public void AClockTheServerKeepsRefusingIsCorrectedAFewTimesOnly()
+        {
+            // 4027 without a TimeDifference, so no correction helps (a hundredth answer ends a loop).
+            int nAsked = 0;
+            foreach (string sAction in new[] { "PutFullFiles", "Remove", "Rename" })
+            {
+                oServer.AddAction(sAction, oRequest => Server.vReply(oRequest.oContext, ++nAsked < 100 ? 4027 : 2017, "Invalid time stamp", new byte[1]));
+            }
+            Assert.True(System.Threading.Tasks.Task.Run(() =>
+            {
+                oXsp.UploadMultiFiles(oServer.sUrl, sEmail, sPassword, "ann-pc", sGUID, 10, 1024, new[] { oUploadFile(sLocalFile("a.txt", 300, 2), "/home/ann/a.txt") }, "1", "1");
+                oXsp.RemoveFiles(sEmail, sPassword, oServer.sUrl, "ann-pc", sGUID, new[] { "/home/ann/b" }, new[] { "" }, new long[1], new long[1], new long[1], 0);
+                oXsp.RenameFiles(sEmail, sPassword, oServer.sUrl, "ann-pc", sGUID, new Dictionary<string, string> { { "/home/ann/c", "/home/ann/d" } }, 0);
+            }).Wait(60000));
+            Assert.Equal(3 * (XSPManager._maxNumberToTry + 2), nAsked);
+            Assert.Equal(3, lstErrors.Count(s => s.StartsWith("4027 ")));
         }
 
         [Fact]

@@ -173,8 +173,9 @@ namespace Timeline.Online
 
                                             FixTimeStamp(timeDifference, _TempFolder);
                                             // This branch re-sends, counting the try. The nested
-                                            // call reports its own outcome, and it runs while this
-                                            // response is still open.
+                                            // call reports its own outcome, and it runs after this
+                                            // response is closed, which frees its connection.
+                                            response.Close();
                                             if (tries <= _maxNumberToTry) RemoveFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, tries + 1);
                                             else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
 
@@ -398,7 +399,8 @@ namespace Timeline.Online
 
                                             FixTimeStamp(timeDifference, _TempFolder);
                                             // This re-sends, counting the try. The nested call
-                                            // reports its own outcome while this response stays open.
+                                            // reports its own outcome after this response is closed.
+                                            httpResponse.Close();
                                             if (tries <= _maxNumberToTry) RenameFiles(userName, password, serverName, machineName, GUID, Paths, tries + 1);
                                             else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
 
