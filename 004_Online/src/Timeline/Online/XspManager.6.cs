@@ -101,8 +101,10 @@ namespace Timeline.Online
 
                 // ContentLength must be set before this call, and exactly that many bytes must be
                 // written.
-                Stream requestStream = request.GetRequestStream();
-                requestStream.Write(postBytes, 0, postBytes.Length);
+                using (Stream requestStream = request.GetRequestStream())
+                {
+                    requestStream.Write(postBytes, 0, postBytes.Length);
+                }
                 
 
                 _logger.LogToFile("     XspManager Remove Start waitting Response", LogActionStatus.out_unset, LogActionType.MSG);
@@ -171,8 +173,9 @@ namespace Timeline.Online
 
                                             FixTimeStamp(timeDifference, _TempFolder);
                                             // This branch re-sends, counting the try. The nested
-                                            // call reports its own outcome, and it runs while this
-                                            // response is still open.
+                                            // call reports its own outcome, and it runs after this
+                                            // response is closed, which frees its connection.
+                                            response.Close();
                                             if (tries <= _maxNumberToTry) RemoveFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, tries + 1);
                                             else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
 
@@ -326,8 +329,10 @@ namespace Timeline.Online
                 request.UserAgent = "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 5.1; .NET CLR 2.0.50727; .NET CLR 3.0.04506.648; .NET CLR 3.5.21022)";
                 request.Headers.Add("Accept-Language", "en-us");
 
-                Stream requestStream = request.GetRequestStream();
-                requestStream.Write(postBytes, 0, postBytes.Length);
+                using (Stream requestStream = request.GetRequestStream())
+                {
+                    requestStream.Write(postBytes, 0, postBytes.Length);
+                }
 
                 _logger.LogToFile("     XspManager Rename Start waitting Response", LogActionStatus.out_unset, LogActionType.MSG);
 
@@ -394,7 +399,8 @@ namespace Timeline.Online
 
                                             FixTimeStamp(timeDifference, _TempFolder);
                                             // This re-sends, counting the try. The nested call
-                                            // reports its own outcome while this response stays open.
+                                            // reports its own outcome after this response is closed.
+                                            httpResponse.Close();
                                             if (tries <= _maxNumberToTry) RenameFiles(userName, password, serverName, machineName, GUID, Paths, tries + 1);
                                             else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
 
