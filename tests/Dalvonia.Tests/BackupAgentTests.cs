@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
@@ -240,6 +241,38 @@ namespace Dalvonia.Tests
             List<StoredFile> lstFiles = lstWaitForVersions(2);
             Assert.Equal(2, lstFiles.Count);
             Assert.Single(lstFiles, f => f.sPath == sSecond);
+        }
+
+        [Fact]
+        public void DedupCheck_ARebuiltHandlerStopsTheOldTimer_AndAFailedEntryFreesItsSlot()
+        {
+            sWrite("a.txt", "alpha");
+            vStartAgent(8846);
+            lstWaitForVersions(1);
+            BackupManager.BackupManager oManager = _oAgent.oBackupManager;
+            BindingFlags nFlags = BindingFlags.NonPublic | BindingFlags.Instance;
+            FieldInfo fiTimer = typeof(BackupManager.BackupManager).GetField("oGlobalDeDupTimer", nFlags);
+            System.Timers.Timer oFirst = (System.Timers.Timer)fiTimer.GetValue(oManager);
+
+            // A failed request sets the flag back: the next check builds a new handler and timer.
+            typeof(BackupManager.BackupManager).GetField("bShouldStartOMForCheckDeDup", nFlags).SetValue(oManager, true);
+            typeof(BackupManager.BackupManager).GetMethod("vStartOnlineManagerCheckDeDupThread", nFlags).Invoke(oManager, null);
+            for (int i = 0; i < 600 && fiTimer.GetValue(oManager) == oFirst; i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.NotSame(oFirst, fiTimer.GetValue(oManager));
+            Assert.False(oFirst.Enabled);
+
+            // An entry that fails (its thumbnail is gone from the temp folder) frees its DeDupTemp slot.
+            Semaphore oSlots = (Semaphore)typeof(BackupManager.BackupManager).GetField("oDeDupTempLimitSemaphore", nFlags).GetValue(oManager);
+            while (oSlots.WaitOne(0))
+            {
+            }
+            string sThumb = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("gone.sgsthumb"));
+            typeof(BackupManager.BackupManager).GetMethod("oCheckDeDupOnlineHandler_DeDuplicationFailedEvent", nFlags).Invoke(oManager,
+                new object[] { new[] { sThumb }, new[] { DalvoniaErrorCodes.FileNotFoundOnlineAndShouldBeReProcessed }, new[] { sThumb }, new[] { "" }, false });
+            Assert.True(oSlots.WaitOne(0));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Dalvonia.CommonTypes;
 using LanreNor;
@@ -534,6 +535,57 @@ namespace Dalvonia.Tests
             Assert.Equal(RestoreErrors.Success, dicRestore(sAlternate, true, lstFromHybrid)[VerifyRestoreRequirements.sServicePath(sFile)]);
             Assert.Equal(new[] { VerifyRestoreRequirements.sServicePath(sFile) }, lstFromHybrid);
             Assert.Equal("kept here and there", File.ReadAllText(Path.Combine(sAlternate, "docs", "notes.txt")));
+        }
+
+        /// <summary>
+        /// A large file is checked against the hybrid limit each time, a copy that can't be deleted
+        /// fails the purge (it doesn't throw out of it), and a short re-index reports its end.
+        /// </summary>
+        [Fact]
+        public void HybridChecksPurgeAndReindexTellWhatTheyDid()
+        {
+            string sHybrid = Path.Combine(sFolder, "hybrid");
+            vSettings("<EnbaleHybridBackup>1</EnbaleHybridBackup><HybridBackupFolder>" + sHybrid + "</HybridBackupFolder>");
+            string sFile = Path.Combine(sSource, "notes.txt");
+            File.WriteAllText(sFile, "kept here and there");
+            vStartAgent();
+            string sCopy = Path.Combine(sHybrid, sFile.TrimStart('/')) + ".zip";
+            Dalvonia.HybridBackup.HybridDBManager oIndex = new Dalvonia.HybridBackup.HybridDBManager(Settings.GetInstance()._DalvoniaPaths.HybridDBPath);
+            SortedDictionary<DateTime, Dalvonia.HybridBackup.HybridDBManager.HybridFileInfo> dicCopies = null;
+            ulong uTotal;
+            vWaitFor(() => oIndex.ReadFileInfo(out dicCopies, out uTotal) && dicCopies.Count == 1, "the copy was recorded");
+            oIndex.DisconnectDB();
+            BackupManager.BackupManager oManager = oAgent.oBackupManager;
+            BindingFlags nFlags = BindingFlags.NonPublic | BindingFlags.Instance;
+            Func<string, object[], object> oCall = (sName, arrArgs) => typeof(BackupManager.BackupManager).GetMethod(sName, nFlags).Invoke(oManager, arrArgs);
+
+            // At or above Hybrid/MinFileSizeCheck a file is checked, not given the last result.
+            System.Xml.XmlDocument xmlSettings = (System.Xml.XmlDocument)typeof(Settings).GetField("_xmlSettings", nFlags).GetValue(Settings.GetInstance());
+            xmlSettings.SelectSingleNode("Settings/Hybrid/MinFileSizeCheck").InnerText = "1000";
+            xmlSettings.SelectSingleNode("Settings/Hybrid/MinSizeCheckSecs").InnerText = "3600";
+            Settings.GetInstance()._Configurations.LimitHybridBackupSize = true;
+            Settings.GetInstance()._Configurations.HybridSizeinGB = 1;
+            Assert.False((bool)oCall("AllowFileHybridBackup", new object[] { 2UL << 30, false }));
+            Settings.GetInstance()._Configurations.LimitHybridBackupSize = false;
+            xmlSettings.SelectSingleNode("Settings/Hybrid/MinSizeCheckSecs").InnerText = "0";
+
+            // Immutable, the copy can't be deleted (as a locked file on Windows).
+            System.Diagnostics.Process.Start("chattr", "+i \"" + sCopy + "\"").WaitForExit();
+            try
+            {
+                Assert.False((bool)oCall("PurgeHybridBackup", new object[] { 1UL }));
+            }
+            finally
+            {
+                System.Diagnostics.Process.Start("chattr", "-i \"" + sCopy + "\"").WaitForExit();
+            }
+
+            File.Delete(sCopy);
+            List<int> lstPercentages = new List<int>();
+            oManager.HybridReindexProgressEvent += (nPercentage, nFiles, nSize) => { lock (lstPercentages) lstPercentages.Add(nPercentage); };
+            oManager.StartHybridReIndex();
+            vWaitFor(() => { lock (lstPercentages) return lstPercentages.Contains(100); }, "the re-index reported its end");
+            Assert.True(File.Exists(sCopy));
         }
 
         #endregion

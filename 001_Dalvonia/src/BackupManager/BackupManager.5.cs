@@ -539,26 +539,36 @@ namespace Dalvonia.BackupManager
                 {
                     // The handler and its timer are built only while this flag is set. Later calls
                     // reuse the existing handler and only send a new request. A failure sets the
-                    // flag back so the next call rebuilds the handler.
-                    if (bShouldStartOMForCheckDeDup)
+                    // flag back so the next call rebuilds the handler. The lock keeps a call made
+                    // meanwhile from sending before the handler is built, or building a second.
+                    lock (ODeDupLockObject)
                     {
-                        CoreStaticMembers.ologger.LogToFile("Create CheckDeDup OnlinHandler Object ", LogActionStatus.Success, LogActionType.OnlineManager);
-                        bShouldStartOMForCheckDeDup = false;
+                        if (bShouldStartOMForCheckDeDup)
+                        {
+                            CoreStaticMembers.ologger.LogToFile("Create CheckDeDup OnlinHandler Object ", LogActionStatus.Success, LogActionType.OnlineManager);
+                            bShouldStartOMForCheckDeDup = false;
 
-                        oCheckDeDupOnlineHandler = new GlobalDeDup();
-                        oCheckDeDupOnlineHandler.OnlineHandlerActionCompleteEvent +=            new OnlineHandlerBase.OnlineHandlerActionComplete(oCheckDeDupOnlineHandler_OnlineHandlerActionComplete);
-                        oCheckDeDupOnlineHandler.OnlineHandlerErrorEvent +=                     new OnlineHandlerBase.OnlineHandlerError(oCheckDeDupOnlineHandler_OnlineHandlerError);
-                        oCheckDeDupOnlineHandler.OnlineHandlerActionProgressEvent +=            new OnlineHandlerBase.OnlineHandlerActionProgress(oUploadOnlineHandler_OnlineHandlerActionProgress);
-                        oCheckDeDupOnlineHandler.DeDuplicationFailedEvent +=                    new OnlineHandlerBase.DeDuplicationCheckFailedDelegate(oCheckDeDupOnlineHandler_DeDuplicationFailedEvent);
-                        oCheckDeDupOnlineHandler.UploadFilesCompleteEvent +=                    new OnlineHandlerBase.UploadFilesCompleteDelegate(oCheckDeDupOnlineHandler_UploadFilesCompleteEvent);
-                        oCheckDeDupOnlineHandler.OnlineHandlerWebDeletedFilesCompleteEvent +=   new OnlineHandlerBase.OnlineHandlerWebDeletedFilesCompleteDelegate(OnlineHandler_WebDeletedFilesCompleteEvent);
-                        oCheckDeDupOnlineHandler.OnlineHandlerUserFlagsUpdatedEvent +=          new OnlineHandlerBase.OnlineHandlerUserFlagsUpdated(oCheckDeDupOnlineHandler_UserFlagsUpdateEvent);
+                            oCheckDeDupOnlineHandler = new GlobalDeDup();
+                            oCheckDeDupOnlineHandler.OnlineHandlerActionCompleteEvent +=            new OnlineHandlerBase.OnlineHandlerActionComplete(oCheckDeDupOnlineHandler_OnlineHandlerActionComplete);
+                            oCheckDeDupOnlineHandler.OnlineHandlerErrorEvent +=                     new OnlineHandlerBase.OnlineHandlerError(oCheckDeDupOnlineHandler_OnlineHandlerError);
+                            oCheckDeDupOnlineHandler.OnlineHandlerActionProgressEvent +=            new OnlineHandlerBase.OnlineHandlerActionProgress(oUploadOnlineHandler_OnlineHandlerActionProgress);
+                            oCheckDeDupOnlineHandler.DeDuplicationFailedEvent +=                    new OnlineHandlerBase.DeDuplicationCheckFailedDelegate(oCheckDeDupOnlineHandler_DeDuplicationFailedEvent);
+                            oCheckDeDupOnlineHandler.UploadFilesCompleteEvent +=                    new OnlineHandlerBase.UploadFilesCompleteDelegate(oCheckDeDupOnlineHandler_UploadFilesCompleteEvent);
+                            oCheckDeDupOnlineHandler.OnlineHandlerWebDeletedFilesCompleteEvent +=   new OnlineHandlerBase.OnlineHandlerWebDeletedFilesCompleteDelegate(OnlineHandler_WebDeletedFilesCompleteEvent);
+                            oCheckDeDupOnlineHandler.OnlineHandlerUserFlagsUpdatedEvent +=          new OnlineHandlerBase.OnlineHandlerUserFlagsUpdated(oCheckDeDupOnlineHandler_UserFlagsUpdateEvent);
 
-                        oGlobalDeDupTimer = new System.Timers.Timer();
-                        // 1000 * 15 = 15000 ms, a 15 second interval.
-                        oGlobalDeDupTimer.Interval = 1000 * 15;
-                        oGlobalDeDupTimer.Elapsed +=new System.Timers.ElapsedEventHandler(oGlobalDeDupTimer_Elapsed);
-                        oGlobalDeDupTimer.Enabled = true;
+                            // The timer of a handler built before (a failed request sets the flag
+                            // back) is disposed, so only one timer ticks.
+                            if (oGlobalDeDupTimer != null)
+                            {
+                                oGlobalDeDupTimer.Dispose();
+                            }
+                            oGlobalDeDupTimer = new System.Timers.Timer();
+                            // 1000 * 15 = 15000 ms, a 15 second interval.
+                            oGlobalDeDupTimer.Interval = 1000 * 15;
+                            oGlobalDeDupTimer.Elapsed +=new System.Timers.ElapsedEventHandler(oGlobalDeDupTimer_Elapsed);
+                            oGlobalDeDupTimer.Enabled = true;
+                        }
                     }
                     
                     CoreStaticMembers.ologger.LogToFile("WAITING BIGIN  vStartOnlineManagerCheckDeDupThread .... ", LogActionStatus.Success, LogActionType.OnlineManager);

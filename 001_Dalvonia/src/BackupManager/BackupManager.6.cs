@@ -837,6 +837,14 @@ namespace Dalvonia.BackupManager
 
                         }
                     }
+                    // A skipped entry frees its DeDupTemp slot as a handled one does.
+                    try
+                    {
+                        oDeDupTempLimitSemaphore.Release();
+                    }
+                    catch (SemaphoreFullException)
+                    {
+                    }
                 }
                         
             }

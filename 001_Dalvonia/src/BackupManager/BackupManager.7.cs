@@ -214,7 +214,7 @@ namespace Dalvonia.BackupManager
                     percentage = 99;
                 }
                 //To limit progress sent "SEND IT ONLY EVERY HALF A SECOND" it will anyway copy the rest after
-                if(lastReIndexProgressSent + new TimeSpan(0,0,0,0,500) < DateTime.Now || lastReIndexProgressSent == DateTime.MinValue)
+                if(force || lastReIndexProgressSent + new TimeSpan(0,0,0,0,500) < DateTime.Now || lastReIndexProgressSent == DateTime.MinValue)
                 {
                     HybridReindexProgressEvent.BeginInvoke(percentage, totalFiles, totalSize, null, null);
                     lastReIndexProgressSent = DateTime.Now;

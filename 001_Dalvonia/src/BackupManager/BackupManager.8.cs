@@ -100,8 +100,8 @@ namespace Dalvonia.BackupManager
 
         /// <summary>
         /// Plain buffered copy into the hybrid store, with no snapshot, zip or encryption. Returns
-        /// false if the destination has no directory part or the copy is aborted. An aborted or
-        /// size-mismatched copy is deleted.
+        /// false if the destination has no directory part or the copy is aborted, fails or differs
+        /// in size; such a copy is deleted.
         /// </summary>
         private bool CopyHybridFile( string source, string destination, string originalPath, DateTime modificationDateInUTC)
         {
@@ -183,6 +183,7 @@ namespace Dalvonia.BackupManager
             {
                 CoreStaticMembers.ologger.LogException("Failed copying hybrid file: " + destination);
                 CoreStaticMembers.ologger.LogException("Reason: ",exc);
+                bAborted = true;
             }
             if (!bAborted)
             {
@@ -216,6 +217,7 @@ namespace Dalvonia.BackupManager
                         (fTargetInfo.Length != ffSource.Length))
                     {
                         bCopyValidated = false;
+                        bAborted = true;
                         CoreStaticMembers.ologger.LogError("Failed copying hybrid file, the destination file differs in size");
                         do
                         {
@@ -646,8 +648,8 @@ namespace Dalvonia.BackupManager
                     catch (Exception exp)
                     {
 
-                        // An unparsable threshold falls back to 0, which allows the check for
-                        // files of any size.
+                        // An unparsable threshold falls back to 0, so files of any size are
+                        // checked by the date rule alone.
                         CoreStaticMembers.ologger.LogException("Failed getting minimum file size to purge, will only check date rule",exp);
                         nMinFileSizeToCheck = 0;
                     }
@@ -669,9 +671,11 @@ namespace Dalvonia.BackupManager
                     }
                 }
 
-                if (((processDuration).TotalSeconds >= nExpirationSecs ||
-                    lastCheckTime == DateTime.MinValue) &&
-                    (currentFileSize < nMinFileSizeToCheck || nMinFileSizeToCheck == 0))
+                // A file at or above the minimum size is checked on every call; the others
+                // once the interval has passed.
+                if ((processDuration).TotalSeconds >= nExpirationSecs ||
+                    lastCheckTime == DateTime.MinValue ||
+                    (currentFileSize >= nMinFileSizeToCheck && nMinFileSizeToCheck != 0))
                 {
                     if (string.IsNullOrEmpty(settings._Configurations.HybridBackupFolder))
                     {

@@ -273,7 +273,11 @@ namespace Dalvonia.BackupManager
                                 // Deletion is retried up to 5 times while the file still exists.
                                 do
                                 {
-                                    File.Delete(sInHybridPath);
+                                    try
+                                    {
+                                        File.Delete(sInHybridPath);
+                                    }
+                                    catch (System.Exception) { }
 
                                     bDeletedOperationSucceeded = !File.Exists(sInHybridPath);
 

@@ -229,6 +229,7 @@ namespace Dalvonia.ThumbnailsManager
             {
                 // Any failure, including a missing cache folder, yields an empty hash and no
                 // descriptor.
+                CoreStaticMembers.ologger.LogToFile("sGenerateImageThumbnail --- Exception while trying to generate the thumb for the image :  " + sLocalImagePath + "  Ex Message : " + ex.Message, GenieLog.LogActionStatus.ERROR, GenieLog.LogActionType.WRITE_READ);
                 return string.Empty;
             }
         }
