@@ -548,6 +548,8 @@ namespace Dalvonia.Tests
             vSettings("<EnbaleHybridBackup>1</EnbaleHybridBackup><HybridBackupFolder>" + sHybrid + "</HybridBackupFolder>");
             string sFile = Path.Combine(sSource, "notes.txt");
             File.WriteAllText(sFile, "kept here and there");
+            // The hybrid index is static, opened by an earlier test on its own (deleted) data folder.
+            typeof(BackupManager.BackupManager).GetField("_hybridDB", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             vStartAgent();
             string sCopy = Path.Combine(sHybrid, sFile.TrimStart('/')) + ".zip";
             Dalvonia.HybridBackup.HybridDBManager oIndex = new Dalvonia.HybridBackup.HybridDBManager(Settings.GetInstance()._DalvoniaPaths.HybridDBPath);
