@@ -165,6 +165,8 @@ namespace Dalvonia
             if (!_bFormClosing)
             {
                 bool bNeedRemoveCSItem = false;
+                // Set when this item finishes second after its linked item succeeded.
+                bool bLinkedSucceeded = false;
 
                 // The delta entry is looked up by the hash of this item's FilePath, not by fileID.
                 ulong id = HashGenerator.uComputeHashForString(restoreItem.FilePath);
@@ -198,6 +200,7 @@ namespace Dalvonia
                     // A false value means this is the first item of the pair to finish.
                     if (currentDeltaItem.IsAnyItemFinished)
                     {
+                        bLinkedSucceeded = currentDeltaItem.bIsLinkedItemRestoredSuccessfully;
                         // The rebuild is queued only when both halves succeeded.
                         if (currentDeltaItem.bIsLinkedItemRestoredSuccessfully && bSuccess != false)
                         {
@@ -317,8 +320,9 @@ namespace Dalvonia
                     lock (FailedCountLock)
                     {
                         // Plain files and block sources add to the failed count. A failure
-                        // reported on a block file alone does not.
-                        if (restoreItem.IsBlockFile == false || restoreItem.IsBlockSource == true)
+                        // reported on a block file counts only when its source succeeded (else
+                        // the source's failure counted), so a failed pair counts once.
+                        if (restoreItem.IsBlockFile == false || restoreItem.IsBlockSource == true || bLinkedSucceeded)
                             _totalFailedCount += 1;
                     }
 

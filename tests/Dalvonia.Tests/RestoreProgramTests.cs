@@ -227,7 +227,7 @@ namespace Dalvonia.Tests
 
         /// <summary>
         /// The second half of a cold-storage block pair is copied, but its destination can't be
-        /// made and the user cancels: the pair fails and counts as finished.
+        /// made and the user cancels: the pair fails, counts as finished and as one failed file.
         /// </summary>
         [Fact]
         public void ColdStorageBlockPairWithAnUnreachableDestinationFinishesWhenTheUserCancels()
@@ -255,6 +255,7 @@ namespace Dalvonia.Tests
                 Call(oForm, "CopyComplete", 7UL, true, RestoreErrors.NoError);
                 oCancel.Stop();
                 Assert.Equal(0, oFinish.GetRemainCount());
+                Assert.Equal(1UL, Field<ulong>(oForm, "_totalFailedCount"));
             }
             finally
             {
