@@ -322,6 +322,34 @@ namespace Dalvonia.Tests
             }
         }
 
+        /// <summary>
+        /// A corrupt pending list that can't be deleted (immutable, as a locked file on Windows)
+        /// loads as an empty list instead of ending the process.
+        /// </summary>
+        [Fact]
+        public void BackupList_LoadsEmptyFromACorruptPendingListItCannotDelete()
+        {
+            vStartAgentSettingsOnly();
+            string sPending = Path.Combine(Settings.GetInstance()._DalvoniaPaths.DataFolderPath, "pending.db");
+            File.WriteAllText(sPending, "not a database");
+            System.Diagnostics.Process.Start("chattr", "+i \"" + sPending + "\"").WaitForExit();
+            BackupList oList = new BackupList();
+            try
+            {
+                oList.LoadFromDisk();
+                Thread.Sleep(1000);
+                lock (oList)
+                {
+                    Assert.Equal(0, oList.GetCount());
+                }
+            }
+            finally
+            {
+                System.Diagnostics.Process.Start("chattr", "-i \"" + sPending + "\"").WaitForExit();
+                oList.Terminate();
+            }
+        }
+
         private void vStartAgentSettingsOnly()
         {
             string sData = Path.Combine(_sRoot, "data");
