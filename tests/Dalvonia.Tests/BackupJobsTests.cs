@@ -539,25 +539,39 @@ namespace Dalvonia.Tests
 
         #region Hybrid
 
+        /// <summary>
+        /// Starts the agent with hybrid copies in sHybrid and one file, notes.txt; returns the file
+        /// once the hybrid index records its copy (dicCopies).
+        /// </summary>
+        private string sStartWithAHybridCopy(string sHybrid, out SortedDictionary<DateTime, Dalvonia.HybridBackup.HybridDBManager.HybridFileInfo> dicCopies)
+        {
+            vSettings("<EnbaleHybridBackup>1</EnbaleHybridBackup><HybridBackupFolder>" + sHybrid + "</HybridBackupFolder>");
+            string sFile = Path.Combine(sSource, "notes.txt");
+            File.WriteAllText(sFile, "kept here and there");
+            // The hybrid index is static, opened by an earlier test on its own (deleted) data folder.
+            typeof(BackupManager.BackupManager).GetField("_hybridDB", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            vStartAgent();
+            Dalvonia.HybridBackup.HybridDBManager oIndex = new Dalvonia.HybridBackup.HybridDBManager(Settings.GetInstance()._DalvoniaPaths.HybridDBPath);
+            SortedDictionary<DateTime, Dalvonia.HybridBackup.HybridDBManager.HybridFileInfo> dicRead = null;
+            ulong uTotal;
+            vWaitFor(() => oIndex.ReadFileInfo(out dicRead, out uTotal) && dicRead.Count == 1, "the copy was recorded");
+            oIndex.DisconnectDB();
+            dicCopies = dicRead;
+            return sFile;
+        }
+
         [Fact]
         public void AHybridCopyIsKeptInTheHybridFolderAndRestoredFromThere()
         {
             string sHybrid = Path.Combine(sFolder, "hybrid");
-            vSettings("<EnbaleHybridBackup>1</EnbaleHybridBackup><HybridBackupFolder>" + sHybrid + "</HybridBackupFolder>");
-            string sFile = Path.Combine(sSource, "notes.txt");
-            File.WriteAllText(sFile, "kept here and there");
-            vStartAgent();
+            SortedDictionary<DateTime, Dalvonia.HybridBackup.HybridDBManager.HybridFileInfo> dicCopies;
+            string sFile = sStartWithAHybridCopy(sHybrid, out dicCopies);
             vWaitFor(() => lstVersions(sFile).Count == 1, "the file went up");
             string sCopy = Path.Combine(sHybrid, sFile.TrimStart('/')) + ".zip";
             vWaitFor(() => File.Exists(sCopy), "the hybrid copy was made");
             // A rooted Linux path maps under the hybrid folder, never onto the file itself.
             Assert.Equal(Path.Combine(sHybrid, sFile.TrimStart('/')), oAgent.oBackupManager.GetHybridPath(sFile, 0));
             Assert.Equal("kept here and there", File.ReadAllText(sFile));
-            Dalvonia.HybridBackup.HybridDBManager oIndex = new Dalvonia.HybridBackup.HybridDBManager(Settings.GetInstance()._DalvoniaPaths.HybridDBPath);
-            SortedDictionary<DateTime, Dalvonia.HybridBackup.HybridDBManager.HybridFileInfo> dicCopies = null;
-            ulong uTotal;
-            vWaitFor(() => oIndex.ReadFileInfo(out dicCopies, out uTotal) && dicCopies.Count == 1, "the copy was recorded");
-            oIndex.DisconnectDB();
             Assert.Equal(sFile, dicCopies.Values.Single().Path);
             oServer.oStore.SaveAllVersions(oAccount, sGUID, new List<StoredFile>(oServer.oStore.GetAllVersions(oAccount, sGUID).Select(f => { File.Delete(oServer.oStore.BlobPath(oAccount, sGUID, f)); return f; })));
 
@@ -576,18 +590,9 @@ namespace Dalvonia.Tests
         public void HybridChecksPurgeAndReindexTellWhatTheyDid()
         {
             string sHybrid = Path.Combine(sFolder, "hybrid");
-            vSettings("<EnbaleHybridBackup>1</EnbaleHybridBackup><HybridBackupFolder>" + sHybrid + "</HybridBackupFolder>");
-            string sFile = Path.Combine(sSource, "notes.txt");
-            File.WriteAllText(sFile, "kept here and there");
-            // The hybrid index is static, opened by an earlier test on its own (deleted) data folder.
-            typeof(BackupManager.BackupManager).GetField("_hybridDB", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            vStartAgent();
+            SortedDictionary<DateTime, Dalvonia.HybridBackup.HybridDBManager.HybridFileInfo> dicCopies;
+            string sFile = sStartWithAHybridCopy(sHybrid, out dicCopies);
             string sCopy = Path.Combine(sHybrid, sFile.TrimStart('/')) + ".zip";
-            Dalvonia.HybridBackup.HybridDBManager oIndex = new Dalvonia.HybridBackup.HybridDBManager(Settings.GetInstance()._DalvoniaPaths.HybridDBPath);
-            SortedDictionary<DateTime, Dalvonia.HybridBackup.HybridDBManager.HybridFileInfo> dicCopies = null;
-            ulong uTotal;
-            vWaitFor(() => oIndex.ReadFileInfo(out dicCopies, out uTotal) && dicCopies.Count == 1, "the copy was recorded");
-            oIndex.DisconnectDB();
             BackupManager.BackupManager oManager = oAgent.oBackupManager;
             BindingFlags nFlags = BindingFlags.NonPublic | BindingFlags.Instance;
             Func<string, object[], object> oCall = (sName, arrArgs) => typeof(BackupManager.BackupManager).GetMethod(sName, nFlags).Invoke(oManager, arrArgs);
