@@ -52,7 +52,7 @@ namespace Dalvonia.Tests
             }
             Thread.Sleep(300);
             Settings.sSettingsFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestSettings.xml");
-            Settings.GetInstance().LoadState();
+            CoreStaticMembers.oSettings = Settings.CreateNewInstance();
             try
             {
                 Directory.Delete(_sRoot, true);
@@ -78,7 +78,7 @@ namespace Dalvonia.Tests
                 "<Online><ServerURL>http://127.0.0.1:" + nPort + "/</ServerURL><PluginName>Dalvonia</PluginName><ClassName>Timeline.Online.XSPManager</ClassName></Online>" +
                 "<Configurations><BackupIntervalMinutes>60</BackupIntervalMinutes><EnableBackupInterval>1</EnableBackupInterval><AllowHiddenFiles>1</AllowHiddenFiles></Configurations></Settings>");
             Settings.sSettingsFilePath = sSettings;
-            Settings.GetInstance().LoadState();
+            CoreStaticMembers.oSettings = Settings.CreateNewInstance();
             File.WriteAllText(Path.Combine(sData, "MachineInfo.xml"), "<MachineInfo><AccountEmail>" + Email + "</AccountEmail><AccountPassWord>" + Password +
                 "</AccountPassWord><MachineGUID>" + MachineGUID + "</MachineGUID><MachineName>agentbox</MachineName><EncryptionPassWord>" + sEncryptionPassword + "</EncryptionPassWord></MachineInfo>");
             File.WriteAllText(Path.Combine(sData, "Data.xml"), "<Data><Item type=\"1\" path=\"" + _sDocs + "\" includeSub=\"1\"/></Data>");
@@ -357,7 +357,7 @@ namespace Dalvonia.Tests
             string sSettings = Path.Combine(_sRoot, "Dalvonia.settings.xml");
             File.WriteAllText(sSettings, "<Settings><AppConfig><DataFolder>" + sData + "</DataFolder></AppConfig></Settings>");
             Settings.sSettingsFilePath = sSettings;
-            Settings.GetInstance().LoadState();
+            CoreStaticMembers.oSettings = Settings.CreateNewInstance();
         }
     }
 }
