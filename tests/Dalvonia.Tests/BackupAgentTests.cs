@@ -229,18 +229,21 @@ namespace Dalvonia.Tests
             vStartAgent(8845);
             lstWaitForVersions(1);
 
-            _oAgent.oBackupManager.Stop(false, false);
-            for (int i = 0; i < 1200 && _oAgent.oBackupManager.IsBackupThreadRunning(); i++)
-            {
-                Thread.Sleep(100);
-            }
+            // Start, straight after the Stop, waits for the stopped run to end.
             string sSecond = sWrite("second.txt", "two");
+            _oAgent.oBackupManager.Stop(false, false);
             vOnPlainThread(() => _oAgent.oBackupManager.Start(ScanType.Continue));
             _oAgent.oBackupManager.eventRunBackupNow.Set();
 
             List<StoredFile> lstFiles = lstWaitForVersions(2);
             Assert.Equal(2, lstFiles.Count);
             Assert.Single(lstFiles, f => f.sPath == sSecond);
+
+            // A Start while the run goes on can't start the worker, and tells its caller so.
+            List<DalvoniaErrorCodes> lstErrors = new List<DalvoniaErrorCodes>();
+            _oAgent.oBackupManager.BackupManagerErrorOcurredEvent += (enumCode, sMessage) => lstErrors.Add(enumCode);
+            vOnPlainThread(() => _oAgent.oBackupManager.Start(ScanType.Continue));
+            Assert.Contains(DalvoniaErrorCodes.BACKUP_MANAGER_ERROR, lstErrors);
         }
 
         [Fact]

@@ -197,6 +197,12 @@ namespace Dalvonia.BackupManager
                     }
             }
 
+            // A run that a hard Stop aborted ends soon (Stop wakes it); it is let end first, so
+            // that the worker is free to start again.
+            while (bBackupManagerAborted && BackgroundBackup.IsBusy)
+            {
+                Thread.Sleep(100);
+            }
             // Cleared before the worker starts, which returns at once while a hard Stop's abort
             // stands; the first file then starts the dedup check (and its timer) again.
             bBackupManagerAbortedStatus = false;
@@ -206,13 +212,14 @@ namespace Dalvonia.BackupManager
             nFirstTime = 0;
             try
             {
-                // If the background worker cannot start, the method returns before the watcher and
-                // timers are set up.
+                // If the background worker cannot start (a run that was not stopped still goes on),
+                // the caller is told and the method returns before the watcher and timers are set up.
                 BackgroundBackup.RunWorkerAsync();
             }
             catch (Exception e)
             {
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Backup worker did not start", e);
+                BackupManagerErrorOcurredEvent(LanreNor.DalvoniaErrorCodes.BACKUP_MANAGER_ERROR, e.Message);
                 return;
             }
 
