@@ -192,7 +192,9 @@ namespace Dalvonia.BackupManager
 
         /// <summary>
         /// Saves a metadata file: OnlineApi/GSXml with an element for each name and value pair of
-        /// arrValues (the compressor's metadata is written by it too).
+        /// arrValues (the compressor's metadata is written by it too). The file is written whole
+        /// under another name first and then moved in place: the dedup check and the upload list
+        /// "*.gsxml" while files are being hashed, and must not read one that is half written.
         /// </summary>
         internal static void vSaveGSXml(string sMetaDataFilePath, string[] arrValues)
         {
@@ -204,7 +206,10 @@ namespace Dalvonia.BackupManager
             {
                 xGSXml.AppendChild(xDoc.CreateElement(arrValues[i])).InnerText = arrValues[i + 1];
             }
-            Settings.SaveXml(xDoc, sMetaDataFilePath);
+            string sPartPath = sMetaDataFilePath + ".part";
+            Settings.SaveXml(xDoc, sPartPath);
+            File.Delete(sMetaDataFilePath);
+            File.Move(sPartPath, sMetaDataFilePath);
         }
 
         #endregion
