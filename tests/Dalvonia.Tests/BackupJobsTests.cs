@@ -14,7 +14,7 @@ using Xunit;
 namespace Dalvonia.Tests
 {
     /// <summary>
-    /// The backup agent's jobs of issue 7 (block-level deltas, hybrid copies, deletions and
+    /// The backup agent's jobs (block-level deltas, hybrid copies, deletions and
     /// renames, thumbnails, pause and status) through BackupAgent and BackupManager, against the
     /// service stand-in in this process; what went up is read back with the restore engine.
     /// </summary>
