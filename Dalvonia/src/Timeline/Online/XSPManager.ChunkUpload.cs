@@ -13,13 +13,13 @@ namespace Timeline.Online
 	{
 		private void SendChunkes(string serverName, string userName, string password, string machineName, string GUID, int chunkSize, int bufferSize, OnlineHandlerBase.GSFile gsFile, int tries, string sMachineID, string sUserID)
 		{
-			bool flag = Convert.ToBoolean(gsFile.nFileFlags & 2u);//Client compression
-			bool flag2 = Convert.ToBoolean(gsFile.nFileFlags & 4u);//Server decompression
+			bool bClientCompression = Convert.ToBoolean(gsFile.nFileFlags & 2u);//Client compression
+			bool bServerDecompression = Convert.ToBoolean(gsFile.nFileFlags & 4u);//Server decompression
 			if(!gsFile.isDalvoniaDataArchive)
 			{
 				// Files compressed by the client but not expanded by the server take the
 				// on-the-fly compression path. Data archives never take it.
-				if (flag && !flag2)
+				if (bClientCompression && !bServerDecompression)
 				{
 					UploadCompressdOntheFlyChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, sMachineID, sUserID);
 					return;
@@ -38,32 +38,32 @@ namespace Timeline.Online
 				comStreamWrapper = new ComStreamWrapper(streamPtr);
 				try
 				{
-					bool flag3 = false;
+					bool bAllBytesSent = false;
 					// The chunk count rounds up. For example, 10,000,000 bytes at 4,194,304 per
 					// chunk gives 2.38, so 3 chunks.
-					long num = (long)Math.Ceiling((double)((long)comStreamWrapper.Length / (double)chunkSize));
-					long num2 = gsFile.offset;
+					long lChunksCount = (long)Math.Ceiling((double)((long)comStreamWrapper.Length / (double)chunkSize));
+					long lChunkOffset = gsFile.offset;
 					// A resume starts at the chunk that contains gsFile.offset. For example,
-					// offset 5,000,000 gives chunk 1 and num6 = 4,194,304. num6 is the start of
-					// the current chunk and the base for progress.
-					long num3 = gsFile.offset / (long)chunkSize;
-					long num4 = 0L;
-					bool flag4 = false;
-					int num5 = chunkSize;
+					// offset 5,000,000 gives chunk 1 and lChunkStart = 4,194,304. lChunkStart is the
+					// start of the current chunk and the base for progress.
+					long lFirstChunk = gsFile.offset / (long)chunkSize;
+					long lRemainingBytes = 0L;
+					bool bLastChunk = false;
+					int nChunkLength = chunkSize;
 					long length = (long)comStreamWrapper.Length;
-					long num6 = gsFile.offset / (long)chunkSize * (long)chunkSize;
-					long num7 = 0L;
+					long lChunkStart = gsFile.offset / (long)chunkSize * (long)chunkSize;
+					long lFilePosition = 0L;
 					Uri requestUri = new Uri(serverName);
-					this._logger.LogToFile("     XspManager UploadChunks Number of Chunks: " + num, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+					this._logger.LogToFile("     XspManager UploadChunks Number of Chunks: " + lChunksCount, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
 					this._logger.LogToFile("Chunk Size: " + chunkSize);
 					string fileName = Path.GetFileName(gsFile.fileSource);
 					// Runs once for each remaining chunk. The second condition lets a zero-length
 					// file pass through the loop once, where the first branch below marks it as
 					// the last chunk with an empty body.
-					for (int num8 = (int)num3; num8 < (int)num || ((long)comStreamWrapper.Length == 0L && !flag4); num8++)
+					for (int nChunk = (int)lFirstChunk; nChunk < (int)lChunksCount || ((long)comStreamWrapper.Length == 0L && !bLastChunk); nChunk++)
 					{
 						this._logger.LogToFile("     XspManager UploadChunks First line in the loop ----------------------------------------------------------------------", (GenieLog.LogActionStatus)0, (GenieLog.LogActionType)1);
-						this._logger.LogToFile("     XspManager UploadChunks Chunk Number (0,1,2...): " + num8.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+						this._logger.LogToFile("     XspManager UploadChunks Chunk Number (0,1,2...): " + nChunk.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
 						// A new timestamp is taken for every chunk, and the passWord header below
 						// is built from it.
 						string timeStamp = GetTimeStamp();
@@ -73,33 +73,33 @@ namespace Timeline.Online
 						httpWebRequest.KeepAlive = true;
 						httpWebRequest.Accept = "*/*";
 						httpWebRequest.UserAgent = "User-Agent: Mozilla/4.0 (compatible; MSIE 8.0; Windows NT 6.1; Trident/4.0; SLCC2; .NET CLR 2.0.50727; .NET CLR 3.5.30729; .NET CLR 3.0.30729; Media Center PC 6.0; InfoPath.2; Alexa Toolbar)";
-						byte[] array;
+						byte[] arrChunk;
 						// A file shorter than one chunk goes as a single chunk marked last.
-						if (num5 > length)
+						if (nChunkLength > length)
 						{
-							array = new byte[length];
-							num5 = (int)length;
-							flag4 = true;
+							arrChunk = new byte[length];
+							nChunkLength = (int)length;
+							bLastChunk = true;
 						}
-						else if ((long)num8 * (long)chunkSize + (long)num5 >= (long)comStreamWrapper.Length)
+						else if ((long)nChunk * (long)chunkSize + (long)nChunkLength >= (long)comStreamWrapper.Length)
 						{
-							flag4 = true;
-							num5 = (int)((long)comStreamWrapper.Length - (long)num8 * (long)chunkSize);
-							array = new byte[num5];
+							bLastChunk = true;
+							nChunkLength = (int)((long)comStreamWrapper.Length - (long)nChunk * (long)chunkSize);
+							arrChunk = new byte[nChunkLength];
 							this._logger.LogToFile("     XspManager UploadChunks / Sending LAST chunk", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
 						}
-						// The buffer is always sized to num5, whichever branch above set it.
-						array = new byte[num5];
+						// The buffer is always sized to nChunkLength, whichever branch above set it.
+						arrChunk = new byte[nChunkLength];
 						// chunkOffset is always a chunk boundary, so a resume or retry resends the
 						// whole chunk that was in flight.
-						num2 = (long)num8 * (long)chunkSize;
-						comStreamWrapper.Seek(num2, SeekOrigin.Begin);
-						comStreamWrapper.Read(array, 0, num5);
+						lChunkOffset = (long)nChunk * (long)chunkSize;
+						comStreamWrapper.Seek(lChunkOffset, SeekOrigin.Begin);
+						comStreamWrapper.Read(arrChunk, 0, nChunkLength);
 						byte[] bytes = new byte[gsFile.fileDestination.Length];
 						// The destination path is sent as base64 of its UTF-8 bytes so that
 						// non-ASCII characters fit in an HTTP header.
 						bytes = Encoding.UTF8.GetBytes(gsFile.fileDestination);
-						string text = Convert.ToBase64String(bytes);
+						string sFileNameBase64 = Convert.ToBase64String(bytes);
 						this._logger.LogToFile("     XspManager UploadChunks fileCompressedSize: " + gsFile.fileCompressedSize.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
 						this._logger.LogToFile("     XspManager UploadChunks fileUnCompressedSize: " + gsFile.fileUnCompressedSize.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
 						try
@@ -143,12 +143,12 @@ namespace Timeline.Online
 							}
 							httpWebRequest.Headers.Add("TimeStamp", timeStamp);
 							httpWebRequest.Headers.Add("fileSize", ((long)comStreamWrapper.Length).ToString());
-							httpWebRequest.Headers.Add("fileName", text);
+							httpWebRequest.Headers.Add("fileName", sFileNameBase64);
 							httpWebRequest.Headers.Add("fileCompressedSize", gsFile.fileCompressedSize.ToString());
 							httpWebRequest.Headers.Add("fileUnCompressedSize", gsFile.fileUnCompressedSize.ToString());
 							httpWebRequest.Headers.Add("isSystemFile", gsFile.isSystemFile.ToString());
-							httpWebRequest.Headers.Add("chunkOffset", num2.ToString());
-							httpWebRequest.Headers.Add("isLast", flag4.ToString());
+							httpWebRequest.Headers.Add("chunkOffset", lChunkOffset.ToString());
+							httpWebRequest.Headers.Add("isLast", bLastChunk.ToString());
 							httpWebRequest.Headers.Add("FileFlags", gsFile.nFileFlags.ToString());
 							httpWebRequest.Headers.Add("FileHash", gsFile.fileHash.ToString());
 							httpWebRequest.Headers.Add("IsThumbnail", gsFile.IsThumbnail.ToString());
@@ -160,7 +160,7 @@ namespace Timeline.Online
 							httpWebRequest.Headers.Add("MachineID", sMachineID);
 							this._logger.LogToFile("     XspManager UploadChunks   ------------ FileModificationDate " + gsFile.lModificationDate.ToString(), (GenieLog.LogActionStatus)0, (GenieLog.LogActionType)1);
 							httpWebRequest.Headers.Add("ModificationDate", gsFile.lModificationDate.ToString());
-							httpWebRequest.ContentLength = (long)array.Length;
+							httpWebRequest.ContentLength = (long)arrChunk.Length;
 						}
 						catch (Exception ex)
 						{
@@ -173,38 +173,38 @@ namespace Timeline.Online
 							return;
 						}
 						this._logger.LogToFile("     XspManager UploadChunks DONE Filling Headers", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
-						string text2 = string.Empty;
-						string text3 = string.Empty;
-						string text4 = string.Empty;
-						string text5 = string.Empty;
-						// The memory stream wraps the same array it reads into, so each Read moves
-						// the next slice of the chunk to the front of array, and every Write sends
+						string sErrorCode = string.Empty;
+						string sErrorMessage = string.Empty;
+						string sCorrectOffset = string.Empty;
+						string sTimeDifference = string.Empty;
+						// The memory stream wraps arrChunk, the array it reads into, so each Read moves
+						// the next slice of the chunk to the front of arrChunk, and every Write sends
 						// from index 0. The bytes it overwrites have already been written to the
 						// request by then.
-						Stream stream = new MemoryStream(array);
+						Stream stream = new MemoryStream(arrChunk);
 						try
 						{
-							int num9 = 0;
-							int num10 = 0;
+							int nBytesRead = 0;
+							int nChunkBytesSent = 0;
 							// The slice is bufferSize bytes, cut down to the chunk length when
 							// bufferSize is larger.
-							int num11 = bufferSize;
-							if (num11 < array.Length)
+							int nSliceSize = bufferSize;
+							if (nSliceSize < arrChunk.Length)
 							{
-								num9 = stream.Read(array, 0, num11);
+								nBytesRead = stream.Read(arrChunk, 0, nSliceSize);
 							}
 							else
 							{
-								num9 = stream.Read(array, 0, array.Length);
-								num11 = array.Length;
+								nBytesRead = stream.Read(arrChunk, 0, arrChunk.Length);
+								nSliceSize = arrChunk.Length;
 							}
-							long length2 = stream.Length;
-							DateTime dateTime = new DateTime(0L);
+							long lBytesLeft = stream.Length;
+							DateTime dtLastReport = new DateTime(0L);
 							this._logger.LogToFile("     XspManager UploadChunks request.GetRequestStream() START", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
 							Stream requestStream = httpWebRequest.GetRequestStream();
 							this._logger.LogToFile("     XspManager UploadChunks request.GetRequestStream() END", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
-							int num12 = 0;
-							while (length2 != 0L)
+							int nBytesSinceReport = 0;
+							while (lBytesLeft != 0L)
 							{
 								// _abortSignal covers both abort and pause. When _bPause is set
 								// the upload stops without a failure callback; a plain abort
@@ -227,7 +227,7 @@ namespace Timeline.Online
 								}
 								try
 								{
-									requestStream.Write(array, 0, num9);
+									requestStream.Write(arrChunk, 0, nBytesRead);
 								}
 								catch (IOException ex2)
 								{
@@ -252,7 +252,7 @@ namespace Timeline.Online
 										{
 											httpWebRequest.Abort();
 										}
-										gsFile.offset = (long)num8 * (long)chunkSize;
+										gsFile.offset = (long)nChunk * (long)chunkSize;
 										this.SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID);
 									}
 									else
@@ -261,33 +261,33 @@ namespace Timeline.Online
 									}
 									return;
 								}
-								// num10 counts the bytes of this chunk already written, and num7
-								// adds the chunk start to give the position within the file.
-								if (num10 < num5)
+								// nChunkBytesSent counts the bytes of this chunk already written, and
+								// lFilePosition adds the chunk start to give the position within the file.
+								if (nChunkBytesSent < nChunkLength)
 								{
-									num10 += num9;
+									nChunkBytesSent += nBytesRead;
 								}
-								length2 -= (long)num9;
+								lBytesLeft -= (long)nBytesRead;
 								try
 								{
-									num9 = stream.Read(array, 0, num11);
+									nBytesRead = stream.Read(arrChunk, 0, nSliceSize);
 								}
 								catch (Exception ex3)
 								{
 									this._logger.LogToFile("     XspManager UploadChunks Exception while reading from memory stream ****** :" + ex3.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
 								}
-								num7 = num6 + (long)num10;
-								num12 += num9;
+								lFilePosition = lChunkStart + (long)nChunkBytesSent;
+								nBytesSinceReport += nBytesRead;
 								// Progress is reported at most every 250 ms, plus once when the
-								// chunk is fully written. num12 holds the bytes sent since the
-								// last report. dateTime starts at zero ticks, so the first write
+								// chunk is fully written. nBytesSinceReport holds the bytes sent since
+								// the last report. dtLastReport starts at zero ticks, so the first write
 								// always reports.
-								if (DateTime.Now - dateTime > new TimeSpan(0, 0, 0, 0, 250) || length2 == 0L)
+								if (DateTime.Now - dtLastReport > new TimeSpan(0, 0, 0, 0, 250) || lBytesLeft == 0L)
 								{
 									// BeginInvoke raises progress without waiting for the handler.
-									this.UploadProgressInner?.BeginInvoke(gsFile.fileSource, num7, length, 1, (long)num12, null, null);
-									dateTime = DateTime.Now;
-									num12 = 0;
+									this.UploadProgressInner?.BeginInvoke(gsFile.fileSource, lFilePosition, length, 1, (long)nBytesSinceReport, null, null);
+									dtLastReport = DateTime.Now;
+									nBytesSinceReport = 0;
 								}
 								this.ThrottleInner?.Invoke();
 								if (XSPManager._abortSignal)
@@ -308,9 +308,9 @@ namespace Timeline.Online
 								}
 								// Reaching the file length here means every byte was written, and
 								// a later abort then counts as success.
-								if (num7 == length)
+								if (lFilePosition == length)
 								{
-									flag3 = true;
+									bAllBytesSent = true;
 								}
 							}
 							if (XSPManager._abortSignal)
@@ -333,11 +333,11 @@ namespace Timeline.Online
 							{
 								// The body stream is closed before waiting for the response.
 								stream.Close();
-								this._logger.LogToFile("     XspManager UploadChunks GetResponse BEGIN " + num8, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+								this._logger.LogToFile("     XspManager UploadChunks GetResponse BEGIN " + nChunk, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
 								HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 								try
 								{
-									this._logger.LogToFile("     XspManager UploadChunks GetResponse END " + num8, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+									this._logger.LogToFile("     XspManager UploadChunks GetResponse END " + nChunk, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
 									WebHeaderCollection headers = httpWebResponse.Headers;
 									Stream responseStream = httpWebResponse.GetResponseStream();
 									try
@@ -345,7 +345,7 @@ namespace Timeline.Online
 										StreamReader streamReader = new StreamReader(responseStream, Encoding.UTF8);
 										try
 										{
-											string[] array2 = streamReader.ReadToEnd().Split(new string[]
+											string[] arrResponseParts = streamReader.ReadToEnd().Split(new string[]
 											{
 												"\r\n\r\n"
 											}, StringSplitOptions.None);
@@ -370,7 +370,7 @@ namespace Timeline.Online
 											}
 											// Machine info is read only from the last chunk's
 											// response, and a failure there is only logged.
-											if (flag4)
+											if (bLastChunk)
 											{
 												try
 												{
@@ -386,15 +386,15 @@ namespace Timeline.Online
 											if (headers["errorCode"] != null)
 											{
 												this._logger.LogToFile("     XspManager UploadChunks ErrorCode From Server: " + headers["errorCode"].ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-												text2 = headers["errorCode"];
-												text3 = headers["errorMessage"];
+												sErrorCode = headers["errorCode"];
+												sErrorMessage = headers["errorMessage"];
 												if (headers["correctOffset"] != null)
 												{
-													text4 = headers["correctOffset"];
+													sCorrectOffset = headers["correctOffset"];
 												}
 												if (headers["TimeDifference"] != null)
 												{
-													text5 = headers["TimeDifference"];
+													sTimeDifference = headers["TimeDifference"];
 												}
 											}
 											else
@@ -452,7 +452,7 @@ namespace Timeline.Online
 								{
 									httpWebRequest.Abort();
 								}
-								gsFile.offset = (long)num8 * (long)chunkSize;
+								gsFile.offset = (long)nChunk * (long)chunkSize;
 								this.SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID);
 							}
 							else
@@ -493,40 +493,40 @@ namespace Timeline.Online
 								stream.Close();
 								stream = null;
 							}
-							if (array != null)
+							if (arrChunk != null)
 							{
-								array = null;
+								arrChunk = null;
 							}
 							GC.Collect();
 						}
-						// num4 is what remains after this chunk. Both branches give length − (num8
-						// + 1) × chunkSize, e.g. 10,000,000 − 2 × 4,194,304 = 1,611,392 after
+						// lRemainingBytes is what remains after this chunk. Both branches give length −
+						// (nChunk + 1) × chunkSize, e.g. 10,000,000 − 2 × 4,194,304 = 1,611,392 after
 						// chunk 1.
-						if (num8 == 0)
+						if (nChunk == 0)
 						{
-							num4 = (long)comStreamWrapper.Length - (long)chunkSize;
+							lRemainingBytes = (long)comStreamWrapper.Length - (long)chunkSize;
 						}
 						else
 						{
-							num4 = (long)comStreamWrapper.Length - (long)(num8 + 1) * (long)chunkSize;
+							lRemainingBytes = (long)comStreamWrapper.Length - (long)(nChunk + 1) * (long)chunkSize;
 						}
-						if (!(text2 == "0"))
+						if (!(sErrorCode == "0"))
 						{
-							DalvoniaErrorCodes dalvoniaErrorCodes = (DalvoniaErrorCodes)Convert.ToInt32(text2);
+							DalvoniaErrorCodes dalvoniaErrorCodes = (DalvoniaErrorCodes)Convert.ToInt32(sErrorCode);
 							switch (dalvoniaErrorCodes)
 							{
 							case DalvoniaErrorCodes.InAuthCredentials://server 2001
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks AuthenticationError (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InAuthCredentials, text3);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InAuthCredentials, sErrorMessage);
 								return;
 							// Applies the server's TimeDifference, then restarts from the current
 							// chunk, counting the try like a network retry.
 							case DalvoniaErrorCodes.InvalidTimeStamp://server 4027
-								this._logger.LogToFile("     XspManager UploadChunks InvalidTimeStamp (Server Side): " + text5, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								base.FixTimeStamp(text5, this._TempFolder);
+								this._logger.LogToFile("     XspManager UploadChunks InvalidTimeStamp (Server Side): " + sTimeDifference, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								base.FixTimeStamp(sTimeDifference, this._TempFolder);
 								comStreamWrapper.Close();
-								gsFile.offset = (long)num8 * (long)chunkSize;
+								gsFile.offset = (long)nChunk * (long)chunkSize;
 								if (tries <= XSPManager._maxNumberToTry) this.SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID);
 								else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
 								return;
@@ -543,45 +543,45 @@ namespace Timeline.Online
 							case DalvoniaErrorCodes.AccountSoapExceptionCase://server 2017
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks Internal Exception (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase, text3);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionError://server 2012
 								// Cases that return without closing the file stream rely on the
 								// outer finally to dispose it.
 								this._logger.LogToFile("     XspManager UploadChunks MachineSuspended (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionError, text3);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionError, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase3://server 2003
 								this._logger.LogToFile("     XspManager UploadChunks AccountSuspended (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase3, text3);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase3, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.UserSuspended: //server 2005
 								this._logger.LogToFile("     XspManager UploadChunks UserSuspended (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.UserSuspended, text3);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.UserSuspended, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountExpired://server 2002
 								this._logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountExpired, text3);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountExpired, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase2: //server 2011
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks MachineQuotaExceeded (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase2, text3);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase2, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase4://server 2015
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks DeletedMachine (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase4, text3);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase4, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.UserQuotaException://server 2010
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks UserQuotaExceeded (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(text2), text3);
+								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(sErrorCode), sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase5://server 2004
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks AccountQuotaExceeded (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(text2), text3);
+								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(sErrorCode), sErrorMessage);
 								return;
 							// The server already holds this content, so the file counts as
 							// uploaded.
@@ -598,7 +598,7 @@ namespace Timeline.Online
 							}
 							comStreamWrapper.Close();
 							this._logger.LogToFile("     XspManager UploadChunks InternalException-Default case (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-							this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(text2), text3);
+							this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(sErrorCode), sErrorMessage);
 							return;
 						}
 						else
@@ -608,18 +608,18 @@ namespace Timeline.Online
 							// bytes for chunk 2. For files longer than one chunk, isLast normally
 							// becomes true here rather than in the branches at the top of the
 							// loop.
-							num6 += (long)num5;
-							if (num4 <= (long)chunkSize)
+							lChunkStart += (long)nChunkLength;
+							if (lRemainingBytes <= (long)chunkSize)
 							{
-								num5 = (int)num4;
-								flag4 = true;
+								nChunkLength = (int)lRemainingBytes;
+								bLastChunk = true;
 							}
 							// An abort seen after an accepted chunk still reports success when the
 							// whole file was written.
 							if (XSPManager._abortSignal)
 							{
 								comStreamWrapper.Close();
-								if (flag3)
+								if (bAllBytesSent)
 								{
 									this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
 								}
