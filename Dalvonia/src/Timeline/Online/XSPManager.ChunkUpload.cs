@@ -6,6 +6,7 @@ using System.Web.Services;
 using Dalvonia;
 using System.Threading;
 using LanreNor;
+using GenieLog;
 
 namespace Timeline.Online
 {
@@ -27,9 +28,9 @@ namespace Timeline.Online
 			}
 			// Thumbnails are read from fileSource; all other files from sBackupFileSource.
 			gsFile.sBackupFileSource = gsFile.IsThumbnail ? gsFile.fileSource : gsFile.sBackupFileSource;
-			this._logger.LogToFile("     XspManager UploadChunks ", (GenieLog.LogActionStatus)0, (GenieLog.LogActionType)1);
-			this._logger.LogToFile("     XspManager UploadChunks URI: " + serverName, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
-			this._logger.LogToFile("     XspManager UploadChunks fileName : " + gsFile.sBackupFileSource, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+			this._logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.None, LogActionType.Information);
+			this._logger.LogToFile("     XspManager UploadChunks URI: " + serverName, LogActionStatus.Start, LogActionType.Information);
+			this._logger.LogToFile("     XspManager UploadChunks fileName : " + gsFile.sBackupFileSource, LogActionStatus.Start, LogActionType.Information);
 			try
 			{
 				ComStreamWrapper comStreamWrapper;
@@ -54,7 +55,7 @@ namespace Timeline.Online
 					long lChunkStart = gsFile.offset / (long)chunkSize * (long)chunkSize;
 					long lFilePosition = 0L;
 					Uri requestUri = new Uri(serverName);
-					this._logger.LogToFile("     XspManager UploadChunks Number of Chunks: " + lChunksCount, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+					this._logger.LogToFile("     XspManager UploadChunks Number of Chunks: " + lChunksCount, LogActionStatus.Start, LogActionType.Information);
 					this._logger.LogToFile("Chunk Size: " + chunkSize);
 					string fileName = Path.GetFileName(gsFile.fileSource);
 					// Runs once for each remaining chunk. The second condition lets a zero-length
@@ -62,8 +63,8 @@ namespace Timeline.Online
 					// the last chunk with an empty body.
 					for (int nChunk = (int)lFirstChunk; nChunk < (int)lChunksCount || ((long)comStreamWrapper.Length == 0L && !bLastChunk); nChunk++)
 					{
-						this._logger.LogToFile("     XspManager UploadChunks First line in the loop ----------------------------------------------------------------------", (GenieLog.LogActionStatus)0, (GenieLog.LogActionType)1);
-						this._logger.LogToFile("     XspManager UploadChunks Chunk Number (0,1,2...): " + nChunk.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+						this._logger.LogToFile("     XspManager UploadChunks First line in the loop ----------------------------------------------------------------------", LogActionStatus.None, LogActionType.Information);
+						this._logger.LogToFile("     XspManager UploadChunks Chunk Number (0,1,2...): " + nChunk.ToString(), LogActionStatus.Start, LogActionType.Information);
 						// A new timestamp is taken for every chunk, and the passWord header below
 						// is built from it.
 						string timeStamp = GetTimeStamp();
@@ -86,7 +87,7 @@ namespace Timeline.Online
 							bLastChunk = true;
 							nChunkLength = (int)((long)comStreamWrapper.Length - (long)nChunk * (long)chunkSize);
 							arrChunk = new byte[nChunkLength];
-							this._logger.LogToFile("     XspManager UploadChunks / Sending LAST chunk", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+							this._logger.LogToFile("     XspManager UploadChunks / Sending LAST chunk", LogActionStatus.Start, LogActionType.Information);
 						}
 						// The buffer is always sized to nChunkLength, whichever branch above set it.
 						arrChunk = new byte[nChunkLength];
@@ -100,8 +101,8 @@ namespace Timeline.Online
 						// non-ASCII characters fit in an HTTP header.
 						bytes = Encoding.UTF8.GetBytes(gsFile.fileDestination);
 						string sFileNameBase64 = Convert.ToBase64String(bytes);
-						this._logger.LogToFile("     XspManager UploadChunks fileCompressedSize: " + gsFile.fileCompressedSize.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
-						this._logger.LogToFile("     XspManager UploadChunks fileUnCompressedSize: " + gsFile.fileUnCompressedSize.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+						this._logger.LogToFile("     XspManager UploadChunks fileCompressedSize: " + gsFile.fileCompressedSize.ToString(), LogActionStatus.Start, LogActionType.Information);
+						this._logger.LogToFile("     XspManager UploadChunks fileUnCompressedSize: " + gsFile.fileUnCompressedSize.ToString(), LogActionStatus.Start, LogActionType.Information);
 						try
 						{
 							httpWebRequest.Timeout = 3600000;
@@ -158,7 +159,7 @@ namespace Timeline.Online
 							httpWebRequest.Headers.Add("FileAttributes", gsFile.nFilesAttributes.ToString());
 							httpWebRequest.Headers.Add("UserID", sUserID);
 							httpWebRequest.Headers.Add("MachineID", sMachineID);
-							this._logger.LogToFile("     XspManager UploadChunks   ------------ FileModificationDate " + gsFile.lModificationDate.ToString(), (GenieLog.LogActionStatus)0, (GenieLog.LogActionType)1);
+							this._logger.LogToFile("     XspManager UploadChunks   ------------ FileModificationDate " + gsFile.lModificationDate.ToString(), LogActionStatus.None, LogActionType.Information);
 							httpWebRequest.Headers.Add("ModificationDate", gsFile.lModificationDate.ToString());
 							httpWebRequest.ContentLength = (long)arrChunk.Length;
 						}
@@ -168,11 +169,11 @@ namespace Timeline.Online
 							{
 								comStreamWrapper.Close();
 							}
-							this._logger.LogToFile("     XspManager UploadChunks Filling headers Exception  " + ex.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+							this._logger.LogToFile("     XspManager UploadChunks Filling headers Exception  " + ex.Message, LogActionStatus.Start, LogActionType.Error);
 							this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
 							return;
 						}
-						this._logger.LogToFile("     XspManager UploadChunks DONE Filling Headers", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+						this._logger.LogToFile("     XspManager UploadChunks DONE Filling Headers", LogActionStatus.Start, LogActionType.NONE);
 						string sErrorCode = string.Empty;
 						string sErrorMessage = string.Empty;
 						string sCorrectOffset = string.Empty;
@@ -200,9 +201,9 @@ namespace Timeline.Online
 							}
 							long lBytesLeft = stream.Length;
 							DateTime dtLastReport = new DateTime(0L);
-							this._logger.LogToFile("     XspManager UploadChunks request.GetRequestStream() START", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+							this._logger.LogToFile("     XspManager UploadChunks request.GetRequestStream() START", LogActionStatus.Start, LogActionType.NONE);
 							Stream requestStream = httpWebRequest.GetRequestStream();
-							this._logger.LogToFile("     XspManager UploadChunks request.GetRequestStream() END", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+							this._logger.LogToFile("     XspManager UploadChunks request.GetRequestStream() END", LogActionStatus.Start, LogActionType.NONE);
 							int nBytesSinceReport = 0;
 							while (lBytesLeft != 0L)
 							{
@@ -211,7 +212,7 @@ namespace Timeline.Online
 								// reports 4028.
 								if (XSPManager._abortSignal)
 								{
-									this._logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+									this._logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", LogActionStatus.Start, LogActionType.NONE);
 									comStreamWrapper.Close();
 									stream.Close();
 									if (httpWebRequest != null)
@@ -222,7 +223,7 @@ namespace Timeline.Online
 									{
 										this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
 									}
-									this._logger.LogToFile("     XspManager UploadChunks ", (GenieLog.LogActionStatus)1, (GenieLog.LogActionType)1);
+									this._logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.Normal, LogActionType.Information);
 									return;
 								}
 								try
@@ -242,7 +243,7 @@ namespace Timeline.Online
 									// one frame per try.
 									if (tries <= XSPManager._maxNumberToTry)
 									{
-										this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+										this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), LogActionStatus.Start, LogActionType.Exception);
 										Thread.Sleep(5000);
 										if (comStreamWrapper != null)
 										{
@@ -274,7 +275,7 @@ namespace Timeline.Online
 								}
 								catch (Exception ex3)
 								{
-									this._logger.LogToFile("     XspManager UploadChunks Exception while reading from memory stream ****** :" + ex3.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+									this._logger.LogToFile("     XspManager UploadChunks Exception while reading from memory stream ****** :" + ex3.Message, LogActionStatus.Start, LogActionType.Exception);
 								}
 								lFilePosition = lChunkStart + (long)nChunkBytesSent;
 								nBytesSinceReport += nBytesRead;
@@ -292,7 +293,7 @@ namespace Timeline.Online
 								this.ThrottleInner?.Invoke();
 								if (XSPManager._abortSignal)
 								{
-									this._logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+									this._logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", LogActionStatus.Start, LogActionType.NONE);
 									comStreamWrapper.Close();
 									stream.Close();
 									if (httpWebRequest != null)
@@ -303,7 +304,7 @@ namespace Timeline.Online
 									{
 										this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
 									}
-									this._logger.LogToFile("     XspManager UploadChunks ", (GenieLog.LogActionStatus)1, (GenieLog.LogActionType)1);
+									this._logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.Normal, LogActionType.Information);
 									return;
 								}
 								// Reaching the file length here means every byte was written, and
@@ -315,7 +316,7 @@ namespace Timeline.Online
 							}
 							if (XSPManager._abortSignal)
 							{
-								this._logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+								this._logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", LogActionStatus.Start, LogActionType.NONE);
 								comStreamWrapper.Close();
 								stream.Close();
 								if (httpWebRequest != null)
@@ -326,18 +327,18 @@ namespace Timeline.Online
 								{
 									this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
 								}
-								this._logger.LogToFile("     XspManager UploadChunks ", (GenieLog.LogActionStatus)1, (GenieLog.LogActionType)1);
+								this._logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.Normal, LogActionType.Information);
 								return;
 							}
 							else
 							{
 								// The body stream is closed before waiting for the response.
 								stream.Close();
-								this._logger.LogToFile("     XspManager UploadChunks GetResponse BEGIN " + nChunk, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+								this._logger.LogToFile("     XspManager UploadChunks GetResponse BEGIN " + nChunk, LogActionStatus.Start, LogActionType.NONE);
 								HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 								try
 								{
-									this._logger.LogToFile("     XspManager UploadChunks GetResponse END " + nChunk, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+									this._logger.LogToFile("     XspManager UploadChunks GetResponse END " + nChunk, LogActionStatus.Start, LogActionType.NONE);
 									WebHeaderCollection headers = httpWebResponse.Headers;
 									Stream responseStream = httpWebResponse.GetResponseStream();
 									try
@@ -357,12 +358,12 @@ namespace Timeline.Online
 												// affects the chunk result.
 												if (headers["UserFlags"] != null)
 												{
-													this._logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + headers["UserFlags"].ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+													this._logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + headers["UserFlags"].ToString(), LogActionStatus.Start, LogActionType.Error);
 													this.UserFlagsEventInner?.BeginInvoke(int.Parse(headers["UserFlags"].ToString()), null, null);
 												}
 												else
 												{
-													this._logger.LogToFile("     XspManager UploadChunks ErrorCode Flags is null from server", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+													this._logger.LogToFile("     XspManager UploadChunks ErrorCode Flags is null from server", LogActionStatus.Start, LogActionType.Error);
 												}
 											}
 											catch
@@ -378,14 +379,14 @@ namespace Timeline.Online
 												}
 												catch (Exception ex4)
 												{
-													this._logger.LogToFile("     XspManager UploadChunks failed to read used space from headers: " + ex4.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+													this._logger.LogToFile("     XspManager UploadChunks failed to read used space from headers: " + ex4.Message, LogActionStatus.Start, LogActionType.Error);
 												}
 											}
 											// Only errorCode decides the outcome below; "0" means
 											// the chunk was accepted.
 											if (headers["errorCode"] != null)
 											{
-												this._logger.LogToFile("     XspManager UploadChunks ErrorCode From Server: " + headers["errorCode"].ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+												this._logger.LogToFile("     XspManager UploadChunks ErrorCode From Server: " + headers["errorCode"].ToString(), LogActionStatus.Start, LogActionType.Error);
 												sErrorCode = headers["errorCode"];
 												sErrorMessage = headers["errorMessage"];
 												if (headers["correctOffset"] != null)
@@ -399,7 +400,7 @@ namespace Timeline.Online
 											}
 											else
 											{
-												this._logger.LogToFile("     XspManager UploadChunks / Missing ErrorCode from Server", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+												this._logger.LogToFile("     XspManager UploadChunks / Missing ErrorCode from Server", LogActionStatus.Start, LogActionType.Error);
 												comStreamWrapper.Close();
 												this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)2017, "Missing ErrorCode From XSP Server.");
 												return;
@@ -439,10 +440,10 @@ namespace Timeline.Online
 							{
 								httpWebRequest.Abort();
 							}
-							this._logger.LogToFile("     XspManager UploadChunks WebException: " + ex5.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+							this._logger.LogToFile("     XspManager UploadChunks WebException: " + ex5.Message, LogActionStatus.Start, LogActionType.Error);
 							if (tries <= XSPManager._maxNumberToTry)
 							{
-								this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+								this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), LogActionStatus.Start, LogActionType.Exception);
 								Thread.Sleep(5000);
 								if (comStreamWrapper != null)
 								{
@@ -464,13 +465,13 @@ namespace Timeline.Online
 						catch (IOException ex6)
 						{
 							comStreamWrapper.Close();
-							this._logger.LogToFile("     XspManager UploadChunks IOException " + ex6.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+							this._logger.LogToFile("     XspManager UploadChunks IOException " + ex6.Message, LogActionStatus.Start, LogActionType.Error);
 							this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
 							return;
 						}
 						catch (Exception ex7)
 						{
-							this._logger.LogToFile("     XspManager UploadChunks :" + ex7.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+							this._logger.LogToFile("     XspManager UploadChunks :" + ex7.Message, LogActionStatus.Start, LogActionType.Exception);
 							comStreamWrapper.Close();
 							// This branch matches the exact message text; any other message maps
 							// to 2017.
@@ -517,13 +518,13 @@ namespace Timeline.Online
 							{
 							case DalvoniaErrorCodes.InAuthCredentials://server 2001
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks AuthenticationError (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this._logger.LogToFile("     XspManager UploadChunks AuthenticationError (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InAuthCredentials, sErrorMessage);
 								return;
 							// Applies the server's TimeDifference, then restarts from the current
 							// chunk, counting the try like a network retry.
 							case DalvoniaErrorCodes.InvalidTimeStamp://server 4027
-								this._logger.LogToFile("     XspManager UploadChunks InvalidTimeStamp (Server Side): " + sTimeDifference, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this._logger.LogToFile("     XspManager UploadChunks InvalidTimeStamp (Server Side): " + sTimeDifference, LogActionStatus.Start, LogActionType.Error);
 								base.FixTimeStamp(sTimeDifference, this._TempFolder);
 								comStreamWrapper.Close();
 								gsFile.offset = (long)nChunk * (long)chunkSize;
@@ -532,72 +533,72 @@ namespace Timeline.Online
 								return;
 							case DalvoniaErrorCodes.IOError: //server 4003
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks IO Error (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this._logger.LogToFile("     XspManager UploadChunks IO Error (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
 								return;
 							case DalvoniaErrorCodes.AccessDenied: //server 4022
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks Access Denied (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this._logger.LogToFile("     XspManager UploadChunks Access Denied (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4022);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase://server 2017
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks Internal Exception (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this._logger.LogToFile("     XspManager UploadChunks Internal Exception (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionError://server 2012
 								// Cases that return without closing the file stream rely on the
 								// outer finally to dispose it.
-								this._logger.LogToFile("     XspManager UploadChunks MachineSuspended (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this._logger.LogToFile("     XspManager UploadChunks MachineSuspended (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionError, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase3://server 2003
-								this._logger.LogToFile("     XspManager UploadChunks AccountSuspended (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this._logger.LogToFile("     XspManager UploadChunks AccountSuspended (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase3, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.UserSuspended: //server 2005
-								this._logger.LogToFile("     XspManager UploadChunks UserSuspended (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this._logger.LogToFile("     XspManager UploadChunks UserSuspended (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.UserSuspended, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountExpired://server 2002
-								this._logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this._logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountExpired, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase2: //server 2011
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks MachineQuotaExceeded (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this._logger.LogToFile("     XspManager UploadChunks MachineQuotaExceeded (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase2, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase4://server 2015
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks DeletedMachine (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this._logger.LogToFile("     XspManager UploadChunks DeletedMachine (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase4, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.UserQuotaException://server 2010
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks UserQuotaExceeded (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this._logger.LogToFile("     XspManager UploadChunks UserQuotaExceeded (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(sErrorCode), sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase5://server 2004
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks AccountQuotaExceeded (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this._logger.LogToFile("     XspManager UploadChunks AccountQuotaExceeded (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(sErrorCode), sErrorMessage);
 								return;
 							// The server already holds this content, so the file counts as
 							// uploaded.
 							case DalvoniaErrorCodes.DedupExist://server 2020
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks DedupExist (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this._logger.LogToFile("     XspManager UploadChunks DedupExist (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase7://server 2022
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks UploadIDNotExists (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+								this._logger.LogToFile("     XspManager UploadChunks UploadIDNotExists (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)2022);
 								return;
 							}
 							comStreamWrapper.Close();
-							this._logger.LogToFile("     XspManager UploadChunks InternalException-Default case (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+							this._logger.LogToFile("     XspManager UploadChunks InternalException-Default case (Server Side)", LogActionStatus.Start, LogActionType.Error);
 							this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(sErrorCode), sErrorMessage);
 							return;
 						}
@@ -633,7 +634,7 @@ namespace Timeline.Online
 					}
 					// Every chunk was accepted.
 					comStreamWrapper.Close();
-					this._logger.LogToFile("     XspManager UploadChunks", (GenieLog.LogActionStatus)1, (GenieLog.LogActionType)1);
+					this._logger.LogToFile("     XspManager UploadChunks", LogActionStatus.Normal, LogActionType.Information);
 					this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
 				}
 				finally
@@ -646,10 +647,10 @@ namespace Timeline.Online
 			}
 			catch (WebException ex8)
 			{
-				this._logger.LogToFile("     XspManager UploadChunks WebException " + ex8.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+				this._logger.LogToFile("     XspManager UploadChunks WebException " + ex8.Message, LogActionStatus.Start, LogActionType.Exception);
 				if (tries <= XSPManager._maxNumberToTry)
 				{
-					this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+					this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), LogActionStatus.Start, LogActionType.Exception);
 					Thread.Sleep(5000);
 					this.SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID);
 				}
@@ -661,12 +662,12 @@ namespace Timeline.Online
 			catch (IOException ex9)
 			{
 				// Errors while opening or reading the local file end with 4003 and no retry.
-				this._logger.LogToFile("     XspManager UploadChunks IO Error " + ex9.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+				this._logger.LogToFile("     XspManager UploadChunks IO Error " + ex9.Message, LogActionStatus.Start, LogActionType.Exception);
 				this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
 			}
 			catch (Exception ex10)
 			{
-				this._logger.LogToFile("     XspManager UploadChunks : " + ex10.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+				this._logger.LogToFile("     XspManager UploadChunks : " + ex10.Message, LogActionStatus.Start, LogActionType.Exception);
 				this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)2017, ex10.Message);
 			}
 		}
