@@ -170,7 +170,7 @@ namespace Timeline.Online
 								comStreamWrapper.Close();
 							}
 							this._logger.LogToFile("     XspManager UploadChunks Filling headers Exception  " + ex.Message, LogActionStatus.Start, LogActionType.Error);
-							this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
+							this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.IoError);
 							return;
 						}
 						this._logger.LogToFile("     XspManager UploadChunks DONE Filling Headers", LogActionStatus.Start, LogActionType.NONE);
@@ -221,7 +221,7 @@ namespace Timeline.Online
 									}
 									if (!XSPManager._bPause)
 									{
-										this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
+										this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.FileAborted);
 									}
 									this._logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.Normal, LogActionType.Information);
 									return;
@@ -258,7 +258,7 @@ namespace Timeline.Online
 									}
 									else
 									{
-										this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)4025, ex2.Message.ToString());
+										this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex2.Message.ToString());
 									}
 									return;
 								}
@@ -302,7 +302,7 @@ namespace Timeline.Online
 									}
 									if (!XSPManager._bPause)
 									{
-										this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
+										this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.FileAborted);
 									}
 									this._logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.Normal, LogActionType.Information);
 									return;
@@ -325,7 +325,7 @@ namespace Timeline.Online
 								}
 								if (!XSPManager._bPause)
 								{
-									this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
+									this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.FileAborted);
 								}
 								this._logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.Normal, LogActionType.Information);
 								return;
@@ -402,7 +402,7 @@ namespace Timeline.Online
 											{
 												this._logger.LogToFile("     XspManager UploadChunks / Missing ErrorCode from Server", LogActionStatus.Start, LogActionType.Error);
 												comStreamWrapper.Close();
-												this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)2017, "Missing ErrorCode From XSP Server.");
+												this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, "Missing ErrorCode From XSP Server.");
 												return;
 											}
 										}
@@ -458,7 +458,7 @@ namespace Timeline.Online
 							}
 							else
 							{
-								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)4025, ex5.Message.ToString());
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex5.Message.ToString());
 							}
 							return;
 						}
@@ -466,7 +466,7 @@ namespace Timeline.Online
 						{
 							comStreamWrapper.Close();
 							this._logger.LogToFile("     XspManager UploadChunks IOException " + ex6.Message, LogActionStatus.Start, LogActionType.Error);
-							this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
+							this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.IoError);
 							return;
 						}
 						catch (Exception ex7)
@@ -477,11 +477,11 @@ namespace Timeline.Online
 							// to 2017.
 							if (ex7.Message == "Unable to connect to the remote server")
 							{
-								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)4025, ex7.Message.ToString());
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex7.Message.ToString());
 							}
 							else
 							{
-								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)2017, ex7.Message.ToString());
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, ex7.Message.ToString());
 							}
 							return;
 						}
@@ -534,12 +534,12 @@ namespace Timeline.Online
 							case DalvoniaErrorCodes.IOError: //server 4003
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks IO Error (Server Side)", LogActionStatus.Start, LogActionType.Error);
-								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
+								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.IoError);
 								return;
 							case DalvoniaErrorCodes.AccessDenied: //server 4022
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks Access Denied (Server Side)", LogActionStatus.Start, LogActionType.Error);
-								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4022);
+								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.AccessDenied);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase://server 2017
 								comStreamWrapper.Close();
@@ -589,12 +589,12 @@ namespace Timeline.Online
 							case DalvoniaErrorCodes.DedupExist://server 2020
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks DedupExist (Server Side)", LogActionStatus.Start, LogActionType.Error);
-								this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
+								this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, DalvoniaErrorCodes.Success);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase7://server 2022
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks UploadIDNotExists (Server Side)", LogActionStatus.Start, LogActionType.Error);
-								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)2022);
+								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.UploadIDNotExists);
 								return;
 							}
 							comStreamWrapper.Close();
@@ -622,11 +622,11 @@ namespace Timeline.Online
 								comStreamWrapper.Close();
 								if (bAllBytesSent)
 								{
-									this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
+									this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, DalvoniaErrorCodes.Success);
 								}
 								else if (!XSPManager._bPause)
 								{
-									this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
+									this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.FileAborted);
 								}
 								return;
 							}
@@ -635,7 +635,7 @@ namespace Timeline.Online
 					// Every chunk was accepted.
 					comStreamWrapper.Close();
 					this._logger.LogToFile("     XspManager UploadChunks", LogActionStatus.Normal, LogActionType.Information);
-					this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
+					this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, DalvoniaErrorCodes.Success);
 				}
 				finally
 				{
@@ -656,19 +656,19 @@ namespace Timeline.Online
 				}
 				else
 				{
-					this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)4025, ex8.Message);
+					this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex8.Message);
 				}
 			}
 			catch (IOException ex9)
 			{
 				// Errors while opening or reading the local file end with 4003 and no retry.
 				this._logger.LogToFile("     XspManager UploadChunks IO Error " + ex9.Message, LogActionStatus.Start, LogActionType.Exception);
-				this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
+				this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.IoError);
 			}
 			catch (Exception ex10)
 			{
 				this._logger.LogToFile("     XspManager UploadChunks : " + ex10.Message, LogActionStatus.Start, LogActionType.Exception);
-				this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)2017, ex10.Message);
+				this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, ex10.Message);
 			}
 		}
 
