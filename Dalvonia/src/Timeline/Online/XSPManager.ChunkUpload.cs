@@ -42,17 +42,17 @@ namespace Timeline.Online
 					bool bAllBytesSent = false;
 					// The chunk count rounds up. For example, 10,000,000 bytes at 4,194,304 per
 					// chunk gives 2.38, so 3 chunks.
-					long lChunksCount = (long)Math.Ceiling((double)((long)comStreamWrapper.Length / (double)chunkSize));
+					long lChunksCount = (long)Math.Ceiling(comStreamWrapper.Length / (double)chunkSize);
 					long lChunkOffset = gsFile.offset;
 					// A resume starts at the chunk that contains gsFile.offset. For example,
 					// offset 5,000,000 gives chunk 1 and lChunkStart = 4,194,304. lChunkStart is the
 					// start of the current chunk and the base for progress.
-					long lFirstChunk = gsFile.offset / (long)chunkSize;
+					long lFirstChunk = gsFile.offset / chunkSize;
 					long lRemainingBytes = 0L;
 					bool bLastChunk = false;
 					int nChunkLength = chunkSize;
-					long length = (long)comStreamWrapper.Length;
-					long lChunkStart = gsFile.offset / (long)chunkSize * (long)chunkSize;
+					long length = comStreamWrapper.Length;
+					long lChunkStart = gsFile.offset / chunkSize * chunkSize;
 					long lFilePosition = 0L;
 					Uri requestUri = new Uri(serverName);
 					this._logger.LogToFile("     XspManager UploadChunks Number of Chunks: " + lChunksCount, LogActionStatus.Start, LogActionType.Information);
@@ -61,7 +61,7 @@ namespace Timeline.Online
 					// Runs once for each remaining chunk. The second condition lets a zero-length
 					// file pass through the loop once, where the first branch below marks it as
 					// the last chunk with an empty body.
-					for (int nChunk = (int)lFirstChunk; nChunk < (int)lChunksCount || ((long)comStreamWrapper.Length == 0L && !bLastChunk); nChunk++)
+					for (int nChunk = (int)lFirstChunk; nChunk < (int)lChunksCount || (comStreamWrapper.Length == 0L && !bLastChunk); nChunk++)
 					{
 						this._logger.LogToFile("     XspManager UploadChunks First line in the loop ----------------------------------------------------------------------", LogActionStatus.None, LogActionType.Information);
 						this._logger.LogToFile("     XspManager UploadChunks Chunk Number (0,1,2...): " + nChunk.ToString(), LogActionStatus.Start, LogActionType.Information);
@@ -82,10 +82,10 @@ namespace Timeline.Online
 							nChunkLength = (int)length;
 							bLastChunk = true;
 						}
-						else if ((long)nChunk * (long)chunkSize + (long)nChunkLength >= (long)comStreamWrapper.Length)
+						else if ((long)nChunk * (long)chunkSize + nChunkLength >= comStreamWrapper.Length)
 						{
 							bLastChunk = true;
-							nChunkLength = (int)((long)comStreamWrapper.Length - (long)nChunk * (long)chunkSize);
+							nChunkLength = (int)(comStreamWrapper.Length - (long)nChunk * (long)chunkSize);
 							arrChunk = new byte[nChunkLength];
 							this._logger.LogToFile("     XspManager UploadChunks / Sending LAST chunk", LogActionStatus.Start, LogActionType.Information);
 						}
@@ -143,7 +143,7 @@ namespace Timeline.Online
 								httpWebRequest.Headers.Add("Action", "PutChunkedFile");
 							}
 							httpWebRequest.Headers.Add("TimeStamp", timeStamp);
-							httpWebRequest.Headers.Add("fileSize", ((long)comStreamWrapper.Length).ToString());
+							httpWebRequest.Headers.Add("fileSize", comStreamWrapper.Length.ToString());
 							httpWebRequest.Headers.Add("fileName", sFileNameBase64);
 							httpWebRequest.Headers.Add("fileCompressedSize", gsFile.fileCompressedSize.ToString());
 							httpWebRequest.Headers.Add("fileUnCompressedSize", gsFile.fileUnCompressedSize.ToString());
@@ -161,7 +161,7 @@ namespace Timeline.Online
 							httpWebRequest.Headers.Add("MachineID", sMachineID);
 							this._logger.LogToFile("     XspManager UploadChunks   ------------ FileModificationDate " + gsFile.lModificationDate.ToString(), LogActionStatus.None, LogActionType.Information);
 							httpWebRequest.Headers.Add("ModificationDate", gsFile.lModificationDate.ToString());
-							httpWebRequest.ContentLength = (long)arrChunk.Length;
+							httpWebRequest.ContentLength = arrChunk.Length;
 						}
 						catch (Exception ex)
 						{
@@ -268,7 +268,7 @@ namespace Timeline.Online
 								{
 									nChunkBytesSent += nBytesRead;
 								}
-								lBytesLeft -= (long)nBytesRead;
+								lBytesLeft -= nBytesRead;
 								try
 								{
 									nBytesRead = stream.Read(arrChunk, 0, nSliceSize);
@@ -277,7 +277,7 @@ namespace Timeline.Online
 								{
 									this._logger.LogToFile("     XspManager UploadChunks Exception while reading from memory stream ****** :" + ex3.Message, LogActionStatus.Start, LogActionType.Exception);
 								}
-								lFilePosition = lChunkStart + (long)nChunkBytesSent;
+								lFilePosition = lChunkStart + nChunkBytesSent;
 								nBytesSinceReport += nBytesRead;
 								// Progress is reported at most every 250 ms, plus once when the
 								// chunk is fully written. nBytesSinceReport holds the bytes sent since
@@ -286,7 +286,7 @@ namespace Timeline.Online
 								if (DateTime.Now - dtLastReport > new TimeSpan(0, 0, 0, 0, 250) || lBytesLeft == 0L)
 								{
 									// BeginInvoke raises progress without waiting for the handler.
-									this.UploadProgressInner?.BeginInvoke(gsFile.fileSource, lFilePosition, length, 1, (long)nBytesSinceReport, null, null);
+									this.UploadProgressInner?.BeginInvoke(gsFile.fileSource, lFilePosition, length, 1, nBytesSinceReport, null, null);
 									dtLastReport = DateTime.Now;
 									nBytesSinceReport = 0;
 								}
@@ -505,11 +505,11 @@ namespace Timeline.Online
 						// chunk 1.
 						if (nChunk == 0)
 						{
-							lRemainingBytes = (long)comStreamWrapper.Length - (long)chunkSize;
+							lRemainingBytes = comStreamWrapper.Length - chunkSize;
 						}
 						else
 						{
-							lRemainingBytes = (long)comStreamWrapper.Length - (long)(nChunk + 1) * (long)chunkSize;
+							lRemainingBytes = comStreamWrapper.Length - (long)(nChunk + 1) * (long)chunkSize;
 						}
 						if (!(sErrorCode == "0"))
 						{
@@ -609,8 +609,8 @@ namespace Timeline.Online
 							// bytes for chunk 2. For files longer than one chunk, isLast normally
 							// becomes true here rather than in the branches at the top of the
 							// loop.
-							lChunkStart += (long)nChunkLength;
-							if (lRemainingBytes <= (long)chunkSize)
+							lChunkStart += nChunkLength;
+							if (lRemainingBytes <= chunkSize)
 							{
 								nChunkLength = (int)lRemainingBytes;
 								bLastChunk = true;
