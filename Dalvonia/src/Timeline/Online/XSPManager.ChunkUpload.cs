@@ -230,7 +230,7 @@ namespace Timeline.Online
 								{
 									requestStream.Write(arrChunk, 0, nBytesRead);
 								}
-								catch (IOException ex2)
+								catch (IOException ex)
 								{
 									comStreamWrapper.Close();
 									if (httpWebRequest != null)
@@ -258,7 +258,7 @@ namespace Timeline.Online
 									}
 									else
 									{
-										this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex2.Message.ToString());
+										this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex.Message.ToString());
 									}
 									return;
 								}
@@ -273,9 +273,9 @@ namespace Timeline.Online
 								{
 									nBytesRead = stream.Read(arrChunk, 0, nSliceSize);
 								}
-								catch (Exception ex3)
+								catch (Exception ex)
 								{
-									this._logger.LogToFile("     XspManager UploadChunks Exception while reading from memory stream ****** :" + ex3.Message, LogActionStatus.Start, LogActionType.Exception);
+									this._logger.LogToFile("     XspManager UploadChunks Exception while reading from memory stream ****** :" + ex.Message, LogActionStatus.Start, LogActionType.Exception);
 								}
 								lFilePosition = lChunkStart + nChunkBytesSent;
 								nBytesSinceReport += nBytesRead;
@@ -377,9 +377,9 @@ namespace Timeline.Online
 												{
 													this.ParseMachineInfo(headers);
 												}
-												catch (Exception ex4)
+												catch (Exception ex)
 												{
-													this._logger.LogToFile("     XspManager UploadChunks failed to read used space from headers: " + ex4.Message, LogActionStatus.Start, LogActionType.Error);
+													this._logger.LogToFile("     XspManager UploadChunks failed to read used space from headers: " + ex.Message, LogActionStatus.Start, LogActionType.Error);
 												}
 											}
 											// Only errorCode decides the outcome below; "0" means
@@ -433,14 +433,14 @@ namespace Timeline.Online
 								}
 							}
 						}
-						catch (WebException ex5)
+						catch (WebException ex)
 						{
 							comStreamWrapper.Close();
 							if (httpWebRequest != null)
 							{
 								httpWebRequest.Abort();
 							}
-							this._logger.LogToFile("     XspManager UploadChunks WebException: " + ex5.Message, LogActionStatus.Start, LogActionType.Error);
+							this._logger.LogToFile("     XspManager UploadChunks WebException: " + ex.Message, LogActionStatus.Start, LogActionType.Error);
 							if (tries <= XSPManager._maxNumberToTry)
 							{
 								this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), LogActionStatus.Start, LogActionType.Exception);
@@ -458,30 +458,30 @@ namespace Timeline.Online
 							}
 							else
 							{
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex5.Message.ToString());
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex.Message.ToString());
 							}
 							return;
 						}
-						catch (IOException ex6)
+						catch (IOException ex)
 						{
 							comStreamWrapper.Close();
-							this._logger.LogToFile("     XspManager UploadChunks IOException " + ex6.Message, LogActionStatus.Start, LogActionType.Error);
+							this._logger.LogToFile("     XspManager UploadChunks IOException " + ex.Message, LogActionStatus.Start, LogActionType.Error);
 							this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.IoError);
 							return;
 						}
-						catch (Exception ex7)
+						catch (Exception ex)
 						{
-							this._logger.LogToFile("     XspManager UploadChunks :" + ex7.Message, LogActionStatus.Start, LogActionType.Exception);
+							this._logger.LogToFile("     XspManager UploadChunks :" + ex.Message, LogActionStatus.Start, LogActionType.Exception);
 							comStreamWrapper.Close();
 							// This branch matches the exact message text; any other message maps
 							// to 2017.
-							if (ex7.Message == "Unable to connect to the remote server")
+							if (ex.Message == "Unable to connect to the remote server")
 							{
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex7.Message.ToString());
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex.Message.ToString());
 							}
 							else
 							{
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, ex7.Message.ToString());
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, ex.Message.ToString());
 							}
 							return;
 						}
@@ -513,8 +513,8 @@ namespace Timeline.Online
 						}
 						if (!(sErrorCode == "0"))
 						{
-							DalvoniaErrorCodes dalvoniaErrorCodes = (DalvoniaErrorCodes)Convert.ToInt32(sErrorCode);
-							switch (dalvoniaErrorCodes)
+							DalvoniaErrorCodes enumErrorCode = (DalvoniaErrorCodes)Convert.ToInt32(sErrorCode);
+							switch (enumErrorCode)
 							{
 							case DalvoniaErrorCodes.InAuthCredentials://server 2001
 								comStreamWrapper.Close();
@@ -645,9 +645,9 @@ namespace Timeline.Online
 					}
 				}
 			}
-			catch (WebException ex8)
+			catch (WebException ex)
 			{
-				this._logger.LogToFile("     XspManager UploadChunks WebException " + ex8.Message, LogActionStatus.Start, LogActionType.Exception);
+				this._logger.LogToFile("     XspManager UploadChunks WebException " + ex.Message, LogActionStatus.Start, LogActionType.Exception);
 				if (tries <= XSPManager._maxNumberToTry)
 				{
 					this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), LogActionStatus.Start, LogActionType.Exception);
@@ -656,19 +656,19 @@ namespace Timeline.Online
 				}
 				else
 				{
-					this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex8.Message);
+					this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex.Message);
 				}
 			}
-			catch (IOException ex9)
+			catch (IOException ex)
 			{
 				// Errors while opening or reading the local file end with 4003 and no retry.
-				this._logger.LogToFile("     XspManager UploadChunks IO Error " + ex9.Message, LogActionStatus.Start, LogActionType.Exception);
+				this._logger.LogToFile("     XspManager UploadChunks IO Error " + ex.Message, LogActionStatus.Start, LogActionType.Exception);
 				this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.IoError);
 			}
-			catch (Exception ex10)
+			catch (Exception ex)
 			{
-				this._logger.LogToFile("     XspManager UploadChunks : " + ex10.Message, LogActionStatus.Start, LogActionType.Exception);
-				this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, ex10.Message);
+				this._logger.LogToFile("     XspManager UploadChunks : " + ex.Message, LogActionStatus.Start, LogActionType.Exception);
+				this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, ex.Message);
 			}
 		}
 
