@@ -202,20 +202,20 @@ namespace Timeline.Online
                 _logger.LogToFile("     XspManager Upload Full Files ManualSerialization/StringBuilder End", LogActionStatus.STATUS_MESSAGE, LogActionType.ACTION_OTHER);
                 _logger.LogToFile("     XspManager Upload Full Files filesToUpload/Serialized: " + InfoSerialized.ToString(), LogActionStatus.STATUS_MESSAGE, LogActionType.ACTION_OTHER);
                 dataStream = new MemoryStream();
-                byte[] bTmp1 = System.Text.Encoding.UTF8.GetBytes(InfoSerialized.ToString());
-                dataStream.Write(bTmp1, 0, bTmp1.Length);
+                byte[] arrFilesXml = System.Text.Encoding.UTF8.GetBytes(InfoSerialized.ToString());
+                dataStream.Write(arrFilesXml, 0, arrFilesXml.Length);
                 // File bodies are appended in the same order as gsFiles, so they match the offsets
                 // written into the XML. A file that changes size between the two passes makes the
                 // offsets wrong.
-                foreach (OnlineHandlerBase.GSFile m_gsFile in gsFiles)
+                foreach (OnlineHandlerBase.GSFile gsfileToSend in gsFiles)
                 {
-                    byte[] b_Temp = ConvFileToByte(LinuxToWindows(m_gsFile.fileSource));
-                    dataStream.Write(b_Temp, 0, b_Temp.Length);
+                    byte[] arrFileBytes = ConvFileToByte(LinuxToWindows(gsfileToSend.fileSource));
+                    dataStream.Write(arrFileBytes, 0, arrFileBytes.Length);
                 }
 
 
-                Uri url1 = new Uri(serverName);
-                HttpWebRequest uploadrequest = (HttpWebRequest)WebRequest.Create(url1);
+                Uri uri = new Uri(serverName);
+                HttpWebRequest uploadrequest = (HttpWebRequest)WebRequest.Create(uri);
                 uploadrequest.Method = "POST";
                 uploadrequest.Timeout = 3600000;
                 uploadrequest.Headers.Add("Email", userName);
@@ -224,7 +224,7 @@ namespace Timeline.Online
                 uploadrequest.Headers.Add("Password", SH1(userName, password, timeStamp));
                 // Tells the server where the XML header ends and the file bytes begin. This is the
                 // UTF-8 byte count, which can differ from the string length.
-                uploadrequest.Headers.Add("FilesXMLLength", bTmp1.Length.ToString());
+                uploadrequest.Headers.Add("FilesXMLLength", arrFilesXml.Length.ToString());
                 uploadrequest.Headers.Add("machineName", machineName);
                 uploadrequest.Headers.Add("MachineGUID", GUID);
                 uploadrequest.Headers.Add("TimeStamp", timeStamp);
@@ -359,15 +359,15 @@ namespace Timeline.Online
                         try
                         {
                             string[] separatingStrings = { "\r\n\r\n" };
-                            string[] strArray1 = null;
+                            string[] arrResponseParts = null;
 
-                            strArray1 = responseContentsTxt.Split(separatingStrings, System.StringSplitOptions.None);
+                            arrResponseParts = responseContentsTxt.Split(separatingStrings, System.StringSplitOptions.None);
 
-                            xmldoc.LoadXml(strArray1[0]);
+                            xmldoc.LoadXml(arrResponseParts[0]);
                         }
-                        catch (Exception ex554)
+                        catch (Exception ex)
                         {
-                            _logger.LogToFile("     XspManager UploadFullFiles Error while reading Deleted Files : " + ex554.Message, LogActionStatus.STATUS_MESSAGE, LogActionType.ACTION_OTHER);
+                            _logger.LogToFile("     XspManager UploadFullFiles Error while reading Deleted Files : " + ex.Message, LogActionStatus.STATUS_MESSAGE, LogActionType.ACTION_OTHER);
                         }
 
                     }
