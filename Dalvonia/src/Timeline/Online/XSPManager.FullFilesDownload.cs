@@ -30,23 +30,23 @@ namespace Timeline.Online
                 string[] fileDestination = new string[gsFiles.Length];
                 int k = 0, j = 0;
                 String serverFolder = null;
-                string fs = string.Empty;
+                string sFilesXml = string.Empty;
 
-                foreach (GSFile filesPath in gsFiles)
+                foreach (GSFile gsFile in gsFiles)
                 {
                     if (serverFolder == null)
-                        serverFolder = filesPath.fileDestination;
+                        serverFolder = gsFile.fileDestination;
 
-                    fileSource[k] = filesPath.fileSource;
-                    fileDestination[j] = filesPath.fileDestination;
-                    fs += "<File><Source>" + XmlConvert.EncodeLocalName(LinuxToWindows(filesPath.fileSource.ToString())) + "</Source><Destination>" + XmlConvert.EncodeLocalName(LinuxToWindows(filesPath.fileDestination.ToString())) + "</Destination><FileHash>" + XmlConvert.EncodeLocalName(filesPath.fileHash.ToString()) + "</FileHash><fileCompressedSize>" + XmlConvert.EncodeLocalName(filesPath.fileCompressedSize.ToString()) + "</fileCompressedSize><fileUnCompressedSize>" + XmlConvert.EncodeLocalName(filesPath.fileUnCompressedSize.ToString()) + "</fileUnCompressedSize></File>";
+                    fileSource[k] = gsFile.fileSource;
+                    fileDestination[j] = gsFile.fileDestination;
+                    sFilesXml += "<File><Source>" + XmlConvert.EncodeLocalName(LinuxToWindows(gsFile.fileSource.ToString())) + "</Source><Destination>" + XmlConvert.EncodeLocalName(LinuxToWindows(gsFile.fileDestination.ToString())) + "</Destination><FileHash>" + XmlConvert.EncodeLocalName(gsFile.fileHash.ToString()) + "</FileHash><fileCompressedSize>" + XmlConvert.EncodeLocalName(gsFile.fileCompressedSize.ToString()) + "</fileCompressedSize><fileUnCompressedSize>" + XmlConvert.EncodeLocalName(gsFile.fileUnCompressedSize.ToString()) + "</fileUnCompressedSize></File>";
                     k++;
                     j++;
                 }
 
                 StringBuilder strXML = new StringBuilder();
                 strXML.Append("<?xml version='1.0' encoding='utf-8'?>");
-                strXML.Append("<Files>" + fs + "</Files>");
+                strXML.Append("<Files>" + sFilesXml + "</Files>");
 
                 _logger.LogToFile("     XspManager Download Full Files XML # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # #", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
                 _logger.LogToFile("     XspManager Download Full Files XML Cliend to Server: " + strXML.ToString(), LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
@@ -140,9 +140,9 @@ namespace Timeline.Online
                                 if (ictl < intBuffer)
                                     intBuffer = ictl;
 
-                                long bfn = totalRead;
+                                long lTotalRead = totalRead;
 
-                                DownloadProgressInner?.Invoke(serverFolder, bfn, Convert.ToInt32(strctl), fileSource.Length, BytesRead);
+                                DownloadProgressInner?.Invoke(serverFolder, lTotalRead, Convert.ToInt32(strctl), fileSource.Length, BytesRead);
 
                                 ThrottleInner?.Invoke();
 
@@ -163,7 +163,7 @@ namespace Timeline.Online
                         }
 
 
-                        int isZero = 0;
+                        int nErrorCode = 0;
                         if (headers["errorCode"] == null)
                         {
                             ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, "Missing ErrorCode From XSP Server.");
@@ -171,11 +171,11 @@ namespace Timeline.Online
                             return;
                         }
 
-                        isZero = Convert.ToInt32(headers["errorCode"].ToString());
+                        nErrorCode = Convert.ToInt32(headers["errorCode"].ToString());
 
                         string errorMessage = headers["errorMessage"].ToString();
 
-                        string errorCode = isZero.ToString();
+                        string errorCode = nErrorCode.ToString();
 
                         string strTimestampMisMatch = string.Empty;
 
@@ -239,9 +239,9 @@ namespace Timeline.Online
                                     GSFile[] serverResponse = DeserializeGSFiles(val);
 
                                     long totalSize = 0;
-                                    foreach (GSFile subOfFiles in serverResponse)
+                                    foreach (GSFile oFile in serverResponse)
                                     {
-                                        totalSize += subOfFiles.fileSize;
+                                        totalSize += oFile.fileSize;
                                     }
 
                                     int sizeOfArray = serverResponse.Length;
@@ -261,20 +261,20 @@ namespace Timeline.Online
                                     msAllFilesStream.Write(bufferFinal, counter, (Int32)totalSize);
                                     msAllFilesStream.Position = 0;
 
-                                    object[] zperfileContent = new object[serverResponse.Length];
+                                    object[] arrFilesContent = new object[serverResponse.Length];
 
                                     for (int fileIndex = 0; fileIndex < serverResponse.Length; fileIndex++)
                                     {
                                         if (serverResponse[fileIndex].errorCode == 0)
                                         {
-                                            byte[] zperiFile = new byte[(int)serverResponse[fileIndex].fileSize];
-                                            msAllFilesStream.Read(zperiFile, 0, (int)serverResponse[fileIndex].fileSize);
-                                            zperfileContent[fileIndex] = zperiFile;
+                                            byte[] arrFileBytes = new byte[(int)serverResponse[fileIndex].fileSize];
+                                            msAllFilesStream.Read(arrFileBytes, 0, (int)serverResponse[fileIndex].fileSize);
+                                            arrFilesContent[fileIndex] = arrFileBytes;
                                         }
                                         else
                                         {
-                                            byte[] zperiFile = new byte[0];
-                                            zperfileContent[fileIndex] = zperiFile;
+                                            byte[] arrFileBytes = new byte[0];
+                                            arrFilesContent[fileIndex] = arrFileBytes;
                                         }
                                     }
 
@@ -283,7 +283,7 @@ namespace Timeline.Online
                                     _logger.LogToFile("     XspManager DownloadFullFiles START Writing on HD", LogActionStatus.LOG_INFO, LogActionType.LOG_OTHER);
 
                                     /*-- Start of writing on disk --*/
-                                    for (int i = 0; i < zperfileContent.Length; i++)
+                                    for (int i = 0; i < arrFilesContent.Length; i++)
                                     {
                                         if (Convert.ToInt32(serverResponse[i].errorCode) == 0)
                                         {
@@ -293,7 +293,7 @@ namespace Timeline.Online
                                                 Directory.CreateDirectory(fileDirectory);
                                             }
 
-                                            byte[] pFile = (byte[])zperfileContent[readerCounter];
+                                            byte[] pFile = (byte[])arrFilesContent[readerCounter];
 
                                             using (FileStream writter = new FileStream(LinuxToWindows(fileDestination[i].ToString()), FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                                             {
@@ -484,7 +484,7 @@ namespace Timeline.Online
                     WebHeaderCollection headers = response.Headers;
                     int errorCode = Convert.ToInt32(headers["errorCode"].ToString());
                     string errorMessage = headers["errorMessage"].ToString();
-                    string errorC = errorCode.ToString();
+                    string errorCodeString = errorCode.ToString();
                     string strctl = headers["Content-Length"];
 
                     Int32 ictl = Convert.ToInt32(strctl);
@@ -505,8 +505,8 @@ namespace Timeline.Online
                                     {
                                         MachineStatusInfoInner?.Invoke(default(MachineStatusInfo));
                                     }
-                                    _logger.LogToFile("     XspManager Delete ErrorCode: " + errorC, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_FILE);
-                                    switch ((DalvoniaErrorCodes)Convert.ToInt32(errorC))
+                                    _logger.LogToFile("     XspManager Delete ErrorCode: " + errorCodeString, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_FILE);
+                                    switch ((DalvoniaErrorCodes)Convert.ToInt32(errorCodeString))
                                     {
                                         case DalvoniaErrorCodes.CLIENT_ON_PROGRESS_OPERATION_SUCCESS:
                                             {
@@ -552,8 +552,8 @@ namespace Timeline.Online
                                             }
                                         default:
                                             {
-                                                _logger.LogToFile("     XspManager Delete (Server Side) : " + errorC, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                                                ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(errorC), errorMessage);
+                                                _logger.LogToFile("     XspManager Delete (Server Side) : " + errorCodeString, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                                                ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(errorCodeString), errorMessage);
                                                 break;
                                             }
                                     }
