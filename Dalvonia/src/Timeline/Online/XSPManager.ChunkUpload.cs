@@ -14,13 +14,13 @@ namespace Timeline.Online
 	{
 		private void SendChunkes(string serverName, string userName, string password, string machineName, string GUID, int chunkSize, int bufferSize, OnlineHandlerBase.GSFile gsFile, int tries, string sMachineID, string sUserID)
 		{
-			bool bClientCompression = Convert.ToBoolean(gsFile.nFileFlags & 2u);//Client compression
-			bool bServerDecompression = Convert.ToBoolean(gsFile.nFileFlags & 4u);//Server decompression
+			bool bClientCompression = Convert.ToBoolean(gsFile.nFileFlags & (uint)Dalvonia.BackupManager.FileFlags.FlagsNumbers.Compressed);//Client compression
+			bool bEncrypted = Convert.ToBoolean(gsFile.nFileFlags & (uint)Dalvonia.BackupManager.FileFlags.FlagsNumbers.Encrypted);//Encrypted
 			if(!gsFile.isDalvoniaDataArchive)
 			{
-				// Files compressed by the client but not expanded by the server take the
-				// on-the-fly compression path. Data archives never take it.
-				if (bClientCompression && !bServerDecompression)
+				// Files to be compressed that are not encrypted take the on-the-fly
+				// compression path. Data archives never take it.
+				if (bClientCompression && !bEncrypted)
 				{
 					UploadCompressdOntheFlyChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, sMachineID, sUserID);
 					return;

@@ -56,7 +56,7 @@ namespace Timeline.Online
                 SharedWin32.SHCreateStreamOnFile(gsFile.sBackupFileSource, 32u, ref streamPtr);
                 fsSource = new ComStreamWrapper(streamPtr);
                 long lSourceLength = fsSource.Length;
-                OntheflyZipStreamClass oZipStream = new OntheflyZipStreamClass(Convert.ToBoolean(gsFile.nFileFlags & 4u));
+                OntheflyZipStreamClass oZipStream = new OntheflyZipStreamClass(Convert.ToBoolean(gsFile.nFileFlags & (uint)Dalvonia.BackupManager.FileFlags.FlagsNumbers.Encrypted));
                 CompressedFileInfo oInfo = new CompressedFileInfo(gsFile.fileSource, 0, 0, 0, gsFile.fileHash);
                 long lCompressedOffset = 0;
                 byte[] arrBuffer = new byte[bufferSize];
