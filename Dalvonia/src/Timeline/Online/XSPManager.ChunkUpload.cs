@@ -78,7 +78,6 @@ namespace Timeline.Online
 						// A file shorter than one chunk goes as a single chunk marked last.
 						if (nChunkLength > length)
 						{
-							arrChunk = new byte[length];
 							nChunkLength = (int)length;
 							bLastChunk = true;
 						}
@@ -86,7 +85,6 @@ namespace Timeline.Online
 						{
 							bLastChunk = true;
 							nChunkLength = (int)(comStreamWrapper.Length - (long)nChunk * (long)chunkSize);
-							arrChunk = new byte[nChunkLength];
 							this._logger.LogToFile("     XspManager UploadChunks / Sending LAST chunk", LogActionStatus.Start, LogActionType.Information);
 						}
 						// The buffer is always sized to nChunkLength, whichever branch above set it.

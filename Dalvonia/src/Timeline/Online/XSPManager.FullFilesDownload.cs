@@ -140,9 +140,7 @@ namespace Timeline.Online
                                 if (ictl < intBuffer)
                                     intBuffer = ictl;
 
-                                long lTotalRead = totalRead;
-
-                                DownloadProgressInner?.Invoke(serverFolder, lTotalRead, Convert.ToInt32(strctl), fileSource.Length, BytesRead);
+                                DownloadProgressInner?.Invoke(serverFolder, totalRead, Convert.ToInt32(strctl), fileSource.Length, BytesRead);
 
                                 ThrottleInner?.Invoke();
 
@@ -163,7 +161,6 @@ namespace Timeline.Online
                         }
 
 
-                        int nErrorCode = 0;
                         if (headers["errorCode"] == null)
                         {
                             ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, "Missing ErrorCode From XSP Server.");
@@ -171,7 +168,7 @@ namespace Timeline.Online
                             return;
                         }
 
-                        nErrorCode = Convert.ToInt32(headers["errorCode"].ToString());
+                        int nErrorCode = Convert.ToInt32(headers["errorCode"].ToString());
 
                         string errorMessage = headers["errorMessage"].ToString();
 

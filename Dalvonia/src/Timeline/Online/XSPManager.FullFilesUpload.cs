@@ -359,9 +359,7 @@ namespace Timeline.Online
                         try
                         {
                             string[] separatingStrings = { "\r\n\r\n" };
-                            string[] arrResponseParts = null;
-
-                            arrResponseParts = responseContentsTxt.Split(separatingStrings, System.StringSplitOptions.None);
+                            string[] arrResponseParts = responseContentsTxt.Split(separatingStrings, System.StringSplitOptions.None);
 
                             xmldoc.LoadXml(arrResponseParts[0]);
                         }
