@@ -120,10 +120,10 @@ namespace Timeline.Online
                 File.Delete(stateFile);           
 
             // FileMode.Create replaces any earlier state for the same file.
-            using (FileStream fs2 = new FileStream(Settings.GetInstance()._DalvoniaPaths.OnlineTempPath + Path.DirectorySeparatorChar + HashGenerator.sComputeHashForString(ofile._sFileName) + "_CompressedFileInfo.xml", FileMode.Create, FileAccess.ReadWrite))
+            using (FileStream fs = new FileStream(Settings.GetInstance()._DalvoniaPaths.OnlineTempPath + Path.DirectorySeparatorChar + HashGenerator.sComputeHashForString(ofile._sFileName) + "_CompressedFileInfo.xml", FileMode.Create, FileAccess.ReadWrite))
             {
-                XmlSerializer sFile = new XmlSerializer(typeof(CompressedFileInfo));
-                sFile.Serialize(fs2, ofile);
+                XmlSerializer oSerializer = new XmlSerializer(typeof(CompressedFileInfo));
+                oSerializer.Serialize(fs, ofile);
             }
 
         }
@@ -139,21 +139,21 @@ namespace Timeline.Online
             {
                 string stateFile = Path.Combine(Settings.GetInstance()._DalvoniaPaths.OnlineTempPath, HashGenerator.sComputeHashForString(sFilePath) + "_Remaing.dat");
                 string stateFileInfo = Settings.GetInstance()._DalvoniaPaths.OnlineTempPath + Path.DirectorySeparatorChar + HashGenerator.sComputeHashForString(sFilePath) + "_CompressedFileInfo.xml";
-                CompressedFileInfo _oSerFileInfo = new CompressedFileInfo(sFilePath, 0, 0, 0, "");
+                CompressedFileInfo oFileInfo = new CompressedFileInfo(sFilePath, 0, 0, 0, "");
                 if (!File.Exists(stateFileInfo))
                 {
-                    oSerFileInfo = _oSerFileInfo;
+                    oSerFileInfo = oFileInfo;
                     return new MemoryStream();
                 }
-                using (FileStream s = new FileStream(stateFileInfo, FileMode.Open))
+                using (FileStream fs = new FileStream(stateFileInfo, FileMode.Open))
                 {
-                    XmlSerializer sFile = new XmlSerializer(typeof(CompressedFileInfo));
-                    XmlTextReader reader = new XmlTextReader(s);
+                    XmlSerializer oSerializer = new XmlSerializer(typeof(CompressedFileInfo));
+                    XmlTextReader reader = new XmlTextReader(fs);
                     // Rejecting DTDs stops the state XML from pulling in external entities.
                     reader.DtdProcessing = DtdProcessing.Prohibit;
 
-                    _oSerFileInfo = (CompressedFileInfo)sFile.Deserialize(reader);
-                    oSerFileInfo = _oSerFileInfo;
+                    oFileInfo = (CompressedFileInfo)oSerializer.Deserialize(reader);
+                    oSerFileInfo = oFileInfo;
                 }                
                 oRetBytes = new MemoryStream();
                  
