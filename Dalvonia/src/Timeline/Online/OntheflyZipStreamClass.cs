@@ -56,7 +56,6 @@ namespace Timeline.Online
             // length and position reflect the data written so far.
             oZipStream.Flush();
             oCompressedOutputStream.Flush();
-            buffer = null;
             
         }
 
