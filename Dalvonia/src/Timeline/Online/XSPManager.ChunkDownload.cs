@@ -51,8 +51,7 @@ namespace Timeline.Online
 
                             // preparing fileName to be a Base64
                             _logger.LogToFile("     XspManager DownloadChunks converting fileName to Base64 START " , LogActionStatus.Success, LogActionType.Order);
-                            byte[] bytes = new byte[file.Key.Length];
-                            bytes = Encoding.UTF8.GetBytes(file.Key);
+                            byte[] bytes = Encoding.UTF8.GetBytes(file.Key);
                             string fileName = Convert.ToBase64String(bytes);
                             _logger.LogToFile("     XspManager DownloadChunks converting fileName to Base64 END " , LogActionStatus.Success, LogActionType.Order);
                             enter = false;
@@ -224,7 +223,7 @@ namespace Timeline.Online
                                                 {
                                                     File.Delete(file.Value);
                                                     _logger.LogToFile("     XspManager Download Chunks IoError (Server Side)", LogActionStatus.Success, LogActionType.NormalOperation);
-                                                    IAsyncResult ar1 = ProgressDownloadSingleCompleteInner?.BeginInvoke(file.Value.ToString(), false, DalvoniaErrorCodes.XSP_IoError,0, null, null);
+                                                    ProgressDownloadSingleCompleteInner?.BeginInvoke(file.Value.ToString(), false, DalvoniaErrorCodes.XSP_IoError,0, null, null);
                                                     return;
                                                 }
                                             case DalvoniaErrorCodes.XSP_InternalException:

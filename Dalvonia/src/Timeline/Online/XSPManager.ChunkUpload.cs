@@ -94,10 +94,9 @@ namespace Timeline.Online
 						lChunkOffset = (long)nChunk * (long)chunkSize;
 						comStreamWrapper.Seek(lChunkOffset, SeekOrigin.Begin);
 						comStreamWrapper.Read(arrChunk, 0, nChunkLength);
-						byte[] bytes = new byte[gsFile.fileDestination.Length];
 						// The destination path is sent as base64 of its UTF-8 bytes so that
 						// non-ASCII characters fit in an HTTP header.
-						bytes = Encoding.UTF8.GetBytes(gsFile.fileDestination);
+						byte[] bytes = Encoding.UTF8.GetBytes(gsFile.fileDestination);
 						string sFileNameBase64 = Convert.ToBase64String(bytes);
 						this._logger.LogToFile("     XspManager UploadChunks fileCompressedSize: " + gsFile.fileCompressedSize.ToString(), LogActionStatus.Start, LogActionType.Information);
 						this._logger.LogToFile("     XspManager UploadChunks fileUnCompressedSize: " + gsFile.fileUnCompressedSize.ToString(), LogActionStatus.Start, LogActionType.Information);

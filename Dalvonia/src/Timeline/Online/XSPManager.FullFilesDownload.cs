@@ -450,8 +450,7 @@ namespace Timeline.Online
 
 
 
-                HttpWebRequest httpWebRequest = null;
-                httpWebRequest = (HttpWebRequest)WebRequest.Create(serverName);
+                HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(serverName);
                 httpWebRequest.Accept = "*/*";
                 httpWebRequest.Timeout = 3600000;
                 httpWebRequest.Headers.Add("BuildNumber", _BuildNumber.ToString());

@@ -195,8 +195,7 @@ namespace Timeline.Online
                     sourceFiles[j - 1] = gsfileSourceInput.fileSource;
                     fsSource.Close();
                 }
-                string InfoSerialized = string.Empty;
-                InfoSerialized = "<?xml version='1.0' encoding='utf-8'?>";
+                string InfoSerialized = "<?xml version='1.0' encoding='utf-8'?>";
                 _logger.LogToFile("     XspManager Upload Full Files ManualSerialization/StringBuilder Start", LogActionStatus.STATUS_MESSAGE, LogActionType.ACTION_OTHER);
                 InfoSerialized += ManualSerialization(newGSFiles);
                 _logger.LogToFile("     XspManager Upload Full Files ManualSerialization/StringBuilder End", LogActionStatus.STATUS_MESSAGE, LogActionType.ACTION_OTHER);

@@ -68,9 +68,7 @@ namespace Timeline.Online
                 
                 
                 // create a handled web request
-                HttpWebRequest request = null;
-
-                request = (HttpWebRequest)WebRequest.Create(serverName);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(serverName);
 
                 request.Accept = "*/*";
                 // Timeout is in milliseconds, so 3600000 is one hour. It covers both
@@ -307,9 +305,7 @@ namespace Timeline.Online
 
 
                 // create a handled web request
-                HttpWebRequest request = null;
-
-                request = (HttpWebRequest)WebRequest.Create(serverName);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(serverName);
 
                 request.Accept = "*/*";
                 request.Timeout = 3600000;
