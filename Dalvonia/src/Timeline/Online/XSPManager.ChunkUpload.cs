@@ -717,22 +717,22 @@ namespace Timeline.Online
 			while (count_in_bytes < chunkSize)
 			{
 				// No read runs past actualLength.
-				int itemp = oInputStream.Read(bytes, local_src_offset, bytes.Length + count_in_bytes > actualLength ? (int)(actualLength - count_in_bytes) : bytes.Length);
-				count_in_bytes += itemp;
-				if (itemp == 0)
+				int nRead = oInputStream.Read(bytes, local_src_offset, bytes.Length + count_in_bytes > actualLength ? (int)(actualLength - count_in_bytes) : bytes.Length);
+				count_in_bytes += nRead;
+				if (nRead == 0)
 				{
 					oOutputStream.Flush();
 					break;
 				}
-				oOutputStream.Write(bytes, local_dst_offset, itemp);
+				oOutputStream.Write(bytes, local_dst_offset, nRead);
 			}
 			
-			byte[] bytes2 = new byte[32768];
-			int count_in_bytes2;
-			while ((count_in_bytes2 = oInputStream.Read(bytes2, 0, bytes.Length + count_in_bytes > actualLength ? (int)(actualLength - count_in_bytes) : bytes.Length)) > 0)
+			byte[] arrRestBuffer = new byte[32768];
+			int nRestRead;
+			while ((nRestRead = oInputStream.Read(arrRestBuffer, 0, bytes.Length + count_in_bytes > actualLength ? (int)(actualLength - count_in_bytes) : bytes.Length)) > 0)
 			{
-				oRemainingStream.Write(bytes2, 0, count_in_bytes2);
-				count_in_bytes += count_in_bytes2;				
+				oRemainingStream.Write(arrRestBuffer, 0, nRestRead);
+				count_in_bytes += nRestRead;				
 			}
 		    
             oRemainingStream.Seek(0, System.IO.SeekOrigin.Begin);
