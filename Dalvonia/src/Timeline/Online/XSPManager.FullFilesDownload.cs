@@ -222,18 +222,18 @@ namespace Timeline.Online
                                     }
                                     MemoryStream xmlstream = new MemoryStream();
                                     xmlstream.Write(bufferFinal, 0, counter - 2);
-                                    string val = Encoding.UTF8.GetString(xmlstream.ToArray());
+                                    string sResponseXml = Encoding.UTF8.GetString(xmlstream.ToArray());
 
                                     _logger.LogToFile("     XspManager Download Full Files XML # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # #", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                                    _logger.LogToFile("     XspManager Download Full Files XML Server to Client: " + val, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
+                                    _logger.LogToFile("     XspManager Download Full Files XML Server to Client: " + sResponseXml, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
                                     _logger.LogToFile("     XspManager Download Full Files XML # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # #", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
 
 
-                                    XmlDocument x = new XmlDocument();
-                                    x.XmlResolver = null;
-                                    x.LoadXml(val);
+                                    XmlDocument xResponse = new XmlDocument();
+                                    xResponse.XmlResolver = null;
+                                    xResponse.LoadXml(sResponseXml);
 
-                                    GSFile[] serverResponse = DeserializeGSFiles(val);
+                                    GSFile[] serverResponse = DeserializeGSFiles(sResponseXml);
 
                                     long totalSize = 0;
                                     foreach (GSFile oFile in serverResponse)

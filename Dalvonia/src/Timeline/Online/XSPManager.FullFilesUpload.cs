@@ -419,21 +419,21 @@ namespace Timeline.Online
                         // The File elements are matched to input files by position. A response
                         // with more File elements than files sent overflows isSent. Missing
                         // elements leave the rest at false and the default error code.
-                        int i = xmldoc.GetElementsByTagName("File").Count;
-                        for (int j1 = 0; j1 < i; j1++)
+                        int nFilesCount = xmldoc.GetElementsByTagName("File").Count;
+                        for (int nFile = 0; nFile < nFilesCount; nFile++)
                         {
-                            if (System.Convert.ToInt32(xmldoc.GetElementsByTagName("File")[j1].InnerText.Trim()) == (int)DalvoniaErrorCodes.Success)
+                            if (System.Convert.ToInt32(xmldoc.GetElementsByTagName("File")[nFile].InnerText.Trim()) == (int)DalvoniaErrorCodes.Success)
                             {
-                                isSent[j1] = true;
+                                isSent[nFile] = true;
                             }
                             else
                             {
-                                isSent[j1] = false;
+                                isSent[nFile] = false;
                             }
                             // A File element whose text is not an integer throws FormatException
                             // here. It is caught by the general handler below and reported as
                             // InternalError.
-                            errorCodes[j1] = (DalvoniaErrorCodes)System.Convert.ToInt32(xmldoc.GetElementsByTagName("File")[j1].InnerText.Trim());
+                            errorCodes[nFile] = (DalvoniaErrorCodes)System.Convert.ToInt32(xmldoc.GetElementsByTagName("File")[nFile].InnerText.Trim());
                         }
                         // MaxActualSizes is never filled in this method, so every entry stays
                         // zero.
