@@ -285,7 +285,7 @@ namespace Timeline.Online
                     long lLengthSent = dataStream.Length;
                     using (Stream stream = uploadrequest.GetRequestStream())
                     {
-                        int iShownPercentage = 0;
+                        int nBytesReadAfterFirst = 0;
                         while (lLength != 0)
                         {
                             stream.Write(memStreamAsByteArray, 0, sentBytes);
@@ -296,7 +296,7 @@ namespace Timeline.Online
                             // leaves lLength unchanged.
                             sentBytes = dataStream.Read(memStreamAsByteArray, 0, sentBytes);
                             totalSentNow = totalSentBeforeCurrent + totalSentBytes;
-                            iShownPercentage = iShownPercentage + sentBytes;
+                            nBytesReadAfterFirst = nBytesReadAfterFirst + sentBytes;
                             if (sentBytes > 0)
                             {
                                 UploadProgressInner?.Invoke(sCurrentFileName, totalSentNow, lLengthSent, gsFiles.Length, sentBytes);
