@@ -141,7 +141,7 @@ namespace Timeline.Online
                                         int byteRed = 0;
                                         
 
-                                        DateTime _lastTime = new DateTime(0);
+                                        DateTime dtLastReport = new DateTime(0);
                                         int sizeReadSinceLast = 0;
                                       
                                         while (tempChunkSize != 0)
@@ -176,10 +176,10 @@ namespace Timeline.Online
                                             currentOffset = chunkOffSet + byteRed;
 
                                             sizeReadSinceLast += read;
-                                            if (DateTime.Now - _lastTime > new TimeSpan(0, 0, 0, 0, 250) || tempChunkSize == 0)
+                                            if (DateTime.Now - dtLastReport > new TimeSpan(0, 0, 0, 0, 250) || tempChunkSize == 0)
                                             {
                                                 DownloadProgressInner?.Invoke(file.Value.ToString(), currentOffset, fileSize, 1, sizeReadSinceLast);
-                                                _lastTime = DateTime.Now;
+                                                dtLastReport = DateTime.Now;
                                                 sizeReadSinceLast = 0;
                                             }
 
