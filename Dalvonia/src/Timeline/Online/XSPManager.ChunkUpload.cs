@@ -407,7 +407,7 @@ namespace Timeline.Online
 										{
 											if (streamReader != null)
 											{
-												((IDisposable)streamReader).Dispose();
+												streamReader.Dispose();
 											}
 										}
 										responseStream.Close();
@@ -416,7 +416,7 @@ namespace Timeline.Online
 									{
 										if (responseStream != null)
 										{
-											((IDisposable)responseStream).Dispose();
+											responseStream.Dispose();
 										}
 									}
 									httpWebResponse.Close();
@@ -638,7 +638,7 @@ namespace Timeline.Online
 				{
 					if (comStreamWrapper != null)
 					{
-						((IDisposable)comStreamWrapper).Dispose();
+						comStreamWrapper.Dispose();
 					}
 				}
 			}
