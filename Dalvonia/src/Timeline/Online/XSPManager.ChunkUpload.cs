@@ -6,6 +6,7 @@ using System.Web.Services;
 using Dalvonia;
 using System.Threading;
 using LanreNor;
+using GenieLog;
 
 namespace Timeline.Online
 {
@@ -13,13 +14,13 @@ namespace Timeline.Online
 	{
 		private void SendChunkes(string serverName, string userName, string password, string machineName, string GUID, int chunkSize, int bufferSize, OnlineHandlerBase.GSFile gsFile, int tries, string sMachineID, string sUserID)
 		{
-			bool flag = Convert.ToBoolean(gsFile.nFileFlags & 2u);//Client compression
-			bool flag2 = Convert.ToBoolean(gsFile.nFileFlags & 4u);//Server decompression
+			bool bClientCompression = Convert.ToBoolean(gsFile.nFileFlags & (uint)Dalvonia.BackupManager.FileFlags.FlagsNumbers.Compressed);//Client compression
+			bool bEncrypted = Convert.ToBoolean(gsFile.nFileFlags & (uint)Dalvonia.BackupManager.FileFlags.FlagsNumbers.Encrypted);//Encrypted
 			if(!gsFile.isDalvoniaDataArchive)
 			{
-				// Files compressed by the client but not expanded by the server take the
-				// on-the-fly compression path. Data archives never take it.
-				if (flag && !flag2)
+				// Files to be compressed that are not encrypted take the on-the-fly
+				// compression path. Data archives never take it.
+				if (bClientCompression && !bEncrypted)
 				{
 					UploadCompressdOntheFlyChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, sMachineID, sUserID);
 					return;
@@ -27,9 +28,9 @@ namespace Timeline.Online
 			}
 			// Thumbnails are read from fileSource; all other files from sBackupFileSource.
 			gsFile.sBackupFileSource = gsFile.IsThumbnail ? gsFile.fileSource : gsFile.sBackupFileSource;
-			this._logger.LogToFile("     XspManager UploadChunks ", (GenieLog.LogActionStatus)0, (GenieLog.LogActionType)1);
-			this._logger.LogToFile("     XspManager UploadChunks URI: " + serverName, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
-			this._logger.LogToFile("     XspManager UploadChunks fileName : " + gsFile.sBackupFileSource, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+			this._logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.None, LogActionType.Information);
+			this._logger.LogToFile("     XspManager UploadChunks URI: " + serverName, LogActionStatus.Start, LogActionType.Information);
+			this._logger.LogToFile("     XspManager UploadChunks fileName : " + gsFile.sBackupFileSource, LogActionStatus.Start, LogActionType.Information);
 			try
 			{
 				ComStreamWrapper comStreamWrapper;
@@ -38,32 +39,32 @@ namespace Timeline.Online
 				comStreamWrapper = new ComStreamWrapper(streamPtr);
 				try
 				{
-					bool flag3 = false;
+					bool bAllBytesSent = false;
 					// The chunk count rounds up. For example, 10,000,000 bytes at 4,194,304 per
 					// chunk gives 2.38, so 3 chunks.
-					long num = (long)Math.Ceiling((double)((long)comStreamWrapper.Length / (double)chunkSize));
-					long num2 = gsFile.offset;
+					long lChunksCount = (long)Math.Ceiling(comStreamWrapper.Length / (double)chunkSize);
+					long lChunkOffset = gsFile.offset;
 					// A resume starts at the chunk that contains gsFile.offset. For example,
-					// offset 5,000,000 gives chunk 1 and num6 = 4,194,304. num6 is the start of
-					// the current chunk and the base for progress.
-					long num3 = gsFile.offset / (long)chunkSize;
-					long num4 = 0L;
-					bool flag4 = false;
-					int num5 = chunkSize;
-					long length = (long)comStreamWrapper.Length;
-					long num6 = gsFile.offset / (long)chunkSize * (long)chunkSize;
-					long num7 = 0L;
+					// offset 5,000,000 gives chunk 1 and lChunkStart = 4,194,304. lChunkStart is the
+					// start of the current chunk and the base for progress.
+					long lFirstChunk = gsFile.offset / chunkSize;
+					long lRemainingBytes = 0L;
+					bool bLastChunk = false;
+					int nChunkLength = chunkSize;
+					long length = comStreamWrapper.Length;
+					long lChunkStart = gsFile.offset / chunkSize * chunkSize;
+					long lFilePosition = 0L;
 					Uri requestUri = new Uri(serverName);
-					this._logger.LogToFile("     XspManager UploadChunks Number of Chunks: " + num, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+					this._logger.LogToFile("     XspManager UploadChunks Number of Chunks: " + lChunksCount, LogActionStatus.Start, LogActionType.Information);
 					this._logger.LogToFile("Chunk Size: " + chunkSize);
 					string fileName = Path.GetFileName(gsFile.fileSource);
 					// Runs once for each remaining chunk. The second condition lets a zero-length
 					// file pass through the loop once, where the first branch below marks it as
 					// the last chunk with an empty body.
-					for (int num8 = (int)num3; num8 < (int)num || ((long)comStreamWrapper.Length == 0L && !flag4); num8++)
+					for (int nChunk = (int)lFirstChunk; nChunk < (int)lChunksCount || (comStreamWrapper.Length == 0L && !bLastChunk); nChunk++)
 					{
-						this._logger.LogToFile("     XspManager UploadChunks First line in the loop ----------------------------------------------------------------------", (GenieLog.LogActionStatus)0, (GenieLog.LogActionType)1);
-						this._logger.LogToFile("     XspManager UploadChunks Chunk Number (0,1,2...): " + num8.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+						this._logger.LogToFile("     XspManager UploadChunks First line in the loop ----------------------------------------------------------------------", LogActionStatus.None, LogActionType.Information);
+						this._logger.LogToFile("     XspManager UploadChunks Chunk Number (0,1,2...): " + nChunk.ToString(), LogActionStatus.Start, LogActionType.Information);
 						// A new timestamp is taken for every chunk, and the passWord header below
 						// is built from it.
 						string timeStamp = GetTimeStamp();
@@ -73,35 +74,32 @@ namespace Timeline.Online
 						httpWebRequest.KeepAlive = true;
 						httpWebRequest.Accept = "*/*";
 						httpWebRequest.UserAgent = "User-Agent: Mozilla/4.0 (compatible; MSIE 8.0; Windows NT 6.1; Trident/4.0; SLCC2; .NET CLR 2.0.50727; .NET CLR 3.5.30729; .NET CLR 3.0.30729; Media Center PC 6.0; InfoPath.2; Alexa Toolbar)";
-						byte[] array;
+						byte[] arrChunk;
 						// A file shorter than one chunk goes as a single chunk marked last.
-						if (num5 > length)
+						if (nChunkLength > length)
 						{
-							array = new byte[length];
-							num5 = (int)length;
-							flag4 = true;
+							nChunkLength = (int)length;
+							bLastChunk = true;
 						}
-						else if ((long)num8 * (long)chunkSize + (long)num5 >= (long)comStreamWrapper.Length)
+						else if ((long)nChunk * (long)chunkSize + nChunkLength >= comStreamWrapper.Length)
 						{
-							flag4 = true;
-							num5 = (int)((long)comStreamWrapper.Length - (long)num8 * (long)chunkSize);
-							array = new byte[num5];
-							this._logger.LogToFile("     XspManager UploadChunks / Sending LAST chunk", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+							bLastChunk = true;
+							nChunkLength = (int)(comStreamWrapper.Length - (long)nChunk * (long)chunkSize);
+							this._logger.LogToFile("     XspManager UploadChunks / Sending LAST chunk", LogActionStatus.Start, LogActionType.Information);
 						}
-						// The buffer is always sized to num5, whichever branch above set it.
-						array = new byte[num5];
+						// The buffer is always sized to nChunkLength, whichever branch above set it.
+						arrChunk = new byte[nChunkLength];
 						// chunkOffset is always a chunk boundary, so a resume or retry resends the
 						// whole chunk that was in flight.
-						num2 = (long)num8 * (long)chunkSize;
-						comStreamWrapper.Seek(num2, SeekOrigin.Begin);
-						comStreamWrapper.Read(array, 0, num5);
-						byte[] bytes = new byte[gsFile.fileDestination.Length];
+						lChunkOffset = (long)nChunk * (long)chunkSize;
+						comStreamWrapper.Seek(lChunkOffset, SeekOrigin.Begin);
+						comStreamWrapper.Read(arrChunk, 0, nChunkLength);
 						// The destination path is sent as base64 of its UTF-8 bytes so that
 						// non-ASCII characters fit in an HTTP header.
-						bytes = Encoding.UTF8.GetBytes(gsFile.fileDestination);
-						string text = Convert.ToBase64String(bytes);
-						this._logger.LogToFile("     XspManager UploadChunks fileCompressedSize: " + gsFile.fileCompressedSize.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
-						this._logger.LogToFile("     XspManager UploadChunks fileUnCompressedSize: " + gsFile.fileUnCompressedSize.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)1);
+						byte[] bytes = Encoding.UTF8.GetBytes(gsFile.fileDestination);
+						string sFileNameBase64 = Convert.ToBase64String(bytes);
+						this._logger.LogToFile("     XspManager UploadChunks fileCompressedSize: " + gsFile.fileCompressedSize.ToString(), LogActionStatus.Start, LogActionType.Information);
+						this._logger.LogToFile("     XspManager UploadChunks fileUnCompressedSize: " + gsFile.fileUnCompressedSize.ToString(), LogActionStatus.Start, LogActionType.Information);
 						try
 						{
 							httpWebRequest.Timeout = 3600000;
@@ -142,13 +140,13 @@ namespace Timeline.Online
 								httpWebRequest.Headers.Add("Action", "PutChunkedFile");
 							}
 							httpWebRequest.Headers.Add("TimeStamp", timeStamp);
-							httpWebRequest.Headers.Add("fileSize", ((long)comStreamWrapper.Length).ToString());
-							httpWebRequest.Headers.Add("fileName", text);
+							httpWebRequest.Headers.Add("fileSize", comStreamWrapper.Length.ToString());
+							httpWebRequest.Headers.Add("fileName", sFileNameBase64);
 							httpWebRequest.Headers.Add("fileCompressedSize", gsFile.fileCompressedSize.ToString());
 							httpWebRequest.Headers.Add("fileUnCompressedSize", gsFile.fileUnCompressedSize.ToString());
 							httpWebRequest.Headers.Add("isSystemFile", gsFile.isSystemFile.ToString());
-							httpWebRequest.Headers.Add("chunkOffset", num2.ToString());
-							httpWebRequest.Headers.Add("isLast", flag4.ToString());
+							httpWebRequest.Headers.Add("chunkOffset", lChunkOffset.ToString());
+							httpWebRequest.Headers.Add("isLast", bLastChunk.ToString());
 							httpWebRequest.Headers.Add("FileFlags", gsFile.nFileFlags.ToString());
 							httpWebRequest.Headers.Add("FileHash", gsFile.fileHash.ToString());
 							httpWebRequest.Headers.Add("IsThumbnail", gsFile.IsThumbnail.ToString());
@@ -158,9 +156,9 @@ namespace Timeline.Online
 							httpWebRequest.Headers.Add("FileAttributes", gsFile.nFilesAttributes.ToString());
 							httpWebRequest.Headers.Add("UserID", sUserID);
 							httpWebRequest.Headers.Add("MachineID", sMachineID);
-							this._logger.LogToFile("     XspManager UploadChunks   ------------ FileModificationDate " + gsFile.lModificationDate.ToString(), (GenieLog.LogActionStatus)0, (GenieLog.LogActionType)1);
+							this._logger.LogToFile("     XspManager UploadChunks   ------------ FileModificationDate " + gsFile.lModificationDate.ToString(), LogActionStatus.None, LogActionType.Information);
 							httpWebRequest.Headers.Add("ModificationDate", gsFile.lModificationDate.ToString());
-							httpWebRequest.ContentLength = (long)array.Length;
+							httpWebRequest.ContentLength = arrChunk.Length;
 						}
 						catch (Exception ex)
 						{
@@ -168,50 +166,50 @@ namespace Timeline.Online
 							{
 								comStreamWrapper.Close();
 							}
-							this._logger.LogToFile("     XspManager UploadChunks Filling headers Exception  " + ex.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-							this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
+							this._logger.LogToFile("     XspManager UploadChunks Filling headers Exception  " + ex.Message, LogActionStatus.Start, LogActionType.Error);
+							this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.IoError);
 							return;
 						}
-						this._logger.LogToFile("     XspManager UploadChunks DONE Filling Headers", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
-						string text2 = string.Empty;
-						string text3 = string.Empty;
-						string text4 = string.Empty;
-						string text5 = string.Empty;
-						// The memory stream wraps the same array it reads into, so each Read moves
-						// the next slice of the chunk to the front of array, and every Write sends
+						this._logger.LogToFile("     XspManager UploadChunks DONE Filling Headers", LogActionStatus.Start, LogActionType.NONE);
+						string sErrorCode = string.Empty;
+						string sErrorMessage = string.Empty;
+						string sCorrectOffset = string.Empty;
+						string sTimeDifference = string.Empty;
+						// The memory stream wraps arrChunk, the array it reads into, so each Read moves
+						// the next slice of the chunk to the front of arrChunk, and every Write sends
 						// from index 0. The bytes it overwrites have already been written to the
 						// request by then.
-						Stream stream = new MemoryStream(array);
+						Stream stream = new MemoryStream(arrChunk);
 						try
 						{
-							int num9 = 0;
-							int num10 = 0;
+							int nBytesRead = 0;
+							int nChunkBytesSent = 0;
 							// The slice is bufferSize bytes, cut down to the chunk length when
 							// bufferSize is larger.
-							int num11 = bufferSize;
-							if (num11 < array.Length)
+							int nSliceSize = bufferSize;
+							if (nSliceSize < arrChunk.Length)
 							{
-								num9 = stream.Read(array, 0, num11);
+								nBytesRead = stream.Read(arrChunk, 0, nSliceSize);
 							}
 							else
 							{
-								num9 = stream.Read(array, 0, array.Length);
-								num11 = array.Length;
+								nBytesRead = stream.Read(arrChunk, 0, arrChunk.Length);
+								nSliceSize = arrChunk.Length;
 							}
-							long length2 = stream.Length;
-							DateTime dateTime = new DateTime(0L);
-							this._logger.LogToFile("     XspManager UploadChunks request.GetRequestStream() START", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+							long lBytesLeft = stream.Length;
+							DateTime dtLastReport = new DateTime(0L);
+							this._logger.LogToFile("     XspManager UploadChunks request.GetRequestStream() START", LogActionStatus.Start, LogActionType.NONE);
 							Stream requestStream = httpWebRequest.GetRequestStream();
-							this._logger.LogToFile("     XspManager UploadChunks request.GetRequestStream() END", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
-							int num12 = 0;
-							while (length2 != 0L)
+							this._logger.LogToFile("     XspManager UploadChunks request.GetRequestStream() END", LogActionStatus.Start, LogActionType.NONE);
+							int nBytesSinceReport = 0;
+							while (lBytesLeft != 0L)
 							{
 								// _abortSignal covers both abort and pause. When _bPause is set
 								// the upload stops without a failure callback; a plain abort
 								// reports 4028.
 								if (XSPManager._abortSignal)
 								{
-									this._logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+									this._logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", LogActionStatus.Start, LogActionType.NONE);
 									comStreamWrapper.Close();
 									stream.Close();
 									if (httpWebRequest != null)
@@ -220,16 +218,16 @@ namespace Timeline.Online
 									}
 									if (!XSPManager._bPause)
 									{
-										this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
+										this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.FileAborted);
 									}
-									this._logger.LogToFile("     XspManager UploadChunks ", (GenieLog.LogActionStatus)1, (GenieLog.LogActionType)1);
+									this._logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.Normal, LogActionType.Information);
 									return;
 								}
 								try
 								{
-									requestStream.Write(array, 0, num9);
+									requestStream.Write(arrChunk, 0, nBytesRead);
 								}
-								catch (IOException ex2)
+								catch (IOException ex)
 								{
 									comStreamWrapper.Close();
 									if (httpWebRequest != null)
@@ -242,7 +240,7 @@ namespace Timeline.Online
 									// one frame per try.
 									if (tries <= XSPManager._maxNumberToTry)
 									{
-										this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+										this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), LogActionStatus.Start, LogActionType.Exception);
 										Thread.Sleep(5000);
 										if (comStreamWrapper != null)
 										{
@@ -252,47 +250,47 @@ namespace Timeline.Online
 										{
 											httpWebRequest.Abort();
 										}
-										gsFile.offset = (long)num8 * (long)chunkSize;
+										gsFile.offset = (long)nChunk * (long)chunkSize;
 										this.SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID);
 									}
 									else
 									{
-										this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)4025, ex2.Message.ToString());
+										this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex.Message.ToString());
 									}
 									return;
 								}
-								// num10 counts the bytes of this chunk already written, and num7
-								// adds the chunk start to give the position within the file.
-								if (num10 < num5)
+								// nChunkBytesSent counts the bytes of this chunk already written, and
+								// lFilePosition adds the chunk start to give the position within the file.
+								if (nChunkBytesSent < nChunkLength)
 								{
-									num10 += num9;
+									nChunkBytesSent += nBytesRead;
 								}
-								length2 -= (long)num9;
+								lBytesLeft -= nBytesRead;
 								try
 								{
-									num9 = stream.Read(array, 0, num11);
+									nBytesRead = stream.Read(arrChunk, 0, nSliceSize);
 								}
-								catch (Exception ex3)
+								catch (Exception ex)
 								{
-									this._logger.LogToFile("     XspManager UploadChunks Exception while reading from memory stream ****** :" + ex3.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+									this._logger.LogToFile("     XspManager UploadChunks Exception while reading from memory stream ****** :" + ex.Message, LogActionStatus.Start, LogActionType.Exception);
 								}
-								num7 = num6 + (long)num10;
-								num12 += num9;
+								lFilePosition = lChunkStart + nChunkBytesSent;
+								nBytesSinceReport += nBytesRead;
 								// Progress is reported at most every 250 ms, plus once when the
-								// chunk is fully written. num12 holds the bytes sent since the
-								// last report. dateTime starts at zero ticks, so the first write
+								// chunk is fully written. nBytesSinceReport holds the bytes sent since
+								// the last report. dtLastReport starts at zero ticks, so the first write
 								// always reports.
-								if (DateTime.Now - dateTime > new TimeSpan(0, 0, 0, 0, 250) || length2 == 0L)
+								if (DateTime.Now - dtLastReport > new TimeSpan(0, 0, 0, 0, 250) || lBytesLeft == 0L)
 								{
 									// BeginInvoke raises progress without waiting for the handler.
-									this.UploadProgressInner?.BeginInvoke(gsFile.fileSource, num7, length, 1, (long)num12, null, null);
-									dateTime = DateTime.Now;
-									num12 = 0;
+									this.UploadProgressInner?.BeginInvoke(gsFile.fileSource, lFilePosition, length, 1, nBytesSinceReport, null, null);
+									dtLastReport = DateTime.Now;
+									nBytesSinceReport = 0;
 								}
 								this.ThrottleInner?.Invoke();
 								if (XSPManager._abortSignal)
 								{
-									this._logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+									this._logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", LogActionStatus.Start, LogActionType.NONE);
 									comStreamWrapper.Close();
 									stream.Close();
 									if (httpWebRequest != null)
@@ -301,21 +299,21 @@ namespace Timeline.Online
 									}
 									if (!XSPManager._bPause)
 									{
-										this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
+										this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.FileAborted);
 									}
-									this._logger.LogToFile("     XspManager UploadChunks ", (GenieLog.LogActionStatus)1, (GenieLog.LogActionType)1);
+									this._logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.Normal, LogActionType.Information);
 									return;
 								}
 								// Reaching the file length here means every byte was written, and
 								// a later abort then counts as success.
-								if (num7 == length)
+								if (lFilePosition == length)
 								{
-									flag3 = true;
+									bAllBytesSent = true;
 								}
 							}
 							if (XSPManager._abortSignal)
 							{
-								this._logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+								this._logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", LogActionStatus.Start, LogActionType.NONE);
 								comStreamWrapper.Close();
 								stream.Close();
 								if (httpWebRequest != null)
@@ -324,20 +322,20 @@ namespace Timeline.Online
 								}
 								if (!XSPManager._bPause)
 								{
-									this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
+									this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.FileAborted);
 								}
-								this._logger.LogToFile("     XspManager UploadChunks ", (GenieLog.LogActionStatus)1, (GenieLog.LogActionType)1);
+								this._logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.Normal, LogActionType.Information);
 								return;
 							}
 							else
 							{
 								// The body stream is closed before waiting for the response.
 								stream.Close();
-								this._logger.LogToFile("     XspManager UploadChunks GetResponse BEGIN " + num8, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+								this._logger.LogToFile("     XspManager UploadChunks GetResponse BEGIN " + nChunk, LogActionStatus.Start, LogActionType.NONE);
 								HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 								try
 								{
-									this._logger.LogToFile("     XspManager UploadChunks GetResponse END " + num8, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)0);
+									this._logger.LogToFile("     XspManager UploadChunks GetResponse END " + nChunk, LogActionStatus.Start, LogActionType.NONE);
 									WebHeaderCollection headers = httpWebResponse.Headers;
 									Stream responseStream = httpWebResponse.GetResponseStream();
 									try
@@ -345,7 +343,7 @@ namespace Timeline.Online
 										StreamReader streamReader = new StreamReader(responseStream, Encoding.UTF8);
 										try
 										{
-											string[] array2 = streamReader.ReadToEnd().Split(new string[]
+											string[] arrResponseParts = streamReader.ReadToEnd().Split(new string[]
 											{
 												"\r\n\r\n"
 											}, StringSplitOptions.None);
@@ -357,12 +355,12 @@ namespace Timeline.Online
 												// affects the chunk result.
 												if (headers["UserFlags"] != null)
 												{
-													this._logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + headers["UserFlags"].ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+													this._logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + headers["UserFlags"].ToString(), LogActionStatus.Start, LogActionType.Error);
 													this.UserFlagsEventInner?.BeginInvoke(int.Parse(headers["UserFlags"].ToString()), null, null);
 												}
 												else
 												{
-													this._logger.LogToFile("     XspManager UploadChunks ErrorCode Flags is null from server", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+													this._logger.LogToFile("     XspManager UploadChunks ErrorCode Flags is null from server", LogActionStatus.Start, LogActionType.Error);
 												}
 											}
 											catch
@@ -370,38 +368,38 @@ namespace Timeline.Online
 											}
 											// Machine info is read only from the last chunk's
 											// response, and a failure there is only logged.
-											if (flag4)
+											if (bLastChunk)
 											{
 												try
 												{
 													this.ParseMachineInfo(headers);
 												}
-												catch (Exception ex4)
+												catch (Exception ex)
 												{
-													this._logger.LogToFile("     XspManager UploadChunks failed to read used space from headers: " + ex4.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+													this._logger.LogToFile("     XspManager UploadChunks failed to read used space from headers: " + ex.Message, LogActionStatus.Start, LogActionType.Error);
 												}
 											}
 											// Only errorCode decides the outcome below; "0" means
 											// the chunk was accepted.
 											if (headers["errorCode"] != null)
 											{
-												this._logger.LogToFile("     XspManager UploadChunks ErrorCode From Server: " + headers["errorCode"].ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-												text2 = headers["errorCode"];
-												text3 = headers["errorMessage"];
+												this._logger.LogToFile("     XspManager UploadChunks ErrorCode From Server: " + headers["errorCode"].ToString(), LogActionStatus.Start, LogActionType.Error);
+												sErrorCode = headers["errorCode"];
+												sErrorMessage = headers["errorMessage"];
 												if (headers["correctOffset"] != null)
 												{
-													text4 = headers["correctOffset"];
+													sCorrectOffset = headers["correctOffset"];
 												}
 												if (headers["TimeDifference"] != null)
 												{
-													text5 = headers["TimeDifference"];
+													sTimeDifference = headers["TimeDifference"];
 												}
 											}
 											else
 											{
-												this._logger.LogToFile("     XspManager UploadChunks / Missing ErrorCode from Server", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+												this._logger.LogToFile("     XspManager UploadChunks / Missing ErrorCode from Server", LogActionStatus.Start, LogActionType.Error);
 												comStreamWrapper.Close();
-												this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)2017, "Missing ErrorCode From XSP Server.");
+												this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, "Missing ErrorCode From XSP Server.");
 												return;
 											}
 										}
@@ -409,7 +407,7 @@ namespace Timeline.Online
 										{
 											if (streamReader != null)
 											{
-												((IDisposable)streamReader).Dispose();
+												streamReader.Dispose();
 											}
 										}
 										responseStream.Close();
@@ -418,7 +416,7 @@ namespace Timeline.Online
 									{
 										if (responseStream != null)
 										{
-											((IDisposable)responseStream).Dispose();
+											responseStream.Dispose();
 										}
 									}
 									httpWebResponse.Close();
@@ -432,17 +430,17 @@ namespace Timeline.Online
 								}
 							}
 						}
-						catch (WebException ex5)
+						catch (WebException ex)
 						{
 							comStreamWrapper.Close();
 							if (httpWebRequest != null)
 							{
 								httpWebRequest.Abort();
 							}
-							this._logger.LogToFile("     XspManager UploadChunks WebException: " + ex5.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
+							this._logger.LogToFile("     XspManager UploadChunks WebException: " + ex.Message, LogActionStatus.Start, LogActionType.Error);
 							if (tries <= XSPManager._maxNumberToTry)
 							{
-								this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+								this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), LogActionStatus.Start, LogActionType.Exception);
 								Thread.Sleep(5000);
 								if (comStreamWrapper != null)
 								{
@@ -452,35 +450,35 @@ namespace Timeline.Online
 								{
 									httpWebRequest.Abort();
 								}
-								gsFile.offset = (long)num8 * (long)chunkSize;
+								gsFile.offset = (long)nChunk * (long)chunkSize;
 								this.SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID);
 							}
 							else
 							{
-								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)4025, ex5.Message.ToString());
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex.Message.ToString());
 							}
 							return;
 						}
-						catch (IOException ex6)
+						catch (IOException ex)
 						{
 							comStreamWrapper.Close();
-							this._logger.LogToFile("     XspManager UploadChunks IOException " + ex6.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-							this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
+							this._logger.LogToFile("     XspManager UploadChunks IOException " + ex.Message, LogActionStatus.Start, LogActionType.Error);
+							this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.IoError);
 							return;
 						}
-						catch (Exception ex7)
+						catch (Exception ex)
 						{
-							this._logger.LogToFile("     XspManager UploadChunks :" + ex7.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+							this._logger.LogToFile("     XspManager UploadChunks :" + ex.Message, LogActionStatus.Start, LogActionType.Exception);
 							comStreamWrapper.Close();
 							// This branch matches the exact message text; any other message maps
 							// to 2017.
-							if (ex7.Message == "Unable to connect to the remote server")
+							if (ex.Message == "Unable to connect to the remote server")
 							{
-								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)4025, ex7.Message.ToString());
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex.Message.ToString());
 							}
 							else
 							{
-								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)2017, ex7.Message.ToString());
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, ex.Message.ToString());
 							}
 							return;
 						}
@@ -493,112 +491,112 @@ namespace Timeline.Online
 								stream.Close();
 								stream = null;
 							}
-							if (array != null)
+							if (arrChunk != null)
 							{
-								array = null;
+								arrChunk = null;
 							}
 							GC.Collect();
 						}
-						// num4 is what remains after this chunk. Both branches give length − (num8
-						// + 1) × chunkSize, e.g. 10,000,000 − 2 × 4,194,304 = 1,611,392 after
+						// lRemainingBytes is what remains after this chunk. Both branches give length −
+						// (nChunk + 1) × chunkSize, e.g. 10,000,000 − 2 × 4,194,304 = 1,611,392 after
 						// chunk 1.
-						if (num8 == 0)
+						if (nChunk == 0)
 						{
-							num4 = (long)comStreamWrapper.Length - (long)chunkSize;
+							lRemainingBytes = comStreamWrapper.Length - chunkSize;
 						}
 						else
 						{
-							num4 = (long)comStreamWrapper.Length - (long)(num8 + 1) * (long)chunkSize;
+							lRemainingBytes = comStreamWrapper.Length - (long)(nChunk + 1) * (long)chunkSize;
 						}
-						if (!(text2 == "0"))
+						if (!(sErrorCode == "0"))
 						{
-							DalvoniaErrorCodes dalvoniaErrorCodes = (DalvoniaErrorCodes)Convert.ToInt32(text2);
-							switch (dalvoniaErrorCodes)
+							DalvoniaErrorCodes enumErrorCode = (DalvoniaErrorCodes)Convert.ToInt32(sErrorCode);
+							switch (enumErrorCode)
 							{
 							case DalvoniaErrorCodes.InAuthCredentials://server 2001
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks AuthenticationError (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InAuthCredentials, text3);
+								this._logger.LogToFile("     XspManager UploadChunks AuthenticationError (Server Side)", LogActionStatus.Start, LogActionType.Error);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InAuthCredentials, sErrorMessage);
 								return;
 							// Applies the server's TimeDifference, then restarts from the current
 							// chunk, counting the try like a network retry.
 							case DalvoniaErrorCodes.InvalidTimeStamp://server 4027
-								this._logger.LogToFile("     XspManager UploadChunks InvalidTimeStamp (Server Side): " + text5, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								base.FixTimeStamp(text5, this._TempFolder);
+								this._logger.LogToFile("     XspManager UploadChunks InvalidTimeStamp (Server Side): " + sTimeDifference, LogActionStatus.Start, LogActionType.Error);
+								base.FixTimeStamp(sTimeDifference, this._TempFolder);
 								comStreamWrapper.Close();
-								gsFile.offset = (long)num8 * (long)chunkSize;
+								gsFile.offset = (long)nChunk * (long)chunkSize;
 								if (tries <= XSPManager._maxNumberToTry) this.SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID);
 								else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
 								return;
 							case DalvoniaErrorCodes.IOError: //server 4003
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks IO Error (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
+								this._logger.LogToFile("     XspManager UploadChunks IO Error (Server Side)", LogActionStatus.Start, LogActionType.Error);
+								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.IoError);
 								return;
 							case DalvoniaErrorCodes.AccessDenied: //server 4022
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks Access Denied (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4022);
+								this._logger.LogToFile("     XspManager UploadChunks Access Denied (Server Side)", LogActionStatus.Start, LogActionType.Error);
+								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.AccessDenied);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase://server 2017
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks Internal Exception (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase, text3);
+								this._logger.LogToFile("     XspManager UploadChunks Internal Exception (Server Side)", LogActionStatus.Start, LogActionType.Error);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionError://server 2012
 								// Cases that return without closing the file stream rely on the
 								// outer finally to dispose it.
-								this._logger.LogToFile("     XspManager UploadChunks MachineSuspended (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionError, text3);
+								this._logger.LogToFile("     XspManager UploadChunks MachineSuspended (Server Side)", LogActionStatus.Start, LogActionType.Error);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionError, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase3://server 2003
-								this._logger.LogToFile("     XspManager UploadChunks AccountSuspended (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase3, text3);
+								this._logger.LogToFile("     XspManager UploadChunks AccountSuspended (Server Side)", LogActionStatus.Start, LogActionType.Error);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase3, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.UserSuspended: //server 2005
-								this._logger.LogToFile("     XspManager UploadChunks UserSuspended (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.UserSuspended, text3);
+								this._logger.LogToFile("     XspManager UploadChunks UserSuspended (Server Side)", LogActionStatus.Start, LogActionType.Error);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.UserSuspended, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountExpired://server 2002
-								this._logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountExpired, text3);
+								this._logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.Start, LogActionType.Error);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountExpired, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase2: //server 2011
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks MachineQuotaExceeded (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase2, text3);
+								this._logger.LogToFile("     XspManager UploadChunks MachineQuotaExceeded (Server Side)", LogActionStatus.Start, LogActionType.Error);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase2, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase4://server 2015
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks DeletedMachine (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase4, text3);
+								this._logger.LogToFile("     XspManager UploadChunks DeletedMachine (Server Side)", LogActionStatus.Start, LogActionType.Error);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase4, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.UserQuotaException://server 2010
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks UserQuotaExceeded (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(text2), text3);
+								this._logger.LogToFile("     XspManager UploadChunks UserQuotaExceeded (Server Side)", LogActionStatus.Start, LogActionType.Error);
+								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(sErrorCode), sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase5://server 2004
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks AccountQuotaExceeded (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(text2), text3);
+								this._logger.LogToFile("     XspManager UploadChunks AccountQuotaExceeded (Server Side)", LogActionStatus.Start, LogActionType.Error);
+								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(sErrorCode), sErrorMessage);
 								return;
 							// The server already holds this content, so the file counts as
 							// uploaded.
 							case DalvoniaErrorCodes.DedupExist://server 2020
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks DedupExist (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
+								this._logger.LogToFile("     XspManager UploadChunks DedupExist (Server Side)", LogActionStatus.Start, LogActionType.Error);
+								this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, DalvoniaErrorCodes.Success);
 								return;
 							case DalvoniaErrorCodes.AccountSoapExceptionCase7://server 2022
 								comStreamWrapper.Close();
-								this._logger.LogToFile("     XspManager UploadChunks UploadIDNotExists (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)2022);
+								this._logger.LogToFile("     XspManager UploadChunks UploadIDNotExists (Server Side)", LogActionStatus.Start, LogActionType.Error);
+								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.UploadIDNotExists);
 								return;
 							}
 							comStreamWrapper.Close();
-							this._logger.LogToFile("     XspManager UploadChunks InternalException-Default case (Server Side)", (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)2);
-							this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(text2), text3);
+							this._logger.LogToFile("     XspManager UploadChunks InternalException-Default case (Server Side)", LogActionStatus.Start, LogActionType.Error);
+							this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(sErrorCode), sErrorMessage);
 							return;
 						}
 						else
@@ -608,24 +606,24 @@ namespace Timeline.Online
 							// bytes for chunk 2. For files longer than one chunk, isLast normally
 							// becomes true here rather than in the branches at the top of the
 							// loop.
-							num6 += (long)num5;
-							if (num4 <= (long)chunkSize)
+							lChunkStart += nChunkLength;
+							if (lRemainingBytes <= chunkSize)
 							{
-								num5 = (int)num4;
-								flag4 = true;
+								nChunkLength = (int)lRemainingBytes;
+								bLastChunk = true;
 							}
 							// An abort seen after an accepted chunk still reports success when the
 							// whole file was written.
 							if (XSPManager._abortSignal)
 							{
 								comStreamWrapper.Close();
-								if (flag3)
+								if (bAllBytesSent)
 								{
-									this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
+									this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, DalvoniaErrorCodes.Success);
 								}
 								else if (!XSPManager._bPause)
 								{
-									this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4028);
+									this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.FileAborted);
 								}
 								return;
 							}
@@ -633,41 +631,41 @@ namespace Timeline.Online
 					}
 					// Every chunk was accepted.
 					comStreamWrapper.Close();
-					this._logger.LogToFile("     XspManager UploadChunks", (GenieLog.LogActionStatus)1, (GenieLog.LogActionType)1);
-					this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, (DalvoniaErrorCodes)0);
+					this._logger.LogToFile("     XspManager UploadChunks", LogActionStatus.Normal, LogActionType.Information);
+					this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, DalvoniaErrorCodes.Success);
 				}
 				finally
 				{
 					if (comStreamWrapper != null)
 					{
-						((IDisposable)comStreamWrapper).Dispose();
+						comStreamWrapper.Dispose();
 					}
 				}
 			}
-			catch (WebException ex8)
+			catch (WebException ex)
 			{
-				this._logger.LogToFile("     XspManager UploadChunks WebException " + ex8.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+				this._logger.LogToFile("     XspManager UploadChunks WebException " + ex.Message, LogActionStatus.Start, LogActionType.Exception);
 				if (tries <= XSPManager._maxNumberToTry)
 				{
-					this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
+					this._logger.LogToFile("     XspManager UploadChunks WebException Number of Tries: " + tries.ToString(), LogActionStatus.Start, LogActionType.Exception);
 					Thread.Sleep(5000);
 					this.SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID);
 				}
 				else
 				{
-					this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)4025, ex8.Message);
+					this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex.Message);
 				}
 			}
-			catch (IOException ex9)
+			catch (IOException ex)
 			{
 				// Errors while opening or reading the local file end with 4003 and no retry.
-				this._logger.LogToFile("     XspManager UploadChunks IO Error " + ex9.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
-				this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, (DalvoniaErrorCodes)4003);
+				this._logger.LogToFile("     XspManager UploadChunks IO Error " + ex.Message, LogActionStatus.Start, LogActionType.Exception);
+				this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.IoError);
 			}
-			catch (Exception ex10)
+			catch (Exception ex)
 			{
-				this._logger.LogToFile("     XspManager UploadChunks : " + ex10.Message, (GenieLog.LogActionStatus)2, (GenieLog.LogActionType)4);
-				this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)2017, ex10.Message);
+				this._logger.LogToFile("     XspManager UploadChunks : " + ex.Message, LogActionStatus.Start, LogActionType.Exception);
+				this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, ex.Message);
 			}
 		}
 
@@ -719,22 +717,22 @@ namespace Timeline.Online
 			while (count_in_bytes < chunkSize)
 			{
 				// No read runs past actualLength.
-				int itemp = oInputStream.Read(bytes, local_src_offset, bytes.Length + count_in_bytes > actualLength ? (int)(actualLength - count_in_bytes) : bytes.Length);
-				count_in_bytes += itemp;
-				if (itemp == 0)
+				int nRead = oInputStream.Read(bytes, local_src_offset, bytes.Length + count_in_bytes > actualLength ? (int)(actualLength - count_in_bytes) : bytes.Length);
+				count_in_bytes += nRead;
+				if (nRead == 0)
 				{
 					oOutputStream.Flush();
 					break;
 				}
-				oOutputStream.Write(bytes, local_dst_offset, itemp);
+				oOutputStream.Write(bytes, local_dst_offset, nRead);
 			}
 			
-			byte[] bytes2 = new byte[32768];
-			int count_in_bytes2;
-			while ((count_in_bytes2 = oInputStream.Read(bytes2, 0, bytes.Length + count_in_bytes > actualLength ? (int)(actualLength - count_in_bytes) : bytes.Length)) > 0)
+			byte[] arrRestBuffer = new byte[32768];
+			int nRestRead;
+			while ((nRestRead = oInputStream.Read(arrRestBuffer, 0, bytes.Length + count_in_bytes > actualLength ? (int)(actualLength - count_in_bytes) : bytes.Length)) > 0)
 			{
-				oRemainingStream.Write(bytes2, 0, count_in_bytes2);
-				count_in_bytes += count_in_bytes2;				
+				oRemainingStream.Write(arrRestBuffer, 0, nRestRead);
+				count_in_bytes += nRestRead;				
 			}
 		    
             oRemainingStream.Seek(0, System.IO.SeekOrigin.Begin);

@@ -51,8 +51,7 @@ namespace Timeline.Online
 
                             // preparing fileName to be a Base64
                             _logger.LogToFile("     XspManager DownloadChunks converting fileName to Base64 START " , LogActionStatus.Success, LogActionType.Order);
-                            byte[] bytes = new byte[file.Key.Length];
-                            bytes = Encoding.UTF8.GetBytes(file.Key);
+                            byte[] bytes = Encoding.UTF8.GetBytes(file.Key);
                             string fileName = Convert.ToBase64String(bytes);
                             _logger.LogToFile("     XspManager DownloadChunks converting fileName to Base64 END " , LogActionStatus.Success, LogActionType.Order);
                             enter = false;
@@ -142,7 +141,7 @@ namespace Timeline.Online
                                         int byteRed = 0;
                                         
 
-                                        DateTime _lastTime = new DateTime(0);
+                                        DateTime dtLastReport = new DateTime(0);
                                         int sizeReadSinceLast = 0;
                                       
                                         while (tempChunkSize != 0)
@@ -177,10 +176,10 @@ namespace Timeline.Online
                                             currentOffset = chunkOffSet + byteRed;
 
                                             sizeReadSinceLast += read;
-                                            if (DateTime.Now - _lastTime > new TimeSpan(0, 0, 0, 0, 250) || tempChunkSize == 0)
+                                            if (DateTime.Now - dtLastReport > new TimeSpan(0, 0, 0, 0, 250) || tempChunkSize == 0)
                                             {
                                                 DownloadProgressInner?.Invoke(file.Value.ToString(), currentOffset, fileSize, 1, sizeReadSinceLast);
-                                                _lastTime = DateTime.Now;
+                                                dtLastReport = DateTime.Now;
                                                 sizeReadSinceLast = 0;
                                             }
 
@@ -224,7 +223,7 @@ namespace Timeline.Online
                                                 {
                                                     File.Delete(file.Value);
                                                     _logger.LogToFile("     XspManager Download Chunks IoError (Server Side)", LogActionStatus.Success, LogActionType.NormalOperation);
-                                                    IAsyncResult ar1 = ProgressDownloadSingleCompleteInner?.BeginInvoke(file.Value.ToString(), false, DalvoniaErrorCodes.XSP_IoError,0, null, null);
+                                                    ProgressDownloadSingleCompleteInner?.BeginInvoke(file.Value.ToString(), false, DalvoniaErrorCodes.XSP_IoError,0, null, null);
                                                     return;
                                                 }
                                             case DalvoniaErrorCodes.XSP_InternalException:

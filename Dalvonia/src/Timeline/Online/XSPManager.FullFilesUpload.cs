@@ -195,27 +195,26 @@ namespace Timeline.Online
                     sourceFiles[j - 1] = gsfileSourceInput.fileSource;
                     fsSource.Close();
                 }
-                string InfoSerialized = string.Empty;
-                InfoSerialized = "<?xml version='1.0' encoding='utf-8'?>";
+                string InfoSerialized = "<?xml version='1.0' encoding='utf-8'?>";
                 _logger.LogToFile("     XspManager Upload Full Files ManualSerialization/StringBuilder Start", LogActionStatus.STATUS_MESSAGE, LogActionType.ACTION_OTHER);
                 InfoSerialized += ManualSerialization(newGSFiles);
                 _logger.LogToFile("     XspManager Upload Full Files ManualSerialization/StringBuilder End", LogActionStatus.STATUS_MESSAGE, LogActionType.ACTION_OTHER);
                 _logger.LogToFile("     XspManager Upload Full Files filesToUpload/Serialized: " + InfoSerialized.ToString(), LogActionStatus.STATUS_MESSAGE, LogActionType.ACTION_OTHER);
                 dataStream = new MemoryStream();
-                byte[] bTmp1 = System.Text.Encoding.UTF8.GetBytes(InfoSerialized.ToString());
-                dataStream.Write(bTmp1, 0, bTmp1.Length);
+                byte[] arrFilesXml = System.Text.Encoding.UTF8.GetBytes(InfoSerialized.ToString());
+                dataStream.Write(arrFilesXml, 0, arrFilesXml.Length);
                 // File bodies are appended in the same order as gsFiles, so they match the offsets
                 // written into the XML. A file that changes size between the two passes makes the
                 // offsets wrong.
-                foreach (OnlineHandlerBase.GSFile m_gsFile in gsFiles)
+                foreach (OnlineHandlerBase.GSFile gsfileToSend in gsFiles)
                 {
-                    byte[] b_Temp = ConvFileToByte(LinuxToWindows(m_gsFile.fileSource));
-                    dataStream.Write(b_Temp, 0, b_Temp.Length);
+                    byte[] arrFileBytes = ConvFileToByte(LinuxToWindows(gsfileToSend.fileSource));
+                    dataStream.Write(arrFileBytes, 0, arrFileBytes.Length);
                 }
 
 
-                Uri url1 = new Uri(serverName);
-                HttpWebRequest uploadrequest = (HttpWebRequest)WebRequest.Create(url1);
+                Uri uri = new Uri(serverName);
+                HttpWebRequest uploadrequest = (HttpWebRequest)WebRequest.Create(uri);
                 uploadrequest.Method = "POST";
                 uploadrequest.Timeout = 3600000;
                 uploadrequest.Headers.Add("Email", userName);
@@ -224,7 +223,7 @@ namespace Timeline.Online
                 uploadrequest.Headers.Add("Password", SH1(userName, password, timeStamp));
                 // Tells the server where the XML header ends and the file bytes begin. This is the
                 // UTF-8 byte count, which can differ from the string length.
-                uploadrequest.Headers.Add("FilesXMLLength", bTmp1.Length.ToString());
+                uploadrequest.Headers.Add("FilesXMLLength", arrFilesXml.Length.ToString());
                 uploadrequest.Headers.Add("machineName", machineName);
                 uploadrequest.Headers.Add("MachineGUID", GUID);
                 uploadrequest.Headers.Add("TimeStamp", timeStamp);
@@ -286,7 +285,7 @@ namespace Timeline.Online
                     long lLengthSent = dataStream.Length;
                     using (Stream stream = uploadrequest.GetRequestStream())
                     {
-                        int iShownPercentage = 0;
+                        int nBytesReadAfterFirst = 0;
                         while (lLength != 0)
                         {
                             stream.Write(memStreamAsByteArray, 0, sentBytes);
@@ -297,7 +296,7 @@ namespace Timeline.Online
                             // leaves lLength unchanged.
                             sentBytes = dataStream.Read(memStreamAsByteArray, 0, sentBytes);
                             totalSentNow = totalSentBeforeCurrent + totalSentBytes;
-                            iShownPercentage = iShownPercentage + sentBytes;
+                            nBytesReadAfterFirst = nBytesReadAfterFirst + sentBytes;
                             if (sentBytes > 0)
                             {
                                 UploadProgressInner?.Invoke(sCurrentFileName, totalSentNow, lLengthSent, gsFiles.Length, sentBytes);
@@ -359,15 +358,13 @@ namespace Timeline.Online
                         try
                         {
                             string[] separatingStrings = { "\r\n\r\n" };
-                            string[] strArray1 = null;
+                            string[] arrResponseParts = responseContentsTxt.Split(separatingStrings, System.StringSplitOptions.None);
 
-                            strArray1 = responseContentsTxt.Split(separatingStrings, System.StringSplitOptions.None);
-
-                            xmldoc.LoadXml(strArray1[0]);
+                            xmldoc.LoadXml(arrResponseParts[0]);
                         }
-                        catch (Exception ex554)
+                        catch (Exception ex)
                         {
-                            _logger.LogToFile("     XspManager UploadFullFiles Error while reading Deleted Files : " + ex554.Message, LogActionStatus.STATUS_MESSAGE, LogActionType.ACTION_OTHER);
+                            _logger.LogToFile("     XspManager UploadFullFiles Error while reading Deleted Files : " + ex.Message, LogActionStatus.STATUS_MESSAGE, LogActionType.ACTION_OTHER);
                         }
 
                     }
@@ -422,21 +419,21 @@ namespace Timeline.Online
                         // The File elements are matched to input files by position. A response
                         // with more File elements than files sent overflows isSent. Missing
                         // elements leave the rest at false and the default error code.
-                        int i = xmldoc.GetElementsByTagName("File").Count;
-                        for (int j1 = 0; j1 < i; j1++)
+                        int nFilesCount = xmldoc.GetElementsByTagName("File").Count;
+                        for (int nFile = 0; nFile < nFilesCount; nFile++)
                         {
-                            if (System.Convert.ToInt32(xmldoc.GetElementsByTagName("File")[j1].InnerText.Trim()) == (int)DalvoniaErrorCodes.Success)
+                            if (System.Convert.ToInt32(xmldoc.GetElementsByTagName("File")[nFile].InnerText.Trim()) == (int)DalvoniaErrorCodes.Success)
                             {
-                                isSent[j1] = true;
+                                isSent[nFile] = true;
                             }
                             else
                             {
-                                isSent[j1] = false;
+                                isSent[nFile] = false;
                             }
                             // A File element whose text is not an integer throws FormatException
                             // here. It is caught by the general handler below and reported as
                             // InternalError.
-                            errorCodes[j1] = (DalvoniaErrorCodes)System.Convert.ToInt32(xmldoc.GetElementsByTagName("File")[j1].InnerText.Trim());
+                            errorCodes[nFile] = (DalvoniaErrorCodes)System.Convert.ToInt32(xmldoc.GetElementsByTagName("File")[nFile].InnerText.Trim());
                         }
                         // MaxActualSizes is never filled in this method, so every entry stays
                         // zero.
