@@ -1,7 +1,5 @@
 using System;
-using System.Text;
 using System.Xml;
-using LanreNor;
 
 namespace Dalvonia
 {

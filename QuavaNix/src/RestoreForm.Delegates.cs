@@ -2,7 +2,6 @@ using System.Windows.Forms;
 using QuavaNix.BrowserManage;
 using QuavaNix;
 using System.Collections;
-using System.Security.Cryptography;
 using LanreNor;
 namespace Dalvonia
 {

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Generic;
 using System.Threading;
 using System.Timers;
 using System.Windows.Forms;
 using LanreNor;
 using Dalvonia.CommonTypes;
-using System.Runtime.InteropServices;
 using GMessageBox;
 using System.IO;
 using System.IO.Pipes;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading;
-using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.Remoting.Messaging;
 using System.Security;

@@ -5,7 +5,6 @@ using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using DalvoniaListViewLib;
-using Dalvonia;
 using Dalvonia.CommonTypes;
 using QuavaNix;
 using LanreNor;

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using LanreNor;
 using Dalvonia;
 using QuavaNix.BrowserManage;
 using QuavaNix;

@@ -1,10 +1,8 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Timers;
 using System.Windows.Forms;
 using Transitions;
-using DalvoniaListViewLib;
 using QuavaNix;
 using QuavaNix.BrowserManage;
 using LanreNor;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;  
-using System.ComponentModel; 
 using System.IO; 
 using System.Drawing; 
 using System.Text; 
@@ -12,7 +11,6 @@ using System.Runtime.InteropServices;
 using DalvoniaListViewLib; 
 using GenieLog; 
 using Transitions; 
-using Dalvonia;
 using QuavaNix;
 using QuavaNix.BrowserManage;
 using Dalvonia.CommonTypes;
