@@ -758,7 +758,7 @@ namespace Dalvonia
             switch (code)
             {
                 case DalvoniaErrorCodes.OnlineError_UserExpired:
-                    return 298;
+                    return LinkBuilder.LINK_DALVONIA2_CONTACT_SUPPORT;
                 case DalvoniaErrorCodes.OnlineError_UserDontHaveEnoughSpace:
                 case DalvoniaErrorCodes.OnlineError_PaymentIssue:
                 case DalvoniaErrorCodes.OnlineError_UserNameWrong:
@@ -770,7 +770,7 @@ namespace Dalvonia
                     return LinkBuilder.LINK_DALVONIA2_UNSPECIFIED;
                 case DalvoniaErrorCodes.OfflineRestoreDownloadFailure:
                 default:
-                    return 334;
+                    return LinkBuilder.LINK_DALVONIA2_OOPS;
             }
         }
 

@@ -810,7 +810,7 @@ namespace Dalvonia
                             // download is attempted.
                             if (!_restoreWorker.IsItemRestoreFinished(key))
                             {
-                                DownloadComplete(0, key, RestoreErrors.E_FILE_MISSING, false);
+                                DownloadComplete(DalvoniaErrorCodes.NoError, key, RestoreErrors.E_FILE_MISSING, false);
                                 AddCSFileToAbortList(key);
                             }
                             else
@@ -889,7 +889,7 @@ namespace Dalvonia
 
                                     // The item is marked successful right away and put on the
                                     // abort list, so it is not downloaded again.
-                                    DownloadComplete(0, key, RestoreErrors.E_SUCCESS, true);
+                                    DownloadComplete(DalvoniaErrorCodes.NoError, key, RestoreErrors.E_SUCCESS, true);
                                     AddCSFileToAbortList(key);
                                 }
                             }
@@ -950,7 +950,7 @@ namespace Dalvonia
                 {
                     if (i.Value == RestoreWorkers.DownloadVerificationError.MISSING)
                     {
-                        DownloadComplete(0, i.Key, RestoreErrors.E_FILE_MISSING, false);
+                        DownloadComplete(DalvoniaErrorCodes.NoError, i.Key, RestoreErrors.E_FILE_MISSING, false);
                         AddCSFileToAbortList(i.Key);
                     }
                 }

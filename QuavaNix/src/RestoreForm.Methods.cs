@@ -115,7 +115,7 @@ namespace Dalvonia
             _beginTrace = true;
             // 0xa1 with 2 passes a non-client mouse-down on the caption to the window, so Windows
             // drags the form.
-            SendMessage(this.Handle, 0xa1, 2, 0);
+            SendMessage(this.Handle, WM_NCLBUTTONDOWN, HT_CAPTION, 0);
         }
 
         private void OnMainPanelMouseDown(object sender, MouseEventArgs e)
