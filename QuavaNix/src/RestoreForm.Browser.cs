@@ -40,8 +40,8 @@ namespace Dalvonia
 
             RestoreTip.SetToolTip(btnBrowserClose, GHelper.GetResourceString("ID_LATER", true));
 
-            Image FolderImage1 = (Image)(GHelper.GetResourceObject("FOLDER_ICON"));
-            Image FolderImage = (Image)(GHelper.GetResourceObject("FILE_ICON"));
+            Image FolderImage = (Image)(GHelper.GetResourceObject("FOLDER_ICON"));
+            Image FileImage = (Image)(GHelper.GetResourceObject("FILE_ICON"));
             Image DesktopImage = (Image)(GHelper.GetResourceObject("DESKTOP_ICO_LIST"));
             Image DocumentsImage = (Image)(GHelper.GetResourceObject("DOCS_ICO_LIST"));
             Image PhotosImage = (Image)(GHelper.GetResourceObject("PIC_ICO_LIST"));
@@ -55,8 +55,8 @@ namespace Dalvonia
             // cold storage. Reordering them gives items the wrong icons.
             ImageList myList = new ImageList();
 
-            myList.Images.Add(FolderImage1);
             myList.Images.Add(FolderImage);
+            myList.Images.Add(FileImage);
             myList.Images.Add(DesktopImage);
             myList.Images.Add(DocumentsImage);
             myList.Images.Add(PhotosImage);
@@ -312,7 +312,7 @@ namespace Dalvonia
                     MachineItem m = (MachineItem)o;
                     if (String.Compare(_UserInfo.GUID, m.MachineGUID, true) == 0)
                     {
-                        MachinesCBox.SelectedItem = (object)o;
+                        MachinesCBox.SelectedItem = o;
                         break;
                     }
                 }
@@ -600,16 +600,16 @@ namespace Dalvonia
                 // the date, size and versions columns.
                 if (!files.IsFile)
                 {
-                    ListViewItem.ListViewSubItem item3 = item.SubItems.Add("");
-                    item3.Tag = "0";
-                    ListViewItem.ListViewSubItem item2 = item.SubItems.Add("");
-                    item2.Tag = "0";
+                    ListViewItem.ListViewSubItem date = item.SubItems.Add("");
+                    date.Tag = "0";
+                    ListViewItem.ListViewSubItem size = item.SubItems.Add("");
+                    size.Tag = "0";
                     ListViewItem.ListViewSubItem version = item.SubItems.Add("");
                     version.Tag = "0";
                 }
                 else
                 {
-                    string str = string.Empty;
+                    string sModifiedDate = string.Empty;
 
                     if (files.ModificationDate > DateTime.MinValue)
                     {
@@ -653,39 +653,39 @@ namespace Dalvonia
                         // the PM text.
                         if (iClientEdition == 0)
                         {
-                            str = string.Format("{0}/{1}/{2} {3}:{4}:{5} {6}",
+                            sModifiedDate = string.Format("{0}/{1}/{2} {3}:{4}:{5} {6}",
                                                 sClientMonth, sClientDay, sClientYear, sClientHourse,
                                                 sClientMinutes, sClientSeconds, amOrPM);
                         }
                         else
                         {
-                            str = string.Format("{0}/{1}/{2} {3} {4}:{5}:{6}",
+                            sModifiedDate = string.Format("{0}/{1}/{2} {3} {4}:{5}:{6}",
                                                 sClientYear, sClientMonth, sClientDay, amOrPM,
                                                 sClientHourse, sClientMinutes, sClientSeconds);
                         }
                     }
                     else
                     {
-                        str = "";
+                        sModifiedDate = "";
                     }
 
-                    ListViewItem.ListViewSubItem item2 = item.SubItems.Add(str);
+                    ListViewItem.ListViewSubItem date = item.SubItems.Add(sModifiedDate);
 
                     if (files.ModificationDate > DateTime.MinValue)
                     {
                         // The tag keeps the raw UTC file time as a number string, independent of
                         // the display format. An unknown date gets an empty tag.
-                        item2.Tag = files.ModificationDate.ToFileTimeUtc().ToString();
+                        date.Tag = files.ModificationDate.ToFileTimeUtc().ToString();
                     }
                     else
                     {
-                        item2.Tag = "";
+                        date.Tag = "";
                     }
 
                     // A negative size shows the not-available text, but the tag keeps the raw
                     // value.
-                    ListViewItem.ListViewSubItem item3 = item.SubItems.Add((files.Size >= 0) ? GHelper.SizeFormat(files.Size) : GHelper.GetResourceString("IDS_NOT_AVAILABLE", true));
-                    item3.Tag = files.Size.ToString();
+                    ListViewItem.ListViewSubItem size = item.SubItems.Add((files.Size >= 0) ? GHelper.SizeFormat(files.Size) : GHelper.GetResourceString("IDS_NOT_AVAILABLE", true));
+                    size.Tag = files.Size.ToString();
                     item.SubItems.Add(GHelper.GetResourceString("IDS_SHOW_VERSIONS", true));
                     // SubItems[3] is the versions column. Its own color shows only because
                     // UseItemStyleForSubItems is turned off.
@@ -847,7 +847,6 @@ namespace Dalvonia
                                 if (myListView1.Items[i].Bounds.X + 2 * myListView1.Items[i].Bounds.Width > cliWidth || myListView1.View == View.Details)
                                 {
                                     lastVisibeItemIndex = i;
-                                    string s = myListView1.Items[i].Name.ToString();
                                     break;
                                 }
                             }
