@@ -17,7 +17,7 @@ namespace Dalvonia
         }
 
         delegate void ShowOriginalDestinationRootErrorDelegate(string Drive);
-        delegate void ComputeProgressDelegate(object[] obj);
+        delegate void ComputeProgressDelegate(object[] args);
         delegate void AddItemCallback(object o);
         delegate void DownloadErrorHandlerDelegate(object[] param);
         delegate void FinalizeRestoreDelegate();

@@ -426,8 +426,8 @@ namespace Dalvonia {
                     progressInfo.bComplete = true;
                     progressInfo.bForceRefresh = true;
 
-                    object[] obj = { progressInfo };
-                    this.Invoke(d, new object[] { obj });
+                    object[] args = { progressInfo };
+                    this.Invoke(d, new object[] { args });
                 }
 
                 if(nFilesSizeCopied > 0) {
@@ -437,8 +437,8 @@ namespace Dalvonia {
                     progressInfo.bComplete = true;
                     progressInfo.bForceRefresh = true;
 
-                    object[] obj = { progressInfo };
-                    this.Invoke(d, new object[] { obj });
+                    object[] args = { progressInfo };
+                    this.Invoke(d, new object[] { args });
                 }
 
                 if(nFilesToBeDownloadedCopied > 0) {
@@ -447,8 +447,8 @@ namespace Dalvonia {
                     progressInfo.TotalFileSizeBytes = nFilesToBeDownloadedCopied;
                     progressInfo.bComplete = true;
                     progressInfo.bForceRefresh = true;
-                    object[] obj = { progressInfo };
-                    this.Invoke(d, new object[] { obj });
+                    object[] args = { progressInfo };
+                    this.Invoke(d, new object[] { args });
                 }
 
             }
@@ -460,10 +460,10 @@ namespace Dalvonia {
         private bool IsAbort() {
             return _abortEvent.WaitOne(0);
         }
-        private void ComputeProgress(object[] obj) {
+        private void ComputeProgress(object[] args) {
             try {
                 lock(LockProgress) {
-                    ProgressInfo info = (ProgressInfo)obj[0];
+                    ProgressInfo info = (ProgressInfo)args[0];
                     if(info == null)
                         return;
                     // An offset id is mapped to its main file so all parts of a ranged file share
@@ -649,11 +649,11 @@ namespace Dalvonia {
             }
         }
 
-        private void UpdateProgressUI(object[] obj) {
+        private void UpdateProgressUI(object[] args) {
             try {
                 lock(LockProgress) {
-                    ulong processedSize = (ulong)obj[0];
-                    ProgressInfo info = (ProgressInfo)obj[1];
+                    ulong processedSize = (ulong)args[0];
+                    ProgressInfo info = (ProgressInfo)args[1];
                     // The fallback divisor keeps this from dividing by zero when the total is 0.
                     // With processedSize also 0, float division gives NaN and the cast gives an
                     // undefined int, which is why negatives are clamped.
@@ -758,7 +758,7 @@ namespace Dalvonia {
             } else {
                 _nLastCount = nCount;
                 statusOut = string.Format(GHelper.GetResourceString("RESTORE_STATUS_RESTORING", true), fileName);
-                string s = string.Empty;
+                string sMoreFiles = string.Empty;
                 // Items still in flight are those in the copy and delta queues plus any download
                 // batch still counting down. When none are left, the status reads as idle.
                 int itemsOutstanding = (_restoreWorker.GetCopyQueueCount() + _restoreWorker.GetDeltaQueueCount()
@@ -791,16 +791,16 @@ namespace Dalvonia {
                     // The extra text counts the files beyond the one named. Example: a count of 3
                     // adds the "more files" text with 2.
                     if(nCount == 1) {
-                        s = string.Empty;
+                        sMoreFiles = string.Empty;
                     } else if(nCount == 2) {
-                        s = " ";
-                        s += GHelper.GetResourceString("RESTOR_STATUS_RESTORING_ONE_MORE", true);
+                        sMoreFiles = " ";
+                        sMoreFiles += GHelper.GetResourceString("RESTOR_STATUS_RESTORING_ONE_MORE", true);
                     } else if(nCount > 2) {
-                        s = " ";
-                        s += string.Format(GHelper.GetResourceString("RESTOR_STATUS_RESTORING_MORE_FILES", true), nCount - 1);
+                        sMoreFiles = " ";
+                        sMoreFiles += string.Format(GHelper.GetResourceString("RESTOR_STATUS_RESTORING_MORE_FILES", true), nCount - 1);
                     }
                 }
-                statusOut += s;
+                statusOut += sMoreFiles;
             }
             return statusOut;
         }
@@ -818,8 +818,8 @@ namespace Dalvonia {
                 progressInfo.TotalFileSizeBytes = totalSize;
 
                 ComputeProgressDelegate d = new ComputeProgressDelegate(this.ComputeProgress);
-                object[] obj = { progressInfo };
-                this.Invoke(d, new object[] { obj });
+                object[] args = { progressInfo };
+                this.Invoke(d, new object[] { args });
             }
         }
     }
