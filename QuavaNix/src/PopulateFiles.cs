@@ -317,7 +317,7 @@ namespace Dalvonia
                 // parma[0] must be a boxed DalvoniaErrorCodes, as ListDownloadError builds it.
                 DalvoniaErrorCodes code = (DalvoniaErrorCodes)parma[0];
 
-                FailReason = (DalvoniaErrorCodes)code;
+                FailReason = code;
                 Failed = true;
                 return;
             }

@@ -620,7 +620,7 @@ namespace Dalvonia
                             fileId = fileID,
                             fileName = Path.GetFileName(item.RestoreLocation),
                             ProgressSizeBytes = (ulong)transferred,
-                            TotalFileSizeBytes = (ulong)item.FileSizeCompressed,
+                            TotalFileSizeBytes = item.FileSizeCompressed,
                             DownloadSpeed = (ulong)uploadedBuffer,
                             Count = fileCount
 

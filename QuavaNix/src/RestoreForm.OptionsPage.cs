@@ -172,7 +172,7 @@ namespace Dalvonia
             Dictionary<string, bool> filesToPopulate = new Dictionary<string, bool>();
             if (!IsVersionRestore)//when restoring a folder
             {
-                foreach (MyListViewItem item in ((ListView)this._ThisForm.myListView1).Items)
+                foreach (MyListViewItem item in this._ThisForm.myListView1.Items)
                 {
                     if (item.CheckState == CheckState.Checked)
                     {
@@ -184,7 +184,7 @@ namespace Dalvonia
                         {
                             // Dictionary.Add throws on a duplicate path. That item is skipped and
                             // the first entry is kept.
-                            filesToPopulate.Add((string)item.ItemPath, (bool)item.IsFolder);
+                            filesToPopulate.Add(item.ItemPath, item.IsFolder);
                         }
                         catch
                         {
@@ -209,7 +209,7 @@ namespace Dalvonia
                 _restoreWorker.IsVersionRestore = true;
                 _restoreWorker.FileVersion = _fileVersion.VersionNumber;
 
-                filesToPopulate.Add((string)_fileVersion.SelectedFile, false);
+                filesToPopulate.Add(_fileVersion.SelectedFile, false);
             }
 
             // Reached when every checked item failed to be added. Nothing is restored and the

@@ -479,7 +479,7 @@ namespace Dalvonia {
                     // files in flight.
                     if(info.Count >= 1) {
                         if(!_restoreStatusCount.ContainsKey(mainFileID)) {
-                            _restoreStatusCount.Add(mainFileID, (int)(info.Count - 1));
+                            _restoreStatusCount.Add(mainFileID, info.Count - 1);
                         }
                     } else {
                         try {
@@ -615,7 +615,7 @@ namespace Dalvonia {
 
                     // The refresh interval shrinks with the core count, capped at 4. Example: 1
                     // core gives 2000 ms, 2 cores 1000 ms, 4 or more 500 ms.
-                    int interval = (int)(2000 / (System.Environment.ProcessorCount > 4 ? 4 : System.Environment.ProcessorCount)); // Send limit to the UI main thread every 2 seconds if computed in 4 threads so later every two less threads
+                    int interval = 2000 / (System.Environment.ProcessorCount > 4 ? 4 : System.Environment.ProcessorCount); // Send limit to the UI main thread every 2 seconds if computed in 4 threads so later every two less threads
                     DateTime dt = DateTime.Now;
                     TimeSpan st = new TimeSpan(0, 0, 0, 0, interval);
                     // A forced refresh skips the throttle, so the resume totals pushed from
