@@ -287,16 +287,16 @@ namespace Dalvonia
             }
         }
 
-        private void Compare(Object o)
+        private void SetItemSorter(Object o)
         {
             if (myListView1.InvokeRequired)
             {
-                AddItemCallback DLG = new AddItemCallback(Compare);
+                AddItemCallback DLG = new AddItemCallback(SetItemSorter);
                 this.Invoke(DLG, new object[] { o });
                 return;
             }
-            ListViewItemComparer s = (ListViewItemComparer)o;
-            myListView1.ListViewItemSorter = s;
+            ListViewItemComparer comparer = (ListViewItemComparer)o;
+            myListView1.ListViewItemSorter = comparer;
         }
 
         public void setCheckboxState(CheckBox Control, CheckState msg)
@@ -343,7 +343,7 @@ namespace Dalvonia
                 return;
 
             SetBrowserWorkingState();
-            // Sorting runs on a worker thread. SetSorting, Compare and myListView1.Sort() run on
+            // Sorting runs on a worker thread. SetSorting, SetItemSorter and myListView1.Sort() run on
             // the UI thread through Invoke.
             Thread t = new Thread(new ParameterizedThreadStart(sort));
             t.Start(e);
@@ -355,8 +355,8 @@ namespace Dalvonia
             sorting = myListView1.Sorting;
             myListView1.Sort();
             sortColumn = column;
-            ListViewItemComparer s = new ListViewItemComparer(column, myListView1.Sorting);
-            Compare(s);
+            ListViewItemComparer comparer = new ListViewItemComparer(column, myListView1.Sorting);
+            SetItemSorter(comparer);
             SetSorting(SortOrder.None);
         }
        
@@ -391,8 +391,8 @@ namespace Dalvonia
                 }
 
                 this.Invoke(new MethodInvoker(myListView1.Sort));
-                ListViewItemComparer s = new ListViewItemComparer(e.Column, myListView1.Sorting);
-                Compare(s);
+                ListViewItemComparer comparer = new ListViewItemComparer(e.Column, myListView1.Sorting);
+                SetItemSorter(comparer);
                 SetSorting(SortOrder.None);
 
                 SetBrowserIdleState();
@@ -789,7 +789,7 @@ namespace Dalvonia
                     CoreStaticMembers.ologger.LogToFile(string.Format("File: {0} has been restored", item.RestoreLocation));
                 else
                 {
-                    RestoreWorkers.DownloadVerificationError e;
+                    RestoreWorkers.DownloadVerificationError verifyError;
                     // Verification runs under _lockVerify so that it does not overlap with other
                     // verification calls that take the same lock.
                     lock (_lockVerify)
@@ -797,13 +797,13 @@ namespace Dalvonia
                         // VerifyFileDownload takes the item by ref and may change it. The changed
                         // item is written back to the restore list right after, whatever the
                         // result.
-                        e = _restoreWorker.VerifyFileDownload(ref item, false);
+                        verifyError = _restoreWorker.VerifyFileDownload(ref item, false);
                     }
                     _restoreWorker.AddOrUpdateItemInRestoreList(key, item, true);
 
-                    if (e != RestoreWorkers.DownloadVerificationError.NO_ERROR)
+                    if (verifyError != RestoreWorkers.DownloadVerificationError.NO_ERROR)
                     {
-                        if (e == RestoreWorkers.DownloadVerificationError.MISSING) // cold storage missing file
+                        if (verifyError == RestoreWorkers.DownloadVerificationError.MISSING) // cold storage missing file
                         {
                             // A missing file that is not yet finished is first reported as
                             // E_FILE_MISSING. In both cases it goes on the abort list, so no
@@ -818,7 +818,7 @@ namespace Dalvonia
                         }
                         else
                         {
-                            RestoreWorkers.NonRestorableItems nonItem = new RestoreWorkers.NonRestorableItems() { Item = item, ListKey = key, PreRestoreErr = e };
+                            RestoreWorkers.NonRestorableItems nonItem = new RestoreWorkers.NonRestorableItems() { Item = item, ListKey = key, PreRestoreErr = verifyError };
                             nonRestorableItems.Add(key, nonItem);
                         }
                     }
@@ -919,10 +919,10 @@ namespace Dalvonia
             {
                 _restoreWorker = finWorker;
                 List<ulong> skippedFiles = nRestDialog.GetSkippedFiles();
-                foreach (ulong i in skippedFiles)
+                foreach (ulong key in skippedFiles)
                 {
                     RestoreWorkers.NonRestorableItems nonItem;
-                    if (nonRestorableList.TryGetValue(i, out nonItem))
+                    if (nonRestorableList.TryGetValue(key, out nonItem))
                     {
                         if (nonItem != null)
                         {
@@ -938,20 +938,20 @@ namespace Dalvonia
                                     err = RestoreErrors.E_NOT_ENOUGH_STORAGE;
                                     break;
                             }
-                            DownloadComplete(DalvoniaErrorCodes.RESTORE_FILE_SKIPPED, i, err, false);
-                            AddCSFileToAbortList(i);
+                            DownloadComplete(DalvoniaErrorCodes.RESTORE_FILE_SKIPPED, key, err, false);
+                            AddCSFileToAbortList(key);
                         }
                     }
                 }
                 // Files the dialog checked again and found missing are reported as E_FILE_MISSING,
                 // so they are not downloaded.
                 Dictionary<ulong, RestoreWorkers.DownloadVerificationError> verifiedItems = nRestDialog.GetVerifiedFiles();
-                foreach (KeyValuePair<ulong, RestoreWorkers.DownloadVerificationError> i in verifiedItems)
+                foreach (KeyValuePair<ulong, RestoreWorkers.DownloadVerificationError> verified in verifiedItems)
                 {
-                    if (i.Value == RestoreWorkers.DownloadVerificationError.MISSING)
+                    if (verified.Value == RestoreWorkers.DownloadVerificationError.MISSING)
                     {
-                        DownloadComplete(DalvoniaErrorCodes.NoError, i.Key, RestoreErrors.E_FILE_MISSING, false);
-                        AddCSFileToAbortList(i.Key);
+                        DownloadComplete(DalvoniaErrorCodes.NoError, verified.Key, RestoreErrors.E_FILE_MISSING, false);
+                        AddCSFileToAbortList(verified.Key);
                     }
                 }
             }
