@@ -229,7 +229,7 @@ namespace Dalvonia
             this.txtUserName.Location = new System.Drawing.Point(30, 82);
             this.txtUserName.Size = new System.Drawing.Size(440, 26);
             this.txtUserName.Name = "txtUserName";
-            this.txtUserName.KeyDown += new System.Windows.Forms.KeyEventHandler(this.Method_KeyDown);
+            this.txtUserName.KeyDown += new System.Windows.Forms.KeyEventHandler(this.Credentials_KeyDown);
             this.txtUserName.TabIndex = 0;
             this.panelAuthControls.Controls.Add(this.txtUserName);
             // 
@@ -246,7 +246,7 @@ namespace Dalvonia
             this.txtPassword.Size = new System.Drawing.Size(440, 26);
             this.txtPassword.Name = "txtPassword";
             this.txtPassword.UseSystemPasswordChar = true;
-            this.txtPassword.KeyDown += new System.Windows.Forms.KeyEventHandler(this.Method_KeyDown);
+            this.txtPassword.KeyDown += new System.Windows.Forms.KeyEventHandler(this.Credentials_KeyDown);
             this.txtPassword.TabIndex = 1;
             this.panelAuthControls.Controls.Add(this.txtPassword);
             // 
@@ -321,7 +321,7 @@ namespace Dalvonia
             this.btnRefresh.Name = "btnRefresh";
             this.btnRefresh.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
             this.btnRefresh.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
-            this.btnRefresh.Click += new System.EventHandler(this.btnRefresh_Click_1);
+            this.btnRefresh.Click += new System.EventHandler(this.btnRefresh_Click);
             this.panelBrowse.Controls.Add(this.btnRefresh);
             // 
             // btnSignInDiff
@@ -1041,7 +1041,7 @@ namespace Dalvonia
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
             this.MaximizeBox = false;
             this.Name = "RestoreForm";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.RestoreForm_Load);
             this.Shown += new System.EventHandler(this.RestoreForm_Shown);
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.OnFormClose);
             this.ResizeEnd += new System.EventHandler(this.RestoreForm_ResizeEnd);

@@ -705,7 +705,7 @@ namespace Dalvonia
         /// <summary>
         /// Moves the current page panel by the scroll values; both scroll bars share this handler.
         /// </summary>
-        private void vsb_ValueChanged(object sender, EventArgs e)
+        private void ScrollBar_ValueChanged(object sender, EventArgs e)
         {
             VScrollBar vsb = vScrollBarMain;
             HScrollBar hsb = hScrollBarMain;
@@ -827,7 +827,7 @@ namespace Dalvonia
                         Value = Math.Abs(panelBrowse.AutoScrollPosition.Y)
                     };
 
-                    vScrollBarMain.ValueChanged += new EventHandler(vsb_ValueChanged);
+                    vScrollBarMain.ValueChanged += new EventHandler(ScrollBar_ValueChanged);
                     this.Controls.Add(vScrollBarMain);
                     vScrollBarMain.Visible = true;
                     vScrollBarMain.BringToFront();
@@ -853,7 +853,7 @@ namespace Dalvonia
                         Value = Math.Abs(panelBrowse.AutoScrollPosition.X)
                     };
 
-                    hScrollBarMain.ValueChanged += new EventHandler(vsb_ValueChanged);
+                    hScrollBarMain.ValueChanged += new EventHandler(ScrollBar_ValueChanged);
                     this.Controls.Add(hScrollBarMain);
                     hScrollBarMain.Visible = true;
                     hScrollBarMain.BringToFront();

@@ -488,7 +488,7 @@ namespace Dalvonia
         /// <summary>
         /// Startup/Initialization of form
         /// </summary>
-        private void Form1_Load(object sender, EventArgs e)
+        private void RestoreForm_Load(object sender, EventArgs e)
         {
             // Any exception from LoadFormState is swallowed, so a failed layout still lets the
             // form open.

@@ -175,7 +175,7 @@ namespace Dalvonia
             }
         }
 
-        private void Method_KeyDown(Object sender, KeyEventArgs e)
+        private void Credentials_KeyDown(Object sender, KeyEventArgs e)
         {
             
             // Enter submits only on the sign-in page. Other pages ignore it here.

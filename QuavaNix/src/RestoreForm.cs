@@ -115,8 +115,8 @@ namespace Dalvonia
         GenieLog.Logger _RestoreLogger = new GenieLog.Logger(CoreStaticMembers.logFile, 400, CoreStaticMembers.logDirectory, CoreStaticMembers.sLogFolderName);
         static Settings _settingsObj = new Settings();
 
-        AbortBackupDelegate ac;
-        ResumeBackupDelegate ad;
+        AbortBackupDelegate _delAbortBackup;
+        ResumeBackupDelegate _delResumeBackup;
         bool _bIsBackupPausedByRestore = false;
 
         RestoreForm _ThisForm;
