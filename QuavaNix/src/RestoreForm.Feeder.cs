@@ -413,12 +413,12 @@ namespace Dalvonia
 
                                 _downloadThread.Start();
 
-                                int res;
+                                int nEventIndex;
                                 // WaitAny returns the lowest index when several handles are set,
                                 // so completion wins over retry, and retry wins over abort.
-                                res = WaitHandle.WaitAny(new WaitHandle[] { _downloadBatchEvent.GetHandle(), _retryEvent, _abortEvent });
+                                nEventIndex = WaitHandle.WaitAny(new WaitHandle[] { _downloadBatchEvent.GetHandle(), _retryEvent, _abortEvent });
 
-                                switch (res)
+                                switch (nEventIndex)
                                 {
                                     case 0: // All Done
                                         {
@@ -565,15 +565,15 @@ namespace Dalvonia
             {
                 RestoreFileInfoItem item = _restoreWorker.GetItemInRestoreListByID(key);
 
-                RestoreWorkers.DownloadVerificationError ret;
+                RestoreWorkers.DownloadVerificationError verifyError;
                 // Verification is serialized under _lockVerify.
                 lock (_lockVerify)
                 {
-                    ret = _restoreWorker.VerifyFileDownload(ref item);
+                    verifyError = _restoreWorker.VerifyFileDownload(ref item);
                 }
 
 
-                if (ret != RestoreWorkers.DownloadVerificationError.ERROR_NONE)
+                if (verifyError != RestoreWorkers.DownloadVerificationError.ERROR_NONE)
                 {
                     _restoreWorker.AddOrUpdateItemInRestoreList(key, item, true);
 
@@ -581,7 +581,7 @@ namespace Dalvonia
                     bool bfailed = false;
                     // Only a size or MAC mismatch counts as a failure. Any other non-zero result
                     // is reported as success with RESTORE_EXIST.
-                    switch (ret)
+                    switch (verifyError)
                     {
                         case RestoreWorkers.DownloadVerificationError.FILE_VERIFICATION_WRONG_SIZE:
                         case RestoreWorkers.DownloadVerificationError.FILE_VERIFICATION_WRONG_MAC:
@@ -600,7 +600,7 @@ namespace Dalvonia
                         AddCSFileToAbortList(key);
                 }
 
-                if (ret == RestoreWorkers.DownloadVerificationError.ERROR_NONE)
+                if (verifyError == RestoreWorkers.DownloadVerificationError.ERROR_NONE)
                 {
                     RestoreWorkers.DownloadFileInfo infoDown = new RestoreWorkers.DownloadFileInfo();
                     infoDown.sURL = item.DownloadURL;
@@ -737,10 +737,10 @@ namespace Dalvonia
 
                             _downloadThread.Start();
 
-                            int res;
-                            res = WaitHandle.WaitAny(new WaitHandle[] { _downloadBatchEvent.GetHandle(), _retryEvent, _abortEvent });
+                            int nEventIndex;
+                            nEventIndex = WaitHandle.WaitAny(new WaitHandle[] { _downloadBatchEvent.GetHandle(), _retryEvent, _abortEvent });
 
-                            switch (res)
+                            switch (nEventIndex)
                             {
                                 case 0: // All Done
                                     {
