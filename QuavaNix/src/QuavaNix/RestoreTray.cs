@@ -410,10 +410,10 @@ namespace QuavaNix
             }
             this._trayMenu.Items.Clear();
 
-            ToolStripItem ti = this._trayMenu.Items.Add(GHelper.GetResourceString("IDS_OPEN"), null, this.OnOpenRestoreUI);
+            ToolStripItem openItem = this._trayMenu.Items.Add(GHelper.GetResourceString("IDS_OPEN"), null, this.OnOpenRestoreUI);
             
             //Add a bold style to the font
-            ti.Font = new Font(ti.Font, ti.Font.Style | FontStyle.Bold);
+            openItem.Font = new Font(openItem.Font, openItem.Font.Style | FontStyle.Bold);
 
             this._trayMenu.Items.Add("-");
             var restoreProgress = GetProgress();
@@ -526,10 +526,10 @@ namespace QuavaNix
             switch (m.Msg)
             {
                 case (int)MessageHelper.Message.WM_COPYDATA:
-                    COPYDATASTRUCT mystr = new COPYDATASTRUCT();
-                    Type mytype = mystr.GetType();
-                    mystr = (COPYDATASTRUCT)m.GetLParam(mytype);
-                    string command = mystr.lpData;
+                    COPYDATASTRUCT copyData = new COPYDATASTRUCT();
+                    Type copyDataType = copyData.GetType();
+                    copyData = (COPYDATASTRUCT)m.GetLParam(copyDataType);
+                    string command = copyData.lpData;
                     CoreStaticMembers.ologger.LogToFile(" ************************************************** Message Received from power event  ************************************************** " + command);
                     if (_DelayStartTimer == null || !_DelayStartTimer.Enabled)
                     {
