@@ -681,7 +681,6 @@ namespace QuavaNix
                     this._bContinueRestore = IsPreviousCSJobExist();
                     if ((this._DelayStartTimer == null) || !this._DelayStartTimer.Enabled)
                     {
-                        this._DelayStartTimer = null;
                         this._DelayStartTimer = new System.Timers.Timer(180000.0);
                         this._DelayStartTimer.Elapsed += this._DelayStartTimer_Elapsed;
                         this._DelayStartTimer.Enabled = true;
