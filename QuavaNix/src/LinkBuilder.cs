@@ -95,11 +95,11 @@ namespace Dalvonia
             {
                 if (Platform.IsWin8())
                 {
-                    Settings s = Settings.GetInstance();
+                    Settings settings = Settings.GetInstance();
                     // If AppConfig:ForceLaunchIE is missing or not numeric, Convert throws. The
                     // catch below then drops the launch entirely, without trying the other path.
-                    int winVer = Convert.ToInt32(s.GetValue("AppConfig:ForceLaunchIE"));
-                    if (winVer > 0)
+                    int nForceLaunchIE = Convert.ToInt32(settings.GetValue("AppConfig:ForceLaunchIE"));
+                    if (nForceLaunchIE > 0)
                     {
                         System.Diagnostics.Process.Start("IExplore.exe", url);
                     }
@@ -128,7 +128,7 @@ namespace Dalvonia
 
         public void GoLinkId(int LinkId, string data = "")
         {
-            string url = GetLinkId(LinkId, data);
+            string url = GetLinkUrl(LinkId, data);
             GoURL(url);
         }
      
@@ -137,7 +137,7 @@ namespace Dalvonia
             return (string)Settings.GetInstance().GetValue("AppConfig:URL_LINKS_MANAGER");
         }
 
-        private string GetLinkId(int LinkId, string data = "")
+        private string GetLinkUrl(int LinkId, string data = "")
         {
             Settings globalSetting = Settings.GetInstance();
 
@@ -255,8 +255,8 @@ namespace Dalvonia
 
         /// <summary>
         /// Only these nine IDs can have a branded target. Any other ID returns empty, which makes
-        /// GetLinkId fall back to the generic link. A field never loaded from file returns null,
-        /// and GetLinkId handles that the same way.
+        /// GetLinkUrl fall back to the generic link. A field never loaded from file returns null,
+        /// and GetLinkUrl handles that the same way.
         /// </summary>
         public string GetBrandedLink(int LinkID)
         {
