@@ -230,9 +230,7 @@ namespace Dalvonia
         public static string EncodeTo64(string data)
         {
             byte[] toEncodeAsBytes = System.Text.Encoding.UTF8.GetBytes(data);
-            string returnValue = System.Convert.ToBase64String(toEncodeAsBytes);
-
-            return returnValue;
+            return System.Convert.ToBase64String(toEncodeAsBytes);
         }
         
         public static LinkBuilder GetInstance()
