@@ -453,14 +453,14 @@ namespace Dalvonia
             if (!Visible)
                 return;
 
-            PopulationProgressUpdateDelegate ProgressUpdate = UDProgress;
+            PopulationProgressUpdateDelegate ProgressUpdate = UpdateProgressLabel;
             object[]  args = new object[1];
             args[0] = Count;
 
             Invoke(ProgressUpdate, (object)(args));
         }
 
-        private void UDProgress(object[] args)
+        private void UpdateProgressLabel(object[] args)
         {
             if (args == null)
                 return;
@@ -513,10 +513,10 @@ namespace Dalvonia
                         catch (Exception) { }
 
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
                         CoreStaticMembers.ologger.LogException("Exception deleting CS job directory");
-                        CoreStaticMembers.ologger.LogException("Exception: ", ex2);
+                        CoreStaticMembers.ologger.LogException("Exception: ", ex);
                         attempt++;
                     }
                 } while (attempt < 5 && !success);
