@@ -40,15 +40,15 @@ namespace QuavaNix.Restore
                 }
                 // Pads each part to two digits by hand, so day 5 shows as "05" and the output does
                 // not depend on the current culture.
-                string iDate = string.Format(ModificationDate.Day < 10 ? "0{0}" : "{0}", ModificationDate.Day);
-                string iMonth = string.Format(ModificationDate.Month < 10 ? "0{0}" : "{0}", ModificationDate.Month);
-                string iYear = string.Format("{0}", ModificationDate.Year);
-                string iHour = string.Format(hour < 10 ? "0{0}" : "{0}", hour);
-                string iMin = string.Format(ModificationDate.Minute < 10 ? "0{0}" : "{0}", ModificationDate.Minute);
-                string iSec = string.Format(ModificationDate.Second < 10 ? "0{0}" : "{0}", ModificationDate.Second);
+                string sDay = string.Format(ModificationDate.Day < 10 ? "0{0}" : "{0}", ModificationDate.Day);
+                string sMonth = string.Format(ModificationDate.Month < 10 ? "0{0}" : "{0}", ModificationDate.Month);
+                string sYear = string.Format("{0}", ModificationDate.Year);
+                string sHour = string.Format(hour < 10 ? "0{0}" : "{0}", hour);
+                string sMinute = string.Format(ModificationDate.Minute < 10 ? "0{0}" : "{0}", ModificationDate.Minute);
+                string sSecond = string.Format(ModificationDate.Second < 10 ? "0{0}" : "{0}", ModificationDate.Second);
                 return date_format == 0
-                           ? String.Format("{0}/{1}/{2} {3}:{4}:{5} {6}", iMonth, iDate, iYear, iHour, iMin, iSec, pm_am)
-                           : String.Format("{0}/{1}/{2} {3} {4}:{5}:{6}", iYear, iMonth, iDate, pm_am, iHour, iMin, iSec);
+                           ? String.Format("{0}/{1}/{2} {3}:{4}:{5} {6}", sMonth, sDay, sYear, sHour, sMinute, sSecond, pm_am)
+                           : String.Format("{0}/{1}/{2} {3} {4}:{5}:{6}", sYear, sMonth, sDay, pm_am, sHour, sMinute, sSecond);
             }
         }
         
