@@ -55,8 +55,8 @@ namespace Dalvonia
                 // The companion entry is keyed by the hash of fileID written as decimal text. For
                 // a fileID of 42, that is the hash of "42".
                 string tempIDinString = fileID.ToString();
-                ulong tmpID = HashGenerator.uComputeHashForString(tempIDinString);
-                item = _restoreWorker.GetItemInRestoreListByID(tmpID);
+                ulong companionID = HashGenerator.uComputeHashForString(tempIDinString);
+                item = _restoreWorker.GetItemInRestoreListByID(companionID);
                 // The companion entry is updated only when the lookup returns an item with a
                 // FilePath.
                 if (!String.IsNullOrEmpty(item.FilePath))
@@ -66,7 +66,7 @@ namespace Dalvonia
                     item.DownloadURL = null;
                     item.RestoreLocation = null;
                     item.ClearChunks();
-                    _restoreWorker.AddOrUpdateItemInRestoreList(tmpID, item, true);
+                    _restoreWorker.AddOrUpdateItemInRestoreList(companionID, item, true);
                 }
 
                 #region Remove CS Item from DB
@@ -87,7 +87,7 @@ namespace Dalvonia
 
                     try
                     {
-                        _restoreWorker.RemoveReadyCSItemFromDB(tmpID);
+                        _restoreWorker.RemoveReadyCSItemFromDB(companionID);
                     }
                     catch (Exception ex)
                     {
@@ -431,7 +431,7 @@ namespace Dalvonia
                                 //hide any error messages
                                 HideNonBlockingErrorMessage();
                                 // copy the file here
-                                bool bNeedCopy2 = true;
+                                bool bQueueCopy = true;
                                 RestoreWorkers.CopyItem ci = new RestoreWorkers.CopyItem
                                 {
                                     RestoreItem = item
@@ -454,7 +454,7 @@ namespace Dalvonia
                                             ci.ChunkLocation = chunk.TempCacheLocation;
                                         }
                                         else
-                                            bNeedCopy2 = false;
+                                            bQueueCopy = false;
                                     }
                                 }
 
@@ -471,7 +471,7 @@ namespace Dalvonia
                                     bool bIsItemDestinationAccessible = false;
                                     bool bUserRetrySelection = true;
 
-                                    if (bNeedCopy2)
+                                    if (bQueueCopy)
                                     {
                                         do
                                         {
@@ -504,14 +504,14 @@ namespace Dalvonia
 
                                         if (!bIsItemDestinationAccessible)
                                         {
-                                            bNeedCopy2 = false;
+                                            bQueueCopy = false;
                                             errorToCopyComplete = RestoreErrors.FileFailure;
                                         }
                                     }
                                 }
 
 
-                                if (bNeedCopy2)
+                                if (bQueueCopy)
                                 {
                                     _restoreWorker.AddItemToCopyQueue(ci);
                                 }
@@ -541,9 +541,9 @@ namespace Dalvonia
                             };
                             // Ranged files report FillSize and others report the compressed size.
                             // Equal progress and total marks the download done.
-                            ulong docomp = item.IsRangedFile ? item.FillSize : item.FileSizeCompressed;
-                            pi.ProgressSizeBytes = docomp;
-                            pi.TotalFileSizeBytes = docomp;
+                            ulong downloadedSize = item.IsRangedFile ? item.FillSize : item.FileSizeCompressed;
+                            pi.ProgressSizeBytes = downloadedSize;
+                            pi.TotalFileSizeBytes = downloadedSize;
                             ComputeProgressDelegate delForm = new ComputeProgressDelegate(ComputeProgress);
 
                             // BeginInvoke posts the update without waiting, unlike the Invoke
