@@ -31,14 +31,14 @@ namespace Dalvonia
                 // Set once some item has switched the cursor to Hand. Later items in the same pass
                 // that are not under the pointer then leave the cursor alone instead of resetting
                 // it to Default.
-                bool fromNull = false;
+                bool bHandCursorSet = false;
                 foreach (MyListViewItem item in myListView1.Items)
                 {
                     if (item.Bounds.Contains(e.Location))
                     {
                         if (e.X < item.Position.X && e.X > 3)
                         {
-                            if (!fromNull) Cursor = Cursors.Default;
+                            if (!bHandCursorSet) Cursor = Cursors.Default;
                             if (item.IsFolder)
                             {
                                 GHelper.GetFont();
@@ -52,7 +52,7 @@ namespace Dalvonia
                         {
                             if (item.IsFolder)
                             {
-                                fromNull = true;
+                                bHandCursorSet = true;
                                 Cursor = Cursors.Hand;
                                 GHelper.GetFont();
                                 // simulate font hoover
@@ -71,7 +71,7 @@ namespace Dalvonia
                             {
                                 if (!item.IsFolder)
                                 {
-                                    fromNull = true;
+                                    bHandCursorSet = true;
                                     Cursor = Cursors.Hand;
                                     GHelper.GetFont();
                                     // simulate font hoover
@@ -84,7 +84,7 @@ namespace Dalvonia
                     }
                     else
                     {
-                        if (!fromNull) Cursor = Cursors.Default;
+                        if (!bHandCursorSet) Cursor = Cursors.Default;
                         if (item.IsFolder)
                         {
                             GHelper.GetFont();
@@ -573,22 +573,22 @@ namespace Dalvonia
                 if (i == -1)
                 {
                     // create root node
-                    LinkLabel RootCount = new LinkLabel();
-                    RootCount.AutoSize = false;
-                    RootCount.Size = new System.Drawing.Size(16, 16);
-                    RootCount.Click += new EventHandler(lnklbl_Click);
-                    RootCount.Location = new Point(left = left + 1, 0);
+                    LinkLabel rootNav = new LinkLabel();
+                    rootNav.AutoSize = false;
+                    rootNav.Size = new System.Drawing.Size(16, 16);
+                    rootNav.Click += new EventHandler(lnklbl_Click);
+                    rootNav.Location = new Point(left = left + 1, 0);
                     Image imgRef = (Image)GHelper.GetResourceObject("BROWSER_ROOT_IMG");
-                    RootCount.Image = imgRef;
+                    rootNav.Image = imgRef;
                     left += 15;
-                    RootCount.TabStop = false;
-                    RootCount.LinkBehavior = LinkBehavior.HoverUnderline;
+                    rootNav.TabStop = false;
+                    rootNav.LinkBehavior = LinkBehavior.HoverUnderline;
                     if (nodePath.CompareTo("Cold Storage") == 0)
                     {
                         nodePath = GHelper.GetResourceString("COLD_STORAGE", true);
                     }
-                    _navDic.Add(RootCount, nodePath);
-                    panelNavServer.Controls.Add(RootCount);
+                    _navDic.Add(rootNav, nodePath);
+                    panelNavServer.Controls.Add(rootNav);
                 }
 
                 // ADD BREADCRUMB IMG
