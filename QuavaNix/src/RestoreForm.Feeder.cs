@@ -156,11 +156,11 @@ namespace Dalvonia
             ulong fileID;
             RestoreFileInfoItem itm;
             // Process Failed Restores
-            foreach (ulong os in failedKeys)
+            foreach (ulong key in failedKeys)
             {
-                fileID = _restoreWorker.GetFileIdFromOffset(os);
+                fileID = _restoreWorker.GetFileIdFromOffset(key);
                 if (fileID == 0)
-                    fileID = os;
+                    fileID = key;
                 itm = _restoreWorker.GetItemInRestoreListByID(fileID);
                 itm.IsRestoreSuccess = false;
 

@@ -216,20 +216,20 @@ namespace Dalvonia
 
         #region Cross Thread Invokes
 
-        public void setImageVisibilty(Control Control, bool msg)
+        public void setImageVisibilty(Control Control, bool bVisible)
         {
             if (Control.InvokeRequired)
             {
                 Control.Invoke(new MethodInvoker(delegate
                 {
-                    Control.Visible = msg;
+                    Control.Visible = bVisible;
                     Control.Refresh();
                 }));
 
             }
             else
             {
-                Control.Visible = msg;
+                Control.Visible = bVisible;
             }
         }
         private void AddItem(object o)
@@ -299,7 +299,7 @@ namespace Dalvonia
             myListView1.ListViewItemSorter = comparer;
         }
 
-        public void setCheckboxState(CheckBox Control, CheckState msg)
+        public void setCheckboxState(CheckBox Control, CheckState state)
         {
             if (Control.InvokeRequired)
             {
@@ -307,7 +307,7 @@ namespace Dalvonia
 
                 Control.Invoke(new MethodInvoker(delegate
                 {
-                    Control.CheckState = msg;
+                    Control.CheckState = state;
 
 
                 }));
@@ -315,7 +315,7 @@ namespace Dalvonia
             }
             else
             {
-                Control.CheckState = msg;
+                Control.CheckState = state;
 
 
             }

@@ -289,8 +289,8 @@ namespace Dalvonia {
         }
 
         private bool IsForceCancelPreviousJobs() {
-            AbortPreviousJobsNotification n = new AbortPreviousJobsNotification();
-            return n.ShowDialog() == DialogResult.Yes;
+            AbortPreviousJobsNotification notification = new AbortPreviousJobsNotification();
+            return notification.ShowDialog() == DialogResult.Yes;
 
         }
 
