@@ -616,18 +616,18 @@ namespace Dalvonia {
                     // The refresh interval shrinks with the core count, capped at 4. Example: 1
                     // core gives 2000 ms, 2 cores 1000 ms, 4 or more 500 ms.
                     int interval = 2000 / (System.Environment.ProcessorCount > 4 ? 4 : System.Environment.ProcessorCount); // Send limit to the UI main thread every 2 seconds if computed in 4 threads so later every two less threads
-                    DateTime dt = DateTime.Now;
-                    TimeSpan st = new TimeSpan(0, 0, 0, 0, interval);
+                    DateTime now = DateTime.Now;
+                    TimeSpan refreshInterval = new TimeSpan(0, 0, 0, 0, interval);
                     // A forced refresh skips the throttle, so the resume totals pushed from
                     // StartPopulation always reach the UI.
-                    if(dt >= _lastProgress.Add(st) || info.bForceRefresh) {
+                    if(now >= _lastProgress.Add(refreshInterval) || info.bForceRefresh) {
                         if(!_bFormClosing) {
                             UpdateProgressDel Updel = new UpdateProgressDel(this.UpdateProgressUI);
                             object[] resultObjs = new object[2];
                             resultObjs[0] = _totalSizeProcessed;
                             resultObjs[1] = info;
                             this.Invoke(Updel, new object[] { resultObjs });
-                            _lastProgress = dt;
+                            _lastProgress = now;
                         }
                     }
                 }
