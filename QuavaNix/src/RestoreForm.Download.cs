@@ -758,7 +758,7 @@ namespace Dalvonia
             switch (code)
             {
                 case DalvoniaErrorCodes.OnlineError_UserExpired:
-                    return LinkBuilder.LINK_DALVONIA2_CONTACT_SUPPORT;
+                    return 298;
                 case DalvoniaErrorCodes.OnlineError_UserDontHaveEnoughSpace:
                 case DalvoniaErrorCodes.OnlineError_PaymentIssue:
                 case DalvoniaErrorCodes.OnlineError_UserNameWrong:
