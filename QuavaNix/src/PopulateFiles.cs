@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
 using System.Threading;
@@ -318,7 +317,7 @@ namespace Dalvonia
                 // parma[0] must be a boxed DalvoniaErrorCodes, as ListDownloadError builds it.
                 DalvoniaErrorCodes code = (DalvoniaErrorCodes)parma[0];
 
-                FailReason = (DalvoniaErrorCodes)code;
+                FailReason = code;
                 Failed = true;
                 return;
             }
@@ -454,14 +453,14 @@ namespace Dalvonia
             if (!Visible)
                 return;
 
-            PopulationProgressUpdateDelegate ProgressUpdate = UDProgress;
+            PopulationProgressUpdateDelegate ProgressUpdate = UpdateProgressLabel;
             object[]  args = new object[1];
             args[0] = Count;
 
             Invoke(ProgressUpdate, (object)(args));
         }
 
-        private void UDProgress(object[] args)
+        private void UpdateProgressLabel(object[] args)
         {
             if (args == null)
                 return;
@@ -514,10 +513,10 @@ namespace Dalvonia
                         catch (Exception) { }
 
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
                         CoreStaticMembers.ologger.LogException("Exception deleting CS job directory");
-                        CoreStaticMembers.ologger.LogException("Exception: ", ex2);
+                        CoreStaticMembers.ologger.LogException("Exception: ", ex);
                         attempt++;
                     }
                 } while (attempt < 5 && !success);

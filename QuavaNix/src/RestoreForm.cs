@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;  
-using System.ComponentModel; 
 using System.IO; 
 using System.Drawing; 
 using System.Text; 
@@ -12,7 +11,6 @@ using System.Runtime.InteropServices;
 using DalvoniaListViewLib; 
 using GenieLog; 
 using Transitions; 
-using Dalvonia;
 using QuavaNix;
 using QuavaNix.BrowserManage;
 using Dalvonia.CommonTypes;
@@ -117,8 +115,8 @@ namespace Dalvonia
         GenieLog.Logger _RestoreLogger = new GenieLog.Logger(CoreStaticMembers.logFile, 400, CoreStaticMembers.logDirectory, CoreStaticMembers.sLogFolderName);
         static Settings _settingsObj = new Settings();
 
-        AbortBackupDelegate ac;
-        ResumeBackupDelegate ad;
+        AbortBackupDelegate _delAbortBackup;
+        ResumeBackupDelegate _delResumeBackup;
         bool _bIsBackupPausedByRestore = false;
 
         RestoreForm _ThisForm;

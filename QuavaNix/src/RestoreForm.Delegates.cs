@@ -2,7 +2,6 @@ using System.Windows.Forms;
 using QuavaNix.BrowserManage;
 using QuavaNix;
 using System.Collections;
-using System.Security.Cryptography;
 using LanreNor;
 namespace Dalvonia
 {
@@ -18,7 +17,7 @@ namespace Dalvonia
         }
 
         delegate void ShowOriginalDestinationRootErrorDelegate(string Drive);
-        delegate void ComputeProgressDelegate(object[] obj);
+        delegate void ComputeProgressDelegate(object[] args);
         delegate void AddItemCallback(object o);
         delegate void DownloadErrorHandlerDelegate(object[] param);
         delegate void FinalizeRestoreDelegate();

@@ -5,7 +5,6 @@ using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using DalvoniaListViewLib;
-using Dalvonia;
 using Dalvonia.CommonTypes;
 using QuavaNix;
 using LanreNor;
@@ -32,14 +31,14 @@ namespace Dalvonia
                 // Set once some item has switched the cursor to Hand. Later items in the same pass
                 // that are not under the pointer then leave the cursor alone instead of resetting
                 // it to Default.
-                bool fromNull = false;
+                bool bHandCursorSet = false;
                 foreach (MyListViewItem item in myListView1.Items)
                 {
                     if (item.Bounds.Contains(e.Location))
                     {
                         if (e.X < item.Position.X && e.X > 3)
                         {
-                            if (!fromNull) Cursor = Cursors.Default;
+                            if (!bHandCursorSet) Cursor = Cursors.Default;
                             if (item.IsFolder)
                             {
                                 GHelper.GetFont();
@@ -53,7 +52,7 @@ namespace Dalvonia
                         {
                             if (item.IsFolder)
                             {
-                                fromNull = true;
+                                bHandCursorSet = true;
                                 Cursor = Cursors.Hand;
                                 GHelper.GetFont();
                                 // simulate font hoover
@@ -72,7 +71,7 @@ namespace Dalvonia
                             {
                                 if (!item.IsFolder)
                                 {
-                                    fromNull = true;
+                                    bHandCursorSet = true;
                                     Cursor = Cursors.Hand;
                                     GHelper.GetFont();
                                     // simulate font hoover
@@ -85,7 +84,7 @@ namespace Dalvonia
                     }
                     else
                     {
-                        if (!fromNull) Cursor = Cursors.Default;
+                        if (!bHandCursorSet) Cursor = Cursors.Default;
                         if (item.IsFolder)
                         {
                             GHelper.GetFont();
@@ -217,20 +216,20 @@ namespace Dalvonia
 
         #region Cross Thread Invokes
 
-        public void setImageVisibilty(Control Control, bool msg)
+        public void setImageVisibilty(Control Control, bool bVisible)
         {
             if (Control.InvokeRequired)
             {
                 Control.Invoke(new MethodInvoker(delegate
                 {
-                    Control.Visible = msg;
+                    Control.Visible = bVisible;
                     Control.Refresh();
                 }));
 
             }
             else
             {
-                Control.Visible = msg;
+                Control.Visible = bVisible;
             }
         }
         private void AddItem(object o)
@@ -288,19 +287,19 @@ namespace Dalvonia
             }
         }
 
-        private void Compare(Object o)
+        private void SetItemSorter(Object o)
         {
             if (myListView1.InvokeRequired)
             {
-                AddItemCallback DLG = new AddItemCallback(Compare);
+                AddItemCallback DLG = new AddItemCallback(SetItemSorter);
                 this.Invoke(DLG, new object[] { o });
                 return;
             }
-            ListViewItemComparer s = (ListViewItemComparer)o;
-            myListView1.ListViewItemSorter = s;
+            ListViewItemComparer comparer = (ListViewItemComparer)o;
+            myListView1.ListViewItemSorter = comparer;
         }
 
-        public void setCheckboxState(CheckBox Control, CheckState msg)
+        public void setCheckboxState(CheckBox Control, CheckState state)
         {
             if (Control.InvokeRequired)
             {
@@ -308,7 +307,7 @@ namespace Dalvonia
 
                 Control.Invoke(new MethodInvoker(delegate
                 {
-                    Control.CheckState = msg;
+                    Control.CheckState = state;
 
 
                 }));
@@ -316,7 +315,7 @@ namespace Dalvonia
             }
             else
             {
-                Control.CheckState = msg;
+                Control.CheckState = state;
 
 
             }
@@ -344,7 +343,7 @@ namespace Dalvonia
                 return;
 
             SetBrowserWorkingState();
-            // Sorting runs on a worker thread. SetSorting, Compare and myListView1.Sort() run on
+            // Sorting runs on a worker thread. SetSorting, SetItemSorter and myListView1.Sort() run on
             // the UI thread through Invoke.
             Thread t = new Thread(new ParameterizedThreadStart(sort));
             t.Start(e);
@@ -356,8 +355,8 @@ namespace Dalvonia
             sorting = myListView1.Sorting;
             myListView1.Sort();
             sortColumn = column;
-            ListViewItemComparer s = new ListViewItemComparer(column, myListView1.Sorting);
-            Compare(s);
+            ListViewItemComparer comparer = new ListViewItemComparer(column, myListView1.Sorting);
+            SetItemSorter(comparer);
             SetSorting(SortOrder.None);
         }
        
@@ -392,8 +391,8 @@ namespace Dalvonia
                 }
 
                 this.Invoke(new MethodInvoker(myListView1.Sort));
-                ListViewItemComparer s = new ListViewItemComparer(e.Column, myListView1.Sorting);
-                Compare(s);
+                ListViewItemComparer comparer = new ListViewItemComparer(e.Column, myListView1.Sorting);
+                SetItemSorter(comparer);
                 SetSorting(SortOrder.None);
 
                 SetBrowserIdleState();
@@ -506,7 +505,7 @@ namespace Dalvonia
             }
         }
 
-        private void btnRefresh_Click_1(object sender, EventArgs e)
+        private void btnRefresh_Click(object sender, EventArgs e)
         {
             try
             {
@@ -574,22 +573,22 @@ namespace Dalvonia
                 if (i == -1)
                 {
                     // create root node
-                    LinkLabel RootCount = new LinkLabel();
-                    RootCount.AutoSize = false;
-                    RootCount.Size = new System.Drawing.Size(16, 16);
-                    RootCount.Click += new EventHandler(lnklbl_Click);
-                    RootCount.Location = new Point(left = left + 1, 0);
+                    LinkLabel rootNav = new LinkLabel();
+                    rootNav.AutoSize = false;
+                    rootNav.Size = new System.Drawing.Size(16, 16);
+                    rootNav.Click += new EventHandler(lnklbl_Click);
+                    rootNav.Location = new Point(left = left + 1, 0);
                     Image imgRef = (Image)GHelper.GetResourceObject("BROWSER_ROOT_IMG");
-                    RootCount.Image = imgRef;
+                    rootNav.Image = imgRef;
                     left += 15;
-                    RootCount.TabStop = false;
-                    RootCount.LinkBehavior = LinkBehavior.HoverUnderline;
+                    rootNav.TabStop = false;
+                    rootNav.LinkBehavior = LinkBehavior.HoverUnderline;
                     if (nodePath.CompareTo("Cold Storage") == 0)
                     {
                         nodePath = GHelper.GetResourceString("COLD_STORAGE", true);
                     }
-                    _navDic.Add(RootCount, nodePath);
-                    panelNavServer.Controls.Add(RootCount);
+                    _navDic.Add(rootNav, nodePath);
+                    panelNavServer.Controls.Add(rootNav);
                 }
 
                 // ADD BREADCRUMB IMG
@@ -790,7 +789,7 @@ namespace Dalvonia
                     CoreStaticMembers.ologger.LogToFile(string.Format("File: {0} has been restored", item.RestoreLocation));
                 else
                 {
-                    RestoreWorkers.DownloadVerificationError e;
+                    RestoreWorkers.DownloadVerificationError verifyError;
                     // Verification runs under _lockVerify so that it does not overlap with other
                     // verification calls that take the same lock.
                     lock (_lockVerify)
@@ -798,20 +797,20 @@ namespace Dalvonia
                         // VerifyFileDownload takes the item by ref and may change it. The changed
                         // item is written back to the restore list right after, whatever the
                         // result.
-                        e = _restoreWorker.VerifyFileDownload(ref item, false);
+                        verifyError = _restoreWorker.VerifyFileDownload(ref item, false);
                     }
                     _restoreWorker.AddOrUpdateItemInRestoreList(key, item, true);
 
-                    if (e != RestoreWorkers.DownloadVerificationError.NO_ERROR)
+                    if (verifyError != RestoreWorkers.DownloadVerificationError.NO_ERROR)
                     {
-                        if (e == RestoreWorkers.DownloadVerificationError.MISSING) // cold storage missing file
+                        if (verifyError == RestoreWorkers.DownloadVerificationError.MISSING) // cold storage missing file
                         {
                             // A missing file that is not yet finished is first reported as
                             // E_FILE_MISSING. In both cases it goes on the abort list, so no
                             // download is attempted.
                             if (!_restoreWorker.IsItemRestoreFinished(key))
                             {
-                                DownloadComplete(0, key, RestoreErrors.E_FILE_MISSING, false);
+                                DownloadComplete(DalvoniaErrorCodes.NoError, key, RestoreErrors.E_FILE_MISSING, false);
                                 AddCSFileToAbortList(key);
                             }
                             else
@@ -819,7 +818,7 @@ namespace Dalvonia
                         }
                         else
                         {
-                            RestoreWorkers.NonRestorableItems nonItem = new RestoreWorkers.NonRestorableItems() { Item = item, ListKey = key, PreRestoreErr = e };
+                            RestoreWorkers.NonRestorableItems nonItem = new RestoreWorkers.NonRestorableItems() { Item = item, ListKey = key, PreRestoreErr = verifyError };
                             nonRestorableItems.Add(key, nonItem);
                         }
                     }
@@ -890,7 +889,7 @@ namespace Dalvonia
 
                                     // The item is marked successful right away and put on the
                                     // abort list, so it is not downloaded again.
-                                    DownloadComplete(0, key, RestoreErrors.E_SUCCESS, true);
+                                    DownloadComplete(DalvoniaErrorCodes.NoError, key, RestoreErrors.E_SUCCESS, true);
                                     AddCSFileToAbortList(key);
                                 }
                             }
@@ -920,10 +919,10 @@ namespace Dalvonia
             {
                 _restoreWorker = finWorker;
                 List<ulong> skippedFiles = nRestDialog.GetSkippedFiles();
-                foreach (ulong i in skippedFiles)
+                foreach (ulong key in skippedFiles)
                 {
                     RestoreWorkers.NonRestorableItems nonItem;
-                    if (nonRestorableList.TryGetValue(i, out nonItem))
+                    if (nonRestorableList.TryGetValue(key, out nonItem))
                     {
                         if (nonItem != null)
                         {
@@ -939,20 +938,20 @@ namespace Dalvonia
                                     err = RestoreErrors.E_NOT_ENOUGH_STORAGE;
                                     break;
                             }
-                            DownloadComplete(DalvoniaErrorCodes.RESTORE_FILE_SKIPPED, i, err, false);
-                            AddCSFileToAbortList(i);
+                            DownloadComplete(DalvoniaErrorCodes.RESTORE_FILE_SKIPPED, key, err, false);
+                            AddCSFileToAbortList(key);
                         }
                     }
                 }
                 // Files the dialog checked again and found missing are reported as E_FILE_MISSING,
                 // so they are not downloaded.
                 Dictionary<ulong, RestoreWorkers.DownloadVerificationError> verifiedItems = nRestDialog.GetVerifiedFiles();
-                foreach (KeyValuePair<ulong, RestoreWorkers.DownloadVerificationError> i in verifiedItems)
+                foreach (KeyValuePair<ulong, RestoreWorkers.DownloadVerificationError> verified in verifiedItems)
                 {
-                    if (i.Value == RestoreWorkers.DownloadVerificationError.MISSING)
+                    if (verified.Value == RestoreWorkers.DownloadVerificationError.MISSING)
                     {
-                        DownloadComplete(0, i.Key, RestoreErrors.E_FILE_MISSING, false);
-                        AddCSFileToAbortList(i.Key);
+                        DownloadComplete(DalvoniaErrorCodes.NoError, verified.Key, RestoreErrors.E_FILE_MISSING, false);
+                        AddCSFileToAbortList(verified.Key);
                     }
                 }
             }

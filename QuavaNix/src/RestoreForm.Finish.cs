@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Linq;
 using System.Text;
 using LanreNor;
 using GenieLog;
@@ -706,7 +705,7 @@ namespace Dalvonia
         /// <summary>
         /// Moves the current page panel by the scroll values; both scroll bars share this handler.
         /// </summary>
-        private void vsb_ValueChanged(object sender, EventArgs e)
+        private void ScrollBar_ValueChanged(object sender, EventArgs e)
         {
             VScrollBar vsb = vScrollBarMain;
             HScrollBar hsb = hScrollBarMain;
@@ -828,7 +827,7 @@ namespace Dalvonia
                         Value = Math.Abs(panelBrowse.AutoScrollPosition.Y)
                     };
 
-                    vScrollBarMain.ValueChanged += new EventHandler(vsb_ValueChanged);
+                    vScrollBarMain.ValueChanged += new EventHandler(ScrollBar_ValueChanged);
                     this.Controls.Add(vScrollBarMain);
                     vScrollBarMain.Visible = true;
                     vScrollBarMain.BringToFront();
@@ -854,7 +853,7 @@ namespace Dalvonia
                         Value = Math.Abs(panelBrowse.AutoScrollPosition.X)
                     };
 
-                    hScrollBarMain.ValueChanged += new EventHandler(vsb_ValueChanged);
+                    hScrollBarMain.ValueChanged += new EventHandler(ScrollBar_ValueChanged);
                     this.Controls.Add(hScrollBarMain);
                     hScrollBarMain.Visible = true;
                     hScrollBarMain.BringToFront();
