@@ -1,4 +1,4 @@
-// The backup actions of the manager (issue 6). Each comes as [settings document, action
+// The backup actions of the manager. Each comes as [settings document, action
 // document] to vPrepareActions, like the online actions (DalvoniaOnlineManager.Online.cs).
 //
 // UploadFiles: each file's stored copy (BackupSource, from the backup cache) goes up whole in

@@ -1,10 +1,10 @@
-// The online actions of the manager (issue 3). Each comes as [settings document, action
+// The online actions of the manager. Each comes as [settings document, action
 // document] to vPrepareActions; the settings document is OnlineApi/Settings with ServerURL,
 // AccountEmail, AccountPassword, MachineGUID, MachineName, TempFolder (as
 // OnlineHandlerBase.xDocCreateSettingsXMLforOMCall builds it). Replies are OnlineApi/Response
 // documents: <OnlineApi><Response><ErrorCode>0</ErrorCode><Message>...</Message></Response></OnlineApi>.
 //
-// RemoveFiles (001 RemoveFile builds it): drops the paths and their stored versions online
+// RemoveFiles (the agent's RemoveFile handler builds it): drops the paths and their stored versions online
 //   <OnlineApi><Action Name="RemoveFiles"><Path Path="C:\a\b.txt"/>...</Action></OnlineApi>
 //   -> XSPManager.RemoveFiles (XSP action Remove)
 //   -> MetaFunctionCompleteEvent(<OnlineApi><Response><ErrorCode>0</ErrorCode><Message><Files><File Path=".."/>...</Files></Message></Response></OnlineApi>)
