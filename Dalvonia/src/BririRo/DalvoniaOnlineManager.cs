@@ -940,9 +940,9 @@ namespace BririRo
                 if (erroCode != DalvoniaErrorCodes.TransactionAbortedByUser)
                 {
                     //operation completed so we can remove from datastructure
-                    bool bGetResult = false; OnlineFile outBox=null; ulong lFleId = 0;
+                    bool bGetResult = false; OnlineFile oFile=null; ulong lFleId = 0;
 
-                    bGetResult = lstActionFiles.TryGetValue(sDestination, out outBox);
+                    bGetResult = lstActionFiles.TryGetValue(sDestination, out oFile);
                     if (bGetResult)
                     {
                         lock (oLockObject)
@@ -950,25 +950,25 @@ namespace BririRo
                             lstActionFiles.Remove(sDestination);
                             // lFleId stays 0 when the destination was not tracked, and the
                             // callback is still raised with 0.
-                            lFleId = outBox.FiledID;
-                            if (lstFilesToBeDownloiadedFromLink.IndexOf(outBox) != -1)
+                            lFleId = oFile.FiledID;
+                            if (lstFilesToBeDownloiadedFromLink.IndexOf(oFile) != -1)
                             {
                                 lock (lstFilesToBeDownloiadedFromLink)
-                                    lstFilesToBeDownloiadedFromLink.Remove(outBox);
+                                    lstFilesToBeDownloiadedFromLink.Remove(oFile);
                             }
                         }
                     }
-                    object o;
+                    object oLock;
                     // The callback runs under oLockObject so completion notifications from
                     // parallel downloads are serialized.
-                    Monitor.Enter(o = oLockObject);
+                    Monitor.Enter(oLock = oLockObject);
                     try
                     {
                         DownloadFromLinkCompleteEvent?.Invoke(sDestination, Suceess, erroCode, lFleId);
                     }
                     finally
                     {
-                        Monitor.Exit(o);
+                        Monitor.Exit(oLock);
                     }
                 }
 
