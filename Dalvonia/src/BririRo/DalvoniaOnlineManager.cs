@@ -940,7 +940,7 @@ namespace BririRo
                 if (erroCode != DalvoniaErrorCodes.TransactionAbortedByUser)
                 {
                     //operation completed so we can remove from datastructure
-                    bool bGetResult = false; OnlineFile oFile=null; ulong lFleId = 0;
+                    bool bGetResult; OnlineFile oFile; ulong lFleId = 0;
 
                     bGetResult = lstActionFiles.TryGetValue(sDestination, out oFile);
                     if (bGetResult)
