@@ -81,9 +81,9 @@ namespace BririRo
                     // keyed by its XML.
                     if (oRequestlstFiles.Count <= nFilesCountPerXML)
                     {
-                        string ss = oXmlReqests.SelectSingleNode("OnlineApi/Action/Requests").OuterXml;
-                        if (!DicRemoteSyncRequests.ContainsKey(ss))
-                            DicRemoteSyncRequests.Add(ss, strToStartFrom);
+                        string sRequestsXml = oXmlReqests.SelectSingleNode("OnlineApi/Action/Requests").OuterXml;
+                        if (!DicRemoteSyncRequests.ContainsKey(sRequestsXml))
+                            DicRemoteSyncRequests.Add(sRequestsXml, strToStartFrom);
                     }
                     else
                     {
@@ -91,7 +91,7 @@ namespace BririRo
                         // of 100, 100 and 50. The dictionary key is the batch XML, so identical
                         // batches collapse into one.
                         int nNUmberLest = oRequestlstFiles.Count % nFilesCountPerXML; ;
-                        System.Text.StringBuilder strArr = new System.Text.StringBuilder();
+                        System.Text.StringBuilder sbBatch = new System.Text.StringBuilder();
                         int nNumberOfGroup = 0;
                         for (int i = 0; i < oRequestlstFiles.Count; i++)
                         {
@@ -99,17 +99,17 @@ namespace BririRo
                             this.ResumeSignal.WaitOne();
                             if (i % nFilesCountPerXML == 0 && i != 0)
                             {
-                                int nNUmberofGroupre = 0;
+                                int nRequestsInBatch = 0;
                                 for (int n = nNumberOfGroup * nFilesCountPerXML; n < i; n++)
                                 {
-                                    strArr.Append(oRequestlstFiles[n].OuterXml);
-                                    nNUmberofGroupre++;
+                                    sbBatch.Append(oRequestlstFiles[n].OuterXml);
+                                    nRequestsInBatch++;
                                 }
-                                if (!DicRemoteSyncRequests.ContainsKey("<Requests>" + strArr.ToString() + "</Requests>"))
-                                    DicRemoteSyncRequests.Add("<Requests>" + strArr.ToString() + "</Requests>", strToStartFrom);
+                                if (!DicRemoteSyncRequests.ContainsKey("<Requests>" + sbBatch.ToString() + "</Requests>"))
+                                    DicRemoteSyncRequests.Add("<Requests>" + sbBatch.ToString() + "</Requests>", strToStartFrom);
 
                                 nNumberOfGroup++;
-                                strArr = null; strArr = new System.Text.StringBuilder();
+                                sbBatch = null; sbBatch = new System.Text.StringBuilder();
                             }
 
                         }
@@ -119,17 +119,17 @@ namespace BririRo
                         // closes a group when it reaches the next index.
                         if (nNUmberLest >= 0)
                         {
-                            int nNUmberofGroupre = 0;
+                            int nRequestsInBatch = 0;
                             for (int n = nNumberOfGroup * nFilesCountPerXML; n < oRequestlstFiles.Count; n++)
                             {
-                                strArr.Append(oRequestlstFiles[n].OuterXml);
-                                nNUmberofGroupre++;
+                                sbBatch.Append(oRequestlstFiles[n].OuterXml);
+                                nRequestsInBatch++;
                             }
                             nNumberOfGroup++;
 
-                            if (!DicRemoteSyncRequests.ContainsKey("<Requests>" + strArr.ToString() + "</Requests>"))
-                                DicRemoteSyncRequests.Add("<Requests>" + strArr.ToString() + "</Requests>", strToStartFrom);
-                            strArr = null; strArr = new System.Text.StringBuilder();
+                            if (!DicRemoteSyncRequests.ContainsKey("<Requests>" + sbBatch.ToString() + "</Requests>"))
+                                DicRemoteSyncRequests.Add("<Requests>" + sbBatch.ToString() + "</Requests>", strToStartFrom);
+                            sbBatch = null; sbBatch = new System.Text.StringBuilder();
 
                         }
 
