@@ -109,7 +109,7 @@ namespace BririRo
                                     DicRemoteSyncRequests.Add("<Requests>" + sbBatch.ToString() + "</Requests>", strToStartFrom);
 
                                 nNumberOfGroup++;
-                                sbBatch = null; sbBatch = new System.Text.StringBuilder();
+                                sbBatch = new System.Text.StringBuilder();
                             }
 
                         }
@@ -129,7 +129,7 @@ namespace BririRo
 
                             if (!DicRemoteSyncRequests.ContainsKey("<Requests>" + sbBatch.ToString() + "</Requests>"))
                                 DicRemoteSyncRequests.Add("<Requests>" + sbBatch.ToString() + "</Requests>", strToStartFrom);
-                            sbBatch = null; sbBatch = new System.Text.StringBuilder();
+                            sbBatch = new System.Text.StringBuilder();
 
                         }
 
