@@ -7,6 +7,7 @@ using System.Threading;
 using LanreNor;
 using System.Xml;
 using Dalvonia;
+using Dalvonia.BackupManager;
 using Timeline;
 using Timeline.Online;
 using System.Reflection;
@@ -297,10 +298,10 @@ namespace BririRo
                             // The cold storage bit 0x40000 is set or cleared from the settings
                             // check, which receives the bit's current state; thumbnails keep their
                             // flags unchanged.
-                            if (Dalvonia.Settings.ValidateColdStorageitem((oFiles.FileFlags & 0x40000u) == 0x40000u))
-                                oFiles.FileFlags = oFiles.FileFlags | 0x40000u;
+                            if (Dalvonia.Settings.ValidateColdStorageitem((oFiles.FileFlags & (uint)FileFlags.FlagsNumbers.ColdStorage) == (uint)FileFlags.FlagsNumbers.ColdStorage))
+                                oFiles.FileFlags = oFiles.FileFlags | (uint)FileFlags.FlagsNumbers.ColdStorage;
                             else
-                                oFiles.FileFlags = oFiles.FileFlags & ~0x40000u; 
+                                oFiles.FileFlags = oFiles.FileFlags & ~(uint)FileFlags.FlagsNumbers.ColdStorage; 
                         }
                         file.nFileFlags = oFiles.FileFlags;
                         file.smallThumbHash = oFiles.SmallThumbHash;
