@@ -774,7 +774,7 @@ namespace BririRo
 
                                                 // actualDownloaded is shared across downloads, hence
                                                 // the atomic add.
-                                                Interlocked.Add(ref actualDownloaded, (long)bytesRead);
+                                                Interlocked.Add(ref actualDownloaded, bytesRead);
 
                                                 if (DownloadFromLinkProgressEvent != null)
                                                 {
