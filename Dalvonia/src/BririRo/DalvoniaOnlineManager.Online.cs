@@ -117,7 +117,7 @@ namespace BririRo
         /// <summary>
         /// How many files one de-duplication request carries.
         /// </summary>
-        private int SpeedSamplePopulationLimit = 100;
+        private int nDeDupChunkSize = 100;
 
         #endregion
 

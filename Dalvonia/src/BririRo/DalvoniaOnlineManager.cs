@@ -311,10 +311,10 @@ namespace BririRo
                         arrInfo[cnt] = file; cnt++;
                     }
 
-                    // Chunk size comes from SpeedSamplePopulationLimit; a list smaller than the
+                    // Chunk size comes from nDeDupChunkSize; a list smaller than the
                     // limit goes in one call, while a list of exactly the limit goes through the
                     // chunk loop as one full chunk.
-                    int nMaxChunkCount = SpeedSamplePopulationLimit;
+                    int nMaxChunkCount = nDeDupChunkSize;
                     if (nMaxChunkCount > arrInfo.Length)
                     {
 #region Last Chunk - Simeple
