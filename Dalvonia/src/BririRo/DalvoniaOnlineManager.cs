@@ -7,6 +7,7 @@ using System.Threading;
 using LanreNor;
 using System.Xml;
 using Dalvonia;
+using Dalvonia.BackupManager;
 using Timeline;
 using Timeline.Online;
 using System.Reflection;
@@ -81,9 +82,9 @@ namespace BririRo
                     // keyed by its XML.
                     if (oRequestlstFiles.Count <= nFilesCountPerXML)
                     {
-                        string ss = oXmlReqests.SelectSingleNode("OnlineApi/Action/Requests").OuterXml;
-                        if (!DicRemoteSyncRequests.ContainsKey(ss))
-                            DicRemoteSyncRequests.Add(ss, strToStartFrom);
+                        string sRequestsXml = oXmlReqests.SelectSingleNode("OnlineApi/Action/Requests").OuterXml;
+                        if (!DicRemoteSyncRequests.ContainsKey(sRequestsXml))
+                            DicRemoteSyncRequests.Add(sRequestsXml, strToStartFrom);
                     }
                     else
                     {
@@ -91,7 +92,7 @@ namespace BririRo
                         // of 100, 100 and 50. The dictionary key is the batch XML, so identical
                         // batches collapse into one.
                         int nNUmberLest = oRequestlstFiles.Count % nFilesCountPerXML; ;
-                        System.Text.StringBuilder strArr = new System.Text.StringBuilder();
+                        System.Text.StringBuilder sbBatch = new System.Text.StringBuilder();
                         int nNumberOfGroup = 0;
                         for (int i = 0; i < oRequestlstFiles.Count; i++)
                         {
@@ -99,17 +100,17 @@ namespace BririRo
                             this.ResumeSignal.WaitOne();
                             if (i % nFilesCountPerXML == 0 && i != 0)
                             {
-                                int nNUmberofGroupre = 0;
+                                int nRequestsInBatch = 0;
                                 for (int n = nNumberOfGroup * nFilesCountPerXML; n < i; n++)
                                 {
-                                    strArr.Append(oRequestlstFiles[n].OuterXml);
-                                    nNUmberofGroupre++;
+                                    sbBatch.Append(oRequestlstFiles[n].OuterXml);
+                                    nRequestsInBatch++;
                                 }
-                                if (!DicRemoteSyncRequests.ContainsKey("<Requests>" + strArr.ToString() + "</Requests>"))
-                                    DicRemoteSyncRequests.Add("<Requests>" + strArr.ToString() + "</Requests>", strToStartFrom);
+                                if (!DicRemoteSyncRequests.ContainsKey("<Requests>" + sbBatch.ToString() + "</Requests>"))
+                                    DicRemoteSyncRequests.Add("<Requests>" + sbBatch.ToString() + "</Requests>", strToStartFrom);
 
                                 nNumberOfGroup++;
-                                strArr = null; strArr = new System.Text.StringBuilder();
+                                sbBatch = new System.Text.StringBuilder();
                             }
 
                         }
@@ -119,17 +120,17 @@ namespace BririRo
                         // closes a group when it reaches the next index.
                         if (nNUmberLest >= 0)
                         {
-                            int nNUmberofGroupre = 0;
+                            int nRequestsInBatch = 0;
                             for (int n = nNumberOfGroup * nFilesCountPerXML; n < oRequestlstFiles.Count; n++)
                             {
-                                strArr.Append(oRequestlstFiles[n].OuterXml);
-                                nNUmberofGroupre++;
+                                sbBatch.Append(oRequestlstFiles[n].OuterXml);
+                                nRequestsInBatch++;
                             }
                             nNumberOfGroup++;
 
-                            if (!DicRemoteSyncRequests.ContainsKey("<Requests>" + strArr.ToString() + "</Requests>"))
-                                DicRemoteSyncRequests.Add("<Requests>" + strArr.ToString() + "</Requests>", strToStartFrom);
-                            strArr = null; strArr = new System.Text.StringBuilder();
+                            if (!DicRemoteSyncRequests.ContainsKey("<Requests>" + sbBatch.ToString() + "</Requests>"))
+                                DicRemoteSyncRequests.Add("<Requests>" + sbBatch.ToString() + "</Requests>", strToStartFrom);
+                            sbBatch = new System.Text.StringBuilder();
 
                         }
 
@@ -297,10 +298,10 @@ namespace BririRo
                             // The cold storage bit 0x40000 is set or cleared from the settings
                             // check, which receives the bit's current state; thumbnails keep their
                             // flags unchanged.
-                            if (Dalvonia.Settings.ValidateColdStorageitem((oFiles.FileFlags & 0x40000u) == 0x40000u))
-                                oFiles.FileFlags = oFiles.FileFlags | 0x40000u;
+                            if (Dalvonia.Settings.ValidateColdStorageitem((oFiles.FileFlags & (uint)FileFlags.FlagsNumbers.ColdStorage) == (uint)FileFlags.FlagsNumbers.ColdStorage))
+                                oFiles.FileFlags = oFiles.FileFlags | (uint)FileFlags.FlagsNumbers.ColdStorage;
                             else
-                                oFiles.FileFlags = oFiles.FileFlags & ~0x40000u; 
+                                oFiles.FileFlags = oFiles.FileFlags & ~(uint)FileFlags.FlagsNumbers.ColdStorage; 
                         }
                         file.nFileFlags = oFiles.FileFlags;
                         file.smallThumbHash = oFiles.SmallThumbHash;
@@ -310,10 +311,10 @@ namespace BririRo
                         arrInfo[cnt] = file; cnt++;
                     }
 
-                    // Chunk size comes from SpeedSamplePopulationLimit; a list smaller than the
+                    // Chunk size comes from nDeDupChunkSize; a list smaller than the
                     // limit goes in one call, while a list of exactly the limit goes through the
                     // chunk loop as one full chunk.
-                    int nMaxChunkCount = SpeedSamplePopulationLimit;
+                    int nMaxChunkCount = nDeDupChunkSize;
                     if (nMaxChunkCount > arrInfo.Length)
                     {
 #region Last Chunk - Simeple
@@ -773,7 +774,7 @@ namespace BririRo
 
                                                 // actualDownloaded is shared across downloads, hence
                                                 // the atomic add.
-                                                Interlocked.Add(ref actualDownloaded, (long)bytesRead);
+                                                Interlocked.Add(ref actualDownloaded, bytesRead);
 
                                                 if (DownloadFromLinkProgressEvent != null)
                                                 {
@@ -940,9 +941,9 @@ namespace BririRo
                 if (erroCode != DalvoniaErrorCodes.TransactionAbortedByUser)
                 {
                     //operation completed so we can remove from datastructure
-                    bool bGetResult = false; OnlineFile outBox=null; ulong lFleId = 0;
+                    bool bGetResult; OnlineFile oFile; ulong lFleId = 0;
 
-                    bGetResult = lstActionFiles.TryGetValue(sDestination, out outBox);
+                    bGetResult = lstActionFiles.TryGetValue(sDestination, out oFile);
                     if (bGetResult)
                     {
                         lock (oLockObject)
@@ -950,25 +951,25 @@ namespace BririRo
                             lstActionFiles.Remove(sDestination);
                             // lFleId stays 0 when the destination was not tracked, and the
                             // callback is still raised with 0.
-                            lFleId = outBox.FiledID;
-                            if (lstFilesToBeDownloiadedFromLink.IndexOf(outBox) != -1)
+                            lFleId = oFile.FiledID;
+                            if (lstFilesToBeDownloiadedFromLink.IndexOf(oFile) != -1)
                             {
                                 lock (lstFilesToBeDownloiadedFromLink)
-                                    lstFilesToBeDownloiadedFromLink.Remove(outBox);
+                                    lstFilesToBeDownloiadedFromLink.Remove(oFile);
                             }
                         }
                     }
-                    object o;
+                    object oLock;
                     // The callback runs under oLockObject so completion notifications from
                     // parallel downloads are serialized.
-                    Monitor.Enter(o = oLockObject);
+                    Monitor.Enter(oLock = oLockObject);
                     try
                     {
                         DownloadFromLinkCompleteEvent?.Invoke(sDestination, Suceess, erroCode, lFleId);
                     }
                     finally
                     {
-                        Monitor.Exit(o);
+                        Monitor.Exit(oLock);
                     }
                 }
 
