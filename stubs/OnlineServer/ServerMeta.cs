@@ -1,4 +1,4 @@
-// Stand-in for the online storage service: the MetaFunctions of the 001 online handlers brought
+// Stand-in for the online storage service: the MetaFunctions of the agent's online handlers brought
 // in by the online layer (OnlineApi requests, Root/Settings/Action), answered from the store.
 using System.Collections.Generic;
 using System.Globalization;
@@ -14,7 +14,7 @@ namespace OnlineServer
         }
 
         /// <summary>
-        /// MetaFunction SendMachineStatistics (001 SendMachineStatistics): what the machine GUID
+        /// MetaFunction SendMachineStatistics (the agent's SendMachineStatistics): what the machine GUID
         /// holds online.
         /// </summary>
         private string sSendMachineStatistics(XmlElement xSettings, Account oAccount)

@@ -1,5 +1,5 @@
-// Stand-in for the online storage service: the MetaFunctions of the restore (005 restore wizard
-// and 001 ListFilesForDownload): machines of an account, a folder's entries, a file's versions,
+// Stand-in for the online storage service: the MetaFunctions of the restore (the restore wizard
+// and ListFilesForDownload): machines of an account, a folder's entries, a file's versions,
 // download lists with links, the cold-storage job with its ready list and abort, status reports.
 // All answered from the files stored. Paths are keyed as the client hashes them: '\' as '/', no
 // ':'; a folder's id is HashGenerator's of its key (first 8 bytes of MD5 of UTF-8, little-endian).

@@ -1,5 +1,5 @@
-// Stand-in for the online storage service: the two SOAP operations of 004 (DeDuplication.cs,
-// Delete.cs), SOAP 1.1 document/literal wrapped in namespace DorteDor. Each answers an array
+// Stand-in for the online storage service: the two SOAP operations of the online storage client
+// (DeDuplication.cs, Delete.cs), SOAP 1.1 document/literal wrapped in namespace DorteDor. Each answers an array
 // { code, text[, time difference] }.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the online storage service: the XSP actions 004 XSPManager sends (operation in
+// Stand-in for the online storage service: the XSP actions XSPManager sends (operation in
 // the "Action" header), signed as XspHandler signs them, and plain GET of download links with
 // Range. Uploads become versions of the machine's files (Store/StoreFiles).
 using System;

@@ -17,7 +17,7 @@ using GSFile = global::OnlineHandlerBase.GSFile;
 namespace Dalvonia.Tests
 {
     /// <summary>
-    /// The online layer (004 XSPManager, 002 DalvoniaOnlineManager, the 001 online handlers)
+    /// The online layer (XSPManager, DalvoniaOnlineManager, the agent's online handlers)
     /// against the service stand-in hosted in this process.
     /// </summary>
     public class OnlineTests : TestBase, IDisposable
@@ -316,7 +316,7 @@ namespace Dalvonia.Tests
             Assert.Empty(oServer.oStore.GetVersions(oAccount, sGUID, "/home/ann/c"));
             Assert.Single(oServer.oStore.GetVersions(oAccount, sGUID, "/home/ann/docs/c"));
 
-            // The SOAP purge of 004 (Delete.DeleteFile) marks the same way.
+            // The SOAP purge (Delete.DeleteFile) marks the same way.
             string sTimeStamp = oXsp.GetTimeStamp();
             object[] arrResult = new global::Delete(oServer.sUrl).DeleteFile(sEmail, oXsp.SH1(sEmail, sPassword, sTimeStamp), "ann-pc", sGUID, sTimeStamp, new[] { "/home/ann/docs/c" }, 1, new[] { "" }, new long[1], new long[1], new long[1], "", "");
             Assert.Equal(0, Convert.ToInt32(arrResult[0]));
