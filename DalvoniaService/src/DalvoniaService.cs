@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using System.ServiceProcess;
-using System.Configuration.Install;
 using GenieLog;
 using NAT.INFRA;
 using System.IO;
@@ -12,7 +10,6 @@ using Ionic.Zip;
 using Dalvonia;
 
 using System.Diagnostics;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using System.Security.AccessControl;
