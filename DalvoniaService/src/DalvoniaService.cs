@@ -89,11 +89,11 @@ namespace DalvoniaService
         private UserProcess.ProcessStarter m_process;
         private UserSession m_UserSession;
 
-        protected MyCallBack On_Request;
+        protected ExecuteRequestCallBack On_Request;
 
         private System.ComponentModel.IContainer components;
 
-        public delegate void MyCallBack(string sPathWParams);
+        public delegate void ExecuteRequestCallBack(string sPathWParams);
 
         #endregion
 
@@ -710,7 +710,7 @@ namespace DalvoniaService
                 LogToFile("End Populating sessions", LogActionStatus.Normal, LogActionType.Information);
 
                 m_threadMessageReceiver = new System.Threading.Thread(MessageReceiverThread);
-                m_threadMessageReceiver.Start(new MyCallBack(OnExecuteRequest));
+                m_threadMessageReceiver.Start(new ExecuteRequestCallBack(OnExecuteRequest));
 
                 _eventCheckSession += OnCheckSession;
 
@@ -974,10 +974,10 @@ namespace DalvoniaService
         }
 
 
-        public void MessageReceiverThread(object o)
+        public void MessageReceiverThread(object oCallback)
         {
             this.LogToFile("MessageReceiverThread Started....", LogActionStatus.Complete, LogActionType.Block);
-            MyCallBack callback = (MyCallBack)o;
+            ExecuteRequestCallBack callback = (ExecuteRequestCallBack)oCallback;
 
 
             Mutex mutex = null;
