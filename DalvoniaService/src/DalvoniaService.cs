@@ -339,7 +339,7 @@ namespace DalvoniaService
             public String pWinStationName;
             public WTS_CONNECTSTATE_CLASS State;
         }
-        #region MyRegion
+        #region Session Id
         public static int nSessionId = -1;
 
         #endregion
