@@ -432,9 +432,9 @@ namespace DalvoniaService
                 m_UserSession = new UserSession(sInstallerUser, sInstallerDomain, sInstallerPwd, sInstallerSID);
                 LogToFile("new user session created", LogActionStatus.Normal, LogActionType.Information);
                 LogToFile("Modifying process privilages", LogActionStatus.Normal, LogActionType.Information);
-                bool Ret = Privilege.ModifyProcessPrivilege("SeTcbPrivilege", true);
-                LogToFile("process previlages modified: " + Ret.ToString(), LogActionStatus.Normal, LogActionType.Information);
-                if (Ret)
+                bool bPrivilegeModified = Privilege.ModifyProcessPrivilege("SeTcbPrivilege", true);
+                LogToFile("process previlages modified: " + bPrivilegeModified.ToString(), LogActionStatus.Normal, LogActionType.Information);
+                if (bPrivilegeModified)
                 {
                     m_UserSession.SetLogger(oLogger);
 
@@ -515,9 +515,9 @@ namespace DalvoniaService
                 m_UserSession = new UserSession(sInstallerUser, sInstallerDomain, sInstallerPwd, sInstallerSID);
                 LogToFile("new user session created", LogActionStatus.Normal, LogActionType.Information);
                 LogToFile("Modifying process privilages", LogActionStatus.Normal, LogActionType.Information);
-                bool Ret = Privilege.ModifyProcessPrivilege("SeTcbPrivilege", true);
-                LogToFile("process previlages modified: " + Ret.ToString(), LogActionStatus.Normal, LogActionType.Information);
-                if (Ret)
+                bool bPrivilegeModified = Privilege.ModifyProcessPrivilege("SeTcbPrivilege", true);
+                LogToFile("process previlages modified: " + bPrivilegeModified.ToString(), LogActionStatus.Normal, LogActionType.Information);
+                if (bPrivilegeModified)
                 {
                     m_UserSession.SetLogger(oLogger);
 
