@@ -1029,11 +1029,11 @@ namespace DalvoniaService
             }
 
 
-            WaitHandle[] handles1 = { 
+            WaitHandle[] messageEventHandles = { 
                                         hEvent,
                                         m_evtTerminateSignal
                                     };
-            WaitHandle[] handles2 = { 
+            WaitHandle[] messageMutexHandles = { 
                                         mutex,
                                         m_evtTerminateSignal
                                     };
@@ -1048,7 +1048,7 @@ namespace DalvoniaService
                     {
 
                         this.LogToFile("Waiting for 'Message posted' event to be triggered by a client", LogActionStatus.Complete, LogActionType.Block);
-                        int index = WaitHandle.WaitAny(handles1);
+                        int index = WaitHandle.WaitAny(messageEventHandles);
                         if (index == 1)
                         {
                             this.LogToFile("Terminate Signal has been received while waiting for command", LogActionStatus.Complete, LogActionType.Block);
@@ -1058,7 +1058,7 @@ namespace DalvoniaService
 
                         this.LogToFile(string.Format("Message posted event has been triggered by client"), LogActionStatus.Complete, LogActionType.Block);
                         hEvent.Reset();
-                        index = WaitHandle.WaitAny(handles2);
+                        index = WaitHandle.WaitAny(messageMutexHandles);
 
                         if (index == 1)
                         {
