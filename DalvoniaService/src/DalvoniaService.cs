@@ -742,8 +742,8 @@ namespace DalvoniaService
                     _ServiceStartThread.Start();
 
                 }
-				string brandingPrefix2 = Dalvonia.Settings.GetInstance()._brandingVars.IsBranded ? Dalvonia.Settings.GetInstance()._brandingVars.ProductName : "Dalvonia";
-                this.LogToEventViewer(string.Format("{0} Service started", brandingPrefix2), EventLogEntryType.Information);
+				string startedBrandingPrefix = Dalvonia.Settings.GetInstance()._brandingVars.IsBranded ? Dalvonia.Settings.GetInstance()._brandingVars.ProductName : "Dalvonia";
+                this.LogToEventViewer(string.Format("{0} Service started", startedBrandingPrefix), EventLogEntryType.Information);
                 LogToFile("Exit--OnStart", LogActionStatus.Normal, LogActionType.Information);
 
             }
@@ -896,8 +896,8 @@ namespace DalvoniaService
 
         protected override void OnStop()
         {
-            string brandingPrefix3 = Dalvonia.Settings.GetInstance()._brandingVars.IsBranded ? Dalvonia.Settings.GetInstance()._brandingVars.ProductName : "Dalvonia";
-            this.LogToEventViewer(string.Format("Stopping {0} service", brandingPrefix3), EventLogEntryType.Information);
+            string stoppingBrandingPrefix = Dalvonia.Settings.GetInstance()._brandingVars.IsBranded ? Dalvonia.Settings.GetInstance()._brandingVars.ProductName : "Dalvonia";
+            this.LogToEventViewer(string.Format("Stopping {0} service", stoppingBrandingPrefix), EventLogEntryType.Information);
 
             if (null != m_evtTerminateSignal)
             {
