@@ -1380,7 +1380,7 @@ namespace DalvoniaService
                 {
                     for (Int32 i = 0; i < dwCount; i++)
                     {
-                        WTS_SESSION_INFO si = (WTS_SESSION_INFO)Marshal.PtrToStructure((System.IntPtr)currentSession, typeof(WTS_SESSION_INFO));
+                        WTS_SESSION_INFO si = (WTS_SESSION_INFO)Marshal.PtrToStructure(currentSession, typeof(WTS_SESSION_INFO));
                         currentSession = currentSession + dataSize;
 
 
@@ -1490,7 +1490,7 @@ namespace DalvoniaService
                 {
                     for (Int32 i = 0; i < dwCount; i++)
                     {
-                        WTS_SESSION_INFO si = (WTS_SESSION_INFO)Marshal.PtrToStructure((System.IntPtr)currentSession, typeof(WTS_SESSION_INFO));
+                        WTS_SESSION_INFO si = (WTS_SESSION_INFO)Marshal.PtrToStructure(currentSession, typeof(WTS_SESSION_INFO));
                         currentSession = currentSession + dataSize;
 
 
