@@ -438,8 +438,7 @@ namespace DalvoniaService
                 {
                     m_UserSession.SetLogger(oLogger);
 
-                    bool bRet = false;
-                    bRet = m_UserSession.LogOn();
+                    bool bRet = m_UserSession.LogOn();
                     if (bRet)
                     {
 
@@ -521,13 +520,12 @@ namespace DalvoniaService
                 {
                     m_UserSession.SetLogger(oLogger);
 
-                    bool bRet = false;
                     int nSessionId = 0;
 
 
 
 
-                    bRet = m_UserSession.LogOn();
+                    bool bRet = m_UserSession.LogOn();
                     if (bRet)
                     {
 
@@ -1180,9 +1178,7 @@ namespace DalvoniaService
             LogToFile("Requester domain: " + domain, LogActionStatus.Normal, LogActionType.Information);
             LogToFile("Requester SID: " + sSID, LogActionStatus.Normal, LogActionType.Information);
 
-            UserProcess.ProcessStarter Starter = null;
-
-            Starter = new UserProcess.ProcessStarter(args[0], args[0], args[1],username,domain,sSID);
+            UserProcess.ProcessStarter Starter = new UserProcess.ProcessStarter(args[0], args[0], args[1],username,domain,sSID);
             Starter.SetLogger(oLogger);
             int iRet = Starter.Run();
             if (iRet != 0)
@@ -1222,8 +1218,7 @@ namespace DalvoniaService
 
                 byte[] result = new byte[10240];
                 stream.Read(result, 0, -1);
-                string xmlResult = string.Empty;
-                xmlResult = Encoding.ASCII.GetString(result);
+                string xmlResult = Encoding.ASCII.GetString(result);
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.InnerXml = xmlResult;
             }
@@ -1341,8 +1336,7 @@ namespace DalvoniaService
 
         private IntPtr OpenServer(String Name)
         {
-            IntPtr server = WTSOpenServer(Name);
-            return server;
+            return WTSOpenServer(Name);
         }
 
 
