@@ -443,7 +443,6 @@ namespace DalvoniaService
                     {
 
                         LogToFile("User " + sInstallerUser + " Logged on Successfully. ", LogActionStatus.Normal, LogActionType.Information);
-                        IntPtr hUserToken = IntPtr.Zero;
                         string sCommonAppPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
                         try
@@ -530,7 +529,6 @@ namespace DalvoniaService
                     {
 
                         LogToFile("User " + sInstallerUser + " Logged on Successfully. ", LogActionStatus.Normal, LogActionType.Information);
-                        IntPtr hUserToken = IntPtr.Zero;
                         string sCommonAppPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
                         try
@@ -957,7 +955,7 @@ namespace DalvoniaService
             SecurityIdentifier id = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
             id.Translate(typeof(NTAccount));
             ConvertStringSidToSid(id.ToString(), ref pSid);
-            uint iRetCom = SetNamedSecurityInfoW(
+            SetNamedSecurityInfoW(
                 objectName, SE_OBJECT_TYPE.SE_KERNEL_OBJECT, secInfo, pSid, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
 
 
@@ -1352,7 +1350,6 @@ namespace DalvoniaService
                 domain = domain.Remove(domain.IndexOf('.'));
             }
             IntPtr server = IntPtr.Zero;
-            List<string> ret = new List<string>();
 
             server = OpenServer(ServerName);
             int count = 0;
@@ -1462,7 +1459,6 @@ namespace DalvoniaService
                 domain = domain.Remove(domain.IndexOf('.'));
             }
             IntPtr server = IntPtr.Zero;
-            List<string> ret = new List<string>();
 
             server = OpenServer(ServerName);
 
