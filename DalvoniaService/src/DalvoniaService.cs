@@ -1035,7 +1035,7 @@ namespace DalvoniaService
                                     };
 
 
-            bool bSemaphoreEntered = false;
+            bool bMutexAcquired = false;
             try
             {
                 while (true)
@@ -1063,7 +1063,7 @@ namespace DalvoniaService
                             return;
                         }
 
-                        bSemaphoreEntered = true;
+                        bMutexAcquired = true;
 
 
                         BinaryFormatter formatter = new BinaryFormatter();
@@ -1083,10 +1083,10 @@ namespace DalvoniaService
                     }
                     finally
                     {
-                        if (bSemaphoreEntered)
+                        if (bMutexAcquired)
                         {
                             mutex.ReleaseMutex();
-                            bSemaphoreEntered = false;
+                            bMutexAcquired = false;
                         }
                     }
                 }
