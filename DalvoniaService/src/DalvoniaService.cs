@@ -1258,9 +1258,9 @@ namespace DalvoniaService
             {
                 if (sInstallerUser.Contains("@"))
                 {
-                    string[] strings = sInstallerUser.Split('@');
-                    string sUser = strings[0];
-                    sInstallerDomain = strings[1];
+                    string[] arrUserParts = sInstallerUser.Split('@');
+                    string sUser = arrUserParts[0];
+                    sInstallerDomain = arrUserParts[1];
                     if (string.IsNullOrEmpty(sUser))
                     {
                         sInstallerUser = this.m_UserSession.m_sUser;
@@ -1277,9 +1277,9 @@ namespace DalvoniaService
                 }
                 else if (sInstallerUser.Contains(@"\"))
                 {
-                    string[] strings = sInstallerUser.Split('\\');
-                    sInstallerDomain = strings[0];
-                    string sUser = strings[1];
+                    string[] arrUserParts = sInstallerUser.Split('\\');
+                    sInstallerDomain = arrUserParts[0];
+                    string sUser = arrUserParts[1];
                     if (string.IsNullOrEmpty(sUser))
                     {
                         sInstallerUser = this.m_UserSession.m_sUser;
