@@ -1621,16 +1621,16 @@ namespace DalvoniaService
                 KillProcess(GetDalvoniaProcess(brandingPrefix), true);
             }
 
-            UserProcess.ProcessStarter newStarter = new UserProcess.ProcessStarter(m_sQuavaNixExePath, m_sQuavaNixExePath, "-ShutdownSrv");
-            newStarter.SetLogger(oLogger);
+            UserProcess.ProcessStarter quavaNixStarter = new UserProcess.ProcessStarter(m_sQuavaNixExePath, m_sQuavaNixExePath, "-ShutdownSrv");
+            quavaNixStarter.SetLogger(oLogger);
 
-            if (newStarter != null)        // if we have a starter process, then it didn't shutdown alone
+            if (quavaNixStarter != null)        // if we have a starter process, then it didn't shutdown alone
             {
-                int nRetVal = newStarter.Run();
+                int nRetVal = quavaNixStarter.Run();
 
                 LogToFile("QuavaNix Shut down sent, with error: " + nRetVal.ToString(), LogActionStatus.Normal, LogActionType.Information);
 
-                newStarter.WaitForExit();
+                quavaNixStarter.WaitForExit();
 
                 // so we check 1 - Dalvonia is running? if yes, wait for some time, then close it by force
                 int counter = 0;
