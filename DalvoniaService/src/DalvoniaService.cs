@@ -2021,8 +2021,8 @@ namespace DalvoniaService
                     else
                     {
 
-                        int ses;
-                        if (!this.IsInstallerStillActive(out ses))
+                        int nInstallerSessionId;
+                        if (!this.IsInstallerStillActive(out nInstallerSessionId))
                         {
                             this.LogonInstaller();
                             this.RunInSessionZERO();
