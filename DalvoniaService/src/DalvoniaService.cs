@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using System.ServiceProcess;
-using System.Configuration.Install;
 using GenieLog;
 using NAT.INFRA;
 using System.IO;
@@ -12,7 +10,6 @@ using Ionic.Zip;
 using Dalvonia;
 
 using System.Diagnostics;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using System.Security.AccessControl;
@@ -92,11 +89,11 @@ namespace DalvoniaService
         private UserProcess.ProcessStarter m_process;
         private UserSession m_UserSession;
 
-        protected MyCallBack On_Request;
+        protected ExecuteRequestCallBack On_Request;
 
         private System.ComponentModel.IContainer components;
 
-        public delegate void MyCallBack(string sPathWParams);
+        public delegate void ExecuteRequestCallBack(string sPathWParams);
 
         #endregion
 
@@ -342,7 +339,7 @@ namespace DalvoniaService
             public String pWinStationName;
             public WTS_CONNECTSTATE_CLASS State;
         }
-        #region MyRegion
+        #region Session Id
         public static int nSessionId = -1;
 
         #endregion
@@ -435,19 +432,17 @@ namespace DalvoniaService
                 m_UserSession = new UserSession(sInstallerUser, sInstallerDomain, sInstallerPwd, sInstallerSID);
                 LogToFile("new user session created", LogActionStatus.Normal, LogActionType.Information);
                 LogToFile("Modifying process privilages", LogActionStatus.Normal, LogActionType.Information);
-                bool Ret = Privilege.ModifyProcessPrivilege("SeTcbPrivilege", true);
-                LogToFile("process previlages modified: " + Ret.ToString(), LogActionStatus.Normal, LogActionType.Information);
-                if (Ret)
+                bool bPrivilegeModified = Privilege.ModifyProcessPrivilege("SeTcbPrivilege", true);
+                LogToFile("process previlages modified: " + bPrivilegeModified.ToString(), LogActionStatus.Normal, LogActionType.Information);
+                if (bPrivilegeModified)
                 {
                     m_UserSession.SetLogger(oLogger);
 
-                    bool bRet = false;
-                    bRet = m_UserSession.LogOn();
+                    bool bRet = m_UserSession.LogOn();
                     if (bRet)
                     {
 
                         LogToFile("User " + sInstallerUser + " Logged on Successfully. ", LogActionStatus.Normal, LogActionType.Information);
-                        IntPtr hUserToken = IntPtr.Zero;
                         string sCommonAppPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
                         try
@@ -518,24 +513,22 @@ namespace DalvoniaService
                 m_UserSession = new UserSession(sInstallerUser, sInstallerDomain, sInstallerPwd, sInstallerSID);
                 LogToFile("new user session created", LogActionStatus.Normal, LogActionType.Information);
                 LogToFile("Modifying process privilages", LogActionStatus.Normal, LogActionType.Information);
-                bool Ret = Privilege.ModifyProcessPrivilege("SeTcbPrivilege", true);
-                LogToFile("process previlages modified: " + Ret.ToString(), LogActionStatus.Normal, LogActionType.Information);
-                if (Ret)
+                bool bPrivilegeModified = Privilege.ModifyProcessPrivilege("SeTcbPrivilege", true);
+                LogToFile("process previlages modified: " + bPrivilegeModified.ToString(), LogActionStatus.Normal, LogActionType.Information);
+                if (bPrivilegeModified)
                 {
                     m_UserSession.SetLogger(oLogger);
 
-                    bool bRet = false;
                     int nSessionId = 0;
 
 
 
 
-                    bRet = m_UserSession.LogOn();
+                    bool bRet = m_UserSession.LogOn();
                     if (bRet)
                     {
 
                         LogToFile("User " + sInstallerUser + " Logged on Successfully. ", LogActionStatus.Normal, LogActionType.Information);
-                        IntPtr hUserToken = IntPtr.Zero;
                         string sCommonAppPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
                         try
@@ -713,7 +706,7 @@ namespace DalvoniaService
                 LogToFile("End Populating sessions", LogActionStatus.Normal, LogActionType.Information);
 
                 m_threadMessageReceiver = new System.Threading.Thread(MessageReceiverThread);
-                m_threadMessageReceiver.Start(new MyCallBack(OnExecuteRequest));
+                m_threadMessageReceiver.Start(new ExecuteRequestCallBack(OnExecuteRequest));
 
                 _eventCheckSession += OnCheckSession;
 
@@ -745,8 +738,8 @@ namespace DalvoniaService
                     _ServiceStartThread.Start();
 
                 }
-				string brandingPrefix2 = Dalvonia.Settings.GetInstance()._brandingVars.IsBranded ? Dalvonia.Settings.GetInstance()._brandingVars.ProductName : "Dalvonia";
-                this.LogToEventViewer(string.Format("{0} Service started", brandingPrefix2), EventLogEntryType.Information);
+				string startedBrandingPrefix = Dalvonia.Settings.GetInstance()._brandingVars.IsBranded ? Dalvonia.Settings.GetInstance()._brandingVars.ProductName : "Dalvonia";
+                this.LogToEventViewer(string.Format("{0} Service started", startedBrandingPrefix), EventLogEntryType.Information);
                 LogToFile("Exit--OnStart", LogActionStatus.Normal, LogActionType.Information);
 
             }
@@ -899,8 +892,8 @@ namespace DalvoniaService
 
         protected override void OnStop()
         {
-            string brandingPrefix3 = Dalvonia.Settings.GetInstance()._brandingVars.IsBranded ? Dalvonia.Settings.GetInstance()._brandingVars.ProductName : "Dalvonia";
-            this.LogToEventViewer(string.Format("Stopping {0} service", brandingPrefix3), EventLogEntryType.Information);
+            string stoppingBrandingPrefix = Dalvonia.Settings.GetInstance()._brandingVars.IsBranded ? Dalvonia.Settings.GetInstance()._brandingVars.ProductName : "Dalvonia";
+            this.LogToEventViewer(string.Format("Stopping {0} service", stoppingBrandingPrefix), EventLogEntryType.Information);
 
             if (null != m_evtTerminateSignal)
             {
@@ -962,7 +955,7 @@ namespace DalvoniaService
             SecurityIdentifier id = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
             id.Translate(typeof(NTAccount));
             ConvertStringSidToSid(id.ToString(), ref pSid);
-            uint iRetCom = SetNamedSecurityInfoW(
+            SetNamedSecurityInfoW(
                 objectName, SE_OBJECT_TYPE.SE_KERNEL_OBJECT, secInfo, pSid, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
 
 
@@ -977,10 +970,10 @@ namespace DalvoniaService
         }
 
 
-        public void MessageReceiverThread(object o)
+        public void MessageReceiverThread(object oCallback)
         {
             this.LogToFile("MessageReceiverThread Started....", LogActionStatus.Complete, LogActionType.Block);
-            MyCallBack callback = (MyCallBack)o;
+            ExecuteRequestCallBack callback = (ExecuteRequestCallBack)oCallback;
 
 
             Mutex mutex = null;
@@ -1032,17 +1025,17 @@ namespace DalvoniaService
             }
 
 
-            WaitHandle[] handles1 = { 
+            WaitHandle[] messageEventHandles = { 
                                         hEvent,
                                         m_evtTerminateSignal
                                     };
-            WaitHandle[] handles2 = { 
+            WaitHandle[] messageMutexHandles = { 
                                         mutex,
                                         m_evtTerminateSignal
                                     };
 
 
-            bool bSemaphoreEntered = false;
+            bool bMutexAcquired = false;
             try
             {
                 while (true)
@@ -1051,7 +1044,7 @@ namespace DalvoniaService
                     {
 
                         this.LogToFile("Waiting for 'Message posted' event to be triggered by a client", LogActionStatus.Complete, LogActionType.Block);
-                        int index = WaitHandle.WaitAny(handles1);
+                        int index = WaitHandle.WaitAny(messageEventHandles);
                         if (index == 1)
                         {
                             this.LogToFile("Terminate Signal has been received while waiting for command", LogActionStatus.Complete, LogActionType.Block);
@@ -1061,7 +1054,7 @@ namespace DalvoniaService
 
                         this.LogToFile(string.Format("Message posted event has been triggered by client"), LogActionStatus.Complete, LogActionType.Block);
                         hEvent.Reset();
-                        index = WaitHandle.WaitAny(handles2);
+                        index = WaitHandle.WaitAny(messageMutexHandles);
 
                         if (index == 1)
                         {
@@ -1070,7 +1063,7 @@ namespace DalvoniaService
                             return;
                         }
 
-                        bSemaphoreEntered = true;
+                        bMutexAcquired = true;
 
 
                         BinaryFormatter formatter = new BinaryFormatter();
@@ -1090,10 +1083,10 @@ namespace DalvoniaService
                     }
                     finally
                     {
-                        if (bSemaphoreEntered)
+                        if (bMutexAcquired)
                         {
                             mutex.ReleaseMutex();
-                            bSemaphoreEntered = false;
+                            bMutexAcquired = false;
                         }
                     }
                 }
@@ -1183,9 +1176,7 @@ namespace DalvoniaService
             LogToFile("Requester domain: " + domain, LogActionStatus.Normal, LogActionType.Information);
             LogToFile("Requester SID: " + sSID, LogActionStatus.Normal, LogActionType.Information);
 
-            UserProcess.ProcessStarter Starter = null;
-
-            Starter = new UserProcess.ProcessStarter(args[0], args[0], args[1],username,domain,sSID);
+            UserProcess.ProcessStarter Starter = new UserProcess.ProcessStarter(args[0], args[0], args[1],username,domain,sSID);
             Starter.SetLogger(oLogger);
             int iRet = Starter.Run();
             if (iRet != 0)
@@ -1225,8 +1216,7 @@ namespace DalvoniaService
 
                 byte[] result = new byte[10240];
                 stream.Read(result, 0, -1);
-                string xmlResult = string.Empty;
-                xmlResult = Encoding.ASCII.GetString(result);
+                string xmlResult = Encoding.ASCII.GetString(result);
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.InnerXml = xmlResult;
             }
@@ -1268,9 +1258,9 @@ namespace DalvoniaService
             {
                 if (sInstallerUser.Contains("@"))
                 {
-                    string[] strings = sInstallerUser.Split('@');
-                    string sUser = strings[0];
-                    sInstallerDomain = strings[1];
+                    string[] arrUserParts = sInstallerUser.Split('@');
+                    string sUser = arrUserParts[0];
+                    sInstallerDomain = arrUserParts[1];
                     if (string.IsNullOrEmpty(sUser))
                     {
                         sInstallerUser = this.m_UserSession.m_sUser;
@@ -1287,9 +1277,9 @@ namespace DalvoniaService
                 }
                 else if (sInstallerUser.Contains(@"\"))
                 {
-                    string[] strings = sInstallerUser.Split('\\');
-                    sInstallerDomain = strings[0];
-                    string sUser = strings[1];
+                    string[] arrUserParts = sInstallerUser.Split('\\');
+                    sInstallerDomain = arrUserParts[0];
+                    string sUser = arrUserParts[1];
                     if (string.IsNullOrEmpty(sUser))
                     {
                         sInstallerUser = this.m_UserSession.m_sUser;
@@ -1344,8 +1334,7 @@ namespace DalvoniaService
 
         private IntPtr OpenServer(String Name)
         {
-            IntPtr server = WTSOpenServer(Name);
-            return server;
+            return WTSOpenServer(Name);
         }
 
 
@@ -1361,7 +1350,6 @@ namespace DalvoniaService
                 domain = domain.Remove(domain.IndexOf('.'));
             }
             IntPtr server = IntPtr.Zero;
-            List<string> ret = new List<string>();
 
             server = OpenServer(ServerName);
             int count = 0;
@@ -1383,7 +1371,7 @@ namespace DalvoniaService
                 {
                     for (Int32 i = 0; i < dwCount; i++)
                     {
-                        WTS_SESSION_INFO si = (WTS_SESSION_INFO)Marshal.PtrToStructure((System.IntPtr)currentSession, typeof(WTS_SESSION_INFO));
+                        WTS_SESSION_INFO si = (WTS_SESSION_INFO)Marshal.PtrToStructure(currentSession, typeof(WTS_SESSION_INFO));
                         currentSession = currentSession + dataSize;
 
 
@@ -1471,7 +1459,6 @@ namespace DalvoniaService
                 domain = domain.Remove(domain.IndexOf('.'));
             }
             IntPtr server = IntPtr.Zero;
-            List<string> ret = new List<string>();
 
             server = OpenServer(ServerName);
 
@@ -1493,7 +1480,7 @@ namespace DalvoniaService
                 {
                     for (Int32 i = 0; i < dwCount; i++)
                     {
-                        WTS_SESSION_INFO si = (WTS_SESSION_INFO)Marshal.PtrToStructure((System.IntPtr)currentSession, typeof(WTS_SESSION_INFO));
+                        WTS_SESSION_INFO si = (WTS_SESSION_INFO)Marshal.PtrToStructure(currentSession, typeof(WTS_SESSION_INFO));
                         currentSession = currentSession + dataSize;
 
 
@@ -1634,16 +1621,16 @@ namespace DalvoniaService
                 KillProcess(GetDalvoniaProcess(brandingPrefix), true);
             }
 
-            UserProcess.ProcessStarter newStarter = new UserProcess.ProcessStarter(m_sQuavaNixExePath, m_sQuavaNixExePath, "-ShutdownSrv");
-            newStarter.SetLogger(oLogger);
+            UserProcess.ProcessStarter quavaNixStarter = new UserProcess.ProcessStarter(m_sQuavaNixExePath, m_sQuavaNixExePath, "-ShutdownSrv");
+            quavaNixStarter.SetLogger(oLogger);
 
-            if (newStarter != null)        // if we have a starter process, then it didn't shutdown alone
+            if (quavaNixStarter != null)        // if we have a starter process, then it didn't shutdown alone
             {
-                int nRetVal = newStarter.Run();
+                int nRetVal = quavaNixStarter.Run();
 
                 LogToFile("QuavaNix Shut down sent, with error: " + nRetVal.ToString(), LogActionStatus.Normal, LogActionType.Information);
 
-                newStarter.WaitForExit();
+                quavaNixStarter.WaitForExit();
 
                 // so we check 1 - Dalvonia is running? if yes, wait for some time, then close it by force
                 int counter = 0;
@@ -2034,8 +2021,8 @@ namespace DalvoniaService
                     else
                     {
 
-                        int ses;
-                        if (!this.IsInstallerStillActive(out ses))
+                        int nInstallerSessionId;
+                        if (!this.IsInstallerStillActive(out nInstallerSessionId))
                         {
                             this.LogonInstaller();
                             this.RunInSessionZERO();
