@@ -399,14 +399,14 @@ namespace Dalvonia.BackupManager
             // On Linux the service keeps the local path itself ('/'-rooted, no drive).
             if (Path.DirectorySeparatorChar == '/' && sText.StartsWith("/")) return sText;
             sText = sText.Replace('/', Path.DirectorySeparatorChar);
-            int num1 = -1;
+            int nSeparatorIndex = -1;
 
             // Repeats until the first character is no longer a separator, so "//C/x" and "C/x"
             // give the same result.
             do
             {
-                num1 = sText.IndexOf(Path.DirectorySeparatorChar);
-                if (num1 == 0)
+                nSeparatorIndex = sText.IndexOf(Path.DirectorySeparatorChar);
+                if (nSeparatorIndex == 0)
                 {
                     sText = sText.Remove(0, 1);
                     if (string.IsNullOrEmpty(sText))
@@ -415,17 +415,17 @@ namespace Dalvonia.BackupManager
                         return string.Empty;
                     }
                 }
-            } while (num1 == 0);
+            } while (nSeparatorIndex == 0);
 
             // A path with no separator names neither a drive nor a share, so it is rejected.
-            if (num1 == -1)
+            if (nSeparatorIndex == -1)
             {
                 CoreStaticMembers.ologger.LogToFile("Invalid path specified for file" + sFilePath, LogActionStatus.Success, LogActionType.BackupCESExclusions);
                 return string.Empty;
             }
-            if (num1 == 1)
+            if (nSeparatorIndex == 1)
             {
-                sText = sText.Insert(num1, @":");
+                sText = sText.Insert(nSeparatorIndex, @":");
             }
             else
             {
