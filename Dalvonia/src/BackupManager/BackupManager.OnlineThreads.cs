@@ -599,9 +599,9 @@ namespace Dalvonia.BackupManager
 
         void oCheckDeDupOnlineHandler_UserFlagsUpdateEvent(int nFlags)
         {
-            if (BackupManagerBackupManagerUserFlagsUpdatedEvent != null)
+            if (BackupManagerUserFlagsUpdatedEvent != null)
             {
-                BackupManagerBackupManagerUserFlagsUpdatedEvent(nFlags);
+                BackupManagerUserFlagsUpdatedEvent(nFlags);
             }
         }
 

@@ -216,7 +216,7 @@ namespace Dalvonia.BackupManager
 
         public virtual event BackupManagerSendUIStatus BackupManagerSendUIStatusEvent;
 
-        public virtual event BackupManagerUserFlagsUpdated BackupManagerBackupManagerUserFlagsUpdatedEvent;
+        public virtual event BackupManagerUserFlagsUpdated BackupManagerUserFlagsUpdatedEvent;
 
         public virtual event DeletedFilesFromWebRecieved WebDeletedfilesRecievedEvent;
 
@@ -328,11 +328,11 @@ namespace Dalvonia.BackupManager
             {
                 if (nCount != 0)
                 {
-                    int townCloudCount = (int)nBackupedCount + nCount;
+                    int nKnownCount = nBackupedCount + nCount;
                     // This is the share of known files still pending. For example, 950 backed up
                     // and 50 pending gives 50 / 1000 * 100 = 5, which is Low. 100 pending of 1000
                     // gives 10, which is Medium. Anything above 50 is Unknown.
-                    double progressPercent = (double)nCount / (double)townCloudCount * 100;
+                    double progressPercent = (double)nCount / (double)nKnownCount * 100;
 
                     if (progressPercent <= 5)
                         enumCurrentPLevel = ProtectionLevel.Low;
@@ -453,10 +453,10 @@ namespace Dalvonia.BackupManager
                 // deleted-file purge below still runs.
                 lstCandidateRenamedPathList = vRenamedFileDetector.lstGetRenamedFilesList(lstDeletedItems, m_backupList);
             }
-            catch (Exception exFDitals)
+            catch (Exception ex)
             {
                 #region -Exception Log-
-                Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("**************** Renamed Files Exception ( lstGetRenamedFilesList)   **************** ::: " + exFDitals.Message, GenieLog.LogActionStatus.Start, GenieLog.LogActionType.Trace);
+                Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("**************** Renamed Files Exception ( lstGetRenamedFilesList)   **************** ::: " + ex.Message, GenieLog.LogActionStatus.Start, GenieLog.LogActionType.Trace);
                 #endregion -Exception Log-
 
                 lstCandidateRenamedPathList = null;
