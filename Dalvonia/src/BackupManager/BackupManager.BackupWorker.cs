@@ -337,7 +337,7 @@ namespace Dalvonia.BackupManager
                                                         {
                                                             var item = CommonTypes.CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords[hash];
                                                             //if not orignal upload then no need to refetch signature
-                                                            if ((item.m_flags & 0x00800000) != 0x00800000 &&
+                                                            if ((item.m_flags & (int)FileFlags.FlagsNumbers.RSyncDelta) != (int)FileFlags.FlagsNumbers.RSyncDelta &&
                                                                     File.Exists(RSyncManager.GetSignatureFilePath(fsiFile.FullName))
                                                                )
                                                             {
@@ -626,7 +626,7 @@ namespace Dalvonia.BackupManager
                                                         {
                                                             var item = CommonTypes.CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords[hash];
                                                             //if not orignal upload then no need to refetch signature
-                                                            if ((item.m_flags & 0x00800000) != 0x00800000 &&
+                                                            if ((item.m_flags & (int)FileFlags.FlagsNumbers.RSyncDelta) != (int)FileFlags.FlagsNumbers.RSyncDelta &&
                                                                     File.Exists(RSyncManager.GetSignatureFilePath(fsiFile.FullName))
                                                                )
                                                             {

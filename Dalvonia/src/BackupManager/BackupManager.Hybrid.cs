@@ -46,12 +46,12 @@ namespace Dalvonia.BackupManager
                     #region Add Versioning Support
 
                     long nFileType = filesName[i].nFileFlags;
-                    // Bit 64 is read as block-level, 1024 as MS Office and 8388608 (bit 23) as
-                    // sparse. ApplyHybridBackup and ReIndexHybridBackup test the same masks, so
+                    // The BlockLevel, BlockSource and RSyncDelta flags are read here.
+                    // ApplyHybridBackup and ReIndexHybridBackup test the same masks, so
                     // change them together.
-                    bool IsBlockLevel = ((nFileType & 64) ==64);
-                    bool IsMSOffice = ((nFileType & 1024) == 1024);
-                    bool IsSparseFile = ((nFileType & 8388608) == 8388608) ;
+                    bool IsBlockLevel = ((nFileType & (int)FileFlags.FlagsNumbers.BlockLevel) ==(int)FileFlags.FlagsNumbers.BlockLevel);
+                    bool IsBlockSource = ((nFileType & (int)FileFlags.FlagsNumbers.BlockSource) == (int)FileFlags.FlagsNumbers.BlockSource);
+                    bool IsRSyncDelta = ((nFileType & (int)FileFlags.FlagsNumbers.RSyncDelta) == (int)FileFlags.FlagsNumbers.RSyncDelta) ;
 
                     if (CoreStaticMembers.oVersioningManager != null)
                     {
@@ -117,13 +117,13 @@ namespace Dalvonia.BackupManager
                     }
 
 
-                    // Delta residues are cleared only for block-level files that are not MS
-                    // Office. Sparse files go through RSyncManager and all others through
+                    // Delta residues are cleared only for block-level files that are not block
+                    // sources. RSync deltas go through RSyncManager and all others through
                     // xdeltaManager.
-                    if (IsBlockLevel && !IsMSOffice)
+                    if (IsBlockLevel && !IsBlockSource)
                     {
                         // REMOVE CACHE HABALE BASE DELTA FILE
-                        if (IsSparseFile)
+                        if (IsRSyncDelta)
                         {
                             RSyncManager rsyncMgr =new RSyncManager();
                             rsyncMgr.RemoveDeltaResidues(sFileName, true);
@@ -297,9 +297,9 @@ namespace Dalvonia.BackupManager
                     bool isBlockLevel = false;
                     // Block-level records get bit 1024 added before the path is built. The copy
                     // loop does the same, so both look at the same hybrid path.
-                    if ((flags & 64) == 64)
+                    if ((flags & (int)FileFlags.FlagsNumbers.BlockLevel) == (int)FileFlags.FlagsNumbers.BlockLevel)
                     {
-                        flags |= 1024;
+                        flags |= (int)FileFlags.FlagsNumbers.BlockSource;
                         isBlockLevel = true;
                     }
                     string hybridPath = GetHybridPath(originalPath, flags);
@@ -410,9 +410,9 @@ namespace Dalvonia.BackupManager
 #endregion
                         int flags = (int)item.m_flags;
                         bool isBlockLevel = false;
-                        if ((flags & 64) == 64)
+                        if ((flags & (int)FileFlags.FlagsNumbers.BlockLevel) == (int)FileFlags.FlagsNumbers.BlockLevel)
                         {
-                            flags |= 1024;
+                            flags |= (int)FileFlags.FlagsNumbers.BlockSource;
                             isBlockLevel = true;
                         }
 
@@ -576,11 +576,11 @@ namespace Dalvonia.BackupManager
                                   {
                                       #region Backup Hybrid
                                       // Bit 2 is read as compressed and bit 4 as encrypted.
-                                      bool isCompressed = Convert.ToBoolean(info.nFileFlags & 2);
-                                      bool isEncrypt = Convert.ToBoolean(info.nFileFlags & 4);
-                                      bool isBlockLevel = Convert.ToBoolean(info.nFileFlags & 64);
-                                      bool isMSOffice = Convert.ToBoolean(info.nFileFlags & 1024);
-                                      bool IsSparseFile = Convert.ToBoolean(info.nFileFlags & 8388608);
+                                      bool isCompressed = Convert.ToBoolean(info.nFileFlags & (int)FileFlags.FlagsNumbers.Compressed);
+                                      bool isEncrypt = Convert.ToBoolean(info.nFileFlags & (int)FileFlags.FlagsNumbers.Encrypted);
+                                      bool isBlockLevel = Convert.ToBoolean(info.nFileFlags & (int)FileFlags.FlagsNumbers.BlockLevel);
+                                      bool isBlockSource = Convert.ToBoolean(info.nFileFlags & (int)FileFlags.FlagsNumbers.BlockSource);
+                                      bool IsRSyncDelta = Convert.ToBoolean(info.nFileFlags & (int)FileFlags.FlagsNumbers.RSyncDelta);
 
 
                                       CoreStaticMembers.ologger.LogToFile("\nHybrid File Info");
@@ -599,10 +599,10 @@ namespace Dalvonia.BackupManager
                                       string hybridPath = FileName;
                                       bool copy = true;
                                       // A block-level base copy reads from the cached base file.
-                                      // Sparse files are never copied this way.
+                                      // RSync deltas are never copied this way.
                                       if (isCopyBLBase)
                                       {
-                                          if (IsSparseFile)
+                                          if (IsRSyncDelta)
                                           {
                                               copy = false;
                                           }
@@ -618,10 +618,10 @@ namespace Dalvonia.BackupManager
                                       }
                                       if (isBlockLevel)
                                       {
-                                          // For sparse block-level files that are not MS Office,
+                                          // For RSync block-level files that are not block sources,
                                           // the rsync delta file becomes the source. Its existence
                                           // alone decides copy, overriding the value set above.
-                                          if (IsSparseFile && !isMSOffice)
+                                          if (IsRSyncDelta && !isBlockSource)
                                           {
                                               RSyncManager rsyncMgr = new RSyncManager();
                                               string deltaFilePath = rsyncMgr.GetDeltaFilePath(FileName);
@@ -637,7 +637,7 @@ namespace Dalvonia.BackupManager
                                           }
                                           // An xdelta3 delta likewise: its copy (".zxd") is the delta, which
                                           // the restore applies to the base's copy.
-                                          else if (!isMSOffice)
+                                          else if (!isBlockSource)
                                           {
                                               hybridPath = xdeltaManager.sGetDeltaFilePath(FileName);
                                               copy = File.Exists(hybridPath);

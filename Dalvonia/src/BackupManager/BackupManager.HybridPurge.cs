@@ -415,12 +415,12 @@ namespace Dalvonia.BackupManager
 
             // ".zxd" needs flag 64 without flag 1024. Flag 2 independently adds ".zip", so both
             // can apply, as in a.txt.zxd.zip.
-            if ((Flags & 64) ==  64 && ((Flags & 1024) != 1024))
+            if ((Flags & (int)FileFlags.FlagsNumbers.BlockLevel) ==  (int)FileFlags.FlagsNumbers.BlockLevel && ((Flags & (int)FileFlags.FlagsNumbers.BlockSource) != (int)FileFlags.FlagsNumbers.BlockSource))
             {
                 sPathInHybrid += ".zxd";
             }
 
-            if ((2 & Flags) ==  2)
+            if (((int)FileFlags.FlagsNumbers.Compressed & Flags) ==  (int)FileFlags.FlagsNumbers.Compressed)
             {
                 sPathInHybrid += ".zip";
             }
