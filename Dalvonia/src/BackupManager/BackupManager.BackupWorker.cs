@@ -359,9 +359,9 @@ namespace Dalvonia.BackupManager
                                                         sDeltafilePath += ".zxd";
                                                         //delete remaining delta residues, because of previous interruptions
                                                         _rsManager.RemoveDeltaResidues(fsiFile.FullName, true);
-                                                        String sDeltaFilePath1 = string.Empty;
+                                                        String sDeltaFilePath = string.Empty;
                                                         //create a normal delta file
-                                                        RSyncManager.ErrorCodes result = _rsManager.DoRsync(fsiFile.FullName, out sDeltaFilePath1, sVssPath);
+                                                        RSyncManager.ErrorCodes result = _rsManager.DoRsync(fsiFile.FullName, out sDeltaFilePath, sVssPath);
 
                                                         // The unsafe block has no effect on how the check
                                                         // inside it runs; it only changes what the compiler
@@ -373,8 +373,8 @@ namespace Dalvonia.BackupManager
                                                             // failure removes any residues and throws, which
                                                             // goes to the per-file catch below.
                                                             if (result != RSyncManager.ErrorCodes.SuccessDeltaCreated
-                                                                || string.IsNullOrEmpty(sDeltaFilePath1)
-                                                                || !File.Exists(sDeltaFilePath1)
+                                                                || string.IsNullOrEmpty(sDeltaFilePath)
+                                                                || !File.Exists(sDeltaFilePath)
                                                                 )
                                                             {
                                                                 //delete remaining delta residues, because of interruptions
@@ -383,22 +383,22 @@ namespace Dalvonia.BackupManager
                                                             }
                                                         }
                                                         //file containing delta
-                                                        FileSystemInfo fileSystemInfo1 = new FileInfo(sDeltaFilePath1);
+                                                        FileSystemInfo fileSystemInfo = new FileInfo(sDeltaFilePath);
                                                         // Storage use is charged at the size of the delta
                                                         // rather than the size of the original file, so
                                                         // nFileCost is set to the delta length and
                                                         // bUseThisFileCost is true.
-                                                        CompressorFileInfo fInfo1 = new CompressorFileInfo()
+                                                        CompressorFileInfo fInfo = new CompressorFileInfo()
                                                         {
-                                                            SourceFileInfo = fileSystemInfo1,
+                                                            SourceFileInfo = fileSystemInfo,
                                                             sOriginalFilePath = fsiFile.FullName,
                                                             bIsBlockLevel = true,
                                                             bIsBlockLevelRSync = true,
                                                             bIsBlockSource = false,
                                                             bUseThisFileCost = true,
-                                                            nFileCost = ((FileInfo)fileSystemInfo1).Length
+                                                            nFileCost = ((FileInfo)fileSystemInfo).Length
                                                         };
-                                                        _ICompressorBackupPlugin.vProcessFile(fInfo1, sDeltafilePath, true,
+                                                        _ICompressorBackupPlugin.vProcessFile(fInfo, sDeltafilePath, true,
                                                                                         out bIsFileSkipped, _ColdStorageVal, false);
 
                                                         if (bIsFileSkipped)
