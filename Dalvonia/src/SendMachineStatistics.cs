@@ -52,16 +52,16 @@ namespace Dalvonia
         /// </summary>
         private XmlDocument xdocCreateSendMachineStatisticsActionXML(MachineInfo oMachineInfo)
         {
-            XmlDocument xdocCreateActionXMLBackupnMetaFunction = null;
+            XmlDocument xdocAction = null;
             
             try
             {
                 String sActionID = System.Guid.NewGuid().ToString();
 
-                xdocCreateActionXMLBackupnMetaFunction = xmlDocBuildActionHeader("MetaFunction", 1, "");
-                XmlElement xeActionElementbackupnMermic = (XmlElement)xdocCreateActionXMLBackupnMetaFunction.SelectSingleNode("OnlineApi/Action");
+                xdocAction = xmlDocBuildActionHeader("MetaFunction", 1, "");
+                XmlElement xeActionElement = (XmlElement)xdocAction.SelectSingleNode("OnlineApi/Action");
 
-                XmlElement xeaDalvoniaActionElementClientXML = xdocCreateActionXMLBackupnMetaFunction.CreateElement("ClientXml");
+                XmlElement xeaDalvoniaActionElementClientXML = xdocAction.CreateElement("ClientXml");
 
                 StringBuilder sbClientXML = new StringBuilder();
 
@@ -80,13 +80,13 @@ namespace Dalvonia
                 // action is returned without ClientXml.
                 xeaDalvoniaActionElementClientXML.InnerXml = sbClientXML.ToString();
 
-                xeActionElementbackupnMermic.AppendChild(xeaDalvoniaActionElementClientXML);
+                xeActionElement.AppendChild(xeaDalvoniaActionElementClientXML);
             }
             catch (Exception e)
             {
                 CoreStaticMembers.ologger.LogToFile("Getolicy --- sCreateSendMachineStatisticsActionXML Exception ::: " + e.Message, LogActionStatus.ERROR, LogActionType.XML);
             }
-            return xdocCreateActionXMLBackupnMetaFunction;
+            return xdocAction;
         }
 
         #endregion
