@@ -635,7 +635,7 @@ namespace Dalvonia.BackupManager
                 TimeSpan processDuration = DateTime.Now - lastCheckTime;
                 Settings settings = Settings.GetInstance();
 
-                string szMinSizeToCheck = (string)settings.GetValue("Hybrid:MinFileSizeCheck", Settings.SettingsType.baseConfig);
+                string szMinSizeToCheck = settings.GetValue("Hybrid:MinFileSizeCheck", Settings.SettingsType.baseConfig);
 
                 ulong nMinFileSizeToCheck = 0;
 
@@ -656,7 +656,7 @@ namespace Dalvonia.BackupManager
                 }
 
                 int nExpirationSecs = 0;
-                string szExpiration = (string)settings.GetValue("Hybrid:MinSizeCheckSecs", Settings.SettingsType.baseConfig);
+                string szExpiration = settings.GetValue("Hybrid:MinSizeCheckSecs", Settings.SettingsType.baseConfig);
                 if (!String.IsNullOrEmpty(szExpiration))
                 {
                     try

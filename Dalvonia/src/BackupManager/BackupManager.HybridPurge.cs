@@ -215,7 +215,7 @@ namespace Dalvonia.BackupManager
 
 
 
-                    String sHybridMinPurgeSize = (String)mainSetting.GetValue("Hybrid:MinimumSizeToPurgeGB", Settings.SettingsType.INT);
+                    String sHybridMinPurgeSize = mainSetting.GetValue("Hybrid:MinimumSizeToPurgeGB", Settings.SettingsType.INT);
 
                     ulong hybridMinimumPurgeSize = 0;
                     // An empty setting leaves the minimum at 0, so any deletion that makes room

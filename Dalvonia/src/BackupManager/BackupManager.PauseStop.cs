@@ -320,7 +320,7 @@ namespace Dalvonia.BackupManager
 		/// </summary>
 		public void AbortVSS()
 		{
-			string strValue = (string)Settings.GetInstance().GetValue("mutexs:GUID_VSS_ABORT_MUTEX", Settings.SettingsType.CONSTANT);
+			string strValue = Settings.GetInstance().GetValue("mutexs:GUID_VSS_ABORT_MUTEX", Settings.SettingsType.CONSTANT);
 
 			if (!string.IsNullOrEmpty(strValue))
 			{

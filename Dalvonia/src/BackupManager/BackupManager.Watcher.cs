@@ -63,7 +63,7 @@ namespace Dalvonia.BackupManager
             //Loading Cache Count and size
             try
             {
-                MaximumAllowedCacheCount = long.Parse((string)Settings.GetInstance().GetValue("AppConfig:MaxCacheCount", Settings.SettingsType.Dalvonia_GUI));
+                MaximumAllowedCacheCount = long.Parse(Settings.GetInstance().GetValue("AppConfig:MaxCacheCount", Settings.SettingsType.Dalvonia_GUI));
                 // A missing, unparsable, zero or negative setting falls back to 10000 files.
                 if (MaximumAllowedCacheCount <= 0)
                 {
@@ -435,7 +435,7 @@ namespace Dalvonia.BackupManager
                 }
                 else
                 {
-                    lCacheLimit = (long)(lFreeSpace / 2);
+                    lCacheLimit = lFreeSpace / 2;
                 }
                 // Either limit is enough to stop caching. Resetting the event makes anything that
                 // waits on eventCahcelimitReached block until it is set again.
