@@ -16,18 +16,18 @@ namespace Dalvonia
     {
         Scanner dataSelectionScaner;
 
-        Thread othread;
-        Thread othread1;
-        Thread othread2;
-        Thread othread3;
-        Thread othread4;
-        Thread othread5;
-        Thread othread6;
-        Thread othread7;
-        Thread othread8;
-        Thread othread9;
-        Thread othread10;
-        Thread othread11;
+        Thread othreadDesktop;
+        Thread othreadPhotos;
+        Thread othreadMusic;
+        Thread othreadVideos;
+        Thread othreadFinancial;
+        Thread othreadOffice;
+        Thread othreadBooks;
+        Thread othreadBookmarks;
+        Thread othreadDocuments;
+        Thread othreadMail;
+        Thread othreadFilesFolders;
+        Thread othreadColdStorage;
 
         private int _counter = 0;
 
@@ -84,30 +84,30 @@ namespace Dalvonia
             // Thread.Abort raises ThreadAbortException inside the scan, and the worker's catch
             // logs it, so an abort never reaches the decrement or completion path.
             Interlocked.Exchange(ref _counter, 0);
-            if (othread != null)
-                othread.Abort();
-            if (othread1 != null)
-                othread1.Abort();
-            if (othread2 != null)
-                othread2.Abort();
-            if (othread3 != null)
-                othread3.Abort();
-            if (othread4 != null)
-                othread4.Abort();
-            if (othread5 != null)
-                othread5.Abort();
-            if (othread6 != null)
-                othread6.Abort();
-            if (othread7 != null)
-                othread7.Abort();
-            if (othread8 != null)
-                othread8.Abort();
-            if (othread9 != null)
-                othread9.Abort();
-            if (othread10 != null)
-                othread10.Abort();
-            if (othread11 != null)
-                othread11.Abort();
+            if (othreadDesktop != null)
+                othreadDesktop.Abort();
+            if (othreadPhotos != null)
+                othreadPhotos.Abort();
+            if (othreadMusic != null)
+                othreadMusic.Abort();
+            if (othreadVideos != null)
+                othreadVideos.Abort();
+            if (othreadFinancial != null)
+                othreadFinancial.Abort();
+            if (othreadOffice != null)
+                othreadOffice.Abort();
+            if (othreadBooks != null)
+                othreadBooks.Abort();
+            if (othreadBookmarks != null)
+                othreadBookmarks.Abort();
+            if (othreadDocuments != null)
+                othreadDocuments.Abort();
+            if (othreadMail != null)
+                othreadMail.Abort();
+            if (othreadFilesFolders != null)
+                othreadFilesFolders.Abort();
+            if (othreadColdStorage != null)
+                othreadColdStorage.Abort();
         }
 
         // stop only for datatype param
@@ -116,30 +116,30 @@ namespace Dalvonia
             // The counter is reset to zero even though only one type's thread is aborted. Any
             // other scans still running are then no longer counted by IsAllScanersCompleted.
             Interlocked.Exchange(ref _counter, 0);
-            if (othread != null && DataType == DataSelectionType.Desktop)
-                othread.Abort();
-            if (othread1 != null && DataType == DataSelectionType.Photos)
-                othread1.Abort();
-            if (othread2 != null && DataType == DataSelectionType.Music)
-                othread2.Abort();
-            if (othread3 != null && DataType == DataSelectionType.Videos)
-                othread3.Abort();
-            if (othread4 != null && DataType == DataSelectionType.Financial)
-                othread4.Abort();
-            if (othread5 != null && DataType == DataSelectionType.Office)
-                othread5.Abort();
-            if (othread6 != null && DataType == DataSelectionType.Books)
-                othread6.Abort();
-            if (othread7 != null && DataType == DataSelectionType.Bookmarks)
-                othread7.Abort();
-            if (othread8 != null && DataType == DataSelectionType.Documents)
-                othread8.Abort();
-            if (othread9 != null && DataType == DataSelectionType.Mail)
-                othread9.Abort();
-            if (othread10 != null && DataType == DataSelectionType.FilesFolders)
-                othread10.Abort();
-            if (othread11 != null && DataType == DataSelectionType.ColdStorage)
-                othread11.Abort();
+            if (othreadDesktop != null && DataType == DataSelectionType.Desktop)
+                othreadDesktop.Abort();
+            if (othreadPhotos != null && DataType == DataSelectionType.Photos)
+                othreadPhotos.Abort();
+            if (othreadMusic != null && DataType == DataSelectionType.Music)
+                othreadMusic.Abort();
+            if (othreadVideos != null && DataType == DataSelectionType.Videos)
+                othreadVideos.Abort();
+            if (othreadFinancial != null && DataType == DataSelectionType.Financial)
+                othreadFinancial.Abort();
+            if (othreadOffice != null && DataType == DataSelectionType.Office)
+                othreadOffice.Abort();
+            if (othreadBooks != null && DataType == DataSelectionType.Books)
+                othreadBooks.Abort();
+            if (othreadBookmarks != null && DataType == DataSelectionType.Bookmarks)
+                othreadBookmarks.Abort();
+            if (othreadDocuments != null && DataType == DataSelectionType.Documents)
+                othreadDocuments.Abort();
+            if (othreadMail != null && DataType == DataSelectionType.Mail)
+                othreadMail.Abort();
+            if (othreadFilesFolders != null && DataType == DataSelectionType.FilesFolders)
+                othreadFilesFolders.Abort();
+            if (othreadColdStorage != null && DataType == DataSelectionType.ColdStorage)
+                othreadColdStorage.Abort();
         }
 
         public void ForceSetDB()
@@ -162,26 +162,26 @@ namespace Dalvonia
             // their parameter.
             Dictionary<string, string> _obj = new Dictionary<string, string>();
             #region Thread Starts
-            othread = new Thread(new ParameterizedThreadStart(this.DoScanDesktop));
-            othread.Start(_obj);
-            othread1 = new Thread(new ParameterizedThreadStart(this.DoScanPhotos));
-            othread1.Start(_obj);
-            othread2 = new Thread(new ParameterizedThreadStart(this.DoScanMusic));
-            othread2.Start(_obj);
-            othread3 = new Thread(new ParameterizedThreadStart(this.DoScanVideos));
-            othread3.Start(_obj);
-            othread4 = new Thread(new ParameterizedThreadStart(this.DoScanFinancial));
-            othread4.Start(_obj);
-            othread5 = new Thread(new ParameterizedThreadStart(this.DoScanOffice));
-            othread5.Start(_obj);
-            othread6 = new Thread(new ParameterizedThreadStart(this.DoScanBooks));
-            othread6.Start(_obj);
-            othread7 = new Thread(new ParameterizedThreadStart(this.DoScanBookmarks));
-            othread7.Start(_obj);
-            othread8 = new Thread(new ParameterizedThreadStart(this.DoScanDocuments));
-            othread8.Start(_obj);
-            othread9 = new Thread(new ParameterizedThreadStart(this.DoScanMail));
-            othread9.Start(_obj);
+            othreadDesktop = new Thread(new ParameterizedThreadStart(this.DoScanDesktop));
+            othreadDesktop.Start(_obj);
+            othreadPhotos = new Thread(new ParameterizedThreadStart(this.DoScanPhotos));
+            othreadPhotos.Start(_obj);
+            othreadMusic = new Thread(new ParameterizedThreadStart(this.DoScanMusic));
+            othreadMusic.Start(_obj);
+            othreadVideos = new Thread(new ParameterizedThreadStart(this.DoScanVideos));
+            othreadVideos.Start(_obj);
+            othreadFinancial = new Thread(new ParameterizedThreadStart(this.DoScanFinancial));
+            othreadFinancial.Start(_obj);
+            othreadOffice = new Thread(new ParameterizedThreadStart(this.DoScanOffice));
+            othreadOffice.Start(_obj);
+            othreadBooks = new Thread(new ParameterizedThreadStart(this.DoScanBooks));
+            othreadBooks.Start(_obj);
+            othreadBookmarks = new Thread(new ParameterizedThreadStart(this.DoScanBookmarks));
+            othreadBookmarks.Start(_obj);
+            othreadDocuments = new Thread(new ParameterizedThreadStart(this.DoScanDocuments));
+            othreadDocuments.Start(_obj);
+            othreadMail = new Thread(new ParameterizedThreadStart(this.DoScanMail));
+            othreadMail.Start(_obj);
             #endregion
         }
 
@@ -195,58 +195,58 @@ namespace Dalvonia
             switch (DataType)
             {
                 case DataSelectionType.Desktop:
-                    othread = new Thread(new ParameterizedThreadStart(this.DoScanDesktop));
-                    othread.Start(_obj);
+                    othreadDesktop = new Thread(new ParameterizedThreadStart(this.DoScanDesktop));
+                    othreadDesktop.Start(_obj);
                     break;
                 case DataSelectionType.Photos:
-                    othread1 = new Thread(new ParameterizedThreadStart(this.DoScanPhotos));
-                    othread1.Start(_obj);
+                    othreadPhotos = new Thread(new ParameterizedThreadStart(this.DoScanPhotos));
+                    othreadPhotos.Start(_obj);
                     break;
                 case DataSelectionType.Music:
-                    othread2 = new Thread(new ParameterizedThreadStart(this.DoScanMusic));
-                    othread2.Start(_obj);
+                    othreadMusic = new Thread(new ParameterizedThreadStart(this.DoScanMusic));
+                    othreadMusic.Start(_obj);
                     break;
                 case DataSelectionType.Videos:
-                    othread3 = new Thread(new ParameterizedThreadStart(this.DoScanVideos));
-                    othread3.Start(_obj);
+                    othreadVideos = new Thread(new ParameterizedThreadStart(this.DoScanVideos));
+                    othreadVideos.Start(_obj);
                     break;
                 case DataSelectionType.Financial:
-                    othread4 = new Thread(new ParameterizedThreadStart(this.DoScanFinancial));
-                    othread4.Start(_obj);
+                    othreadFinancial = new Thread(new ParameterizedThreadStart(this.DoScanFinancial));
+                    othreadFinancial.Start(_obj);
                     break;
                 case DataSelectionType.Office:
-                    othread5 = new Thread(new ParameterizedThreadStart(this.DoScanOffice));
-                    othread5.Start(_obj);
+                    othreadOffice = new Thread(new ParameterizedThreadStart(this.DoScanOffice));
+                    othreadOffice.Start(_obj);
                     break;
                 case DataSelectionType.Books:
-                    othread6 = new Thread(new ParameterizedThreadStart(this.DoScanBooks));
-                    othread6.Start(_obj);
+                    othreadBooks = new Thread(new ParameterizedThreadStart(this.DoScanBooks));
+                    othreadBooks.Start(_obj);
                     break;
                 case DataSelectionType.Bookmarks:
-                    othread7 = new Thread(new ParameterizedThreadStart(this.DoScanBookmarks));
-                    othread7.Start(_obj);
+                    othreadBookmarks = new Thread(new ParameterizedThreadStart(this.DoScanBookmarks));
+                    othreadBookmarks.Start(_obj);
                     break;
                 case DataSelectionType.Documents:
-                    othread8 = new Thread(new ParameterizedThreadStart(this.DoScanDocuments));
-                    othread8.Start(_obj);
+                    othreadDocuments = new Thread(new ParameterizedThreadStart(this.DoScanDocuments));
+                    othreadDocuments.Start(_obj);
                     break;
                 case DataSelectionType.Mail:
-                    othread9 = new Thread(new ParameterizedThreadStart(this.DoScanMail));
-                    othread9.Start(_obj);
+                    othreadMail = new Thread(new ParameterizedThreadStart(this.DoScanMail));
+                    othreadMail.Start(_obj);
                     break;
                 case DataSelectionType.FilesFolders:
-                    othread10 = new Thread(new ParameterizedThreadStart(this.DoScanFilesFolders));
+                    othreadFilesFolders = new Thread(new ParameterizedThreadStart(this.DoScanFilesFolders));
                     // The list is stored under a key that DoScanFilesFolders looks up directly.
                     // The key must exist even when the list is null, or the indexer throws.
                     _obj.Add("FilesFoldersList", FilesFoldersList);
-                    othread10.Start(_obj);
+                    othreadFilesFolders.Start(_obj);
                     break;
                 case DataSelectionType.ColdStorage:
-                    othread11 = new Thread(new ParameterizedThreadStart(this.DoScanColdStorage));
+                    othreadColdStorage = new Thread(new ParameterizedThreadStart(this.DoScanColdStorage));
                     // Cold storage reuses the FilesFoldersList argument under its own key, which
                     // DoScanColdStorage reads.
                     _obj.Add("ColdStorageList", FilesFoldersList);
-                    othread11.Start(_obj);
+                    othreadColdStorage.Start(_obj);
                     break;
                 default:
                     break;
@@ -666,12 +666,12 @@ namespace Dalvonia
                 param["DataType"] = DataType.ToString();
                 this._actionComplete(DalvoniaErrorCodes.NoError, param);
             }
-            catch (Exception _ewx)
+            catch (Exception ex)
             {
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Exception while scanning data: " + DataType.ToString());
-                Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Message: ", _ewx);
+                Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Message: ", ex);
                 // An abort comes from Stop, which has already reset the counter.
-                if (!bCounted && !(_ewx is ThreadAbortException))
+                if (!bCounted && !(ex is ThreadAbortException))
                 {
                     Interlocked.Decrement(ref _counter);
                     Dictionary<string, string> param = new Dictionary<string, string>();
