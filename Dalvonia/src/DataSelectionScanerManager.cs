@@ -160,28 +160,28 @@ namespace Dalvonia
 
             // One dictionary instance is passed to all threads. The category scan methods ignore
             // their parameter.
-            Dictionary<string, string> _obj = new Dictionary<string, string>();
+            Dictionary<string, string> _params = new Dictionary<string, string>();
             #region Thread Starts
             othreadDesktop = new Thread(new ParameterizedThreadStart(this.DoScanDesktop));
-            othreadDesktop.Start(_obj);
+            othreadDesktop.Start(_params);
             othreadPhotos = new Thread(new ParameterizedThreadStart(this.DoScanPhotos));
-            othreadPhotos.Start(_obj);
+            othreadPhotos.Start(_params);
             othreadMusic = new Thread(new ParameterizedThreadStart(this.DoScanMusic));
-            othreadMusic.Start(_obj);
+            othreadMusic.Start(_params);
             othreadVideos = new Thread(new ParameterizedThreadStart(this.DoScanVideos));
-            othreadVideos.Start(_obj);
+            othreadVideos.Start(_params);
             othreadFinancial = new Thread(new ParameterizedThreadStart(this.DoScanFinancial));
-            othreadFinancial.Start(_obj);
+            othreadFinancial.Start(_params);
             othreadOffice = new Thread(new ParameterizedThreadStart(this.DoScanOffice));
-            othreadOffice.Start(_obj);
+            othreadOffice.Start(_params);
             othreadBooks = new Thread(new ParameterizedThreadStart(this.DoScanBooks));
-            othreadBooks.Start(_obj);
+            othreadBooks.Start(_params);
             othreadBookmarks = new Thread(new ParameterizedThreadStart(this.DoScanBookmarks));
-            othreadBookmarks.Start(_obj);
+            othreadBookmarks.Start(_params);
             othreadDocuments = new Thread(new ParameterizedThreadStart(this.DoScanDocuments));
-            othreadDocuments.Start(_obj);
+            othreadDocuments.Start(_params);
             othreadMail = new Thread(new ParameterizedThreadStart(this.DoScanMail));
-            othreadMail.Start(_obj);
+            othreadMail.Start(_params);
             #endregion
         }
 
@@ -189,64 +189,64 @@ namespace Dalvonia
         public void Start(DataSelectionType DataType, List<string> FilesFoldersList = null)
         {
             Interlocked.Increment(ref _counter);
-            Dictionary<string, object> _obj = new Dictionary<string, object>();
+            Dictionary<string, object> _params = new Dictionary<string, object>();
 
             #region Thread Starts
             switch (DataType)
             {
                 case DataSelectionType.Desktop:
                     othreadDesktop = new Thread(new ParameterizedThreadStart(this.DoScanDesktop));
-                    othreadDesktop.Start(_obj);
+                    othreadDesktop.Start(_params);
                     break;
                 case DataSelectionType.Photos:
                     othreadPhotos = new Thread(new ParameterizedThreadStart(this.DoScanPhotos));
-                    othreadPhotos.Start(_obj);
+                    othreadPhotos.Start(_params);
                     break;
                 case DataSelectionType.Music:
                     othreadMusic = new Thread(new ParameterizedThreadStart(this.DoScanMusic));
-                    othreadMusic.Start(_obj);
+                    othreadMusic.Start(_params);
                     break;
                 case DataSelectionType.Videos:
                     othreadVideos = new Thread(new ParameterizedThreadStart(this.DoScanVideos));
-                    othreadVideos.Start(_obj);
+                    othreadVideos.Start(_params);
                     break;
                 case DataSelectionType.Financial:
                     othreadFinancial = new Thread(new ParameterizedThreadStart(this.DoScanFinancial));
-                    othreadFinancial.Start(_obj);
+                    othreadFinancial.Start(_params);
                     break;
                 case DataSelectionType.Office:
                     othreadOffice = new Thread(new ParameterizedThreadStart(this.DoScanOffice));
-                    othreadOffice.Start(_obj);
+                    othreadOffice.Start(_params);
                     break;
                 case DataSelectionType.Books:
                     othreadBooks = new Thread(new ParameterizedThreadStart(this.DoScanBooks));
-                    othreadBooks.Start(_obj);
+                    othreadBooks.Start(_params);
                     break;
                 case DataSelectionType.Bookmarks:
                     othreadBookmarks = new Thread(new ParameterizedThreadStart(this.DoScanBookmarks));
-                    othreadBookmarks.Start(_obj);
+                    othreadBookmarks.Start(_params);
                     break;
                 case DataSelectionType.Documents:
                     othreadDocuments = new Thread(new ParameterizedThreadStart(this.DoScanDocuments));
-                    othreadDocuments.Start(_obj);
+                    othreadDocuments.Start(_params);
                     break;
                 case DataSelectionType.Mail:
                     othreadMail = new Thread(new ParameterizedThreadStart(this.DoScanMail));
-                    othreadMail.Start(_obj);
+                    othreadMail.Start(_params);
                     break;
                 case DataSelectionType.FilesFolders:
                     othreadFilesFolders = new Thread(new ParameterizedThreadStart(this.DoScanFilesFolders));
                     // The list is stored under a key that DoScanFilesFolders looks up directly.
                     // The key must exist even when the list is null, or the indexer throws.
-                    _obj.Add("FilesFoldersList", FilesFoldersList);
-                    othreadFilesFolders.Start(_obj);
+                    _params.Add("FilesFoldersList", FilesFoldersList);
+                    othreadFilesFolders.Start(_params);
                     break;
                 case DataSelectionType.ColdStorage:
                     othreadColdStorage = new Thread(new ParameterizedThreadStart(this.DoScanColdStorage));
                     // Cold storage reuses the FilesFoldersList argument under its own key, which
                     // DoScanColdStorage reads.
-                    _obj.Add("ColdStorageList", FilesFoldersList);
-                    othreadColdStorage.Start(_obj);
+                    _params.Add("ColdStorageList", FilesFoldersList);
+                    othreadColdStorage.Start(_params);
                     break;
                 default:
                     break;
@@ -700,34 +700,34 @@ namespace Dalvonia
                 XmlNodeList itemList = xmlDoc.SelectNodes("Data/Item");
                 foreach (XmlNode item in itemList)
                 {
-                    Scanner.GlobalRuleObj _tmp = new Scanner.GlobalRuleObj();
+                    Scanner.GlobalRuleObj _rule = new Scanner.GlobalRuleObj();
                     // Each Item needs "path" and "type" attributes. "includeSub" is required only
                     // when type is "1". A missing required attribute throws and stops the rest of
                     // the load.
                     String _path = item.Attributes["path"].Value.ToString();
                     if (string.IsNullOrEmpty(_path))
                         continue;
-                    _tmp.Path = _path;
+                    _rule.Path = _path;
                     if (item.Attributes["type"].Value.ToString() == "1")
-                        _tmp.IncludeSubDir = Convert.ToInt32(item.Attributes["includeSub"].Value.ToString()) == 1 ? true : false;
+                        _rule.IncludeSubDir = Convert.ToInt32(item.Attributes["includeSub"].Value.ToString()) == 1 ? true : false;
                     else
-                        _tmp.IncludeSubDir = false;
+                        _rule.IncludeSubDir = false;
                     // Type "0" means a file rule. Any other number is treated as a directory rule.
-                    _tmp.RuleType = Convert.ToInt32(item.Attributes["type"].Value.ToString()) == 0 ? Scanner.ExcludeRule.FILE : Scanner.ExcludeRule.DIRECTORY;
+                    _rule.RuleType = Convert.ToInt32(item.Attributes["type"].Value.ToString()) == 0 ? Scanner.ExcludeRule.FILE : Scanner.ExcludeRule.DIRECTORY;
 
                     try
                     {
                         // A mask that fails to parse is ignored, and the rule is still added
                         // without it.
                         if (item.Attributes["mask"] != null  && !string.IsNullOrEmpty(item.Attributes["mask"].Value.ToString()))
-                            _tmp.UpdateMask(item.Attributes["mask"].Value.ToString(), false);
+                            _rule.UpdateMask(item.Attributes["mask"].Value.ToString(), false);
                     }
                     catch
                     {
                     }
 
-                    this._autoExcludeAndFiltersPaths.Add(_tmp);
-                    _lstAutoExcludeRules.Add(_tmp);
+                    this._autoExcludeAndFiltersPaths.Add(_rule);
+                    _lstAutoExcludeRules.Add(_rule);
                 }
 
                 // The extra exclusion file is optional and is loaded into the same document
@@ -740,29 +740,29 @@ namespace Dalvonia
                     XmlNodeList itemList2 = xmlDoc.SelectNodes("Data/Item");
                     foreach (XmlNode item in itemList2)
                     {
-                        Scanner.GlobalRuleObj _tmp = new Scanner.GlobalRuleObj();
+                        Scanner.GlobalRuleObj _rule = new Scanner.GlobalRuleObj();
                         String _path = item.Attributes["path"].Value.ToString();
                         if (string.IsNullOrEmpty(_path))
                             continue;
-                        _tmp.Path = _path;
+                        _rule.Path = _path;
                         if (item.Attributes["type"].Value.ToString() == "1")
-                            _tmp.IncludeSubDir = Convert.ToInt32(item.Attributes["includeSub"].Value.ToString()) == 1 ? true : false;
+                            _rule.IncludeSubDir = Convert.ToInt32(item.Attributes["includeSub"].Value.ToString()) == 1 ? true : false;
                         else
-                            _tmp.IncludeSubDir = false;
-                        _tmp.RuleType = Convert.ToInt32(item.Attributes["type"].Value.ToString()) == 0 ? Scanner.ExcludeRule.FILE : Scanner.ExcludeRule.DIRECTORY;
+                            _rule.IncludeSubDir = false;
+                        _rule.RuleType = Convert.ToInt32(item.Attributes["type"].Value.ToString()) == 0 ? Scanner.ExcludeRule.FILE : Scanner.ExcludeRule.DIRECTORY;
 
                         try
                         {
                             if (item.Attributes["mask"] != null
                                 && !string.IsNullOrEmpty(item.Attributes["mask"].Value.ToString()))
-                                _tmp.UpdateMask(item.Attributes["mask"].Value.ToString(), false);
+                                _rule.UpdateMask(item.Attributes["mask"].Value.ToString(), false);
                         }
                         catch
                         {
                         }
 
-                        this._autoExcludeAndFiltersPaths.Add(_tmp);
-                        _lstAutoExcludeRules.Add(_tmp);
+                        this._autoExcludeAndFiltersPaths.Add(_rule);
+                        _lstAutoExcludeRules.Add(_rule);
                     }
                 }
 
@@ -773,14 +773,14 @@ namespace Dalvonia
                 {
                     if (!string.IsNullOrEmpty(this._settingsObj._Configurations.HybridBackupFolder))//the folder might be empty if selected drive is empty
                     {
-                        Scanner.GlobalRuleObj _tmp = new Scanner.GlobalRuleObj();
+                        Scanner.GlobalRuleObj _rule = new Scanner.GlobalRuleObj();
                         string _path = this._settingsObj._Configurations.HybridBackupFolder;
 
-                        _tmp.Path = _path;
-                        _tmp.IncludeSubDir = true;
-                        _tmp.RuleType = Scanner.ExcludeRule.DIRECTORY;
-                        this._autoExcludeAndFiltersPaths.Add(_tmp);
-                        _lstAutoExcludeRules.Add(_tmp);
+                        _rule.Path = _path;
+                        _rule.IncludeSubDir = true;
+                        _rule.RuleType = Scanner.ExcludeRule.DIRECTORY;
+                        this._autoExcludeAndFiltersPaths.Add(_rule);
+                        _lstAutoExcludeRules.Add(_rule);
                     }
                 }
                 #endregion
@@ -788,17 +788,17 @@ namespace Dalvonia
                 #region CacheFolder from online settings
                 if (!string.IsNullOrEmpty(this._settingsObj._Configurations.CacheFolder))
                 {
-                    Scanner.GlobalRuleObj _tmp = new Scanner.GlobalRuleObj();
+                    Scanner.GlobalRuleObj _rule = new Scanner.GlobalRuleObj();
                     string _path = this._settingsObj._Configurations.CacheFolder;
                     _path = Path.GetDirectoryName(_path);
-                    _tmp.Path = _path;
+                    _rule.Path = _path;
                     // Strips the last path segment, so the exclusion covers the cache folder's
                     // parent, e.g. "D:\Data\Cache" becomes "D:\Data" (a trailing separator is the
                     // segment stripped, so "D:\Data\Cache\" excludes the cache folder itself).
-                    _tmp.IncludeSubDir = true;
-                    _tmp.RuleType = Scanner.ExcludeRule.DIRECTORY;
-                    this._autoExcludeAndFiltersPaths.Add(_tmp);
-                    _lstAutoExcludeRules.Add(_tmp);
+                    _rule.IncludeSubDir = true;
+                    _rule.RuleType = Scanner.ExcludeRule.DIRECTORY;
+                    this._autoExcludeAndFiltersPaths.Add(_rule);
+                    _lstAutoExcludeRules.Add(_rule);
                 }
                 #endregion
             }
@@ -827,7 +827,7 @@ namespace Dalvonia
                 // error while reading them leaves the defaults in place for the ones not yet read.
                 foreach (XmlNode item in itemList)
                 {
-                    Scanner.GlobalRuleObj _tmp = new Scanner.GlobalRuleObj();
+                    Scanner.GlobalRuleObj _rule = new Scanner.GlobalRuleObj();
                     string _mask = string.Empty;
                     string _maskType = string.Empty;
                     bool _isRegEx = false;
@@ -858,26 +858,26 @@ namespace Dalvonia
                     if (string.IsNullOrEmpty(_path))
                         continue;
 
-                        _tmp.Path = _path;
-                        _tmp.IncludeSubDir = true;
+                        _rule.Path = _path;
+                        _rule.IncludeSubDir = true;
                         // User filters are all stored as recursive directory rules, with the mask,
                         // size and date refining what they match.
-                        _tmp.RuleType = Scanner.ExcludeRule.DIRECTORY;//filter scenario
+                        _rule.RuleType = Scanner.ExcludeRule.DIRECTORY;//filter scenario
 
                         if (!string.IsNullOrEmpty(_mask))
-                            _tmp.UpdateMask(_mask, _isRegEx);
+                            _rule.UpdateMask(_mask, _isRegEx);
 
                         if (!string.IsNullOrEmpty(_maskType))
-                            _tmp.maskType = _maskType == "0" ? Scanner.MaskType.IncludeOnly : Scanner.MaskType.ExcludeOnly;
+                            _rule.maskType = _maskType == "0" ? Scanner.MaskType.IncludeOnly : Scanner.MaskType.ExcludeOnly;
 
                         if (!string.IsNullOrEmpty(_size))
-                            _tmp.SizeRule = long.Parse(_size);
+                            _rule.SizeRule = long.Parse(_size);
 
                         if (_date > DateTime.MinValue)
-                            _tmp.TimeRule = _date;
+                            _rule.TimeRule = _date;
 
-                        this._autoExcludeAndFiltersPaths.Add(_tmp);
-                        _lstFilterRules.Add(_tmp);
+                        this._autoExcludeAndFiltersPaths.Add(_rule);
+                        _lstFilterRules.Add(_rule);
                 }
             }
             #endregion
