@@ -161,35 +161,35 @@ namespace Dalvonia.BackupManager
                 // The three candidates share a name from the path hash plus extension: DeDupTemp
                 // ".gsxml", backup cache ".gsxml", and backup cache "._gsxml" for an incomplete
                 // entry.
-                string sTempgsxmlFilePath = Path.Combine(Dalvonia.CommonTypes.CoreStaticMembers.oSettings.DeDupTempFolderPath, HashGenerator.sComputeHashForString(sFileName) + Path.GetExtension(sFileName) + ".gsxml");
-                string sTempgsxmlFilePath2 = Path.Combine(Dalvonia.CommonTypes.CoreStaticMembers.oSettings.BackupCacheFolderPath, HashGenerator.sComputeHashForString(sFileName) + Path.GetExtension(sFileName) + ".gsxml");// since the same files might come multiple times with different paths.
-                string sTempgsxmlFilePath3 = Path.Combine(Dalvonia.CommonTypes.CoreStaticMembers.oSettings.BackupCacheFolderPath, HashGenerator.sComputeHashForString(sFileName) + Path.GetExtension(sFileName) + "._gsxml");
+                string sDeDupgsxmlFilePath = Path.Combine(Dalvonia.CommonTypes.CoreStaticMembers.oSettings.DeDupTempFolderPath, HashGenerator.sComputeHashForString(sFileName) + Path.GetExtension(sFileName) + ".gsxml");
+                string sCachegsxmlFilePath = Path.Combine(Dalvonia.CommonTypes.CoreStaticMembers.oSettings.BackupCacheFolderPath, HashGenerator.sComputeHashForString(sFileName) + Path.GetExtension(sFileName) + ".gsxml");// since the same files might come multiple times with different paths.
+                string sCacheIncompletegsxmlFilePath = Path.Combine(Dalvonia.CommonTypes.CoreStaticMembers.oSettings.BackupCacheFolderPath, HashGenerator.sComputeHashForString(sFileName) + Path.GetExtension(sFileName) + "._gsxml");
                 bool bGenerateMetaFile = false;
 
                  
                 // Metadata is rebuilt when no candidate exists or the existing one holds a
                 // different hash.
-                if (!File.Exists(sTempgsxmlFilePath) && !File.Exists(sTempgsxmlFilePath2) && !File.Exists(sTempgsxmlFilePath3))
+                if (!File.Exists(sDeDupgsxmlFilePath) && !File.Exists(sCachegsxmlFilePath) && !File.Exists(sCacheIncompletegsxmlFilePath))
                 {
                     bGenerateMetaFile = true; // case 1
                 }
-                else if (File.Exists(sTempgsxmlFilePath))
+                else if (File.Exists(sDeDupgsxmlFilePath))
                 {                
-                    if (!bCompareFilesHashes(sTempgsxmlFilePath, _IHashGeneratorPlugin.Hash))
+                    if (!bCompareFilesHashes(sDeDupgsxmlFilePath, _IHashGeneratorPlugin.Hash))
                         bGenerateMetaFile = true; // case 2
                 }
-                else if (File.Exists(sTempgsxmlFilePath2))// in the BackupCache
+                else if (File.Exists(sCachegsxmlFilePath))// in the BackupCache
                 {
                     // Without an encryption password a cached ".gsxml" is always deleted and
                     // rebuilt; with one it is kept if its hash still matches.
                     if (Settings.GetInstance()._OnlineSettings.EncryptionPassword != null)
                     {
-                        if (!bCompareFilesHashes(sTempgsxmlFilePath2, _IHashGeneratorPlugin.Hash))
+                        if (!bCompareFilesHashes(sCachegsxmlFilePath, _IHashGeneratorPlugin.Hash))
                         {
                             try
                             {
-                                File.Delete(sTempgsxmlFilePath2); // delete the gsxml or the gsxml_ is cached to overwrite it.
-                                File.Delete(sTempgsxmlFilePath2.Replace(".gsxml", "")); // delete the gsxml or the gsxml_ is cached to overwrite it.
+                                File.Delete(sCachegsxmlFilePath); // delete the gsxml or the gsxml_ is cached to overwrite it.
+                                File.Delete(sCachegsxmlFilePath.Replace(".gsxml", "")); // delete the gsxml or the gsxml_ is cached to overwrite it.
                             }
                             catch (Exception ex)
                             {
@@ -204,8 +204,8 @@ namespace Dalvonia.BackupManager
                         // Non encryption case.
                         try
                         {
-                            File.Delete(sTempgsxmlFilePath2); // delete the gsxml or the gsxml_ is cached to overwrite it.
-                            File.Delete(sTempgsxmlFilePath2.Replace(".gsxml","")); // delete the gsxml or the gsxml_ is cached to overwrite it.
+                            File.Delete(sCachegsxmlFilePath); // delete the gsxml or the gsxml_ is cached to overwrite it.
+                            File.Delete(sCachegsxmlFilePath.Replace(".gsxml","")); // delete the gsxml or the gsxml_ is cached to overwrite it.
                         }
                         catch (Exception ex)
                         {
@@ -217,14 +217,14 @@ namespace Dalvonia.BackupManager
 
 
                 }
-                else if (File.Exists(sTempgsxmlFilePath3))// should be an incomplete file . 
+                else if (File.Exists(sCacheIncompletegsxmlFilePath))// should be an incomplete file . 
                 {
-                    if (!bCompareFilesHashes(sTempgsxmlFilePath3, _IHashGeneratorPlugin.Hash))
+                    if (!bCompareFilesHashes(sCacheIncompletegsxmlFilePath, _IHashGeneratorPlugin.Hash))
                     {
                         try
                         {
-                            File.Delete(sTempgsxmlFilePath3); // delete the gsxml or the gsxml_ is cached to overwrite it.
-                            File.Delete(sTempgsxmlFilePath3.Replace("._gsxml", "")); // delete the original file as well
+                            File.Delete(sCacheIncompletegsxmlFilePath); // delete the gsxml or the gsxml_ is cached to overwrite it.
+                            File.Delete(sCacheIncompletegsxmlFilePath.Replace("._gsxml", "")); // delete the original file as well
                         }
                         catch (Exception ex)
                         {
@@ -237,7 +237,7 @@ namespace Dalvonia.BackupManager
                     {
                         // A matching incomplete "._gsxml" is renamed to ".gsxml", so the entry
                         // becomes complete without rehashing.
-                        File.Move(sTempgsxmlFilePath3, sTempgsxmlFilePath3.Replace("._gsxml", "")+".gsxml"); // case 3 // we will move the gsxml to gsxml without "_"  
+                        File.Move(sCacheIncompletegsxmlFilePath, sCacheIncompletegsxmlFilePath.Replace("._gsxml", "")+".gsxml"); // case 3 // we will move the gsxml to gsxml without "_"  
                     }
 
                 }
@@ -257,7 +257,7 @@ namespace Dalvonia.BackupManager
                         }
                     }
 
-                    _IHashGeneratorPlugin.bGenerateMetaDataFile(sTempgsxmlFilePath, false, "",
+                    _IHashGeneratorPlugin.bGenerateMetaDataFile(sDeDupgsxmlFilePath, false, "",
                         bIsColdStorageFile, null);
                 }
                 else
