@@ -150,15 +150,15 @@ namespace Dalvonia.BackupManager
 
                 foreach (string path in lstPaths)
                 {
-                    string sPath2 = sConvertFilePathFromRelative(path);
+                    string sLocalPath = sConvertFilePathFromRelative(path);
                     try
                     {
                         XmlElement xmlItem = oXmlDocument.CreateElement("Item");
                         XmlAttribute xmlAtrbType = oXmlDocument.CreateAttribute("type");
-                        xmlAtrbType.InnerText = sPath2.EndsWith(@"\") ? "1" : "0";
+                        xmlAtrbType.InnerText = sLocalPath.EndsWith(@"\") ? "1" : "0";
                         xmlItem.Attributes.Append(xmlAtrbType);
                         XmlAttribute xmlAtrbPath = oXmlDocument.CreateAttribute("path");
-                        xmlAtrbPath.InnerText = sPath2.TrimEnd(new char[] { '\\' });
+                        xmlAtrbPath.InnerText = sLocalPath.TrimEnd(new char[] { '\\' });
                         xmlItem.Attributes.Append(xmlAtrbPath);
                         XmlAttribute xmlAtrbExclude = oXmlDocument.CreateAttribute("exclude");
                         xmlAtrbExclude.InnerText = "1";
@@ -167,7 +167,7 @@ namespace Dalvonia.BackupManager
                     }
                     catch (Exception ex)
                     {
-                        CoreStaticMembers.ologger.LogToFile("BackupManager ... bAddtoQueGUIXML ...  Error While Writing the file on Que GUI : " + sPath2 + "   Ex.Message ::: " + ex.Message, LogActionStatus.Success, LogActionType.OnlineManager);
+                        CoreStaticMembers.ologger.LogToFile("BackupManager ... bAddtoQueGUIXML ...  Error While Writing the file on Que GUI : " + sLocalPath + "   Ex.Message ::: " + ex.Message, LogActionStatus.Success, LogActionType.OnlineManager);
                     }
                 }
 
@@ -256,15 +256,15 @@ namespace Dalvonia.BackupManager
 
                     foreach (string path in lstPaths)
                     {
-                        string sPath1 = sConvertFilePathFromRelative(path);
+                        string sLocalPath = sConvertFilePathFromRelative(path);
                         try
                         {
                             XmlElement xmlItem = oXmlDocument.CreateElement("Item");
                             XmlAttribute xmlAtrbType = oXmlDocument.CreateAttribute("type");
-                            xmlAtrbType.InnerText = sPath1.EndsWith(@"\") ? "1" : "0";
+                            xmlAtrbType.InnerText = sLocalPath.EndsWith(@"\") ? "1" : "0";
                             xmlItem.Attributes.Append(xmlAtrbType);
                             XmlAttribute xmlAtrbPath = oXmlDocument.CreateAttribute("path");
-                            xmlAtrbPath.InnerText = sPath1.TrimEnd(new char[] { '\\' });
+                            xmlAtrbPath.InnerText = sLocalPath.TrimEnd(new char[] { '\\' });
                             xmlItem.Attributes.Append(xmlAtrbPath);
                             XmlAttribute xmlAtrbExclude = oXmlDocument.CreateAttribute("exclude");
                             xmlAtrbExclude.InnerText = "1";
@@ -273,7 +273,7 @@ namespace Dalvonia.BackupManager
                         }
                         catch (Exception ex)
                         {
-                            CoreStaticMembers.ologger.LogToFile("BackupManager ... bAddtoQueGUIXML ...  Error While Writing the file on Que GUI : " + sPath1 + "   Ex.Message ::: " + ex.Message, LogActionStatus.Success, LogActionType.OnlineManager);
+                            CoreStaticMembers.ologger.LogToFile("BackupManager ... bAddtoQueGUIXML ...  Error While Writing the file on Que GUI : " + sLocalPath + "   Ex.Message ::: " + ex.Message, LogActionStatus.Success, LogActionType.OnlineManager);
                         }
                     }
 
