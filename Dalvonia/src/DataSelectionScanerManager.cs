@@ -737,8 +737,8 @@ namespace Dalvonia
                     xmlDoc.Load(_settingsObj._DalvoniaPaths.AutoExcludeXMLPathEx);
 
 
-                    XmlNodeList itemList2 = xmlDoc.SelectNodes("Data/Item");
-                    foreach (XmlNode item in itemList2)
+                    XmlNodeList itemListEx = xmlDoc.SelectNodes("Data/Item");
+                    foreach (XmlNode item in itemListEx)
                     {
                         Scanner.GlobalRuleObj _rule = new Scanner.GlobalRuleObj();
                         String _path = item.Attributes["path"].Value.ToString();
