@@ -164,14 +164,14 @@ namespace Dalvonia.BackupManager
                                 // 1440 * 60 * 1000 = 86,400,000 ms. LastSuccessScan is compared
                                 // against UtcNow, so it has to be stored as UTC for the difference
                                 // to be right.
-                                double d = oSettings._Configurations.FullScanInterval * 60 * 1000;
+                                double dScanInterval = oSettings._Configurations.FullScanInterval * 60 * 1000;
                                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Milliseconds since last scan: " + dLastScanDifference);
-                                Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Scan Interval in milliseconds: " + d);
+                                Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Scan Interval in milliseconds: " + dScanInterval);
 
                                 // A difference of zero or less means the stored scan time is now
                                 // or in the future, for example after the clock was set back. That
                                 // case forces a rescan instead of waiting out the interval.
-                                if (dLastScanDifference > d || dLastScanDifference <= 0)
+                                if (dLastScanDifference > dScanInterval || dLastScanDifference <= 0)
                                 {
                                     Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Forcing scanner");
                                     // Interval is greater than last scan
