@@ -208,9 +208,7 @@ namespace Dalvonia
         {
             // Returns the running total since the last clear; pass true to read the total and reset
             // it to zero in one step.
-            int retCount = 0;
-
-            retCount = _backedupFilesCount;
+            int retCount = _backedupFilesCount;
             if (clearCount)
                 retCount = Interlocked.Exchange(ref _backedupFilesCount, 0);
 

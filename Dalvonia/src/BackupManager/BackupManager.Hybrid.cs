@@ -873,8 +873,7 @@ namespace Dalvonia.BackupManager
                 doc.XmlResolver = null;
                 doc.Load(sSourceGSXMLFilePath);
                 // A missing node or unreadable file gives an empty string.
-                string sFilePath = doc.SelectSingleNode("OnlineApi/GSXml/CallbackPath").InnerText;
-                return sFilePath;
+                return doc.SelectSingleNode("OnlineApi/GSXml/CallbackPath").InnerText;
             }
             catch (Exception)
             {

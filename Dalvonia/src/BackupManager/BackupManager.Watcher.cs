@@ -927,9 +927,7 @@ namespace Dalvonia.BackupManager
                 // Builds a log line such as "Forced VSS extensions: .pst;.db;".
                 foreach (string sExt in this.aForcedVSSExtensions)
                 {
-                    string tmp = sExt;
-                    tmp += ';';
-                    sLogExt += tmp;
+                    sLogExt += sExt + ';';
                 }
 
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile(sLogExt);
@@ -942,9 +940,7 @@ namespace Dalvonia.BackupManager
                 sLogExt = "Forced BL extensions: ";
                 foreach (string sExt in this.aBLExtensions)
                 {
-                    string tmp = sExt;
-                    tmp += ';';
-                    sLogExt += tmp;
+                    sLogExt += sExt + ';';
                 }
 
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile(sLogExt);

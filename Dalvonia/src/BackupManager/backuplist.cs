@@ -602,8 +602,7 @@ namespace Dalvonia.BackupManager
         /// </summary>
         public int GetCount()
         {
-                int nCount = m_dicItemPathToInfo.Count;
-                return nCount;
+                return m_dicItemPathToInfo.Count;
         }
 
         /// <summary>
