@@ -850,7 +850,7 @@ namespace Dalvonia.BackupManager
             }
         }
 
-        private void __IHashGeneratorPlugin_BakupPluginErrorOcurredEvent(DalvoniaErrorCodes enumErrorCode,
+        private void _IHashGeneratorPlugin_BakupPluginErrorOcurredEvent(DalvoniaErrorCodes enumErrorCode,
                                                                          string sErrorMessage)
         {
             BackupManagerErrorOcurredEvent(enumErrorCode, sErrorMessage);
