@@ -150,15 +150,15 @@ namespace Dalvonia.BackupManager
 
                 foreach (string path in lstPaths)
                 {
-                    string sPath2 = sConvertFilePathFromRelative(path);
+                    string sLocalPath = sConvertFilePathFromRelative(path);
                     try
                     {
                         XmlElement xmlItem = oXmlDocument.CreateElement("Item");
                         XmlAttribute xmlAtrbType = oXmlDocument.CreateAttribute("type");
-                        xmlAtrbType.InnerText = sPath2.EndsWith(@"\") ? "1" : "0";
+                        xmlAtrbType.InnerText = sLocalPath.EndsWith(@"\") ? "1" : "0";
                         xmlItem.Attributes.Append(xmlAtrbType);
                         XmlAttribute xmlAtrbPath = oXmlDocument.CreateAttribute("path");
-                        xmlAtrbPath.InnerText = sPath2.TrimEnd(new char[] { '\\' });
+                        xmlAtrbPath.InnerText = sLocalPath.TrimEnd(new char[] { '\\' });
                         xmlItem.Attributes.Append(xmlAtrbPath);
                         XmlAttribute xmlAtrbExclude = oXmlDocument.CreateAttribute("exclude");
                         xmlAtrbExclude.InnerText = "1";
@@ -167,7 +167,7 @@ namespace Dalvonia.BackupManager
                     }
                     catch (Exception ex)
                     {
-                        CoreStaticMembers.ologger.LogToFile("BackupManager ... bAddtoQueGUIXML ...  Error While Writing the file on Que GUI : " + sPath2 + "   Ex.Message ::: " + ex.Message, LogActionStatus.Success, LogActionType.OnlineManager);
+                        CoreStaticMembers.ologger.LogToFile("BackupManager ... bAddtoQueGUIXML ...  Error While Writing the file on Que GUI : " + sLocalPath + "   Ex.Message ::: " + ex.Message, LogActionStatus.Success, LogActionType.OnlineManager);
                     }
                 }
 
@@ -256,15 +256,15 @@ namespace Dalvonia.BackupManager
 
                     foreach (string path in lstPaths)
                     {
-                        string sPath1 = sConvertFilePathFromRelative(path);
+                        string sLocalPath = sConvertFilePathFromRelative(path);
                         try
                         {
                             XmlElement xmlItem = oXmlDocument.CreateElement("Item");
                             XmlAttribute xmlAtrbType = oXmlDocument.CreateAttribute("type");
-                            xmlAtrbType.InnerText = sPath1.EndsWith(@"\") ? "1" : "0";
+                            xmlAtrbType.InnerText = sLocalPath.EndsWith(@"\") ? "1" : "0";
                             xmlItem.Attributes.Append(xmlAtrbType);
                             XmlAttribute xmlAtrbPath = oXmlDocument.CreateAttribute("path");
-                            xmlAtrbPath.InnerText = sPath1.TrimEnd(new char[] { '\\' });
+                            xmlAtrbPath.InnerText = sLocalPath.TrimEnd(new char[] { '\\' });
                             xmlItem.Attributes.Append(xmlAtrbPath);
                             XmlAttribute xmlAtrbExclude = oXmlDocument.CreateAttribute("exclude");
                             xmlAtrbExclude.InnerText = "1";
@@ -273,7 +273,7 @@ namespace Dalvonia.BackupManager
                         }
                         catch (Exception ex)
                         {
-                            CoreStaticMembers.ologger.LogToFile("BackupManager ... bAddtoQueGUIXML ...  Error While Writing the file on Que GUI : " + sPath1 + "   Ex.Message ::: " + ex.Message, LogActionStatus.Success, LogActionType.OnlineManager);
+                            CoreStaticMembers.ologger.LogToFile("BackupManager ... bAddtoQueGUIXML ...  Error While Writing the file on Que GUI : " + sLocalPath + "   Ex.Message ::: " + ex.Message, LogActionStatus.Success, LogActionType.OnlineManager);
                         }
                     }
 
@@ -399,14 +399,14 @@ namespace Dalvonia.BackupManager
             // On Linux the service keeps the local path itself ('/'-rooted, no drive).
             if (Path.DirectorySeparatorChar == '/' && sText.StartsWith("/")) return sText;
             sText = sText.Replace('/', Path.DirectorySeparatorChar);
-            int num1 = -1;
+            int nSeparatorIndex = -1;
 
             // Repeats until the first character is no longer a separator, so "//C/x" and "C/x"
             // give the same result.
             do
             {
-                num1 = sText.IndexOf(Path.DirectorySeparatorChar);
-                if (num1 == 0)
+                nSeparatorIndex = sText.IndexOf(Path.DirectorySeparatorChar);
+                if (nSeparatorIndex == 0)
                 {
                     sText = sText.Remove(0, 1);
                     if (string.IsNullOrEmpty(sText))
@@ -415,17 +415,17 @@ namespace Dalvonia.BackupManager
                         return string.Empty;
                     }
                 }
-            } while (num1 == 0);
+            } while (nSeparatorIndex == 0);
 
             // A path with no separator names neither a drive nor a share, so it is rejected.
-            if (num1 == -1)
+            if (nSeparatorIndex == -1)
             {
                 CoreStaticMembers.ologger.LogToFile("Invalid path specified for file" + sFilePath, LogActionStatus.Success, LogActionType.BackupCESExclusions);
                 return string.Empty;
             }
-            if (num1 == 1)
+            if (nSeparatorIndex == 1)
             {
-                sText = sText.Insert(num1, @":");
+                sText = sText.Insert(nSeparatorIndex, @":");
             }
             else
             {
@@ -599,9 +599,9 @@ namespace Dalvonia.BackupManager
 
         void oCheckDeDupOnlineHandler_UserFlagsUpdateEvent(int nFlags)
         {
-            if (BackupManagerBackupManagerUserFlagsUpdatedEvent != null)
+            if (BackupManagerUserFlagsUpdatedEvent != null)
             {
-                BackupManagerBackupManagerUserFlagsUpdatedEvent(nFlags);
+                BackupManagerUserFlagsUpdatedEvent(nFlags);
             }
         }
 

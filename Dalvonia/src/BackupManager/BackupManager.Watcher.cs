@@ -63,7 +63,7 @@ namespace Dalvonia.BackupManager
             //Loading Cache Count and size
             try
             {
-                MaximumAllowedCacheCount = long.Parse((string)Settings.GetInstance().GetValue("AppConfig:MaxCacheCount", Settings.SettingsType.Dalvonia_GUI));
+                MaximumAllowedCacheCount = long.Parse(Settings.GetInstance().GetValue("AppConfig:MaxCacheCount", Settings.SettingsType.Dalvonia_GUI));
                 // A missing, unparsable, zero or negative setting falls back to 10000 files.
                 if (MaximumAllowedCacheCount <= 0)
                 {
@@ -164,14 +164,14 @@ namespace Dalvonia.BackupManager
                                 // 1440 * 60 * 1000 = 86,400,000 ms. LastSuccessScan is compared
                                 // against UtcNow, so it has to be stored as UTC for the difference
                                 // to be right.
-                                double d = oSettings._Configurations.FullScanInterval * 60 * 1000;
+                                double dScanInterval = oSettings._Configurations.FullScanInterval * 60 * 1000;
                                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Milliseconds since last scan: " + dLastScanDifference);
-                                Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Scan Interval in milliseconds: " + d);
+                                Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Scan Interval in milliseconds: " + dScanInterval);
 
                                 // A difference of zero or less means the stored scan time is now
                                 // or in the future, for example after the clock was set back. That
                                 // case forces a rescan instead of waiting out the interval.
-                                if (dLastScanDifference > d || dLastScanDifference <= 0)
+                                if (dLastScanDifference > dScanInterval || dLastScanDifference <= 0)
                                 {
                                     Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Forcing scanner");
                                     // Interval is greater than last scan
@@ -435,7 +435,7 @@ namespace Dalvonia.BackupManager
                 }
                 else
                 {
-                    lCacheLimit = (long)(lFreeSpace / 2);
+                    lCacheLimit = lFreeSpace / 2;
                 }
                 // Either limit is enough to stop caching. Resetting the event makes anything that
                 // waits on eventCahcelimitReached block until it is set again.
@@ -927,9 +927,7 @@ namespace Dalvonia.BackupManager
                 // Builds a log line such as "Forced VSS extensions: .pst;.db;".
                 foreach (string sExt in this.aForcedVSSExtensions)
                 {
-                    string tmp = sExt;
-                    tmp += ';';
-                    sLogExt += tmp;
+                    sLogExt += sExt + ';';
                 }
 
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile(sLogExt);
@@ -942,9 +940,7 @@ namespace Dalvonia.BackupManager
                 sLogExt = "Forced BL extensions: ";
                 foreach (string sExt in this.aBLExtensions)
                 {
-                    string tmp = sExt;
-                    tmp += ';';
-                    sLogExt += tmp;
+                    sLogExt += sExt + ';';
                 }
 
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile(sLogExt);
