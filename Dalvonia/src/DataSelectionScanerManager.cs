@@ -513,7 +513,7 @@ namespace Dalvonia
                     Interlocked.Decrement(ref _counter);
                     Dictionary<string, string> diparam = new Dictionary<string, string>();
                     diparam["DataType"] = DataSelectionType.FilesFolders.ToString();
-                    _actionComplete(DalvoniaErrorCodes.NoError, diparam);
+                    _actionComplete(DalvoniaErrorCodes.Success, diparam);
                 }
             }
             catch (Exception ex)
@@ -576,7 +576,7 @@ namespace Dalvonia
                     Interlocked.Decrement(ref _counter);
                     Dictionary<string, string> diparam = new Dictionary<string, string>();
                     diparam["DataType"] = DataSelectionType.ColdStorage.ToString();
-                    _actionComplete(DalvoniaErrorCodes.NoError, diparam);
+                    _actionComplete(DalvoniaErrorCodes.Success, diparam);
                 }
             }
             catch (Exception ex)
@@ -590,13 +590,13 @@ namespace Dalvonia
         {
             // The incoming error code is dropped and progress is always re-raised as NoError. This
             // throws if no one has subscribed to _actionProgress.
-            this._actionProgress(DalvoniaErrorCodes.NoError, param);
+            this._actionProgress(DalvoniaErrorCodes.Success, param);
         }
 
         private void dataSelectionScaner__actionComplete(DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
         {
             // Completion is always reported as NoError, whatever code the scanner passed.
-            this._actionComplete(DalvoniaErrorCodes.NoError, param);
+            this._actionComplete(DalvoniaErrorCodes.Success, param);
         }
 
         private void dataSelectionScaner__actionError(DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
@@ -664,7 +664,7 @@ namespace Dalvonia
 
                 Dictionary<string, string> param = new Dictionary<string, string>();
                 param["DataType"] = DataType.ToString();
-                this._actionComplete(DalvoniaErrorCodes.NoError, param);
+                this._actionComplete(DalvoniaErrorCodes.Success, param);
             }
             catch (Exception ex)
             {

@@ -157,9 +157,9 @@ namespace Dalvonia
             // event, not thrown.
             if (files == null || files.Count == 0 || worker == null || Info==null)
             {
-                oBririRo_ErrorOccurred(DalvoniaErrorCodes.EC_INVALID_ARGUMENT, "Invalid argument specified to download");
+                oBririRo_ErrorOccurred(DalvoniaErrorCodes.InvalidArguments, "Invalid argument specified to download");
                 if (eventDownloadListFilesError != null)
-                    eventDownloadListFilesError(DalvoniaErrorCodes.EC_INVALID_ARGUMENT);
+                    eventDownloadListFilesError(DalvoniaErrorCodes.InvalidArguments);
                 return;
             }
             _Files.Clear();
@@ -316,7 +316,7 @@ namespace Dalvonia
                 if (errorNode != null)
                 {
                     errorCode = (DalvoniaErrorCodes)Convert.ToInt32(errorNode.InnerText);
-                    if (errorCode != DalvoniaErrorCodes.EC_SUCCESS)
+                    if (errorCode != DalvoniaErrorCodes.Success)
                     {
                         _lastErrorCode = errorCode;
                         _bLastResultSuccess = false;
@@ -534,7 +534,7 @@ namespace Dalvonia
                 }
                 else
                 {
-                    _lastErrorCode = DalvoniaErrorCodes.EC_SUCCESS;
+                    _lastErrorCode = DalvoniaErrorCodes.Success;
                     _bLastResultSuccess = true;
                     _batchCompleteEvent.Set();
                 }

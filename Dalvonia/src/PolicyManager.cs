@@ -103,12 +103,12 @@ namespace Dalvonia
 
                 // A success code raises _actionComplete, with the Policy element's outer XML
                 // under the key "PolicyXML"; any other code raises _actionError with the reply.
-                if (err == DalvoniaErrorCodes.E_NO_ERROR)
+                if (err == DalvoniaErrorCodes.Success)
                 {
                     string sPolicy = xDoc.SelectSingleNode("OnlineApi/Response/Message/Policy").OuterXml;
                     Dictionary<string, string> dicPolicy = new Dictionary<string, string>();
                     dicPolicy.Add("PolicyXML", sPolicy);
-                    _actionComplete(DalvoniaErrorCodes.E_NO_ERROR, dicPolicy);
+                    _actionComplete(DalvoniaErrorCodes.Success, dicPolicy);
 
                 }
                 else

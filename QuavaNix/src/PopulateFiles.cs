@@ -174,7 +174,7 @@ namespace Dalvonia
                     _bFailIntegrity = true;
                 }
 
-                PopulationComplete(bRet ? DalvoniaErrorCodes.ERROR_SUCCESS : DalvoniaErrorCodes.ERROR_RESTORE_INTEGRITY_LOST, _RestoreWorker);
+                PopulationComplete(bRet ? DalvoniaErrorCodes.Success : DalvoniaErrorCodes.ERROR_RESTORE_INTEGRITY_LOST, _RestoreWorker);
                 return;
             }
 
@@ -254,45 +254,45 @@ namespace Dalvonia
         {
             switch (code)
             {
-                case DalvoniaErrorCodes.ERROR_NOT_AUTHORIZED:
+                case DalvoniaErrorCodes.AccountExpired:
                     {
                         return GHelper.GetResourceString("IDS_ERR_ACCOUNT_EXPIRED_CONTACT", true);
                     };
-                case DalvoniaErrorCodes.ERROR_ACCOUNT_DISABLED:
+                case DalvoniaErrorCodes.AccountSuspended:
                     {
                         return GHelper.GetResourceString("IDS_ERR_ACCOUNT_SUSPENDED", true);
                     };
-                case DalvoniaErrorCodes.ERROR_ACCOUNT_CREDIT_FINISHED:
+                case DalvoniaErrorCodes.AccountQuotaExceeded:
                     {
                         return GHelper.GetResourceString("IDS_ERR_ACCOUNT_SUSPENDED", true);
                     };
-                case DalvoniaErrorCodes.ERROR_INVALID_USERNAME:
+                case DalvoniaErrorCodes.InvalidUsername:
                     {
                         return GHelper.GetResourceString("ERR_ONLINE_AUTHENTICATION", true);
                     };
-                case DalvoniaErrorCodes.ERROR_INVALID_COMPUTERID:
+                case DalvoniaErrorCodes.MachineGUIDNotSent:
                     {
                         return GHelper.GetResourceString("ERR_ONLINE_AUTHENTICATION", true);
                     };
-                case DalvoniaErrorCodes.ERROR_INVALID_PASSWORD:
+                case DalvoniaErrorCodes.AuthenticationError:
                     {
                         return GHelper.GetResourceString("ERR_ONLINE_AUTHENTICATION", true);
                     };
-                case DalvoniaErrorCodes.ERROR_ACCOUONT_ARCHIVED:
+                case DalvoniaErrorCodes.ArchiveMachine:
                     {
                         return GHelper.GetResourceString("ERR_ONLINE_ACCOUNT_ARCHIVED", true);
                     };              
-                case DalvoniaErrorCodes.ERROR_ACCOUONT_DELETED:
+                case DalvoniaErrorCodes.DeletedMachine:
                     {
                         return GHelper.GetResourceString("ERR_ONLINE_ACCOUNT_DELETED", true);
                     };
-                case DalvoniaErrorCodes.ERROR_ROLE_USER_SUSPENDED:
+                case DalvoniaErrorCodes.UserSuspended:
                     {
                         return GHelper.GetResourceString("IDS_ERR_USER_SUSPENDED", true);
                     };        
                 default:
                     {
-                        if (code == DalvoniaErrorCodes.ERROR_RESTORE_CONNECTION_LOST)
+                        if (code == DalvoniaErrorCodes.ConnectionError)
                         {
                             return GHelper.GetResourceString("RESTORE_ERR_FAILED_CONNECTION", true);
                         }
@@ -342,7 +342,7 @@ namespace Dalvonia
 
             // Only a success replaces the worker with the one the callback returned. Failures keep
             // the current worker and go to the error path.
-            if (ErrCode == DalvoniaErrorCodes.ERROR_SUCCESS)
+            if (ErrCode == DalvoniaErrorCodes.Success)
             {
                 _ReturnCode.ExitError = PopulationError.ErrSuccess;
                 _RestoreWorker = worker;

@@ -345,22 +345,22 @@ namespace Dalvonia
 
             switch (code)
             {
-                case DalvoniaErrorCodes.ErrSessionExpired:
-                case DalvoniaErrorCodes.ErrInvalidUsernameOrPass:
-                case DalvoniaErrorCodes.ErrMachineDoesNotBelongToAccount:
+                case DalvoniaErrorCodes.InvalidSession:
+                case DalvoniaErrorCodes.AuthenticationError:
+                case DalvoniaErrorCodes.MachineGUIDNotSent:
                     GHelper.GMessageBox(GHelper.GetResourceString("ERR_ONLINE_AUTHENTICATION", true), GHelper.GetResourceString("APP_TITLE", true), MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                     SetAuthIdleState();
                     GotoPage(Pages.PageAuth);
                     break;
 
-                case DalvoniaErrorCodes.ErrUserAccountExpired:
+                case DalvoniaErrorCodes.AccountExpired:
                     GHelper.GMessageBox(GHelper.GetResourceString("ERR_ONLINE_ACCOUNT_EXPIRED", true), GHelper.GetResourceString("APP_TITLE", true), MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                     SetAuthIdleState();
                     GotoPage(Pages.PageAuth);
                     break;
 
-                case DalvoniaErrorCodes.ErrUserAccountSuspended:
-                case DalvoniaErrorCodes.ErrUserAccountConnectionSuspended:
+                case DalvoniaErrorCodes.AccountSuspended:
+                case DalvoniaErrorCodes.UserSuspended:
                     GHelper.GMessageBox(GHelper.GetResourceString("ERR_ONLINE_ACCOUNT_SUSPENDED", true), GHelper.GetResourceString("APP_TITLE", true), MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                     SetAuthIdleState();
                     GotoPage(Pages.PageAuth);

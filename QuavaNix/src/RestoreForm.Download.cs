@@ -425,7 +425,7 @@ namespace Dalvonia
 
                             // Only a successful download that needs copying goes to the copy
                             // queue. Everything else is finished directly through CopyComplete.
-                            if (bNeedCopy && code == DalvoniaErrorCodes.NoError)
+                            if (bNeedCopy && code == DalvoniaErrorCodes.Success)
                             {
 
                                 //hide any error messages
@@ -527,8 +527,8 @@ namespace Dalvonia
                                 // error is NoError when the code is NoError, and DownloadFailure
                                 // for any other code; only a success or an existing file counts.
                                 if (error == RestoreErrors.NoError)
-                                    error = (code == DalvoniaErrorCodes.NoError) ? RestoreErrors.NoError : RestoreErrors.DownloadFailure;
-                                CopyComplete(realFileID, code == DalvoniaErrorCodes.NoError && (error == RestoreErrors.NoError || error == RestoreErrors.RESTORE_EXIST), error);
+                                    error = (code == DalvoniaErrorCodes.Success) ? RestoreErrors.NoError : RestoreErrors.DownloadFailure;
+                                CopyComplete(realFileID, code == DalvoniaErrorCodes.Success && (error == RestoreErrors.NoError || error == RestoreErrors.RESTORE_EXIST), error);
                             }
 
                             #region "Update Progress"
@@ -561,7 +561,7 @@ namespace Dalvonia
                             return;
                         }
 
-                        if (code != DalvoniaErrorCodes.NoError)
+                        if (code != DalvoniaErrorCodes.Success)
                         {
                             CoreStaticMembers.ologger.LogToFile("Downloaded Failed: " + item.FilePath, GenieLog.LogActionStatus.Failure, GenieLog.LogActionType.FileAccess);
                         }
@@ -650,7 +650,7 @@ namespace Dalvonia
                 // A copy: the last completion lets the feeder clear the list while this loop runs.
                 foreach (KeyValuePair<ulong, RestoreFileInfoItem> kvp in new List<KeyValuePair<ulong, RestoreFileInfoItem>>(hybridlist))
                 {
-                    DownloadComplete(DalvoniaErrorCodes.NoError, kvp.Key, RestoreErrors.NoError, true);
+                    DownloadComplete(DalvoniaErrorCodes.Success, kvp.Key, RestoreErrors.NoError, true);
                 }
             }
 
@@ -690,7 +690,7 @@ namespace Dalvonia
                 }
 
                 // This value is kept when param[0] is missing or is not a DalvoniaErrorCodes.
-                DalvoniaErrorCodes code = DalvoniaErrorCodes.OfflineRestoreDownloadFailure;
+                DalvoniaErrorCodes code = DalvoniaErrorCodes.ConnectionError;
 
                 try
                 {
@@ -717,30 +717,30 @@ namespace Dalvonia
         {
             switch (code)
             {
-                case DalvoniaErrorCodes.OnlineError_UserExpired:
+                case DalvoniaErrorCodes.AccountExpired:
                     return GHelper.GetResourceString("IDS_ERR_ACCOUNT_EXPIRED_CONTACT", true);
 
-                case DalvoniaErrorCodes.OnlineError_UserDontHaveEnoughSpace:
+                case DalvoniaErrorCodes.AccountQuotaExceeded:
                     return GHelper.GetResourceString("IDS_ERR_ACCOUNT_SUSPENDED", true);
 
-                case DalvoniaErrorCodes.OnlineError_PaymentIssue:
+                case DalvoniaErrorCodes.AccountSuspended:
                     return GHelper.GetResourceString("IDS_ERR_ACCOUNT_SUSPENDED", true);
 
-                case DalvoniaErrorCodes.OnlineError_UserNameWrong:
-                case DalvoniaErrorCodes.OnlineError_NoActiveServer:
-                case DalvoniaErrorCodes.OnlineError_ProxyAuthentication:
+                case DalvoniaErrorCodes.InvalidUsername:
+                case DalvoniaErrorCodes.NoPendingServer:
+                case DalvoniaErrorCodes.AuthenticationError:
                     return GHelper.GetResourceString("ERR_ONLINE_AUTHENTICATION", true);
 
-                case DalvoniaErrorCodes.OnlineError_ArchiveExpired:
+                case DalvoniaErrorCodes.ArchiveMachine:
                     return GHelper.GetResourceString("ERR_ONLINE_ACCOUNT_ARCHIVED", true);
 
-                case DalvoniaErrorCodes.OnlineError_ArchiveDeleted:
+                case DalvoniaErrorCodes.DeletedMachine:
                     return GHelper.GetResourceString("ERR_ONLINE_ACCOUNT_DELETED", true);
 
-                case DalvoniaErrorCodes.OnlineError_ServerSuspened:
+                case DalvoniaErrorCodes.UserSuspended:
                     return GHelper.GetResourceString("IDS_ERR_USER_SUSPENDED", true);
 
-                case DalvoniaErrorCodes.OfflineRestoreDownloadFailure:
+                case DalvoniaErrorCodes.ConnectionError:
                     return GHelper.GetResourceString("RESTORE_ERR_FAILED_CONNECTION", true);
 
                 default:
@@ -757,18 +757,18 @@ namespace Dalvonia
             LinkBuilder lB = LinkBuilder.GetInstance();
             switch (code)
             {
-                case DalvoniaErrorCodes.OnlineError_UserExpired:
+                case DalvoniaErrorCodes.AccountExpired:
                     return 298;
-                case DalvoniaErrorCodes.OnlineError_UserDontHaveEnoughSpace:
-                case DalvoniaErrorCodes.OnlineError_PaymentIssue:
-                case DalvoniaErrorCodes.OnlineError_UserNameWrong:
-                case DalvoniaErrorCodes.OnlineError_NoActiveServer:
-                case DalvoniaErrorCodes.OnlineError_ProxyAuthentication:
-                case DalvoniaErrorCodes.OnlineError_ArchiveExpired:
-                case DalvoniaErrorCodes.OnlineError_ArchiveDeleted:
-                case DalvoniaErrorCodes.OnlineError_ServerSuspened:
+                case DalvoniaErrorCodes.AccountQuotaExceeded:
+                case DalvoniaErrorCodes.AccountSuspended:
+                case DalvoniaErrorCodes.InvalidUsername:
+                case DalvoniaErrorCodes.NoPendingServer:
+                case DalvoniaErrorCodes.AuthenticationError:
+                case DalvoniaErrorCodes.ArchiveMachine:
+                case DalvoniaErrorCodes.DeletedMachine:
+                case DalvoniaErrorCodes.UserSuspended:
                     return LinkBuilder.LINK_DALVONIA2_UNSPECIFIED;
-                case DalvoniaErrorCodes.OfflineRestoreDownloadFailure:
+                case DalvoniaErrorCodes.ConnectionError:
                 default:
                     return LinkBuilder.LINK_DALVONIA2_OOPS;
             }
@@ -782,18 +782,18 @@ namespace Dalvonia
         {
             switch (code)
             {
-                case DalvoniaErrorCodes.OnlineError_UserExpired:
+                case DalvoniaErrorCodes.AccountExpired:
                     return GHelper.GetResourceString("IDS_LINK_CONTACT_SUPPORT", true);
-                case DalvoniaErrorCodes.OnlineError_UserDontHaveEnoughSpace:
-                case DalvoniaErrorCodes.OnlineError_PaymentIssue:
-                case DalvoniaErrorCodes.OnlineError_UserNameWrong:
-                case DalvoniaErrorCodes.OnlineError_NoActiveServer:
-                case DalvoniaErrorCodes.OnlineError_ProxyAuthentication:
-                case DalvoniaErrorCodes.OnlineError_ArchiveExpired:
-                case DalvoniaErrorCodes.OnlineError_ArchiveDeleted:
-                case DalvoniaErrorCodes.OnlineError_ServerSuspened:
+                case DalvoniaErrorCodes.AccountQuotaExceeded:
+                case DalvoniaErrorCodes.AccountSuspended:
+                case DalvoniaErrorCodes.InvalidUsername:
+                case DalvoniaErrorCodes.NoPendingServer:
+                case DalvoniaErrorCodes.AuthenticationError:
+                case DalvoniaErrorCodes.ArchiveMachine:
+                case DalvoniaErrorCodes.DeletedMachine:
+                case DalvoniaErrorCodes.UserSuspended:
                     return "";
-                case DalvoniaErrorCodes.OfflineRestoreDownloadFailure:
+                case DalvoniaErrorCodes.ConnectionError:
                 default:
                     return GHelper.GetResourceString("IDS_LNK_TROUBLESHOOT_CONNECTION", true);
             }

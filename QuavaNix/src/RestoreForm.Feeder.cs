@@ -44,7 +44,7 @@ namespace Dalvonia
             List<ulong> successKeys = new List<ulong>();
             List<ulong> failedKeys = new List<ulong>();
             ulong nUnknownFailCount = 0;
-            DalvoniaErrorCodes code = DalvoniaErrorCodes.E_DALVONIA_SUCCESS;
+            DalvoniaErrorCodes code = DalvoniaErrorCodes.Success;
             List<ulong> keys = new List<ulong>();
             List<ulong> failedkeys = new List<ulong>();
             List<int> lastReadIDs = new List<int>();
@@ -73,7 +73,7 @@ namespace Dalvonia
 
             // Results are kept only on success. On error the key lists stay empty and the stored
             // IDs are left unchanged.
-            if (DalvoniaErrorCodes.E_DALVONIA_SUCCESS == code)
+            if (DalvoniaErrorCodes.Success == code)
             {
                 // The files a resumed job had received before it was ended are listed again, as
                 // their ids were never confirmed: they are fed from its ready list or are done, so
@@ -93,7 +93,7 @@ namespace Dalvonia
             if (IsAbort() || IsRestoreDone())
                 return;
 
-            if (DalvoniaErrorCodes.E_DALVONIA_SUCCESS == code)
+            if (DalvoniaErrorCodes.Success == code)
             {
                 HideNonBlockingErrorMessage();
                 if (failedKeys.Count > 0 || nUnknownFailCount > 0)
@@ -593,7 +593,7 @@ namespace Dalvonia
                             break;
 
                     }
-                    DownloadComplete(bfailed ? DalvoniaErrorCodes.E_DALVONIA_DOWNLOAD_VERIFICATION_FAILED : DalvoniaErrorCodes.E_DALVONIA_SUCCESS, key,
+                    DownloadComplete(bfailed ? DalvoniaErrorCodes.E_DALVONIA_DOWNLOAD_VERIFICATION_FAILED : DalvoniaErrorCodes.Success, key,
                                             bfailed ? RestoreErrors.RESTORE_FAILED_VERIFICATION : RestoreErrors.RESTORE_EXIST, false);
                     
                     if ( bfailed && item.IsRangedFile  )

@@ -654,7 +654,7 @@ namespace Dalvonia
 
         private void OnStatusReportSuccess(LanreNor.DalvoniaErrorCodes code)
         {
-            if (code != DalvoniaErrorCodes.NO_ERROR)
+            if (code != DalvoniaErrorCodes.Success)
                 return;
 
             // The first successful report always counts as the start report and the second as the
@@ -810,7 +810,7 @@ namespace Dalvonia
                             // download is attempted.
                             if (!_restoreWorker.IsItemRestoreFinished(key))
                             {
-                                DownloadComplete(DalvoniaErrorCodes.NoError, key, RestoreErrors.E_FILE_MISSING, false);
+                                DownloadComplete(DalvoniaErrorCodes.Success, key, RestoreErrors.E_FILE_MISSING, false);
                                 AddCSFileToAbortList(key);
                             }
                             else
@@ -889,7 +889,7 @@ namespace Dalvonia
 
                                     // The item is marked successful right away and put on the
                                     // abort list, so it is not downloaded again.
-                                    DownloadComplete(DalvoniaErrorCodes.NoError, key, RestoreErrors.E_SUCCESS, true);
+                                    DownloadComplete(DalvoniaErrorCodes.Success, key, RestoreErrors.E_SUCCESS, true);
                                     AddCSFileToAbortList(key);
                                 }
                             }
@@ -950,7 +950,7 @@ namespace Dalvonia
                 {
                     if (verified.Value == RestoreWorkers.DownloadVerificationError.MISSING)
                     {
-                        DownloadComplete(DalvoniaErrorCodes.NoError, verified.Key, RestoreErrors.E_FILE_MISSING, false);
+                        DownloadComplete(DalvoniaErrorCodes.Success, verified.Key, RestoreErrors.E_FILE_MISSING, false);
                         AddCSFileToAbortList(verified.Key);
                     }
                 }

@@ -433,7 +433,7 @@ namespace Dalvonia.Tests
                 + "/f\" Destination=\"" + sLink + "\" FileID=\"5\" Size=\"" + arrFile.Length + "\"/></Action></OnlineApi>") }, true);
             bStopped = true;
             oListener.Stop();
-            Assert.Equal("True " + DalvoniaErrorCodes.success, sCompleted);
+            Assert.Equal("True " + DalvoniaErrorCodes.Success, sCompleted);
             Assert.Equal(arrFile, File.ReadAllBytes(sLink));
         }
 

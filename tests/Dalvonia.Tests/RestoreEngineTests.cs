@@ -251,7 +251,7 @@ namespace Dalvonia.Tests
             typeof(ListFilesForDownload).GetField("_Limit", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(oList, 1L);
 
             // Nothing selected: the error event, not a wait without end.
-            Assert.Equal(DalvoniaErrorCodes.EC_INVALID_ARGUMENT, enumPopulate(oWorker, new Dictionary<string, bool>(), oList));
+            Assert.Equal(DalvoniaErrorCodes.InvalidArguments, enumPopulate(oWorker, new Dictionary<string, bool>(), oList));
 
             // Neither that failure nor an abort carries over to the next listing.
             Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oWorker, dicFile, oList));

@@ -77,13 +77,13 @@ namespace Dalvonia.Tests
         [Fact]
         public void ServerCodesKeepTheirNumbersUnderEveryName()
         {
-            Assert.Equal(0, (int)DalvoniaErrorCodes.EC_SUCCESS);
-            Assert.Equal(2001, (int)DalvoniaErrorCodes.InAuthCredentials);
-            Assert.Equal(2017, (int)DalvoniaErrorCodes.AccountSoapExceptionCase);
-            Assert.Equal(2020, (int)DalvoniaErrorCodes.XSPDedupExist);
-            Assert.Equal(2022, (int)DalvoniaErrorCodes.AccountSoapExceptionCase7);
-            Assert.Equal(4003, (int)DalvoniaErrorCodes.XSP_IoError);
-            Assert.Equal(4027, (int)DalvoniaErrorCodes.SERVER_INVALID_TIMESTAMP);
+            Assert.Equal(0, (int)DalvoniaErrorCodes.Success);
+            Assert.Equal(2001, (int)DalvoniaErrorCodes.AuthenticationError);
+            Assert.Equal(2017, (int)DalvoniaErrorCodes.InternalException);
+            Assert.Equal(2020, (int)DalvoniaErrorCodes.DedupExist);
+            Assert.Equal(2022, (int)DalvoniaErrorCodes.UploadIDNotExists);
+            Assert.Equal(4003, (int)DalvoniaErrorCodes.IoError);
+            Assert.Equal(4027, (int)DalvoniaErrorCodes.InvalidTimeStamp);
             Assert.Equal(RestoreErrors.FileNotFoundRemotely, RestoreErrors.RESTORE_ERROR_FILE_NOT_FOUND);
         }
     }

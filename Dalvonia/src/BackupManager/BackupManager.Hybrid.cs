@@ -36,7 +36,7 @@ namespace Dalvonia.BackupManager
                     return;
                 }
                 String sFileName = sDecodeFrom64(filesName[i].sFileName);
-                if (errorCode[i] == DalvoniaErrorCodes.ErrorSuccess)
+                if (errorCode[i] == DalvoniaErrorCodes.Success)
                 {
                     // Blocks until bulk processing of the backup list signals, so this removal
                     // cannot interleave with a bulk change to the list.

@@ -28,7 +28,7 @@ namespace Dalvonia.BackupManager
 
                 //DisAllowed Connection Type
                 Stop(true, false);
-                BackupManagerErrorOcurredEvent(DalvoniaErrorCodes.DALVONIA_FILE_DOES_NOT_EXIST_4031, "InvalidConnectionType");
+                BackupManagerErrorOcurredEvent(DalvoniaErrorCodes.InvalidConnectionType, "InvalidConnectionType");
                 return true;
             }
             else

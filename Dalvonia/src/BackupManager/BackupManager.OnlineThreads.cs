@@ -650,7 +650,7 @@ namespace Dalvonia.BackupManager
 
                 // Hybrid backup runs only for files the server accepted without error. Any failure
                 // in it is ignored so the remaining files are still processed.
-                if (errorCode[i] == DalvoniaErrorCodes.ERR_NONE)
+                if (errorCode[i] == DalvoniaErrorCodes.Success)
                 {
                     try
                     {

@@ -29,7 +29,7 @@ namespace Dalvonia.BackupManager
         private void _ICompressorBackupPlugin_FileProcessingCompletedEvent(string sFileName,
                                                                            DalvoniaErrorCodes enumResultErrorCode, bool bIsBlocklevel = false)
         {
-            if (enumResultErrorCode == DalvoniaErrorCodes.ProcessCompletedSuccessfully)
+            if (enumResultErrorCode == DalvoniaErrorCodes.Success)
             {
                     if(oSettings._DalvoniaCESConfig.CESEnabled)
                     {
@@ -156,7 +156,7 @@ namespace Dalvonia.BackupManager
         private void _IHashGeneratorPlugin_FileProcessingCompletedEvent(string sFileName,
                                                                         DalvoniaErrorCodes enumResultErrorCode, bool bisBlocklevel = false)
         {
-            if (enumResultErrorCode == DalvoniaErrorCodes.ProcessCompletedSuccessfully)
+            if (enumResultErrorCode == DalvoniaErrorCodes.Success)
             {
                 // The three candidates share a name from the path hash plus extension: DeDupTemp
                 // ".gsxml", backup cache ".gsxml", and backup cache "._gsxml" for an incomplete

@@ -99,7 +99,7 @@ namespace Dalvonia.BackupManager
         private string sStore(string sOriginalPath, string sReadPath, CompressorFileInfo oExtra, string sDestinationPath, bool bGenerateMetaData, out bool bAborted, ColdStorageValidator CSVal, bool bCopyOnly)
         {
             bAborted = false;
-            DalvoniaErrorCodes enumResult = DalvoniaErrorCodes.ProcessCompletedSuccessfully;
+            DalvoniaErrorCodes enumResult = DalvoniaErrorCodes.Success;
             string sExtension = oExtra != null && !string.IsNullOrEmpty(oExtra.sCustomExtension) ? oExtra.sCustomExtension : Path.GetExtension(sOriginalPath);
             string sOutput = Path.IsPathRooted(sDestinationPath) ? sDestinationPath : Path.Combine(_sDestinationFolder, sDestinationPath);
             if (!sOutput.EndsWith(sExtension, StringComparison.OrdinalIgnoreCase))
@@ -130,7 +130,7 @@ namespace Dalvonia.BackupManager
                 catch (Exception ex)
                 {
                     CoreStaticMembers.ologger.LogException("CompressorPlugin: " + sOriginalPath, ex);
-                    enumResult = DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR;
+                    enumResult = DalvoniaErrorCodes.IoError;
                     bAborted = true;
                     BakupPluginErrorOcurred oError = BakupPluginErrorOcurredEvent;
                     if (oError != null)

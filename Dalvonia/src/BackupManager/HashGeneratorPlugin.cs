@@ -89,7 +89,7 @@ namespace Dalvonia.BackupManager
         private string sHashFile(string sOriginalPath, string sReadPath, string sDestinationPath, bool bGenerateMetaData, out bool bAborted)
         {
             bAborted = false;
-            DalvoniaErrorCodes enumResult = DalvoniaErrorCodes.ProcessCompletedSuccessfully;
+            DalvoniaErrorCodes enumResult = DalvoniaErrorCodes.Success;
             lock (_oLock)
             {
                 _sAbortFile = null;

@@ -244,7 +244,7 @@ namespace BririRo
             // signal before continuing.
             if (!System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable())
             {
-                vSendErrorMessage(DalvoniaErrorCodes.OfflineConnectionError, "No Network Connection Availiable on Client Machine !!! ");
+                vSendErrorMessage(DalvoniaErrorCodes.ConnectionError, "No Network Connection Availiable on Client Machine !!! ");
                 this.ResumeSignal.WaitOne();
             }
 
@@ -586,7 +586,7 @@ namespace BririRo
                             if (bDownloadAbort) 
                             {
                                 onlineObject_DownloadAborted(sDestination);
-                                vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.TransactionAbortedByUser, false, 0, bSmallFile);
+                                vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.FileAborted, false, 0, bSmallFile);
                                 return;
                             }
 
@@ -608,7 +608,7 @@ namespace BririRo
                                 if (currentOffset == fileSize)
                                 {
                                     //send sucesss
-                                    vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.success, true, (long)fileSize, bSmallFile);
+                                    vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.Success, true, (long)fileSize, bSmallFile);
                                     bRetry = false;
                                     break; //return
                                 }
@@ -738,7 +738,7 @@ namespace BririRo
                                                     catch
                                                     {}
                                                     onlineObject_DownloadAborted(sDestination);
-                                                    vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.TransactionAbortedByUser, false, (long)fileSize, bSmallFile);
+                                                    vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.FileAborted, false, (long)fileSize, bSmallFile);
                                                     return;
                                                 }
 
@@ -768,7 +768,7 @@ namespace BririRo
                                                     {
                                                         request.Abort();
                                                     }
-                                                    vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.DiskSpaceError, false, 0, bSmallFile);
+                                                    vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.DiskFullError, false, 0, bSmallFile);
                                                     return;
                                                 }
 
@@ -848,7 +848,7 @@ namespace BririRo
                                 if (!bRetry)
                                 {
                                     //send succes
-                                    vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.success, true, (long)fileSize, bSmallFile);
+                                    vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.Success, true, (long)fileSize, bSmallFile);
                                 }
 
                                 response.Close();
@@ -881,7 +881,7 @@ namespace BririRo
                             {
                                 request.Abort();
                             }
-                            vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.DiskSpaceError, false, 0, bSmallFile);
+                            vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.DiskFullError, false, 0, bSmallFile);
                             break; //exit while
                         }
                         catch (WebException ex3)
@@ -938,7 +938,7 @@ namespace BririRo
             {
                 // Aborted downloads keep their entry in lstActionFiles and the download list, and
                 // no completion callback is raised for them.
-                if (erroCode != DalvoniaErrorCodes.TransactionAbortedByUser)
+                if (erroCode != DalvoniaErrorCodes.FileAborted)
                 {
                     //operation completed so we can remove from datastructure
                     bool bGetResult; OnlineFile oFile; ulong lFleId = 0;

@@ -84,7 +84,7 @@ namespace Dalvonia
                 SharedEvents.ActionProgressDelegate oProgress = _actionProgress;
                 if (oProgress != null)
                 {
-                    oProgress(DalvoniaErrorCodes.NoError, new Dictionary<string, string> { { "DataType", enumType.ToString() }, { "FilePath", oFile.FullName }, { "Size", lLength.ToString() } });
+                    oProgress(DalvoniaErrorCodes.Success, new Dictionary<string, string> { { "DataType", enumType.ToString() }, { "FilePath", oFile.FullName }, { "Size", lLength.ToString() } });
                 }
             }
             catch (Exception ex)

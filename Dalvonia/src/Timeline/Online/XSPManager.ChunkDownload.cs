@@ -101,7 +101,7 @@ namespace Timeline.Online
                                     }
                                     else
                                     {
-                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_InternalException, "Missing ErrorCode From XSP Server.");
+                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, "Missing ErrorCode From XSP Server.");
                                         return;
                                     }
                                     _logger.LogToFile("     XspManager DownloadChunks ErrorCode From Server: " + (DalvoniaErrorCodes)Convert.ToInt32(responseHeader["errorCode"].ToString()), LogActionStatus.Success, LogActionType.Order);
@@ -112,7 +112,7 @@ namespace Timeline.Online
                                         MachineStatusInfoInner?.Invoke(default(MachineStatusInfo));
                                     }
 
-                                    if (Convert.ToInt32(responseHeader["errorCode"].ToString()) == (int)DalvoniaErrorCodes.OK)   // error == 0
+                                    if (Convert.ToInt32(responseHeader["errorCode"].ToString()) == (int)DalvoniaErrorCodes.Success)   // error == 0
                                     {
                                         if (responseHeader.Get("fileSize") != null)
                                         {
@@ -160,7 +160,7 @@ namespace Timeline.Online
                                                     request.Abort();
                                                 }
                                                 _logger.LogToFile("     XspManager Download Chunks IOException: " + e.Message, LogActionStatus.Failure, LogActionType.Exception);
-                                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_CommunicationException, e.Message);
+                                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, e.Message);
                                                 return;
                                             }
 
@@ -205,7 +205,7 @@ namespace Timeline.Online
                                         fs.Close();
                                         switch ((DalvoniaErrorCodes)Convert.ToInt32(responseHeader["errorCode"].ToString()))
                                         {
-                                            case DalvoniaErrorCodes.XSP_InvalidTimestamp:
+                                            case DalvoniaErrorCodes.InvalidTimeStamp:
                                                 {
                                                     responseStream.Close();
                                                     if (responseHeader.Get("TimeDifference") != null)
@@ -219,45 +219,45 @@ namespace Timeline.Online
                                                     else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
                                                     return;
                                                 }
-                                            case DalvoniaErrorCodes.XSP_IoError:
+                                            case DalvoniaErrorCodes.IoError:
                                                 {
                                                     File.Delete(file.Value);
                                                     _logger.LogToFile("     XspManager Download Chunks IoError (Server Side)", LogActionStatus.Success, LogActionType.NormalOperation);
-                                                    ProgressDownloadSingleCompleteInner?.BeginInvoke(file.Value.ToString(), false, DalvoniaErrorCodes.XSP_IoError,0, null, null);
+                                                    ProgressDownloadSingleCompleteInner?.BeginInvoke(file.Value.ToString(), false, DalvoniaErrorCodes.IoError,0, null, null);
                                                     return;
                                                 }
-                                            case DalvoniaErrorCodes.XSP_InternalException:
+                                            case DalvoniaErrorCodes.InternalException:
                                                 {
                                                     File.Delete(file.Value);
                                                     _logger.LogToFile("     XspManager Download Chunks Internal Exception (Server Side)", LogActionStatus.Success, LogActionType.NormalOperation);
-                                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_InternalException, responseHeader["errorMessage"].ToString());
+                                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, responseHeader["errorMessage"].ToString());
                                                     return;
                                                 }
-                                            case DalvoniaErrorCodes.XSP_MachineSuspended:
+                                            case DalvoniaErrorCodes.MachineSuspended:
                                                 {
                                                     File.Delete(file.Value);
                                                     _logger.LogToFile("     XspManager Download Chunks MachineSuspended (Server Side)", LogActionStatus.Success, LogActionType.NormalOperation);
-                                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_MachineSuspended, responseHeader["errorMessage"].ToString());
+                                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.MachineSuspended, responseHeader["errorMessage"].ToString());
                                                     return;
                                                 }
-                                            case DalvoniaErrorCodes.XSP_AccountSuspended:
+                                            case DalvoniaErrorCodes.AccountSuspended:
                                                 {
                                                     File.Delete(file.Value);
                                                     _logger.LogToFile("     XspManager Download Chunks AccountSuspended (Server Side)", LogActionStatus.Success, LogActionType.NormalOperation);
-                                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_AccountSuspended, responseHeader["errorMessage"].ToString());
+                                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSuspended, responseHeader["errorMessage"].ToString());
                                                     return;
                                                 }
-                                            case DalvoniaErrorCodes.XSP_UserSuspended:
+                                            case DalvoniaErrorCodes.UserSuspended:
                                                 {
                                                     File.Delete(file.Value);
                                                     _logger.LogToFile("     XspManager Download Chunks UserSuspended (Server Side)", LogActionStatus.Success, LogActionType.NormalOperation);
-                                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_UserSuspended, responseHeader["errorMessage"].ToString());
+                                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.UserSuspended, responseHeader["errorMessage"].ToString());
                                                     return;
                                                 }
-                                            case DalvoniaErrorCodes.XSP_AccountExpired:
+                                            case DalvoniaErrorCodes.AccountExpired:
                                                 {
                                                     _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.Success, LogActionType.NormalOperation);
-                                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_AccountExpired, responseHeader["errorMessage"].ToString());
+                                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountExpired, responseHeader["errorMessage"].ToString());
                                                     return;
                                                 }
                                             default:
@@ -284,7 +284,7 @@ namespace Timeline.Online
                             catch (System.IO.IOException ex)
                             {
                                 _logger.LogToFile("     XspManager Download Chunks :: " + ex.Message, LogActionStatus.Success, LogActionType.Exception);
-                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_IoError, ex.Message);
+                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IoError, ex.Message);
                                 return;
                             }
                             catch (System.Net.WebException webex)
@@ -302,14 +302,14 @@ namespace Timeline.Online
                                 }
                                 else
                                 {
-                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_CommunicationException, webex.Message);
+                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, webex.Message);
                                 }
                                 return;
                             }
                             catch (System.Exception ex)
                             {
                                 _logger.LogToFile("     XspManager Download Chunks :: " + ex.Message, LogActionStatus.Success, LogActionType.Exception);
-                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_InternalException, ex.Message);
+                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, ex.Message);
                                 return;
                             }
 
@@ -326,7 +326,7 @@ namespace Timeline.Online
                         }
                         fs.SetLength(fileSize);
                         fs.Close();
-                        ProgressDownloadSingleCompleteInner?.Invoke(file.Value.ToString(), true, DalvoniaErrorCodes.OK, fileSize);
+                        ProgressDownloadSingleCompleteInner?.Invoke(file.Value.ToString(), true, DalvoniaErrorCodes.Success, fileSize);
                         chunkOffSet = offset = 0;
                         chunkSize = nRequestedChunkSize;
                     }
@@ -342,20 +342,20 @@ namespace Timeline.Online
                     }
                     else
                     {
-                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_CommunicationException, webex.Message);
+                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, webex.Message);
                     }
                     return;
                 }
                 catch (System.IO.IOException ex)
                 {
                     _logger.LogToFile("     XspManager Download Chunks IoError: " + ex.Message, LogActionStatus.Failure, LogActionType.Exception);
-                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_IoError, ex.Message);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IoError, ex.Message);
                     return;
                 }
                 catch (System.Exception ex)
                 {
                     _logger.LogToFile("     XspManager Download Chunks Exception: " + ex.Message, LogActionStatus.Failure, LogActionType.Exception);
-                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSP_InternalException, ex.Message);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, ex.Message);
                     return;
                 }
             }

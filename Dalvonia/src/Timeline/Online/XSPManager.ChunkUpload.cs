@@ -513,10 +513,10 @@ namespace Timeline.Online
 							DalvoniaErrorCodes enumErrorCode = (DalvoniaErrorCodes)Convert.ToInt32(sErrorCode);
 							switch (enumErrorCode)
 							{
-							case DalvoniaErrorCodes.InAuthCredentials://server 2001
+							case DalvoniaErrorCodes.AuthenticationError://server 2001
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks AuthenticationError (Server Side)", LogActionStatus.Start, LogActionType.Error);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InAuthCredentials, sErrorMessage);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AuthenticationError, sErrorMessage);
 								return;
 							// Applies the server's TimeDifference, then restarts from the current
 							// chunk, counting the try like a network retry.
@@ -528,7 +528,7 @@ namespace Timeline.Online
 								if (tries <= XSPManager._maxNumberToTry) this.SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID);
 								else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
 								return;
-							case DalvoniaErrorCodes.IOError: //server 4003
+							case DalvoniaErrorCodes.IoError: //server 4003
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks IO Error (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.IoError);
@@ -538,20 +538,20 @@ namespace Timeline.Online
 								this._logger.LogToFile("     XspManager UploadChunks Access Denied (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.AccessDenied);
 								return;
-							case DalvoniaErrorCodes.AccountSoapExceptionCase://server 2017
+							case DalvoniaErrorCodes.InternalException://server 2017
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks Internal Exception (Server Side)", LogActionStatus.Start, LogActionType.Error);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase, sErrorMessage);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, sErrorMessage);
 								return;
-							case DalvoniaErrorCodes.AccountSoapExceptionError://server 2012
+							case DalvoniaErrorCodes.MachineSuspended://server 2012
 								// Cases that return without closing the file stream rely on the
 								// outer finally to dispose it.
 								this._logger.LogToFile("     XspManager UploadChunks MachineSuspended (Server Side)", LogActionStatus.Start, LogActionType.Error);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionError, sErrorMessage);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.MachineSuspended, sErrorMessage);
 								return;
-							case DalvoniaErrorCodes.AccountSoapExceptionCase3://server 2003
+							case DalvoniaErrorCodes.AccountSuspended://server 2003
 								this._logger.LogToFile("     XspManager UploadChunks AccountSuspended (Server Side)", LogActionStatus.Start, LogActionType.Error);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase3, sErrorMessage);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSuspended, sErrorMessage);
 								return;
 							case DalvoniaErrorCodes.UserSuspended: //server 2005
 								this._logger.LogToFile("     XspManager UploadChunks UserSuspended (Server Side)", LogActionStatus.Start, LogActionType.Error);
@@ -561,22 +561,22 @@ namespace Timeline.Online
 								this._logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountExpired, sErrorMessage);
 								return;
-							case DalvoniaErrorCodes.AccountSoapExceptionCase2: //server 2011
+							case DalvoniaErrorCodes.MachineQuotaExceeded: //server 2011
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks MachineQuotaExceeded (Server Side)", LogActionStatus.Start, LogActionType.Error);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase2, sErrorMessage);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.MachineQuotaExceeded, sErrorMessage);
 								return;
-							case DalvoniaErrorCodes.AccountSoapExceptionCase4://server 2015
+							case DalvoniaErrorCodes.DeletedMachine://server 2015
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks DeletedMachine (Server Side)", LogActionStatus.Start, LogActionType.Error);
-								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSoapExceptionCase4, sErrorMessage);
+								this.ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.DeletedMachine, sErrorMessage);
 								return;
-							case DalvoniaErrorCodes.UserQuotaException://server 2010
+							case DalvoniaErrorCodes.UserQuotaExceeded://server 2010
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks UserQuotaExceeded (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(sErrorCode), sErrorMessage);
 								return;
-							case DalvoniaErrorCodes.AccountSoapExceptionCase5://server 2004
+							case DalvoniaErrorCodes.AccountQuotaExceeded://server 2004
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks AccountQuotaExceeded (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(sErrorCode), sErrorMessage);
@@ -588,7 +588,7 @@ namespace Timeline.Online
 								this._logger.LogToFile("     XspManager UploadChunks DedupExist (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.UploadCompleteInner?.Invoke(gsFile.fileSource, true, DalvoniaErrorCodes.Success);
 								return;
-							case DalvoniaErrorCodes.AccountSoapExceptionCase7://server 2022
+							case DalvoniaErrorCodes.UploadIDNotExists://server 2022
 								comStreamWrapper.Close();
 								this._logger.LogToFile("     XspManager UploadChunks UploadIDNotExists (Server Side)", LogActionStatus.Start, LogActionType.Error);
 								this.UploadCompleteInner?.Invoke(gsFile.fileSource, false, DalvoniaErrorCodes.UploadIDNotExists);

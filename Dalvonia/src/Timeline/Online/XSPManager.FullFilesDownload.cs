@@ -128,7 +128,7 @@ namespace Timeline.Online
                                     }
                                     else
                                     {
-                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, e.Message);
+                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, e.Message);
                                     }
 
                                     return;
@@ -163,7 +163,7 @@ namespace Timeline.Online
 
                         if (headers["errorCode"] == null)
                         {
-                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, "Missing ErrorCode From XSP Server.");
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, "Missing ErrorCode From XSP Server.");
 
                             return;
                         }
@@ -187,7 +187,7 @@ namespace Timeline.Online
 
                         switch ((DalvoniaErrorCodes)Convert.ToInt32(errorCode))
                         {
-                            case DalvoniaErrorCodes.CLIENT_ON_PROGRESS_OPERATION_SUCCESS:
+                            case DalvoniaErrorCodes.Success:
                                 try
                                 {
 
@@ -217,7 +217,7 @@ namespace Timeline.Online
                                     if (counter == 0)//Last two lines after XML are missing i.e. \n\n if counter is 0 (Zero).
                                     {
                                         _logger.LogToFile("     XspManager DownloadFullFiles (\n\n) is Missing " + Encoding.UTF8.GetString(bufferFinal), LogActionStatus.LOG_INFO, LogActionType.LOG_FILE);
-                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, string.Empty);
+                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, string.Empty);
                                         return;
                                     }
                                     MemoryStream xmlstream = new MemoryStream();
@@ -330,38 +330,38 @@ namespace Timeline.Online
                                 {
 
                                     _logger.LogToFile("     XspManager Download Full Files : " + e.Message, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
-                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR, string.Empty);
+                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IoError, string.Empty);
                                     return;
                                 }
                                 catch (Exception e)
                                 {
                                     _logger.LogToFile("     XspManager Download Full Files : " + e.Message, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
-                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, string.Empty);
+                                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, string.Empty);
                                     return;
                                 }
-                            case DalvoniaErrorCodes.SERVER_INVALID_TIMESTAMP:
+                            case DalvoniaErrorCodes.InvalidTimeStamp:
                                 _logger.LogToFile("     XspManager Download Full Files InvalidTimeStamp (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
                                 FixTimeStamp(strTimestampMisMatch, _TempFolder);
                                 if (tries <= _maxNumberToTry) GetSmallFilesThread(serverName, userName, password, machineName, GUID, gsFiles, tries + 1, sUserID, sMachineID);
                                 else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
                                 break;
-                            case DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION:
+                            case DalvoniaErrorCodes.InternalException:
                                 _logger.LogToFile("     XspManager Download Full Files Internal Exception (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
                                 ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
                                 break;
-                            case DalvoniaErrorCodes.SERVER_MACHINE_SUSPENDED:
+                            case DalvoniaErrorCodes.MachineSuspended:
                                 _logger.LogToFile("     XspManager Download Full Files Machine Suspended (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
                                 ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
                                 break;
-                            case DalvoniaErrorCodes.SERVER_ACCOUNT_SUSPENDED:
+                            case DalvoniaErrorCodes.AccountSuspended:
                                 _logger.LogToFile("     XspManager Download Full Files AccountSuspended (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
                                 ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
                                 break;
-                            case DalvoniaErrorCodes.SERVER_USER_SUSPENDED:
+                            case DalvoniaErrorCodes.UserSuspended:
                                 _logger.LogToFile("     XspManager Download Full Files UserSuspended (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
                                 ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
                                 break;
-                            case DalvoniaErrorCodes.SERVER_ACCOUNT_EXPIRED:
+                            case DalvoniaErrorCodes.AccountExpired:
                                 _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_SOCKET);
                                 ErrorOccurredInner?.Invoke((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
                                 break;
@@ -385,7 +385,7 @@ namespace Timeline.Online
                     }
                     else
                     {
-                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, e.Message);
+                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, e.Message);
                     }
 
                     return;
@@ -406,19 +406,19 @@ namespace Timeline.Online
                 }
                 else
                 {
-                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, e.Message);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, e.Message);
                 }
 
             }
             catch (IOException e)
             {
                 _logger.LogToFile("     XspManager Download Full Files IO Error", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
-                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR, e.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IoError, e.Message);
             }
             catch (Exception e)
             {
                 _logger.LogToFile("     XspManager Download Full Files : " + e.Message, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
-                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, e.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, e.Message);
             }
 
         }
@@ -504,24 +504,24 @@ namespace Timeline.Online
                                     _logger.LogToFile("     XspManager Delete ErrorCode: " + errorCodeString, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_FILE);
                                     switch ((DalvoniaErrorCodes)Convert.ToInt32(errorCodeString))
                                     {
-                                        case DalvoniaErrorCodes.CLIENT_ON_PROGRESS_OPERATION_SUCCESS:
+                                        case DalvoniaErrorCodes.Success:
                                             {
-                                                DeleteMultiFilesCompleteInner?.Invoke(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_OPERATION_SUCCESS, errorMessage, fileName);
+                                                DeleteMultiFilesCompleteInner?.Invoke(DalvoniaErrorCodes.Success, errorMessage, fileName);
                                                 break;
                                             }
-                                        case DalvoniaErrorCodes.CLIENT_AUTHENTICATION_ERROR:
+                                        case DalvoniaErrorCodes.AuthenticationError:
                                             {
                                                 _logger.LogToFile("     XspManager Delete Authentication Error (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_AUTHENTICATION_ERROR, errorMessage);
+                                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AuthenticationError, errorMessage);
                                                 break;
                                             }
-                                        case DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR:
+                                        case DalvoniaErrorCodes.IoError:
                                             {
                                                 _logger.LogToFile("     XspManager Delete IO Error (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR, errorMessage);
+                                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IoError, errorMessage);
                                                 break;
                                             }
-                                        case DalvoniaErrorCodes.SERVER_INVALID_TIMESTAMP:
+                                        case DalvoniaErrorCodes.InvalidTimeStamp:
                                             {   //Time Difference
                                                 _logger.LogToFile("     XspManager Delete InvalidTimeStamp (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
                                                 _logger.LogToFile("     XspManager Delete InvalidTimeStamp (Server Side) TimeDifference: " + headers["TimeDifference"], LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
@@ -534,16 +534,16 @@ namespace Timeline.Online
                                                 else ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InvalidTimeStamp, "The clock stays off from the server's");
                                                 break;
                                             }
-                                        case DalvoniaErrorCodes.SERVER_SETTINGS_ERROR:
+                                        case DalvoniaErrorCodes.SettingsError:
                                             {
                                                 _logger.LogToFile("     XspManager Delete Settings Error (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SERVER_SETTINGS_ERROR, errorMessage);
+                                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SettingsError, errorMessage);
                                                 break;
                                             }
-                                        case DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION:
+                                        case DalvoniaErrorCodes.InternalException:
                                             {
                                                 _logger.LogToFile("     XspManager Delete Internal Exception (Server Side)", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, errorMessage);
+                                                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, errorMessage);
                                                 break;
                                             }
                                         default:
@@ -568,7 +568,7 @@ namespace Timeline.Online
                                     }
                                     else
                                     {
-                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, errorMessage);
+                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, errorMessage);
                                     }
                                 }
                             }
@@ -581,18 +581,18 @@ namespace Timeline.Online
             catch (IOException e)
             {
                 _logger.LogToFile("     XspManager Delete: " + e.Message, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_FILE_WRITE_ERROR, e.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IoError, e.Message);
             }
             catch (WebException e)
             {
                 _logger.LogToFile("     XspManager Delete Web Exception", LogActionStatus.LOG_INFO, LogActionType.LOG_FILE);
                 _logger.LogToFile("     XspManager Delete WebException ", LogActionStatus.LOG_SUCCESS, LogActionType.LOG_GENERIC);
-                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.CLIENT_ON_PROGRESS_HTTP_EXCEPTION_ERROR, e.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, e.Message);
             }
             catch (Exception e)
             {
                 _logger.LogToFile("     XspManager Delete: " + e.Message, LogActionStatus.LOG_SUCCESS, LogActionType.LOG_OTHER);
-                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SERVER_INTERNAL_EXCEPTION, e.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, e.Message);
             }
         }
     }

@@ -47,9 +47,9 @@ namespace Timeline.Online
                         //sent the chunck and waiting for final response
                         return true;
                     }
-                case DalvoniaErrorCodes.SocketIOError:
+                case DalvoniaErrorCodes.IoError:
                     _logger.LogToFile("     XspManager UploadChunks IO Error (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    UploadCompleteInner?.Invoke(gsfFile.fileSource, false, DalvoniaErrorCodes.SocketIOError);
+                    UploadCompleteInner?.Invoke(gsfFile.fileSource, false, DalvoniaErrorCodes.IoError);
                     return false;
                 // Account- and machine-level errors go to ErrorOccurredInner rather than the per-file
                 // callback UploadCompleteInner, since they affect every file, not just this one.
@@ -57,50 +57,50 @@ namespace Timeline.Online
                     _logger.LogToFile("     XspManager UploadChunks AuthenticationError (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
                     ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AuthenticationError, sErrorMessage);
                     return false;
-                case DalvoniaErrorCodes.XSPValidationFailed:
+                case DalvoniaErrorCodes.AccessDenied:
                     _logger.LogToFile("     XspManager UploadChunks Access Denied (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    UploadCompleteInner?.Invoke(gsfFile.fileSource, false, DalvoniaErrorCodes.XSPValidationFailed);
+                    UploadCompleteInner?.Invoke(gsfFile.fileSource, false, DalvoniaErrorCodes.AccessDenied);
                     return false;
                     
-                case DalvoniaErrorCodes.InternalError:
+                case DalvoniaErrorCodes.InternalException:
                     _logger.LogToFile("     XspManager UploadChunks Internal Exception (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalError, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, sErrorMessage);
                     return false;
-                case DalvoniaErrorCodes.XSPMachineSuspended:
+                case DalvoniaErrorCodes.MachineSuspended:
                     _logger.LogToFile("     XspManager UploadChunks MachineSuspended (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPMachineSuspended, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.MachineSuspended, sErrorMessage);
                     return false;
-                case DalvoniaErrorCodes.XSPAccountSuspended:
+                case DalvoniaErrorCodes.AccountSuspended:
                     _logger.LogToFile("     XspManager UploadChunks AccountSuspended (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPAccountSuspended, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSuspended, sErrorMessage);
                     return false;
-                case DalvoniaErrorCodes.XSPUserSuspended:
+                case DalvoniaErrorCodes.UserSuspended:
                     _logger.LogToFile("     XspManager UploadChunks UserSuspended (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPUserSuspended, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.UserSuspended, sErrorMessage);
                     return false;
-                case DalvoniaErrorCodes.XSPAccountExpired:
+                case DalvoniaErrorCodes.AccountExpired:
                     _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPAccountExpired, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountExpired, sErrorMessage);
                     return false;
-                case DalvoniaErrorCodes.XSPMachineQuotaExceeded:
+                case DalvoniaErrorCodes.MachineQuotaExceeded:
                     _logger.LogToFile("     XspManager UploadChunks MachineQuotaExceeded (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPMachineQuotaExceeded, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.MachineQuotaExceeded, sErrorMessage);
                     return false;
-                case DalvoniaErrorCodes.XSPMachineDeleted:
+                case DalvoniaErrorCodes.DeletedMachine:
                     _logger.LogToFile("     XspManager UploadChunks DeletedMachine (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPMachineDeleted, sErrorMessage);
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.DeletedMachine, sErrorMessage);
                     return false;
-                case DalvoniaErrorCodes.XSPUsersQuotaExceeded:
+                case DalvoniaErrorCodes.UserQuotaExceeded:
                     _logger.LogToFile("     XspManager UploadChunks UserQuotaExceeded (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
                     ErrorOccurredInner?.Invoke(enumErrorCode, sErrorMessage);
                     return false;
-                case DalvoniaErrorCodes.XSPAccountQuotaExceeded:
+                case DalvoniaErrorCodes.AccountQuotaExceeded:
                     _logger.LogToFile("     XspManager UploadChunks AccountQuotaExceeded (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
                     ErrorOccurredInner?.Invoke(enumErrorCode, sErrorMessage);
                     return false;
                 // A deduplicated file counts as a successful upload, so it is reported as Success
                 // and its state files are removed like a completed upload.
-                case DalvoniaErrorCodes.XSPDedupExist:
+                case DalvoniaErrorCodes.DedupExist:
                     _logger.LogToFile("     XspManager UploadChunks DedupExist (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
                     UploadCompleteInner?.Invoke(gsfFile.fileSource, true, DalvoniaErrorCodes.Success);
                     OntheflyZipStream.vDeleteStateFilesOnComplete(gsfFile.fileSource);
@@ -117,7 +117,7 @@ namespace Timeline.Online
                 // case is only logged.
                 case DalvoniaErrorCodes.XSPTransactionNotExist:
                     return false;
-                case DalvoniaErrorCodes.FilePause:
+                case DalvoniaErrorCodes.FilePaused:
                     _logger.LogToFile("     XspManager UploadChunks FilePaused ... ", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
                     return false;
                 default:
@@ -410,7 +410,7 @@ namespace Timeline.Online
                     else
                     {
                         _logger.LogToFile("     XspManager Upload Full Files Missing ErrorCode From XSP Server.", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_OTHER);
-                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalError, "Missing ErrorCode From XSP Server.");
+                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, "Missing ErrorCode From XSP Server.");
                         return;
                     }
 
@@ -442,45 +442,45 @@ namespace Timeline.Online
                     }
                     switch (System.Convert.ToInt32(sErrorCode))
                     {
-                        case (int)DalvoniaErrorCodes.InternalError:
+                        case (int)DalvoniaErrorCodes.InternalException:
                             _logger.LogToFile("     XspManager Upload Full Files Internal Exeption (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalError, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, sErrorMessage);
                             return;
                         case (int)DalvoniaErrorCodes.AuthenticationError:
                             _logger.LogToFile("     XspManager Upload Full Files AuthenticationError (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
                             ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AuthenticationError, sErrorMessage);
                             return;
-                        case (int)DalvoniaErrorCodes.XSPMachineQuotaExceeded:
+                        case (int)DalvoniaErrorCodes.MachineQuotaExceeded:
                             _logger.LogToFile("     XspManager Upload Full Files MachineQuotaExceeded (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPMachineQuotaExceeded, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.MachineQuotaExceeded, sErrorMessage);
                             return;
-                        case (int)DalvoniaErrorCodes.XSPMachineSuspended:
+                        case (int)DalvoniaErrorCodes.MachineSuspended:
                             _logger.LogToFile("     XspManager Upload Full Files MachineSuspended (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPMachineSuspended, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.MachineSuspended, sErrorMessage);
                             return;
-                        case (int)DalvoniaErrorCodes.XSPAccountSuspended:
+                        case (int)DalvoniaErrorCodes.AccountSuspended:
                             _logger.LogToFile("     XspManager Upload Full Files AccountSuspended (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPAccountSuspended, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountSuspended, sErrorMessage);
                             return;
-                        case (int)DalvoniaErrorCodes.XSPUserSuspended:
+                        case (int)DalvoniaErrorCodes.UserSuspended:
                             _logger.LogToFile("     XspManager Upload Full Files UserSuspended (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPUserSuspended, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.UserSuspended, sErrorMessage);
                             return;
-                        case (int)DalvoniaErrorCodes.XSPAccountExpired:
+                        case (int)DalvoniaErrorCodes.AccountExpired:
                             _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPAccountExpired, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountExpired, sErrorMessage);
                             return;
-                        case (int)DalvoniaErrorCodes.XSPUsersQuotaExceeded:
+                        case (int)DalvoniaErrorCodes.UserQuotaExceeded:
                             _logger.LogToFile("     XspManager Upload Full Files UserQuotaExceeded (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPUsersQuotaExceeded, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.UserQuotaExceeded, sErrorMessage);
                             return;
-                        case (int)DalvoniaErrorCodes.XSPAccountQuotaExceeded:
+                        case (int)DalvoniaErrorCodes.AccountQuotaExceeded:
                             _logger.LogToFile("     XspManager Upload Full Files AccountQuotaExceeded (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPAccountQuotaExceeded, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AccountQuotaExceeded, sErrorMessage);
                             return;
-                        case (int)DalvoniaErrorCodes.XSPMachineDeleted:
+                        case (int)DalvoniaErrorCodes.DeletedMachine:
                             _logger.LogToFile("     XspManager Upload Full Files DeletedMachine (Server Side)", LogActionStatus.STATUS_WARNING, LogActionType.ACTION_READ);
-                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.XSPMachineDeleted, sErrorMessage);
+                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.DeletedMachine, sErrorMessage);
                             return;
                         // The clock offset is corrected and the whole batch is sent again, counting
                         // the try like a network retry.
@@ -506,7 +506,7 @@ namespace Timeline.Online
                         uploadrequest.Abort();
                     }
                     _logger.LogToFile("     XspManager Upload Full Files:" + ex.Message, LogActionStatus.STATUS_WARNING, LogActionType.ACTION_ERROR);
-                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SocketIOError, ex.Message.ToString());
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IoError, ex.Message.ToString());
                     return;
                 }
                 catch (WebException ex)
@@ -526,7 +526,7 @@ namespace Timeline.Online
                     }
                     else
                     {
-                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SocketOtherError, ex.Message.ToString());
+                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex.Message.ToString());
                     }
                     return;
                 }
@@ -535,14 +535,14 @@ namespace Timeline.Online
                     uploadrequest.Abort();
 
                     _logger.LogToFile("     XspManager Upload Full Files:" + ex.Message, LogActionStatus.STATUS_WARNING, LogActionType.ACTION_ERROR);
-                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalError, ex.Message.ToString());
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, ex.Message.ToString());
                     return;
                 }
             }
             catch (IOException ex)
             {
                 _logger.LogToFile("     XspManager Upload Full Files:" + ex.Message, LogActionStatus.STATUS_WARNING, LogActionType.ACTION_ERROR);
-                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SocketIOError, ex.Message.ToString());
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IoError, ex.Message.ToString());
                 return;
             }
             catch (WebException ex)
@@ -557,14 +557,14 @@ namespace Timeline.Online
                 }
                 else
                 {
-                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SocketOtherError, ex.Message.ToString());
+                    ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex.Message.ToString());
                 }
                 return;
             }
             catch (Exception ex)
             {
                 _logger.LogToFile("     XspManager Upload Full Files:" + ex.Message, LogActionStatus.STATUS_WARNING, LogActionType.ACTION_ERROR);
-                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalError, ex.Message.ToString());
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, ex.Message.ToString());
                 return;
             }
             finally

@@ -149,13 +149,13 @@ namespace Timeline.Online
 
                                     switch ((DalvoniaErrorCodes)Convert.ToInt32(errorCodeString))
                                     {
-                                        case DalvoniaErrorCodes.ZZ_ERROR_CODE_OK:
-                                            RemoveMultiFilesCompleteInner?.Invoke(DalvoniaErrorCodes.ZZ_ERROR_CODE_OK, moreInfo, fileName);
+                                        case DalvoniaErrorCodes.Success:
+                                            RemoveMultiFilesCompleteInner?.Invoke(DalvoniaErrorCodes.Success, moreInfo, fileName);
                                             break;
 
-                                        case DalvoniaErrorCodes.IOError:
+                                        case DalvoniaErrorCodes.IoError:
                                             _logger.LogToFile("     XspManager Remove IO Error (Server Side)", LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IOError, moreInfo);
+                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IoError, moreInfo);
                                             break;
 
                                         case DalvoniaErrorCodes.InvalidTimeStamp:
@@ -179,19 +179,19 @@ namespace Timeline.Online
 
                                             break;
 
-                                        case DalvoniaErrorCodes.settingsError:
+                                        case DalvoniaErrorCodes.SettingsError:
                                             _logger.LogToFile("     XspManager Remove Settings Error (Server Side)", LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.settingsError, moreInfo);
+                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SettingsError, moreInfo);
                                             break;
 
-                                        case DalvoniaErrorCodes.Exception:
+                                        case DalvoniaErrorCodes.InternalException:
                                             _logger.LogToFile("     XspManager Remove Internal Exception (Server Side)", LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.Exception, moreInfo);
+                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, moreInfo);
                                             break;
 
-                                        case DalvoniaErrorCodes.authenticationError:
+                                        case DalvoniaErrorCodes.AuthenticationError:
                                             _logger.LogToFile("     XspManager Remove Authentication Error (Server Side)", LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.authenticationError, moreInfo);
+                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AuthenticationError, moreInfo);
                                             break;
 
                                         default:
@@ -220,7 +220,7 @@ namespace Timeline.Online
                                     }
                                     else
                                     {
-                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.restWSError, moreInfo);
+                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, moreInfo);
                                     }
                                 }
                             }
@@ -235,19 +235,19 @@ namespace Timeline.Online
             catch (IOException ex)
             {
                 _logger.LogToFile("     XspManager Remove: " + ex.Message, LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IOError, ex.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IoError, ex.Message);
             }
             catch (WebException ex)
             {
                 _logger.LogToFile("     XspManager Remove Web Exception", LogActionStatus.out_unset, LogActionType.MSG);
 
                 _logger.LogToFile("     XspManager Remove WebException " , LogActionStatus.out_svr_unhandled, LogActionType.webErr);
-                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.restWSError, ex.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex.Message);
             }
             catch (Exception ex)
             {
                 _logger.LogToFile("     XspManager Remove: " + ex.Message, LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.Exception, ex.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, ex.Message);
             }
         }
 
@@ -371,15 +371,15 @@ namespace Timeline.Online
 
                                     switch ((DalvoniaErrorCodes)Convert.ToInt32(errorCodeString))
                                     {
-                                        case DalvoniaErrorCodes.ZZ_ERROR_CODE_OK:
+                                        case DalvoniaErrorCodes.Success:
                                             // Success reports the original source paths, not the
                                             // new ones.
-                                            RenameMultiFilesCompleteInner?.Invoke(DalvoniaErrorCodes.ZZ_ERROR_CODE_OK, moreInfo, FileNames); ;
+                                            RenameMultiFilesCompleteInner?.Invoke(DalvoniaErrorCodes.Success, moreInfo, FileNames); ;
                                             break;
 
-                                        case DalvoniaErrorCodes.IOError:
+                                        case DalvoniaErrorCodes.IoError:
                                             _logger.LogToFile("     XspManager Rename IO Error (Server Side)", LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IOError, moreInfo);
+                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IoError, moreInfo);
                                             break;
 
                                         case DalvoniaErrorCodes.InvalidTimeStamp:
@@ -402,19 +402,19 @@ namespace Timeline.Online
 
                                             break;
 
-                                        case DalvoniaErrorCodes.settingsError:
+                                        case DalvoniaErrorCodes.SettingsError:
                                             _logger.LogToFile("     XspManager Rename Settings Error (Server Side)", LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.settingsError, moreInfo);
+                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.SettingsError, moreInfo);
                                             break;
 
-                                        case DalvoniaErrorCodes.Exception:
+                                        case DalvoniaErrorCodes.InternalException:
                                             _logger.LogToFile("     XspManager Rename Internal Exception (Server Side)", LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.Exception, moreInfo);
+                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, moreInfo);
                                             break;
 
-                                        case DalvoniaErrorCodes.authenticationError:
+                                        case DalvoniaErrorCodes.AuthenticationError:
                                             _logger.LogToFile("     XspManager Rename Authentication Error (Server Side)", LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.authenticationError, moreInfo);
+                                            ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.AuthenticationError, moreInfo);
                                             break;
 
                                         default:
@@ -440,7 +440,7 @@ namespace Timeline.Online
                                     }
                                     else
                                     {
-                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.restWSError, moreInfo);
+                                        ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, moreInfo);
                                     }
                                 }
                             }
@@ -455,18 +455,18 @@ namespace Timeline.Online
             catch (IOException ex)
             {
                 _logger.LogToFile("     XspManager Rename: " + ex.Message, LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IOError, ex.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.IoError, ex.Message);
             }
             catch (WebException ex)
             {
                 _logger.LogToFile("     XspManager Rename Web Exception", LogActionStatus.out_unset, LogActionType.MSG);
 
-                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.restWSError, ex.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.ConnectionError, ex.Message);
             }
             catch (Exception ex)
             {
                 _logger.LogToFile("     XspManager Rename: " + ex.Message, LogActionStatus.out_svr_unhandled, LogActionType.ERR);
-                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.Exception, ex.Message);
+                ErrorOccurredInner?.Invoke(DalvoniaErrorCodes.InternalException, ex.Message);
             }
         }
 
