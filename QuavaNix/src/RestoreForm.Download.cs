@@ -265,7 +265,7 @@ namespace Dalvonia
                                         IsSuccess = false,
                                         ItemPath = !String.IsNullOrEmpty(restoreItem.RestoreLocation) ? restoreItem.RestoreLocation : restoreItem.FilePath,
                                         ItemPathHash = id,
-                                        ErrorCode = RestoreErrors.FileFailure
+                                        ErrorCode = RestoreErrors.DestinationInaccessible
                                     };
                                     _restoreWorker.AddFileToFinishedList(fi.ItemPathHash, fi, true);
                                     restoreItem.IsRestoreSuccess = false;
@@ -460,7 +460,7 @@ namespace Dalvonia
 
                                 // CopyFailure applies to an invalid chunk. FileFailure replaces it
                                 // when the destination cannot be reached.
-                                RestoreErrors errorToCopyComplete = RestoreErrors.CopyFailure;
+                                RestoreErrors errorToCopyComplete = RestoreErrors.FailedCopy;
 
 
                                 if (_restoreWorker.bIsColdStorageRestore)
@@ -505,7 +505,7 @@ namespace Dalvonia
                                         if (!bIsItemDestinationAccessible)
                                         {
                                             bQueueCopy = false;
-                                            errorToCopyComplete = RestoreErrors.FileFailure;
+                                            errorToCopyComplete = RestoreErrors.DestinationInaccessible;
                                         }
                                     }
                                 }
@@ -526,9 +526,9 @@ namespace Dalvonia
                                 // The error given is passed through unchanged. Without one the
                                 // error is NoError when the code is NoError, and DownloadFailure
                                 // for any other code; only a success or an existing file counts.
-                                if (error == RestoreErrors.NoError)
-                                    error = (code == DalvoniaErrorCodes.Success) ? RestoreErrors.NoError : RestoreErrors.DownloadFailure;
-                                CopyComplete(realFileID, code == DalvoniaErrorCodes.Success && (error == RestoreErrors.NoError || error == RestoreErrors.RESTORE_EXIST), error);
+                                if (error == RestoreErrors.Success)
+                                    error = (code == DalvoniaErrorCodes.Success) ? RestoreErrors.Success : RestoreErrors.FailedDownload;
+                                CopyComplete(realFileID, code == DalvoniaErrorCodes.Success && (error == RestoreErrors.Success || error == RestoreErrors.SuccessSkip), error);
                             }
 
                             #region "Update Progress"
@@ -650,7 +650,7 @@ namespace Dalvonia
                 // A copy: the last completion lets the feeder clear the list while this loop runs.
                 foreach (KeyValuePair<ulong, RestoreFileInfoItem> kvp in new List<KeyValuePair<ulong, RestoreFileInfoItem>>(hybridlist))
                 {
-                    DownloadComplete(DalvoniaErrorCodes.Success, kvp.Key, RestoreErrors.NoError, true);
+                    DownloadComplete(DalvoniaErrorCodes.Success, kvp.Key, RestoreErrors.Success, true);
                 }
             }
 

@@ -168,7 +168,7 @@ namespace Dalvonia
                 // DownloadComplete is raised only for items not yet finished, so a file is never
                 // completed twice. The item is added to the abort list either way.
                 if (!_restoreWorker.IsItemRestoreFinished(fileID))
-                    DownloadComplete(DalvoniaErrorCodes.E_DALVONIA_COLD_STORAGE_FILE_FAILED, fileID, RestoreErrors.RESTORE_FAILED_DOWNLOAD);
+                    DownloadComplete(DalvoniaErrorCodes.E_DALVONIA_COLD_STORAGE_FILE_FAILED, fileID, RestoreErrors.FailedDownload);
 
                 AddCSFileToAbortList(fileID);
             }
@@ -272,7 +272,7 @@ namespace Dalvonia
                             CoreStaticMembers.ologger.LogError("Skipping File: " + item.FilePath);
 
                             if (!_restoreWorker.IsItemRestoreFinished(fileID))
-                                DownloadComplete(DalvoniaErrorCodes.E_DALVONIA_COLD_STORAGE_FILE_FAILED, fileID, RestoreErrors.RESTORE_FAILED_DOWNLOAD);
+                                DownloadComplete(DalvoniaErrorCodes.E_DALVONIA_COLD_STORAGE_FILE_FAILED, fileID, RestoreErrors.FailedDownload);
 
                             AddCSFileToAbortList(fileID);
 
@@ -289,7 +289,7 @@ namespace Dalvonia
                             CoreStaticMembers.ologger.LogError("File to be downloaded has no download URL: " + item.FilePath);
 
                             if (!_restoreWorker.IsItemRestoreFinished(fileID))
-                                DownloadComplete(DalvoniaErrorCodes.E_DALVONIA_COLD_STORAGE_FILE_FAILED, fileID, RestoreErrors.RESTORE_FAILED_DOWNLOAD);
+                                DownloadComplete(DalvoniaErrorCodes.E_DALVONIA_COLD_STORAGE_FILE_FAILED, fileID, RestoreErrors.FailedDownload);
 
                             AddCSFileToAbortList(fileID);
 
@@ -594,7 +594,7 @@ namespace Dalvonia
 
                     }
                     DownloadComplete(bfailed ? DalvoniaErrorCodes.E_DALVONIA_DOWNLOAD_VERIFICATION_FAILED : DalvoniaErrorCodes.Success, key,
-                                            bfailed ? RestoreErrors.RESTORE_FAILED_VERIFICATION : RestoreErrors.RESTORE_EXIST, false);
+                                            bfailed ? RestoreErrors.FileCorrupted : RestoreErrors.SuccessSkip, false);
                     
                     if ( bfailed && item.IsRangedFile  )
                         AddCSFileToAbortList(key);

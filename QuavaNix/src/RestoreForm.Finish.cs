@@ -118,34 +118,34 @@ namespace Dalvonia
         {
             switch (err)
             {
-                case RestoreErrors.RESTORE_ERROR_DESTINATION_ACCESS_DENIED:
+                case RestoreErrors.DestinationInaccessible:
                     return GHelper.GetResourceString("IDS_ERR_RESTORE_DEST_ACCS");
                     
-                case RestoreErrors.RESTORE_ERROR_DESTINATION_TOO_LONG:
+                case RestoreErrors.DestinationPathTooLong:
                     return GHelper.GetResourceString("IDS_ERR_DEST_TOO_LONG");
                     
-                case RestoreErrors.RESTORE_ERROR_BLOCK_FILE_MISSING:
+                case RestoreErrors.FailedBlockMerge:
                     return GHelper.GetResourceString("IDS_ERR_RESTORE_BL_FAIL");
                     
-                case RestoreErrors.RESTORE_ERROR_COPY_FAILED:
+                case RestoreErrors.FailedCopy:
                     return GHelper.GetResourceString("IDS_ERR_RESTORE_COPY_FAIL");
                     
-                case RestoreErrors.RESTORE_ERROR_COPY_CHUNK_FAILED:
+                case RestoreErrors.FailedCopyChunk:
                     return GHelper.GetResourceString("IDS_ERR_RESTORE_COPY_CHK_FAIL");
                     
-                case RestoreErrors.RESTORE_ERROR_DOWNLOAD_FAILED:
+                case RestoreErrors.FailedDownload:
                     return GHelper.GetResourceString("IDS_ERR_RESTORE_DOWNLOAD_FAIL");
                     
-                case RestoreErrors.RESTORE_ERROR_ABORTED:
+                case RestoreErrors.FileAborted:
                     return GHelper.GetResourceString("IDS_ERR_RESTORE_FILE_ABORTED");
                     
-                case RestoreErrors.RESTORE_ERROR_FILE_CORRUPTED:
+                case RestoreErrors.FileCorrupted:
                     return GHelper.GetResourceString("IDS_ERR_RESTORE_FILE_CORRUPTED");
                     
-                case RestoreErrors.RESTORE_ERROR_FILE_NOT_FOUND:
+                case RestoreErrors.FileNotFoundRemotely:
                     return GHelper.GetResourceString("IDS_ERR_RESTORE_NOT_FOUND");
 
-                case RestoreErrors.RESTORE_ERROR_MISSING_NFO:
+                case RestoreErrors.MissingFileInfo:
                     return GHelper.GetResourceString("IDS_ERR_RESTORE_MISSING_NFO");
                     
                 default:
@@ -208,7 +208,7 @@ namespace Dalvonia
                 if (_restoreWorker.IsItemRestoreFinished(id))
                     restoreError = _restoreWorker.GetRestoreError(id);
                 else
-                    restoreError = RestoreErrors.RESTORE_ERROR_ABORTED;
+                    restoreError = RestoreErrors.FileAborted;
 
                 // Errors without a mapped message give an empty string, shown as empty brackets in
                 // the report.
@@ -238,7 +238,7 @@ namespace Dalvonia
                     sbSuccess.Append(System.Net.WebUtility.HtmlEncode(path));
                     // A restored item with an error code is shown as skipped, still in green,
                     // among the successes.
-                    if (restoreError == RestoreErrors.RESTORE_ERROR_NONE)
+                    if (restoreError == RestoreErrors.Success)
                         sbSuccess.Append(String.Format(" <span style=\"color:green;\">({0})<span>&nbsp;<span></span></td>", GHelper.GetResourceString("RESTORE_LOG_SUCCESS")));
                     else
                         sbSuccess.Append(String.Format(" <span style=\"color:green;\">({0})<span>&nbsp;<span></span></td>", GHelper.GetResourceString("IDS_ERR_RESTORE_SKIPPED")));

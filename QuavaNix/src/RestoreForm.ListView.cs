@@ -810,7 +810,7 @@ namespace Dalvonia
                             // download is attempted.
                             if (!_restoreWorker.IsItemRestoreFinished(key))
                             {
-                                DownloadComplete(DalvoniaErrorCodes.Success, key, RestoreErrors.E_FILE_MISSING, false);
+                                DownloadComplete(DalvoniaErrorCodes.Success, key, RestoreErrors.FileNotFoundRemotely, false);
                                 AddCSFileToAbortList(key);
                             }
                             else
@@ -889,7 +889,7 @@ namespace Dalvonia
 
                                     // The item is marked successful right away and put on the
                                     // abort list, so it is not downloaded again.
-                                    DownloadComplete(DalvoniaErrorCodes.Success, key, RestoreErrors.E_SUCCESS, true);
+                                    DownloadComplete(DalvoniaErrorCodes.Success, key, RestoreErrors.Success, true);
                                     AddCSFileToAbortList(key);
                                 }
                             }
@@ -950,7 +950,7 @@ namespace Dalvonia
                 {
                     if (verified.Value == RestoreWorkers.DownloadVerificationError.MISSING)
                     {
-                        DownloadComplete(DalvoniaErrorCodes.Success, verified.Key, RestoreErrors.E_FILE_MISSING, false);
+                        DownloadComplete(DalvoniaErrorCodes.Success, verified.Key, RestoreErrors.FileNotFoundRemotely, false);
                         AddCSFileToAbortList(verified.Key);
                     }
                 }

@@ -160,7 +160,7 @@ namespace Dalvonia.Tests
             Assert.Equal(DalvoniaErrorCodes.Success, enumListForRestore(oWorker, oMachine(), new Dictionary<string, bool> { { VerifyRestoreRequirements.sServicePath(sSource), true } }));
 
             Dictionary<string, RestoreErrors> dicResults = dicRestoreAsTheFeeder(oWorker, oMachine(), bHybrid, lstFromHybrid);
-            Assert.DoesNotContain(RestoreErrors.RESTORE_EXIST, dicResults.Values);
+            Assert.DoesNotContain(RestoreErrors.SuccessSkip, dicResults.Values);
             oWorker.ClearWorker();
             return dicResults;
         }

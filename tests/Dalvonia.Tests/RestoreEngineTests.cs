@@ -206,7 +206,7 @@ namespace Dalvonia.Tests
                 RestoreWorkers oCase = oNewWorker(sAlternate, enumReplace);
                 Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oCase, dicDocs));
                 Dictionary<string, RestoreErrors> dicResults = dicRestore(oCase);
-                Assert.Equal(bReplaced ? RestoreErrors.Success : RestoreErrors.RESTORE_EXIST, dicResults["/home/rita/docs/march.txt"]);
+                Assert.Equal(bReplaced ? RestoreErrors.Success : RestoreErrors.SuccessSkip, dicResults["/home/rita/docs/march.txt"]);
                 Assert.Equal(bReplaced ? dicUploaded["/home/rita/docs/march.txt"] : arrLocal, File.ReadAllBytes(sMarch));
                 oCase.ClearWorker();
             };

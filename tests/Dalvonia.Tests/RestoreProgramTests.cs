@@ -252,7 +252,7 @@ namespace Dalvonia.Tests
                 Timer oCancel = new Timer { Interval = 200 };
                 oCancel.Tick += (o, e) => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => f.DialogResult = DialogResult.Cancel);
                 oCancel.Start();
-                Call(oForm, "CopyComplete", 7UL, true, RestoreErrors.NoError);
+                Call(oForm, "CopyComplete", 7UL, true, RestoreErrors.Success);
                 oCancel.Stop();
                 Assert.Equal(0, oFinish.GetRemainCount());
                 Assert.Equal(1UL, Field<ulong>(oForm, "_totalFailedCount"));

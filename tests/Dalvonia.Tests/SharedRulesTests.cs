@@ -84,7 +84,7 @@ namespace Dalvonia.Tests
             Assert.Equal(2022, (int)DalvoniaErrorCodes.UploadIDNotExists);
             Assert.Equal(4003, (int)DalvoniaErrorCodes.IoError);
             Assert.Equal(4027, (int)DalvoniaErrorCodes.InvalidTimeStamp);
-            Assert.Equal(RestoreErrors.FileNotFoundRemotely, RestoreErrors.RESTORE_ERROR_FILE_NOT_FOUND);
+            Assert.Equal(RestoreErrors.FileNotFoundRemotely, RestoreErrors.FileNotFoundRemotely);
         }
     }
 }

@@ -131,7 +131,7 @@ namespace Dalvonia.Tests
                 if (oWorker.VerifyFileDownload(ref item) != RestoreWorkers.DownloadVerificationError.NO_ERROR)
                 {
                     oWorker.AddOrUpdateItemInRestoreList(nKey, item, true);
-                    lock (dicResults) dicResults[item.FilePath] = RestoreErrors.RESTORE_EXIST;
+                    lock (dicResults) dicResults[item.FilePath] = RestoreErrors.SuccessSkip;
                     oDone.Signal();
                     continue;
                 }

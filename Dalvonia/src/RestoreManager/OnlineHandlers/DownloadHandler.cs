@@ -119,7 +119,7 @@ namespace Dalvonia
                 {
                     CoreStaticMembers.ologger.LogToFile(string.Format("Downloaded size {0} of {1} is not the stored {2}", nLength, sDestination, oFile.size));
                     enumCode = DalvoniaErrorCodes.E_DALVONIA_DOWNLOAD_VERIFICATION_FAILED;
-                    enumError = RestoreErrors.RESTORE_FAILED_VERIFICATION;
+                    enumError = RestoreErrors.FileCorrupted;
                 }
                 else
                 {
