@@ -97,7 +97,7 @@ namespace Dalvonia.BackupManager
                 #endregion
             }
             CommonTypes.CoreStaticMembers.ologger.LogToFile("END DELETING ALL FILES FROM BACKUP CACHE");
-            vSendGenericUIProgress(BackupProgressState.Prepar_Data);
+            vSendGenericUIProgress(BackupProgressState.Preparing);
             // Nothing is fetched from the backup list until the populator has signalled that it
             // has started.
             oFilesPopulator.MrePopulaterStart.WaitOne();
@@ -940,7 +940,7 @@ namespace Dalvonia.BackupManager
                                         {
                                             AbortSpeedCalculation();
                                         } //wait here until run backup now event is set. Event will be set if user hits the backup button.
-                                        vSendGenericUIProgress(BackupProgressState.Prepar_Data);
+                                        vSendGenericUIProgress(BackupProgressState.Preparing);
                                         bBackupManagerWaiting = false;
                                         // Files skipped in the last run are put back on the list
                                         // at the start of the next run so they are tried again.

@@ -73,7 +73,7 @@ namespace Dalvonia.BackupManager
 
             progressInfo.sFullFileName = sFileName;
             progressInfo.sFileName = Path.GetFileName(progressInfo.sFullFileName);
-            progressInfo.enumProgressState = LanreNor.BackupProgressState.eInProgress;
+            progressInfo.enumProgressState = LanreNor.BackupProgressState.Uploading;
             progressInfo.dFileProgressPercentage = -99;
             progressInfo.nFilesCount = 1;
             progressInfo.bIsXDeltaProgress = true;
@@ -91,7 +91,7 @@ namespace Dalvonia.BackupManager
 
             progressInfo.sFullFileName = "VSS snapshot";
             progressInfo.sFileName = "VSS snapshot";
-            progressInfo.enumProgressState = LanreNor.BackupProgressState.eInProgress;
+            progressInfo.enumProgressState = LanreNor.BackupProgressState.Uploading;
             progressInfo.dFileProgressPercentage = -99;
             progressInfo.bIsVssProgress = true;
 

@@ -703,7 +703,7 @@ namespace Dalvonia.BackupManager
              BackupProgressInfo oBackupInfo = new BackupProgressInfo();
              oBackupInfo.sFullFileName = sFileName;
              oBackupInfo.sFileName = Path.GetFileName(oBackupInfo.sFullFileName);
-             oBackupInfo.enumProgressState = BackupProgressState.HYBRID_PROCESSING;
+             oBackupInfo.enumProgressState = BackupProgressState.Hybrid;
              oBackupInfo.dFileProgressPercentage = dPercentage;
              oBackupInfo.nFilesCount = 1;
              BackupManagerProgressEvent(oBackupInfo);
@@ -714,7 +714,7 @@ namespace Dalvonia.BackupManager
             BackupProgressInfo oBackupInfo = new BackupProgressInfo();
             oBackupInfo.sFullFileName = sFileName;
             oBackupInfo.sFileName = Path.GetFileName(oBackupInfo.sFullFileName);
-            oBackupInfo.enumProgressState = BackupProgressState.PROCESSING;
+            oBackupInfo.enumProgressState = BackupProgressState.Uploading;
             oBackupInfo.dFileProgressPercentage = dPercentage;
             oBackupInfo.nFilesCount = 1;
             BackupManagerProgressEvent(oBackupInfo);

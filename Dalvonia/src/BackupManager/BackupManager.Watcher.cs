@@ -119,7 +119,7 @@ namespace Dalvonia.BackupManager
                         }
                         oFilesPopulator.Start(true);
                         bScanningStarted = true;
-                        vSendGenericUIProgress(LanreNor.BackupProgressState.PreparingData);
+                        vSendGenericUIProgress(LanreNor.BackupProgressState.Preparing);
                         break;
                     }
                 case ScanType.Reset:
@@ -129,7 +129,7 @@ namespace Dalvonia.BackupManager
                         m_backupList.DeleteDumpData();
                         oFilesPopulator.Start(true);
                         bScanningStarted = true;
-                        vSendGenericUIProgress(LanreNor.BackupProgressState.PreparingData);
+                        vSendGenericUIProgress(LanreNor.BackupProgressState.Preparing);
                         break;
                     }
                 case ScanType.None:
@@ -148,7 +148,7 @@ namespace Dalvonia.BackupManager
                         {
                             oFilesPopulator.Start(true);
                             bScanningStarted = true;
-                            vSendGenericUIProgress(LanreNor.BackupProgressState.PreparingData);
+                            vSendGenericUIProgress(LanreNor.BackupProgressState.Preparing);
                         }
                         else
                         {
@@ -177,7 +177,7 @@ namespace Dalvonia.BackupManager
                                     // Interval is greater than last scan
                                     oFilesPopulator.Start(true);
                                     bScanningStarted = true;
-                                    vSendGenericUIProgress(LanreNor.BackupProgressState.PreparingData);
+                                    vSendGenericUIProgress(LanreNor.BackupProgressState.Preparing);
                                     bForce = true;
                                 }
                             }

@@ -14,12 +14,6 @@ namespace LanreNor
         Scanning,
         Hybrid,
         ComputingHash,
-        Scanning_After_Backup,
-
-        PreparingData = Preparing,
-        Prepar_Data = Preparing,
-        HYBRID_PROCESSING = Hybrid,
-        PROCESSING = Uploading,
-        eInProgress = Uploading
+        Scanning_After_Backup
     }
 }
