@@ -594,7 +594,7 @@ namespace Dalvonia.BackupManager
         {
             // Only Renamed and Created folder events are handled. Other event types fall through
             // with no action.
-            if (oChangeEventParam.Event == EventChangeType.Renamed) // Folder Renamed
+            if (oChangeEventParam.Event == EventChangeType.RENAMED) // Folder Renamed
             {
                 RenamedPath objOldNewNames = new RenamedPath();
                 objOldNewNames.sNewFilePath = oChangeEventParam.NewPath.FullName;
@@ -644,7 +644,7 @@ namespace Dalvonia.BackupManager
 
 
             }
-            else if (oChangeEventParam.Event == EventChangeType.Created) // File Created
+            else if (oChangeEventParam.Event == EventChangeType.CREATED) // File Created
             {
                 // A new folder is searched from its path so its contents enter the backup list.
                 SearchDir oSearchDir = new SearchDir(oChangeEventParam.OldPath.ToString(), this.m_backupList);
@@ -655,7 +655,7 @@ namespace Dalvonia.BackupManager
         // FileChanged (Modified, Created)
         void oWatcher_eventFileChanged(LanreNor.FileChangeEvent oChangeEventParam)
         {
-            if (oChangeEventParam.Event == EventChangeType.Created || oChangeEventParam.Event == EventChangeType.Modified) // File Created + File Modified
+            if (oChangeEventParam.Event == EventChangeType.CREATED || oChangeEventParam.Event == EventChangeType.MODIFIED) // File Created + File Modified
             {
                 // Files that versioning says need no backup are ignored entirely.
                 if (Dalvonia.CommonTypes.CoreStaticMembers.oVersioningManager.IsBackupNeeded(oChangeEventParam.OldPath.FullName))
@@ -681,7 +681,7 @@ namespace Dalvonia.BackupManager
                     }
                 }
             }
-            else if (oChangeEventParam.Event == EventChangeType.Renamed)
+            else if (oChangeEventParam.Event == EventChangeType.RENAMED)
             {
                 bool bOldRootFlag = false, bNewRootFlag = false;
 

@@ -125,10 +125,10 @@ namespace DalvoniaWatcher
                 {
                     return;
                 }
-                EventChangeType enumType = e.ChangeType == WatcherChangeTypes.Created ? EventChangeType.Created : EventChangeType.Modified;
+                EventChangeType enumType = e.ChangeType == WatcherChangeTypes.Created ? EventChangeType.CREATED : EventChangeType.MODIFIED;
                 if (Directory.Exists(e.FullPath))
                 {
-                    if (enumType == EventChangeType.Created && eventFolderChanged != null)
+                    if (enumType == EventChangeType.CREATED && eventFolderChanged != null)
                     {
                         eventFolderChanged(new FolderChangeEvent(new DirectoryInfo(e.FullPath), enumType));
                     }

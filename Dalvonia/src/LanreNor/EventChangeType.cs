@@ -9,10 +9,6 @@ namespace LanreNor
         CREATED,
         DELETED,
         MODIFIED,
-        RENAMED,
-
-        Created = CREATED,
-        Modified = MODIFIED,
-        Renamed = RENAMED
+        RENAMED
     }
 }
