@@ -320,7 +320,7 @@ namespace Dalvonia.BackupManager
                 nBackupedCount = Dalvonia.CommonTypes.CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.Count;
             }
 
-            ProtectionLevel enumCurrentPLevel = ProtectionLevel.Unknown;
+            ProtectionLevel enumCurrentPLevel = ProtectionLevel.NotProtected;
 
             // This branch covers an idle or finished run. An empty pending list means everything
             // known is protected, so the level is Low.
@@ -335,25 +335,25 @@ namespace Dalvonia.BackupManager
                     double progressPercent = (double)nCount / (double)nKnownCount * 100;
 
                     if (progressPercent <= 5)
-                        enumCurrentPLevel = ProtectionLevel.Low;
+                        enumCurrentPLevel = ProtectionLevel.Protected;
                     else if (progressPercent >= 5 && progressPercent <= 50)
-                        enumCurrentPLevel = ProtectionLevel.Medium;
+                        enumCurrentPLevel = ProtectionLevel.SemiProtected;
                     else
-                        enumCurrentPLevel = ProtectionLevel.Unknown; //recent backup list is left with items during dedup and upload phase, this doesn't mean that the backup is completed
+                        enumCurrentPLevel = ProtectionLevel.NotProtected; //recent backup list is left with items during dedup and upload phase, this doesn't mean that the backup is completed
                 }
                 else
                 {
-                    enumCurrentPLevel = ProtectionLevel.Low;
+                    enumCurrentPLevel = ProtectionLevel.Protected;
                 }
             }
             else if (dTotalProgress >= 95 && dTotalProgress <= 100)
             {
                 if (nCount == 0)
-                    enumCurrentPLevel = ProtectionLevel.Low;
+                    enumCurrentPLevel = ProtectionLevel.Protected;
             }
             else if (dTotalProgress >= 50 && dTotalProgress < 95)
             {
-                enumCurrentPLevel = ProtectionLevel.Medium;
+                enumCurrentPLevel = ProtectionLevel.SemiProtected;
             }
 
             if (dtiNextBackupTime < DateTime.Now)

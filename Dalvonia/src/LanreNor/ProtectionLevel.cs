@@ -7,10 +7,6 @@ namespace LanreNor
     {
         NotProtected,
         SemiProtected,
-        Protected,
-
-        Unknown = NotProtected,
-        Medium = SemiProtected,
-        Low = Protected
+        Protected
     }
 }
