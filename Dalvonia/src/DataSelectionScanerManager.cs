@@ -507,7 +507,7 @@ namespace Dalvonia
                 }
                 else
                 {
-                    // A null list completes at once with NoError, so callers still get a
+                    // A null list completes at once with Success, so callers still get a
                     // completion event for this type and the counter stays balanced with the
                     // increment in Start.
                     Interlocked.Decrement(ref _counter);
@@ -572,7 +572,7 @@ namespace Dalvonia
                 else
                 {
                     // Same early completion as for files and folders: a null cold-storage list
-                    // still decrements the counter and reports NoError for ColdStorage.
+                    // still decrements the counter and reports Success for ColdStorage.
                     Interlocked.Decrement(ref _counter);
                     Dictionary<string, string> diparam = new Dictionary<string, string>();
                     diparam["DataType"] = DataSelectionType.ColdStorage.ToString();
@@ -588,14 +588,14 @@ namespace Dalvonia
 
         private void dataSelectionScaner__actionProgress(DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
         {
-            // The incoming error code is dropped and progress is always re-raised as NoError. This
+            // The incoming error code is dropped and progress is always re-raised as Success. This
             // throws if no one has subscribed to _actionProgress.
             this._actionProgress(DalvoniaErrorCodes.Success, param);
         }
 
         private void dataSelectionScaner__actionComplete(DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
         {
-            // Completion is always reported as NoError, whatever code the scanner passed.
+            // Completion is always reported as Success, whatever code the scanner passed.
             this._actionComplete(DalvoniaErrorCodes.Success, param);
         }
 

@@ -254,7 +254,7 @@ namespace Dalvonia
                                 while (!bIsItemDestinationAccessible && bUserRetrySelection != false);
 
 
-                                // An unreachable destination fails the pair with FileFailure,
+                                // An unreachable destination fails the pair with DestinationInaccessible,
                                 // skips the rebuild and signals here.
                                 if (!bIsItemDestinationAccessible)
                                 {
@@ -458,7 +458,7 @@ namespace Dalvonia
                                     }
                                 }
 
-                                // CopyFailure applies to an invalid chunk. FileFailure replaces it
+                                // FailedCopy applies to an invalid chunk. DestinationInaccessible replaces it
                                 // when the destination cannot be reached.
                                 RestoreErrors errorToCopyComplete = RestoreErrors.FailedCopy;
 
@@ -524,7 +524,7 @@ namespace Dalvonia
                             else
                             {
                                 // The error given is passed through unchanged. Without one the
-                                // error is NoError when the code is NoError, and DownloadFailure
+                                // error is Success when the code is Success, and FailedDownload
                                 // for any other code; only a success or an existing file counts.
                                 if (error == RestoreErrors.Success)
                                     error = (code == DalvoniaErrorCodes.Success) ? RestoreErrors.Success : RestoreErrors.FailedDownload;
@@ -639,7 +639,7 @@ namespace Dalvonia
         #endregion
 
         /// <summary>
-        /// Hybrid items are reported as downloaded with NoError before any transfer, so they go
+        /// Hybrid items are reported as downloaded with Success before any transfer, so they go
         /// straight to copying. downloadList must not be null. When it is empty, no download is
         /// started.
         /// </summary>
@@ -749,7 +749,7 @@ namespace Dalvonia
         }
 
         /// <summary>
-        /// All account codes share LINK_DALVONIA2_UNSPECIFIED, except OnlineError_UserExpired.
+        /// All account codes share LINK_DALVONIA2_UNSPECIFIED, except AccountExpired.
         /// Connection failures and unlisted codes share one ID.
         /// </summary>
         int GetRestoreErrorLinkID(DalvoniaErrorCodes code)

@@ -580,7 +580,7 @@ namespace Dalvonia
                     // Idiosynchratic and Exceptional Behaviour
                     bool bfailed = false;
                     // Only a size or MAC mismatch counts as a failure. Any other non-zero result
-                    // is reported as success with RESTORE_EXIST.
+                    // is reported as success with SuccessSkip.
                     switch (verifyError)
                     {
                         case RestoreWorkers.DownloadVerificationError.FILE_VERIFICATION_WRONG_SIZE:

@@ -806,7 +806,7 @@ namespace Dalvonia
                         if (verifyError == RestoreWorkers.DownloadVerificationError.MISSING) // cold storage missing file
                         {
                             // A missing file that is not yet finished is first reported as
-                            // E_FILE_MISSING. In both cases it goes on the abort list, so no
+                            // FileNotFoundRemotely. In both cases it goes on the abort list, so no
                             // download is attempted.
                             if (!_restoreWorker.IsItemRestoreFinished(key))
                             {
@@ -943,7 +943,7 @@ namespace Dalvonia
                         }
                     }
                 }
-                // Files the dialog checked again and found missing are reported as E_FILE_MISSING,
+                // Files the dialog checked again and found missing are reported as FileNotFoundRemotely,
                 // so they are not downloaded.
                 Dictionary<ulong, RestoreWorkers.DownloadVerificationError> verifiedItems = nRestDialog.GetVerifiedFiles();
                 foreach (KeyValuePair<ulong, RestoreWorkers.DownloadVerificationError> verified in verifiedItems)

@@ -87,7 +87,7 @@ namespace Dalvonia.Tests
 
         /// <summary>
         /// Restores the worker's list as the wizard's feeder does: verify each file (one that fails
-        /// it is RESTORE_EXIST), copy a current file from its hybrid copy when bHybrid and the copy
+        /// it is SuccessSkip), copy a current file from its hybrid copy when bHybrid and the copy
         /// is of the file's date (listed in lstFromHybrid), download the rest with DownloadHandler
         /// and copy each download; a block-level file is rebuilt from its source and delta.
         /// Returns each file's result.

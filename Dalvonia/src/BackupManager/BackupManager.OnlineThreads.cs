@@ -695,7 +695,7 @@ namespace Dalvonia.BackupManager
         }
 
         /// <summary>
-        /// Same as the compression progress report except for the HYBRID_PROCESSING state. Each
+        /// Same as the compression progress report except for the Hybrid state. Each
         /// report describes a single file.
         /// </summary>
         private void HybridProgress(string sFileName, double dPercentage, double dWholePercentage)

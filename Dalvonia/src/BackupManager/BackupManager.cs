@@ -323,15 +323,15 @@ namespace Dalvonia.BackupManager
             ProtectionLevel enumCurrentPLevel = ProtectionLevel.NotProtected;
 
             // This branch covers an idle or finished run. An empty pending list means everything
-            // known is protected, so the level is Low.
+            // known is protected, so the level is Protected.
             if ((dTotalProgress == 0 && nUploadedCountPerBackupRun == 0) || bBackupManagerFinished) // No work
             {
                 if (nCount != 0)
                 {
                     int nKnownCount = nBackupedCount + nCount;
                     // This is the share of known files still pending. For example, 950 backed up
-                    // and 50 pending gives 50 / 1000 * 100 = 5, which is Low. 100 pending of 1000
-                    // gives 10, which is Medium. Anything above 50 is Unknown.
+                    // and 50 pending gives 50 / 1000 * 100 = 5, which is Protected. 100 pending of 1000
+                    // gives 10, which is SemiProtected. Anything above 50 is NotProtected.
                     double progressPercent = (double)nCount / (double)nKnownCount * 100;
 
                     if (progressPercent <= 5)

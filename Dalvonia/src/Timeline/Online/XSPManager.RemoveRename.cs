@@ -109,7 +109,7 @@ namespace Timeline.Online
 
 
                 // GetResponse throws WebException on a timeout or a non-success HTTP status. That
-                // goes to the outer catch, which reports restWSError without retrying.
+                // goes to the outer catch, which reports ConnectionError without retrying.
                 using (WebResponse response = request.GetResponse())
                 {
                     _logger.LogToFile("     XspManager Remove End waitting Response", LogActionStatus.out_unset, LogActionType.MSG);
@@ -209,7 +209,7 @@ namespace Timeline.Online
 
                                     // Calls with tries from 0 through _maxNumberToTry each retry.
                                     // A first call at 0 with _maxNumberToTry of 3 can therefore
-                                    // retry four times before restWSError.
+                                    // retry four times before ConnectionError.
                                     if (tries <= _maxNumberToTry)
                                     {
                                         _logger.LogToFile("     XspManager Remove WebException Number of Tries: " + tries.ToString(), LogActionStatus.out_svr_unhandled, LogActionType.webErr);
@@ -333,7 +333,7 @@ namespace Timeline.Online
                 _logger.LogToFile("     XspManager Rename Start waitting Response", LogActionStatus.out_unset, LogActionType.MSG);
 
                 // A timeout or a non-success HTTP status throws WebException here. It is reported
-                // as restWSError by the outer catch, without a retry.
+                // as ConnectionError by the outer catch, without a retry.
                 using (HttpWebResponse httpResponse = (HttpWebResponse)request.GetResponse())
                 {
                     _logger.LogToFile("     XspManager Rename End waitting Response", LogActionStatus.out_unset, LogActionType.MSG);
