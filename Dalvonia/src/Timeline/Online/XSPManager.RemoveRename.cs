@@ -117,7 +117,7 @@ namespace Timeline.Online
                     WebHeaderCollection headers = response.Headers;
                     // The server's verdict comes from headers, not the body. A missing errorCode
                     // or errorMessage header throws NullReferenceException, and a non-numeric code
-                    // throws FormatException. Both end in ErrorOccurredInner with Exception.
+                    // throws FormatException. Both end in ErrorOccurredInner with InternalException.
                     int errorCode = Convert.ToInt32(headers["errorCode"].ToString());
                     string moreInfo = headers["errorMessage"].ToString();
                     string errorCodeString = errorCode.ToString();
@@ -268,7 +268,7 @@ namespace Timeline.Online
             {
                 // FileNames gets the unconverted keys in the same enumeration order as the File
                 // elements, so entry i matches the i-th element. A null Paths throws here and is
-                // reported as Exception.
+                // reported as InternalException.
                 string[] FileNames = new string[Paths.Count];
                 int index = 0;
 
@@ -340,7 +340,7 @@ namespace Timeline.Online
 
                     WebHeaderCollection headers = httpResponse.Headers;
                     // A missing errorCode or errorMessage header, or a non-numeric code, throws
-                    // here and ends in ErrorOccurredInner with Exception.
+                    // here and ends in ErrorOccurredInner with InternalException.
                     int errorCode = Convert.ToInt32(headers["errorCode"].ToString());
                     string moreInfo = headers["errorMessage"].ToString();
                     string errorCodeString = errorCode.ToString();
