@@ -110,7 +110,7 @@ namespace Dalvonia
                 // shows as fully done. For sizes 1000 and 200, both are 1200.
                 ProgressInfo pi = new ProgressInfo
                 {
-                    type = ProgressInfo.ProgressType.Delta,
+                    type = ProgressInfo.ProgressType.DELTA,
                     fileId = sourceFileID,
                     fileName = Path.GetFileName(deltaItem.BlockSourceItem.RestoreLocation),
                     ProgressSizeBytes = deltaItem.BlockSourceItem.FileSizeFlat + deltaItem.BLockItem.FileSizeFlat,
@@ -344,7 +344,7 @@ namespace Dalvonia
                 #region "Update Progress"
                 ProgressInfo pi = new ProgressInfo
                 {
-                    type = ProgressInfo.ProgressType.Copy,
+                    type = ProgressInfo.ProgressType.COPY,
                     fileId = fileID,
                     fileName = Path.GetFileName(!String.IsNullOrEmpty(restoreItem.RestoreLocation) ? restoreItem.RestoreLocation : restoreItem.FilePath),
                     ProgressSizeBytes = restoreItem.FileSizeFlat,
@@ -535,7 +535,7 @@ namespace Dalvonia
 
                             ProgressInfo pi = new ProgressInfo
                             {
-                                type = ProgressInfo.ProgressType.Download,
+                                type = ProgressInfo.ProgressType.DOWNLOAD,
                                 fileId = fileID,
                                 fileName = Path.GetFileName(item.RestoreLocation)
                             };
@@ -616,7 +616,7 @@ namespace Dalvonia
                         #region "Update Progress"
                         ProgressInfo pi = new ProgressInfo
                         {
-                            type = ProgressInfo.ProgressType.Download,
+                            type = ProgressInfo.ProgressType.DOWNLOAD,
                             fileId = fileID,
                             fileName = Path.GetFileName(item.RestoreLocation),
                             ProgressSizeBytes = (ulong)transferred,

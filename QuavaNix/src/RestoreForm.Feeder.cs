@@ -573,7 +573,7 @@ namespace Dalvonia
                 }
 
 
-                if (verifyError != RestoreWorkers.DownloadVerificationError.ERROR_NONE)
+                if (verifyError != RestoreWorkers.DownloadVerificationError.NO_ERROR)
                 {
                     _restoreWorker.AddOrUpdateItemInRestoreList(key, item, true);
 
@@ -600,7 +600,7 @@ namespace Dalvonia
                         AddCSFileToAbortList(key);
                 }
 
-                if (verifyError == RestoreWorkers.DownloadVerificationError.ERROR_NONE)
+                if (verifyError == RestoreWorkers.DownloadVerificationError.NO_ERROR)
                 {
                     RestoreWorkers.DownloadFileInfo infoDown = new RestoreWorkers.DownloadFileInfo();
                     infoDown.sURL = item.DownloadURL;

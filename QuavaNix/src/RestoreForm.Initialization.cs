@@ -355,7 +355,7 @@ namespace Dalvonia
                 
                     // Only an alternate location is checked. A restore to the original location
                     // skips the loop, so bReady stays true.
-                    if (_restoreWorker.Options.RL == RestoreOptions.RestoreLocation.AlternateLocation)
+                    if (_restoreWorker.Options.RL == RestoreOptions.RestoreLocation.Alternate)
                     {
                         
                         CoreStaticMembers.ologger.LogToFile("Verifying restore destination accessibility");

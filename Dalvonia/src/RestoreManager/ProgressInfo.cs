@@ -11,10 +11,7 @@ namespace Dalvonia
             COPY,
             DELTA,
             DOWNLOAD,
-            SCAN_PROGRESS,
-            Copy = COPY,
-            Delta = DELTA,
-            Download = DOWNLOAD
+            SCAN_PROGRESS
         }
 
         public ProgressType type;

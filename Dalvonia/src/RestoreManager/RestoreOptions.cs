@@ -10,8 +10,7 @@ namespace Dalvonia
         public enum RestoreLocation
         {
             Original,
-            Alternate,
-            AlternateLocation = Alternate
+            Alternate
         }
 
         public enum ReplaceOptions

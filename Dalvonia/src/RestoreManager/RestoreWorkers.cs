@@ -22,7 +22,6 @@ namespace Dalvonia
         public enum DownloadVerificationError
         {
             NO_ERROR = 0,
-            ERROR_NONE = NO_ERROR,
             MISSING,
             NO_SPACE_AVAILABLE,
             NO_STORAGE_AVAILABLE,
