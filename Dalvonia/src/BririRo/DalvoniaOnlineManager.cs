@@ -1,17 +1,11 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Text;
 using System.Threading;
 using LanreNor;
 using System.Xml;
-using Dalvonia;
 using Dalvonia.BackupManager;
-using Timeline;
-using Timeline.Online;
 using System.Reflection;
-using BririRo;
 
 namespace BririRo
 {
