@@ -458,7 +458,8 @@ namespace Dalvonia.Tests
 
         /// <summary>
         /// While a restore runs the tray animates its icon, on the UI thread only (Mono paints the
-        /// icon there): it stands still while that thread handles no messages.
+        /// icon there): it stands still while that thread handles no messages. Its menu opens again
+        /// after it was closed.
         /// </summary>
         [Fact]
         public void TheTrayAnimatesItsIconOnTheUIThreadWhileARestoreRuns()
@@ -482,6 +483,16 @@ namespace Dalvonia.Tests
                 System.Threading.Thread.Sleep(1000);
                 Assert.Same(oShown, oIcon.Icon);
                 Assert.True(bPumpUntil(() => oIcon.Icon != oShown));
+
+                // Its menu opens each time it is asked for, with the entries made anew.
+                ContextMenuStrip oMenu = (ContextMenuStrip)oTrayField("_trayMenu");
+                for (int i = 0; i < 3; i++)
+                {
+                    oMenu.Show(0, 0);
+                    Assert.True(oMenu.Visible);
+                    Assert.Equal(GHelper.GetResourceString("TRAY_MENU_EXIT"), oMenu.Items[oMenu.Items.Count - 1].Text);
+                    oMenu.Close();
+                }
             }
             finally
             {

@@ -401,12 +401,14 @@ namespace QuavaNix
 
         private void InitMenuEntries(Object sender, CancelEventArgs e)
         {
-            // The entries of the last opening are disposed, the bold font with the first one.
+            // The entries of the last opening are disposed, the bold font after the first one
+            // (disposing an entry lays the menu out again with the fonts of those left).
             for (int i = this._trayMenu.Items.Count - 1; i >= 0; i--)
             {
-                if (i == 0)
-                    this._trayMenu.Items[i].Font.Dispose();
+                Font oFont = this._trayMenu.Items[i].Font;
                 this._trayMenu.Items[i].Dispose();
+                if (i == 0)
+                    oFont.Dispose();
             }
             this._trayMenu.Items.Clear();
 
