@@ -326,6 +326,44 @@ namespace Dalvonia.Tests
         }
 
         /// <summary>
+        /// Entries added after the list was fetched and emptied (as a pass uploads and removes
+        /// them) are each fetched by the next pass, from the first one on.
+        /// </summary>
+        [Fact]
+        public void BackupList_FetchesEachEntryAddedAfterItWasEmptied()
+        {
+            vStartAgentSettingsOnly();
+            string[] arrFirst = { sWrite("a.txt", "a"), sWrite("b.txt", "b"), sWrite("c.txt", "c") };
+            string[] arrNext = { sWrite("renamed.txt", "r"), sWrite("new1.txt", "1"), sWrite("new2.txt", "2"), sWrite("new3.txt", "3") };
+            BackupList oList = new BackupList();
+            try
+            {
+                foreach (string sPath in arrFirst)
+                {
+                    oList.AddEntry(new FileInfo(sPath));
+                }
+                foreach (string sPath in arrFirst)
+                {
+                    oList.RemoveEntry(oList.FetchNext().fsiFile);
+                }
+                Assert.Equal(0, oList.GetCount());
+
+                foreach (string sPath in arrNext)
+                {
+                    Assert.True(oList.AddEntry(new FileInfo(sPath)));
+                }
+                foreach (string sPath in arrNext)
+                {
+                    Assert.Equal(sPath, oList.FetchNext().fsiFile.FullName);
+                }
+            }
+            finally
+            {
+                oList.Terminate();
+            }
+        }
+
+        /// <summary>
         /// A corrupt pending list that can't be deleted (immutable, as a locked file on Windows)
         /// loads as an empty list instead of ending the process.
         /// </summary>

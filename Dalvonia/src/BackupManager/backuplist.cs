@@ -403,6 +403,11 @@ namespace Dalvonia.BackupManager
                             // example, keys {0, 3, 7} give 8.
                             nIndex = arrKeys[arrKeys.GetUpperBound(0)] + 1;
                         }
+                        else
+                        {
+                            // An empty list numbers its entries from 0 again, and FetchNext starts there.
+                            m_nCurrentIndex = 0;
+                        }
                         m_dicIndexToItemPath.Add(nIndex, sKey);
                         m_dicItemPathToInfo.Add(sKey, new BackupItem(fsi, BackupItemStatus.NotProcessed));
 
