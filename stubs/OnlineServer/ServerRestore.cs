@@ -238,17 +238,14 @@ namespace OnlineServer
                     lstFiles.Add(oFile);
                 }
             }
-            if (string.IsNullOrEmpty(sVersion))
+            // A block-level version is a delta, the newest or a chosen one: its block source goes with it.
+            List<StoredFile> lstVersions = oStore.GetFileVersions(oAccount, sGUID);
+            foreach (StoredFile oBlock in lstFiles.FindAll(f => (f.nFlags & (FlagBlockLevel | FlagBlockSource)) == FlagBlockLevel))
             {
-                // A block-level version is a delta: its block source goes with it.
-                List<StoredFile> lstVersions = oStore.GetFileVersions(oAccount, sGUID);
-                foreach (StoredFile oBlock in lstFiles.FindAll(f => (f.nFlags & (FlagBlockLevel | FlagBlockSource)) == FlagBlockLevel))
+                StoredFile oSource = lstVersions.FindLast(f => f.sPath == oBlock.sPath && f.nVersion < oBlock.nVersion && (f.nFlags & FlagBlockSource) != 0);
+                if (oSource != null)
                 {
-                    StoredFile oSource = lstVersions.FindLast(f => f.sPath == oBlock.sPath && f.nVersion < oBlock.nVersion && (f.nFlags & FlagBlockSource) != 0);
-                    if (oSource != null)
-                    {
-                        lstFiles.Add(oSource);
-                    }
+                    lstFiles.Add(oSource);
                 }
             }
             lstFiles.Sort((a, b) => a.sPath == b.sPath ? a.nVersion.CompareTo(b.nVersion) : string.CompareOrdinal(a.sPath, b.sPath));

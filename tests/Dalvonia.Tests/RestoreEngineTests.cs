@@ -365,6 +365,16 @@ namespace Dalvonia.Tests
             Assert.Equal(arrNew, File.ReadAllBytes(Path.Combine(sAlternate, "docs", "mail.db")));
             Assert.Equal(new DateTime(2026, 3, 2), File.GetLastWriteTime(Path.Combine(sAlternate, "docs", "mail.db")));
             oWorker.ClearWorker();
+
+            // A chosen version of it comes with its source and is rebuilt the same way.
+            string sVersionFolder = Path.Combine(sFolder, "version");
+            RestoreWorkers oVersion = oNewWorker(sVersionFolder, RestoreOptions.ReplaceOptions.REPLACE_ALL);
+            oVersion.IsVersionRestore = true;
+            oVersion.FileVersion = 2;
+            Assert.Equal(DalvoniaErrorCodes.Success, enumPopulate(oVersion, new Dictionary<string, bool> { { "/home/rita/docs/mail.db", false } }));
+            Assert.Equal(RestoreErrors.Success, dicRestore(oVersion)["/home/rita/docs/mail.db"]);
+            Assert.Equal(arrNew, File.ReadAllBytes(Path.Combine(sVersionFolder, "docs", "mail.db")));
+            oVersion.ClearWorker();
         }
     }
 }
