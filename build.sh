@@ -23,9 +23,12 @@ done
 export MONO_IOMAP=all
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 out=$(mktemp)
+xlog=$(mktemp)
 # Mono can hang while unloading the test domain after the summary: the run then gets a minute
 # to end by itself before it is stopped, and the summary decides.
-setsid xvfb-run -a mono "$runner" tests/bin/Dalvonia.Tests.dll -noshadow > "$out" 2>&1 &
+# Xvfb keeps its state when a program that the tests start closes its windows (-noreset), and
+# what it prints is shown when a test fails.
+setsid xvfb-run -a -e "$xlog" -s "-screen 0 1280x1024x24 -noreset" mono "$runner" tests/bin/Dalvonia.Tests.dll -noshadow > "$out" 2>&1 &
 pid=$!
 tail -f --pid=$pid "$out" &
 for i in $(seq 2400); do
@@ -45,6 +48,8 @@ total=$(echo "$line" | sed -E 's/.*Total: ([0-9]+).*/\1/')
 failed=$(echo "$line" | sed -E 's/.*Failed: ([0-9]+).*/\1/')
 errors=$(echo "$line" | sed -E 's/.*Errors: ([0-9]+).*/\1/')
 rm -f "$out"
+[ "${failed:-1}" = 0 ] && [ "${errors:-1}" = 0 ] || { echo "Xvfb printed:"; cat "$xlog"; }
+rm -f "$xlog"
 if [ -z "$line" ]; then
     echo "0 passed, 1 failed"
     exit 1
